@@ -1,0 +1,14 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using ExcelDataReader;
+
+namespace OblaRo.ProductEdge;
+
+/// <summary>
+/// One sheet of a read workbook, with each row held as an array of cell strings.
+/// </summary>
+public sealed record ImportSheet(string Name,string[][] Rows);
+/// <summary>
+/// A read workbook with the SHA-256 of its file content.
+/// </summary>
+public sealed record ImportWorkbook(string FileName,string Sha256,ImportSheet[] Sheets);

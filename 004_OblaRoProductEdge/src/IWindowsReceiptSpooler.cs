@@ -1,0 +1,14 @@
+namespace OblaRo.ProductEdge;
+
+public interface IWindowsReceiptSpooler
+{
+    /// <summary>
+    /// Lists current receipt print jobs.
+    /// </summary>
+    IReadOnlyList<WindowsPrinterDocument> Read();
+
+    /// <summary>
+    /// Sends bytes to the printer unchanged, under the given document name.
+    /// </summary>
+    void PrintRaw(string printerName, byte[] content, string documentName);
+}

@@ -1,0 +1,723 @@
+using System.ComponentModel.DataAnnotations;
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.RateLimiting;
+using FirebirdSql.Data.FirebirdClient;
+using OblaRo.ProductEdge;
+using OblaRo.PrinterDiscovery;
+using OblaRo.KitchenHub;
+using ExcelDataReader;
+using Microsoft.AspNetCore.Cors.Infrastructure;
+using Microsoft.AspNetCore.DataProtection;
+using System.IO.Compression;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Primitives;
+using Microsoft.Extensions.Options;
+using SkiaSharp;
+
+// The data, outbox and photos folders are created before any service is constructed, so later
+// writes can assume they exist.
+var options = EdgeOptions.Load();
+var directory = Path.GetDirectoryName(options.DatabasePath)!;
+Directory.CreateDirectory(directory);
+Directory.CreateDirectory(Path.Combine(directory, "outbox"));
+Directory.CreateDirectory(Path.Combine(directory, "photos"));
+
+var allowedPairings = EdgePairingPolicy.Parse(
+    Environment.GetEnvironmentVariable("PRODUCTEDGE_KITCHENHUB_ALLOWED_PAIRINGS"));
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+{
+    Args = args,
+    ApplicationName = typeof(Program).Assembly.GetName().Name,
+    ContentRootPath = AppContext.BaseDirectory,
+});
+builder.Host.UseWindowsService(configureOptions: service =>
+{
+    service.ServiceName = ProductInformation.WindowsServiceName;
+});
+// Drops build metadata after '+', so "1.4.2+a1b2c3" becomes "1.4.2". If no informational version
+// is present, the assembly version is used, then "0.0.0".
+var appVersion = typeof(Program).Assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
+    .OfType<AssemblyInformationalVersionAttribute>()
+    .Select(attribute => attribute.InformationalVersion.Split('+')[0])
+    .FirstOrDefault(version => version.Length > 0)
+    ?? typeof(Program).Assembly.GetName().Version?.ToString()
+    ?? "0.0.0";
+builder.Services.AddHttpClient();
+builder.Services.AddSingleton(options);
+var managementAuthorization = new ManagementAuthorizationService(options);
+builder.Services.AddSingleton(managementAuthorization);
+builder.Services.AddSingleton<EdgeDatabase>();
+builder.Services.AddSingleton<NovelViziHudController>();
+builder.Services.AddSingleton<StatusStreamService>();
+builder.Services.AddSingleton<IEdgeStatusPublisher, StatusStreamPublisher>();
+// The bridge token is normalized before the session store takes ownership of it.
+builder.Services.AddSingleton(new CookieSessionStore(
+    NormalizeSecret(Environment.GetEnvironmentVariable("POS_BRIDGE_TOKEN")),
+    options.DatabasePath,
+    Path.Combine(directory, options.SessionFileName)));
+builder.Services.AddSingleton(new KitchenHubLinkPolicy(
+    options.KitchenHubAllowedOrigins,
+    ["manager.kitchenhub.app", "api.kitchenhub.app"]));
+builder.Services.AddSingleton<IParentPhotoPublisher, HttpParentPhotoPublisher>();
+var firebirdProfiles = new FirebirdConnectionProfileStore(options.DatabasePath);
+builder.Services.AddSingleton(firebirdProfiles);
+builder.Services.AddSingleton<IFirebirdEmployeeGateway, FirebirdEmployeeGateway>();
+var legacyPathResolver = new LegacyFirebirdPathResolver(directory);
+builder.Services.AddSingleton(legacyPathResolver);
+var localFirebirdServerSetup = new LocalFirebirdServerSetupService(
+    options,
+    firebirdProfiles,
+    legacyPathResolver,
+    new SqliteIntegerCipher(),
+    new FirebirdServiceManager());
+builder.Services.AddSingleton(localFirebirdServerSetup);
+var firebirdPreview = new FirebirdDepartmentPreviewService(options, firebirdProfiles);
+builder.Services.AddSingleton(firebirdPreview);
+builder.Services.AddSingleton<IItemPhotoUrlStore>(firebirdPreview);
+
+// A non-empty AllowedOrigins section replaces the defaults entirely. The same array drives the
+// CORS policy, the origin gate and the KitchenHub link policy.
+var (allowedOrigins, allowedOriginSet) = builder.Configuration
+    .GetSection("AllowedOrigins")
+    .Get<string[]>() is { Length: > 0 } configuredOrigins
+    ? ProductEdgeOriginPolicy.ValidateNormalized(configuredOrigins)
+    : ProductEdgeOriginPolicy.DefaultsFor(options.Port);
+// KitchenHubService gets its own link policy built from allowedOrigins, not the
+// KitchenHubLinkPolicy singleton registered above with options.KitchenHubAllowedOrigins.
+builder.Services.AddSingleton<KitchenHubService>(services => new KitchenHubService(
+    services.GetRequiredService<IOptions<EdgeOptions>>(),
+    services.GetRequiredService<IDataProtectionProvider>(),
+    linkPolicy: new KitchenHubLinkPolicy(
+        allowedOrigins,
+        ["manager.kitchenhub.app", "api.kitchenhub.app"]),
+    menuSource: services.GetRequiredService<IKitchenHubMenuSource>(),
+    photoPublisher: services.GetRequiredService<IParentPhotoPublisher>(),
+    itemPhotoUrlSource: services.GetRequiredService<IItemPhotoUrlStore>(),
+    photoUrlStore: services.GetRequiredService<IKitchenHubItemPhotoUrlStore>()));
+
+builder.Services.AddCors(policyOptions => policyOptions.AddDefaultPolicy(policy =>
+    policy
+        .WithOrigins(allowedOrigins)
+        .WithHeaders("content-type", "authorization")
+        .WithMethods("GET", "POST", "PUT", "DELETE", "OPTIONS")
+        .SetPreflightMaxAge(TimeSpan.FromHours(1))));
+// 12 MiB = 12,582,912 bytes. It is the server-wide body cap, so no request body of any kind can
+// exceed the photo upload size.
+const long PhotoUploadBytes = 12L * 1024L * 1024L;
+// 2 MiB = 2,097,152 bytes.
+const long JsonRequestBytes = 2L * 1024L * 1024L;
+builder.WebHost.ConfigureKestrel(kestrelOptions =>
+{
+    kestrelOptions.AddServerHeader = false;
+    kestrelOptions.Limits.MaxRequestBodySize = PhotoUploadBytes;
+    kestrelOptions.Limits.MaxRequestHeadersTotalSize = 32 * 1024;
+    kestrelOptions.Limits.MaxRequestLineSize = 8 * 1024;
+    kestrelOptions.Limits.MaxConcurrentConnections = 128;
+    kestrelOptions.Limits.MaxConcurrentUpgradedConnections = 8;
+});
+// In-memory sources added here come after earlier configuration sources, so this value takes
+// precedence for that key.
+builder.WebHost.ConfigureAppConfiguration((_, configuration) =>
+{
+    configuration.AddInMemoryCollection(
+        new Dictionary<string, string?> { [ProductEdgeOriginPolicy.ConfigurationPath] = "true" });
+});
+
+var app = builder.Build();
+var database = app.Services.GetRequiredService<EdgeDatabase>();
+var firebirdGateway = app.Services.GetRequiredService<IFirebirdEmployeeGateway>();
+// Runs before UseCors because the CORS middleware ends preflight requests itself. Registering
+// through OnStarting lets the private-network header still reach that preflight response, and only
+// when the origin also passes the policy.
+app.Use(async (context, next) =>
+{
+    var origin = context.Request.Headers.Origin.ToString().TrimEnd('/');
+    var serviceOrigin = $"{context.Request.Scheme}://{context.Request.Host}".TrimEnd('/');
+    var allowed = ProductEdgeOriginPolicy.IsAllowedRequestOrigin(
+        origin,
+        serviceOrigin,
+        allowedOriginSet);
+    var privateNetwork = string.Equals(
+        context.Request.Headers["Access-Control-Request-Private-Network"].ToString(),
+        "true",
+        StringComparison.OrdinalIgnoreCase);
+    if (privateNetwork && allowed)
+        context.Response.OnStarting(() =>
+        {
+            context.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
+            return Task.CompletedTask;
+        });
+    await next();
+});
+app.UseCors();
+// Placed after UseCors, so preflights answered by CORS never reach this gate. Every other request
+// with a disallowed origin is stopped here with 403, and the security headers are only added to
+// requests that pass.
+app.Use(async (context, next) =>
+{
+    var serviceOrigin = $"{context.Request.Scheme}://{context.Request.Host}".TrimEnd('/');
+    var origin = context.Request.Headers.Origin.ToString().TrimEnd('/');
+    if (!ProductEdgeOriginPolicy.IsAllowedRequestOrigin(origin, serviceOrigin, allowedOriginSet))
+    {
+        context.Response.StatusCode = StatusCodes.Status403Forbidden;
+        await context.Response.WriteAsJsonAsync(new { Message = "This application origin is not authorized." });
+        return;
+    }
+
+    context.Response.Headers.CacheControl = "no-store";
+    context.Response.Headers.XContentTypeOptions = "nosniff";
+    context.Response.Headers.Append("Referrer-Policy", "no-referrer");
+    context.Response.Headers.Append("X-Frame-Options", "DENY");
+    await next();
+});
+// Registered after the origin gate, so 403 origin rejections are written directly and never go
+// through this mapping. An InvalidOperationException message is returned to the client as a 400.
+// Any other exception is logged, and the client gets only a generic 500 text.
+app.Use(async (context, next) =>
+{
+    try { await next(); }
+    catch (InvalidOperationException invalid)
+    {
+        context.Response.StatusCode = StatusCodes.Status400BadRequest;
+        await context.Response.WriteAsJsonAsync(new { invalid.Message });
+    }
+    catch (Exception exception)
+    {
+        app.Logger.LogError(exception, "Unhandled Product Edge request failure.");
+        context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+        await context.Response.WriteAsJsonAsync(new { Message = "Product Edge could not complete the request." });
+    }
+});
+
+app.MapGet("/health", (HttpRequest request) =>
+{
+    request.HttpContext.Response.Headers["X-POS-Bridge"] = "ProductEdge.v1";
+    return Results.Text(ProductInformation.Name, "text/plain");
+});
+app.MapGet("/status", async () => Results.Ok(await database.GetStatusAsync()));
+app.MapGet("/terminal-identity", async (HttpRequest request) =>
+{
+    var configuration = await database.GetSystemNodeConfigurationAsync();
+    if (string.IsNullOrWhiteSpace(configuration.OrganizationId) ||
+        string.IsNullOrWhiteSpace(configuration.StoreId))
+    {
+        return Results.Ok(new { status = "not_configured", available = false, checkedAt = DateTimeOffset.UtcNow });
+    }
+
+    // The 4-second budget is linked to the request's abort token, so it covers both the profile
+    // lookup and the ping. Each catch below fires only when the client is still connected. A
+    // timeout or failure then becomes a 200 with status "unavailable", while a client abort
+    // propagates.
+    using var timeout = CancellationTokenSource.CreateLinkedTokenSource(request.HttpContext.RequestAborted);
+    timeout.CancelAfter(TimeSpan.FromSeconds(4));
+    try
+    {
+        var profile = await firebirdProfiles.RequireAsync(
+            configuration.OrganizationId,
+            configuration.StoreId,
+            timeout.Token);
+        await firebirdGateway.PingAsync(profile, timeout.Token);
+        return Results.Ok(new { status = "ready", available = true, checkedAt = DateTimeOffset.UtcNow });
+    }
+    catch (OperationCanceledException) when (!request.HttpContext.RequestAborted.IsCancellationRequested)
+    {
+        return Results.Ok(new { status = "unavailable", available = false, checkedAt = DateTimeOffset.UtcNow });
+    }
+    catch (Exception) when (!request.HttpContext.RequestAborted.IsCancellationRequested)
+    {
+        return Results.Ok(new { status = "unavailable", available = false, checkedAt = DateTimeOffset.UtcNow });
+    }
+});
+// Any role other than "primary" is reported as "client" mode.
+app.MapGet("/system/setup-status", async () =>
+{
+    var completed = await database.IsInitialSystemSetupCompletedAsync();
+    var configuration = await database.GetSystemNodeConfigurationAsync();
+    var mode = configuration.Role == "primary" ? "server" : "client";
+    return Results.Ok(new
+    {
+        setupCompleted = completed,
+        mode,
+        configuration = await database.GetSystemNodeConfigurationAsync(),
+    });
+});
+app.MapGet("/system/legacy-firebird", async (
+    string? databasePath,
+    HttpRequest request) =>
+{
+    // Discovery of legacy databases is available only until initial setup completes; afterwards it
+    // answers 409.
+    if (await database.IsInitialSystemSetupCompletedAsync())
+    {
+        return Results.Conflict(new
+        {
+            Message = "Initial Product Edge setup is already complete.",
+        });
+    }
+
+    var discovery = await legacyPathResolver.DiscoverAsync(databasePath, request.HttpContext.RequestAborted);
+    return Results.Ok(discovery);
+});
+// Each setup endpoint checks that the caller is local before the role gate, so remote callers get
+// the loopback rejection even on non-primary nodes.
+app.MapGet("/system/local-pelravel-dat/browse", async (
+    HttpRequest request,
+    string? directory,
+    LocalPelravelDatFileBrowser fileBrowser) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+
+    try
+    {
+        // A missing directory or an invalid browse request becomes a 400 with its message; other
+        // failures fall through to the shared error mapping.
+        return Results.Ok(fileBrowser.Browse(directory));
+    }
+    catch (Exception exception) when (exception is DirectoryNotFoundException or InvalidOperationException)
+    {
+        return Results.BadRequest(new { exception.Message });
+    }
+});
+app.MapPost("/system/legacy-firebird/oblaro-configuration", async (
+    HttpRequest request,
+    LegacyPelravelDiscoveryRequest input) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+
+    var detection = await legacyPathResolver.DetectOblaRoConfigurationAsync(
+        input.PelravelDatPath,
+        null,
+        request.HttpContext.RequestAborted);
+    return Results.Ok(detection);
+});
+app.MapPost("/system/local-firebird/setup", async (
+    HttpRequest request,
+    LocalServerSetupCompleteRequest input) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var gate = await AllowLocalFirebirdSetupAsync();
+    if (gate is not null)
+        return gate;
+
+    var result = await localFirebirdServerSetup.CompleteAsync(input, request.HttpContext.RequestAborted);
+    return Results.Ok(result);
+});
+app.MapPost("/system/local-firebird/repair", async (
+    HttpRequest request,
+    LocalServerSetupCompleteRequest input) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var gate = await AllowLocalFirebirdSetupAsync();
+    if (gate is not null)
+        return gate;
+
+    var result = await localFirebirdServerSetup.RepairAsync(input, request.HttpContext.RequestAborted);
+    return Results.Ok(result);
+});
+app.MapPost("/system/local-firebird/refresh-identity", async (
+    HttpRequest request) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null) return forbidden;
+    var unavailable = await AllowLocalFirebirdSetupAsync();
+    if (unavailable is not null) return unavailable;
+    var configuration = await localFirebirdServerSetup.RefreshStoreIdentityAsync(
+        request.HttpContext.RequestAborted);
+    return Results.Ok(configuration);
+});
+app.MapPost("/system/store/{organizationId}/{storeId}/pelravel-dat/unlink", async (
+    HttpRequest request,
+    string organizationId,
+    string storeId) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+    // Unlinking also needs a system administrator bearer token for the store in the route. The
+    // role gate runs only after authorization succeeds.
+    var administrator = await AuthorizeSystemAdministratorAsync(
+        request,
+        organizationId,
+        storeId);
+    if (administrator is not null)
+        return administrator;
+    var unavailable = await AllowLocalFirebirdSetupAsync();
+    if (unavailable is not null)
+        return unavailable;
+
+    var configuration = await localFirebirdServerSetup.UnlinkPelravelDatAsync(request.HttpContext.RequestAborted);
+    return Results.Ok(configuration);
+});
+app.MapPut("/system/store/{organizationId}/{storeId}/firebird", async (
+    HttpRequest request,
+    string organizationId,
+    string storeId,
+    FirebirdConnectionProfileWrite input) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+
+    // Before setup completes, any organization and store pair may be saved. After setup, the route
+    // ids must match the assigned store exactly under ordinal (case-sensitive) comparison.
+    if (await database.IsInitialSystemSetupCompletedAsync())
+    {
+        var configuration = await database.GetSystemNodeConfigurationAsync();
+        if (!string.Equals(
+                configuration.OrganizationId,
+                organizationId,
+                StringComparison.Ordinal) ||
+            !string.Equals(configuration.StoreId, storeId, StringComparison.Ordinal))
+        {
+            return Results.Json(
+                new { Message = "The requested store does not match this Product Edge Server assignment." },
+                statusCode: StatusCodes.Status403Forbidden);
+        }
+    }
+
+    var view = await firebirdProfiles.SaveAsync(
+        organizationId,
+        storeId,
+        input,
+        request.HttpContext.RequestAborted);
+    return Results.Ok(view);
+});
+app.MapPost("/system/store/{organizationId}/{storeId}/department-photos/analyze", async (
+    HttpRequest request,
+    string organizationId,
+    string storeId) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+    if (await database.IsInitialSystemSetupCompletedAsync())
+        return Results.Conflict(new { Message = "Initial Product Edge setup is already complete. Use Store Setup for later changes." });
+
+    var analysis = await firebirdPreview.AnalyzeAsync(
+        organizationId,
+        storeId,
+        request.HttpContext.RequestAborted);
+    return Results.Ok(analysis);
+});
+// No route parameters exist here, so organizationId and storeId are bound from the query string.
+app.MapPost("/system/department-photos/analyze", async (
+    HttpRequest request,
+    string organizationId,
+    string storeId) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+    if (await database.IsInitialSystemSetupCompletedAsync())
+        return Results.Conflict(new { Message = "Initial Product Edge setup is already complete. Use Store Setup for later changes." });
+    var analysis = await firebirdPreview.AnalyzeAsync(organizationId, storeId, request.HttpContext.RequestAborted);
+    return Results.Ok(analysis);
+});
+app.MapPost("/system/store/{organizationId}/{storeId}/firebird/analyze", async (
+    HttpRequest request,
+    string organizationId,
+    string storeId) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+    if (await database.IsInitialSystemSetupCompletedAsync())
+    {
+        var configuration = await database.GetSystemNodeConfigurationAsync();
+        if (!string.Equals(
+                configuration.OrganizationId,
+                organizationId,
+                StringComparison.Ordinal) ||
+            !string.Equals(configuration.StoreId, storeId, StringComparison.Ordinal))
+        {
+            return Results.Json(
+                new { Message = "The requested store does not match this Product Edge Server assignment." },
+                statusCode: StatusCodes.Status403Forbidden);
+        }
+    }
+
+    var analysis = await firebirdPreview.AnalyzeAsync(
+        organizationId,
+        storeId,
+        request.HttpContext.RequestAborted);
+    return Results.Ok(analysis);
+});
+app.MapPost("/system/store/{organizationId}/{storeId}/department-photos/refresh", async (
+    HttpRequest request,
+    string organizationId,
+    string storeId) =>
+{
+    var forbidden = RequireLoopbackRequest(request);
+    if (forbidden is not null)
+        return forbidden;
+
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+    if (await database.IsInitialSystemSetupCompletedAsync())
+    {
+        var configuration = await database.GetSystemNodeConfigurationAsync();
+        if (!string.Equals(
+                configuration.OrganizationId,
+                organizationId,
+                StringComparison.Ordinal) ||
+            !string.Equals(configuration.StoreId, storeId, StringComparison.Ordinal))
+        {
+            return Results.Json(
+                new { Message = "The requested store does not match this Product Edge Server assignment." },
+                statusCode: StatusCodes.Status403Forbidden);
+        }
+    }
+
+    // Refreshes without photos and returns only the department list.
+    var result = await firebirdPreview.RefreshAsync(
+        organizationId,
+        storeId,
+        includePhotos: false,
+        request.HttpContext.RequestAborted);
+    return Results.Ok(result.Departments);
+});
+
+app.Run();
+
+// Each authorize helper returns null when access is granted. Otherwise it returns 401 for a
+// missing token, 403 for a refusal, and 503 when online authorization cannot be reached or is not
+// configured.
+async Task<IResult?> AuthorizeEmployeeManagerAsync(HttpRequest request, string organizationId, string storeId)
+{
+    var token = ReadBearerToken(request);
+    if (string.IsNullOrWhiteSpace(token))
+    {
+        return Results.Json(
+            new { Message = "Product Edge authentication is required." },
+            statusCode: StatusCodes.Status401Unauthorized);
+    }
+
+    try
+    {
+        var allowed = await managementAuthorization.CanManageEmployeesAsync(
+            token,
+            organizationId,
+            storeId,
+            request.HttpContext.RequestAborted);
+        return allowed
+            ? null
+            : Results.Json(
+                new { Message = "Employee maintenance access is not allowed." },
+                statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (HttpRequestException)
+    {
+        return Results.Json(
+            new { Message = "Online authorization is temporarily unavailable. Use an authorized local Store User while offline." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (InvalidOperationException)
+    {
+        return Results.Json(
+            new { Message = "Product Edge authorization is not configured." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (JsonException)
+    {
+        return Results.Json(
+            new { Message = "Online authorization returned an invalid response." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+}
+
+async Task<IResult?> AuthorizeSystemAdministratorAsync(HttpRequest request, string organizationId, string storeId)
+{
+    var token = ReadBearerToken(request);
+    if (string.IsNullOrWhiteSpace(token))
+    {
+        return Results.Json(
+            new { Message = "Product Edge authentication is required." },
+            statusCode: StatusCodes.Status401Unauthorized);
+    }
+
+    try
+    {
+        var allowed = await managementAuthorization.CanConfigureSystemAsync(
+            token,
+            organizationId,
+            storeId,
+            request.HttpContext.RequestAborted);
+        return allowed
+            ? null
+            : Results.Json(
+                new { Message = "System administration access is required." },
+                statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (HttpRequestException)
+    {
+        return Results.Json(
+            new { Message = "Online authorization is temporarily unavailable." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (InvalidOperationException)
+    {
+        return Results.Json(
+            new { Message = "Product Edge authorization is not configured." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+}
+
+// Only a node whose role is exactly "primary" may run Firebird setup; all other roles get 409.
+async Task<IResult?> AllowLocalFirebirdSetupAsync()
+{
+    var configuration = await database.GetSystemNodeConfigurationAsync();
+    return configuration.Role == "primary"
+        ? null
+        : Results.Json(
+            new { Message = "Firebird setup is allowed only on the Product Edge Server installation." },
+            statusCode: StatusCodes.Status409Conflict);
+}
+
+// Ids are compared as parsed GUIDs, so formatting differences such as letter case still match. Any
+// id that does not parse, on either side, denies access.
+async Task<IResult?> AuthorizePrinterStoreAsync(string organizationId, string storeId)
+{
+    var setup = await AllowLocalFirebirdSetupAsync();
+    if (setup is not null)
+        return setup;
+
+    var configuration = await database.GetSystemNodeConfigurationAsync();
+    return Guid.TryParse(organizationId, out var requestedOrganization) &&
+        Guid.TryParse(storeId, out var requestedStore) &&
+        Guid.TryParse(configuration.OrganizationId, out var configuredOrganization) &&
+        Guid.TryParse(configuration.StoreId, out var configuredStore) &&
+        requestedOrganization == configuredOrganization &&
+        requestedStore == configuredStore
+        ? null
+        : Results.Json(
+            new { Message = "Printer access is limited to the store configured on this Windows server." },
+            statusCode: StatusCodes.Status403Forbidden);
+}
+
+async Task<IResult?> AuthorizeReplicaEntityAsync(
+    HttpRequest request,
+    string organizationId,
+    string storeId,
+    string permission)
+{
+    var token = ReadBearerToken(request);
+    if (string.IsNullOrWhiteSpace(token))
+    {
+        return Results.Json(
+            new { Message = "Product Edge authentication is required." },
+            statusCode: StatusCodes.Status401Unauthorized);
+    }
+
+    try
+    {
+        var allowed = await managementAuthorization.CanAccessReplicaEntityAsync(
+            token,
+            organizationId,
+            storeId,
+            permission,
+            request.HttpContext.RequestAborted);
+        return allowed
+            ? null
+            : Results.Json(
+                new { Message = "This store maintenance permission is not allowed." },
+                statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (HttpRequestException exception)
+    {
+        await database.WriteLogAsync("error", "authorization", exception.Message, null);
+        return Results.Json(
+            new { Message = "Online authorization is temporarily unavailable. Use an authorized local Store User while offline." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (InvalidOperationException)
+    {
+        return Results.Json(
+            new { Message = "Product Edge authorization is not configured." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+}
+
+async Task<IResult?> AuthorizeReplicaEntitiesAsync(
+    HttpRequest request,
+    string organizationId,
+    string storeId,
+    IReadOnlyCollection<string> permissions)
+{
+    var token = ReadBearerToken(request);
+    if (string.IsNullOrWhiteSpace(token))
+    {
+        return Results.Json(
+            new { Message = "Product Edge authentication is required." },
+            statusCode: StatusCodes.Status401Unauthorized);
+    }
+
+    try
+    {
+        var allowed = await managementAuthorization.CanAccessReplicaEntitiesAsync(
+            token,
+            organizationId,
+            storeId,
+            permissions,
+            request.HttpContext.RequestAborted);
+        return allowed
+            ? null
+            : Results.Json(
+                new { Message = "One or more dashboard permissions are not allowed." },
+                statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (HttpRequestException exception)
+    {
+        await database.WriteLogAsync("error", "authorization", exception.Message, null);
+        return Results.Json(
+            new { Message = "Online authorization is temporarily unavailable. Use an authorized local Store User while offline." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (InvalidOperationException)
+    {
+        return Results.Json(
+            new { Message = "Product Edge authorization is not configured." },
+            statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+}
+
+public partial class Program
+{
+}

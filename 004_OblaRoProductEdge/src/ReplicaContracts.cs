@@ -1,0 +1,39 @@
+namespace OblaRo.ProductEdge;
+
+public sealed record StoreSyncNode(
+    string NodeId,
+    string StoreId,
+    string NodeKind,
+    string NodeKey,
+    string DisplayName,
+    int? PosNumber,
+    bool IsActive,
+    DateTimeOffset? LastSeenUtc,
+    string MetadataJson);
+
+public sealed record RemoteReplicaSnapshot(
+    string Entity,
+    string Action,
+    string RecordId,
+    string StoreId,
+    int SchemaVersion,
+    long RecordVersion,
+    string PayloadJson,
+    string Checksum,
+    string SourceMessageId,
+    DateTimeOffset SourceUpdatedUtc);
+
+/// <summary>
+/// Paging is by a numeric offset into the remote snapshot list; the request carries only the offset
+/// to start from, with no page size.
+/// </summary>
+public sealed record ReplicaReconciliationRequest(int Offset);
+
+/// <summary>
+/// A caller resumes by sending NextOffset as the next Offset while HasMore is true.
+/// </summary>
+public sealed record ReplicaReconciliationResponse(
+    int Offset,
+    int NextOffset,
+    bool HasMore,
+    IReadOnlyList<RemoteReplicaSnapshot> Snapshots);
