@@ -26,7 +26,7 @@ public sealed class FirebirdKioskMenuReader
         // Read, Concurrency and NoWait give one consistent read-only snapshot across every query
         // below, including the modifier recursion. A lock conflict fails at once instead of
         // waiting.
-        using var tx = db.BeginTransaction(new() { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait });
+        using var tx = db.BeginTransaction(new FbTransactionOptions() { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait });
         async Task<List<Row>> Q(string sql, params (string, object?)[] args)
         {
             // Only statements starting with SELECT may run through this helper.

@@ -42,3 +42,38 @@ public sealed record KioskMenuNode(
 
 /// <summary>One catalog product's reference code plus an optional presentation.</summary>
 public sealed record KioskMenuAlias(string Code, int ProductId, int? Presentation);
+
+/// <summary>One catalog product as the kiosk selection reads it: prices and value prices hold the
+/// five price levels; a null flag means the column was empty in the source.</summary>
+public sealed record KioskMenuProduct(
+    int Id,
+    string Name,
+    string Barcode,
+    string AplNumber,
+    int Department,
+    int Section,
+    bool Deleted,
+    bool? DepartmentVisible,
+    bool? SectionVisible,
+    int? Deli,
+    bool? AskPrice,
+    bool? AskQuantity,
+    bool? Controlled,
+    int? MinimumAge,
+    string Image,
+    IReadOnlyList<decimal?> Prices,
+    IReadOnlyList<decimal?> ValuePrices,
+    decimal? FPrice1,
+    IReadOnlyList<string> AdditionalReviewReasons)
+{
+    public bool PublishKitchenHub { get; init; } = true;
+}
+
+/// <summary>Everything one kiosk selection reads from the catalog.</summary>
+public sealed record KioskMenuData(
+    KioskMenuStation Station,
+    IReadOnlyList<KioskMenuSection> Sections,
+    IReadOnlyList<KioskMenuNode> Menu,
+    IReadOnlyList<KioskMenuNode> MenuItems,
+    IReadOnlyList<KioskMenuProduct> Products,
+    IReadOnlyList<KioskMenuAlias> Aliases);

@@ -2,6 +2,9 @@ using System.Text.Json;
 
 namespace OblaRo.KitchenHub;
 
+/// <summary>One product left out of the kiosk selection, with the first rule it failed.</summary>
+public sealed record MenuSelectionExclusion(int ProductId, string Reason);
+
 public sealed record MenuSourceSelection(
     string CategoryId,
     int ProductId,
