@@ -43,6 +43,15 @@ public sealed record RestaurantConfigurationOperation(int SetupId,string OriginH
 /// Current configuration per SetupId. The payload is held as hex text beside its hash, and
 /// OperationId names the operation that produced it.
 /// </summary>
+/// <summary>
+/// One configuration write as the client sent it: the payload travels as hex with its hash, and
+/// ExpectedRevision names the revision the client last read.
+/// </summary>
+public sealed record RestaurantConfigurationWrite(string OperationId,string ExpectedRevision,string PayloadHex,string PayloadHash);
+/// <summary>
+/// A write whose payload has been decoded and checked, ready to be prepared for storage.
+/// </summary>
+public sealed record RestaurantDecodedConfiguration(RestaurantConfigurationWrite Original,OblaRo.Core.RestaurantCentralDocument Document);
 public sealed record RestaurantConfigurationStored(int SetupId,string Revision,string PayloadHex,string PayloadHash,string OperationId,string LoggedRevision);
 /// <summary>
 /// An original response not yet published. PayloadHash and OriginHash let a retry be matched

@@ -154,6 +154,7 @@ public sealed record ReconciliationReply
 
 // ── Store-scoped sync contracts ────────────────────────────────────────────
 
+#if DUPLICATE_STORE_SYNC_NODE // Out of the build: ReplicaContracts.cs holds the fuller StoreSyncNode.
 /// <summary>Represents a known node (PC or APP) authorized for a store's sync.</summary>
 public sealed record StoreSyncNode(
     [property: JsonPropertyName("node_id")] string NodeId,
@@ -164,6 +165,7 @@ public sealed record StoreSyncNode(
     [property: JsonPropertyName("pos_number")] int? PosNumber,
     [property: JsonPropertyName("is_active")] bool IsActive,
     [property: JsonPropertyName("metadata_json")] string MetadataJson);
+#endif
 
 /// <summary>
 /// Write shape for a node with no JSON names; the defaults make a new node active, without a POS

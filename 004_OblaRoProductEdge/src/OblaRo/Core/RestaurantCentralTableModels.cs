@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using FirebirdSql.Data.FirebirdClient;
-using OblaRo.Core.Models;
 
 namespace OblaRo.Core;
 
