@@ -112,9 +112,9 @@ public static class Program
       string raw = Console.In.ReadToEnd();
       TransferInput input = JsonConvert.DeserializeObject<TransferInput>(raw);
       Send(input, 8000).GetAwaiter().GetResult();
-      Console.WriteLine(JsonConvert.SerializeObject(new { status = "confirmed", message = "Item reception acknowledged by CAS." }));
+      Console.WriteLine(JsonConvert.SerializeObject(new { Status = "confirmed", Message = "Item reception acknowledged by CAS." }));
     } catch (Exception ex) {
-      Console.WriteLine(JsonConvert.SerializeObject(new { status = ex is TimeoutException ? "unconfirmed" : "failed", message = ex.Message }));
+      Console.WriteLine(JsonConvert.SerializeObject(new { Status = ex is TimeoutException ? "unconfirmed" : "failed", Message = ex.Message }));
     }
     // Always returns 0. The outcome is carried only in the JSON status.
     return 0;

@@ -105,7 +105,7 @@ public interface IItemPhotoUrlStore
     /// removed.
     /// </summary>
     Task ClearAsync(string org, string store, int itemId, string expectedUrl, CancellationToken ct);
-    Task<(bool, string)> ReadAsync(string org, string store, int itemId, CancellationToken ct);
+    Task<(bool Available, string? Url)> ReadAsync(string org, string store, int itemId, CancellationToken ct);
 }
 
 public interface IKitchenHubItemPhotoPreparationStore : IKitchenHubItemPhotoUrlStore, IItemPhotoUrlStore

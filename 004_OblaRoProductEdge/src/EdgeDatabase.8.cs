@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ProductEdgeSyncContract;
+using static OblaRo.ProductEdge.ProductEdgeSyncContract;
 
 namespace OblaRo.ProductEdge;
 
@@ -177,6 +177,7 @@ public sealed partial class EdgeDatabase
         await command.ExecuteNonQueryAsync();
     }
 
+#if DUPLICATE_ADMIN_SESSION_VALIDATION // Out of the build: EdgeDatabase.12.cs holds the public, fuller copy.
     private async Task<LocalAuthResult?> ValidateLocalAdministratorSessionAsync(string accessToken)
     {
         await using var connection = new SqliteConnection(ConnectionString);
@@ -230,6 +231,7 @@ public sealed partial class EdgeDatabase
             username, firstName, lastName, "administrator", AdministratorPermissions(),
             true, false, false, accessToken, expiresUtc);
     }
+#endif
 
     /// <summary>
     /// Administrators get every replica read and write permission plus the management permissions.

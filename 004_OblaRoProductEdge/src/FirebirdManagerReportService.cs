@@ -10,6 +10,9 @@ namespace OblaRo.ProductEdge;
 
 public sealed partial class FirebirdManagerReportService
 {
+    /// <summary>Each report query reads at most this many rows; one more marks the report truncated.</summary>
+    private const int MaximumRows = 20000;
+
     private async Task<FirebirdManagerReport> ReadCustomerHistoryAsync(FbConnection connection,
         FbTransaction transaction, ReportContext context, FirebirdManagerReportCriteria criteria,
         CancellationToken cancellationToken)

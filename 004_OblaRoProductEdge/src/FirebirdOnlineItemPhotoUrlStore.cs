@@ -22,7 +22,7 @@ public sealed class FirebirdOnlineItemPhotoUrlStore(FirebirdConnectionProfileSto
       """;
 
     public Task<MenuPhotoReference?> ReadPhotoAsync(string org, string store, int itemId, CancellationToken ct) => legacy.ReadPhotoAsync(org, store, itemId, ct);
-    public Task<(bool Present, string? Url)> ReadAsync(string org, string store, int itemId, CancellationToken ct) => legacy.ReadAsync(org, store, itemId, ct);
+    public Task<(bool Available, string? Url)> ReadAsync(string org, string store, int itemId, CancellationToken ct) => legacy.ReadAsync(org, store, itemId, ct);
     public Task SaveAsync(string org, string store, MenuPhotoReference source, string sha256, string url, CancellationToken ct) => legacy.SaveAsync(org, store, source, sha256, url, ct);
     public Task ClearAsync(string org, string store, int itemId, string expectedUrl, CancellationToken ct) => legacy.ClearAsync(org, store, itemId, expectedUrl, ct);
 

@@ -115,7 +115,7 @@ public sealed class FirebirdRestaurantQrStore(IRestaurantConfigurationConnection
             throw Conflict("qr_original_operation_invalid");
         return operation;}
     }
-    public async Task<(bool Ready,RestaurantQrStation[] Stations)> StationsAsync(
+    public async Task<(bool Online,RestaurantQrStation[] Stations)> StationsAsync(
         string org,string store,CancellationToken ct){
         await using FbConnection c=await connections.OpenMainAsync(org,store,null,ct);
         if(!await Ready(c,ct))return(false,[]);

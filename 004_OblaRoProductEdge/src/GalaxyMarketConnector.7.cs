@@ -106,7 +106,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         }
     }
 
-    internal async Task<(MarketProduct[] Products, HashSet<string> Incomplete)> ProductsAsync(
+    private async Task<(MarketProduct[] Products, HashSet<string> Incomplete)> ProductsAsync(
         MarketProduct[] products, State state, string org, string store, CancellationToken ct)
     {
         var result = new List<MarketProduct>();

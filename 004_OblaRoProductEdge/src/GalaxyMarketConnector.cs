@@ -116,7 +116,9 @@ public sealed partial class GalaxyMarketConnector(IHttpClientFactory clients,
         return new(id, name, address, sequence);
     }
 
+#if DUPLICATE_REMOTE_STORE // Out of the build: GalaxyMarketConnector.4.cs holds the same RemoteStore.
     private sealed record RemoteStore(string Id, string Name, string Address, long Sequence);
+#endif
 
     private static bool HasWork(State state) => state.Known.Count > 0 || state.Pending.Count > 0 || state.Ignored.Count > 0
         || state.Accepted.Count > 0 || state.Departments.Length > 0;

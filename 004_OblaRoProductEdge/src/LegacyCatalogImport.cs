@@ -4,6 +4,7 @@ using System.Text.Json;
 
 namespace OblaRo.ProductEdge;
 
+#if DUPLICATE_IMPORT_PLAN // Out of the build: LegacyImportPlan.cs holds the plan records that LegacyImportRepository reads.
 public sealed record LegacyImportTablePlan(
     string SourceTable,
     string? TargetCatalog,
@@ -29,6 +30,7 @@ public sealed record LegacyImportPlan(
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     IReadOnlyList<LegacyImportTablePlan> Tables);
+#endif
 
 /// <summary>
 /// Builds an import plan from a manifest: tables on the allowlist become pending, all others are

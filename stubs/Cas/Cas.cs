@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -66,6 +67,7 @@ namespace Cas.Scale
   {
     private readonly Encoding _encoding;
     private readonly DataReceiveDelegate _received;
+    private readonly DataReceiveDelegate _sent;
     private readonly Dictionary<string, TcpClient> _open = new Dictionary<string, TcpClient>();
 
     public Scales(int codePage, string configPath, DataReceiveDelegate received, DataReceiveDelegate sent)
@@ -74,8 +76,10 @@ namespace Cas.Scale
       File.ReadAllLines(configPath);
       _encoding = Encoding.GetEncoding(codePage);
       _received = received;
+      _sent = sent;
     }
 
+    // The stand-in's line carries a fixed set of PLU fields, so the list changes nothing.
     public void SetPluFieldUseable(List<int> fields) { }
 
     public int Open(int model, string name, string ip, int port, int timeout, int option, PROTOCOL_TYPE protocol)
@@ -102,7 +106,7 @@ namespace Cas.Scale
       try {
         byte[] bytes = _encoding.GetBytes(text.ToString());
         client.GetStream().Write(bytes, 0, bytes.Length);
-        return 1;
+        return _sent(new RecvFrom { Name = ip, Port = port, WorkType = data.WorkType }, data);
       } catch (IOException) {
         return -1;
       }

@@ -1,0 +1,10 @@
+namespace OblaRo.ProductEdge.Setup;
+
+internal enum ModifierSchemaPreparationOutcome
+{
+    Verified,
+    DeferredUntilConfiguration,
+    RequiresLocalServer,
+    EvidenceNeedsReview,
+    FailedOrUnconfirmed
+}

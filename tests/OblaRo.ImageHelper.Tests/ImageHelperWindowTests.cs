@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Xunit;
+
+/// <summary>Starts Xvfb for the windows when no display is set.</summary>
+public sealed class Display : IDisposable
+{
+    private readonly Process xvfb;
+    public Display()
+    {
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+        xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+        Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+    }
+    public void Dispose() { if (xvfb != null) { xvfb.Kill(); xvfb.Dispose(); } }
+}
+
+/// <summary>
+/// Opens each oblaro-image:// window as the protocol handler does and works it as its user would,
+/// against a loopback listener answering P1's /v1/clipboard-image-native and /v1/bluetooth-pair-native
+/// routes the way ClipboardImageTransfer and BluetoothPairingHandoff decide them.
+/// </summary>
+public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
+{
+    private static readonly string Ticket = new string('a', 64);
+    private readonly HttpListener p1 = new HttpListener();
+    private readonly List<(string Path, byte[] Body)> requests = new List<(string, byte[])>();
+    private Func<string, byte[], (int Status, object Json)> answer;
+    private Form window;
+
+    public ImageHelperWindowTests()
+    {
+        p1.Prefixes.Add("http://127.0.0.1:47831/v1/");
+        p1.Start();
+        new Thread(() =>
+        {
+            while (p1.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = p1.GetContext(); } catch { return; }
+                MemoryStream body = new MemoryStream();
+                context.Request.InputStream.CopyTo(body);
+                string path = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath;
+                lock (requests) requests.Add((path, body.ToArray()));
+                (int status, object json) = answer(path, body.ToArray());
+                context.Response.StatusCode = status;
+                byte[] reply = json == null ? new byte[0] : Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(json));
+                context.Response.OutputStream.Write(reply, 0, reply.Length);
+                context.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    public void Dispose()
+    {
+        if (window != null && !window.IsDisposed) { window.BeginInvoke(new Action(window.Close)); Until(() => window.IsDisposed); }
+        p1.Close();
+    }
+
+    [Fact]
+    public void PastedClipboardImageReachesP1AndConsumesTheTicket()
+    {
+        byte[] supplied = null;
+        answer = (path, body) =>
+        {
+            if (path.StartsWith("POST") && supplied == null) { supplied = body; return (200, null); }
+            return (path.StartsWith("GET") && supplied == null ? 200 : 404, null);
+        };
+        Open("oblaro-image://paste/" + Ticket + "?theme=light");
+        On(() => { using (Bitmap picture = new Bitmap(3, 2)) Clipboard.SetImage(picture); });
+        On(() => Find<Button>("Paste an image").PerformClick());
+        Until(() => Find<Button>("Confirm and send").Enabled);
+        window.BeginInvoke(new Action(() => Find<Button>("Confirm and send").PerformClick()));
+        Until(() => window.IsDisposed);
+        Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, supplied.Take(8));
+        using (Image sent = Image.FromStream(new MemoryStream(supplied))) Assert.Equal(new Size(3, 2), sent.Size);
+        Assert.Equal(404, Status("http://127.0.0.1:47831/v1/clipboard-image-native/" + Ticket));
+    }
+
+    [Fact]
+    public void ExpiredPasteTicketDisablesPaste()
+    {
+        answer = (path, body) => (404, null);
+        Open("oblaro-image://paste/" + Ticket);
+        Until(() => Find<Label>("The request expired") != null);
+        Assert.False(On(() => Find<Button>("Paste an image").Enabled));
+        Assert.DoesNotContain(requests, r => r.Path.StartsWith("POST"));
+    }
+
+    [Theory]
+    [InlineData(true, "verified", null)]
+    [InlineData(false, "review", 1168)]
+    public void BluetoothTicketIsClaimedAndTheChosenDevicePairedAndReported(bool inReach, string state, int? error)
+    {
+        Environment.SetEnvironmentVariable("OBLARO_BLUETOOTH_DEVICES", "00:11:22:33:44:55=Receipt printer");
+        answer = (path, body) => path.EndsWith("/claim")
+            ? (200, new { operationId = "op-1", host = Environment.MachineName, scope = "org/store", stationId = 3 })
+            : (200, (object)null);
+        Open("oblaro-image://bluetooth/" + Ticket);
+        Until(() => Find<Button>("Detect nearby BT").Enabled);
+        On(() => Find<Button>("Detect nearby BT").PerformClick());
+        Until(() => Find<ListBox>(null).Items.Count == 1);
+        On(() => Find<ListBox>(null).SelectedIndex = 0);
+        if (!inReach) Environment.SetEnvironmentVariable("OBLARO_BLUETOOTH_DEVICES", null);
+        window.BeginInvoke(new Action(() => Find<Button>("Pair / Use selected").PerformClick()));
+        Answer(DialogResult.OK);
+        if (!inReach) Answer(DialogResult.OK);
+        Until(() => requests.Any(r => r.Path.EndsWith("/complete")));
+        Assert.Equal(new[] { "POST /v1/bluetooth-pair-native/" + Ticket + "/claim", "POST /v1/bluetooth-pair-native/" + Ticket + "/authorize", "POST /v1/bluetooth-pair-native/" + Ticket + "/complete" }, requests.Select(r => r.Path));
+        Assert.Equal("BT:00:11:22:33:44:55", Json(1)["target"]);
+        Assert.Equal(state, Json(2)["state"]);
+        Assert.Equal(inReach ? "BT:00:11:22:33:44:55" : null, Json(2)["target"]);
+        Assert.Equal(error, (int?)Json(2)["error"]);
+        if (inReach) Until(() => window.IsDisposed);
+    }
+
+    [Fact]
+    public void BluetoothClaimForAnotherComputerIsRefused()
+    {
+        answer = (path, body) => (200, new { operationId = "op-1", host = "OTHER-PC", scope = "org/store", stationId = 3 });
+        Open("oblaro-image://bluetooth/" + Ticket);
+        Until(() => Find<Label>("The local authorization is missing") != null);
+        Assert.False(On(() => Find<Button>("Detect nearby BT").Enabled));
+        Assert.Single(requests);
+    }
+
+    /// <summary>Runs the program's entry with the protocol URL on its own UI thread and waits for its window.</summary>
+    private void Open(string url)
+    {
+        Thread ui = new Thread(() => typeof(PasteWindow).Assembly.EntryPoint.Invoke(null, new object[] { new[] { url } })) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Until(() => (window = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is PasteWindow || f is BluetoothPairWindow)) != null && window.IsHandleCreated);
+    }
+
+    private T On<T>(Func<T> action) { return (T)window.Invoke(action); }
+    private void On(Action action) { window.Invoke(action); }
+
+    private T Find<T>(string text) where T : Control
+    {
+        return On(() => window.Controls.OfType<T>().FirstOrDefault(c => text == null || c.Text.StartsWith(text)));
+    }
+
+    /// <summary>Presses a button of the message box the window shows.</summary>
+    private void Answer(DialogResult result)
+    {
+        Form box = null;
+        Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && f != window)) != null);
+        box.Invoke(new Action(() => { box.DialogResult = result; }));
+        Until(() => !box.Visible);
+    }
+
+    private Dictionary<string, object> Json(int request)
+    {
+        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(requests[request].Body));
+    }
+
+    private static int Status(string url)
+    {
+        try { using (WebClient client = new WebClient { Proxy = null }) client.DownloadData(url); return 200; }
+        catch (WebException ex) { return (int)((HttpWebResponse)ex.Response).StatusCode; }
+    }
+
+    private static void Until(Func<bool> condition)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!condition()) { Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), "Timed out waiting for the window."); Thread.Sleep(50); }
+    }
+}
