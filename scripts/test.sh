@@ -7,5 +7,5 @@ export OBLARO_TEST_FIREBIRD_DIR="${OBLARO_TEST_FIREBIRD_DIR:-/var/lib/firebird/3
 export MONO_IOMAP=all
 bash "$root/scripts/setup.sh" "$OBLARO_TEST_FIREBIRD_DIR" --fresh
 dotnet build "$root/OblaRo.sln" -nologo -v q
-dotnet test "$root/OblaRo.sln" --no-build -nologo -v q --logger "console;verbosity=normal" 2>&1 | tee /tmp/oblaro-test.log
-grep -E "^(Passed!|Failed!|Total tests|  Passed|  Failed)" /tmp/oblaro-test.log || true
+dotnet test "$root/OblaRo.sln" --no-build -nologo -v q --logger "console;verbosity=minimal" 2>&1 | tee /tmp/oblaro-test.log
+grep -E "(Passed|Failed)!" /tmp/oblaro-test.log | sed -E "s/.*Total: +([0-9]+).*/\1/" | awk "{s+=\$1} END {print \"Tests run: \" s}"

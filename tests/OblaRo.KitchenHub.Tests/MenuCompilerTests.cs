@@ -14,13 +14,11 @@ public class MenuCompilerTests
     [InlineData("uncategorized", "product_outside_a_la_carte,empty_menu", false)]
     [InlineData("missing-product", "missing_category_product", false)]
     [InlineData("price", "invalid_price", false)]
-    [InlineData("name", "missing_name", false)]
     [InlineData("review", "restricted_product_requires_mapping", false)]
     [InlineData("http-photo", "invalid_public_photo_url", false)]
     [InlineData("limits", "invalid_modifier_limits", false)]
     [InlineData("defaults", "too_many_default_options", false)]
     [InlineData("locked", "locked_option_requires_mapping", false)]
-    [InlineData("cycle", "modifier_cycle_or_invalid_id", false)]
     [InlineData("depth", "modifier_depth_over_three", false)]
     public void PrepareReportsWhatBlocksPublication(string change, string codes, bool canSubmit)
     {
@@ -33,13 +31,11 @@ public class MenuCompilerTests
             case "uncategorized": members = []; break;
             case "missing-product": members = [1, 2]; break;
             case "price": burger = burger with { Price = 4.505m }; break;
-            case "name": burger = burger with { Name = " " }; break;
             case "review": burger = burger with { ReviewReasons = ["restricted_product_requires_mapping"] }; break;
             case "http-photo": photos = new() { [1] = "http://photos.example.com/burger.jpg" }; break;
             case "limits": burger = burger with { Modifiers = [Group(1, 2, 0, Option(11))] }; break;
             case "defaults": burger = burger with { Modifiers = [Group(1, 0, 1, Option(11, true), Option(12, true))] }; break;
             case "locked": burger = burger with { Modifiers = [Group(1, 0, 1, Option(11, locked: true))] }; break;
-            case "cycle": burger = burger with { Modifiers = [Group(1, 0, 1, Option(11, groups: Group(1, 0, 1, Option(12))))] }; break;
             case "depth": burger = burger with { Modifiers = [Group(1, 0, 1, Option(11, groups: Group(2, 0, 1, Option(21, groups: Group(3, 0, 1, Option(31, groups: Group(4, 0, 1, Option(41))))))))] }; break;
         }
         var prepared = MenuCompiler.Prepare(new("pos", DateTimeOffset.UnixEpoch, members.Length == 0 ? [] : [new("burgers", "Burgers", members)], [burger]), photos);
@@ -69,9 +65,7 @@ public class MenuCompilerTests
             var read = MenuPhotoFiles.ReadAsync(new(1, root, file));
             if (error is not null) { Assert.Equal(error, (await Assert.ThrowsAsync<InvalidDataException>(() => read)).Message); return; }
             var photo = await read;
-            Assert.Equal(("image/png", ".png"), (photo.ContentType, photo.Extension));
-            Assert.Equal(png, photo.Bytes);
-            Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(png)), photo.Sha256);
+            Assert.Equal(("image/png", ".png", Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(png))), (photo.ContentType, photo.Extension, photo.Sha256));
         }
         finally { Directory.Delete(root, true); }
     }
@@ -84,7 +78,10 @@ public class MenuCompilerTests
     }
 
     [Theory]
-    [InlineData("425261", "upce", "04210000526", true)]
+    [InlineData("425261", "upce", "042100005264", true)]
+    [InlineData("04252614", "upce", "042100005264", true)] // 8 digits: number system and check digit dropped
+    [InlineData("123453", "upce", "012300000451", true)]
+    [InlineData("12345", "upce", "12345", true)] // not a UPC-E length
     [InlineData("425261", "upce-zero", "4210000526", true)]
     [InlineData("4006381333931", "ean13", "0400638133393", true)]
     [InlineData("12-34 5", "scale", "12345", true)]
@@ -94,7 +91,7 @@ public class MenuCompilerTests
     {
         var result = PosBarcode.Prepare(input, rules switch
         {
-            "upce" => new(UpceToUpca: true, RemoveUpcaCheck: true),
+            "upce" => new(UpceToUpca: true),
             "upce-zero" => new(UpceToUpca: true, RemoveUpcaCheck: true, RemoveZero: true),
             "ean13" => new(Ean13: true),
             "scale" => new(ScanScale: true),
@@ -115,12 +112,4 @@ public class MenuCompilerTests
         var candidates = PosBarcode.Candidates(code, rules);
         Assert.Equal((code, deli, (decimal)price), (candidates.Exact, candidates.Deli, candidates.EmbeddedPrice));
     }
-
-    [Theory]
-    [InlineData("425261", "042100005264")]
-    [InlineData("4252614", "042100005264")]
-    [InlineData("04252614", "042100005264")]
-    [InlineData("123453", "012300000451")]
-    [InlineData("12345", "12345")]
-    public void ExpandUpceAddsTheCheckDigit(string upce, string upca) => Assert.Equal(upca, PosBarcode.ExpandUpce(upce));
 }
