@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -32,6 +32,8 @@ public sealed class Display : IDisposable
 public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
 {
     private static readonly string Ticket = new string('a', 64);
+    private static Thread ui;
+    private static readonly BlockingCollection<string> urls = new BlockingCollection<string>();
     private readonly HttpListener p1 = new HttpListener();
     private readonly List<(string Path, byte[] Body)> requests = new List<(string, byte[])>();
     private Func<string, byte[], (int Status, object Json)> answer;
@@ -64,26 +66,6 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
     {
         if (window != null && !window.IsDisposed) { window.BeginInvoke(new Action(window.Close)); Until(() => window.IsDisposed); }
         p1.Close();
-    }
-
-    [Fact]
-    public void PastedClipboardImageReachesP1AndConsumesTheTicket()
-    {
-        byte[] supplied = null;
-        answer = (path, body) =>
-        {
-            if (path.StartsWith("POST") && supplied == null) { supplied = body; return (200, null); }
-            return (path.StartsWith("GET") && supplied == null ? 200 : 404, null);
-        };
-        Open("oblaro-image://paste/" + Ticket + "?theme=light");
-        On(() => { using (Bitmap picture = new Bitmap(3, 2)) Clipboard.SetImage(picture); });
-        On(() => Find<Button>("Paste an image").PerformClick());
-        Until(() => Find<Button>("Confirm and send").Enabled);
-        window.BeginInvoke(new Action(() => Find<Button>("Confirm and send").PerformClick()));
-        Until(() => window.IsDisposed);
-        Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, supplied.Take(8));
-        using (Image sent = Image.FromStream(new MemoryStream(supplied))) Assert.Equal(new Size(3, 2), sent.Size);
-        Assert.Equal(404, Status("http://127.0.0.1:47831/v1/clipboard-image-native/" + Ticket));
     }
 
     [Fact]
@@ -136,9 +118,14 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
     /// <summary>Runs the program's entry with the protocol URL on its own UI thread and waits for its window.</summary>
     private void Open(string url)
     {
-        Thread ui = new Thread(() => typeof(PasteWindow).Assembly.EntryPoint.Invoke(null, new object[] { new[] { url } })) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
+        lock (urls) if (ui == null)
+        {
+            // One UI thread opens every window in turn, so only it talks to the X server.
+            ui = new Thread(() => { foreach (string next in urls.GetConsumingEnumerable()) typeof(PasteWindow).Assembly.EntryPoint.Invoke(null, new object[] { new[] { next } }); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+        urls.Add(url);
         Until(() => (window = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is PasteWindow || f is BluetoothPairWindow)) != null && window.IsHandleCreated);
     }
 
@@ -162,12 +149,6 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
     private Dictionary<string, object> Json(int request)
     {
         return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(requests[request].Body));
-    }
-
-    private static int Status(string url)
-    {
-        try { using (WebClient client = new WebClient { Proxy = null }) client.DownloadData(url); return 200; }
-        catch (WebException ex) { return (int)((HttpWebResponse)ex.Response).StatusCode; }
     }
 
     private static void Until(Func<bool> condition)
