@@ -135,7 +135,8 @@ public sealed class CasItemTransferService(
         var directory = Path.Combine(AppContext.BaseDirectory, "cas");
         if (!File.Exists(Path.Combine(directory, "OblaRo.CasBridge.exe")))
             return ("failed", "CAS component is missing. Install the Full version. The item is saved.");
-        using var process = new Process { StartInfo = new ProcessStartInfo(Path.Combine(directory, "OblaRo.CasBridge.exe")) { WorkingDirectory = directory, UseShellExecute=false, CreateNoWindow=true, RedirectStandardInput=true, RedirectStandardOutput=true, RedirectStandardError=true }};
+        // Where Windows is absent, the .NET Framework bridge runs under Mono.
+        using var process = new Process { StartInfo = new ProcessStartInfo(OperatingSystem.IsWindows() ? Path.Combine(directory, "OblaRo.CasBridge.exe") : "mono", OperatingSystem.IsWindows() ? [] : [Path.Combine(directory, "OblaRo.CasBridge.exe")]) { WorkingDirectory = directory, UseShellExecute=false, CreateNoWindow=true, RedirectStandardInput=true, RedirectStandardOutput=true, RedirectStandardError=true }};
         using var operation = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // Each scale gets at most 25 seconds for launch, input, exit and output. Host shutdown
         // cancels sooner.

@@ -203,6 +203,23 @@ public sealed partial class FirebirdCasSetupService
     internal static string ComputeChecksum(FirebirdCasSetupDocument value)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value with { Checksum = "", ExpectedChecksum = "" }))));
 
+    /// <summary>
+    /// Trims the text fields and checks each value against its CASSETUP column before any write;
+    /// the address is stored in its canonical IPv4 form.
+    /// </summary>
+    private static FirebirdCasSetupDocument Normalize(FirebirdCasSetupDocument input)
+    {
+        var description = input.Description?.Trim() ?? "";
+        if (description.Length is < 1 or > 100) throw new InvalidOperationException("Enter a CAS description of up to 100 characters.");
+        var model = input.Model?.Trim() ?? "";
+        if (model.Length is < 1 or > 100) throw new InvalidOperationException("Enter the CAS scale model.");
+        if (!System.Net.IPAddress.TryParse(input.Ip?.Trim(), out var address) || address.AddressFamily != AddressFamily.InterNetwork)
+            throw new InvalidOperationException("Enter a valid IPv4 address.");
+        if (input.TcpPort is < 1 or > 65535) throw new InvalidOperationException("Enter a valid TCP port.");
+        if (input.Department < 1) throw new InvalidOperationException("Enter the CAS department.");
+        return input with { Description = description, Model = model, Ip = address.ToString(), Checksum = "", ExpectedChecksum = input.ExpectedChecksum?.Trim() ?? "" };
+    }
+
     internal static void RequireCurrent(FirebirdCasSetupDocument? current, string checksum)
     {
         if (current is null) throw new InvalidOperationException("The CAS record no longer exists. Refresh the list.");

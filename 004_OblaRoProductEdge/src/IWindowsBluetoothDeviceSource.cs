@@ -3,6 +3,11 @@ using Microsoft.Win32;
 
 namespace OblaRo.ProductEdge;
 
+/// <summary>
+/// The paired and nearby devices one Windows scan found, each as a "BT:" printer target.
+/// </summary>
+internal sealed record NativeBluetoothScan(IReadOnlyList<string> Targets);
+
 internal interface IWindowsBluetoothDeviceSource
 {
     /// <summary>

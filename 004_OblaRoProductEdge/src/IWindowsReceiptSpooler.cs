@@ -1,5 +1,10 @@
 namespace OblaRo.ProductEdge;
 
+/// <summary>
+/// One installed Windows print queue and the status Windows reports for it.
+/// </summary>
+public sealed record WindowsPrinterDocument(string Name, string Status);
+
 public interface IWindowsReceiptSpooler
 {
     /// <summary>

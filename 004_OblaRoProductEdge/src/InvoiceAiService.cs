@@ -261,6 +261,25 @@ public sealed partial class InvoiceAiService
         finally { ActiveScan.Release(); }
     }
 
+    /// <summary>
+    /// The reply must be an object with an invoices array; anything else is refused, so no
+    /// document is filled from a partial or foreign answer.
+    /// </summary>
+    private static InvoiceAiResult ParseResponse(string json)
+    {
+        try
+        {
+            var result = JsonSerializer.Deserialize<InvoiceAiResult>(json, JsonOptions);
+            return result?.Invoices is null
+                ? throw new InvalidOperationException("OpenAI returned no invoice. No document was changed. Try one clear invoice page.")
+                : result;
+        }
+        catch (JsonException)
+        {
+            throw new InvalidOperationException("OpenAI returned an unreadable invoice. No document was changed. Please try again later.");
+        }
+    }
+
     // Protective limits applied before upload so POS/Edge memory cannot be
     // consumed by an unexpectedly large browser or desktop submission.
     public static void ValidateImage(string? dataUrl)
@@ -367,6 +386,18 @@ public sealed class InvoiceInstallationAccess
     }
     internal const string CentralCloud = "https://invoice-cloud.example";
     private readonly string gatewayPath;
+}
+
+public interface IInvoiceCredentialStorage
+{
+    /// <summary>
+    /// Returns null when no credential is stored for the store.
+    /// </summary>
+    Task<string?> ReadAsync(string org, string store, CancellationToken ct);
+    /// <summary>
+    /// Takes the credential already encrypted.
+    /// </summary>
+    Task SaveAsync(string org, string store, string encrypted, CancellationToken ct);
 }
 
 public sealed class FirebirdInvoiceSettings : FirebirdUpcSettings, IInvoiceCredentialStorage

@@ -11,6 +11,13 @@ namespace OblaRo.ProductEdge;
 /// Sends one receipt test per operation ID to a Windows print queue and records its state in
 /// edge_state, so a repeated submit returns the saved result and never prints again.
 /// </summary>
+public sealed record WindowsReceiptTestRequest(string OperationId, string? PrinterName);
+
+/// <summary>
+/// State is sending, submitted, not_sent or review; Message says what is known about physical output.
+/// </summary>
+public sealed record WindowsReceiptTestResult(string OperationId, string PrinterName, string State, string Message, DateTimeOffset UpdatedAt);
+
 public sealed class WindowsReceiptPrinterTest(IOptions<EdgeOptions> options,
     IWindowsReceiptSpooler spooler)
 {
