@@ -29,14 +29,14 @@ if ! pgrep -x firebird >/dev/null; then
 fi
 
 $sudo mkdir -p "$dir" && $sudo chown firebird:firebird "$dir"
-create() { # file, schema
+create() { # file, schema files
   local path="$dir/$1"
   if [ "$fresh" = "--fresh" ]; then $sudo rm -f "$path"; fi
   [ -f "$path" ] && return
   { echo "CREATE DATABASE 'localhost:$path' USER 'SYSDBA' PASSWORD '$password' DEFAULT CHARACTER SET UTF8;"
-    cat "$root/004_OblaRoProductEdge/schema/$2"; echo "COMMIT;"; } | isql-fb -q -bail -user SYSDBA -password "$password" >/dev/null
+    for schema in "${@:2}"; do cat "$root/004_OblaRoProductEdge/schema/$schema"; done; echo "COMMIT;"; } | isql-fb -q -bail -user SYSDBA -password "$password" >/dev/null
 }
-create POS.FDB main.sql
+create POS.FDB main.sql main-restaurant.sql
 create DATASALE.FDB sales.sql
 create LOGSERVER.FDB logserver.sql
 echo "Firebird databases ready in $dir (SYSDBA on localhost:3050)"

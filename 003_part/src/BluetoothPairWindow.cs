@@ -109,7 +109,7 @@ internal sealed class BluetoothPairWindow : Form
                 throw new InvalidOperationException("The authorized request belongs to a different computer.");
             claimed = true;
             status.Text = "Computer: " + host + " | Store: " + result["scope"] + " | Station: " + result["stationId"] +
-                "\r\nOperation: " + result["operationId"] + "\r\nChoose one full address. Confirm any Windows PIN/comparison yourself. No printing or station save.";
+                "\r\nOperation: " + result["operation"] + "\r\nChoose one full address. Confirm any Windows PIN/comparison yourself. No printing or station save.";
         }
         catch (Exception)
         {
@@ -184,7 +184,7 @@ internal sealed class BluetoothPairWindow : Form
         if (!claimed || finished) return;
         try
         {
-            await Request("/complete", new { state, target, error = nativeErrorCode });
+            await Request("/complete", new { state, target, nativeErrorCode });
             finished = true;
         }
         catch

@@ -85,7 +85,7 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
     {
         Environment.SetEnvironmentVariable("OBLARO_BLUETOOTH_DEVICES", "00:11:22:33:44:55=Receipt printer");
         answer = (path, body) => path.EndsWith("/claim")
-            ? (200, new { operationId = "op-1", host = Environment.MachineName, scope = "org/store", stationId = 3 })
+            ? (200, new { operation = "op-1", host = Environment.MachineName, scope = "org/store", stationId = 3 })
             : (200, (object)null);
         Open("oblaro-image://bluetooth/" + Ticket);
         Until(() => Find<Button>("Detect nearby BT").Enabled);
@@ -101,14 +101,14 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
         Assert.Equal("BT:00:11:22:33:44:55", Json(1)["target"]);
         Assert.Equal(state, Json(2)["state"]);
         Assert.Equal(inReach ? "BT:00:11:22:33:44:55" : null, Json(2)["target"]);
-        Assert.Equal(error, (int?)Json(2)["error"]);
+        Assert.Equal(error, (int?)Json(2)["nativeErrorCode"]);
         if (inReach) Until(() => window.IsDisposed);
     }
 
     [Fact]
     public void BluetoothClaimForAnotherComputerIsRefused()
     {
-        answer = (path, body) => (200, new { operationId = "op-1", host = "OTHER-PC", scope = "org/store", stationId = 3 });
+        answer = (path, body) => (200, new { operation = "op-1", host = "OTHER-PC", scope = "org/store", stationId = 3 });
         Open("oblaro-image://bluetooth/" + Ticket);
         Until(() => Find<Label>("The local authorization is missing") != null);
         Assert.False(On(() => Find<Button>("Detect nearby BT").Enabled));
