@@ -47,7 +47,7 @@ public sealed class FirebirdClockReportService
         await connection.OpenAsync(cancellationToken);
         // A read-only concurrency snapshot with NoWait gives one consistent view of both tables
         // and fails at once on a lock conflict rather than blocking.
-        await using var transaction = await connection.BeginTransactionAsync(new()
+        await using var transaction = await connection.BeginTransactionAsync(new FbTransactionOptions
         {
             TransactionBehavior = FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait | FbTransactionBehavior.Read
         }, cancellationToken);

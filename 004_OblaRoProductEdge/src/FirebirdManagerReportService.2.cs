@@ -1,4 +1,5 @@
 using FirebirdSql.Data.FirebirdClient;
+using static OblaRo.ProductEdge.FirebirdCustomerSql;
 using System.Data;
 using System.Globalization;
 using System.Text;

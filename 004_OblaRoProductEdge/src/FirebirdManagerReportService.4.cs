@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
 using FirebirdSql.Data.FirebirdClient;
+using static OblaRo.ProductEdge.FirebirdCustomerSql;
 
 namespace OblaRo.ProductEdge;
 
@@ -33,7 +34,7 @@ GROUP BY CARDTYPE,TRANCODE ORDER BY CARDTYPE,TRANCODE
 SELECT FIRST 20001 CARDTYPE,TRANCODE,AUTHCODE,REFNO,
   CAST(PURCHASE AS NUMERIC(12,2)) AS PURCHASE,XDATE,XTIME,PAYMENT,INVOICENO,
   {string.Join(',', CardSystemReferences.Select(field =>
-        availableColumns?.Contains(field.Field) == true ? field.Field : $"CAST('' AS VARCHAR({field.Width})) AS {field.Field}"))}
+        availableColumns?.Contains(field.Source) == true ? field.Source : $"CAST('' AS VARCHAR({field.MaxLength})) AS {field.Source}"))}
 FROM DSITRANS WHERE XDATE>=@dateFrom AND XDATE<=@dateTo AND {ApprovedCardTransactionsPredicate}
 ORDER BY PAYMENT,XDATE,XTIME
 """
@@ -138,7 +139,7 @@ private async Task<FirebirdManagerReport> ReadCardTransactionsAsync(FbConnection
             ];
             // Reference columns come after the fixed columns, in the same order as
             // CardSystemReferences. This matches the order of the extra fields in the detail SQL.
-            detailColumns.AddRange(CardSystemReferences.Select(field => Column(field.Label, field.Column, "text", "left", 1m)));
+            detailColumns.AddRange(CardSystemReferences.Select(field => Column(field.Response, field.Label, "text", "left", 1m)));
             columns = detailColumns.ToArray();
             title = "CREDIT CARD DAILY TRANSACTION";
         }
