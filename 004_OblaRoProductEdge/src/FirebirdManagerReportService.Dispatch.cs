@@ -95,6 +95,65 @@ ORDER BY XDATE,INVOICE,XTIME
     }
 
     /// <summary>
+    /// The pick lists of the report criteria. Every list is read for every report; the page shows
+    /// those its report uses.
+    /// </summary>
+    public async Task<FirebirdManagerReportFilters> ReadFiltersAsync(string organizationId, string storeId, string reportKey,
+        CancellationToken cancellationToken)
+    {
+        var profile = await _profiles.RequireAsync(organizationId, storeId, cancellationToken);
+        await using var connection = new FbConnection(BuildConnection(profile).ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var transaction = await ReadTransactionAsync(connection, cancellationToken);
+        async Task<IReadOnlyList<FirebirdManagerReportReference>> List(string table) =>
+            (await QueryAsync(connection, transaction, $"SELECT ID,DESCRIP FROM {table} ORDER BY DESCRIP,ID", null, cancellationToken))
+                .Records.Select(record => new FirebirdManagerReportReference(Int(record, "ID"), Txt(record, "DESCRIP"))).ToArray();
+        var filters = new FirebirdManagerReportFilters(await List("EMPLOYEE"), await List("VENDOR"),
+            (await QueryAsync(connection, transaction, "SELECT ID FROM STATION ORDER BY ID", null, cancellationToken))
+                .Records.Select(record => Int(record, "ID")).ToArray(),
+            await List("DPTO"), await List("SECTION"), await List("CATEGORY"), await List("FAMILY"));
+        await transaction.CommitAsync(cancellationToken);
+        return filters;
+    }
+
+    /// <summary>
+    /// Finds up to limit references of one kind by id or by a part of the description (items also by
+    /// UPC). The loyalty report's customers are loyalty members, every other report's are customers.
+    /// </summary>
+    public async Task<IReadOnlyList<FirebirdManagerReportReference>> SearchReferencesAsync(string organizationId,
+        string storeId, string reportKey, string kind, string query, int limit, CancellationToken cancellationToken)
+    {
+        var table = (kind ?? "").Trim().ToLowerInvariant() switch
+        {
+            "customer" when reportKey == "loyalty-members" => "LOYALTY_CUS",
+            "customer" => "CUSTOMER",
+            "item" => "ITEMS",
+            "vendor" => "VENDOR",
+            "cashier" => "EMPLOYEE",
+            "department" => "DPTO",
+            "section" => "SECTION",
+            "category" => "CATEGORY",
+            "division" => "FAMILY",
+            _ => throw new InvalidOperationException("Unknown reference kind.")
+        };
+        var text = (query ?? "").Trim();
+        var profile = await _profiles.RequireAsync(organizationId, storeId, cancellationToken);
+        await using var connection = new FbConnection(BuildConnection(profile).ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var transaction = await ReadTransactionAsync(connection, cancellationToken);
+        var data = await QueryAsync(connection, transaction,
+            $"SELECT FIRST {limit} ID,DESCRIP FROM {table} WHERE (@id>0 AND ID=@id) OR UPPER(DESCRIP) LIKE @pattern" +
+            (table == "ITEMS" ? " OR BARCODE=@query" : "") + " ORDER BY DESCRIP,ID", command =>
+            {
+                command.Parameters.Add(new FbParameter("@id", FbDbType.Integer) { Value = int.TryParse(text, out var id) ? id : 0 });
+                command.Parameters.Add(new FbParameter("@pattern", FbDbType.VarChar) { Value = "%" + text.ToUpperInvariant() + "%" });
+                if (table == "ITEMS") command.Parameters.Add(new FbParameter("@query", FbDbType.VarChar) { Value = text });
+            }, cancellationToken, limit);
+        await transaction.CommitAsync(cancellationToken);
+        return data.Records.Select(record => new FirebirdManagerReportReference(Int(record, "ID"), Txt(record, "DESCRIP"))).ToArray();
+    }
+
+    /// <summary>
     /// The report header names the first enabled company row, else any row; with none it reads
     /// "OblaRo" with blank contact fields, as the clock report does.
     /// </summary>
