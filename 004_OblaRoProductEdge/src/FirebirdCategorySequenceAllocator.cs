@@ -125,7 +125,7 @@ public sealed class FirebirdCategorySequenceAllocator : IFirebirdCategorySequenc
         await using var connection = new FbConnection(builder.ConnectionString);
         await connection.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(
-            FbIsolationLevel.ReadCommitted,
+            System.Data.IsolationLevel.ReadCommitted,
             cancellationToken);
         await using var nameUse = connection.CreateCommand();
         nameUse.Transaction = transaction;

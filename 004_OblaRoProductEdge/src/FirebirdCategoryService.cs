@@ -217,7 +217,7 @@ public sealed class FirebirdCategoryService
         await using var transaction = (FbTransaction)await connection.BeginTransactionAsync(
             new FbTransactionOptions
             {
-                TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Nowait | FbTransactionBehavior.Concurrency
+                TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.NoWait | FbTransactionBehavior.Concurrency
             },
             cancellationToken);
         var keyColumn = FirebirdCategoryWriteBackService.Quote(mapping.SourceKeyColumn);

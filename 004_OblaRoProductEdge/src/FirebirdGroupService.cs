@@ -144,7 +144,7 @@ public sealed class FirebirdGroupService(
         await connection.OpenAsync(cancellationToken);
         // A read-only snapshot transaction with NoWait gives a consistent view and fails at once
         // on a lock conflict instead of waiting.
-        await using var transaction = await connection.BeginTransactionAsync(new() { TransactionBehavior = FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait | FbTransactionBehavior.Read }, cancellationToken);
+        await using var transaction = await connection.BeginTransactionAsync(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait | FbTransactionBehavior.Read }, cancellationToken);
         var key = FirebirdGroupWriteBackService.Quote(mapping.SourceKeyColumn);
         var name = FirebirdGroupWriteBackService.Quote(mapping.DescriptionColumn);
         var table = FirebirdGroupWriteBackService.Quote(mapping.SourceTable);

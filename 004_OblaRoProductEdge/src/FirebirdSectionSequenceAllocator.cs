@@ -107,6 +107,43 @@ public sealed partial class FirebirdSectionSequenceAllocator : IFirebirdSectionS
         }
     }
 
+    /// <summary>
+    /// Reserves the next SECTION key from AUTOSEQ, as the category allocator does. A section with
+    /// the same name in the same department throws before AUTOSEQ runs, so no key is consumed.
+    /// </summary>
+    private async Task<int> ReserveAsync(ProtectedFirebirdConnectionProfile profile, string name, string department, CancellationToken cancellationToken)
+    {
+        await using var connection = new FbConnection(CreateBuilder(profile).ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var transaction = await connection.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, cancellationToken);
+        await using var nameUse = new FbCommand("SELECT FIRST 1 ID FROM SECTION WHERE TRIM(DESCRIP)=@name AND DPTO=@department", connection, transaction);
+        nameUse.Parameters.Add("@name", FbDbType.VarChar, 25).Value = name;
+        nameUse.Parameters.Add("@department", FbDbType.Integer).Value = int.Parse(department, NumberStyles.Integer, CultureInfo.InvariantCulture);
+        if (await nameUse.ExecuteScalarAsync(cancellationToken) is not null)
+        {
+            await transaction.CommitAsync(cancellationToken);
+            throw new InvalidOperationException("Section name must be unique in its department.");
+        }
+        await using var command = new FbCommand("EXECUTE PROCEDURE AUTOSEQ(@name, @iin_auto);", connection, transaction);
+        command.Parameters.Add("@name", FbDbType.VarChar, 31).Value = "SECTION";
+        command.Parameters.Add("@iin_auto", FbDbType.Integer).Value = -1;
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        if (!await reader.ReadAsync(cancellationToken))
+        {
+            throw new InvalidOperationException("AUTOSEQ returned no SECTION key.");
+        }
+        var ordinal = FindOutputOrdinal(reader, "iout_sequence");
+        long value = reader.IsDBNull(ordinal) ? 0 : Convert.ToInt64(reader.GetValue(ordinal), CultureInfo.InvariantCulture);
+        await reader.CloseAsync();
+        // The value is consumed and committed even when unusable, so it is never handed out twice.
+        await transaction.CommitAsync(cancellationToken);
+        if (value is <= 0 or > int.MaxValue)
+        {
+            throw new InvalidOperationException("AUTOSEQ returned an invalid SECTION key.");
+        }
+        return (int)value;
+    }
+
     private FbConnectionStringBuilder CreateBuilder(ProtectedFirebirdConnectionProfile profile)
     {
         return new FbConnectionStringBuilder

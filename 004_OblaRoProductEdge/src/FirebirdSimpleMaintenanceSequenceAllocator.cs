@@ -128,6 +128,47 @@ public sealed partial class FirebirdSimpleMaintenanceSequenceAllocator
         }
     }
 
+    /// <summary>
+    /// Reserves the next key of the maintenance table from AUTOSEQ, named by the table. A row with
+    /// the same description throws before AUTOSEQ runs, so no key is consumed.
+    /// </summary>
+    private async Task<int> ReserveAsync(
+        ProtectedFirebirdConnectionProfile profile,
+        FirebirdSimpleMaintenanceDefinition definition,
+        string name,
+        CancellationToken cancellationToken)
+    {
+        await using var connection = new FbConnection(BuildConnection(profile).ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var transaction = await connection.BeginTransactionAsync(
+            System.Data.IsolationLevel.ReadCommitted,
+            cancellationToken);
+        await using var nameUse = new FbCommand(
+            $"SELECT FIRST 1 ID FROM {Quote(definition.Table)} WHERE TRIM(DESCRIP)=@name",
+            connection,
+            transaction);
+        nameUse.Parameters.Add("@name", FbDbType.VarChar, definition.MaximumDescriptionLength).Value = name;
+        if (await nameUse.ExecuteScalarAsync(cancellationToken) is not null)
+        {
+            await transaction.CommitAsync(cancellationToken);
+            throw new InvalidOperationException($"The {definition.Label} description must be unique.");
+        }
+        await using var command = new FbCommand("EXECUTE PROCEDURE AUTOSEQ(@name, @iin_auto);", connection, transaction);
+        command.Parameters.Add("@name", FbDbType.VarChar, 31).Value = definition.Table;
+        command.Parameters.Add("@iin_auto", FbDbType.Integer).Value = -1;
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        if (!await reader.ReadAsync(cancellationToken))
+            throw new InvalidOperationException($"AUTOSEQ returned no {definition.Table} key.");
+        var ordinal = FindOutputOrdinal(reader, "iout_sequence");
+        long value = reader.IsDBNull(ordinal) ? 0 : Convert.ToInt64(reader.GetValue(ordinal), CultureInfo.InvariantCulture);
+        await reader.CloseAsync();
+        // The value is consumed and committed even when unusable, so it is never handed out twice.
+        await transaction.CommitAsync(cancellationToken);
+        if (value is <= 0 or > int.MaxValue)
+            throw new InvalidOperationException($"AUTOSEQ returned an invalid {definition.Table} key.");
+        return (int)value;
+    }
+
     private FbConnectionStringBuilder BuildConnection(
         ProtectedFirebirdConnectionProfile profile)
     {

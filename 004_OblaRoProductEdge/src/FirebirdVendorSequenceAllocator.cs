@@ -133,8 +133,8 @@ public sealed class FirebirdVendorSequenceAllocator(
         CancellationToken cancellationToken)
     {
         var lease = await SpreadsheetImportConnections.OpenAsync(
-            profile,
             _options,
+            profile,
             cancellationToken);
         try
         {

@@ -201,7 +201,7 @@ public sealed class SpreadsheetImportConnections : IDisposable
             {
                 throw new InvalidOperationException("The original import connection was lost. Reconcile its original progress before continuing.");
             }
-            return new Lease(entry.Connection, () => { lock (scope.entries) { entry.InUse = false; } });
+            return new Lease(entry.Connection, () => { lock (scope.entries) { entry.InUse = false; } }, key);
         }
         catch
         {
@@ -212,13 +212,33 @@ public sealed class SpreadsheetImportConnections : IDisposable
         }
     }
 
+    /// <summary>Opens or reuses the connection for a store's Firebird profile, with the edge's command timeout.</summary>
+    internal static Task<Lease> OpenAsync(EdgeOptions options, ProtectedFirebirdConnectionProfile profile, CancellationToken ct) =>
+        OpenAsync(new FbConnectionStringBuilder
+        {
+            Database = profile.Database,
+            DataSource = profile.Host,
+            Port = profile.Port,
+            UserID = profile.User,
+            Password = profile.Password,
+            Charset = profile.Charset,
+            Dialect = 3,
+            Pooling = false,
+            NoDatabaseTriggers = true,
+            ConnectionTimeout = 15,
+            CommandTimeout = Math.Clamp(options.LegacyFirebirdCommandTimeoutSeconds, 5, 600),
+            ServerType = FbServerType.Default
+        }, ct);
+
     /// <summary>Checks a scoped connection back in, or disposes an independent one.</summary>
     public sealed class Lease : IAsyncDisposable
     {
         private readonly Action? release;
         private bool disposed;
         public FbConnection Connection { get; }
-        internal Lease(FbConnection connection, Action? release) { Connection = connection; this.release = release; }
+        /// <summary>The scope's key of a scoped connection; null for an independent one.</summary>
+        public string? LegacyQuarantineKey { get; }
+        internal Lease(FbConnection connection, Action? release, string? legacyQuarantineKey = null) { Connection = connection; this.release = release; LegacyQuarantineKey = legacyQuarantineKey; }
         public async ValueTask DisposeAsync()
         {
             // Dispose runs at most once, so the entry is released only once.
