@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Text;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using OblaRo.ProductEdge.Contracts;
 using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge;
