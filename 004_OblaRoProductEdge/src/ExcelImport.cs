@@ -28,4 +28,4 @@ public sealed record ImportPlan(
 /// Binds a workbook and its plan to one organization and store.
 /// </summary>
 public sealed record ImportSession(
-    string Id, string OrganizationId, string StoreId, ImportWorkbook Workbook, ImportPlan Plan);
+    string Id, string OrganizationId, string StoreId, ImportWorkbook Workbook, ImportPlan? Plan = null);

@@ -275,7 +275,7 @@ public sealed class FirebirdDepartmentPreviewService(
         // Read-only concurrency (snapshot) transaction with NoWait: the whole SELECT sees one
         // consistent state of DPTO and fails at once on a lock conflict instead of waiting. It is
         // always rolled back in the finally block, so nothing is ever committed to the source.
-        await using var transaction = await connection.BeginTransactionAsync(new() { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait }, cancellationToken);
+        await using var transaction = await connection.BeginTransactionAsync(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait }, cancellationToken);
         try
         {
             // Duplicates are removed case-insensitively so that two mapping fields pointing at one

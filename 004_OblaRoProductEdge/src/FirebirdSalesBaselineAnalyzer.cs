@@ -295,7 +295,9 @@ namespace OblaRo.ProductEdge
                     NullableInt(reader, 5),
                     NullableInt(reader, 6),
                     NullableInt(reader, 7) ?? 0,
-                    NullableInt(reader, 8) != 1
+                    NullableInt(reader, 8) != 1,
+                    null,
+                    null
                 ));
             }
 

@@ -47,7 +47,7 @@ public sealed class SpreadsheetImportTarget : ISpreadsheetImportTarget
     public async Task<ImportCatalog> ReadForRelationshipsAsync(string org, string store, string[] barcodes, bool includeVendors, bool includeGeneralVendor, CancellationToken ct, bool reservedOne = false)
     {
         ProtectedFirebirdConnectionProfile protectedFirebirdConnectionProfile = await profileStore.RequireAsync(org, store, ct);
-        FirebirdConnectionStringBuilder connectionStringBuilder = new FirebirdConnectionStringBuilder
+        FbConnectionStringBuilder connectionStringBuilder = new FbConnectionStringBuilder
         {
             Database = protectedFirebirdConnectionProfile.Database,
             DataSource = protectedFirebirdConnectionProfile.Host,
@@ -152,7 +152,7 @@ public sealed class SpreadsheetImportTarget : ISpreadsheetImportTarget
                     // Record id is derived from org, store and ITEMS code, so repeated reads of
                     // the same row agree. It is replaced below when the local repository holds
                     // exactly one identity for the code.
-                    value.Add(new ImportExisting(StableId(org + "|" + store + "|ITEMS|" + payload["code"]), payload, FirebirdItemWriteBackService.ComputeChecksum(payload), Convert.ToInt32(reader.GetValue(reader.GetOrdinal("IMPORT_ARCHIVED"))) != 0, FromImport: false, IdentityConflict: false));
+                    value.Add(new ImportExisting(StableId(org + "|" + store + "|ITEMS|" + payload["code"]), payload, FirebirdItemWriteBackService.ComputeChecksum(payload), Convert.ToInt32(reader.GetValue(reader.GetOrdinal("IMPORT_ARCHIVED"))) != 0, PendingWrite: false, IdentityConflict: false));
                 }
             }
             HashSet<string> auxiliaryBarcodes = await ReadAuxiliaryBarcodesAsync(connection, tx, barcodes, ct);
@@ -333,7 +333,7 @@ public sealed class SpreadsheetImportTarget : ISpreadsheetImportTarget
 
     internal static void ValidateItemPayload(JsonObject payload)
     {
-        ReplicaPayloadContract.Validate("items", "upsert", JsonSerializer.SerializeToElement(payload), requireCompleteUpsert: false, importReviewValues: true);
+        ReplicaPayloadContract.Validate("items", "upsert", JsonSerializer.SerializeToElement(payload), requireRequiredFields: false);
     }
 
     internal static string StableId(string text)
