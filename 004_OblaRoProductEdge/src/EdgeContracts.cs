@@ -108,6 +108,14 @@ public interface IItemPhotoUrlStore
     Task<(bool Available, string? Url)> ReadAsync(string org, string store, int itemId, CancellationToken ct);
 }
 
+/// <summary>
+/// The KitchenHub photo URL destination: the same store calls as IItemPhotoUrlStore, registered
+/// apart so KitchenHub writes only its own locked column.
+/// </summary>
+public interface IKitchenHubItemPhotoUrlStore : IItemPhotoUrlStore
+{
+}
+
 public interface IKitchenHubItemPhotoPreparationStore : IKitchenHubItemPhotoUrlStore, IItemPhotoUrlStore
 {
     Task<KitchenHubItemPhotoSource> ReadPreparationSourceAsync(string org, string store, int itemId, CancellationToken ct);

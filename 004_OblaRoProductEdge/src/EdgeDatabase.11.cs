@@ -16,7 +16,7 @@ namespace OblaRo.ProductEdge
         /// untouched.
         /// </summary>
         public async Task<ProductEdgeEmployeeSaveResult> SaveEmployeeAsync(
-            ProductEdgeEmployeeSaveInput input)
+            ProductEdgeEmployeeWrite input)
         {
             EnsureSchemaCompatible();
             var mutation = input.Mutation;
@@ -264,8 +264,8 @@ namespace OblaRo.ProductEdge
                 .ToLowerInvariant();
             // Null or empty secrets presumably yield null hash and salt, and the COALESCE in the
             // upsert then keeps the stored values.
-            var passwordHash = HashSecret(credential.Password, out var passwordSalt);
-            var pinHash = HashSecret(credential.Pin, out var pinSalt);
+            var passwordHash = HashEmployeeSecret(credential.Password, out var passwordSalt);
+            var pinHash = HashEmployeeSecret(credential.Pin, out var pinSalt);
 
             await using var credentialCommand = connection.CreateCommand();
             credentialCommand.Transaction = transaction;
@@ -347,7 +347,8 @@ namespace OblaRo.ProductEdge
                 mutation.RecordId,
                 payload,
                 checksum,
-                mutationSequence);
+                mutationSequence,
+                0);
 
             await using var queue = connection.CreateCommand();
             queue.Transaction = transaction;
@@ -417,6 +418,22 @@ namespace OblaRo.ProductEdge
             return new ProductEdgeEmployeeSaveResult(
                 outbox,
                 document.RootElement.Clone());
+        }
+
+        /// <summary>
+        /// The employee fields a local session is built from: organization, store, occupation,
+        /// active flag, access flags and each permission. Key order and permission order do not
+        /// matter when two sets are compared.
+        /// </summary>
+        private static HashSet<string> CredentialProfileFields(JsonObject employee)
+        {
+            var fields = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var key in new[] { "organization_id", "store_id", "occupation", "is_active", "clock_time_enabled", "point_of_sale_enabled" })
+                fields.Add(key + "=" + employee[key]?.ToJsonString());
+            if (employee["permissions"] is JsonArray permissions)
+                foreach (var permission in permissions)
+                    fields.Add("permission=" + permission?.ToJsonString());
+            return fields;
         }
     }
 }

@@ -8,9 +8,10 @@ public sealed partial class EdgeDatabase
 {
     /// <summary>
     /// Returns null for any token that fails a check; expired, inactive or unreadable sessions are
-    /// also revoked so later calls fail at the hash lookup.
+    /// also revoked so later calls fail at the hash lookup. A token with no employee session is
+    /// checked against the local administrator sessions.
     /// </summary>
-    public async Task<LocalAuthResult?> ValidateLocalAdministratorSessionAsync(string accessToken)
+    public async Task<LocalAuthResult?> ValidateLocalSessionAsync(string accessToken)
     {
         // Only 64 lowercase hex characters pass, so malformed tokens are rejected before a
         // connection is opened.
@@ -31,7 +32,11 @@ LIMIT 1;";
         // Sessions are stored by hash, so the raw token is never compared against the table.
         command.Parameters.AddWithValue("$hash", HashAccessToken(accessToken));
         await using var reader = await command.ExecuteReaderAsync();
-        if (!await reader.ReadAsync()) return null;
+        if (!await reader.ReadAsync())
+        {
+            await reader.DisposeAsync();
+            return await ValidateLocalAdministratorSessionAsync(accessToken);
+        }
 
         var storeId = reader.GetString(0);
         var employeeId = reader.GetString(1);

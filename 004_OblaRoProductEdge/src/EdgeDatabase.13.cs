@@ -1,5 +1,4 @@
 using OblaRo.PrinterDiscovery;
-using OblaRo.ProductEdge.Imports;
 using System;
 using System.Buffers.Binary;
 using System.Buffers;
@@ -72,7 +71,7 @@ public sealed partial class EdgeDatabase
             // No row, or a row lacking a hash or salt, falls through to the other verification
             // path; the reader is disposed first because that path runs with the same store
             // filter.
-            return await VerifyLocalAdministratorCredentialAsync(input, storeId);
+            return await AuthenticateLocalAdministratorAsync(input, storeId);
         }
         var storeIdentifier = reader.GetString(0);
         var employee = reader.GetString(1);

@@ -173,6 +173,15 @@ public sealed partial class EdgeDatabase
     }
 
     /// <summary>
+    /// Integer codes lose leading zeros and surrounding blanks (" 007" becomes "7"); other codes are
+    /// trimmed and uppercased ("ab" becomes "AB").
+    /// </summary>
+    private static string NormalizeDepartmentCode(string value) =>
+        long.TryParse(value.Trim(), out var integer)
+            ? integer.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            : value.Trim().ToUpperInvariant();
+
+    /// <summary>
     /// Maps camelCase preview fields to the replica's snake_case names, with false, 0 or ""
     /// defaults for absent values. "code" and "name" have no default and stay null when missing.
     /// </summary>
@@ -341,6 +350,79 @@ public sealed partial class EdgeDatabase
             cancellationToken);
 
         return expired;
+    }
+
+    /// <summary>
+    /// Gives up a Firebird write-back that was queued at least minimumAge ago and never verified:
+    /// the queued item and its waiting operations are dropped, the last synchronized checksum
+    /// becomes the restored one, and the local record is projected again from the restored
+    /// Firebird payload, or deleted when Firebird no longer holds the record. False, with nothing
+    /// changed, when no item is queued or it is younger than minimumAge.
+    /// </summary>
+    private async Task<bool> ExpireFirebirdWriteBackAsync(
+        string entity,
+        string queuePrefix,
+        string synchronizedPrefix,
+        string storeId,
+        string recordId,
+        string? restoredPayloadJson,
+        string? restoredSourceChecksum,
+        TimeSpan minimumAge,
+        CancellationToken cancellationToken)
+    {
+        var queueKey = $"{queuePrefix}:{storeId}:{recordId}";
+        string organizationId;
+        await using (var connection = new SqliteConnection(ConnectionString))
+        {
+            await connection.OpenAsync(cancellationToken);
+            await using var transaction = connection.BeginTransaction();
+            await using var read = connection.CreateCommand();
+            read.Transaction = transaction;
+            read.CommandText = "SELECT value FROM edge_state WHERE key=$key;";
+            read.Parameters.AddWithValue("$key", queueKey);
+            if (await read.ExecuteScalarAsync(cancellationToken) is not string queued)
+                return false;
+            using (var document = JsonDocument.Parse(queued))
+            {
+                if (document.RootElement.GetProperty("QueuedUtc").GetDateTimeOffset() > DateTimeOffset.UtcNow - minimumAge)
+                    return false;
+                organizationId = document.RootElement.GetProperty("OrganizationId").GetString() ?? "";
+            }
+
+            await using var expire = connection.CreateCommand();
+            expire.Transaction = transaction;
+            expire.CommandText = """
+                DELETE FROM edge_state WHERE key=$key;
+                DELETE FROM replica_operations
+                WHERE outbox_id IN (
+                  SELECT id FROM outbox
+                  WHERE entity=$entity AND record_id=$record AND status='waiting_firebird'
+                );
+                DELETE FROM outbox WHERE entity=$entity AND record_id=$record AND status='waiting_firebird';
+                """
+                + (restoredSourceChecksum is null
+                    ? "DELETE FROM edge_state WHERE key=$synchronized;"
+                    : "INSERT INTO edge_state(key,value) VALUES($synchronized,$checksum) ON CONFLICT(key) DO UPDATE SET value=$checksum;");
+            expire.Parameters.AddWithValue("$key", queueKey);
+            expire.Parameters.AddWithValue("$entity", entity);
+            expire.Parameters.AddWithValue("$record", recordId);
+            expire.Parameters.AddWithValue("$synchronized", $"{synchronizedPrefix}:{storeId}:{recordId}");
+            expire.Parameters.AddWithValue("$checksum", (object?)restoredSourceChecksum ?? DBNull.Value);
+            await expire.ExecuteNonQueryAsync(cancellationToken);
+            await transaction.CommitAsync(cancellationToken);
+        }
+
+        // The record is restored through the same projection a Firebird refresh uses.
+        if (restoredPayloadJson is null)
+            await SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, entity, recordId, cancellationToken);
+        else
+            await SaveReplicaRecordFromFirebirdAsync(new ReplicaRecordWrite(organizationId, storeId, entity, "upsert", recordId, restoredPayloadJson));
+        await WriteLogAsync(
+            "Warning",
+            "Firebird",
+            $"The Firebird write-back of {entity}:{recordId} was not verified in time and expired; the local record was restored from Firebird.",
+            recordId);
+        return true;
     }
 
     public async Task<int> MarkFirebirdWriteBackVerifiedAsync(

@@ -192,7 +192,7 @@ public sealed partial class EdgeDatabase
 
         RequiredText(payload, "first_name", 80);
         RequiredText(payload, "last_name", 80);
-        var occupation = OptionalText(payload, "occupation", 40);
+        var occupation = CleanEmployeeField(payload, "occupation", 40);
         if (occupation is not null && !Occupations.Contains(occupation))
             throw new InvalidOperationException("Select a valid employee occupation.");
         var hireDate = RequiredText(payload, "hire_date", 10);
@@ -202,22 +202,22 @@ public sealed partial class EdgeDatabase
             || hireDateValue > DateOnly.FromDateTime(DateTime.UtcNow.Date))
             throw new InvalidOperationException("Enter a valid employee hire date.");
 
-        OptionalText(payload, "address_line_1", 200);
-        OptionalText(payload, "city", 100);
-        OptionalText(payload, "state", 100);
-        OptionalText(payload, "postal_code", 24);
+        CleanEmployeeField(payload, "address_line_1", 200);
+        CleanEmployeeField(payload, "city", 100);
+        CleanEmployeeField(payload, "state", 100);
+        CleanEmployeeField(payload, "postal_code", 24);
         // Upper-casing happens before the pattern check, so "us" is accepted and stored as "US".
         var country = RequiredText(payload, "country_code", 2).ToUpperInvariant();
         if (!System.Text.RegularExpressions.Regex.IsMatch(country, "^[A-Z]{2}$",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant))
             throw new InvalidOperationException("Enter a valid two-letter country code.");
         payload["country_code"] = country;
-        var phone = OptionalText(payload, "phone", 12);
-        var mobile = OptionalText(payload, "mobile_phone", 12);
+        var phone = CleanEmployeeField(payload, "phone", 12);
+        var mobile = CleanEmployeeField(payload, "mobile_phone", 12);
         if ((phone is not null && !PhonePattern.IsMatch(phone))
             || (mobile is not null && !PhonePattern.IsMatch(mobile)))
             throw new InvalidOperationException("Phone numbers must use ###-###-####.");
-        var email = OptionalText(payload, "email", 254);
+        var email = CleanEmployeeField(payload, "email", 254);
         if (email is not null && !EmailPattern.IsMatch(email))
             throw new InvalidOperationException("Enter a valid employee email address.");
         // The email is lower-cased only after it has passed the pattern check.
@@ -227,7 +227,7 @@ public sealed partial class EdgeDatabase
         DecimalValue(payload, "salary", 9_999_999_999.99m);
         DecimalValue(payload, "commission_percent", 100m);
         // A missing biometric status defaults to not_enrolled and is stored explicitly.
-        var biometric = OptionalText(payload, "biometric_enrollment_status", 32) ?? "not_enrolled";
+        var biometric = CleanEmployeeField(payload, "biometric_enrollment_status", 32) ?? "not_enrolled";
         if (!BiometricStatuses.Contains(biometric))
             throw new InvalidOperationException("The biometric enrollment status is invalid.");
         payload["biometric_enrollment_status"] = biometric;

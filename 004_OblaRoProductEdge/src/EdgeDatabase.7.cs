@@ -240,7 +240,7 @@ LIMIT $limit;
         if (!string.IsNullOrEmpty(input.Pin) && !System.Text.RegularExpressions.Regex.IsMatch(input.Pin, "^[0-9]{4,8}$")) throw new InvalidOperationException("The local PIN must contain 4 to 8 digits.");
         // Hash is applied to a Password or Pin that may be null or empty. The COALESCE in the
         // upsert only preserves the stored secret if a NULL hash comes back in that case.
-        var passwordHash = Hash(input.Password, out var passwordSalt); var pinHash = Hash(input.Pin, out var pinSalt);
+        var passwordHash = HashEmployeeSecret(input.Password, out var passwordSalt); var pinHash = HashEmployeeSecret(input.Pin, out var pinSalt);
         var command = connection.CreateCommand(); command.CommandText = """
 INSERT INTO local_credentials(store_id,employee_id,username,password_hash,password_salt,pin_hash,pin_salt,store_access_enabled,clock_time_enabled,point_of_sale_enabled,updated_utc)
 VALUES($store,$employee,$username,$passwordHash,$passwordSalt,$pinHash,$pinSalt,$storeAccess,$clock,$pos,$updated)

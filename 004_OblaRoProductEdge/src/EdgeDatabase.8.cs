@@ -177,7 +177,6 @@ public sealed partial class EdgeDatabase
         await command.ExecuteNonQueryAsync();
     }
 
-#if DUPLICATE_ADMIN_SESSION_VALIDATION // Out of the build: EdgeDatabase.12.cs holds the public, fuller copy.
     private async Task<LocalAuthResult?> ValidateLocalAdministratorSessionAsync(string accessToken)
     {
         await using var connection = new SqliteConnection(ConnectionString);
@@ -231,7 +230,6 @@ public sealed partial class EdgeDatabase
             username, firstName, lastName, "administrator", AdministratorPermissions(),
             true, false, false, accessToken, expiresUtc);
     }
-#endif
 
     /// <summary>
     /// Administrators get every replica read and write permission plus the management permissions.

@@ -16,7 +16,7 @@ public sealed partial class EdgeDatabase
     /// newer. Each record commits in its own transaction, so records repaired before a later
     /// invalid snapshot throws stay committed.
     /// </summary>
-    public async Task<int> ReconcileReplicaSnapshotAsync(ProductEdgeNode node, IReadOnlyList<ProductReplicaRecord> snapshots, CancellationToken cancellationToken)
+    public async Task<int> ReconcileReplicaSnapshotAsync(SystemNodeConfiguration node, IReadOnlyList<RemoteReplicaSnapshot> snapshots, CancellationToken cancellationToken)
     {
         EnsureSchemaCompatible();
         if (node.Role != "primary" || !Guid.TryParse(node.OrganizationId, out _) || !Guid.TryParse(node.StoreId, out _))
@@ -51,7 +51,7 @@ public sealed partial class EdgeDatabase
                     // The normalized form is what gets stored and compared, so the version check
                     // further down compares like with like and not raw cloud formatting.
                     maintenancePayload = ReplicaPayloadContract.Normalize(snapshot.Entity, document.RootElement);
-                    ReplicaPayloadContract.Validate(snapshot.Entity, snapshot.Action, maintenancePayload, allowSecretFields: true);
+                    ReplicaPayloadContract.Validate(snapshot.Entity, snapshot.Action, maintenancePayload, allowUnknownFields: true);
                     payload = maintenancePayload.GetRawText();
                 }
                 catch (JsonException)

@@ -498,6 +498,33 @@ public sealed partial class EdgeDatabase
             fullPath));
     }
 
+    /// <summary>
+    /// Registers or refreshes this node in sync_nodes, keyed by node id, so relay checks find it
+    /// active in its store.
+    /// </summary>
+    private async Task RegisterStoreSyncNodeAsync(StoreSyncNodeWrite node)
+    {
+        await using var connection = new SqliteConnection(ConnectionString);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO sync_nodes(node_id,store_id,node_kind,node_key,display_name,pos_number,is_active,last_seen_utc,metadata_json)
+            VALUES($node,$store,$kind,$key,$name,$pos,$active,$seen,$metadata)
+            ON CONFLICT(node_id) DO UPDATE SET store_id=$store,node_kind=$kind,node_key=$key,display_name=$name,
+              pos_number=$pos,is_active=$active,last_seen_utc=$seen,metadata_json=$metadata;
+            """;
+        command.Parameters.AddWithValue("$node", node.NodeId);
+        command.Parameters.AddWithValue("$store", node.StoreId);
+        command.Parameters.AddWithValue("$kind", node.NodeKind);
+        command.Parameters.AddWithValue("$key", node.NodeKey);
+        command.Parameters.AddWithValue("$name", node.DisplayName);
+        command.Parameters.AddWithValue("$pos", (object?)node.PosNumber ?? DBNull.Value);
+        command.Parameters.AddWithValue("$active", node.IsActive);
+        command.Parameters.AddWithValue("$seen", DateTimeOffset.UtcNow.ToString("O"));
+        command.Parameters.AddWithValue("$metadata", node.MetadataJson);
+        await command.ExecuteNonQueryAsync();
+    }
+
     private static string ValidateLegacyDatabasePath(string value)
     {
         // Surrounding whitespace and quotes are removed before the path is resolved, so a pasted

@@ -44,7 +44,8 @@ public sealed partial class LegacyLogServerWriter
             mutations.Add(new(
                 "ITEMS_IVENDOR",
                 "DELETE",
-                [new LegacyLogServerKey("IDITEM", history.ItemId)]));
+                [new LegacyLogServerKey("IDITEM", history.ItemId)],
+                false));
             foreach (var vendor in history.Vendors)
             {
                 mutations.Add(new(
@@ -349,7 +350,8 @@ public sealed partial class LegacyLogServerWriter
                         mutations.Add(new(
                             "ITEMS_AUX",
                             "DELETE",
-                            [new LegacyLogServerKey("ID", previousItemId.Value)]));
+                            [new LegacyLogServerKey("ID", previousItemId.Value)],
+                            false));
                     }
 
                     foreach (var (operation, value) in FirebirdItemRelationsService.AuxCodeChanges(
@@ -420,7 +422,7 @@ public sealed partial class LegacyLogServerWriter
         // current row, but only when at least one row exists.
         if (!available) return;
         var keys = new[] { new LegacyLogServerKey(keyColumn, itemId) };
-        mutations.Add(new(source, "DELETE", keys));
+        mutations.Add(new(source, "DELETE", keys, false));
         if (rowCount > 0)
         {
             mutations.Add(new(source, "INSERT", keys, true, true));

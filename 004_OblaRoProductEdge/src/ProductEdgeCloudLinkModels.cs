@@ -28,6 +28,23 @@ public sealed record ProductEdgeCloudLink(
     DateTimeOffset UpdatedUtc);
 
 /// <summary>
+/// This station's store identity as detected from the configured Firebird database and its
+/// PELRAVEL.DAT. LocalIdentityId is derived from the node, the database path, IDPARTNET and
+/// STATION; the checksums show whether either file changed since detection.
+/// </summary>
+public sealed record ProductEdgeLocalStoreIdentity(
+    string LocalIdentityId,
+    string NodeId,
+    string DatabasePath,
+    string DatabaseChecksum,
+    string PelravelDatPath,
+    string PelravelDatChecksum,
+    string IdPartnet,
+    string Station,
+    string LocalStoreName,
+    string LocalStoreCode);
+
+/// <summary>
 /// CurrentLink is null when no link is saved; status defaults to "pending".
 /// </summary>
 public sealed record ProductEdgeCloudLinkIdentityResult(

@@ -11,6 +11,10 @@ public sealed record StoreSyncNode(
     DateTimeOffset? LastSeenUtc,
     string MetadataJson);
 
+/// <summary>
+/// AutoAssignSourceKey asks this edge to give a cloud-created record its Firebird key before the
+/// save; it is false when the server leaves it out.
+/// </summary>
 public sealed record RemoteReplicaSnapshot(
     string Entity,
     string Action,
@@ -21,7 +25,8 @@ public sealed record RemoteReplicaSnapshot(
     string PayloadJson,
     string Checksum,
     string SourceMessageId,
-    DateTimeOffset SourceUpdatedUtc);
+    DateTimeOffset SourceUpdatedUtc,
+    bool AutoAssignSourceKey = false);
 
 /// <summary>
 /// Paging is by a numeric offset into the remote snapshot list; the request carries only the offset
