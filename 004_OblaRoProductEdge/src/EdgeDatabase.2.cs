@@ -254,7 +254,7 @@ public sealed partial class EdgeDatabase
             cancellationToken.ThrowIfCancellationRequested();
             // Same rules as for commands, except that only upserts are allowed and the record
             // version must be at least 1.
-            if (!Guid.TryParse(snapshot.SourceMessageId, out _) || snapshot.StoreId != node.StoreId || !ProductEdgeSyncContract.ReplicaEntities.TryGetValue(snapshot.Entity, out var spec) || spec.WritePermission is null || snapshot.SchemaVersion < 1
+            if (!Guid.TryParse(snapshot.MessageId, out _) || snapshot.StoreId != node.StoreId || !ProductEdgeSyncContract.ReplicaEntities.TryGetValue(snapshot.Entity, out var spec) || spec.WritePermission is null || snapshot.SchemaVersion < 1
                 || snapshot.Action != "upsert" || snapshot.RecordVersion < 1 || snapshot.RecordId != snapshot.RecordId.Trim() || snapshot.RecordId.Length is < 1 or > 200
                 || snapshot.PayloadJson.Length < 2 || Encoding.UTF8.GetByteCount(snapshot.PayloadJson) > 1_048_576 || !Regex.IsMatch(snapshot.Checksum, "^[0-9a-f]{64}$", RegexOptions.CultureInvariant))
                 throw new InvalidOperationException("Supabase returned an invalid store maintenance snapshot.");
@@ -267,7 +267,7 @@ public sealed partial class EdgeDatabase
         // Snapshots are applied in ascending record version, with ties broken by ordinal message
         // id. This gives a fixed order, so a higher version is written after a lower one for the
         // same record.
-        var ordered = snapshots.OrderBy(snapshot => snapshot.RecordVersion).ThenBy(snapshot => snapshot.SourceMessageId, StringComparer.Ordinal);
+        var ordered = snapshots.OrderBy(snapshot => snapshot.RecordVersion).ThenBy(snapshot => snapshot.MessageId, StringComparer.Ordinal);
         foreach (var snapshot in ordered)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -342,9 +342,9 @@ public sealed partial class EdgeDatabase
                 else
                     throw new InvalidOperationException("Automatic Firebird keys are not supported for this maintenance.");
             }
-            // The save is made against the snapshot's record version, in source-only mode. A null
-            // result is simply not counted.
-            if (await SaveReplicaRecordCoreAsync(write, snapshot.RecordVersion, snapshot.SourceMessageId, snapshot.SchemaVersion, true, queueFirebirdWriteBack: true) is not null)
+            // The save is made against the snapshot's record version and, like a cloud command,
+            // queues the Firebird write-back. A null result is simply not counted.
+            if (await SaveReplicaRecordCoreAsync(write, snapshot.RecordVersion, snapshot.MessageId, snapshot.SchemaVersion, true, queueFirebirdWriteBack: true) is not null)
                 applied++;
         }
         return applied;

@@ -12,10 +12,13 @@ public sealed record StoreSyncNode(
     string MetadataJson);
 
 /// <summary>
-/// AutoAssignSourceKey asks this edge to give a cloud-created record its Firebird key before the
-/// save; it is false when the server leaves it out.
+/// MessageId identifies this snapshot delivery, like a command's, and keys its receipt;
+/// SourceMessageId names the cloud write the record came from. AutoAssignSourceKey asks this edge
+/// to give a cloud-created record its Firebird key before the save; it is false when the server
+/// leaves it out.
 /// </summary>
 public sealed record RemoteReplicaSnapshot(
+    string MessageId,
     string Entity,
     string Action,
     string RecordId,
