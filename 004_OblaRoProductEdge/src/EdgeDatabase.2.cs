@@ -44,7 +44,7 @@ public sealed partial class EdgeDatabase
     {
         await using var connection = new SqliteConnection(ConnectionString);
         await connection.OpenAsync(cancellationToken);
-        return await MergeDuplicateDepartmentRecordsAsync(connection, null, cancellationToken);
+        return await consolidateDepartmentRecordsAsync(cancellationToken);
     }
 
     /// <summary>
@@ -342,9 +342,9 @@ public sealed partial class EdgeDatabase
                 else
                     throw new InvalidOperationException("Automatic Firebird keys are not supported for this maintenance.");
             }
-            // The save is made against the snapshot's record version, in source-only mode. A null
-            // result is simply not counted.
-            if (await SaveReplicaRecordCoreAsync(write, snapshot.RecordVersion, snapshot.MessageId, snapshot.SchemaVersion, true, sourceOnly: true) is not null)
+            // The save is made against the snapshot's record version and, like a cloud command,
+            // queues the Firebird write-back. A null result is simply not counted.
+            if (await SaveReplicaRecordCoreAsync(write, snapshot.RecordVersion, snapshot.MessageId, snapshot.SchemaVersion, true, queueFirebirdWriteBack: true) is not null)
                 applied++;
         }
         return applied;

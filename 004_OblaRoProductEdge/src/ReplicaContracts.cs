@@ -11,7 +11,14 @@ public sealed record StoreSyncNode(
     DateTimeOffset? LastSeenUtc,
     string MetadataJson);
 
+/// <summary>
+/// MessageId identifies this snapshot delivery, like a command's, and keys its receipt;
+/// SourceMessageId names the cloud write the record came from. AutoAssignSourceKey asks this edge
+/// to give a cloud-created record its Firebird key before the save; it is false when the server
+/// leaves it out.
+/// </summary>
 public sealed record RemoteReplicaSnapshot(
+    string MessageId,
     string Entity,
     string Action,
     string RecordId,
@@ -21,7 +28,8 @@ public sealed record RemoteReplicaSnapshot(
     string PayloadJson,
     string Checksum,
     string SourceMessageId,
-    DateTimeOffset SourceUpdatedUtc);
+    DateTimeOffset SourceUpdatedUtc,
+    bool AutoAssignSourceKey = false);
 
 /// <summary>
 /// Paging is by a numeric offset into the remote snapshot list; the request carries only the offset
