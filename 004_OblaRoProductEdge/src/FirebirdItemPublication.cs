@@ -120,7 +120,7 @@ public sealed class FirebirdItemPublication(FirebirdConnectionProfileStore profi
                 EnsureSameRequest(requestHash, receipt);
                 var current = await ReadAsync(organizationId, storeId, itemId, ct);
                 if (receipt.Outcome == "confirmed")
-                    return new ItemPublicationResult(input.OperationId, current, Already: true);
+                    return new ItemPublicationResult(input.OperationId, current, Replayed: true);
                 if (receipt.Outcome == "conflict")
                     throw new ItemPublicationException("item_publication_changed", 409, current);
                 // A pending or unconfirmed receipt is promoted to confirmed only when the live
@@ -133,7 +133,7 @@ public sealed class FirebirdItemPublication(FirebirdConnectionProfileStore profi
                 // Saved with CancellationToken.None so that a cancelled request cannot leave the
                 // readback result unrecorded.
                 await SaveReceiptAsync(key, receipt, "Information", "selection_confirmed_by_readback", CancellationToken.None);
-                return new ItemPublicationResult(input.OperationId, current, Already: true);
+                return new ItemPublicationResult(input.OperationId, current, Replayed: true);
             }
 
             var profile = await profiles.RequireAsync(organizationId, storeId, ct);
@@ -192,7 +192,7 @@ public sealed class FirebirdItemPublication(FirebirdConnectionProfileStore profi
                 throw new ItemPublicationException("item_publication_write_unconfirmed", 503, persisted);
             receipt = receipt with { Outcome = "confirmed" };
             await SaveReceiptAsync(key, receipt, "Information", "selection_saved", CancellationToken.None);
-            return new ItemPublicationResult(input.OperationId, persisted, Already: false);
+            return new ItemPublicationResult(input.OperationId, persisted, Replayed: false);
         }
         catch (Exception error)
         {

@@ -245,6 +245,10 @@ public sealed class AndroidProvisioningSource(
     /// </summary>
     private static bool IsLocal(string host)=>host.Trim().Equals("localhost",StringComparison.OrdinalIgnoreCase)||(IPAddress.TryParse(host,out var ip)&&(IPAddress.IsLoopback(ip)||ip.Equals(IPAddress.Any)||ip.Equals(IPAddress.IPv6Any)));
 }
+/// <summary>
+/// Stores the scanner settings already encrypted, like the UPC credentials, in their own column.
+/// </summary>
+public interface IBarcodeScannerStorage : IUpcCredentialStorage { }
 public sealed class FirebirdBarcodeScannerStorage(FirebirdConnectionProfileStore profiles,IOptions<EdgeOptions> options):FirebirdUpcSettings(profiles,options),IBarcodeScannerStorage
 {
     protected override string Column=>"BARCODE_SCANNER";

@@ -39,8 +39,8 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             var original = state.ItemPhotoRequests.TryGetValue(identity, out var existingRequest) ? existingRequest : null;
             if (original != null && original.ItemId != itemId)
                 throw new InvalidOperationException("galaxy_market_photo_operation_conflict");
-            if (fyn == null) throw new InvalidOperationException("galaxy_market_photo_schema_required");
-            var source = await fyn.ReadOnlineSourceAsync(org, store, itemId, ct)
+            if (onlinePhotoStore == null) throw new InvalidOperationException("galaxy_market_photo_schema_required");
+            var source = await onlinePhotoStore.ReadOnlineSourceAsync(org, store, itemId, ct)
                 ?? throw new InvalidOperationException("galaxy_market_photo_item_not_found");
             if (!source.PublishOnline) throw new InvalidOperationException("galaxy_market_photo_publication_disabled");
             if (!source.SchemaAvailable)
@@ -68,7 +68,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             // (for example, its URL was cleared). It is not republished under the old operation.
             if (sourceHash != original.SourceHash || original.ResultUrl != null)
                 throw new InvalidOperationException("galaxy_market_photo_source_changed");
-            if (fym?.IsConfigured(org, store) != true)
+            if (photoPublisher?.IsConfigured(org, store) != true)
                 throw new InvalidOperationException("galaxy_market_photo_host_not_configured");
 
             // Runs the batch path for just this item, reusing the operation id as the request id.
@@ -78,7 +78,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 identity, ct, false);
             // Success is judged by reading the database again, not by what the batch call did,
             // because the batch path records failures on the attempt instead of throwing.
-            var current = await fyn.ReadOnlineSourceAsync(org, store, itemId, ct)
+            var current = await onlinePhotoStore.ReadOnlineSourceAsync(org, store, itemId, ct)
                 ?? throw new InvalidOperationException("galaxy_market_photo_item_not_found");
             if (!current.PublishOnline)
                 throw new InvalidOperationException("galaxy_market_photo_publication_disabled");
@@ -103,7 +103,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             var code = OnlinePhotoFailureCode(error);
             try
             {
-                await fyi.WriteLogAsync("Warning", "GalaxyMarketPhoto",
+                await database.WriteLogAsync("Warning", "GalaxyMarketPhoto",
                     $"item={itemId}; action=prepare-one; outcome={code}", identity);
             }
             catch { }
@@ -157,9 +157,9 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         string request, CancellationToken ct, bool completeBatchRequest = true)
     {
         // Without hosting or the item store, nothing is touched and the request is not completed.
-        if (fyn == null || fym == null || !fym.IsConfigured(org, store))
+        if (onlinePhotoStore == null || photoPublisher == null || !photoPublisher.IsConfigured(org, store))
         {
-            await fyi.WriteLogAsync("Warning", "GalaxyMarketPhoto",
+            await database.WriteLogAsync("Warning", "GalaxyMarketPhoto",
                 "Online photo hosting is not configured; existing photos and URLs preserved.", request);
             return;
         }
@@ -176,7 +176,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             {
                 if (!int.TryParse(product.Id, NumberStyles.None, CultureInfo.InvariantCulture, out var id)
                     || id <= 0) continue;
-                var source = await fyn.ReadOnlineSourceAsync(org, store, id, budget.Token);
+                var source = await onlinePhotoStore.ReadOnlineSourceAsync(org, store, id, budget.Token);
                 if (source == null || !source.PublishOnline) continue;
                 if (!source.SchemaAvailable)
                     throw new InvalidOperationException("galaxy_market_photo_schema_required");
@@ -235,7 +235,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                         attempt.Code = "galaxy_market_photo_not_found";
                         attempt.UpdatedUtc = DateTimeOffset.UtcNow;
                         await SaveState(org, store, state, budget.Token);
-                        await fyi.WriteLogAsync("Warning", "GalaxyMarketPhoto",
+                        await database.WriteLogAsync("Warning", "GalaxyMarketPhoto",
                             $"item={id}; outcome=not_found; original image preserved", attempt.OperationId);
                         continue;
                     }
@@ -243,7 +243,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     try
                     {
                         // The configured destination owns the public URL.
-                        var destinationUrl = fym.UrlFor(org, store, photo);
+                        var destinationUrl = photoPublisher.UrlFor(org, store, photo);
                         // For a local file, the fallback column must be able to take the
                         // destination URL before anything is frozen or recorded.
                         if (resolved.Destination == "both-urls")
@@ -261,7 +261,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     }
                     finally { CryptographicOperations.ZeroMemory(photo.Bytes); }
                 }
-                var current = await fyn.ReadOnlineSourceAsync(org, store, id, budget.Token);
+                var current = await onlinePhotoStore.ReadOnlineSourceAsync(org, store, id, budget.Token);
                 // A database that already shows this attempt's URL, for example after a crash
                 // following the save, is confirmed without uploading again.
                 if (current != null && DestinationConfirmed(current, attempt))
@@ -291,26 +291,26 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     attempt.Outcome = "Publishing";
                     attempt.UpdatedUtc = DateTimeOffset.UtcNow;
                     await SaveState(org, store, state, budget.Token);
-                    var destinationUrl = await fym.PublishAsync(org, store, frozen, budget.Token);
+                    var destinationUrl = await photoPublisher.PublishAsync(org, store, frozen, budget.Token);
                     // The host must return the URL computed during preparation. Otherwise the URL
                     // already recorded would not match the published one.
                     if (destinationUrl != attempt.Url) throw new InvalidOperationException("galaxy_market_photo_readback_unconfirmed");
                     attempt.Outcome = "Published";
                     await SaveState(org, store, state, budget.Token);
                     if (EffectivePhotoDestination(attempt.Destination) == "both-urls")
-                        await fyn.SaveLocalFallbackUrlsAsync(org, store, attempt.Source, attempt.Sha256!,
+                        await onlinePhotoStore.SaveLocalFallbackUrlsAsync(org, store, attempt.Source, attempt.Sha256!,
                             destinationUrl, budget.Token);
                     else
-                        await fyn.SaveOnlineUrlAsync(org, store, attempt.Source, destinationUrl, budget.Token);
+                        await onlinePhotoStore.SaveOnlineUrlAsync(org, store, attempt.Source, destinationUrl, budget.Token);
                     // The save is verified by reading it back, not by trusting the write call.
-                    var saved = await fyn.ReadOnlineSourceAsync(org, store, id, budget.Token);
+                    var saved = await onlinePhotoStore.ReadOnlineSourceAsync(org, store, id, budget.Token);
                     if (saved == null || !DestinationConfirmed(saved, attempt))
                         throw new InvalidOperationException("galaxy_market_photo_save_unconfirmed");
                     attempt.Outcome = "Confirmed";
                     attempt.Code = null;
                     attempt.UpdatedUtc = DateTimeOffset.UtcNow;
                     await SaveState(org, store, state, budget.Token);
-                    await fyi.WriteLogAsync("Information", "GalaxyMarketPhoto",
+                    await database.WriteLogAsync("Information", "GalaxyMarketPhoto",
                         $"item={id}; outcome=confirmed; destination={EffectivePhotoDestination(attempt.Destination)}",
                         attempt.OperationId);
                 }
@@ -330,7 +330,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     attempt.UpdatedUtc = DateTimeOffset.UtcNow;
                     await SaveState(org, store, state, ct);
                 }
-                await fyi.WriteLogAsync("Warning", "GalaxyMarketPhoto",
+                await database.WriteLogAsync("Warning", "GalaxyMarketPhoto",
                     $"item={product.Id}; outcome={state2}; original image and URLs preserved",
                     attempt?.OperationId ?? request);
                 if (budget.IsCancellationRequested) break;
@@ -412,14 +412,14 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         // Bridge provider failures may still be eligible for the local-file fallback below.
         // Cancellation is not: it must terminate the one budgeted request immediately.
         if (Regex.IsMatch(source.Barcode, "^(?:[0-9]{8}|[0-9]{12,14})$")
-            && (OnlinePhotoLookupForTests != null || (fyk != null && fyl != null)))
+            && (OnlinePhotoLookupForTests != null || (lookup != null && upcPhotos != null)))
         {
             try
             {
                 var automaticPhoto = OnlinePhotoLookupForTests == null
-                    ? await fyk!.LookupPhotoAsync(org, store, source.Barcode, "", async (ticket, token) =>
+                    ? await lookup!.LookupPhotoAsync(org, store, source.Barcode, "", async (ticket, token) =>
                     {
-                        var raw = await fyl!.DownloadAsync(org, store, ticket, token);
+                        var raw = await upcPhotos!.DownloadAsync(org, store, ticket, token);
                         try
                         {
                             var prepared = await ItemPresentationImage.PrepareAsync(raw, token);
@@ -462,7 +462,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         // The hash is used as a file name, so only 64 lowercase hex characters are allowed, which
         // keeps the path inside the directory.
         if (!Regex.IsMatch(hash, "^[a-f0-9]{64}$")) throw new InvalidOperationException("galaxy_market_photo_invalid");
-        var directory = Path.Combine(fyh.Value.DataDirectory, "protected", "galaxy-market-photos", Scope(org, store));
+        var directory = Path.Combine(options.Value.DataDirectory, "protected", "galaxy-market-photos", Scope(org, store));
         Directory.CreateDirectory(directory);
         // Reparse points are refused on the directory and on an existing file, so links can't
         // redirect reads or writes elsewhere.
@@ -478,7 +478,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
     /// won't unprotect under another.
     /// </summary>
     private IDataProtector OnlineProtector(string org, string store, string hash)
-        => fyg.CreateProtector("OblaRo.GalaxyMarket.Photo.v1", org, store, hash);
+        => protection.CreateProtector("OblaRo.GalaxyMarket.Photo.v1", org, store, hash);
     private async Task FreezeOnlinePhoto(string org, string store, MenuPhotoBytes photo, CancellationToken ct)
     {
         var path = OnlinePhotoPath(org, store, photo.Sha256);
@@ -535,7 +535,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         using var request = new HttpRequestMessage(HttpMethod.Post, PrintEndpoint);
         request.Headers.Authorization = new("Bearer", token);
         request.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
-        using var response = await fyf.CreateClient("GalaxyMarket").SendAsync(request, ct);
+        using var response = await clients.CreateClient("GalaxyMarket").SendAsync(request, ct);
         response.EnsureSuccessStatusCode();
         using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
         return document.RootElement.Clone();

@@ -353,7 +353,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 {
                     items[id] = new MarketPromotionItem(
                         id,
-                        MoneyCents(reader, 1),
+                        RequiredNumber(reader, 1),
                         reader.IsDBNull(2)
                             ? 0
                             : Convert.ToInt32(
@@ -396,14 +396,14 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     {
                         mixes.Add(new MarketMixPromotion(
                             code,
-                            MoneyCents(reader, 1),
-                            MoneyCents(reader, 2),
-                            MoneyCents(reader, 3),
-                            VariantStateDate(reader, 4),
-                            VariantStateDate(reader, 5),
-                            MoneyCents(reader, 6),
-                            DecimalOrZero(reader, 7),
-                            DecimalOrZero(reader, 8) != 0));
+                            RequiredNumber(reader, 1),
+                            RequiredNumber(reader, 2),
+                            RequiredNumber(reader, 3),
+                            NullableDate(reader, 4),
+                            NullableDate(reader, 5),
+                            RequiredNumber(reader, 6),
+                            ZeroWhenNull(reader, 7),
+                            ZeroWhenNull(reader, 8) != 0));
                     }
                     catch (Exception exception) when (IsRowError(exception))
                     {
@@ -440,13 +440,13 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     {
                         specials.Add(new MarketSpecialPromotion(
                             id,
-                            MoneyCents(reader, 1),
+                            RequiredNumber(reader, 1),
                             reader.IsDBNull(2) ? "" : reader.GetString(2),
-                            VariantStateDate(reader, 3),
-                            VariantStateDate(reader, 4),
-                            DecimalOrZero(reader, 5),
-                            DecimalOrZero(reader, 6),
-                            DecimalOrZero(reader, 7) != 0));
+                            NullableDate(reader, 3),
+                            NullableDate(reader, 4),
+                            ZeroWhenNull(reader, 5),
+                            ZeroWhenNull(reader, 6),
+                            ZeroWhenNull(reader, 7) != 0));
                     }
                     catch (Exception exception) when (IsRowError(exception))
                     {
@@ -610,10 +610,6 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     .ToLowerInvariant()[..20];
                 profiles.Add(new MarketModifierTaxProfile(
                     itemId + ":" + profileId + ":" + hash,
-                    profileId,
-                    itemId,
-                    optionPath,
-                    null,
                     components));
             }
             ancestors.Remove(groupId);

@@ -6,8 +6,8 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
 {
     private sealed partial record ModifierClassRow
     {
-        public bool Single { get; init; }
-        public bool ExtraAddons { get; init; }
+        public bool Single { get; init; } = Single;
+        public bool ExtraAddons { get; init; } = ExtraAddons;
     }
     private sealed record ModifierOptionRow(int Id, string Name, decimal Price, bool Default, bool Locked, bool Nested,
         string? Image, decimal? RegularPrice, string? SourceImage);

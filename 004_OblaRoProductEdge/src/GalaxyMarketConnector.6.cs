@@ -18,6 +18,8 @@ using System.Threading.RateLimiting;
 namespace OblaRo.ProductEdge;
 public sealed partial class GalaxyMarketConnector : BackgroundService
 {
+    private EdgeDatabase _log => database;
+    private IParentPhotoPublisher? _photoHost => photoPublisher;
     private static string NonZeroCondition(string field)=>"COALESCE("+field+",0)<>0";
     private static bool PositiveId(int id)=>id>0;
     /// <summary>
@@ -36,7 +38,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
     /// Each tax slot uses two reader columns, a name at 1+(slot-1)*2 and a value after it. For
     /// example, slot 3 reads columns 5 and 6.
     /// </summary>
-    private static MarketTaxRateSource ReadTaxRate(FbDataReader reader,int slot)=>new MarketTaxRateSource(slot,reader.IsDBNull(1+(slot-1)*2)?null:reader.GetString(1+(slot-1)*2),ReadDecimal(reader,2+(slot-1)*2));
+    private static MarketTaxRateSource ReadTaxRate(FbDataReader reader,int slot)=>new MarketTaxRateSource(slot,reader.IsDBNull(1+(slot-1)*2)?null:reader.GetString(1+(slot-1)*2),NullableNumber(reader,2+(slot-1)*2));
     /// <summary>
     /// A product is pending when it is new or has changed since it was last known, unless a manual
     /// rejection batch already contains that exact product value.
@@ -128,7 +130,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 // MODI counts as nested only when it equals 1, and NULL means not nested. The five
                 // tax values are read from positions 2 to 6.
                 while(await reader.ReadAsync(token))
-                    rows.Add(new MarketTaxOptionSource(Convert.ToInt32(reader.GetValue(0),CultureInfo.InvariantCulture),!reader.IsDBNull(1)&&Convert.ToInt32(reader.GetValue(1),CultureInfo.InvariantCulture)==1,Enumerable.Range(2,5).Select(position=>ReadDecimal(reader,position)).ToArray()));
+                    rows.Add(new MarketTaxOptionSource(Convert.ToInt32(reader.GetValue(0),CultureInfo.InvariantCulture),!reader.IsDBNull(1)&&Convert.ToInt32(reader.GetValue(1),CultureInfo.InvariantCulture)==1,Enumerable.Range(2,5).Select(position=>NullableNumber(reader,position)).ToArray()));
             }
             return optionCache[group]=rows.ToArray();
         }
@@ -249,7 +251,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             using var reader=await command.ExecuteReaderAsync(ct);
             while(await reader.ReadAsync(ct))
             {
-                rows.Add(new ModifierClassRow(ReadInt(reader,0),ReadString(reader,1),ReadInt(reader,2),ReadInt(reader,3),ReadInt(reader,4)!=0,ReadInt(reader,5)==1));
+                rows.Add(new ModifierClassRow(IntOrZero(reader,0),Text(reader,1),IntOrZero(reader,2),IntOrZero(reader,3),IntOrZero(reader,4)!=0,IntOrZero(reader,5)==1));
                 // The check runs inside the read loop, so at most 65 rows are buffered before the
                 // limit fails.
                 if(rows.Count>64)throw new InvalidOperationException("galaxy_market_modifier_limit");

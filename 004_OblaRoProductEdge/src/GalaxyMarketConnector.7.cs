@@ -10,7 +10,7 @@ namespace OblaRo.ProductEdge;
 
 public sealed partial class GalaxyMarketConnector : BackgroundService
 {
-    private sealed partial class ModifierQuery
+    private sealed partial class ModifierClassSource
     {
         internal async Task<ModifierOptionRow[]> OptionsAsync(int group)
         {
@@ -36,7 +36,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     catch (InvalidOperationException) { }
                     if (image is not null) break;
                 }
-                optionRows.Add(new(OptionId(optionReader, 0), Label(optionReader, 1), (optionReader.IsDBNull(2) ? decimal.Zero : Convert.ToDecimal(optionReader.GetValue(2), CultureInfo.InvariantCulture)), OptionId(optionReader, 3) == 1, OptionId(optionReader, 4) != 0, OptionId(optionReader, 5) == 1, image, optionReader.IsDBNull(8) ? null : Convert.ToDecimal(optionReader.GetValue(8), CultureInfo.InvariantCulture), Label(optionReader, 9)));
+                optionRows.Add(new(IntOrZero(optionReader, 0), Text(optionReader, 1), (optionReader.IsDBNull(2) ? decimal.Zero : Convert.ToDecimal(optionReader.GetValue(2), CultureInfo.InvariantCulture)), IntOrZero(optionReader, 3) == 1, IntOrZero(optionReader, 4) != 0, IntOrZero(optionReader, 5) == 1, image, optionReader.IsDBNull(8) ? null : Convert.ToDecimal(optionReader.GetValue(8), CultureInfo.InvariantCulture), Text(optionReader, 9)));
             }
             // The check runs on the whole result set before caching, so an oversized group or one
             // with duplicate option ids is never cached and fails on every call.
@@ -51,7 +51,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         public HashSet<int> ancestors = null!;
         public int groupCount;
         public int count;
-        public ModifierQuery query = null!;
+        public ModifierClassSource query = null!;
 
         internal async Task<MarketModifierGroup[]> RenderAsync(int item, string path, int depth)
         {
@@ -61,7 +61,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             if (!ancestors.Add(item)) throw new InvalidOperationException("galaxy_market_modifier_cycle");
             try
             {
-                var rows = await query.JunctionsAsync(item);
+                var rows = await query.LoadClassesAsync(item);
                 // The running group total is checked before any group is rendered, and it spans
                 // the whole product. A depth limit of 8 fails only when this level actually has
                 // groups, so an option marked nested with no groups is still accepted at depth 8.
@@ -120,10 +120,12 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             {
                 // The shallow copy keeps the original product unchanged, so the catch block can
                 // add it as it was.
-                var current = product with { };
-                current.ModifierGroups = product.ModifierGroups is null
-                    ? null
-                    : await RenderModifierPhotosAsync(product, product.ModifierGroups, state, org, store, id => optionId = id, ct);
+                var current = product with
+                {
+                    ModifierGroups = product.ModifierGroups is null
+                        ? null
+                        : await RenderModifierPhotosAsync(product, product.ModifierGroups, state, org, store, id => optionId = id, ct)
+                };
                 result.Add(current);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -139,10 +141,19 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 // anything else only the exception type name is logged.
                 var reason = ex is InvalidOperationException && ex.Message.StartsWith("galaxy_market_", StringComparison.Ordinal)
                     ? ex.Message : ex.GetType().Name;
-                await logWriter.WriteLogAsync("Warning", "GalaxyMarketModifierPhoto",
+                await database.WriteLogAsync("Warning", "GalaxyMarketModifierPhoto",
                     $"item={product.Id}; option={optionId}; outcome=retained_for_retry; reason={reason}", evidence);
             }
         }
         return (result.ToArray(), incomplete);
+    }
+
+    private async Task<MarketModifierGroup[]?> RenderModifierPhotosAsync(MarketProduct product, MarketModifierGroup[] modifierGroups,
+        State state, string org, string store, Action<string> reached, CancellationToken ct)
+    {
+        var publisher = new ModifierPhotoPublisher { connector = this, org = org, store = store, ct = ct, state = state, product = product };
+        // The publisher keeps the option it reached, which is handed back even when publishing fails.
+        try { return await publisher.PublishAsync(modifierGroups); }
+        finally { reached(publisher.optionId ?? ""); }
     }
 }

@@ -51,7 +51,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     configuration.Value.Enabled?"galaxy_market_item_sync_queued":"galaxy_market_paused";
             }
             await SaveState(org,store,s,ct);
-            await fyi.WriteLogAsync("Information","GalaxyMarket","item="+itemId+"; enabled="+enabled+"; outcome="+request.State,identity);
+            await database.WriteLogAsync("Information","GalaxyMarket","item="+itemId+"; enabled="+enabled+"; outcome="+request.State,identity);
             // The worker is woken only when there is still work to do.
             if(!VisibilityTerminal(request))Signal();
             return VisibilityView(request);
@@ -79,8 +79,8 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
         MarketProduct[] products,CancellationToken ct)
     {
         var held=new HashSet<string>(StringComparer.Ordinal);
-        // Without fyn no photo source can be read, so nothing is held or recovered.
-        if(fyn is null)return held;
+        // Without onlinePhotoStore no photo source can be read, so nothing is held or recovered.
+        if(onlinePhotoStore is null)return held;
         var changed=false;
         foreach(var product in products.Where(product=>product.Active))
         {
@@ -143,7 +143,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             request.LastAttemptUtc=DateTimeOffset.UtcNow;
             try
             {
-                var source=fyn is null?null:await fyn.ReadOnlineSourceAsync(org,store,request.ItemId,budget.Token);
+                var source=onlinePhotoStore is null?null:await onlinePhotoStore.ReadOnlineSourceAsync(org,store,request.ItemId,budget.Token);
                 if(source is not null&&!source.PublishOnline)
                 {
                     request.State="superseded";
@@ -161,7 +161,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                         ?? throw new InvalidOperationException("galaxy_market_item_requires_review");
                     await PrepareOnlinePhotos(org,store,state,[product],request.OperationId,budget.Token,false);
                     // Re-read rather than trusting preparation to find the exact item attempt.
-                    source=await fyn!.ReadOnlineSourceAsync(org,store,request.ItemId,budget.Token);
+                    source=await onlinePhotoStore!.ReadOnlineSourceAsync(org,store,request.ItemId,budget.Token);
                 }
                 if(source is null||!source.PublishOnline)throw new InvalidOperationException("galaxy_market_item_selection_changed");
                 var effective=string.IsNullOrWhiteSpace(source.Url)?null:state.OnlinePhotos
@@ -177,7 +177,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                     effective.Outcome="Confirmed";
                     effective.Code=null;
                     effective.UpdatedUtc=DateTimeOffset.UtcNow;
-                    await fyi.WriteLogAsync("Information","GalaxyMarketPhoto","item="+productId+"; outcome=confirmed_by_readback",effective.OperationId);
+                    await database.WriteLogAsync("Information","GalaxyMarketPhoto","item="+productId+"; outcome=confirmed_by_readback",effective.OperationId);
                 }
                 // The failure code comes from the item's latest photo attempt when one exists,
                 // otherwise the generic pending code.
@@ -192,7 +192,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 held.Add(productId);
                 request.State="waiting_for_photo";
                 request.Code=OnlinePhotoFailureCode(ex);
-                await fyi.WriteLogAsync("Warning","GalaxyMarket","item="+productId+"; outcome=waiting_for_photo; code="+request.Code,request.OperationId);
+                await database.WriteLogAsync("Warning","GalaxyMarket","item="+productId+"; outcome=waiting_for_photo; code="+request.Code,request.OperationId);
             }
         }
         return held;

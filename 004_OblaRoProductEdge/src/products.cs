@@ -54,7 +54,14 @@ internal sealed record MarketPromotionResolution(MarketPromotion Promotion, Mark
 /// Slot numbers the component within a profile, and the rate is held as whole RateUnits rather than
 /// a decimal percent.
 /// </summary>
-public sealed record MarketTaxComponent(int Slot, string Name, int RateUnits, bool Enabled);
+public sealed record MarketTaxComponent(int Slot, string Name, int RateUnits, bool Enabled)
+{
+    /// <summary>
+    /// True when the item is taxed by this slot; Percent is RateUnits back as a percent (82500 is 8.25).
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool Named => Enabled;
+    [System.Text.Json.Serialization.JsonIgnore] public decimal Percent => RateUnits / 10000m;
+}
 
 public sealed record MarketModifierTaxProfile(string Id, MarketTaxComponent[] Components);
 
