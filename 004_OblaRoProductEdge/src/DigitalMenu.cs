@@ -43,3 +43,9 @@ public sealed record DigitalMenu
   /// </summary>
   public DigitalMenuDetail[] Details { get; init; } = [];
 }
+
+/// <summary>
+/// The item joined to a detail for display; FeeRate is the store's display price fee.
+/// </summary>
+public sealed record DigitalMenuItem(int ItemId, string Barcode, string Description, decimal Price, string SectionName,
+  int DepartmentId, string DepartmentName, decimal FeeRate);

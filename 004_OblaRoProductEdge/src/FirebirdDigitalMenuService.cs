@@ -38,7 +38,7 @@ public sealed class FirebirdDigitalMenuService
     internal static string Hash(DigitalMenu m)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(m with{Checksum="",Details=m.Details.Select(d=>d with{Item=null}).OrderBy(d=>d.Id,StringComparer.Ordinal).ToArray()}))));
     internal static DigitalMenu Normalize(DigitalMenu m)
     {
-        m.Layout?.Validate(required: true);
+        m.Layout?.Validate(root: true);
         if(m.Id!=""&&!ValidId(m.Id))throw new InvalidOperationException("Invalid menu ID.");
         if(string.IsNullOrWhiteSpace(m.Description)||m.Description.Trim().Length>100)throw new InvalidOperationException("Enter a menu name (maximum 100 characters).");
         if(m.MenuType is<1 or>5||m.Orientation is<0 or>1||m.PageSeconds is<1 or>3600||m.TextScale is<.25M or>4M)throw new InvalidOperationException("Invalid menu display settings.");

@@ -88,7 +88,8 @@ public sealed class FirebirdItemImageService(
         long length,
         CancellationToken ct,
         int maximumNameLength = 25,
-        bool whiteBackground = false)
+        bool whiteBackground = false,
+        bool requireSquarePng = false)
     {
         // A zero, negative or over-5 MB declared length is rejected before any directory or
         // database access.
@@ -111,6 +112,11 @@ public sealed class FirebirdItemImageService(
                 throw new InvalidOperationException("The picture cannot exceed 5 MB.");
             await output.WriteAsync(buffer.AsMemory(0, read), ct);
         }
+        // A square PNG has the PNG signature and an IHDR width (bytes 16-19) equal to its height (20-23).
+        var head = output.GetBuffer().AsSpan(0, (int)output.Length);
+        if (requireSquarePng && (head.Length < 24 || !head.StartsWith(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 })
+            || !head.Slice(16, 4).SequenceEqual(head.Slice(20, 4))))
+            throw new InvalidOperationException("The picture must be a square PNG.");
         var (normalized, bytes) = await ItemPresentationImage.StoreAsync(
             directory,
             original,

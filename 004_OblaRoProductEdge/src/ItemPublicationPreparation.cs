@@ -329,7 +329,7 @@ public sealed class ItemPublicationPreparation(
             throw new ItemPublicationException(
                 code,
                 error is ItemPublicationException known ? known.Status : 503,
-                cause: error);
+                inner: error);
         }
     }
 
@@ -581,7 +581,7 @@ public sealed class ItemPublicationPreparation(
         }
         catch (IOException error)
         {
-            throw new ItemPublicationException("item_publication_preparation_busy", 409, cause: error);
+            throw new ItemPublicationException("item_publication_preparation_busy", 409, inner: error);
         }
     }
 
