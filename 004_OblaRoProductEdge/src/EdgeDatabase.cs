@@ -616,6 +616,23 @@ public sealed partial class EdgeDatabase
         return item;
     }
 
+    /// <summary>
+    /// Sets the local projection of an item whose Firebird row is verified unchanged to that
+    /// payload. Nothing is queued: the record did not change for the cloud.
+    /// </summary>
+    public async Task RefreshVerifiedItemProjectionAsync(string storeId, string recordId, string payload, CancellationToken cancellationToken = default)
+    {
+        await using var connection = new SqliteConnection(ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var project = connection.CreateCommand();
+        project.CommandText = "INSERT INTO local_records(entity,record_id,store_id,payload_json,updated_utc) VALUES('items',$record,$store,$payload,$updated) ON CONFLICT(entity,record_id) DO UPDATE SET store_id=$store,payload_json=$payload,updated_utc=$updated WHERE local_records.payload_json<>$payload;";
+        project.Parameters.AddWithValue("$record", recordId);
+        project.Parameters.AddWithValue("$store", storeId);
+        project.Parameters.AddWithValue("$payload", payload);
+        project.Parameters.AddWithValue("$updated", DateTimeOffset.UtcNow.ToString("O"));
+        await project.ExecuteNonQueryAsync(cancellationToken);
+    }
+
     public async Task<ReplicaRecordSaveResult> SaveReplicaRecordAsync(
         ReplicaRecordWrite input,
         bool directFirebirdRequest = false,

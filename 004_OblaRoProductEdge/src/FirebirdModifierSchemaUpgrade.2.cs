@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using FirebirdSql.Data.FirebirdClient;
-using static OblaRo.ProductEdge.ProductEdgeHttpRuntime;
 
 namespace OblaRo.ProductEdge;
 
