@@ -84,7 +84,28 @@ public static class StoreSyncMessageStates
 
 public sealed class EdgeOptions
 {
+    /// <summary>
+    /// Reads appsettings.json beside the program, then the environment variables, which win.
+    /// </summary>
+    public static EdgeOptions Load() => new ConfigurationBuilder()
+        .SetBasePath(AppContext.BaseDirectory)
+        .AddJsonFile("appsettings.json", optional: true)
+        .AddEnvironmentVariables()
+        .Build()
+        .Get<EdgeOptions>() ?? new EdgeOptions();
+
     public string ListenUrl { get; set; } = "http://0.0.0.0:47831";
+
+    public int Port => new Uri(ListenUrl).Port;
+
+    public string DatabasePath => Path.Combine(DataDirectory, "product-edge.db");
+
+    public string SessionFileName { get; set; } = "sessions.json";
+
+    /// <summary>
+    /// The application origins KitchenHub may redirect back to; none by default.
+    /// </summary>
+    public string[] KitchenHubAllowedOrigins { get; set; } = [];
 
     public string DataDirectory { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

@@ -6,6 +6,30 @@ namespace OblaRo.ProductEdge;
 /// </summary>
 public static class ProductEdgeOriginPolicy
 {
+    /// <summary>
+    /// The configuration key that records that this origin policy is in force.
+    /// </summary>
+    public const string ConfigurationPath = "ProductEdge:OriginPolicy:Enforced";
+
+    /// <summary>
+    /// The default allowlist for a service on the given loopback port.
+    /// </summary>
+    public static (string[] Origins, IReadOnlySet<string> OriginSet) DefaultsFor(int port)
+        => WithSet(BuildAllowedOrigins(null, $"http://127.0.0.1:{port}"));
+
+    /// <summary>
+    /// A configured list used as is, in place of the defaults; an entry that is not an http or
+    /// https origin stops the start.
+    /// </summary>
+    public static (string[] Origins, IReadOnlySet<string> OriginSet) ValidateNormalized(IEnumerable<string> configuredOrigins)
+        => WithSet(configuredOrigins.Select(value => TryNormalizeHttpOrigin(value, out var normalized)
+            ? normalized
+            : throw new InvalidOperationException($"The allowed origin '{value}' is not an http or https origin."))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+
+    private static (string[], IReadOnlySet<string>) WithSet(string[] origins)
+        => (origins, new HashSet<string>(origins, StringComparer.OrdinalIgnoreCase));
+
     public static string[] BuildAllowedOrigins(
         IEnumerable<string>? configuredOrigins, string listenUrl, bool localOnlyMode = false)
     {
