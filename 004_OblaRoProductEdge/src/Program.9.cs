@@ -34,7 +34,7 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
     ApplicationName = typeof(Program).Assembly.GetName().Name,
     ContentRootPath = AppContext.BaseDirectory,
 });
-builder.Host.UseWindowsService(configureOptions: service =>
+builder.Host.UseWindowsService(configure: service =>
 {
     service.ServiceName = ProductInformation.WindowsServiceName;
 });
@@ -48,8 +48,20 @@ var appVersion = typeof(Program).Assembly.GetCustomAttributes(typeof(AssemblyInf
     ?? "0.0.0";
 builder.Services.AddHttpClient();
 builder.Services.AddSingleton(options);
-var managementAuthorization = new ManagementAuthorizationService(options);
-builder.Services.AddSingleton(managementAuthorization);
+// Every service that takes IOptions<EdgeOptions> gets these loaded options.
+builder.Services.AddSingleton(Options.Create(options));
+// The key ring is kept in the data folder; on Windows it is also protected with DPAPI.
+var dataProtection = builder.Services.AddDataProtection()
+    .SetApplicationName(ProductInformation.Name)
+    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(directory, "protected", "keys")));
+if (OperatingSystem.IsWindows())
+    dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
+builder.Services.AddHttpClient<SupabaseSyncClient>();
+// NmiSetup serializes its saves with one gate, so its typed client is kept as one instance.
+builder.Services.AddHttpClient<NmiSetup>();
+builder.Services.AddSingleton(services => ActivatorUtilities.CreateInstance<NmiSetup>(
+    services, services.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(NmiSetup))));
+builder.Services.AddSingleton<ManagementAuthorizationService>();
 builder.Services.AddSingleton<EdgeDatabase>();
 builder.Services.AddSingleton<NovelViziHudController>();
 builder.Services.AddSingleton<StatusStreamService>();
@@ -62,22 +74,24 @@ builder.Services.AddSingleton(new CookieSessionStore(
 builder.Services.AddSingleton(new KitchenHubLinkPolicy(
     options.KitchenHubAllowedOrigins,
     ["manager.kitchenhub.app", "api.kitchenhub.app"]));
-builder.Services.AddSingleton<IParentPhotoPublisher, HttpParentPhotoPublisher>();
-var firebirdProfiles = new FirebirdConnectionProfileStore(options.DatabasePath);
-builder.Services.AddSingleton(firebirdProfiles);
+builder.Services.AddSingleton<IParentPhotoPublisher, CloudflareProductPhotos>();
+builder.Services.AddSingleton<FirebirdConnectionProfileStore>();
 builder.Services.AddSingleton<IFirebirdEmployeeGateway, FirebirdEmployeeGateway>();
-var legacyPathResolver = new LegacyFirebirdPathResolver(directory);
+var legacyPathResolver = new LegacyFirebirdPathResolver();
 builder.Services.AddSingleton(legacyPathResolver);
-var localFirebirdServerSetup = new LocalFirebirdServerSetupService(
-    options,
-    firebirdProfiles,
-    legacyPathResolver,
-    new SqliteIntegerCipher(),
-    new FirebirdServiceManager());
-builder.Services.AddSingleton(localFirebirdServerSetup);
-var firebirdPreview = new FirebirdDepartmentPreviewService(options, firebirdProfiles);
-builder.Services.AddSingleton(firebirdPreview);
-builder.Services.AddSingleton<IItemPhotoUrlStore>(firebirdPreview);
+builder.Services.AddSingleton<LocalFirebirdServerSetupService>();
+builder.Services.AddSingleton<FirebirdDepartmentPreviewService>();
+builder.Services.AddSingleton<IItemPhotoUrlStore, FirebirdItemPhotoUrlStore>();
+builder.Services.AddSingleton<IKitchenHubItemPhotoUrlStore, FirebirdKitchenHubPhotoUrlStore>();
+builder.Services.AddSingleton<IKitchenHubMenuSource, ProductEdgeKitchenHubMenuSource>();
+builder.Services.AddSingleton<IOnlineItemPhotoUrlStore, FirebirdOnlineItemPhotoUrlStore>();
+builder.Services.AddSingleton<LocalPelravelDatFileBrowser>();
+builder.Services.AddSingleton<LegacyPelravelDatParser>();
+builder.Services.AddSingleton<LegacyLogServerWriter>();
+builder.Services.AddSingleton<IFirebirdSchemaAnalyzer, FirebirdSchemaAnalyzer>();
+builder.Services.AddSingleton<VerifiedFirebirdSnapshotService>();
+builder.Services.AddSingleton<FirebirdDepartmentPreviewRepository>();
+builder.Services.AddSingleton<FirebirdDepartmentWriteBackService>();
 
 // A non-empty AllowedOrigins section replaces the defaults entirely. The same array drives the
 // CORS policy, the origin gate and the KitchenHub link policy.
@@ -99,6 +113,98 @@ builder.Services.AddSingleton<KitchenHubService>(services => new KitchenHubServi
     itemPhotoUrlSource: services.GetRequiredService<IItemPhotoUrlStore>(),
     photoUrlStore: services.GetRequiredService<IKitchenHubItemPhotoUrlStore>()));
 
+// The POS catalog services behind the look-ups, the replica workers and the spreadsheet import,
+// with the write-back signals and key allocators the local store hands queued edits to.
+foreach (var catalogService in new[]
+{
+    typeof(FirebirdSectionRepository), typeof(FirebirdSectionWriteBackService), typeof(FirebirdSectionService), typeof(FirebirdSectionWriteBackSignal),
+    typeof(FirebirdCategoryRepository), typeof(FirebirdCategoryWriteBackService), typeof(FirebirdCategoryService), typeof(FirebirdCategoryWriteBackSignal),
+    typeof(FirebirdGroupRepository), typeof(FirebirdGroupWriteBackService), typeof(FirebirdGroupService), typeof(FirebirdGroupWriteBackSignal),
+    typeof(FirebirdDivisionRepository), typeof(FirebirdDivisionWriteBackService), typeof(FirebirdDivisionService), typeof(FirebirdDivisionWriteBackSignal),
+    typeof(FirebirdVendorRepository), typeof(FirebirdVendorWriteBackService), typeof(FirebirdVendorService), typeof(FirebirdVendorWriteBackSignal),
+    typeof(FirebirdMixMatchRepository), typeof(FirebirdMixMatchWriteBackService), typeof(FirebirdMixMatchService), typeof(FirebirdMixMatchWriteBackSignal),
+    typeof(FirebirdSimpleMaintenanceRepository), typeof(FirebirdSimpleMaintenanceWriteBackService), typeof(FirebirdSimpleMaintenanceService), typeof(FirebirdSimpleMaintenanceWriteBackSignal),
+    typeof(FirebirdTaxTableRepository), typeof(FirebirdTaxTableWriteBackService), typeof(FirebirdTaxTableService), typeof(FirebirdTaxTableWriteBackSignal),
+    typeof(FirebirdDepartmentDiscountRepository), typeof(FirebirdDepartmentDiscountWriteBackService), typeof(FirebirdDepartmentDiscountService), typeof(FirebirdDepartmentDiscountWriteBackSignal),
+    typeof(FirebirdItemRepository), typeof(FirebirdItemWriteBackService), typeof(FirebirdItemService), typeof(FirebirdItemWriteBackSignal),
+    typeof(FirebirdInventoryAdjustmentService), typeof(FirebirdInventoryAdjustmentWriteBackSignal),
+    typeof(FirebirdDepartmentWriteBackSignal), typeof(FirebirdDirectReplicaWriteService), typeof(CloudSyncSignal),
+})
+    builder.Services.AddSingleton(catalogService);
+builder.Services.AddSingleton<IFirebirdSectionSequenceAllocator, FirebirdSectionSequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdCategorySequenceAllocator, FirebirdCategorySequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdGroupSequenceAllocator, FirebirdGroupSequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdVendorSequenceAllocator, FirebirdVendorSequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdItemSequenceAllocator, FirebirdItemSequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdSimpleMaintenanceSequenceAllocator, FirebirdSimpleMaintenanceSequenceAllocator>();
+builder.Services.AddHostedService<SyncWorker>();
+builder.Services.AddHostedService<FirebirdGroupSyncWorker>();
+builder.Services.AddHostedService<FirebirdDepartmentDiscountSyncWorker>();
+builder.Services.AddHostedService<FirebirdCategorySyncWorker>();
+builder.Services.AddHostedService<FirebirdDivisionSyncWorker>();
+builder.Services.AddHostedService<FirebirdSectionSyncWorker>();
+builder.Services.AddHostedService<FirebirdVendorSyncWorker>();
+builder.Services.AddHostedService<FirebirdTaxTableSyncWorker>();
+builder.Services.AddHostedService<FirebirdMixMatchSyncWorker>();
+builder.Services.AddHostedService<FirebirdSimpleMaintenanceSyncWorker>();
+builder.Services.AddHostedService<FirebirdInventoryAdjustmentSyncWorker>();
+builder.Services.AddSingleton<ProductEdgePairingService>();
+builder.Services.AddSingleton<ProductEdgeCloudLinkRepository>();
+builder.Services.AddSingleton<LegacyPelravelDatLinkWriter>();
+builder.Services.AddSingleton<ProductEdgeCloudLinkCoordinator>();
+builder.Services.AddHostedService<ProductEdgePelravelTokenMonitor>();
+builder.Services.AddHostedService<FirebirdSoftDeleteOutbox>();
+
+// The services the /v1/system route groups inject.
+builder.Services.AddSingleton<ISpreadsheetImportTarget, SpreadsheetImportTarget>();
+builder.Services.AddSingleton<SpreadsheetImportStore>();
+builder.Services.AddSingleton<SpreadsheetImportJobs>();
+builder.Services.AddSingleton<INmiSetupStorage, FirebirdNmiSettings>();
+builder.Services.AddSingleton<INmiSetupLog, NmiSetupLog>();
+builder.Services.AddSingleton<NmiBridgeOrigin>();
+builder.Services.AddSingleton<INmiBridgeSource>(services => services.GetRequiredService<NmiBridgeOrigin>());
+builder.Services.AddSingleton<NmiBridgeClient>();
+builder.Services.AddSingleton<NmiSchemaPreparation>();
+builder.Services.AddHostedService<NmiSetupSyncWorker>();
+builder.Services.AddSingleton<IRestaurantConfigurationConnections, FirebirdRestaurantConfigurationConnections>();
+builder.Services.AddSingleton<IRestaurantConfigurationDiagnostics, RestaurantConfigurationDiagnostics>();
+builder.Services.AddSingleton<IRestaurantConfigurationOrigin, RestaurantConfigurationOrigin>();
+builder.Services.AddSingleton<FirebirdRestaurantConfigurationStore>();
+builder.Services.AddSingleton<IRestaurantConfigurationStorage>(services => services.GetRequiredService<FirebirdRestaurantConfigurationStore>());
+builder.Services.AddSingleton<IRestaurantConfigurationPublicationStorage>(services => services.GetRequiredService<FirebirdRestaurantConfigurationStore>());
+builder.Services.AddSingleton<IRestaurantConfigurationDelivery, FirebirdRestaurantConfigurationDelivery>();
+builder.Services.AddSingleton<RestaurantConfigurationService>();
+builder.Services.AddSingleton<RestaurantConfigurationPublisher>();
+builder.Services.AddSingleton<FirebirdRestaurantQrStore>();
+builder.Services.AddSingleton<IRestaurantQrStorage>(services => services.GetRequiredService<FirebirdRestaurantQrStore>());
+builder.Services.AddSingleton<IRestaurantQrRegistry>(services => services.GetRequiredService<NmiBridgeClient>());
+builder.Services.AddSingleton<RestaurantQrPrivateJobs>();
+builder.Services.AddSingleton<RestaurantQrService>();
+builder.Services.AddSingleton<RestaurantQrPublisher>();
+builder.Services.AddHostedService<RestaurantQrPublicationWorker>();
+builder.Services.AddSingleton<FirebirdItemPublication>();
+builder.Services.AddSingleton<GalaxyMarketConnector>();
+builder.Services.AddHostedService(services => services.GetRequiredService<GalaxyMarketConnector>());
+builder.Services.AddSingleton<FirebirdStationService>();
+builder.Services.AddSingleton<FirebirdPaymentServerService>();
+var androidProvisioning = builder.Configuration.GetSection("AndroidProvisioning").Get<AndroidProvisioningOptions>()
+    ?? new AndroidProvisioningOptions();
+builder.Services.AddAndroidProvisioning(androidProvisioning);
+// The /v1/system routes that read or write the POS share one limit per caller and token.
+builder.Services.AddRateLimiter(limiter =>
+{
+    limiter.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
+    limiter.AddPolicy("firebird-refresh", context => RateLimitPartition.GetSlidingWindowLimiter(
+        (context.Connection.RemoteIpAddress?.ToString() ?? "local") + ":" + context.Request.Headers.Authorization.ToString().GetHashCode(StringComparison.Ordinal),
+        _ => new SlidingWindowRateLimiterOptions
+        {
+            Window = TimeSpan.FromSeconds(20),
+            SegmentsPerWindow = 4,
+            PermitLimit = 30,
+            QueueLimit = 0
+        }));
+});
+
 builder.Services.AddCors(policyOptions => policyOptions.AddDefaultPolicy(policy =>
     policy
         .WithOrigins(allowedOrigins)
@@ -113,6 +219,7 @@ const long JsonRequestBytes = 2L * 1024L * 1024L;
 builder.WebHost.ConfigureKestrel(kestrelOptions =>
 {
     kestrelOptions.AddServerHeader = false;
+    kestrelOptions.ListenLocalhost(options.Port);
     kestrelOptions.Limits.MaxRequestBodySize = PhotoUploadBytes;
     kestrelOptions.Limits.MaxRequestHeadersTotalSize = 32 * 1024;
     kestrelOptions.Limits.MaxRequestLineSize = 8 * 1024;
@@ -129,7 +236,12 @@ builder.WebHost.ConfigureAppConfiguration((_, configuration) =>
 
 var app = builder.Build();
 var database = app.Services.GetRequiredService<EdgeDatabase>();
+await database.InitializeAsync();
 var firebirdGateway = app.Services.GetRequiredService<IFirebirdEmployeeGateway>();
+var managementAuthorization = app.Services.GetRequiredService<ManagementAuthorizationService>();
+var firebirdProfiles = app.Services.GetRequiredService<FirebirdConnectionProfileStore>();
+var localFirebirdServerSetup = app.Services.GetRequiredService<LocalFirebirdServerSetupService>();
+var firebirdPreview = app.Services.GetRequiredService<FirebirdDepartmentPreviewService>();
 // Runs before UseCors because the CORS middleware ends preflight requests itself. Registering
 // through OnStarting lets the private-network header still reach that preflight response, and only
 // when the origin also passes the policy.
@@ -192,6 +304,7 @@ app.Use(async (context, next) =>
         await context.Response.WriteAsJsonAsync(new { Message = "Product Edge could not complete the request." });
     }
 });
+app.UseRateLimiter();
 
 app.MapGet("/health", (HttpRequest request) =>
 {
@@ -506,14 +619,40 @@ app.MapPost("/system/store/{organizationId}/{storeId}/department-photos/refresh"
         }
     }
 
-    // Refreshes without photos and returns only the department list.
+    // Refreshes without queueing changes and returns only the department list.
     var result = await firebirdPreview.RefreshAsync(
         organizationId,
         storeId,
-        includePhotos: false,
+        queueChanges: false,
         request.HttpContext.RequestAborted);
     return Results.Ok(result.Departments);
 });
+
+// The /v1/system route groups: each checks the caller first, then that this node is the primary.
+app.MapKitchenHub(AuthorizeReplicaEntityAsync, AllowLocalFirebirdSetupAsync);
+app.MapSpreadsheetImport(AuthorizeReplicaEntityAsync, AllowLocalFirebirdSetupAsync);
+app.MapNmiSetupRoutes(AuthorizeSystemAdministratorAsync, AllowLocalFirebirdSetupAsync);
+app.MapRestaurantConfiguration(AuthorizeSystemAdministratorAsync, AllowLocalFirebirdSetupAsync);
+app.MapItemPublication(AuthorizeReplicaEntityAsync, AllowLocalFirebirdSetupAsync);
+app.MapAndroidProvisioning(androidProvisioning);
+app.MapRestaurantQr(AuthorizeSystemAdministratorAsync, AllowLocalFirebirdSetupAsync);
+var catalogs = app.Services;
+app.MapItemLookupRoutes(
+    (request, organizationId, storeId) => AuthorizeReplicaEntityAsync(request, organizationId, storeId, "inventory.items"),
+    AllowLocalFirebirdSetupAsync,
+    database,
+    new Dictionary<string, Func<string, string, CancellationToken, Task<object>>>
+    {
+        ["departments"] = async (org, store, ct) => (await firebirdPreview.RefreshAsync(org, store, false, ct)).Departments,
+        ["sections"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdSectionService>().RefreshAsync(org, store, false, ct)).Sections,
+        ["categories"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdCategoryService>().RefreshAsync(org, store, false, ct)).Categories,
+        ["groups"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdGroupService>().RefreshAsync(org, store, false, ct)).Groups,
+        ["divisions"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdDivisionService>().RefreshAsync(org, store, false, ct)).Divisions,
+        ["vendors"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdVendorService>().RefreshAsync(org, store, false, ct)).Vendors,
+        ["mixMatches"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdMixMatchService>().RefreshAsync(org, store, false, ct)).Records,
+        ["tareWeights"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdSimpleMaintenanceService>().RefreshAsync("tare_weights", org, store, false, ct)).Records,
+        ["containerDeposits"] = async (org, store, ct) => (await catalogs.GetRequiredService<FirebirdSimpleMaintenanceService>().RefreshAsync("container_deposits", org, store, false, ct)).Records,
+    });
 
 app.Run();
 
@@ -717,6 +856,29 @@ async Task<IResult?> AuthorizeReplicaEntitiesAsync(
             statusCode: StatusCodes.Status503ServiceUnavailable);
     }
 }
+
+// P1's Program.BearerToken and Program.LocalEdgeAdministratorRequired, which stand in P1's own
+// entry file and so are not in this program.
+static string ReadBearerToken(HttpRequest request)
+{
+    var authorization = request.Headers.Authorization.ToString();
+    return authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+        ? authorization["Bearer ".Length..].Trim()
+        : "";
+}
+
+static IResult? RequireLoopbackRequest(HttpRequest request)
+{
+    var remote = request.HttpContext.Connection.RemoteIpAddress;
+    if (remote?.IsIPv4MappedToIPv6 == true) remote = remote.MapToIPv4();
+    return remote is null || !System.Net.IPAddress.IsLoopback(remote)
+        ? Results.Json(new { error = "This Product Edge setup action is available only from this computer." },
+            statusCode: StatusCodes.Status403Forbidden)
+        : null;
+}
+
+// Surrounding blanks are dropped; a missing token becomes "".
+static string NormalizeSecret(string? value) => value?.Trim() ?? "";
 
 public partial class Program
 {
