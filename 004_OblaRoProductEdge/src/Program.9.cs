@@ -159,6 +159,7 @@ builder.Services.AddHostedService<FirebirdSoftDeleteOutbox>();
 builder.Services.AddSingleton<ISpreadsheetImportTarget, SpreadsheetImportTarget>();
 builder.Services.AddSingleton<SpreadsheetImportStore>();
 builder.Services.AddSingleton<SpreadsheetImportJobs>();
+builder.Services.AddHostedService<SpreadsheetImportJobWorker>();
 builder.Services.AddSingleton<INmiSetupStorage, FirebirdNmiSettings>();
 builder.Services.AddSingleton<INmiSetupLog, NmiSetupLog>();
 builder.Services.AddSingleton<NmiBridgeOrigin>();
@@ -175,6 +176,7 @@ builder.Services.AddSingleton<IRestaurantConfigurationPublicationStorage>(servic
 builder.Services.AddSingleton<IRestaurantConfigurationDelivery, FirebirdRestaurantConfigurationDelivery>();
 builder.Services.AddSingleton<RestaurantConfigurationService>();
 builder.Services.AddSingleton<RestaurantConfigurationPublisher>();
+builder.Services.AddHostedService<RestaurantConfigurationPublicationWorker>();
 builder.Services.AddSingleton<FirebirdRestaurantQrStore>();
 builder.Services.AddSingleton<IRestaurantQrStorage>(services => services.GetRequiredService<FirebirdRestaurantQrStore>());
 builder.Services.AddSingleton<IRestaurantQrRegistry>(services => services.GetRequiredService<NmiBridgeClient>());
