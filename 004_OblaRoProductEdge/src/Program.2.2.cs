@@ -13,6 +13,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.RateLimiting;
 using OblaRo.KitchenHub;
+namespace OblaRo.ProductEdge;
 public partial class Program{private sealed partial class RouteHandlers{internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> RefreshDepartmentDiscountsAsync(Microsoft.AspNetCore.Http.HttpRequest request,string organizationId,string storeId,OblaRo.ProductEdge.FirebirdDepartmentDiscountService service){Microsoft.AspNetCore.Http.IResult denied;Microsoft.AspNetCore.Http.IResult permissionCheck=await RequirePermissionAsync(request,organizationId,storeId,"inventory.department_day_discounts");
 // The permission check always runs first, so an unauthorized caller gets the denial and never
 // reaches the service. This refresh skips the database availability check that the other handlers

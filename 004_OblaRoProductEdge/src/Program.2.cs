@@ -18,13 +18,14 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Timeouts;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Options;
 using Microsoft.Win32;
 
 namespace OblaRo.ProductEdge;
 
 public partial class Program
 {
-    public static async Task Main(string[] args)
+    private static async Task RunAsync(string[] args)
     {
         if (CloudConnectUtility.TryHandleOneShot(args.Length > 0 && string.Equals(args[0], "--cloud-connect", StringComparison.Ordinal)))
         {
@@ -45,7 +46,7 @@ public partial class Program
 
         var builder = WebApplication.CreateBuilder(args);
         builder.Host.UseWindowsService();
-        builder.Services.Configure<ProductEdgeOptions>(builder.Configuration);
+        builder.Services.Configure<EdgeOptions>(builder.Configuration);
         builder.Services.Configure<KestrelServerOptions>(options =>
         {
             options.AddServerHeader = false;
@@ -68,10 +69,7 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdGroupService>();
         builder.Services.AddSingleton<FirebirdVendorService>();
         builder.Services.AddSingleton<FirebirdDepartmentDiscountService>();
-        builder.Services.AddSingleton<FirebirdItemImageService>(serviceProvider => new FirebirdItemImageService(
-            serviceProvider.GetRequiredService<EdgeDatabase>(),
-            serviceProvider.GetRequiredService<FirebirdConnectionProfileStore>(),
-            new FirebirdProviderFactory()));
+        builder.Services.AddSingleton<FirebirdItemImageService>();
         builder.Services.AddSingleton<FirebirdItemAuxiliaryDataService>();
         builder.Services.AddSingleton<ClipboardImageTransfer>();
         builder.Services.AddSingleton<FirebirdItemRelationsService>();
@@ -88,14 +86,6 @@ public partial class Program
         builder.Services.AddSingleton<KitchenHubCoordinator>();
         builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<KitchenHubCoordinator>());
         builder.Services.AddSingleton<InventoryPrintCoordinator>();
-        builder.Services.AddSingleton<ProductEdgeCloudLinkCoordinator>(serviceProvider =>
-            new ProductEdgeCloudLinkCoordinator(
-                serviceProvider.GetRequiredService<EdgeDatabase>(),
-                serviceProvider.GetRequiredService<ProductEdgeCloudStoreClient>(),
-                serviceProvider.GetRequiredService<KitchenHubCoordinator>(),
-                serviceProvider,
-                serviceProvider.GetRequiredService<ILogger<ProductEdgeCloudLinkCoordinator>>()));
-        builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<ProductEdgeCloudLinkCoordinator>());
         builder.Services.AddSingleton<UpdateReleaseService>();
         builder.Services.AddSingleton<FirebirdSectionPrinterMappingService>();
         builder.Services.AddSingleton<FirebirdItemModifierOverrideService>();
@@ -106,11 +96,13 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdComboSessionService>();
         builder.Services.AddSingleton<FirebirdComboPlanService>();
         builder.Services.AddSingleton<AuthenticationTokenService>();
-        builder.Services.AddSingleton<ProductEdgeCloudStoreClient>();
+        builder.Services.AddHttpClient<SupabaseSyncClient>();
+        builder.Services.AddSingleton<ManagementAuthorizationService>();
         builder.Services.AddSingleton<ProductEdgeCloudTerminalVerificationService>();
         builder.Services.AddDataProtection()
             .BuildWindowsDataProtectorFactory()
             .SetApplicationName("OblaRo.ProductEdge");
+        ConfigureServices(builder);
         builder.Services.AddCors(options =>
         {
             options.AddPolicy("store-portal.example", policy => policy
@@ -140,6 +132,7 @@ public partial class Program
             options.AddPolicy("firebird-item-relations", interactiveWrites);
             options.AddPolicy("firebird-item-images", interactiveWrites);
             options.AddPolicy("product-edge-sync", interactiveWrites);
+            options.AddPolicy("local-api", interactiveWrites);
             options.AddPolicy("product-edge-pairing",
                 context => RateLimitPartition.GetSlidingWindowLimiter(
                     context.Connection.RemoteIpAddress?.ToString() ?? "local",
@@ -153,7 +146,7 @@ public partial class Program
         });
 
         var app = builder.Build();
-        var database = app.Services.GetRequiredService<EdgeDatabase>();
+        database = app.Services.GetRequiredService<EdgeDatabase>();
         var cloudLinkCoordinator = app.Services.GetRequiredService<ProductEdgeCloudLinkCoordinator>();
         var firebirdProfiles = app.Services.GetRequiredService<FirebirdConnectionProfileStore>();
         var firebirdPreview = app.Services.GetRequiredService<FirebirdDepartmentPreviewService>();
@@ -175,6 +168,7 @@ public partial class Program
         var firebirdComboPlans = app.Services.GetRequiredService<FirebirdComboPlanService>();
         var firebirdItemDepartmentDiscounts = app.Services.GetRequiredService<FirebirdDepartmentDiscountService>();
         var localOnlyMode = app.Environment.IsEnvironment("LocalOnly");
+        var listenUrl = app.Services.GetRequiredService<IOptions<EdgeOptions>>().Value.ListenUrl;
         var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
 
         app.UseRequestTimeouts();
@@ -1059,5 +1053,7 @@ public partial class Program
                     ? Results.Ok(mapping)
                     : Results.NotFound(new { error = "Section not found." });
             });
+        ConfigureApplication(app);
+        await app.RunAsync(listenUrl);
     }
 }

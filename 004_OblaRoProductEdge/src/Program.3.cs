@@ -38,6 +38,7 @@ public partial class Program
     static readonly Char[] Padding = { '=' };
     static readonly TimeSpan MutationLockTimeout = TimeSpan.FromSeconds(35);
 
+#if REPEATED_MAIN // Out of the build: Program.cs's Main is P1's one start (RunAsync); this repeat only refused it.
     public static async Task Main(String[] args)
     {
         Boolean silent = args.Contains("--silent", StringComparer.OrdinalIgnoreCase);
@@ -55,6 +56,7 @@ public partial class Program
         Environment.ExitCode = 2;
         return;
     }
+#endif
 
     static Task WaitUntilCancelledAsync(CancellationToken token)
     {
@@ -68,7 +70,7 @@ public partial class Program
         String dataFolder = EdgeStartupRegistration.MachineConfiguration("ProgramData").Data;
         builder.Services.AddProductEdgeMachineIdentity(dataFolder);
         builder.Services.AddSingleton<OblaRoMarketLicenseService>();
-        builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).ProtectKeysWithDpapiNG("LOCAL=user", DpapiNGProtectionDescriptorFlags.None);
+        builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupCoordinator>(); builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
@@ -88,8 +90,8 @@ public partial class Program
     {
         String dataFolder = EdgeStartupRegistration.MachineConfiguration("ProgramData").Data;
         String publicKeyToken = ProductEdgeRuntimeConfigurationStore.RequireConfigured().SecureToken;
-        using EdgeDatabase database = new(Path.Combine(dataFolder, "server.db"));
-        LegacyLogServerWriter legacyLogServer = new(null, Path.Combine(dataFolder, "product-edge"));
+        EdgeDatabase database = app.Services.GetRequiredService<EdgeDatabase>();
+        LegacyLogServerWriter legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
         app.Use(async (context, next) => {
             context.Response.Headers["X-Content-Type-Options"] = "nosniff";
             context.Response.Headers["Cache-Control"] = "no-store";
@@ -245,7 +247,7 @@ public partial class Program
             DigitalMenuPlayerAccess access,
             FirebirdDigitalMenuService service) =>
         {
-            if (await RequireEdgeReady() is { } rejected) return rejected;
+            if (await RequireFirebirdSetupAsync() is { } rejected) return rejected;
             CancellationToken ct = request.HttpContext.RequestAborted;
             DigitalMenuPlayerAccess.Grant? grant = await RequirePlayerAccess(request, access);
             if (grant is null)
@@ -267,7 +269,7 @@ public partial class Program
             FirebirdDigitalMenuService service,
             DigitalMenuPhotos photos) =>
         {
-            if (await RequireEdgeReady() is { } rejected) return rejected;
+            if (await RequireFirebirdSetupAsync() is { } rejected) return rejected;
             CancellationToken ct = request.HttpContext.RequestAborted;
             DigitalMenuPlayerAccess.Grant? grant = await RequirePlayerAccess(request, access);
             if (grant is null)
@@ -282,14 +284,14 @@ public partial class Program
 
         admin.MapPost("/digital-menu/photos/{organizationId}/{storeId}", async (HttpRequest request, String organizationId, String storeId, DigitalMenuPhotos service) => {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "inventory.items"); if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             IHttpMaxRequestBodySizeFeature? limit = request.HttpContext.Features.Get<IHttpMaxRequestBodySizeFeature>(); if (limit is not null && !limit.IsReadOnly) limit.MaxRequestBodySize = 17_000_000;
             DigitalMenuPhotoRequest? body = await request.ReadFromJsonAsync<DigitalMenuPhotoRequest>(request.HttpContext.RequestAborted); if (body is null) return Results.BadRequest(new { error = "Choose a photo action." });
             DigitalMenuPhoto result = await service.Execute(organizationId, storeId, body, request.HttpContext.RequestAborted); return Results.Ok(new { photo = result });
         }).DisableAntiforgery();
         admin.MapGet("/digital-menu/photos/{organizationId}/{storeId}/{name}", async (HttpRequest request, String organizationId, String storeId, String name, DigitalMenuPhotos service) => {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "inventory.items"); if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             DigitalMenuPhoto result = await service.Read(organizationId, storeId, name, request.HttpContext.RequestAborted); return Results.Ok(result);
         }).DisableAntiforgery();
         admin.MapGet("/digital-menu/{organizationId}/{storeId}", async (
@@ -300,7 +302,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "inventory.items");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             DigitalMenu[] result = await service.ReadAsync(organizationId, storeId, request.HttpContext.RequestAborted);
             return Results.Ok(result);
         }).DisableAntiforgery();
@@ -313,7 +315,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "inventory.items");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             DigitalMenuItem[] result = await service.SearchAsync(organizationId, storeId, term, request.HttpContext.RequestAborted);
             return Results.Ok(result);
         }).DisableAntiforgery();
@@ -326,7 +328,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "inventory.items");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             DigitalMenu result = await service.SaveAsync(organizationId, storeId, input, request.HttpContext.RequestAborted);
             return Results.Ok(result);
         }).DisableAntiforgery();
@@ -339,7 +341,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.stations");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             IReadOnlyList<FirebirdStationDocument> result = await service.ReadAsync(organizationId, storeId, request.HttpContext.RequestAborted);
             return Results.Ok(result);
         }).DisableAntiforgery();
@@ -353,7 +355,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.stations");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             FirebirdStationDocument saved = await service.SaveAsync(organizationId, storeId, input, request.HttpContext.RequestAborted);
             await legacyLogServer.TryRecordRowAsync(organizationId, storeId, "STATION", input.Id is > 0 ? "UPDATE" : "INSERT", "ID", saved.Id!.Value);
             return Results.Ok(saved);
@@ -363,7 +365,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.stations");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             return Results.Ok(service.Read());
         }).DisableAntiforgery();
         admin.MapPost("/printers/{organizationId}/{storeId}/{stationId:int}/clipboard", async (
@@ -472,7 +474,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.stations");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             try
             {
                 XpDiscoveryResult discovery = await XpPrinterDiscovery.SearchAsync(cancellationToken);
@@ -547,7 +549,7 @@ public partial class Program
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.server_payment");
             if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             try { return Results.Ok(service.Read(emv == true)); }
             catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
         }).DisableAntiforgery();
@@ -556,7 +558,7 @@ public partial class Program
             HttpRequest request, String organizationId, String storeId, GalaxyMarketConnector connector) =>
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.store_setup"); if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             try { return Results.Ok(await connector.ViewAsync(organizationId, storeId, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Galaxy Market connection is unavailable." }, statusCode: 503); }
         }).DisableAntiforgery();
@@ -564,7 +566,7 @@ public partial class Program
             HttpRequest request, String organizationId, String storeId, GalaxyMarketSetup input, GalaxyMarketConnector connector) =>
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.store_setup"); if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             try { return Results.Ok(await connector.ConfigureAsync(organizationId, storeId, input, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Could not verify or save the Galaxy Market token. Check the token and connection." }, statusCode: 503); }
         }).DisableAntiforgery();
@@ -572,7 +574,7 @@ public partial class Program
             HttpRequest request, String organizationId, String storeId, GalaxyMarketSetup input, GalaxyMarketConnector connector) =>
         {
             IResult? denied = await RequireStationScope(request, organizationId, storeId, "management.store_setup"); if (denied != null) return denied;
-            IResult? forbidden = await RequireEdgeReady(); if (forbidden != null) return forbidden;
+            IResult? forbidden = await RequireFirebirdSetupAsync(); if (forbidden != null) return forbidden;
             try { return Results.Ok(await connector.ValidateAsync(organizationId, storeId, input.Token, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Could not verify the Galaxy Market token. Check the token and connection." }, statusCode: 503); }
         }).DisableAntiforgery();

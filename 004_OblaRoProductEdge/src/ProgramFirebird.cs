@@ -2,6 +2,8 @@ using OblaRo.ProductEdge;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 
+namespace OblaRo.ProductEdge;
+
 public partial class Program
 {
     private sealed partial class FirebirdEndpoints
