@@ -56,8 +56,13 @@ public partial class Program
         });
         builder.Services.AddSingleton<EdgeDatabase>();
         builder.Services.AddSingleton<EdgeRuntimeControl>();
+        builder.Services.AddSingleton<LegacyFirebirdPathResolver>();
         builder.Services.AddSingleton<FirebirdConnectionProfileStore>();
         builder.Services.AddSingleton<FirebirdConnectionProfileService>();
+        builder.Services.AddSingleton<IFirebirdSchemaAnalyzer, FirebirdSchemaAnalyzer>();
+        builder.Services.AddSingleton<VerifiedFirebirdSnapshotService>();
+        builder.Services.AddSingleton<FirebirdDepartmentPreviewRepository>();
+        builder.Services.AddSingleton<FirebirdDepartmentWriteBackService>();
         builder.Services.AddSingleton<FirebirdDepartmentPreviewService>();
         builder.Services.AddSingleton<LegacyFirebirdCoordinator>();
         builder.Services.AddSingleton<FirebirdItemService>();
@@ -74,10 +79,12 @@ public partial class Program
         builder.Services.AddSingleton<ClipboardImageTransfer>();
         builder.Services.AddSingleton<FirebirdItemRelationsService>();
         builder.Services.AddSingleton<FirebirdItemLabelService>();
-        builder.Services.AddHttpClient(
-            ProductEdgeCloudStoreClient.HttpClientName,
+        builder.Services.AddHttpClient<SupabaseSyncClient>(
             static client => client.Timeout = TimeSpan.FromSeconds(30));
-        builder.Services.AddSingleton<ProductEdgeCloudStoreClient>();
+        builder.Services.AddSingleton<LegacyPelravelDatParser>();
+        builder.Services.AddSingleton<LegacyPelravelDatLinkWriter>();
+        builder.Services.AddSingleton<ProductEdgeCloudLinkRepository>();
+        builder.Services.AddSingleton<ProductEdgePairingService>();
         builder.Services.AddSingleton<ProductEdgeCloudLinkCoordinator>();
         builder.Services.AddHttpClient("KitchenHubLegacyLogServer", static client => client.Timeout = TimeSpan.FromSeconds(45));
         builder.Services.AddSingleton<LegacyLogServerWriter>();
@@ -96,7 +103,6 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdComboSessionService>();
         builder.Services.AddSingleton<FirebirdComboPlanService>();
         builder.Services.AddSingleton<AuthenticationTokenService>();
-        builder.Services.AddHttpClient<SupabaseSyncClient>();
         builder.Services.AddSingleton<ManagementAuthorizationService>();
         builder.Services.AddSingleton<ProductEdgeCloudTerminalVerificationService>();
         builder.Services.AddDataProtection()
