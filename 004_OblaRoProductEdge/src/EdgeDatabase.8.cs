@@ -43,10 +43,10 @@ public sealed partial class EdgeDatabase
             legacy_employee_id = employee.EmployeeId,
             organization_id = node.OrganizationId,
             store_id = node.StoreId,
-            display_name = employee.Name,
+            first_name = employee.Name,
             username = "",
-            role = employee.Occupation,
-            permissions_json = employee.Permissions,
+            occupation = employee.Occupation,
+            permissions = employee.Permissions,
             is_active = true,
             source = "firebird_employee",
             source_updated_utc = now.ToString("O")

@@ -1,0 +1,73 @@
+using Microsoft.AspNetCore.DataProtection;
+
+namespace OblaRo.ProductEdge.Tests;
+
+/// <summary>The catalog sync core: a repository's checksums and write-back queue, and key allocation.</summary>
+public sealed class CatalogSyncTests
+{
+    private static ReplicaRecordWrite Category(string organization, string store, string record, string name, bool auto = false) =>
+        new(organization, store, "categories", "upsert", record, $$"""{"code":"{{(auto ? "AUTO" : "12")}}","name":"{{name}}"}""", auto, auto);
+
+    [Fact]
+    public async Task CategoryChangeIsQueuedWithTheSynchronizedChecksumAndAcknowledgedOnce()
+    {
+        var (database, options, organization, store) = await LocalStoreTests.ConfiguredAsync();
+        var repository = new FirebirdCategoryRepository(options);
+        var record = Guid.NewGuid().ToString();
+        await repository.SaveMappingAsync(store, new FirebirdCategoryMapping("CATEGORY", "ID", "DESCRIP"));
+        await repository.MarkSynchronizedAsync(store, record, "source-checksum");
+        Assert.Equal("source-checksum", (await repository.ReadChecksumsAsync(store))[record]);
+
+        await database.SaveReplicaRecordAsync(Category(organization, store, record, "Snacks"));
+        Assert.Equal("waiting_firebird", await LocalStoreTests.SqlAsync(options, "SELECT status FROM outbox;"));
+        var (item, value) = Assert.Single(await repository.ReadQueueAsync(store));
+        Assert.Equal((record, "upsert", "source-checksum"), (item.RecordId, item.Action, item.ExpectedSourceChecksum));
+        Assert.Contains("Snacks", item.PayloadJson);
+
+        // A change queued again meanwhile survives the acknowledgement of the older one.
+        await database.SaveReplicaRecordAsync(Category(organization, store, record, "Snacks 2"));
+        Assert.False(await repository.AcknowledgeAsync(item, value));
+        var (newer, newerValue) = Assert.Single(await repository.ReadQueueAsync(store));
+        Assert.True(await repository.AcknowledgeAsync(newer, newerValue));
+        Assert.Empty(await repository.ReadQueueAsync(store));
+        Assert.Empty(await repository.ReadQueueAsync(Guid.NewGuid().ToString()));
+    }
+
+    /// <summary>A store whose Firebird profile and PELRAVEL.DAT point at the test POS.FDB.</summary>
+    private static async Task<(EdgeDatabase Database, string Organization, string Store)> FirebirdStoreAsync()
+    {
+        var options = TestStore.Options();
+        var profiles = new FirebirdConnectionProfileStore(new EphemeralDataProtectionProvider(), new LegacyFirebirdPathResolver(), options);
+        var (database, _, organization, store) = await LocalStoreTests.ConfiguredAsync(options, new FirebirdCategorySequenceAllocator(profiles, options));
+        await profiles.SaveAsync(organization, store, new FirebirdConnectionProfileWrite("server", TestStore.MainDatabase, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
+        var pelravel = Path.Combine(options.Value.DataDirectory, "PELRAVEL.DAT");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1/3050:{TestStore.MainDatabase}\n");
+        // Where the setup (SavePelravelDatPathAsync) records the PELRAVEL.DAT it detected.
+        await File.WriteAllTextAsync(Path.Combine(options.Value.DataDirectory, "protected", "firebird", "pelravel-dat.path"), pelravel);
+        return (database, organization, store);
+    }
+
+    [Fact]
+    public async Task NewCategoryKeyIsReservedFromFirebirdOnceAndReusedOnRetry()
+    {
+        var (database, organization, store) = await FirebirdStoreAsync();
+        var write = Category(organization, store, Guid.NewGuid().ToString(), "T3 " + Guid.NewGuid().ToString("N")[..8], auto: true);
+
+        var first = await database.SaveReplicaRecordAsync(write);
+        var code = int.Parse(first.Record.GetProperty("code").GetString()!);
+        Assert.InRange(code, 1, int.MaxValue);
+        var retried = await database.SaveReplicaRecordAsync(write);
+        Assert.Equal(code.ToString(), retried.Record.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task NewCategoryWithATakenNameIsRefused()
+    {
+        var (database, organization, store) = await FirebirdStoreAsync();
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO CATEGORIES (ID, DESCRIP1) VALUES (9301, 'T3 taken') MATCHING (ID);");
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            database.SaveReplicaRecordAsync(Category(organization, store, Guid.NewGuid().ToString(), "T3 taken", auto: true)));
+        Assert.Equal("Category name must be unique.", error.Message);
+    }
+}
