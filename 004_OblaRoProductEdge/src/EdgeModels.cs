@@ -107,6 +107,11 @@ public sealed class EdgeOptions
     /// </summary>
     public string[] KitchenHubAllowedOrigins { get; set; } = [];
 
+    /// <summary>
+    /// The KitchenHub partner API that KitchenHubService calls.
+    /// </summary>
+    public string KitchenHubApiUrl { get; set; } = "https://api.kitchenhub.app";
+
     public string DataDirectory { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "OblaRo", "ProductEdge");
