@@ -133,6 +133,8 @@ foreach (var catalogService in new[]
     builder.Services.AddSingleton(catalogService);
 builder.Services.AddSingleton<IFirebirdSectionSequenceAllocator, FirebirdSectionSequenceAllocator>();
 builder.Services.AddSingleton<IFirebirdCategorySequenceAllocator, FirebirdCategorySequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdDepartmentSequenceAllocator, FirebirdDepartmentSequenceAllocator>();
+builder.Services.AddSingleton<IFirebirdDivisionSequenceAllocator, FirebirdDivisionSequenceAllocator>();
 builder.Services.AddSingleton<IFirebirdGroupSequenceAllocator, FirebirdGroupSequenceAllocator>();
 builder.Services.AddSingleton<IFirebirdVendorSequenceAllocator, FirebirdVendorSequenceAllocator>();
 builder.Services.AddSingleton<IFirebirdItemSequenceAllocator, FirebirdItemSequenceAllocator>();
