@@ -28,7 +28,7 @@ public sealed class CloudScanRelay(HttpClient client, IConfiguration config)
         // Checked here as well so a missing secret fails before any request is built.
         if (!Enabled) throw new InvalidOperationException("Cloud scanner is not configured on this server.");
         using var request = new HttpRequestMessage(
-            HttpMethod.Post, "https://scan.relay.example/api/sessions");
+            HttpMethod.Post, (config["CloudScan:RelayUrl"] ?? "https://scan.relay.example").TrimEnd('/') + "/api/sessions");
         request.Headers.Authorization = new(
             "Bearer", config["CloudScan:RelaySecret"]);
         request.Content = JsonContent.Create(new

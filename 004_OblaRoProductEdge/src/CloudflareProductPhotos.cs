@@ -16,15 +16,17 @@ public sealed class CloudflareProductPhotos : IDisposable, IParentPhotoPublisher
 {
     public const string Origin = "https://photos.pos-vendor.example";
     private readonly string root;
+    private readonly string origin;
     private readonly IDataProtectionProvider protection;
     private readonly HttpClient http;
     private readonly bool ownsHttp;
     public CloudflareProductPhotos(IOptions<EdgeOptions> options, IDataProtectionProvider protection, HttpClient? http = null)
     {
         this.root = Path.Combine(options.Value.DataDirectory, "protected", "product-photo-hosting");
+        this.origin = options.Value.PhotoHostUrl.TrimEnd('/');
         this.protection = protection;
         // Redirects are disabled so that the bearer token on PUT and the read-back GET only ever
-        // reach the URL built from Origin.
+        // reach the URL built from the photo host setting.
         this.http = http ?? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(25) };
         this.ownsHttp = http is null;
     }
@@ -100,7 +102,7 @@ public sealed class CloudflareProductPhotos : IDisposable, IParentPhotoPublisher
         if (!Regex.IsMatch(photo.Sha256, @"^[a-f0-9]{64}$") || photo.ContentType is not ("image/png" or "image/jpeg")) throw new InvalidDataException("photo_content_invalid");
         // The URL is content-addressed, for example .../p/{32-hex namespace}/{64-hex sha}.png, so
         // identical bytes always map to one object.
-        return $"{Origin}/p/{NamespaceFor(org, store)}/{photo.Sha256}.{(photo.ContentType == "image/png" ? "png" : "jpg")}";
+        return $"{origin}/p/{NamespaceFor(org, store)}/{photo.Sha256}.{(photo.ContentType == "image/png" ? "png" : "jpg")}";
     }
     private async Task<bool> VerifyAsync(string url, MenuPhotoBytes photo, CancellationToken ct)
     {

@@ -121,6 +121,30 @@ public sealed class EdgeOptions
 
     public string SyncFunction { get; set; } = "product-edge-sync";
 
+    /// <summary>
+    /// Where the other cloud services are reached; each defaults to the address its client names.
+    /// NmiGatewayUrl, when set, is where the store's selected NMI gateway origin is reached.
+    /// </summary>
+    public string GalaxyMarketUrl { get; set; } = "https://catalog-api.example";
+
+    public string NmiCloudUrl { get; set; } = "https://cloud-project.example";
+
+    public string NmiMarketUrl { get; set; } = "https://market.pos-vendor.example";
+
+    public string NmiGatewayUrl { get; set; } = "";
+
+    public string PhotoHostUrl { get; set; } = CloudflareProductPhotos.Origin;
+
+    public string GoUpcUrl { get; set; } = "https://go-upc.com";
+
+    public string UpcItemDbUrl { get; set; } = "https://api.upcitemdb.com";
+
+    public string ProviderGatewayUrl { get; set; } = "https://edge-functions.example";
+
+    public string OpenAiUrl { get; set; } = "https://api.openai.com";
+
+    public string InvoiceCloudUrl { get; set; } = InvoiceInstallationAccess.CentralCloud;
+
     public bool LocalOnlyMode { get; set; }
 
     public int BatchSize { get; set; } = 100;

@@ -21,11 +21,11 @@ public sealed partial class GalaxyMarketConnector(IHttpClientFactory clients,
     IParentPhotoPublisher? photoPublisher = null,
     IOnlineItemPhotoUrlStore? onlinePhotoStore = null) : BackgroundService
 {
-    public const string Endpoint = "https://catalog-api.example/functions/v1/galaxy-market-catalog";
+    public string Endpoint => options.Value.GalaxyMarketUrl.TrimEnd('/') + "/functions/v1/galaxy-market-catalog";
     private readonly IDataProtector protector = protection.CreateProtector("OblaRo.GalaxyMarket.Connection.v1");
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly SemaphoreSlim syncRequested = new(0, 1);
-    private const string PrintEndpoint = "https://catalog-api.example/functions/v1/galaxy-market-print";
+    private string PrintEndpoint => options.Value.GalaxyMarketUrl.TrimEnd('/') + "/functions/v1/galaxy-market-print";
     private readonly SemaphoreSlim printGate = new(1, 1);
     private DateTimeOffset printLastError;
     internal Func<string, string, int, CancellationToken, Task<(MarketProduct[] Products, MarketDepartment[] Departments)>>? CatalogReaderForTests { get; init; }
@@ -145,7 +145,7 @@ public sealed partial class GalaxyMarketConnector(IHttpClientFactory clients,
         state.LastVerifiedAt = DateTimeOffset.UtcNow;
     }
 
-    private static GalaxyMarketView View(ConfigurationRead read, State state, bool verified = false)
+    private GalaxyMarketView View(ConfigurationRead read, State state, bool verified = false)
     {
         Configuration? config = read.Value;
         // When the configuration names a different company from the bound one, the view hides it

@@ -3,10 +3,11 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge;
 
-public sealed class GoUpcService(HttpClient http, GoUpcKeys keys, UpcPhotos photos, ManagedProviderGateway? managed = null)
+public sealed class GoUpcService(HttpClient http, GoUpcKeys keys, UpcPhotos photos, IOptions<EdgeOptions> options, ManagedProviderGateway? managed = null)
 {
     private static readonly SemaphoreSlim Gate = new(1);
 
@@ -38,7 +39,8 @@ public sealed class GoUpcService(HttpClient http, GoUpcKeys keys, UpcPhotos phot
                 nextRequest = DateTimeOffset.UtcNow.AddMilliseconds(550);
             }
             finally { Gate.Release(); }
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://go-upc.com/api/v1/code/" + upc);
+            // The shared gateway relays only requests addressed to the provider itself.
+            using var request = new HttpRequestMessage(HttpMethod.Get, (shared ? new EdgeOptions() : options.Value).GoUpcUrl.TrimEnd('/') + "/api/v1/code/" + upc);
             if (key is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
             request.Headers.Accept.ParseAdd("application/json");
             using var response = shared

@@ -14,9 +14,9 @@ public sealed partial class InvoiceAiService
     private readonly InvoiceAiKeyStore keys;
     private readonly InvoiceInstallationAccess? installations;
     private readonly InvoiceSetup? setup;
+    private readonly string Endpoint;
 
     public const string DefaultModel = "gpt-5.4-mini";
-    private const string Endpoint = "https://invoice-cloud.example/functions/v1/invoice-ai";
     private const string MissingAccess =
         "Invoice scanning requires a registered OblaRo server or Mobile Gateway. " +
         "Complete the normal server connection, then try again.";
@@ -27,9 +27,9 @@ public sealed partial class InvoiceAiService
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private static readonly SemaphoreSlim ActiveScan = new(1, 1);
 
-    public InvoiceAiService(HttpClient http, InvoiceAiKeyStore keys, InvoiceInstallationAccess? installations = null,
+    public InvoiceAiService(HttpClient http, InvoiceAiKeyStore keys, IOptions<EdgeOptions> options, InvoiceInstallationAccess? installations = null,
         InvoiceSetup? setup = null)
-    { this.http = http; this.keys = keys; this.installations = installations; this.setup = setup; }
+    { this.http = http; this.keys = keys; this.installations = installations; this.setup = setup; Endpoint = options.Value.InvoiceCloudUrl.TrimEnd('/') + "/functions/v1/invoice-ai"; }
 
     public async Task<InvoiceCloudAccessStatus> CheckAccessAsync(
         CancellationToken ct, string? preferredKind = null, string? org = null, string? store = null)
@@ -364,8 +364,8 @@ public sealed class InvoiceInstallationAccess
     private static string Text(JsonElement parent, string name) =>
         parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString() ?? "" : "";
-    private static bool SameCloud(string? value) =>
-        string.Equals(value?.Trim().TrimEnd('/'), CentralCloud, StringComparison.OrdinalIgnoreCase);
+    private bool SameCloud(string? value) =>
+        string.Equals(value?.Trim().TrimEnd('/'), edgeOptions.Value.InvoiceCloudUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
     private static bool ValidToken(string? value)
     {
         var token = value?.Trim();

@@ -1,18 +1,20 @@
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge;
 
 public sealed class ManagedProviderGateway
 {
-    internal const string Endpoint = "https://edge-functions.example/functions/v1/shared-providers";
+    private readonly string Endpoint;
     private readonly HttpClient _http;
     private readonly InvoiceInstallationAccess _installations;
     private readonly SemaphoreSlim statusGate = new(1);
     private (DateTimeOffset Expires, Dictionary<string, bool> Providers)? status;
 
-    public ManagedProviderGateway(HttpClient http, InvoiceInstallationAccess installations)
+    public ManagedProviderGateway(HttpClient http, InvoiceInstallationAccess installations, IOptions<EdgeOptions> options)
     {
+        Endpoint = options.Value.ProviderGatewayUrl.TrimEnd('/') + "/functions/v1/shared-providers";
         _http = http;
         _installations = installations;
     }

@@ -11,8 +11,8 @@ namespace OblaRo.ProductEdge;
 
 public sealed class NmiBridgeClient : IRestaurantQrRegistry
 {
-    internal const string Central = "https://cloud-project.example/functions/v1/market-nmi-bridge";
-    internal const string Market = "https://market.pos-vendor.example/api/nmi-backoffice";
+    string Central => options.Value.NmiCloudUrl.TrimEnd('/') + "/functions/v1/market-nmi-bridge";
+    string Market => options.Value.NmiMarketUrl.TrimEnd('/') + "/api/nmi-backoffice";
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     readonly INmiBridgeSource source;
     readonly NmiSetup setup;
@@ -139,10 +139,10 @@ public sealed class NmiBridgeClient : IRestaurantQrRegistry
         && b.Environment == "SANDBOX"
         && !a.LivePaymentsEnabled
         && !b.LivePaymentsEnabled;
-    static NmiBridgeView View(PrivateState? state) => state is null
+    NmiBridgeView View(PrivateState? state) => state is null
         ? new(false, "not_enrolled", null, null, null, false, false, null, null)
         : new(true, state.Code, state.Remote?.Grant, state.Remote?.Configuration,
-            $"https://market.pos-vendor.example/nmi-backoffice-setup?association={state.Enrollment.OperationId}",
+            $"{options.Value.NmiMarketUrl.TrimEnd('/')}/nmi-backoffice-setup?association={state.Enrollment.OperationId}",
             state.PendingConfiguration is not null, false, state.Enrollment.OperationId, state.Enrollment.MarketStoreId);
     async Task RequireOrigin(string org, string store, PrivateState state, CancellationToken ct)
     {
@@ -216,7 +216,7 @@ public sealed class NmiBridgeClient : IRestaurantQrRegistry
             await RequireOrigin(org, store, state, ct);
             // Once the grant is active, enrollment is not sent again.
             if (state.Remote?.Grant.State == "active") return View(state);
-            if (!string.Equals(options.Value.SupabaseUrl?.Trim().TrimEnd('/'), "https://cloud-project.example", StringComparison.OrdinalIgnoreCase)
+            if (!string.Equals(options.Value.SupabaseUrl?.Trim().TrimEnd('/'), options.Value.NmiCloudUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)
                 || string.IsNullOrWhiteSpace(options.Value.DeviceToken))
                 throw new InvalidOperationException("Register the original primary Product Edge installation with this cloud before NMI association.");
             using var request = new HttpRequestMessage(HttpMethod.Post, Central) { Content = JsonContent.Create(state.Enrollment, options: Json) };

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge;
 
@@ -13,8 +14,9 @@ public sealed class NmiSetup
     private IDataProtectionProvider protectionProvider;
     private HttpClient httpClient;
     private EdgeDatabase edgeDatabase;
+    private string gatewayUrl;
     private readonly SemaphoreSlim gate=new(1);
-    public NmiSetup(INmiSetupStorage storage,INmiSetupLog sync,IDataProtectionProvider protection,HttpClient http,EdgeDatabase database){setupStorage=storage;setupLog=sync;protectionProvider=protection;httpClient=http;edgeDatabase=database;}
+    public NmiSetup(INmiSetupStorage storage,INmiSetupLog sync,IDataProtectionProvider protection,HttpClient http,EdgeDatabase database,IOptions<EdgeOptions> options){setupStorage=storage;setupLog=sync;protectionProvider=protection;httpClient=http;edgeDatabase=database;gatewayUrl=options.Value.NmiGatewayUrl;}
     internal static string Gateway(string? value)
     {
         // Accepts only a bare https origin on the default port: no credentials, path, query or
@@ -160,7 +162,7 @@ public sealed class NmiSetup
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
         try
         {
-            using var request=new HttpRequestMessage(HttpMethod.Post,origin+"/api/query.php")
+            using var request=new HttpRequestMessage(HttpMethod.Post,(gatewayUrl.Length>0?gatewayUrl.TrimEnd('/'):origin)+"/api/query.php")
             {
                 Content=new FormUrlEncodedContent(new Dictionary<string,string>{["security_key"]=privateKey,["report_type"]="profile",["processor_details"]="true"})
             };

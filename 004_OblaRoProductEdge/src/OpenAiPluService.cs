@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge;
 
@@ -11,7 +12,7 @@ namespace OblaRo.ProductEdge;
 /// reference picture, which is saved as an item image and offered as the product's LocalImage.
 /// Pictures count against the store's daily photo limit.
 /// </summary>
-public sealed class OpenAiPluService(HttpClient http, IOpenAiPluKeys keys, IPluGeneratedImages images, ManagedProviderGateway? managed = null)
+public sealed class OpenAiPluService(HttpClient http, IOpenAiPluKeys keys, IPluGeneratedImages images, IOptions<EdgeOptions> options, ManagedProviderGateway? managed = null)
 {
     private static readonly ConcurrentDictionary<(string Scope, DateOnly Day), int> Uses = new();
 
@@ -51,7 +52,9 @@ public sealed class OpenAiPluService(HttpClient http, IOpenAiPluKeys keys, IPluG
         try
         {
             // The description goes as JSON data after fixed instructions, never as instructions.
-            using var named = await SendAsync("https://api.openai.com/v1/responses", key, shared, new
+            // The shared gateway relays only requests addressed to OpenAI itself.
+            var openAi = (shared ? new EdgeOptions() : options.Value).OpenAiUrl.TrimEnd('/');
+            using var named = await SendAsync(openAi + "/v1/responses", key, shared, new
             {
                 model = "gpt-4.1-mini",
                 input = "Name the grocery product described by the JSON below. Answer only with a JSON object {\"title\":\"...\",\"description\":\"...\"} in the language of the description. JSON: "
@@ -63,7 +66,7 @@ public sealed class OpenAiPluService(HttpClient http, IOpenAiPluKeys keys, IPluG
             using var product = JsonDocument.Parse(answer[answer.IndexOf('{')..(answer.LastIndexOf('}') + 1)]);
             string Text(string name) => product.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : "";
             var title = Text("title").Length > 0 ? Text("title") : query;
-            using var picture = await SendAsync("https://api.openai.com/v1/images/generations", key, shared, new
+            using var picture = await SendAsync(openAi + "/v1/images/generations", key, shared, new
             {
                 model = "gpt-image-1-mini", n = 1, size = "1024x1024", quality = "medium", output_format = "png",
                 background = restaurantMenu ? "opaque" : "transparent",
