@@ -1,3 +1,4 @@
+using OblaRo.ProductEdge;
 using System.Text.Json;
 using OblaRo.PrinterDiscovery;
 using OblaRo.KitchenHub;
