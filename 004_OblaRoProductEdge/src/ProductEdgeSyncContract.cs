@@ -17,7 +17,15 @@ public static class ProductEdgeSyncContract
         int SchemaVersion,
         string ReadPermission,
         string WritePermission,
-        int MaximumPayloadBytes = 256 * 1024);
+        int MaximumPayloadBytes = 256 * 1024)
+    {
+        /// <summary>
+        /// The store host's read route for the entity; its rows lie in local_records under Key.
+        /// </summary>
+        public string RouteName => "/api/replicas/" + Key.Replace('_', '-');
+
+        public string TableName => Key;
+    }
 
     /// <summary>
     /// A null write permission makes the entity read-only on this side; sales, payments, shifts,

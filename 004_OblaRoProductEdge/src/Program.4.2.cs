@@ -10,6 +10,7 @@ using System.ServiceProcess;
 using System.Reflection;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.DataProtection;
 const long MaximumWanUploadBytes = 2147483647;
 if (args.Length == 2 && args[0] == "--discover-local-printers")
     return await LocalPrinterDiscovery.RunCommandAsync(args[1]);
@@ -49,6 +50,22 @@ builder.Services.Configure<IISServerOptions>(options => options.MaxRequestBodySi
 builder.Services.Configure<FormOptions>(options => { options.MultipartBodyLengthLimit = MaximumWanUploadBytes; options.ValueCountLimit = 64; });
 builder.Services.AddSingleton(runtime);
 builder.Services.AddHttpContextAccessor();
+if (builder.Configuration["urls"] == null)
+    builder.WebHost.UseUrls("http://127.0.0.1:47833");
+builder.Services.Configure<EdgeOptions>(options => options.DataDirectory = runtime.DataDirectory);
+builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge");
+builder.Services.AddHttpClient();
+builder.Services.AddHttpClient("GalaxyMarket");
+builder.Services.AddHttpClient<SupabaseSyncClient>();
+builder.Services.AddSingleton<EdgeDatabase>();
+builder.Services.AddSingleton<LegacyFirebirdPathResolver>();
+builder.Services.AddSingleton<LegacyPelravelDatParser>();
+builder.Services.AddSingleton<FirebirdConnectionProfileStore>();
+builder.Services.AddSingleton<ManagementAuthorizationService>();
+builder.Services.AddSingleton<IBarcodeScannerStorage, FirebirdBarcodeScannerStorage>();
+builder.Services.AddScoped(_ => new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = Path.Combine(runtime.DataDirectory, "product-edge.db"), Pooling = false }.ToString()));
+builder.Services.AddAuthentication(LoopbackAdministrationAuthenticationHandler.SchemeName).AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, LoopbackAdministrationAuthenticationHandler>(LoopbackAdministrationAuthenticationHandler.SchemeName, null);
+builder.Services.AddAuthorization();
 builder.Services.AddSingleton(runtime.StoreConnections);
 builder.Services.AddSingleton(edgeConfigurationError == null ? new EdgeConfigurationProvider(edgeConfiguration) : new EdgeConfigurationProvider(runtime));
 builder.Services.AddSingleton(new LoopbackAdministrationCredentialProvider(runtime.DataDirectory));
@@ -69,13 +86,24 @@ builder.Services.AddSingleton<FirebirdTouchListItemService>();
 builder.Services.AddSingleton<FirebirdSalesDataMigrationService>();
 builder.Services.AddSingleton<LegacyLogServerWriter>();
 builder.Services.AddSingleton<BarcodeScannerSettings>();
+builder.Services.AddSingleton<FirebirdPaymentServerService>();
+builder.Services.AddSingleton<FirebirdEmployeeService>();
+builder.Services.AddSingleton<FirebirdEwicAplService>();
+builder.Services.AddSingleton<FirebirdPosOptionPasswordService>();
+builder.Services.AddSingleton<FirebirdPaidOutBillService>();
+builder.Services.AddSingleton<FirebirdCustomerService>();
+builder.Services.AddSingleton<FirebirdLoyaltyMemberService>();
+builder.Services.AddSingleton<FirebirdItemImageService>();
+builder.Services.AddSingleton<FirebirdSoftDeleteOutbox>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<FirebirdSoftDeleteOutbox>());
 builder.Services.AddSingleton<CasItemTransferService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<CasItemTransferService>());
 builder.Services.AddSingleton<StatusCache>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<StatusCache>());
-builder.Services.AddSingleton<PendingSalesUploader>();
-builder.Services.AddHostedService(sp => sp.GetRequiredService<PendingSalesUploader>());
-builder.Services.AddSingleton<PendingProductEditUploader>();
-builder.Services.AddHostedService(sp => sp.GetRequiredService<PendingProductEditUploader>());
+builder.Services.AddSingleton<SyncWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SyncWorker>());
+builder.Services.AddSingleton<SyncWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SyncWorker>());
 builder.Services.AddSingleton<WanUpdateService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<WanUpdateService>());
 builder.Services.AddSingleton<GalaxyMarketConnector>();
@@ -102,6 +130,7 @@ builder.Services.AddRateLimiter(options =>
 });
 builder.Services.AddCors(options => options.AddPolicy("ProductEdgeLoopback", policy => policy.WithOrigins("http://127.0.0.1:5181", "http://localhost:5181").AllowAnyHeader().AllowAnyMethod()));
 var app = builder.Build();
+await app.Services.GetRequiredService<EdgeDatabase>().InitializeAsync();
 app.UseCors("ProductEdgeLoopback");
 app.UseRateLimiter();
 var repositoryRoot = RepositoryRoot();
@@ -123,7 +152,8 @@ OblaRo.ProductEdge.ProductEdgeLifecycleHandlers.Map(lifecycleRoutes, loadedConfi
 lifecycleRoutes.RequireAuthorization();
 app.Map("/ws/portal", context => app.Lifetime.ApplicationStopping.IsCancellationRequested ? Task.CompletedTask : OblaRo.ProductEdge.PortalSession.HandleAsync(context, app.Lifetime.ApplicationStopping));
 app.Map("/ws", context => app.Lifetime.ApplicationStopping.IsCancellationRequested ? Task.CompletedTask : OblaRo.ProductEdge.LegacyPortalSession.HandleAsync(context, app.Lifetime.ApplicationStopping));
-var legacyLogServer = new LegacyLogServerWriter();
+var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
+new StoreEndpointScope(legacyLogServer, app.Services.GetRequiredService<EdgeConfigurationProvider>()).Map(app);
 app.MapGet("/api/local-printers", PrinterDiscoveryService.DiscoverAsync);
 app.MapPost("/api/local-printers/probe", (OblaRo.ProductEdge.LocalPrinterProbeRequest request) => OblaRo.ProductEdge.LocalPrinterProbeService.ProbeAsync(request));
 app.MapPost("/api/local-printers/download-pictures", (OblaRo.ProductEdge.LocalPictureDownloadRequest request) => OblaRo.ProductEdge.LocalPictureDownloadService.DownloadAsync(request));
@@ -182,4 +212,20 @@ string RepositoryRoot()
         current = current.Parent;
     }
     throw new InvalidOperationException("Galaxy Market product root could not be located.");
+}
+Task<IResult?> RejectRevokedDevicePairingAsync()
+    => Task.FromResult<IResult?>(app.Services.GetRequiredService<EdgeConfigurationProvider>().Configuration?.Revoked == true
+        ? Results.Json(new { Message = "This device's pairing with Galaxy Market was revoked. Pair it again." }, statusCode: StatusCodes.Status403Forbidden)
+        : null);
+// Bootstrap data is for a signed-in administrator of this host, and once the host is paired, only
+// for the paired store.
+Task<IResult?> RequireStoreBootstrapReadAsync(Microsoft.AspNetCore.Http.HttpRequest request, string organizationId, string storeId)
+{
+    if (!LocalCloudUser.IsAuthorized(request))
+        return Task.FromResult<IResult?>(Results.Json(new { Message = "Product Edge authentication is required." }, statusCode: StatusCodes.Status401Unauthorized));
+    var paired = app.Services.GetRequiredService<EdgeConfigurationProvider>().Configuration;
+    static bool Same(string? left, string? right) => Guid.TryParse(left, out var first) && Guid.TryParse(right, out var second) && first == second;
+    return Task.FromResult<IResult?>(paired == null || Same(organizationId, paired.OrganizationId) && Same(storeId, paired.StoreId)
+        ? null
+        : Results.Json(new { Message = "This Product Edge serves another store." }, statusCode: StatusCodes.Status403Forbidden));
 }

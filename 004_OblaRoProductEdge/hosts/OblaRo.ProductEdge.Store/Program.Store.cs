@@ -1,0 +1,74 @@
+using OblaRo.ProductEdge;
+
+public partial class Program
+{
+    /// <summary>
+    /// The caller's bearer token must carry the permission for exactly this store: a local Store
+    /// User session, or online the cloud's answer (see ManagementAuthorizationService).
+    /// </summary>
+    private static async Task<IResult?> RequireStorePermissionAsync(HttpRequest request, string organizationId, string storeId, string permission)
+    {
+        var authorization = request.Headers.Authorization.ToString();
+        var token = authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? authorization["Bearer ".Length..].Trim() : "";
+        if (token.Length == 0)
+            return Results.Json(new { Message = "Product Edge authentication is required." }, statusCode: StatusCodes.Status401Unauthorized);
+        var services = request.HttpContext.RequestServices;
+        try
+        {
+            return await services.GetRequiredService<ManagementAuthorizationService>().CanAccessReplicaEntityAsync(token, organizationId, storeId, permission, request.HttpContext.RequestAborted)
+                ? null
+                : Results.Json(new { Message = "This store maintenance permission is not allowed." }, statusCode: StatusCodes.Status403Forbidden);
+        }
+        catch (HttpRequestException exception)
+        {
+            await services.GetRequiredService<EdgeDatabase>().WriteLogAsync("error", "authorization", exception.Message, null);
+            return Results.Json(new { Message = "Online authorization is temporarily unavailable. Use an authorized local Store User while offline." }, statusCode: StatusCodes.Status503ServiceUnavailable);
+        }
+        catch (InvalidOperationException)
+        {
+            return Results.Json(new { Message = "Product Edge authorization is not configured." }, statusCode: StatusCodes.Status503ServiceUnavailable);
+        }
+    }
+
+    private sealed partial class StoreEndpointScope(LegacyLogServerWriter legacyLogServer, EdgeConfigurationProvider edgeConfiguration)
+    {
+        /// <summary>
+        /// The store's maintenance needs this Product Edge to be paired with Galaxy Market and the
+        /// pairing not to have been revoked.
+        /// </summary>
+        internal Task<IResult?> RequireActivationAsync()
+            => Task.FromResult<IResult?>(edgeConfiguration.Configuration is { Revoked: false }
+                ? null
+                : Results.Json(new { Message = "This Product Edge is not activated for a Galaxy Market store. Pair it first." }, statusCode: StatusCodes.Status409Conflict));
+
+        internal void Map(IEndpointRouteBuilder app)
+        {
+            app.MapPost("/api/payment-server", SavePaymentServerAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/employees", ReadEmployeesAsync);
+            app.MapPost("/api/employees", SaveEmployeeAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapPost("/api/employees/archive", ArchiveEmployeeAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/ewic-apl", ReadEwicAplAsync);
+            app.MapPost("/api/ewic-apl", SaveEwicAplAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapDelete("/api/ewic-apl/{id:int}", DeleteEwicAplAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapPost("/api/ewic-apl/{id:int}/download", DownloadEwicAplAsync);
+            app.MapGet("/api/pos-option-password", ReadPosOptionPasswordAsync);
+            app.MapPost("/api/pos-option-password", SavePosOptionPasswordAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/paid-out-bills", ReadPaidOutBillsAsync);
+            app.MapGet("/api/paid-out-bills/references", ReadPaidOutReferencesAsync);
+            app.MapPost("/api/paid-out-bills", SavePaidOutBillAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapDelete("/api/paid-out-bills/{id:int}", DeletePaidOutBillAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/customers", ReadCustomersAsync);
+            app.MapPost("/api/customers", SaveCustomerAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapDelete("/api/customers/{id:int}", DeleteCustomerAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/loyalty-members", ReadLoyaltyMembersAsync);
+            app.MapPost("/api/loyalty-members", SaveLoyaltyMemberAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapDelete("/api/loyalty-members/{id:int}", DeleteLoyaltyMemberAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/inventory/modifier-class-images", ReadItemImageLibraryAsync);
+            app.MapGet("/api/inventory/modifier-class-images/{fileName}", ReadItemImagePreviewAsync);
+            app.MapPost("/api/inventory/modifier-class-images/select", SelectItemImageAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapPost("/api/inventory/modifier-class-images", UploadItemImageAsync).RequireRateLimiting("product-edge-sync-write");
+            app.MapGet("/api/inventory/modifier-classes/active", ReadModifierClassesAsync);
+            app.MapGet("/api/inventory/items/modifier-classes", ReadItemModifierClassesAsync);
+        }
+    }
+}
