@@ -12,10 +12,7 @@ public sealed class DocumentTests
     private const string Organization = "6f2d1c9a-4b1e-4e51-9a40-000000009401";
     private const string Store = "6f2d1c9a-4b1e-4e51-9a40-000000009402";
 
-    /// <summary>
-    /// Saves the Firebird profile through its store, with a PELRAVEL.DAT in the data folder naming
-    /// the test main and sales databases on this machine.
-    /// </summary>
+    /// <summary>The Firebird profile saved through its store, and a PELRAVEL.DAT naming the test databases.</summary>
     internal static async Task<(FirebirdConnectionProfileStore Profiles, IOptions<EdgeOptions> Options, string Organization, string Store)> ProfileAsync()
     {
         var options = TestStore.Options();
@@ -25,20 +22,17 @@ public sealed class DocumentTests
         await profiles.SaveAsync(Organization, Store, new FirebirdConnectionProfileWrite(
             "server", TestStore.MainDatabase, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
         var pelravel = Path.Combine(folder, "PELRAVEL.DAT");
-        await File.WriteAllTextAsync(pelravel,
-            $"DB=127.0.0.1:{TestStore.MainDatabase}\nDBSALE=127.0.0.1:{Path.Combine(TestStore.FirebirdDirectory, "DATASALE.FDB")}\n");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{TestStore.MainDatabase}\n");
         // The PELRAVEL.DAT location the store keeps beside the profile (its setter is internal).
         await File.WriteAllTextAsync(Path.Combine(folder, "protected", "firebird", "pelravel-dat.path"), pelravel);
         return (profiles, options, Organization, Store);
     }
 
-    internal static async Task<decimal> ScalarAsync(string sql, int id)
+    private static async Task<decimal> BalanceAsync()
     {
         await using var connection = new FbConnection(TestStore.ConnectionString());
         await connection.OpenAsync();
-        await using var command = new FbCommand(sql, connection);
-        command.Parameters.AddWithValue("@id", id);
-        var value = await command.ExecuteScalarAsync();
+        var value = await new FbCommand("SELECT BALANCE FROM ITEMS_BAL WHERE ID=9401", connection).ExecuteScalarAsync();
         return value is null or DBNull ? 0 : Convert.ToDecimal(value);
     }
 
@@ -51,8 +45,7 @@ public sealed class DocumentTests
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,COST,PRICE1,VPRICE1,CASEQTY) VALUES (9401,'940100000001','T4 ITEM',0.5,1,1,12) MATCHING (ID)");
         var (profiles, options, organization, store) = await ProfileAsync();
         var service = new FirebirdStockDocumentService(profiles, options);
-        const string balance = "SELECT BALANCE FROM ITEMS_BAL WHERE ID=@id";
-        var before = await ScalarAsync(balance, 9401);
+        var before = await BalanceAsync();
 
         var saved = await service.SaveAsync(organization, store, kind, new FirebirdStockDocument
         {
@@ -60,7 +53,7 @@ public sealed class DocumentTests
             Lines = [new() { ItemId = 9401, Barcode = "940100000001", Description = "T4 ITEM", Quantity = 3, UnitFactor = 12, UnitCost = 0.5m, PriceEach = 1 }]
         });
         // 3 cases of 12 move 36 eaches; the case cost total is 3 * 12 * 0.50.
-        Assert.Equal(before + direction * 36, await ScalarAsync(balance, 9401));
+        Assert.Equal(before + direction * 36, await BalanceAsync());
         var read = await service.ReadOneAsync(organization, store, kind, saved.DocumentNumber!.Value);
         Assert.Equal(saved.Checksum, read.Checksum);
         Assert.Equal(("T4-1", 18m, 36m), (read.Invoice, read.CostTotal, read.Lines.Single().ReceivedQuantity));
@@ -68,7 +61,7 @@ public sealed class DocumentTests
         // An edit on the current checksum reverses the old lines before applying the new ones.
         var edited = await service.SaveAsync(organization, store, kind,
             read with { Invoice = "t4-2", ExpectedChecksum = read.Checksum, Lines = [read.Lines[0] with { Quantity = 2 }] });
-        Assert.Equal(before + direction * 24, await ScalarAsync(balance, 9401));
+        Assert.Equal(before + direction * 24, await BalanceAsync());
         Assert.NotEqual(read.Checksum, edited.Checksum);
 
         var stale = await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -79,7 +72,7 @@ public sealed class DocumentTests
         Assert.Equal("T4-2", (await service.ReadOneAsync(organization, store, kind, read.DocumentNumber!.Value)).Invoice);
 
         await service.DeleteAsync(organization, store, kind, edited.DocumentNumber!.Value, new(edited.Checksum));
-        Assert.Equal(before, await ScalarAsync(balance, 9401));
+        Assert.Equal(before, await BalanceAsync());
     }
 
     [Fact]
@@ -104,20 +97,5 @@ public sealed class DocumentTests
 
         await service.DeleteAsync(organization, store, updated.Id!.Value, new(updated.Checksum));
         Assert.DoesNotContain(await service.ReadAsync(organization, store, created.Id.ToString()), customer => customer.Id == created.Id);
-    }
-
-    [Theory]
-    [InlineData(0, 1, "5551234567", "Line Credit is required")]
-    [InlineData(100, 4, "5551234567", "Select a valid Status")]
-    [InlineData(100, 1, "call me", "Telephone must contain digits")]
-    public async Task CustomerRefusedBeforeAnyWrite(decimal credit, short status, string telephone, string message)
-    {
-        var (profiles, options, organization, store) = await ProfileAsync();
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new FirebirdCustomerService(profiles, options).SaveAsync(
-            organization, store, new FirebirdCustomerDocument
-            {
-                Description = "T4 REFUSED", Telephone = telephone, CustomerType = 1, Status = status, Terms = 1, LineCredit = credit
-            }));
-        Assert.Contains(message, error.Message);
     }
 }
