@@ -81,6 +81,7 @@ public static class RestaurantCentralConfiguration
         using var writer = new Utf8JsonWriter(stream);
         // The hash proves unchanged restaurant content.
         WriteCanonical(writer, element, root: true);
+        writer.Flush();
         return Convert.ToHexString(SHA256.HashData(stream.ToArray())).ToLowerInvariant();
     }
     private static void WriteCanonical(Utf8JsonWriter writer, JsonElement value, bool root = false)
