@@ -10,36 +10,29 @@ namespace OblaRo.ProductEdge.Tests;
 /// Restaurant floor and QR setups on their own POS and LOGSERVER databases (the stores require
 /// exactly one SETUP row), reached through a saved profile and PELRAVEL.DAT as on a primary node.
 /// </summary>
-public sealed class RestaurantConfigurationTests : IAsyncLifetime
+public sealed class RestaurantConfigurationTests(RestaurantDatabases files) : IClassFixture<RestaurantDatabases>, IAsyncLifetime
 {
     private readonly string org = Guid.NewGuid().ToString("D"), store = Guid.NewGuid().ToString("D");
     private readonly string area = Guid.NewGuid().ToString("D");
-    private readonly string main = Path.Combine(TestStore.FirebirdDirectory, $"REST-{Guid.NewGuid():N}.FDB");
-    private readonly string log = Path.Combine(TestStore.FirebirdDirectory, $"RESTLOG-{Guid.NewGuid():N}.FDB");
     private EdgeDatabase database = null!;
     private RestaurantConfigurationOrigin origin = null!;
     private FirebirdRestaurantConfigurationConnections connections = null!;
 
     public async Task InitializeAsync()
     {
-        await CreateAsync(main, "main.sql", "main-restaurant.sql");
-        await CreateAsync(log, "logserver.sql");
-        await ExecuteAsync(main, "INSERT INTO SETUP (ID) VALUES (1)");
-        await ExecuteAsync(main, "INSERT INTO STATION (ID) VALUES (3)");
+        foreach (var reset in new[] { "DELETE FROM GP_REST_CONFIG_OPS", "DELETE FROM GP_QR_CONFIG_OPS", "UPDATE OR INSERT INTO SETUP (ID, RESTCFG_REV) VALUES (1, '')",
+            "UPDATE OR INSERT INTO STATION (ID, QR_ENABLED, QR_REV) VALUES (3, 0, '')" })
+            await RestaurantDatabases.ScalarAsync(files.Main, reset);
         var options = TestStore.Options();
         database = new EdgeDatabase(options);
         await database.InitializeAsync();
         await database.SaveSystemNodeConfigurationAsync(new("EDGE-T5", "primary", false), org, store);
-        var profiles = await ProfilesAsync(options, org, store, $"DB=127.0.0.1:{main}\nLOGSERVER=127.0.0.1:{log}\n");
+        var profiles = await ProfilesAsync(options, org, store, $"DB=127.0.0.1:{files.Main}\nLOGSERVER=127.0.0.1:{files.Log}\n");
         origin = new RestaurantConfigurationOrigin(database, profiles, new LegacyPelravelDatParser());
         connections = new FirebirdRestaurantConfigurationConnections(profiles, new LegacyPelravelDatParser(), origin, options);
     }
 
-    public async Task DisposeAsync()
-    {
-        FbConnection.ClearAllPools();
-        foreach (var file in new[] { main, log }) await FbConnection.DropDatabaseAsync(Connection(file));
-    }
+    public Task DisposeAsync() => Task.CompletedTask;
 
     [Fact]
     public async Task FirstFloorIsSavedAndDeliveredToTheLogServer()
@@ -60,7 +53,7 @@ public sealed class RestaurantConfigurationTests : IAsyncLifetime
         Assert.Equal(operation, current.Configuration.Revision);
         Assert.True(current.Receipt.LogServerPublished);
         Assert.Contains($"<RESTCFG_OP>{operation.ToUpperInvariant()}</RESTCFG_OP>",
-            await ScalarAsync(log, "SELECT XML FROM LOGSQL WHERE ID=@value AND SOURCE='SETUP'", delivered.LogServerId));
+            await RestaurantDatabases.ScalarAsync(files.Log, "SELECT XML FROM LOGSQL WHERE ID=@value AND SOURCE='SETUP'", delivered.LogServerId));
     }
 
     [Theory]
@@ -88,7 +81,7 @@ public sealed class RestaurantConfigurationTests : IAsyncLifetime
         string market = Guid.NewGuid().ToString("D"), requestId = Guid.NewGuid().ToString("D"), operation = Guid.NewGuid().ToString("D");
         var retained = new RestaurantQrStationRequest(1, requestId, new('a', 64), new('b', 64), new('c', 64), 3, null, market, Guid.NewGuid().ToString("D"), "");
         var (requestHex, requestHash) = RestaurantQrContract.Encode(retained with { KeyFingerprint = RestaurantQrStationProvisioning.RetainedFingerprint(retained) });
-        await ExecuteAsync(main, "UPDATE STATION SET QR_REQUEST_HEX=@value WHERE ID=3", requestHex);
+        await RestaurantDatabases.ScalarAsync(files.Main, "UPDATE STATION SET QR_REQUEST_HEX=@value WHERE ID=3", requestHex);
         var storage = new FirebirdRestaurantQrStore(connections);
         var options = TestStore.Options();
         var service = new RestaurantQrService(storage, origin, new MarketRegistry(org, store, market),
@@ -103,7 +96,7 @@ public sealed class RestaurantConfigurationTests : IAsyncLifetime
         Assert.Equal("published", published.State);
         Assert.Equal("published", (await service.ReadAsync(org, store, default)).Stations.Single().State);
         Assert.Contains($"<QR_OPERATION>{operation.ToUpperInvariant()}</QR_OPERATION><WHERE>WHERE ID=3</WHERE>",
-            await ScalarAsync(log, "SELECT XML FROM LOGSQL WHERE ID=@value AND SOURCE='STATION'", published.LogServerId));
+            await RestaurantDatabases.ScalarAsync(files.Log, "SELECT XML FROM LOGSQL WHERE ID=@value AND SOURCE='STATION'", published.LogServerId));
     }
 
     /// <summary>The Market association as the bridge grants it; the registration is confirmed locally.</summary>
@@ -134,6 +127,26 @@ public sealed class RestaurantConfigurationTests : IAsyncLifetime
         return profiles;
     }
 
+}
+
+/// <summary>Fresh POS and LOGSERVER databases from the shipped schema, dropped after the class.</summary>
+public sealed class RestaurantDatabases : IAsyncLifetime
+{
+    public string Main { get; } = Path.Combine(TestStore.FirebirdDirectory, $"REST-{Guid.NewGuid():N}.FDB");
+    public string Log { get; } = Path.Combine(TestStore.FirebirdDirectory, $"RESTLOG-{Guid.NewGuid():N}.FDB");
+
+    public async Task InitializeAsync()
+    {
+        await CreateAsync(Main, "main.sql", "main-restaurant.sql");
+        await CreateAsync(Log, "logserver.sql");
+    }
+
+    public async Task DisposeAsync()
+    {
+        FbConnection.ClearAllPools();
+        foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
+    }
+
     private static string Connection(string file) => new FbConnectionStringBuilder(TestStore.ConnectionString()) { Database = file }.ConnectionString;
 
     private static async Task CreateAsync(string file, params string[] schemas)
@@ -153,10 +166,8 @@ public sealed class RestaurantConfigurationTests : IAsyncLifetime
         }
     }
 
-    private static async Task ExecuteAsync(string file, string sql, object? value = null) => await ScalarAsync(file, sql, value);
-
     /// <summary>The first column of the first row; @value in sql takes value.</summary>
-    private static async Task<string> ScalarAsync(string file, string sql, object? value = null)
+    internal static async Task<string> ScalarAsync(string file, string sql, object? value = null)
     {
         await using var connection = new FbConnection(Connection(file));
         await connection.OpenAsync();
