@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("OblaRo.ProductEdge.Server")]
+[assembly: InternalsVisibleTo("OblaRo.ProductEdge.Tests")]
 
 namespace OblaRo.ProductEdge;
 
