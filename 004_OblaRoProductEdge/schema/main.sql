@@ -2,7 +2,7 @@
 
 CREATE SEQUENCE GEN_PAIDOUT;
 CREATE SEQUENCE GEN_AUTOSEQ_FIXTURE;
-CREATE SEQUENCE AUTOSEQ; -- FirebirdItemSequenceAllocator: NEXT VALUE FOR AUTOSEQ (a sequence may share the procedure name)
+CREATE SEQUENCE AUTOSEQ START WITH 1; -- FirebirdItemSequenceAllocator: NEXT VALUE FOR AUTOSEQ (a sequence may share the procedure name)
 
 CREATE TABLE "ADJUST" (
   "NUMADJ" INTEGER,
