@@ -130,19 +130,19 @@ public sealed class FirebirdDepartmentPreviewService(
                     var payload = JsonSerializer.Serialize(new
                     {
                         code = record.Code,
-                        description = record.Name,
-                        foodStamp = record.FoodStamp,
+                        name = record.Name,
+                        food_stamp = record.FoodStamp,
                         wic = record.Wic,
-                        taxTable = record.TaxTable,
+                        tax_table = record.TaxTable,
                         tax1 = record.Tax1,
                         tax2 = record.Tax2,
                         tax3 = record.Tax3,
                         tax4 = record.Tax4,
                         tax5 = record.Tax5,
-                        ageCheck = record.AgeCheck,
+                        age_check = record.AgeCheck,
                         pos = record.Pos,
                         picture = record.Picture,
-                        viewPos = record.ViewPos,
+                        view_pos = record.ViewPos,
                         kitchen1 = record.Kitchen1,
                         kitchen2 = record.Kitchen2
                     }, JsonOptions);
@@ -209,19 +209,19 @@ public sealed class FirebirdDepartmentPreviewService(
             var payload = record is null ? null : JsonSerializer.Serialize(new
             {
                 code = record.Code,
-                description = record.Name,
-                foodStamp = record.FoodStamp,
+                name = record.Name,
+                food_stamp = record.FoodStamp,
                 wic = record.Wic,
-                taxTable = record.TaxTable,
+                tax_table = record.TaxTable,
                 tax1 = record.Tax1,
                 tax2 = record.Tax2,
                 tax3 = record.Tax3,
                 tax4 = record.Tax4,
                 tax5 = record.Tax5,
-                ageCheck = record.AgeCheck,
+                age_check = record.AgeCheck,
                 pos = record.Pos,
                 picture = record.Picture,
-                viewPos = record.ViewPos,
+                view_pos = record.ViewPos,
                 kitchen1 = record.Kitchen1,
                 kitchen2 = record.Kitchen2
             }, JsonOptions);
