@@ -1,5 +1,5 @@
 using System.IO.Compression;
-using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -7,11 +7,11 @@ using Microsoft.Extensions.Options;
 namespace OblaRo.ProductEdge.Tests;
 
 /// <summary>
-/// A store server composed as the program's start composes it (Program.9.cs: the POS catalog
-/// services, write-back signals and key allocators), set up the way the first-run setup does it: a
-/// PELRAVEL.DAT naming the test Firebird databases, completed through LocalFirebirdServerSetupService.
+/// A store server with the services, repositories, write-back signals and key allocators the
+/// program's start registers (Program.9.cs), set up as the first-run setup does it: a PELRAVEL.DAT
+/// naming the test Firebird databases, completed through LocalFirebirdServerSetupService.
 /// </summary>
-internal sealed record LegacyServer(IServiceProvider Services, IOptions<EdgeOptions> Options, string Org, string Store, string PelravelDat)
+internal sealed record LegacyServer(IServiceProvider Services, IOptions<EdgeOptions> Options, string Org, string Store)
 {
     internal static readonly IDataProtectionProvider Protection = new EphemeralDataProtectionProvider();
 
@@ -24,39 +24,21 @@ internal sealed record LegacyServer(IServiceProvider Services, IOptions<EdgeOpti
     internal static async Task<LegacyServer> SetUpAsync()
     {
         var options = TestStore.Options();
-        var services = new ServiceCollection().AddSingleton(options).AddSingleton(Protection).AddSingleton<EdgeDatabase>()
-            .AddSingleton<FirebirdConnectionProfileStore>().AddSingleton<LegacyFirebirdPathResolver>().AddSingleton<LegacyPelravelDatParser>()
-            .AddSingleton<IFirebirdEmployeeGateway, FirebirdEmployeeGateway>().AddSingleton<LocalFirebirdServerSetupService>()
-            .AddSingleton<LegacyLogServerWriter>().AddSingleton<IFirebirdSchemaAnalyzer, FirebirdSchemaAnalyzer>()
-            .AddSingleton<VerifiedFirebirdSnapshotService>().AddSingleton<FirebirdDepartmentPreviewRepository>()
-            .AddSingleton<FirebirdDepartmentWriteBackService>().AddSingleton<FirebirdDepartmentPreviewService>()
-            .AddSingleton<ISpreadsheetImportTarget, SpreadsheetImportTarget>().AddSingleton<SpreadsheetImportStore>().AddSingleton<SpreadsheetImportJobs>();
-        foreach (var type in new[]
-        {
-            typeof(FirebirdSectionRepository), typeof(FirebirdSectionService), typeof(FirebirdSectionWriteBackService), typeof(FirebirdSectionWriteBackSignal),
-            typeof(FirebirdCategoryRepository), typeof(FirebirdCategoryService), typeof(FirebirdCategoryWriteBackService), typeof(FirebirdCategoryWriteBackSignal),
-            typeof(FirebirdGroupRepository), typeof(FirebirdGroupService), typeof(FirebirdGroupWriteBackService), typeof(FirebirdGroupWriteBackSignal),
-            typeof(FirebirdDivisionRepository), typeof(FirebirdDivisionService), typeof(FirebirdDivisionWriteBackService), typeof(FirebirdDivisionWriteBackSignal),
-            typeof(FirebirdVendorRepository), typeof(FirebirdVendorService), typeof(FirebirdVendorWriteBackService), typeof(FirebirdVendorWriteBackSignal),
-            typeof(FirebirdMixMatchRepository), typeof(FirebirdMixMatchService), typeof(FirebirdMixMatchWriteBackService), typeof(FirebirdMixMatchWriteBackSignal),
-            typeof(FirebirdSimpleMaintenanceRepository), typeof(FirebirdSimpleMaintenanceService), typeof(FirebirdSimpleMaintenanceWriteBackService), typeof(FirebirdSimpleMaintenanceWriteBackSignal),
-            typeof(FirebirdTaxTableRepository), typeof(FirebirdTaxTableService), typeof(FirebirdTaxTableWriteBackService), typeof(FirebirdTaxTableWriteBackSignal),
-            typeof(FirebirdDepartmentDiscountRepository), typeof(FirebirdDepartmentDiscountService), typeof(FirebirdDepartmentDiscountWriteBackService), typeof(FirebirdDepartmentDiscountWriteBackSignal),
-            typeof(FirebirdItemRepository), typeof(FirebirdItemService), typeof(FirebirdItemWriteBackService), typeof(FirebirdItemWriteBackSignal),
-            typeof(FirebirdInventoryAdjustmentService), typeof(FirebirdInventoryAdjustmentWriteBackSignal),
-            typeof(FirebirdDepartmentWriteBackSignal), typeof(FirebirdDirectReplicaWriteService), typeof(CloudSyncSignal),
-        })
+        var services = new ServiceCollection().AddSingleton(options).AddSingleton(Protection)
+            .AddSingleton<IFirebirdEmployeeGateway, FirebirdEmployeeGateway>().AddSingleton<IFirebirdSchemaAnalyzer, FirebirdSchemaAnalyzer>()
+            .AddSingleton<ISpreadsheetImportTarget, SpreadsheetImportTarget>().AddSingleton<IFirebirdSectionSequenceAllocator, FirebirdSectionSequenceAllocator>()
+            .AddSingleton<IFirebirdVendorSequenceAllocator, FirebirdVendorSequenceAllocator>().AddSingleton<IFirebirdItemSequenceAllocator, FirebirdItemSequenceAllocator>();
+        foreach (var type in typeof(EdgeDatabase).Assembly.GetTypes().Where(type => type is { IsClass: true, IsAbstract: false, IsGenericType: false, IsNested: false }
+            && Regex.IsMatch(type.Name, "^(EdgeDatabase|CloudSyncSignal|Legacy(FirebirdPathResolver|PelravelDatParser|LogServerWriter)|LocalFirebirdServerSetupService|"
+                + "VerifiedFirebirdSnapshotService|SpreadsheetImport(Store|Jobs)|FirebirdConnectionProfileStore|Firebird\\w*(Repository|Service|Signal))$")))
             services.AddSingleton(type);
-        services.AddSingleton<IFirebirdSectionSequenceAllocator, FirebirdSectionSequenceAllocator>()
-            .AddSingleton<IFirebirdVendorSequenceAllocator, FirebirdVendorSequenceAllocator>()
-            .AddSingleton<IFirebirdItemSequenceAllocator, FirebirdItemSequenceAllocator>();
         var provider = services.BuildServiceProvider();
         await provider.GetRequiredService<EdgeDatabase>().InitializeAsync();
         var dat = Path.Combine(options.Value.DataDirectory, "PELRAVEL.DAT");
         await File.WriteAllTextAsync(dat, $"DB={Server("POS.FDB")}\nDBSALE={Server("DATASALE.FDB")}\nLOGSERVER={Server("LOGSERVER.FDB")}\nSTATION=1\n");
         var result = await provider.GetRequiredService<LocalFirebirdServerSetupService>().CompleteAsync(
             new("TestServer", dat, new("server", Path.Combine(TestStore.FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8")));
-        return new(provider, options, result.Node.OrganizationId!, result.Node.StoreId!, dat);
+        return new(provider, options, result.Node.OrganizationId!, result.Node.StoreId!);
     }
 }
 

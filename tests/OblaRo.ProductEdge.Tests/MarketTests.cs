@@ -23,7 +23,7 @@ public class MarketTests
     [Fact]
     public async Task Market_product_is_built_from_catalogue_rows_with_its_modifier_groups()
     {
-        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP) VALUES (96730,'T67 Grill') MATCHING (ID)");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (96730,'T67 Grill',0,0,1,0,0,0,0,0) MATCHING (ID)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1,PUBLISH_ONLINE) VALUES (96730,'96730','Burger',96730,12.35,1) MATCHING (ID)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO MODIFIER (ID,DESCRIP,MINSELECT,MAXSELECT,OPTIONBOX,XSORT,XACTIVE) VALUES (9673,'Sides',1,2,0,1,1) MATCHING (ID)");
         await TestStore.ExecuteAsync("DELETE FROM ITEMS_MODI WHERE IDITEM=96730");
