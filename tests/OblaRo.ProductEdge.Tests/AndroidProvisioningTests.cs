@@ -23,14 +23,7 @@ public class AndroidProvisioningTests
         {
             await db.OpenAsync();
             var schema = db.CreateCommand();
-            schema.CommandText = """
-                CREATE TABLE android_provisioning_schema(id INTEGER PRIMARY KEY, version INTEGER NOT NULL);
-                INSERT INTO android_provisioning_schema VALUES(1,1);
-                CREATE TABLE android_enrollments(enrollment_id TEXT PRIMARY KEY, device_id TEXT NOT NULL, organization_id TEXT NOT NULL,
-                  store_id TEXT NOT NULL, station_id INTEGER NOT NULL, certificate_sha256 TEXT NOT NULL, request_sha256 TEXT NOT NULL,
-                  state TEXT NOT NULL, expires_ms INTEGER NOT NULL, approved_by TEXT NOT NULL, protected_payload TEXT NOT NULL);
-                CREATE TABLE android_provisioning_events(operation_id TEXT, actor_id TEXT, component TEXT, outcome TEXT, occurred_ms INTEGER);
-                """;
+            schema.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "android-provisioning.sql"));
             await schema.ExecuteNonQueryAsync();
         }
         SqliteConnection.ClearAllPools();
