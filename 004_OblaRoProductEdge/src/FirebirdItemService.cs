@@ -52,6 +52,9 @@ public sealed class FirebirdItemService
         finally { _gate.Release(); }
     }
 
+    /// <summary>The store's items as last read from Firebird (the local items projection).</summary>
+    public async Task<JsonArray> ReadAsync(string storeId, CancellationToken cancellationToken = default) => JsonNode.Parse(await _database.ReadLocalRecordsJsonAsync("items", storeId))!.AsArray();
+
     public async Task<FirebirdItemRefreshResult> RefreshAsync(string organizationId, string storeId, bool queueChanges, CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken);

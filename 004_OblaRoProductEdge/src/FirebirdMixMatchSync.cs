@@ -92,6 +92,16 @@ public sealed class FirebirdMixMatchService(
         }
     }
 
+    public Task<IReadOnlyList<FirebirdMixMatchPreview>> ReadAsync(string storeId, CancellationToken cancellationToken = default)
+        => repository.ReadAsync(storeId, cancellationToken);
+
+    /// <summary>The Mix & Match options of the item editor, read fresh from MIXMATCH (nothing queued).</summary>
+    public async Task<IReadOnlyList<FirebirdMixMatchPreview>> ReadLookupAsync(string organizationId, string storeId, CancellationToken cancellationToken = default)
+        => (await RefreshAsync(organizationId, storeId, false, cancellationToken)).Records;
+
+    public async Task<FirebirdMixMatchPreview?> ReadLookupAsync(string organizationId, string storeId, int code, CancellationToken cancellationToken = default)
+        => (await ReadLookupAsync(organizationId, storeId, cancellationToken)).FirstOrDefault(record => record.Code == code.ToString(CultureInfo.InvariantCulture));
+
     /// <summary>Writes back one pending record and refreshes the local copy without queuing changes.</summary>
     public async Task<FirebirdMixMatchRefreshResult> FlushRecordAsync(
         string organizationId,

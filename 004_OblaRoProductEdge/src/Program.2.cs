@@ -55,7 +55,8 @@ public partial class Program
             options.Limits.KeepAliveTimeout = TimeSpan.FromSeconds(30);
         });
         builder.Services.AddSingleton<EdgeDatabase>();
-        builder.Services.AddSingleton<EdgeRuntimeControl>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<EdgeRuntimeControl>();
         builder.Services.AddSingleton<LegacyFirebirdPathResolver>();
         builder.Services.AddSingleton<FirebirdConnectionProfileStore>();
         builder.Services.AddSingleton<FirebirdConnectionProfileService>();
@@ -75,8 +76,11 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdVendorService>();
         builder.Services.AddSingleton<FirebirdDepartmentDiscountService>();
         builder.Services.AddSingleton<FirebirdItemImageService>();
-        builder.Services.AddSingleton<FirebirdItemAuxiliaryDataService>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<FirebirdItemAuxiliaryDataService>();
         builder.Services.AddSingleton<ClipboardImageTransfer>();
+        builder.Services.AddSingleton<LanDiscoveryService>();
+        builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<LanDiscoveryService>());
         builder.Services.AddSingleton<FirebirdItemRelationsService>();
         builder.Services.AddSingleton<FirebirdItemLabelService>();
         builder.Services.AddHttpClient<SupabaseSyncClient>(
@@ -88,23 +92,30 @@ public partial class Program
         builder.Services.AddSingleton<ProductEdgeCloudLinkCoordinator>();
         builder.Services.AddHttpClient("KitchenHubLegacyLogServer", static client => client.Timeout = TimeSpan.FromSeconds(45));
         builder.Services.AddSingleton<LegacyLogServerWriter>();
-        builder.Services.AddSingleton<PrinterDiscoveryClient>(serviceProvider =>
-            new PrinterDiscoveryClient(logger: serviceProvider.GetRequiredService<ILogger<PrinterDiscoveryClient>>()));
-        builder.Services.AddSingleton<KitchenHubCoordinator>();
-        builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<KitchenHubCoordinator>());
-        builder.Services.AddSingleton<InventoryPrintCoordinator>();
-        builder.Services.AddSingleton<UpdateReleaseService>();
-        builder.Services.AddSingleton<FirebirdSectionPrinterMappingService>();
-        builder.Services.AddSingleton<FirebirdItemModifierOverrideService>();
-        builder.Services.AddSingleton<FirebirdItemSizePriceService>();
-        builder.Services.AddSingleton<FirebirdItemTopping3Service>();
-        builder.Services.AddSingleton<FirebirdVolumePriceService>();
-        builder.Services.AddSingleton<FirebirdFoodStampService>();
-        builder.Services.AddSingleton<FirebirdComboSessionService>();
-        builder.Services.AddSingleton<FirebirdComboPlanService>();
-        builder.Services.AddSingleton<AuthenticationTokenService>();
+        // Out: registrations of no class, called by nothing else. 005's XpPrinterDiscovery is the printer discovery.
+        // builder.Services.AddSingleton<PrinterDiscoveryClient>(serviceProvider =>
+        // new PrinterDiscoveryClient(logger: serviceProvider.GetRequiredService<ILogger<PrinterDiscoveryClient>>()));
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<KitchenHubCoordinator>();
+        // builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<KitchenHubCoordinator>());
+        // Out: registrations of no class, called by nothing else. --inventory-print runs FirebirdInventoryPrintJob.
+        // builder.Services.AddSingleton<InventoryPrintCoordinator>();
+        // builder.Services.AddSingleton<UpdateReleaseService>();
+        // Out: LegacyFirebirdCoordinator reads these option prices and section printers itself.
+        // builder.Services.AddSingleton<FirebirdSectionPrinterMappingService>();
+        // builder.Services.AddSingleton<FirebirdItemModifierOverrideService>();
+        // builder.Services.AddSingleton<FirebirdItemSizePriceService>();
+        // builder.Services.AddSingleton<FirebirdItemTopping3Service>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<FirebirdVolumePriceService>();
+        // builder.Services.AddSingleton<FirebirdFoodStampService>();
+        // builder.Services.AddSingleton<FirebirdComboSessionService>();
+        // builder.Services.AddSingleton<FirebirdComboPlanService>();
+        // Out: ManagementAuthorizationService below checks the tokens.
+        // builder.Services.AddSingleton<AuthenticationTokenService>();
         builder.Services.AddSingleton<ManagementAuthorizationService>();
-        builder.Services.AddSingleton<ProductEdgeCloudTerminalVerificationService>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<ProductEdgeCloudTerminalVerificationService>();
         builder.Services.AddDataProtection()
             .BuildWindowsDataProtectorFactory()
             .SetApplicationName("OblaRo.ProductEdge");
@@ -158,7 +169,7 @@ public partial class Program
         var firebirdPreview = app.Services.GetRequiredService<FirebirdDepartmentPreviewService>();
         var legacyCoordinator = app.Services.GetRequiredService<LegacyFirebirdCoordinator>();
         var firebirdItems = app.Services.GetRequiredService<FirebirdItemService>();
-        var firebirdSections = app.Services.GetRequiredService<FirebirdSectionService>();
+        firebirdSections = app.Services.GetRequiredService<FirebirdSectionService>();
         var firebirdCategories = app.Services.GetRequiredService<FirebirdCategoryService>();
         var firebirdSimpleMaintenances = app.Services.GetRequiredService<FirebirdSimpleMaintenanceService>();
         var firebirdMixMatches = app.Services.GetRequiredService<FirebirdMixMatchService>();
@@ -168,14 +179,15 @@ public partial class Program
         var firebirdItemImages = app.Services.GetRequiredService<FirebirdItemImageService>();
         var firebirdItemRelations = app.Services.GetRequiredService<FirebirdItemRelationsService>();
         var clipboardImageTransfers = app.Services.GetRequiredService<ClipboardImageTransfer>();
-        var firebirdVolumePrices = app.Services.GetRequiredService<FirebirdVolumePriceService>();
-        var firebirdFoodStamps = app.Services.GetRequiredService<FirebirdFoodStampService>();
-        var firebirdComboSessions = app.Services.GetRequiredService<FirebirdComboSessionService>();
-        var firebirdComboPlans = app.Services.GetRequiredService<FirebirdComboPlanService>();
+        // Out with their registrations above.
+        // var firebirdVolumePrices = app.Services.GetRequiredService<FirebirdVolumePriceService>();
+        // var firebirdFoodStamps = app.Services.GetRequiredService<FirebirdFoodStampService>();
+        // var firebirdComboSessions = app.Services.GetRequiredService<FirebirdComboSessionService>();
+        // var firebirdComboPlans = app.Services.GetRequiredService<FirebirdComboPlanService>();
         var firebirdItemDepartmentDiscounts = app.Services.GetRequiredService<FirebirdDepartmentDiscountService>();
-        var localOnlyMode = app.Environment.IsEnvironment("LocalOnly");
+        localOnlyMode = app.Environment.IsEnvironment("LocalOnly");
         var listenUrl = app.Services.GetRequiredService<IOptions<EdgeOptions>>().Value.ListenUrl;
-        var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
+        legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
 
         app.UseRequestTimeouts();
         app.UseRateLimiter();

@@ -6,6 +6,10 @@ public partial class Program
 {
     // The local store of the running start; the guards below read the node configuration from it.
     static EdgeDatabase database = null!;
+    // The running start's LocalOnly switch, log-server writer and section service, read by RouteHandlers.
+    static bool localOnlyMode;
+    static LegacyLogServerWriter legacyLogServer = null!;
+    static FirebirdSectionService firebirdSections = null!;
 
     // Each guard returns null when access is granted. Otherwise it returns 401 for a missing token,
     // 403 for a refusal, and 503 when online authorization cannot be reached or is not configured.
@@ -16,6 +20,22 @@ public partial class Program
     static Task<IResult?> RequireSetupAccessAsync(HttpRequest request, string organizationId, string storeId)
         => AuthorizeAsync(request, "System administration access is required.", (authorization, token, cancellationToken) =>
             authorization.CanConfigureSystemAsync(token, organizationId, storeId, cancellationToken));
+
+    static Task<IResult?> RequirePermissionAsync(HttpRequest request, string organizationId, string storeId, string permission)
+        => RequireReadAccessAsync(request, organizationId, storeId, permission);
+
+    static Task<IResult?> Authorize(HttpRequest request, string organizationId, string storeId) => RequireSetupAccessAsync(request, organizationId, storeId);
+
+    static Task<IResult?> Authorize(HttpRequest request, string organizationId, string storeId, string permission)
+        => RequireReadAccessAsync(request, organizationId, storeId, permission);
+
+    // Setup writes are taken only from this computer.
+    static IResult? RejectRemoteWriteRequest(HttpRequest request) => LocalEdgeAdministratorRequired(request);
+
+    // The bootstrap-only setup steps close once initial setup is complete.
+    static async Task<IResult?> RejectCompletedSetupBootstrapAsync() => await database.IsInitialSystemSetupCompletedAsync()
+        ? Results.Conflict(new { error = "Initial Product Edge setup is already complete." })
+        : null;
 
     static async Task<IResult?> AuthorizeAsync(
         HttpRequest request,
@@ -64,6 +84,8 @@ public partial class Program
                 new { Message = "Firebird setup is allowed only on the Product Edge Server installation." },
                 statusCode: StatusCodes.Status409Conflict);
     }
+
+    static Task<IResult?> RequireDatabaseAsync() => RequireFirebirdSetupAsync();
 
     // Ids are compared as parsed GUIDs, so formatting differences such as letter case still match.
     static async Task<IResult?> OperationalBusinessGate(string organizationId, string storeId)

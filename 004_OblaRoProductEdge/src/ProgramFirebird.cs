@@ -195,14 +195,14 @@ public partial class Program
         }
 
         /// <summary>
-        /// The refresh endpoints pass refresh:false and return only the matching collection from
+        /// The refresh endpoints pass false and return only the matching collection from
         /// the service result. Each also runs the bootstrap guard after the permission check.
         /// </summary>
         internal async Task<IResult> RefreshDepartmentsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.departments") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdPreview.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdPreview.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Departments);
         }
 
@@ -238,7 +238,7 @@ public partial class Program
         {
             if (await Authorize(request, organizationId, storeId, "inventory.sections") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdSections.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdSections.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Sections);
         }
 
@@ -253,7 +253,7 @@ public partial class Program
         {
             if (await Authorize(request, organizationId, storeId, "inventory.categories") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdCategories.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdCategories.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Categories);
         }
 
@@ -272,7 +272,7 @@ public partial class Program
             if (await Authorize(request, organizationId, storeId, "inventory.tare_weight") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
             var result = await firebirdSimpleMaintenances.RefreshAsync(
-                "tare_weights", organizationId, storeId, refresh: false, request.HttpContext.RequestAborted);
+                "tare_weights", organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Records);
         }
 
@@ -288,7 +288,7 @@ public partial class Program
             if (await Authorize(request, organizationId, storeId, "inventory.container_deposits") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
             var result = await firebirdSimpleMaintenances.RefreshAsync(
-                "container_deposits", organizationId, storeId, refresh: false, request.HttpContext.RequestAborted);
+                "container_deposits", organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Records);
         }
 
@@ -307,7 +307,7 @@ public partial class Program
         {
             if (await Authorize(request, organizationId, storeId, "inventory.items") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdMixMatches.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdMixMatches.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Records);
         }
 
@@ -322,7 +322,7 @@ public partial class Program
         {
             if (await Authorize(request, organizationId, storeId, "inventory.divisions") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdDivisions.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdDivisions.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Divisions);
         }
 
@@ -337,7 +337,7 @@ public partial class Program
         {
             if (await Authorize(request, organizationId, storeId, "inventory.groups") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdGroups.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdGroups.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Groups);
         }
 
@@ -354,7 +354,7 @@ public partial class Program
         {
             if (await Authorize(request, organizationId, storeId, "purchasing.vendors") is { } denied) return denied;
             if (await RejectCompletedSetupBootstrapAsync() is { } rejected) return rejected;
-            var result = await firebirdVendors.RefreshAsync(organizationId, storeId, refresh:false, request.HttpContext.RequestAborted);
+            var result = await firebirdVendors.RefreshAsync(organizationId, storeId, false, request.HttpContext.RequestAborted);
             return Results.Ok(result.Vendors);
         }
     }

@@ -24,6 +24,8 @@ public sealed record UpcProduct(
 
 public sealed record UpcKeyRequest(string ApiKey);
 
+public sealed record UpcPhotoRequest(string Ticket);
+
 /// <summary>
 /// Stores the UPCitemDB key encrypted with Data Protection, per org and store. When a managed
 /// gateway grants access, it takes over the configured check.
