@@ -122,6 +122,10 @@ public partial class Program
         ConfigureServices(builder);
         builder.Services.AddCors(options =>
         {
+            options.AddDefaultPolicy(policy => policy
+                .WithOrigins((builder.Configuration.Get<EdgeOptions>() ?? new()).AllowedOrigins)
+                .AllowAnyHeader()
+                .AllowAnyMethod());
             options.AddPolicy("store-portal.example", policy => policy
                 .WithOrigins("https://store-portal.example", "https://www.store-portal.example")
                 .AllowAnyHeader()

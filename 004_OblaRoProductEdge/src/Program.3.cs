@@ -72,7 +72,9 @@ public partial class Program
         builder.Services.AddSingleton<OblaRoMarketLicenseService>();
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
-        builder.Services.AddSingleton<EdgeSetupCoordinator>(); builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
+        builder.Services.AddSingleton<EdgeSetupService>();
+#if ADMIN_TOOLS_WRITTEN // Out until the services the admin data, device and integration routes inject are written (issue 10).
+        builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
@@ -83,6 +85,7 @@ public partial class Program
         builder.Services.AddSingleton<WindowsBluetoothPrinterService>();
         builder.Services.AddSingleton<WindowsReceiptPrinterTest>();
         builder.Services.AddSingleton<WindowsPaymentDeviceService>();
+#endif
         builder.Services.AddSingleton<GalaxyMarketConnector>();
     }
 
@@ -105,6 +108,7 @@ public partial class Program
 
         var localApi = app.MapGroup("/api/v1").RequireRateLimiting("local-api");
         localApi.MapGet("/ping", () => ProductApiResponse.Ok(new PingResponse(true, "OblaRo Product Edge is running locally.", ProductEdgeVersion.Version, ProductEdgeVersion.ApiLevel)));
+#if ADMIN_TOOLS_WRITTEN
         localApi.MapGet("/firewall", () =>
         {
             var policies = new FirewallService().Evaluate();
@@ -123,6 +127,7 @@ public partial class Program
             }).Cast<Object>().ToArray();
             return ProductApiResponse.Ok(new FirewallStatusResponse("Windows Firewall policy is evaluated without enumerating other machine firewall rules, IDs, or unrelated services.", snapshots));
         });
+#endif
         localApi.MapGet("/archer/search", async (String query, HttpContext context) => { String organizationId = ArcherProfileString(context, "organizationId"), storeId = ArcherProfileString(context, "storeId"); if (String.IsNullOrWhiteSpace(organizationId) || String.IsNullOrWhiteSpace(storeId)) await database.WriteLogAsync("Warning", "Archer", $"POS server query context is missing for Archer search '{query}'.", Guid.NewGuid().ToString("D")); return ProductApiResponse.Ok(new ArcherSearchResponse($"Archer search uses the configured provider when one is active; otherwise it had no external match for {query}.", []) { TokenHealth = new ArcherTokenHealthStatus(false, null) }); });
         localApi.MapPost("/archer/resolve", async (ArcherResolveRequest request, HttpContext context) => { String organizationId = ArcherProfileString(context, "organizationId"), storeId = ArcherProfileString(context, "storeId"); if (String.IsNullOrWhiteSpace(organizationId) || String.IsNullOrWhiteSpace(storeId)) await database.WriteLogAsync("Warning", "Archer", "POS server context missing for Archer resolve.", Guid.NewGuid().ToString("D")); return ProductApiResponse.Ok(new ArcherResolveResponse($"No Archer match for {request.Barcode}.", "NEEDS_REVIEW", request.Barcode, request.Barcode, request.Barcode, null, DateTimeOffset.UtcNow)); });
         localApi.MapGet("/archer/tokens/status", (HttpContext context) => ProductApiResponse.Ok(new ArcherTokenHealthStatus(false, null)));
@@ -130,7 +135,7 @@ public partial class Program
         localApi.MapGet("/printers", () =>
         {
             var printers = new List<PrinterProfile>();
-            foreach (var printer in System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>())
+            foreach (var printer in new WindowsPrinterService().Read().Select(installed => installed.Name))
             {
                 printers.Add(new PrinterProfile($"printer-{printer.ToLowerInvariant().Replace(' ', '-')}", printer, "windows", printer, null, 0, 0));
             }
@@ -155,6 +160,7 @@ public partial class Program
         admin.MapGet("/setup/background", async (EdgeSetupService setup, CancellationToken token) => { var body = await setup.ReportAsync(token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/setup/background/{environment}", async (String environment, EdgeSetupService setup, CancellationToken token) => { var body = await setup.ApplyBackgroundAsync(environment, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
+#if ADMIN_TOOLS_WRITTEN
         admin.MapGet("/database/catalog", async (Int32? page, Int32? pageSize, DatabaseBrowserService browser, CancellationToken token) =>
         {
             var body = await browser.CatalogAsync(page.GetValueOrDefault(1), pageSize.GetValueOrDefault(50), token);
@@ -656,8 +662,10 @@ public partial class Program
                 return ProductApiResponse.Ok(new FirewallService().EnsureIncludingDhcp(request.IncludeLocalDhcp));
             });
         }
+#endif
     }
 
+#if DIAGNOSTIC_CLASSIFIERS // Out: called by nothing, and they stand on diagnostic types nothing in the project holds.
     static IReadOnlyList<EdgeDiagnosticFinding> ClassifyDatabaseProbe(Exception exception, string databasePath)
     {
         var fileExists = File.Exists(databasePath);
@@ -786,6 +794,7 @@ public partial class Program
         Boolean ignored = false;
         return PosSqlCompatibility.TryNormalizeReadOnly(sql ?? "", out sent, out ignored);
     }
+#endif
     static string Preview(String? text, int leftCharacters = 45, int rightCharacters = 80)
     {
         if (string.IsNullOrEmpty(text)) return "";
@@ -838,6 +847,7 @@ public partial class Program
         return firstDatabaseFileExists || secondDatabaseFileExists;
     }
 
+#if ADMIN_TOOLS_WRITTEN
     enum StationScopeResult { Forbidden, Free, Claimed, PostgresError }
     static async Task<StationScopeResult> ResolveStationScope(
         HttpRequest request, String organizationId, String storeId, String? menuKey)
@@ -876,6 +886,7 @@ public partial class Program
             _ => Results.Unauthorized()
         };
 
+#endif
     static IResult? RequireClipboardImage(HttpRequest request)
     {
         if (request.Headers.TryGetValue("X-Edge-Clipboard-Image", out StringValues marker) &&
@@ -883,6 +894,7 @@ public partial class Program
             return null;
         return Results.Forbid();
     }
+#if ADMIN_TOOLS_WRITTEN
     static async Task<IResult?> RequirePrinterScope(HttpRequest request, String organizationId, String storeId, Int32 stationId)
     {
         String token = request.Headers.TryGetValue("X-Edge-Station-Token", out var values) ? values.ToString().Trim() : "";
@@ -893,4 +905,5 @@ public partial class Program
 
     static async Task<DigitalMenuPlayerAccess.Grant?> RequirePlayerAccess(HttpRequest request, DigitalMenuPlayerAccess access)
         => access.Read(request.Headers.TryGetValue("X-Edge-Player-Grant", out StringValues value) ? value.ToString().Trim() : "");
+#endif
 }

@@ -1,0 +1,38 @@
+namespace OblaRo.ProductEdge;
+
+public sealed record ArcherSearchResponse(string Message, IReadOnlyList<object> Items)
+{
+    public ArcherTokenHealthStatus? TokenHealth { get; init; }
+}
+
+public sealed record ArcherResolveRequest(string Barcode);
+
+public sealed record ArcherResolveResponse(string Message, string Status, string Barcode, string Upc, string Query, object? Product, DateTimeOffset ResolvedUtc);
+
+public sealed record ArcherTokenHealthStatus(bool Connected, DateTimeOffset? ExpiresUtc);
+
+public sealed record ArcherLicenseClaimRequest(string? LicenseKey = null);
+
+public sealed record ArcherLicenseClaimResponse(bool Claimed, string Message);
+
+public sealed record PrinterProfile(string Id, string Name, string Kind, string Target, string? Address, int Port, int Width);
+
+public sealed record PrinterListResponse(IReadOnlyList<PrinterProfile> Printers);
+
+public sealed record StationLaunchRequest(string? StationId = null, string? DeviceId = null);
+
+public sealed record StationLaunchResponse(bool Accepted, IReadOnlyList<string> Notes, string? Error);
+
+public sealed record PaymentChargeRequest(decimal Amount, string? Currency = null, string? Reference = null);
+
+/// <summary>
+/// Stand-in for the payment providers: none is reachable from this build, so none is offered and
+/// every charge answers unpaid.
+/// </summary>
+public static class PaymentProviders
+{
+    public static IReadOnlyList<string> Available() => [];
+
+    public static object Charge(string paymentId, PaymentChargeRequest request)
+        => new { paymentId, paid = false, amount = request.Amount, message = "No payment provider is available; the charge was not made." };
+}
