@@ -66,6 +66,29 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdDepartmentWriteBackService>();
         builder.Services.AddSingleton<FirebirdDepartmentPreviewService>();
         builder.Services.AddSingleton<LegacyFirebirdCoordinator>();
+        // The catalog services' repositories and write-back, and what the image and label services stand on.
+        builder.Services.AddSingleton<LegacyImportRepository>();
+        builder.Services.AddSingleton<FirebirdItemRepository>();
+        builder.Services.AddSingleton<FirebirdSectionRepository>();
+        builder.Services.AddSingleton<FirebirdCategoryRepository>();
+        builder.Services.AddSingleton<FirebirdSimpleMaintenanceRepository>();
+        builder.Services.AddSingleton<FirebirdMixMatchRepository>();
+        builder.Services.AddSingleton<FirebirdDivisionRepository>();
+        builder.Services.AddSingleton<FirebirdGroupRepository>();
+        builder.Services.AddSingleton<FirebirdVendorRepository>();
+        builder.Services.AddSingleton<FirebirdDepartmentDiscountRepository>();
+        builder.Services.AddSingleton<FirebirdPosMenuService>();
+        builder.Services.AddSingleton<FirebirdStoreSetupService>();
+        builder.Services.AddSingleton<FirebirdItemWriteBackService>();
+        builder.Services.AddSingleton<FirebirdSectionWriteBackService>();
+        builder.Services.AddSingleton<FirebirdCategoryWriteBackService>();
+        builder.Services.AddSingleton<FirebirdSimpleMaintenanceWriteBackService>();
+        builder.Services.AddSingleton<FirebirdMixMatchWriteBackService>();
+        builder.Services.AddSingleton<FirebirdDivisionWriteBackService>();
+        builder.Services.AddSingleton<FirebirdGroupWriteBackService>();
+        builder.Services.AddSingleton<FirebirdVendorWriteBackService>();
+        builder.Services.AddSingleton<FirebirdDepartmentDiscountWriteBackService>();
+        builder.Services.AddSingleton<FirebirdCompanyService>();
         builder.Services.AddSingleton<FirebirdItemService>();
         builder.Services.AddSingleton<FirebirdSectionService>();
         builder.Services.AddSingleton<FirebirdCategoryService>();
@@ -168,6 +191,7 @@ public partial class Program
 
         var app = builder.Build();
         database = app.Services.GetRequiredService<EdgeDatabase>();
+        await database.InitializeAsync();
         var cloudLinkCoordinator = app.Services.GetRequiredService<ProductEdgeCloudLinkCoordinator>();
         var firebirdProfiles = app.Services.GetRequiredService<FirebirdConnectionProfileStore>();
         var firebirdPreview = app.Services.GetRequiredService<FirebirdDepartmentPreviewService>();

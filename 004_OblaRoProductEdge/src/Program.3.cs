@@ -79,11 +79,16 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
         builder.Services.AddSingleton<FirebirdDigitalMenuService>(); builder.Services.AddSingleton<DigitalMenuPhotos>();
+#endif
         builder.Services.AddSingleton<FirebirdStationService>();
         builder.Services.AddSingleton<WindowsPrinterService>();
+        builder.Services.AddSingleton<IWindowsReceiptSpooler>(services => services.GetRequiredService<WindowsPrinterService>());
         builder.Services.AddSingleton<BluetoothPairingHandoff>();
+#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsBluetoothPrinterService>();
+#endif
         builder.Services.AddSingleton<WindowsReceiptPrinterTest>();
+#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsPaymentDeviceService>();
 #endif
         builder.Services.AddSingleton<GalaxyMarketConnector>();
