@@ -55,7 +55,8 @@ public partial class Program
             options.Limits.KeepAliveTimeout = TimeSpan.FromSeconds(30);
         });
         builder.Services.AddSingleton<EdgeDatabase>();
-        builder.Services.AddSingleton<EdgeRuntimeControl>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<EdgeRuntimeControl>();
         builder.Services.AddSingleton<LegacyFirebirdPathResolver>();
         builder.Services.AddSingleton<FirebirdConnectionProfileStore>();
         builder.Services.AddSingleton<FirebirdConnectionProfileService>();
@@ -65,6 +66,29 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdDepartmentWriteBackService>();
         builder.Services.AddSingleton<FirebirdDepartmentPreviewService>();
         builder.Services.AddSingleton<LegacyFirebirdCoordinator>();
+        // The catalog services' repositories and write-back, and what the image and label services stand on.
+        builder.Services.AddSingleton<LegacyImportRepository>();
+        builder.Services.AddSingleton<FirebirdItemRepository>();
+        builder.Services.AddSingleton<FirebirdSectionRepository>();
+        builder.Services.AddSingleton<FirebirdCategoryRepository>();
+        builder.Services.AddSingleton<FirebirdSimpleMaintenanceRepository>();
+        builder.Services.AddSingleton<FirebirdMixMatchRepository>();
+        builder.Services.AddSingleton<FirebirdDivisionRepository>();
+        builder.Services.AddSingleton<FirebirdGroupRepository>();
+        builder.Services.AddSingleton<FirebirdVendorRepository>();
+        builder.Services.AddSingleton<FirebirdDepartmentDiscountRepository>();
+        builder.Services.AddSingleton<FirebirdPosMenuService>();
+        builder.Services.AddSingleton<FirebirdStoreSetupService>();
+        builder.Services.AddSingleton<FirebirdItemWriteBackService>();
+        builder.Services.AddSingleton<FirebirdSectionWriteBackService>();
+        builder.Services.AddSingleton<FirebirdCategoryWriteBackService>();
+        builder.Services.AddSingleton<FirebirdSimpleMaintenanceWriteBackService>();
+        builder.Services.AddSingleton<FirebirdMixMatchWriteBackService>();
+        builder.Services.AddSingleton<FirebirdDivisionWriteBackService>();
+        builder.Services.AddSingleton<FirebirdGroupWriteBackService>();
+        builder.Services.AddSingleton<FirebirdVendorWriteBackService>();
+        builder.Services.AddSingleton<FirebirdDepartmentDiscountWriteBackService>();
+        builder.Services.AddSingleton<FirebirdCompanyService>();
         builder.Services.AddSingleton<FirebirdItemService>();
         builder.Services.AddSingleton<FirebirdSectionService>();
         builder.Services.AddSingleton<FirebirdCategoryService>();
@@ -75,8 +99,11 @@ public partial class Program
         builder.Services.AddSingleton<FirebirdVendorService>();
         builder.Services.AddSingleton<FirebirdDepartmentDiscountService>();
         builder.Services.AddSingleton<FirebirdItemImageService>();
-        builder.Services.AddSingleton<FirebirdItemAuxiliaryDataService>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<FirebirdItemAuxiliaryDataService>();
         builder.Services.AddSingleton<ClipboardImageTransfer>();
+        builder.Services.AddSingleton<LanDiscoveryService>();
+        builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<LanDiscoveryService>());
         builder.Services.AddSingleton<FirebirdItemRelationsService>();
         builder.Services.AddSingleton<FirebirdItemLabelService>();
         builder.Services.AddHttpClient<SupabaseSyncClient>(
@@ -88,29 +115,40 @@ public partial class Program
         builder.Services.AddSingleton<ProductEdgeCloudLinkCoordinator>();
         builder.Services.AddHttpClient("KitchenHubLegacyLogServer", static client => client.Timeout = TimeSpan.FromSeconds(45));
         builder.Services.AddSingleton<LegacyLogServerWriter>();
-        builder.Services.AddSingleton<PrinterDiscoveryClient>(serviceProvider =>
-            new PrinterDiscoveryClient(logger: serviceProvider.GetRequiredService<ILogger<PrinterDiscoveryClient>>()));
-        builder.Services.AddSingleton<KitchenHubCoordinator>();
-        builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<KitchenHubCoordinator>());
-        builder.Services.AddSingleton<InventoryPrintCoordinator>();
-        builder.Services.AddSingleton<UpdateReleaseService>();
-        builder.Services.AddSingleton<FirebirdSectionPrinterMappingService>();
-        builder.Services.AddSingleton<FirebirdItemModifierOverrideService>();
-        builder.Services.AddSingleton<FirebirdItemSizePriceService>();
-        builder.Services.AddSingleton<FirebirdItemTopping3Service>();
-        builder.Services.AddSingleton<FirebirdVolumePriceService>();
-        builder.Services.AddSingleton<FirebirdFoodStampService>();
-        builder.Services.AddSingleton<FirebirdComboSessionService>();
-        builder.Services.AddSingleton<FirebirdComboPlanService>();
-        builder.Services.AddSingleton<AuthenticationTokenService>();
+        // Out: registrations of no class, called by nothing else. 005's XpPrinterDiscovery is the printer discovery.
+        // builder.Services.AddSingleton<PrinterDiscoveryClient>(serviceProvider =>
+        // new PrinterDiscoveryClient(logger: serviceProvider.GetRequiredService<ILogger<PrinterDiscoveryClient>>()));
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<KitchenHubCoordinator>();
+        // builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<KitchenHubCoordinator>());
+        // Out: registrations of no class, called by nothing else. --inventory-print runs FirebirdInventoryPrintJob.
+        // builder.Services.AddSingleton<InventoryPrintCoordinator>();
+        // builder.Services.AddSingleton<UpdateReleaseService>();
+        // Out: LegacyFirebirdCoordinator reads these option prices and section printers itself.
+        // builder.Services.AddSingleton<FirebirdSectionPrinterMappingService>();
+        // builder.Services.AddSingleton<FirebirdItemModifierOverrideService>();
+        // builder.Services.AddSingleton<FirebirdItemSizePriceService>();
+        // builder.Services.AddSingleton<FirebirdItemTopping3Service>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<FirebirdVolumePriceService>();
+        // builder.Services.AddSingleton<FirebirdFoodStampService>();
+        // builder.Services.AddSingleton<FirebirdComboSessionService>();
+        // builder.Services.AddSingleton<FirebirdComboPlanService>();
+        // Out: ManagementAuthorizationService below checks the tokens.
+        // builder.Services.AddSingleton<AuthenticationTokenService>();
         builder.Services.AddSingleton<ManagementAuthorizationService>();
-        builder.Services.AddSingleton<ProductEdgeCloudTerminalVerificationService>();
+        // Out: registrations of no class, called by nothing else.
+        // builder.Services.AddSingleton<ProductEdgeCloudTerminalVerificationService>();
         builder.Services.AddDataProtection()
             .BuildWindowsDataProtectorFactory()
             .SetApplicationName("OblaRo.ProductEdge");
         ConfigureServices(builder);
         builder.Services.AddCors(options =>
         {
+            options.AddDefaultPolicy(policy => policy
+                .WithOrigins((builder.Configuration.Get<EdgeOptions>() ?? new()).AllowedOrigins)
+                .AllowAnyHeader()
+                .AllowAnyMethod());
             options.AddPolicy("store-portal.example", policy => policy
                 .WithOrigins("https://store-portal.example", "https://www.store-portal.example")
                 .AllowAnyHeader()
@@ -153,12 +191,13 @@ public partial class Program
 
         var app = builder.Build();
         database = app.Services.GetRequiredService<EdgeDatabase>();
+        await database.InitializeAsync();
         var cloudLinkCoordinator = app.Services.GetRequiredService<ProductEdgeCloudLinkCoordinator>();
         var firebirdProfiles = app.Services.GetRequiredService<FirebirdConnectionProfileStore>();
         var firebirdPreview = app.Services.GetRequiredService<FirebirdDepartmentPreviewService>();
         var legacyCoordinator = app.Services.GetRequiredService<LegacyFirebirdCoordinator>();
         var firebirdItems = app.Services.GetRequiredService<FirebirdItemService>();
-        var firebirdSections = app.Services.GetRequiredService<FirebirdSectionService>();
+        firebirdSections = app.Services.GetRequiredService<FirebirdSectionService>();
         var firebirdCategories = app.Services.GetRequiredService<FirebirdCategoryService>();
         var firebirdSimpleMaintenances = app.Services.GetRequiredService<FirebirdSimpleMaintenanceService>();
         var firebirdMixMatches = app.Services.GetRequiredService<FirebirdMixMatchService>();
@@ -168,14 +207,15 @@ public partial class Program
         var firebirdItemImages = app.Services.GetRequiredService<FirebirdItemImageService>();
         var firebirdItemRelations = app.Services.GetRequiredService<FirebirdItemRelationsService>();
         var clipboardImageTransfers = app.Services.GetRequiredService<ClipboardImageTransfer>();
-        var firebirdVolumePrices = app.Services.GetRequiredService<FirebirdVolumePriceService>();
-        var firebirdFoodStamps = app.Services.GetRequiredService<FirebirdFoodStampService>();
-        var firebirdComboSessions = app.Services.GetRequiredService<FirebirdComboSessionService>();
-        var firebirdComboPlans = app.Services.GetRequiredService<FirebirdComboPlanService>();
+        // Out with their registrations above.
+        // var firebirdVolumePrices = app.Services.GetRequiredService<FirebirdVolumePriceService>();
+        // var firebirdFoodStamps = app.Services.GetRequiredService<FirebirdFoodStampService>();
+        // var firebirdComboSessions = app.Services.GetRequiredService<FirebirdComboSessionService>();
+        // var firebirdComboPlans = app.Services.GetRequiredService<FirebirdComboPlanService>();
         var firebirdItemDepartmentDiscounts = app.Services.GetRequiredService<FirebirdDepartmentDiscountService>();
-        var localOnlyMode = app.Environment.IsEnvironment("LocalOnly");
+        localOnlyMode = app.Environment.IsEnvironment("LocalOnly");
         var listenUrl = app.Services.GetRequiredService<IOptions<EdgeOptions>>().Value.ListenUrl;
-        var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
+        legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
 
         app.UseRequestTimeouts();
         app.UseRateLimiter();
