@@ -1,0 +1,126 @@
+extern alias cloud;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using FirebirdSql.Data.FirebirdClient;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using cloud::OblaRo.CloudStandIn;
+
+namespace OblaRo.ProductEdge.Server.Tests;
+
+/// <summary>
+/// P5 started in-process with its settings (environment, as EdgeOptions.Load reads them) pointed at
+/// the cloud stand-in on a free loopback port, set up through its own setup route against the test
+/// Firebird databases, and a store owner signed in at the stand-in's Supabase.
+/// </summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    public static string FirebirdDirectory =>
+        Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
+    public WebApplication Cloud = null!;
+    public WebApplicationFactory<Program> Host = null!;
+    public HttpClient Client = null!;
+    public string CloudUrl = "", DataDirectory = "", Pelravel = "", Organization = "", Store = "", Token = "";
+    public JsonObject Setup = null!;
+
+    public async Task InitializeAsync()
+    {
+        var cloud = WebApplication.CreateBuilder();
+        cloud.WebHost.UseUrls("http://127.0.0.1:0");
+        cloud.Services.AddSingleton<CloudState>();
+        Cloud = cloud.Build();
+        cloud::OblaRo.CloudStandIn.Supabase.Map(Cloud);
+        Market.Map(Cloud);
+        Providers.Map(Cloud);
+        await Cloud.StartAsync();
+        CloudUrl = Cloud.Urls.First();
+
+        DataDirectory = Path.Combine(Path.GetTempPath(), "oblaro-p5-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(DataDirectory, "pos"));
+        Pelravel = Path.Combine(DataDirectory, "pos", "PELRAVEL.DAT");
+        string Db(string file) => "127.0.0.1/3050:" + Path.Combine(FirebirdDirectory, file);
+        // A fresh IDPARTNET per run gives this run its own organization and store.
+        await File.WriteAllTextAsync(Pelravel, $"DB={Db("POS.FDB")}\nDBSALE={Db("DATASALE.FDB")}\nLOGSERVER={Db("LOGSERVER.FDB")}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\n");
+        await ExecuteAsync("UPDATE OR INSERT INTO COMPANY (ID, DESCRIP) VALUES (1, 'P5 Test Market') MATCHING (ID)");
+        foreach (var setting in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
+            Environment.SetEnvironmentVariable(setting, CloudUrl);
+        Environment.SetEnvironmentVariable("DataDirectory", DataDirectory);
+        Environment.SetEnvironmentVariable("PublishableKey", "publishable");
+        Environment.SetEnvironmentVariable("DeviceToken", "p5" + Guid.NewGuid().ToString("N"));
+        // Kestrel on a free loopback port, so the setup routes see a loopback caller.
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Environment.SetEnvironmentVariable("ListenUrl", $"http://127.0.0.1:{port}");
+        Host = new WebApplicationFactory<Program>();
+        Host.UseKestrel();
+        Host.StartServer();
+        Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+
+        var setup = await Client.PostAsJsonAsync("/system/local-firebird/setup", SetupRequest());
+        Setup = (await setup.Content.ReadFromJsonAsync<JsonObject>())!;
+        Assert.True(setup.IsSuccessStatusCode, Setup.ToJsonString());
+        Organization = (string)Setup["node"]!["organizationId"]!;
+        Store = (string)Setup["node"]!["storeId"]!;
+
+        // The store owner signs in at the stand-in's Supabase, as the back office does.
+        using var cloudClient = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+        cloudClient.DefaultRequestHeaders.Add("apikey", "publishable");
+        var email = $"owner-{Guid.NewGuid():N}@p5.test";
+        var user = await (await cloudClient.PostAsJsonAsync("/auth/v1/signup", new { email, password = "p5-secret" })).Content.ReadFromJsonAsync<JsonObject>();
+        await cloudClient.PostAsJsonAsync("/rest/v1/organization_users", new { user_id = (string)user!["id"]!, organization_id = Organization, role = "owner" });
+        var session = await (await cloudClient.PostAsJsonAsync("/auth/v1/token?grant_type=password", new { email, password = "p5-secret" })).Content.ReadFromJsonAsync<JsonObject>();
+        Token = (string)session!["access_token"]!;
+    }
+
+    public object SetupRequest(string password = "masterkey") => new
+    {
+        workstationName = "p5-edge",
+        pelravelDatPath = Pelravel,
+        firebird = new { mode = "server", database = Path.Combine(FirebirdDirectory, "POS.FDB"), host = "127.0.0.1", port = 3050, user = "SYSDBA", password, charset = "NONE" },
+    };
+
+    /// <summary>A request as the signed-in owner sends it; /v1/system routes take the store in the query.</summary>
+    public HttpRequestMessage Owner(HttpMethod method, string path, object? body = null)
+    {
+        var separator = path.Contains('?') ? "&" : "?";
+        var request = new HttpRequestMessage(method, path.StartsWith("/v1/system/") ? $"{path}{separator}organizationId={Organization}&storeId={Store}" : path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+        if (body is not null) request.Content = JsonContent.Create(body);
+        return request;
+    }
+
+    public async Task<(int Status, JsonNode? Body)> SendAsync(HttpMethod method, string path, object? body = null)
+    {
+        using var response = await Client.SendAsync(Owner(method, path, body));
+        var text = await response.Content.ReadAsStringAsync();
+        return ((int)response.StatusCode, text.Length == 0 ? null : JsonNode.Parse(text));
+    }
+
+    public static async Task ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
+    {
+        await using var connection = new FbConnection(new FbConnectionStringBuilder
+        {
+            DataSource = "127.0.0.1", Port = 3050, Database = Path.Combine(FirebirdDirectory, "POS.FDB"),
+            UserID = "SYSDBA", Password = "masterkey", Charset = "NONE", Pooling = false
+        }.ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new FbCommand(sql, connection);
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        await command.ExecuteNonQueryAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        Client.Dispose();
+        await Host.DisposeAsync();
+        await Cloud.DisposeAsync();
+    }
+}
+
+[CollectionDefinition(nameof(ServerFixture))]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture>;
