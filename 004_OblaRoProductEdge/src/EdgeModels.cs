@@ -100,8 +100,6 @@ public sealed class EdgeOptions
 
     public string DatabasePath => Path.Combine(DataDirectory, "product-edge.db");
 
-    public string SessionFileName { get; set; } = "sessions.json";
-
     /// <summary>
     /// The application origins KitchenHub may redirect back to; none by default.
     /// </summary>

@@ -302,17 +302,17 @@ public sealed class FirebirdSectionService
         {
             code = value.Code,
             name = value.Name,
-            departmentKey = value.DepartmentKey,
-            viewPos = value.ViewPos,
+            department_key = value.DepartmentKey,
+            view_pos = value.ViewPos,
             picture = value.Picture,
-            markupDefault = value.MarkupDefault,
-            noPoint = value.NoPoint,
-            chargeHour = value.ChargeHour,
+            markup_default = value.MarkupDefault,
+            no_point = value.NoPoint,
+            charge_hour = value.ChargeHour,
             percent = value.Percent,
-            hourStart = value.HourStart,
-            hourStart2 = value.HourStart2,
-            hourEnd = value.HourEnd,
-            hourEnd2 = value.HourEnd2,
+            hour_start = value.HourStart,
+            hour_start_2 = value.HourStart2,
+            hour_end = value.HourEnd,
+            hour_end_2 = value.HourEnd2,
             pos = value.Pos
         };
     }

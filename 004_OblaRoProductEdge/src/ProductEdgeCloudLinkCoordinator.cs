@@ -102,8 +102,8 @@ public sealed class ProductEdgeCloudLinkCoordinator
     }
 
     /// <summary>
-    /// Prefers the PELRAVEL.DAT located beside the configured database, then falls back to general
-    /// configuration detection; null when neither finds one.
+    /// Prefers the PELRAVEL.DAT located beside the configured database, then falls back to the one
+    /// setup recorded (else the standard location); null when neither finds one.
     /// </summary>
     public async Task<string?> ResolvePelravelDatPathAsync(System.Threading.CancellationToken cancellationToken = default)
     {
@@ -114,7 +114,7 @@ public sealed class ProductEdgeCloudLinkCoordinator
             var discovery = await resolver.DiscoverAsync(databasePath,cancellationToken);
             if (!string.IsNullOrWhiteSpace(discovery.PelravelDatPath)) return discovery.PelravelDatPath;
         }
-        var configuration = await resolver.DetectOblaRoConfigurationAsync(cancellationToken: cancellationToken);
+        var configuration = await resolver.DetectOblaRoConfigurationAsync(await firebirdProfiles.ReadPelravelDatPathAsync(cancellationToken), cancellationToken: cancellationToken);
         return configuration.Detected ? configuration.PelravelDatPath : null;
     }
 

@@ -63,14 +63,15 @@ builder.Services.AddSingleton(services => ActivatorUtilities.CreateInstance<NmiS
     services, services.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(NmiSetup))));
 builder.Services.AddSingleton<ManagementAuthorizationService>();
 builder.Services.AddSingleton<EdgeDatabase>();
-builder.Services.AddSingleton<NovelViziHudController>();
-builder.Services.AddSingleton<StatusStreamService>();
-builder.Services.AddSingleton<IEdgeStatusPublisher, StatusStreamPublisher>();
+// Left out: the HUD, status stream and POS-bridge session store; nothing in P5 uses them.
+// builder.Services.AddSingleton<NovelViziHudController>();
+// builder.Services.AddSingleton<StatusStreamService>();
+// builder.Services.AddSingleton<IEdgeStatusPublisher, StatusStreamPublisher>();
 // The bridge token is normalized before the session store takes ownership of it.
-builder.Services.AddSingleton(new CookieSessionStore(
-    NormalizeSecret(Environment.GetEnvironmentVariable("POS_BRIDGE_TOKEN")),
-    options.DatabasePath,
-    Path.Combine(directory, options.SessionFileName)));
+// builder.Services.AddSingleton(new CookieSessionStore(
+//     NormalizeSecret(Environment.GetEnvironmentVariable("POS_BRIDGE_TOKEN")),
+//     options.DatabasePath,
+//     Path.Combine(directory, options.SessionFileName)));
 builder.Services.AddSingleton(new KitchenHubLinkPolicy(
     options.KitchenHubAllowedOrigins,
     ["manager.kitchenhub.app", "api.kitchenhub.app"]));
@@ -880,9 +881,6 @@ static IResult? RequireLoopbackRequest(HttpRequest request)
             statusCode: StatusCodes.Status403Forbidden)
         : null;
 }
-
-// Surrounding blanks are dropped; a missing token becomes "".
-static string NormalizeSecret(string? value) => value?.Trim() ?? "";
 
 public partial class Program
 {

@@ -23,7 +23,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public WebApplication Cloud = null!;
     public WebApplicationFactory<Program> Host = null!;
     public HttpClient Client = null!;
-    public string CloudUrl = "", DataDirectory = "", Pelravel = "", Organization = "", Store = "", Token = "";
+    public string CloudUrl = "", DataDirectory = "", Pelravel = "", Organization = "", Store = "", Token = "", DeviceToken = "p5" + Guid.NewGuid().ToString("N");
     public JsonObject Setup = null!;
 
     public async Task InitializeAsync()
@@ -42,14 +42,14 @@ public sealed class ServerFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(DataDirectory, "pos"));
         Pelravel = Path.Combine(DataDirectory, "pos", "PELRAVEL.DAT");
         string Db(string file) => "127.0.0.1/3050:" + Path.Combine(FirebirdDirectory, file);
-        // A fresh IDPARTNET per run gives this run its own organization and store.
-        await File.WriteAllTextAsync(Pelravel, $"DB={Db("POS.FDB")}\nDBSALE={Db("DATASALE.FDB")}\nLOGSERVER={Db("LOGSERVER.FDB")}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\n");
+        // A fresh IDPARTNET per run gives this run its own organization and store; the cloud-link
+        // tag gives the edge its device token.
+        await File.WriteAllTextAsync(Pelravel, $"DB={Db("POS.FDB")}\nDBSALE={Db("DATASALE.FDB")}\nLOGSERVER={Db("LOGSERVER.FDB")}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\nPRODUCTEDGETOKEN={DeviceToken}\n");
         await ExecuteAsync("UPDATE OR INSERT INTO COMPANY (ID, DESCRIP) VALUES (1, 'P5 Test Market') MATCHING (ID)");
         foreach (var setting in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
             Environment.SetEnvironmentVariable(setting, CloudUrl);
         Environment.SetEnvironmentVariable("DataDirectory", DataDirectory);
         Environment.SetEnvironmentVariable("PublishableKey", "publishable");
-        Environment.SetEnvironmentVariable("DeviceToken", "p5" + Guid.NewGuid().ToString("N"));
         // Kestrel on a free loopback port, so the setup routes see a loopback caller.
         var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         free.Start();
@@ -75,6 +75,7 @@ public sealed class ServerFixture : IAsyncLifetime
         await cloudClient.PostAsJsonAsync("/rest/v1/organization_users", new { user_id = (string)user!["id"]!, organization_id = Organization, role = "owner" });
         var session = await (await cloudClient.PostAsJsonAsync("/auth/v1/token?grant_type=password", new { email, password = "p5-secret" })).Content.ReadFromJsonAsync<JsonObject>();
         Token = (string)session!["access_token"]!;
+        await cloudClient.PostAsJsonAsync("/rest/v1/product_edge_devices", new { device_token = DeviceToken, organization_id = Organization, store_id = Store });
     }
 
     public object SetupRequest(string password = "masterkey") => new
