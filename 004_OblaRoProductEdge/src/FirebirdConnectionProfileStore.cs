@@ -25,6 +25,9 @@ public sealed class FirebirdConnectionProfileStore(
     private readonly string _directory = Path.Combine(options.Value.DataDirectory, "protected", "firebird");
     private readonly string _pelravelDatPathFile = Path.Combine(options.Value.DataDirectory, "protected", "firebird", "pelravel-dat.path");
 
+    /// <summary>The photo host (PhotoHostUrl) whose links the item photo stores accept.</summary>
+    internal string PhotoHostUrl => options.Value.PhotoHostUrl.TrimEnd('/');
+
     public async Task<FirebirdConnectionProfileView> SaveAsync(
         string organizationId,
         string storeId,

@@ -125,7 +125,7 @@ WHERE r.RDB$RELATION_NAME='ITEMS' AND r.RDB$FIELD_NAME=@column",db,tx);
   async Task SaveCoreAsync(string org,string store,MenuPhotoReference source,string sha256,string url,CancellationToken ct){
     // Verify the source again immediately before mutating.
     var bytes=await MenuPhotoFiles.ReadAsync(source,ct);
-    try{if(bytes.Sha256!=sha256||url!=$"https://photos.menu-images.example/p/{CloudflareProductPhotos.NamespaceFor(org,store)}/{sha256}.{(bytes.ContentType=="image/png"?"png":"jpg")}")throw new InvalidDataException("photo_source_changed");}
+    try{if(bytes.Sha256!=sha256||url!=$"{profiles.PhotoHostUrl}/p/{CloudflareProductPhotos.NamespaceFor(org,store)}/{sha256}.{(bytes.ContentType=="image/png"?"png":"jpg")}")throw new InvalidDataException("photo_source_changed");}
     finally{System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes.Bytes);}
     var p=await profiles.RequireAsync(org,store,ct);
     using var db=new FbConnection(new FbConnectionStringBuilder{Database=p.Database,DataSource=p.Host,Port=p.Port,UserID=p.User,Password=p.Password,Charset=p.Charset,Dialect=3,Pooling=false,NoDatabaseTriggers=true,ConnectionTimeout=15,CommandTimeout=20}.ConnectionString);

@@ -92,7 +92,7 @@ public sealed class FirebirdKitchenHubPhotoUrlStore(FirebirdConnectionProfileSto
     var bytes=await MenuPhotoFiles.ReadAsync(new(
       expected.ItemId,expected.ImageRoot!,expected.ImagePath!),ct);
     try{
-      if(bytes.Sha256!=sha256||url!=$"https://photos.menu-images.example/p/{CloudflareProductPhotos.NamespaceFor(org,store)}/{sha256}.{(bytes.ContentType=="image/png"?"png":"jpg")}")
+      if(bytes.Sha256!=sha256||url!=$"{profiles.PhotoHostUrl}/p/{CloudflareProductPhotos.NamespaceFor(org,store)}/{sha256}.{(bytes.ContentType=="image/png"?"png":"jpg")}")
         throw new InvalidDataException("photo_source_changed");
     }finally{CryptographicOperations.ZeroMemory(bytes.Bytes);}
     using var db=await destination.Connect(org,store,ct);

@@ -80,7 +80,7 @@ public sealed class FirebirdOnlineItemPhotoUrlStore(FirebirdConnectionProfileSto
             // The address must be the one derived from the file's current bytes, for example a PNG
             // gives ".../p/{namespace}/{sha256}.png" and anything else ".jpg"; a file replaced
             // since hashing changes the hash and is rejected.
-            var expectedUrl = $"https://photos.menu-images.example/p/{namespaceName}/{bytes.Sha256}.{(bytes.ContentType == "image/png" ? "png" : "jpg")}";
+            var expectedUrl = $"{fab.PhotoHostUrl}/p/{namespaceName}/{bytes.Sha256}.{(bytes.ContentType == "image/png" ? "png" : "jpg")}";
             if (bytes.Sha256 != sha256 || url != expectedUrl) throw new InvalidDataException("online_photo_source_changed");
         }
         finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes.Bytes); }

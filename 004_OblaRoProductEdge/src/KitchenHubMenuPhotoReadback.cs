@@ -34,6 +34,7 @@ internal static class KitchenHubMenuPhotoReadback
     internal static async Task<MenuReadbackResult> VerifyAsync(
         JsonElement expected,
         JsonElement actual,
+        string photoHost,
         string photoNamespace,
         Func<Uri, CancellationToken, Task<string>> readHash,
         CancellationToken ct)
@@ -83,7 +84,7 @@ internal static class KitchenHubMenuPhotoReadback
             // 64-character hex hash used as the expected value.
             var sourceMatch = Regex.Match(
                 sourceUrl,
-                "^" + Regex.Escape("https://photos.menu-photos.example/p/" + photoNamespace + "/") + "([a-f0-9]{64})\\.(jpg|png)$");
+                "^" + Regex.Escape(photoHost + "/p/" + photoNamespace + "/") + "([a-f0-9]{64})\\.(jpg|png)$");
             if (!sourceMatch.Success || !Uri.TryCreate(remoteUrl, UriKind.Absolute, out var mediaUri)
                 || mediaUri.Scheme != Uri.UriSchemeHttps || mediaUri.Host != "www.googleapis.com" || mediaUri.Port != 443
                 || mediaUri.UserInfo.Length != 0 || mediaUri.Fragment.Length != 0

@@ -24,6 +24,7 @@ public sealed class KitchenHubService : IDisposable
     private readonly IItemPhotoUrlStore itemPhotoUrlSource;
     private readonly IKitchenHubItemPhotoUrlStore photoUrlStore;
     private readonly HttpClient http;
+    private readonly string photoHost;
     private readonly bool ownsHttp;
     private readonly SemaphoreSlim gate = new(1);
     private readonly Dictionary<string, (string Token, DateTimeOffset Expires)> tokens = new();
@@ -34,6 +35,7 @@ public sealed class KitchenHubService : IDisposable
     {
         root = Path.Combine(options.Value.DataDirectory, "kitchenhub");
         api = new Uri(options.Value.KitchenHubApiUrl.TrimEnd('/') + "/");
+        photoHost = options.Value.PhotoHostUrl.TrimEnd('/');
         this.protection = protection;
         this.linkPolicy = linkPolicy;
         this.menuSource = menuSource;
@@ -187,7 +189,7 @@ public sealed class KitchenHubService : IDisposable
             // Photo links the hub moved to its own storage are accepted once their bytes hash to
             // the sent photo.
             var readback = await KitchenHubMenuPhotoReadback.VerifyAsync(JsonSerializer.SerializeToElement(preview.Payload, MenuJson.Options),
-                actual, CloudflareProductPhotos.NamespaceFor(org, store), HashAsync, ct);
+                actual, photoHost, CloudflareProductPhotos.NamespaceFor(org, store), HashAsync, ct);
             return (state, job with
             {
                 State = readback.Matches ? "applied" : "unconfirmed", Code = readback.Matches ? "menu_" + mode + "_confirmed" : "menu_readback_mismatch",

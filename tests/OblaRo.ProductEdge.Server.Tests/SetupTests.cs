@@ -51,7 +51,7 @@ public sealed class SetupTests(ServerFixture server)
     [Fact]
     public async Task The_POS_departments_are_read_for_preview_and_refresh()
     {
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP) VALUES (9501, 'P5 Bakery') MATCHING (ID)");
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5) VALUES (9501, 'P5 Bakery', 0, 0, 1, 0, 0, 0, 0, 0) MATCHING (ID)");
         var analysis = await (await server.Client.PostAsync($"/system/store/{server.Organization}/{server.Store}/firebird/analyze", null)).Content.ReadFromJsonAsync<JsonObject>();
         Assert.Equal(server.Store, (string?)analysis!["connection"]!["storeId"]);
         var departments = await (await server.Client.PostAsync($"/system/store/{server.Organization}/{server.Store}/department-photos/refresh", null)).Content.ReadFromJsonAsync<JsonArray>();

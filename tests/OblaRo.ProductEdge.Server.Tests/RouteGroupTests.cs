@@ -1,0 +1,104 @@
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace OblaRo.ProductEdge.Server.Tests;
+
+// P5-10 to P5-22: the /v1/system route groups as the signed-in store owner calls them.
+[Collection(nameof(ServerFixture))]
+public sealed class RouteGroupTests(ServerFixture server)
+{
+    static async Task PhotoItemAsync(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        // A 1x1 PNG.
+        await File.WriteAllBytesAsync(Path.Combine(folder, "p5.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", folder));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, IMAGE_PATH, IMAGE_URL, PUBLISH_KITCHENHUB) VALUES (9501, '9501', 'P5 item', 1, 'p5.png', NULL, 1) MATCHING (ID)");
+    }
+
+    [Fact]
+    public async Task KitchenHub_credentials_are_saved_and_read_back_and_the_store_list_needs_them()
+    {
+        var (_, before) = await server.SendAsync(HttpMethod.Get, "/v1/system/kitchenhub/settings");
+        var (saved, view) = await server.SendAsync(HttpMethod.Put, "/v1/system/kitchenhub/settings",
+            new { expectedRevision = (int)before!["revision"]!, clientId = "p5-client", clientSecret = "p5-secret", stationId = 1, priceLevel = 1, storeId = "" });
+        Assert.Equal((200, (int)before["revision"]! + 1), (saved, (int)view!["revision"]!));
+        var (_, read) = await server.SendAsync(HttpMethod.Get, "/v1/system/kitchenhub/settings");
+        Assert.Equal(view["revision"]!.ToJsonString(), read!["revision"]!.ToJsonString());
+        Assert.Null(read["clientSecret"]);
+    }
+
+    [Fact]
+    public async Task An_items_photo_is_published_to_the_photo_host_setting_and_withdrawn()
+    {
+        await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
+        // No P5 route provisions the store's photo-host token; it is provisioned as a deployment step.
+        ((CloudflareProductPhotos)server.Host.Services.GetRequiredService<IParentPhotoPublisher>()).Provision(server.Organization, server.Store);
+        var (status, published) = await server.SendAsync(HttpMethod.Post, "/v1/system/item-photos/9501/publication");
+        Assert.True(status == 200, published?.ToJsonString());
+        var url = (string)published!["url"]!;
+        Assert.StartsWith(server.CloudUrl + "/p/", url);
+        Assert.Equal("image/png", (await server.Client.GetAsync(url)).Content.Headers.ContentType?.MediaType);
+        var (_, withdrawn) = await server.SendAsync(HttpMethod.Post, "/v1/system/item-photos/9501/publication/disable", new { operationId = Guid.NewGuid(), expectedUrl = url });
+        Assert.Equal("", (string?)withdrawn!["url"] ?? "");
+    }
+
+    [Fact]
+    public async Task An_item_is_chosen_for_the_online_store_and_its_photo_links_are_shown()
+    {
+        await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
+        var (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
+        var enable = !(bool)current!["onlineStore"]!;
+        var (status, result) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",
+            new { operationId = Guid.NewGuid().ToString(), channel = "onlineStore", enabled = enable, expectedRevision = (string?)current["revision"] });
+        Assert.Equal((200, enable), (status, (bool)result!["state"]!["onlineStore"]!));
+        var (_, links) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/photo-links");
+        Assert.True((bool)links!["imageUrlAvailable"]!);
+    }
+
+    [Fact]
+    public async Task A_sheet_is_uploaded_mapped_reviewed_and_handed_to_the_import_job()
+    {
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5) VALUES (1, 'General', 0, 0, 1, 0, 0, 0, 0, 0) MATCHING (ID)");
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID, DESCRIP, DPTO) VALUES (1, 'General', 1) MATCHING (ID)");
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO VENDOR (ID, DESCRIP) VALUES (1, 'GENERIC') MATCHING (ID)");
+        var barcode = "95" + Random.Shared.Next(1000000, 9999999);
+        var sheet = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"Barcode,Description,Price,Department\n{barcode},P5 Soda,1.25,1\n"));
+        var (_, upload) = await server.SendAsync(HttpMethod.Post, "/v1/system/spreadsheet-import", new { fileName = "items.csv", base64 = sheet });
+        var id = (string)upload!["id"]!;
+        var (_, review) = await server.SendAsync(HttpMethod.Post, $"/v1/system/spreadsheet-import/{id}/simple-review", upload["suggestions"]);
+        Assert.True(review?["adding"] is not null, review?.ToJsonString());
+        Assert.Equal((1, 0), ((int)review!["adding"]!, (int)review["errors"]!));
+        var (started, job) = await server.SendAsync(HttpMethod.Post, $"/v1/system/spreadsheet-import/{id}/job", new { revision = (string)review["revision"]!, confirmed = true });
+        Assert.Equal((200, true), (started, (bool)job!["active"]!));
+        Assert.Equal(410, (await server.SendAsync(HttpMethod.Post, $"/v1/system/spreadsheet-import/{id}/analyze")).Status);
+    }
+
+    [Fact]
+    public async Task NMI_setup_and_its_market_bridge_report_their_state()
+    {
+        var (_, settings) = await server.SendAsync(HttpMethod.Get, "/v1/system/nmi/settings");
+        Assert.Equal("missing", (string?)settings!["credentialState"]);
+        var (_, bridge) = await server.SendAsync(HttpMethod.Get, "/v1/system/nmi/bridge/status");
+        Assert.Equal("not_enrolled", (string?)bridge!["state"]);
+    }
+
+    [Fact]
+    public async Task Restaurant_QR_ordering_and_the_central_station_configuration_are_read_from_the_POS()
+    {
+        var (_, qr) = await server.SendAsync(HttpMethod.Get, "/v1/system/restaurant/qr");
+        Assert.True((bool)qr!["schemaReady"]!);
+        var (status, configuration) = await server.SendAsync(HttpMethod.Get, "/v1/system/restaurant/configuration");
+        Assert.Equal((200, true), (status, (bool)configuration!["schemaReady"]!));
+    }
+
+    [Fact]
+    public async Task The_item_editor_lookups_read_the_POS_catalogs()
+    {
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5) VALUES (9501, 'P5 Bakery', 0, 0, 1, 0, 0, 0, 0, 0) MATCHING (ID)");
+        var (_, sections) = await server.SendAsync(HttpMethod.Get, "/v1/system/firebird/items/lookups/categories");
+        Assert.NotNull(sections as JsonArray);
+        var (_, departments) = await server.SendAsync(HttpMethod.Get, "/v1/system/firebird/items/lookups/departments");
+        Assert.Contains(departments!.AsArray(), department => (string?)department!["code"] == "9501");
+    }
+}
