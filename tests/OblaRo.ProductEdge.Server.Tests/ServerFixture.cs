@@ -21,7 +21,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public static string FirebirdDirectory =>
         Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
     public WebApplication Cloud = null!;
-    public WebApplicationFactory<Program> Host = null!;
+    public WebApplicationFactory<global::Program> Host = null!;
     public HttpClient Client = null!;
     public string CloudUrl = "", DataDirectory = "", Pelravel = "", Organization = "", Store = "", Token = "", DeviceToken = "p5" + Guid.NewGuid().ToString("N");
     public JsonObject Setup = null!;
@@ -56,7 +56,7 @@ public sealed class ServerFixture : IAsyncLifetime
         var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         Environment.SetEnvironmentVariable("ListenUrl", $"http://127.0.0.1:{port}");
-        Host = new WebApplicationFactory<Program>();
+        Host = new WebApplicationFactory<global::Program>();
         Host.UseKestrel();
         Host.StartServer();
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
