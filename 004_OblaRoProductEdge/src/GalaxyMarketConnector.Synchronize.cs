@@ -100,8 +100,8 @@ public sealed partial class GalaxyMarketConnector
 
     /// <summary>
     /// Reads departments and the items chosen for online publication (ITEMS.PUBLISH_ONLINE=1) at
-    /// the configured price level, with their promotions and modifier groups. A row that cannot be
-    /// mapped is logged and left out.
+    /// the configured price level, with their promotions, modifier groups and tax profile (when the
+    /// schema has the five tax slots). A row that cannot be mapped is logged and left out.
     /// </summary>
     private async Task<(MarketProduct[] Products, MarketDepartment[] Departments)> ReadCatalog(string org, string store, int priceLevel, CancellationToken ct)
     {
@@ -111,7 +111,7 @@ public sealed partial class GalaxyMarketConnector
         await db.OpenAsync(ct);
         await using FbTransaction tx = await db.BeginTransactionAsync(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait }, ct);
         HashSet<string> fields = new(StringComparer.Ordinal);
-        await using (FbCommand command = new("SELECT TRIM(RDB$RELATION_NAME)||'.'||TRIM(RDB$FIELD_NAME) FROM RDB$RELATION_FIELDS WHERE RDB$RELATION_NAME IN ('ITEMS','DPTO','MODIFIER','ITEMS_MODI','TOMODIFIER')", db, tx))
+        await using (FbCommand command = new("SELECT TRIM(RDB$RELATION_NAME)||'.'||TRIM(RDB$FIELD_NAME) FROM RDB$RELATION_FIELDS WHERE RDB$RELATION_NAME IN ('ITEMS','DPTO','MODIFIER','ITEMS_MODI','TOMODIFIER','TAXTABLE')", db, tx))
         await using (FbDataReader reader = await command.ExecuteReaderAsync(ct))
             while (await reader.ReadAsync(ct)) fields.Add(reader.GetString(0));
         string Active(string table) => fields.Contains(table + ".DELETED") ? "CASE WHEN COALESCE(DELETED,0)=0 THEN 1 ELSE 0 END" : "1";
@@ -125,15 +125,23 @@ public sealed partial class GalaxyMarketConnector
                 catch (Exception error) when (IsRowError(error)) { await RowWarning("Department skipped; code=" + SafeRowCode(error), id, org, store); }
             }
         if (!HasItemField(fields, "PUBLISH_ONLINE")) return ([], departments.ToArray());
-        List<(int Id, string? Sku, string? Name, int Department, string? Unit, decimal Price, bool Active, string? Image)> rows = new();
+        bool taxes = Enumerable.Range(1, 5).SelectMany(TaxSlotFields).All(fields.Contains);
+        List<(int Id, MarketTaxRateSource[] Rates)> taxSetup = new();
+        if (taxes)
+            await using (FbCommand command = new("SELECT ID," + string.Join(',', Enumerable.Range(1, 5).SelectMany(TaxTableColumns)) + " FROM TAXTABLE", db, tx))
+            await using (FbDataReader reader = await command.ExecuteReaderAsync(ct))
+                while (await reader.ReadAsync(ct)) taxSetup.Add((IntOrZero(reader, 0), Enumerable.Range(1, 5).Select(slot => ReadTaxRate(reader, slot)).ToArray()));
+        List<(int Id, string? Sku, string? Name, int Department, string? Unit, decimal Price, bool Active, string? Image, decimal?[] TaxFlags)> rows = new();
         await using (FbCommand command = new("SELECT ID,BARCODE,DESCRIP,DPTO," + (HasItemField(fields, "UNITSYMBOL") ? "UNITSYMBOL" : "NULL") + ",PRICE" + priceLevel
-            + "," + Active("ITEMS") + "," + (HasItemField(fields, "ITEMS_URL") ? "ITEMS_URL" : "NULL") + " FROM ITEMS WHERE PUBLISH_ONLINE=1 ORDER BY ID", db, tx))
+            + "," + Active("ITEMS") + "," + (HasItemField(fields, "ITEMS_URL") ? "ITEMS_URL" : "NULL") + (taxes ? ",TAX1,TAX2,TAX3,TAX4,TAX5" : "") + " FROM ITEMS WHERE PUBLISH_ONLINE=1 ORDER BY ID", db, tx))
         await using (FbDataReader reader = await command.ExecuteReaderAsync(ct))
             while (await reader.ReadAsync(ct))
-                rows.Add((IntOrZero(reader, 0), Text(reader, 1), Text(reader, 2), IntOrZero(reader, 3), Text(reader, 4), ZeroWhenNull(reader, 5), IntOrZero(reader, 6) == 1, Text(reader, 7)));
+                rows.Add((IntOrZero(reader, 0), Text(reader, 1), Text(reader, 2), IntOrZero(reader, 3), Text(reader, 4), ZeroWhenNull(reader, 5), IntOrZero(reader, 6) == 1, Text(reader, 7),
+                    taxes ? Enumerable.Range(8, 5).Select(n => NullableNumber(reader, n)).ToArray() : []));
         Dictionary<int, MarketPromotionResolution> promotions = await ReadMarketPromotions(db, tx, rows.Select(r => r.Id), priceLevel, org, store, ct);
         ModifierClassSource query = new() { fields = fields, db = db, tx = tx, ct = ct, org = org, store = store, imageRoot = await ImageRoot(db, tx, ct) };
         bool modifiers = fields.Contains("ITEMS_MODI.IDITEM") && fields.Contains("MODIFIER.XACTIVE") && fields.Contains("TOMODIFIER.XACTIVE");
+        ModifierTaxSource taxGroups = new() { db = db, tx = tx, fields = fields };
         List<MarketProduct> products = new();
         foreach (var row in rows)
         {
@@ -141,7 +149,8 @@ public sealed partial class GalaxyMarketConnector
             {
                 MarketPromotionResolution promotion = promotions[row.Id];
                 MarketProduct product = MapProduct(row.Id, row.Sku, row.Name, row.Department.ToString(CultureInfo.InvariantCulture), row.Unit, row.Price,
-                    row.Active, row.Image, org, store, promotion.LegacySpecial) with { Promotion = promotion.Promotion };
+                    row.Active, row.Image, org, store, promotion.LegacySpecial) with { Promotion = promotion.Promotion, TaxProfile = taxes
+                    ? await ProjectMarketTaxProfileAsync(row.Id, RequireMarketTaxSetup(taxSetup), row.TaxFlags, taxGroups.LoadGroupsAsync, ct) : NoTaxProfile(row.Id) };
                 MarketModifierGroup[] groups = modifiers ? await new ModifierRenderer { ancestors = new(), query = query }.RenderAsync(row.Id, "", 0) : [];
                 products.Add(groups.Length == 0 ? product : product with { ModifierGroups = groups });
             }

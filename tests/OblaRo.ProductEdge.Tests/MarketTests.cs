@@ -21,10 +21,12 @@ public class MarketTests
     }
 
     [Fact]
-    public async Task Market_product_is_built_from_catalogue_rows_with_its_modifier_groups()
+    public async Task Market_product_is_built_from_catalogue_rows_with_its_tax_and_modifier_groups()
     {
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO TAXTABLE (ID,NAMETAX1,VALUETAX1,NAMETAX2,VALUETAX2,NAMETAX3,VALUETAX3,NAMETAX4,VALUETAX4,NAMETAX5,VALUETAX5) "
+            + "VALUES (1,'State',8.25,'City',1,'Tax 3',0,'Tax 4',0,'Tax 5',0) MATCHING (ID)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (96730,'T67 Grill',0,0,1,0,0,0,0,0) MATCHING (ID)");
-        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1,PUBLISH_ONLINE) VALUES (96730,'96730','Burger',96730,12.35,1) MATCHING (ID)");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1,PUBLISH_ONLINE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (96730,'96730','Burger',96730,12.35,1,1,0,0,0,0) MATCHING (ID)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO MODIFIER (ID,DESCRIP,MINSELECT,MAXSELECT,OPTIONBOX,XSORT,XACTIVE) VALUES (9673,'Sides',1,2,0,1,1) MATCHING (ID)");
         await TestStore.ExecuteAsync("DELETE FROM ITEMS_MODI WHERE IDITEM=96730");
         await TestStore.ExecuteAsync("INSERT INTO ITEMS_MODI (IDMODIFIER,IDITEM) VALUES (9673,96730)");
@@ -43,6 +45,8 @@ public class MarketTests
         var product = batch.GetProperty("products").EnumerateArray().Single(p => p.GetProperty("id").GetString() == "96730");
         Assert.Equal(("Burger", "96730", 1235, true), (product.GetProperty("name").GetString(), product.GetProperty("departmentId").GetString(),
             product.GetProperty("priceCents").GetInt32(), product.GetProperty("active").GetBoolean()));
+        var taxes = product.GetProperty("taxProfile").GetProperty("components").EnumerateArray().Take(2).Select(c => c.GetRawText());
+        Assert.Equal(["{\"slot\":1,\"name\":\"State\",\"rateUnits\":82500,\"enabled\":true}", "{\"slot\":2,\"name\":\"City\",\"rateUnits\":10000,\"enabled\":false}"], taxes);
         var group = Assert.Single(product.GetProperty("modifierGroups").EnumerateArray());
         Assert.Equal(("/9673", "Sides", 1, 2), (group.GetProperty("id").GetString(), group.GetProperty("name").GetString(),
             group.GetProperty("minimum").GetInt32(), group.GetProperty("maximum").GetInt32()));
