@@ -822,6 +822,8 @@ CREATE TABLE "SEQ" (
   "SECTION" INTEGER,
   "VENDOR" INTEGER
 );
+-- The store's one row of native catalog counters (read and raised by the reserved catalog ID 1 import).
+INSERT INTO SEQ (DPTO, SECTION, VENDOR) VALUES (0, 0, 0);
 
 CREATE TABLE "SETUP" (
   "ID" SMALLINT NOT NULL,

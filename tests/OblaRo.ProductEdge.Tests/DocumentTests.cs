@@ -41,7 +41,7 @@ public sealed class DocumentTests
     [InlineData("return", -1)]
     public async Task StockDocumentSavedReadBackMovesStockAndRefusesStaleChecksum(string kind, int direction)
     {
-        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO VENDOR (ID,DESCRIP) VALUES (9401,'T4 VENDOR') MATCHING (ID)");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO VENDOR (ID,DESCRIP,TYPE_VENDOR,STATUS,TERMS,ID_INTERFACE,CREDITLIMIT) VALUES (9401,'T4 VENDOR',1,1,1,0,0) MATCHING (ID)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,COST,PRICE1,VPRICE1,CASEQTY) VALUES (9401,'940100000001','T4 ITEM',0.5,1,1,12) MATCHING (ID)");
         var (profiles, options, organization, store) = await ProfileAsync();
         var service = new FirebirdStockDocumentService(profiles, options);

@@ -8,7 +8,7 @@ public class KitchenHubMenuTests
     public async Task Menu_is_prepared_from_the_pos_catalogue_with_its_modifiers_and_saved_photo_link()
     {
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID,SECTTOUCH,PAYINDPTO,PAYOUTDPTO,COUPONDPTO,VALUEFEEC) VALUES (1,0,9291,9292,9293,0) MATCHING (ID)");
-        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,VIEWPOS,AGECHECK) VALUES (96740,'T6 Grill',1,0) MATCHING (ID)");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5,VIEWPOS,AGECHECK) VALUES (96740,'T6 Grill',0,0,1,0,0,0,0,0,1,0) MATCHING (ID)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID,DESCRIP,DPTO,VIEW_POS,CHARGEHOUR) VALUES (96740,'T6 Grill',96740,1,0) MATCHING (ID)");
         foreach (var (id, name, publish) in new[] { (96741, "T6 Burger", 1), (96742, "T6 Hidden", 0) })
             await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,SECTION,DELI,PRICE_ASK,QTY_ASK,CONTROLLED,KDS,MIX,PRICE1,IMAGE_PATH,IMAGE_URL,PUBLISH_KITCHENHUB) "

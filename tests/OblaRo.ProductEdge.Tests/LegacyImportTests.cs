@@ -92,7 +92,6 @@ public class LegacyImportTests
     {
         await TestStore.ExecuteAsync("DELETE FROM ITEMS WHERE BARCODE IN ('96712000001','96712000002') OR ID=96712");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (96712,'T67 DEPT',0,0,1,0,0,0,0,0) MATCHING (ID)");
-        await TestStore.ExecuteAsync("MERGE INTO VENDOR v USING RDB$DATABASE ON v.ID=1 WHEN NOT MATCHED THEN INSERT (ID,DESCRIP) VALUES (1,'GENERIC')");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID,DESCRIP,DPTO) VALUES (96712,'T67 SEC',96712) MATCHING (ID)");
         var server = await LegacyServer.SetUpAsync();
         var imports = server.Get<SpreadsheetImportStore>();
