@@ -12,7 +12,15 @@ public sealed class DigitalMenuPlayerAccess
 {
     private readonly IOptions<EdgeOptions> dpg;
 
+    private readonly TimeSpan? sessionLifetime;
+
     public DigitalMenuPlayerAccess(IOptions<EdgeOptions> options) => dpg = options;
+
+    /// <summary>
+    /// Grants kept in the local store's folder; a paired player's session lasts sessionLifetime.
+    /// </summary>
+    public DigitalMenuPlayerAccess(EdgeLocalStore store, string contentRoot, TimeSpan sessionLifetime)
+        : this(Options.Create(new EdgeOptions { DataDirectory = store.OperationalPath })) => this.sessionLifetime = sessionLifetime;
 
     /// <summary>
     /// Same-LAN evidence: both TCP endpoints are private, the Host header is the
@@ -68,6 +76,24 @@ public sealed class DigitalMenuPlayerAccess
         return new { id, accessToken = token };
     }
 
+    /// <summary>The digest a credential is keyed by, so the raw value never becomes a key.</summary>
+    public static string CredentialHash(string value) => Digest(value);
+
+    /// <summary>
+    /// A tablet shows a store-issued access token once and gets its own session token and device
+    /// code in return; an unknown or revoked token is refused (401).
+    /// </summary>
+    public async Task<DigitalMenuPairing> Pair(DigitalMenuPairRequest request, CancellationToken ct)
+    {
+        Grant access = await Authorize("Bearer " + request.AccessToken, ct)
+            ?? throw new HttpRequestException("The player access token is not valid.", null, HttpStatusCode.Unauthorized);
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        Grant grant = new(access.OrganizationId, access.StoreId, DateTime.UtcNow, DateTime.UtcNow + (sessionLifetime ?? TimeSpan.FromMinutes(360)));
+        await File.WriteAllTextAsync(Path.Combine(Folder, Digest(token) + ".json"), System.Text.Json.JsonSerializer.Serialize(grant), ct);
+        string deviceCode = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4));
+        return new DigitalMenuPairing(grant, new DigitalMenuPlayer(deviceCode, grant.ExpiresUtc!.Value), token);
+    }
+
     public async Task<object[]> List(string org, string store, CancellationToken ct)
     {
         List<object> rows = [];
@@ -90,7 +116,9 @@ public sealed class DigitalMenuPlayerAccess
         string path = Path.Combine(Folder, Digest(token) + ".json");
         if (!File.Exists(path)) return null;
         string text = await File.ReadAllTextAsync(path, ct);
-        return System.Text.Json.JsonSerializer.Deserialize<Grant>(text);
+        Grant? grant = System.Text.Json.JsonSerializer.Deserialize<Grant>(text);
+        // A paired player's session ends at its expiry; store-issued grants have none.
+        return grant?.ExpiresUtc is { } expires && expires <= DateTime.UtcNow ? null : grant;
     }
 
     public async Task<bool> Revoke(string org, string store, string id, CancellationToken ct)
@@ -108,7 +136,7 @@ public sealed class DigitalMenuPlayerAccess
         return true;
     }
 
-    public sealed record Grant(string OrganizationId, string StoreId, DateTime CreatedUtc);
+    public sealed record Grant(string OrganizationId, string StoreId, DateTime CreatedUtc, DateTime? ExpiresUtc = null);
 
     /// <summary>
     /// The revision changes whenever any serialized property of the menu changes, including order.
@@ -124,3 +152,12 @@ public sealed class DigitalMenuPlayerAccess
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Distinct(StringComparer.Ordinal)];
 }
+
+public sealed record DigitalMenuPairRequest
+{
+    public string AccessToken { get; init; } = "";
+}
+
+public sealed record DigitalMenuPlayer(string DeviceCode, DateTime ExpiresUtc);
+
+public sealed record DigitalMenuPairing(DigitalMenuPlayerAccess.Grant Grant, DigitalMenuPlayer Player, string AccessToken);

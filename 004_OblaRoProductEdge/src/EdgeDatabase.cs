@@ -37,6 +37,9 @@ public sealed partial class EdgeDatabase
         false,
         new[] { "The local schema has not been checked." });
 
+    /// <summary>The store in the given data folder, the other settings at their defaults.</summary>
+    public EdgeDatabase(string dataDirectory) : this(Options.Create(new EdgeOptions { DataDirectory = dataDirectory })) { }
+
     public EdgeDatabase(
         IOptions<EdgeOptions> options,
         IFirebirdDepartmentSequenceAllocator? departmentSequenceAllocator = null,

@@ -10,8 +10,13 @@ namespace OblaRo.ProductEdge;
 /// </summary>
 public sealed class FirebirdStationService(FirebirdConnectionProfileStore profiles)
 {
-    public Task<IReadOnlyList<FirebirdStationDocument>> ReadAsync(string organizationId, string storeId, CancellationToken ct)
-        => FirebirdDocumentRows.ReadAsync<FirebirdStationDocument>(profiles, organizationId, storeId, "STATION", ct);
+    public async Task<IReadOnlyList<FirebirdStationDocument>> ReadAsync(string organizationId, string storeId, CancellationToken ct)
+        => [.. (await FirebirdDocumentRows.ReadAsync<FirebirdStationDocument>(profiles, organizationId, storeId, "STATION", ct)).Select(row => row with { Checksum = FirebirdCustomerSql.Checksum(row) })];
+
+    /// <summary>Archives the station read with the expected checksum; a station changed since is refused.</summary>
+    public async Task ArchiveAsync(string organizationId, string storeId, FirebirdArchiveRequest input, CancellationToken ct)
+        => await FirebirdSoftDelete.ArchiveAsync(await profiles.RequireAsync(organizationId, storeId, ct), "STATION", input.Id, input.ExpectedChecksum,
+            async (_, _) => (await ReadAsync(organizationId, storeId, ct)).SingleOrDefault(row => row.Id == input.Id)?.Checksum, ct);
 }
 
 /// <summary>

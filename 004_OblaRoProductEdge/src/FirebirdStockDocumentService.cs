@@ -943,7 +943,7 @@ ORDER BY d.IDITEM,d.BARCODE
     private static StockDocumentConfig Config(string kind) => kind.Trim().ToLowerInvariant() switch
     {
         "receiving" => new("receiving", "HRECEIVING", "DRECEIVING", "NUMREC", "Receiving", 1, false),
-        "return" => new("return", "HRETURN", "DRETURN", "NUMRET", "Return", -1, true),
+        "return" or "receiving_return" => new("return", "HRETURN", "DRETURN", "NUMRET", "Return", -1, true),
         _ => throw new InvalidOperationException("Choose receiving or return stock document type.")
     };
 

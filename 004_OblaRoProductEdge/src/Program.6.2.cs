@@ -53,6 +53,7 @@ if (Environment.GetEnvironmentVariable("OBLARO_EDGE_TEST_SERVICES") == "1")
     receiptPrinterSession = new ReceiptPrinterSession(_ => unavailable());
     printerService = new WindowsPrinterService(_ => unavailable());
 }
+AddLocalConsoleServices(builder.Services, localStore, digitalMenuPlayerAccess, printerService);
 
 builder.Services.AddRateLimiter(options =>
 {
@@ -153,6 +154,7 @@ builder.Services.AddRateLimiter(options =>
 var app = builder.Build();
 await localStore.InitializeSchemaAsync();
 var firebirdSnapshots = new FirebirdSnapshotService(localStore);
+var database = new EdgeDatabase(localStore.OperationalPath);
 
 app.Use(async (context, next) =>
 {
@@ -347,9 +349,7 @@ app.MapGet("/api/observable/log-viewer/diagnostics",
     .RequireRateLimiting(ProductEdgeRateLimits.LogViewerControlPolicy);
 app.MapPost("/api/observable/log-viewer/logout", (HttpRequest request) =>
     ProductEdgeEndpoints.FenceLogViewerLogout(request, localStore));
-var database = new EdgeDatabase(localStore.OperationalPath);
-var legacyLogServer = new LegacyLogServerWriter(
-    Path.Combine(localAppData, "OblaRo", "ProductEdge", "logserver-mssql.json"), localStore);
+var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
 app.MapDelete("/api/firebird/stock-documents/{kind}/{documentNumber:int}",
     async (HttpRequest request, string organizationId, string storeId,
            string kind, int documentNumber,
