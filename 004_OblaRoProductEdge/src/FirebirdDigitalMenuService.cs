@@ -57,10 +57,13 @@ public sealed class FirebirdDigitalMenuService
     {
         using var db=await Open(org,store,ct);await using var tx=await db.BeginTransactionAsync(new FbTransactionOptions{TransactionBehavior=FbTransactionBehavior.Read|FbTransactionBehavior.NoWait|FbTransactionBehavior.Concurrency},ct);return await Read(db,tx,ct);
     }
-    /// <summary>The menu as the player shows it: only an active, not deleted menu.</summary>
-    public async Task<DigitalMenu?> ReadPublishedAsync(string org, string store, string id, CancellationToken ct)=>(await ReadAsync(org,store,ct)).FirstOrDefault(m=>m.Id==id&&m.Active&&!m.Deleted);
+    /// <summary>
+    /// The menu as the player shows it: only an active, not deleted menu. An id taken from a route
+    /// keeps its "/" escaped (%2F), so it is unescaped here; a menu id holds no "%" of its own.
+    /// </summary>
+    public async Task<DigitalMenu?> ReadPublishedAsync(string org, string store, string id, CancellationToken ct)=>(await ReadAsync(org,store,ct)).FirstOrDefault(m=>m.Id==Uri.UnescapeDataString(id)&&m.Active&&!m.Deleted);
     /// <summary>The menu as the back office edits it, active or not, for a preview before publishing.</summary>
-    public async Task<DigitalMenu?> ReadDraftAsync(string org, string store, string id, CancellationToken ct)=>(await ReadAsync(org,store,ct)).FirstOrDefault(m=>m.Id==id&&!m.Deleted);
+    public async Task<DigitalMenu?> ReadDraftAsync(string org, string store, string id, CancellationToken ct)=>(await ReadAsync(org,store,ct)).FirstOrDefault(m=>m.Id==Uri.UnescapeDataString(id)&&!m.Deleted);
     internal static async Task<DigitalMenu[]> Read(FbConnection db, FbTransaction tx, CancellationToken ct)
     {
         // The fee rate is read once per transaction and applied to every item's display price.

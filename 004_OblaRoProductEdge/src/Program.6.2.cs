@@ -353,7 +353,7 @@ var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
 app.MapDelete("/api/firebird/stock-documents/{kind}/{documentNumber:int}",
     async (HttpRequest request, string organizationId, string storeId,
            string kind, int documentNumber,
-           FirebirdStockDocumentDeleteRequest input,
+           [Microsoft.AspNetCore.Mvc.FromBody] FirebirdStockDocumentDeleteRequest input,
            FirebirdStockDocumentService service) =>
     {
         var code = kind == "receiving_return"

@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Options;
+
+namespace OblaRo.ProductEdge.LocalConsole.Tests;
+
+/// <summary>
+/// The built local console (P4) started on a free loopback port over its own data folder: a primary
+/// node of a new store whose Firebird profile and PELRAVEL.DAT point at the test databases, a local
+/// session with P4's permissions, and a loopback stand-in of the Product Edge API it bridges to
+/// (it answers with what it was sent).
+/// </summary>
+public sealed class LocalConsoleHost : IAsyncLifetime
+{
+    internal static readonly string[] Permissions = ["inventory.items", "stock.receiving", "stock.receiving_return", "timeclock.edit_clock_time",
+        "timeclock.report_clock_in_out", "reports.custom", "reports.manager", "reports.inventory", "management.stations",
+        "dashboard.sales_trend", "dashboard.hourly_sales", "dashboard.payment_methods", "dashboard.cashier_sales", "dashboard.department_sales"];
+
+    private Process? process;
+    private readonly System.Text.StringBuilder output = new();
+    private WebApplication? api;
+    public string Organization { get; } = Guid.NewGuid().ToString();
+    public string Store { get; } = Guid.NewGuid().ToString();
+    public string Data { get; private set; } = "";
+    public EdgeDatabase Database { get; private set; } = null!;
+    public FirebirdConnectionProfileStore Profiles { get; private set; } = null!;
+    public IOptions<EdgeOptions> Options { get; private set; } = null!;
+    public HttpClient Client { get; } = new();
+    public string Session { get; private set; } = "";
+    public string Scope => $"organizationId={Organization}&storeId={Store}";
+
+    public static string FirebirdDirectory => Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
+
+    public async Task InitializeAsync()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "oblaro-p4-tests", Guid.NewGuid().ToString("N"));
+        Data = Path.Combine(home, "OblaRo", "ProductEdge");
+        Options = Microsoft.Extensions.Options.Options.Create(new EdgeOptions { DataDirectory = Data });
+        Database = new EdgeDatabase(Options);
+        await Database.InitializeAsync();
+        await Database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite("Server1", "primary", true, "Store", "S1"), Organization, Store);
+        Session = (await Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9601, "P4", "manager", Permissions, true, true, false))).AccessToken;
+        Profiles = new FirebirdConnectionProfileStore(DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Data, "protected", "keys")),
+            builder => builder.SetApplicationName(ProductInformation.Name)), new LegacyFirebirdPathResolver(), Options);
+        await Profiles.SaveAsync(Organization, Store, new FirebirdConnectionProfileWrite("server", Path.Combine(FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
+        var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{Path.Combine(FirebirdDirectory, "POS.FDB")}\nLOGSERVER=127.0.0.1:{Path.Combine(FirebirdDirectory, "LOGSERVER.FDB")}\n");
+        await File.WriteAllTextAsync(Path.Combine(Data, "protected", "firebird", "pelravel-dat.path"), pelravel);
+        var token = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+        await File.WriteAllTextAsync(Path.Combine(Data, "local-console.token"), token);
+
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        api = builder.Build();
+        api.Map("/api/{**path}", async (HttpRequest request) => Results.Json(new
+        {
+            method = request.Method, path = request.Path.Value, query = request.QueryString.Value,
+            authorization = request.Headers.Authorization.ToString(), body = await new StreamReader(request.Body).ReadToEndAsync()
+        }));
+        await api.StartAsync();
+
+        var port = FreePort();
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        var start = new ProcessStartInfo("dotnet", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..",
+            $"004_OblaRoProductEdge/hosts/OblaRo.ProductEdge.LocalConsole/bin/{configuration}/net10.0/OblaRo.ProductEdge.LocalConsole.dll")))
+        { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["XDG_DATA_HOME"] = home;
+        start.Environment["OBLARO_LOCAL_CONSOLE_URL"] = $"http://127.0.0.1:{port}";
+        start.Environment["OblaRo__ProductEdgeApiUrl"] = api.Urls.First();
+        process = Process.Start(start)!;
+        process.OutputDataReceived += (_, line) => output.AppendLine(line.Data);
+        process.ErrorDataReceived += (_, line) => output.AppendLine(line.Data);
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        Client.BaseAddress = new Uri($"http://127.0.0.1:{port}");
+        Client.DefaultRequestHeaders.Add(TokenHeader, token);
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                if ((await Client.GetAsync("/api/digital-menu/player")).IsSuccessStatusCode) break;
+            }
+            catch (HttpRequestException) when (attempt < 100 && !process.HasExited)
+            {
+            }
+            catch (HttpRequestException exception)
+            {
+                throw new InvalidOperationException("The local console did not start: " + output, exception);
+            }
+            await Task.Delay(200);
+        }
+    }
+
+    /// <summary>ProductEdgeDefaults.LocalTokenHeader of the host.</summary>
+    public const string TokenHeader = "X-ProductEdge-Header";
+
+    public HttpRequestMessage Request(HttpMethod method, string path, object? body = null, string? bearer = null)
+    {
+        var message = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer ?? Session);
+        return message;
+    }
+
+    public static async Task ExecuteAsync(string sql)
+    {
+        await using var connection = new FirebirdSql.Data.FirebirdClient.FbConnection($"DataSource=127.0.0.1;Port=3050;Database={Path.Combine(FirebirdDirectory, "POS.FDB")};User=SYSDBA;Password=masterkey;Charset=UTF8;Pooling=false");
+        await connection.OpenAsync();
+        await new FirebirdSql.Data.FirebirdClient.FbCommand(sql, connection).ExecuteNonQueryAsync();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (process is { HasExited: false }) { process.Kill(true); await process.WaitForExitAsync(); }
+        if (api is not null) await api.DisposeAsync();
+    }
+}
+
+[CollectionDefinition(nameof(LocalConsoleHost))]
+public sealed class LocalConsoleCollection : ICollectionFixture<LocalConsoleHost>;

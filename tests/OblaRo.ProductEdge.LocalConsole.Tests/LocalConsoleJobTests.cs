@@ -1,0 +1,203 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+
+namespace OblaRo.ProductEdge.LocalConsole.Tests;
+
+/// <summary>P4's jobs (P4-01 to P4-14) through the running local console; rows use keys 9601+.</summary>
+[Collection(nameof(LocalConsoleHost))]
+public sealed class LocalConsoleJobTests(LocalConsoleHost host)
+{
+    private readonly HttpClient client = host.Client;
+
+    private async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK, string? bearer = null)
+    {
+        using var response = await client.SendAsync(host.Request(method, path, body, bearer));
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(expected == response.StatusCode, $"{method} {path}: {response.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private async Task<DigitalMenu> PublishAsync(string name, bool active)
+    {
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9601,'960100000001','P4 TACO',2.5) MATCHING (ID)");
+        return await new FirebirdDigitalMenuService(host.Profiles).SaveAsync(host.Organization, host.Store,
+            new DigitalMenu { Description = name, Active = active, Details = [new DigitalMenuDetail { ItemId = 9601 }] }, default);
+    }
+
+    [Fact]
+    public async Task PlayerPageIsServedAndPlaysThePublishedMenuWithAnIssuedGrantUntilItIsRevoked()
+    {
+        var published = await PublishAsync("P4 Lunch", true);
+        var draft = await PublishAsync("P4 Draft", false);
+        var page = await client.GetStringAsync("/api/digital-menu/player");
+        Assert.Contains("/api/digital-menu/player/api/", page);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await new HttpClient().GetAsync(client.BaseAddress + "api/digital-menu/player")).StatusCode);
+
+        var issued = await SendAsync(HttpMethod.Post, "/api/firebird/digital-menu/player-access?" + host.Scope);
+        var token = issued.GetProperty("accessToken").GetString();
+        var listed = await SendAsync(HttpMethod.Get, "/api/firebird/digital-menu/player-access?" + host.Scope);
+        Assert.Contains(listed.EnumerateArray(), grant => grant.GetProperty("id").GetString() == issued.GetProperty("id").GetString());
+
+        // What the page does: the list of published menus, then each menu.
+        var menus = await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content", bearer: token);
+        Assert.Contains(menus.EnumerateArray(), menu => menu.GetProperty("id").GetString() == published.Id);
+        Assert.DoesNotContain(menus.EnumerateArray(), menu => menu.GetProperty("id").GetString() == draft.Id);
+        var menu = await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content/" + Uri.EscapeDataString(published.Id), bearer: token);
+        Assert.Equal("P4 TACO", menu.GetProperty("details")[0].GetProperty("item").GetProperty("description").GetString());
+        await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content/" + Uri.EscapeDataString(draft.Id), expected: HttpStatusCode.NotFound, bearer: token);
+
+        await SendAsync(HttpMethod.Delete, $"/api/firebird/digital-menu/player-access/{issued.GetProperty("id").GetString()}?{host.Scope}", expected: HttpStatusCode.NoContent);
+        await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content", expected: HttpStatusCode.Unauthorized, bearer: token);
+    }
+
+    [Fact]
+    public async Task PairedPlayerGetsItsOwnSessionAndReplicatesItsMenuButAnUnknownTokenIsRefused()
+    {
+        var issued = await SendAsync(HttpMethod.Post, "/api/firebird/digital-menu/player-access?" + host.Scope);
+        var paired = await SendAsync(HttpMethod.Post, "/api/digital-menu/player/pair", new { accessToken = issued.GetProperty("accessToken").GetString() });
+        Assert.Equal(host.Store, paired.GetProperty("grant").GetProperty("storeId").GetString());
+        await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content", bearer: paired.GetProperty("accessToken").GetString());
+        var replica = Directory.GetFiles(Path.Combine(host.Data, "menu-player-replica")).Single(file => File.ReadAllText(file).Contains(host.Store));
+        Assert.Contains("/api/digital-menu/player/replicate", File.ReadAllText(replica));
+
+        // The public pairing route allows one call a minute per address and ?token=: this one is keyed apart.
+        await SendAsync(HttpMethod.Post, "/api/digital-menu/player/pair?token=unknown", new { accessToken = new string('A', 64) }, HttpStatusCode.Unauthorized);
+    }
+
+    [Fact]
+    public async Task DraftMenuIsPreviewedWithABackOfficeSession()
+    {
+        var draft = await PublishAsync("P4 Preview", false);
+        var preview = await SendAsync(HttpMethod.Get, $"/api/digital-menu/player/api/preview/{Uri.EscapeDataString(draft.Id)}?{host.Scope}");
+        Assert.Equal("P4 Preview", preview.GetProperty("description").GetString());
+        var grant = await SendAsync(HttpMethod.Post, $"/api/digital-menu/player/preview/{Uri.EscapeDataString(draft.Id)}?{host.Scope}");
+        Assert.Equal(64, grant.GetProperty("grant").GetProperty("accessToken").GetString()!.Length);
+        await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview");
+        await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview", expected: HttpStatusCode.Unauthorized, bearer: "none");
+    }
+
+    [Theory]
+    [InlineData("POST", "/api/products/menu-builder-icon-search")]
+    [InlineData("GET", "/api/side-kitchens/7")]
+    [InlineData("PUT", "/api/side-kitchens/7")]
+    [InlineData("DELETE", "/api/side-kitchens/7")]
+    public async Task ProductEdgeApiCallsArePassedOnWithTheCallersAuthorization(string method, string path)
+    {
+        var answer = await SendAsync(new HttpMethod(method), path, method is "POST" or "PUT" ? new { name = "Grill" } : null);
+        Assert.Equal((method, path, "Bearer " + host.Session), (answer.GetProperty("method").GetString(), answer.GetProperty("path").GetString(), answer.GetProperty("authorization").GetString()));
+        if (method is "POST" or "PUT") Assert.Contains("Grill", answer.GetProperty("body").GetString());
+    }
+
+    [Fact]
+    public async Task LogViewerShowsHistoryStreamsDiagnosticsAndLogsOut()
+    {
+        var history = await SendAsync(HttpMethod.Get, "/api/observable/log-viewer/history?minimumLevel=Information&type=Lifetime");
+        Assert.Contains(history.GetProperty("entries").EnumerateArray(), entry => entry.GetProperty("message").GetString()!.StartsWith("Now listening on"));
+        Assert.True((await SendAsync(HttpMethod.Get, "/api/observable/log-viewer/diagnostics")).GetProperty("threads").GetInt32() > 0);
+
+        using var stream = await client.SendAsync(host.Request(HttpMethod.Get, "/api/observable/log-viewer/stream"), HttpCompletionOption.ResponseHeadersRead);
+        Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
+        using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
+        Assert.Equal("id: 1", await reader.ReadLineAsync());
+
+        var other = (await host.Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9602, "P4 Viewer", "manager", [], true, false, false))).AccessToken;
+        await SendAsync(HttpMethod.Post, "/api/observable/log-viewer/logout", expected: HttpStatusCode.NoContent, bearer: other);
+        Assert.Null(await host.Database.ValidateLocalSessionAsync(other));
+    }
+
+    [Fact]
+    public async Task ReceivingReturnIsDeletedAndAStaleChecksumIsRefused()
+    {
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9601,'960100000001','P4 TACO',2.5) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO VENDOR (ID,DESCRIP) VALUES (9601,'P4 VENDOR') MATCHING (ID)");
+        var service = new FirebirdStockDocumentService(host.Profiles, host.Options);
+        var saved = await service.SaveAsync(host.Organization, host.Store, "return", new FirebirdStockDocument
+        {
+            VendorId = 9601, Vendor = "p4 vendor", Date = new DateOnly(2096, 1, 2), Invoice = "p4-1",
+            Lines = [new() { ItemId = 9601, Barcode = "960100000001", Description = "P4 TACO", Quantity = 1, UnitFactor = 1, UnitCost = 1, PriceEach = 2 }]
+        });
+        var path = $"/api/firebird/stock-documents/receiving_return/{saved.DocumentNumber}?{host.Scope}";
+        await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
+        await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = saved.Checksum }, HttpStatusCode.NoContent);
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => service.ReadOneAsync(host.Organization, host.Store, "return", saved.DocumentNumber!.Value));
+    }
+
+    [Fact]
+    public async Task ClockEntryIsCreatedCorrectedReadAndReported()
+    {
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,HOURRATE,OVERTIME,SALARY) VALUES (9601,'P4 CLERK',10,15,0) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("DELETE FROM CLOCKTIME WHERE EMPLOYEE=9601");
+        var employees = await SendAsync(HttpMethod.Get, "/api/firebird/clock-times/employees?" + host.Scope);
+        Assert.Contains(employees.EnumerateArray(), employee => employee.GetProperty("description").GetString() == "P4 CLERK");
+        var entry = new { employeeId = 9601, dateIn = "2096-01-05", timeIn = "08:00", dateOut = "2096-01-05", timeOut = "16:30" };
+        var created = await SendAsync(HttpMethod.Post, "/api/firebird/clock-times?" + host.Scope, entry);
+        Assert.Equal((8, 30, "P4 CLERK"), (created.GetProperty("hours").GetInt32(), created.GetProperty("minutes").GetInt32(), created.GetProperty("employeeName").GetString()));
+
+        var corrected = await SendAsync(HttpMethod.Put, "/api/firebird/clock-times?" + host.Scope, entry with { timeOut = "18:00" } is var value
+            ? new { id = created.GetProperty("id").GetInt32(), value.employeeId, value.dateIn, value.timeIn, value.dateOut, value.timeOut, expectedChecksum = created.GetProperty("checksum").GetString() } : null);
+        Assert.Equal(10, corrected.GetProperty("hours").GetInt32());
+        var rows = await SendAsync(HttpMethod.Get, $"/api/firebird/clock-times?{host.Scope}&employeeId=9601&dateFrom=2096-01-01&dateTo=2096-01-31&dateField=in");
+        Assert.Equal("18:00", rows.EnumerateArray().Single().GetProperty("timeOut").GetString());
+
+        var dates = $"{host.Scope}&dateFrom=2096-01-01&dateTo=2096-01-31";
+        var report = await SendAsync(HttpMethod.Get, "/api/firebird/clock-reports?" + dates);
+        Assert.Contains(report.GetProperty("employees").EnumerateArray(), employee => employee.GetProperty("totalHours").GetString() == "010:00:00");
+        var pdf = await (await client.SendAsync(host.Request(HttpMethod.Get, "/api/firebird/clock-reports/pdf?" + dates))).Content.ReadAsByteArrayAsync();
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        // Where Windows is absent there is no spooler: printing is refused.
+        await SendAsync(HttpMethod.Post, "/api/firebird/clock-reports/print?" + host.Scope, new { dateFrom = "2096-01-01", dateTo = "2096-01-31" }, HttpStatusCode.BadRequest);
+    }
+
+    [Fact]
+    public async Task CustomReportFieldsPreviewAndSavedDefinitions()
+    {
+        var fields = await SendAsync(HttpMethod.Get, $"/api/firebird/custom-reports/fields?{host.Scope}&source=ITEMS");
+        Assert.NotEqual(0, fields.GetArrayLength());
+        var definition = new CustomReportDefinition("", 0, "P4 items", "ITEMS", [new CustomReportColumn("DESCRIP", "Item")], [new CustomReportFilter("ID", "eq", "9601")]);
+        var preview = await SendAsync(HttpMethod.Post, "/api/firebird/custom-reports/preview?" + host.Scope, definition);
+        Assert.Contains("P4 TACO", preview.GetRawText());
+        var saved = await SendAsync(HttpMethod.Post, "/api/firebird/custom-reports?" + host.Scope, definition);
+        Assert.Contains(saved.GetProperty("id").GetString()!, (await SendAsync(HttpMethod.Get, "/api/firebird/custom-reports?" + host.Scope)).GetRawText());
+        await SendAsync(HttpMethod.Get, $"/api/firebird/custom-reports/fields?{host.Scope}&source=EMPLOYEE", expected: HttpStatusCode.BadRequest);
+    }
+
+    [Fact]
+    public async Task ManagerReportIsShownAsPdfAndWorkbookAndDashboardIsRead()
+    {
+        var dates = $"{host.Scope}&dateFrom=2096-01-01&dateTo=2096-01-31";
+        await SendAsync(HttpMethod.Get, "/api/firebird/reports/gross-sales/filters?" + host.Scope);
+        var report = await SendAsync(HttpMethod.Get, "/api/firebird/reports/gross-sales?" + dates);
+        Assert.Equal("gross-sales", report.GetProperty("key").GetString());
+        var pdf = await (await client.SendAsync(host.Request(HttpMethod.Get, "/api/firebird/reports/gross-sales/pdf?" + dates))).Content.ReadAsByteArrayAsync();
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        var workbook = await (await client.SendAsync(host.Request(HttpMethod.Get, "/api/firebird/reports/gross-sales/pdf?fileFormat=xlsx&" + dates))).Content.ReadAsByteArrayAsync();
+        Assert.Equal("PK", Encoding.ASCII.GetString(workbook, 0, 2));
+        await SendAsync(HttpMethod.Get, $"/api/firebird/reports/item-price-list/references?{host.Scope}&kind=department&query=P4");
+
+        var dashboard = await SendAsync(HttpMethod.Get, $"/api/firebird/administrative-dashboard?{dates}&widgets=sales,payments");
+        Assert.Equal(JsonValueKind.Object, dashboard.ValueKind);
+    }
+
+    [Fact]
+    public async Task StationIsArchivedOnce()
+    {
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO STATION (ID,PRICEDEF,DELETED) VALUES (9601,1,0) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("DELETE FROM GP_SOFT_DELETE WHERE SOURCE='STATION' AND RECORD_ID=9601");
+        var station = (await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default)).Single(row => row.Id == 9601);
+        var archived = await SendAsync(HttpMethod.Post, "/api/firebird/archive?" + host.Scope, new { id = 9601, expectedChecksum = station.Checksum });
+        Assert.True(archived.GetProperty("archived").GetBoolean());
+        Assert.DoesNotContain(await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default), row => row.Id == 9601);
+    }
+
+    [Theory]
+    [InlineData("/api/firebird/clock-times/employees", "")]
+    [InlineData("/api/firebird/reports/customer-list/filters", "reports.customer")]
+    public async Task FirebirdRoutesRefuseACallerWithoutTheStorePermission(string path, string _)
+    {
+        var clerk = (await host.Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9603, "P4 Cashier", "cashier", ["inventory.items"], true, false, true))).AccessToken;
+        await SendAsync(HttpMethod.Get, $"{path}?{host.Scope}", expected: HttpStatusCode.Forbidden, bearer: clerk);
+        await SendAsync(HttpMethod.Get, $"{path}?{host.Scope}", expected: HttpStatusCode.Unauthorized, bearer: "");
+    }
+}
