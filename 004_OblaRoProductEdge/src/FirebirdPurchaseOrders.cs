@@ -40,3 +40,11 @@ public sealed record FirebirdPurchaseItem(
     decimal MaximumOnHand,
     decimal OnHand,
     string Reference = "");
+
+/// <summary>
+/// One of the vendor's items with what sold of it in the chosen dates and the eaches to order.
+/// </summary>
+public sealed record FirebirdPurchaseSuggestion(
+    FirebirdPurchaseItem Item,
+    decimal QuantitySold,
+    decimal SuggestedQuantity);

@@ -272,6 +272,15 @@ public sealed class BarcodeScannerSettings(IBarcodeScannerStorage storage,IDataP
     /// </summary>
     private readonly Microsoft.AspNetCore.DataProtection.IDataProtector protector=protection.CreateProtector("OblaRo.BarcodeScanner.v1");
 
+    /// <summary>
+    /// The STRICH scanner script shipped with the program; a missing one is an IOException.
+    /// </summary>
+    public static string BundlePath()
+    {
+        var path=Path.Combine(AppContext.BaseDirectory,"wwwroot","management","scanner","strich","bundle.js");
+        return File.Exists(path)?path:throw new FileNotFoundException("The bundled STRICH scanner script is missing.",path);
+    }
+
     public async Task<BarcodeScannerConfiguration> ReadAsync(string org,string store,CancellationToken ct)
     {
         var encrypted=await storage.ReadAsync(org,store,ct);

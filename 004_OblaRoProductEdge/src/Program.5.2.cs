@@ -24,36 +24,56 @@ var runtime = RuntimeConfiguration.Load();
 var updateSnapshotRetention = new UpdateSnapshotRetentionService(runtime);
 var databaseSetup = new DatabaseSetupService(runtime);
 builder.Services.AddSingleton(databaseSetup);
-builder.Services.AddHttpClient<FirebaseLicenseClient>();
+// The cloud base addresses (EdgeOptions) and the data folder come from the same settings.
+builder.Services.Configure<EdgeOptions>(builder.Configuration);
+builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(runtime.DataDirectory, "protected", "keys")));
+builder.Services.AddHttpClient<SupabaseSyncClient>();
+builder.Services.AddSingleton<EdgeDatabase>();
+builder.Services.AddSingleton<ManagementAuthorizationService>();
+builder.Services.AddSingleton<LegacyFirebirdPathResolver>();
+builder.Services.AddSingleton<LegacyPelravelDatParser>();
+builder.Services.AddSingleton<FirebirdConnectionProfileStore>();
+builder.Services.AddSingleton<IFirebirdSchemaAnalyzer, FirebirdSchemaAnalyzer>();
+builder.Services.AddSingleton<FirebirdSectionRepository>();
+builder.Services.AddSingleton<FirebirdSectionWriteBackService>();
+builder.Services.AddSingleton<IBarcodeScannerStorage, FirebirdBarcodeScannerStorage>();
+builder.Services.AddSingleton<IInvoiceCredentialStorage, FirebirdInvoiceSettings>();
+builder.Services.AddSingleton(sp => new InvoiceInstallationAccess(sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<EdgeOptions>>()));
+builder.Services.AddHttpClient<FirebaseLicenseClient>(c => c.BaseAddress = new Uri(runtime.LicenseUrl.TrimEnd('/') + "/"));
 builder.Services.AddSingleton(runtime);
 builder.Services.AddSingleton(new LicenseStore(runtime.LicensePath));
+#if PRINTER_SETUP
 builder.Services.AddSingleton<PrinterSetupService>();
 builder.Services.AddSingleton<LegacyPrinterSetupService>();
 builder.Services.AddSingleton<LegacyReceiptProfileService>();
+#endif
 builder.Services.AddSingleton<BarcodeScannerSettings>();
 builder.Services.AddSingleton<LegacyUpdateGuard>();
 builder.Services.AddSingleton<InvoiceSetup>();
 builder.Services.AddSingleton<InvoiceAiKeyStore>();
-builder.Services.AddSingleton<ManagedProviderState>();
+// ManagedProviderState, PerplexityInvoiceAiService, LegacyLicenseHelperService, UpcLookupService, UpdateGate,
+// FingerprintVerificationService, NetworkMonitorService and FirebirdTemporaryDatabaseCleanupService:
+// registered, but no route uses them and no member of theirs is called anywhere; left out.
+// builder.Services.AddSingleton<ManagedProviderState>();
 builder.Services.AddHttpClient<InvoiceAiService>().ConfigureHttpClient(c => c.Timeout = TimeSpan.FromSeconds(180));
-builder.Services.AddHttpClient<PerplexityInvoiceAiService>().ConfigureHttpClient(c => c.Timeout = TimeSpan.FromSeconds(180));
-builder.Services.AddHttpClient<FirebirdSetupService>();
-builder.Services.AddHttpClient<FirebirdSectionService>();
-builder.Services.AddHttpClient<FirebirdPurchaseService>();
-builder.Services.AddHttpClient<FirebirdStockDocumentService>();
-builder.Services.AddHttpClient<FirebirdTrackingItemService>();
+// builder.Services.AddHttpClient<PerplexityInvoiceAiService>().ConfigureHttpClient(c => c.Timeout = TimeSpan.FromSeconds(180));
+builder.Services.AddSingleton<FirebirdSetupService>();
+builder.Services.AddSingleton<FirebirdSectionService>();
+builder.Services.AddSingleton<FirebirdPurchaseService>();
+builder.Services.AddSingleton<FirebirdStockDocumentService>();
+builder.Services.AddSingleton<FirebirdTrackingItemService>();
 builder.Services.AddHttpClient<ManagedProviderGateway>();
-builder.Services.AddHttpClient<LegacyLicenseHelperService>();
-builder.Services.AddHttpClient<LegacyLogServerWriter>();
-builder.Services.AddSingleton<UpcLookupService>();
-builder.Services.AddSingleton<CateringReportService>();
-builder.Services.AddSingleton<UpdateGate>();
+// builder.Services.AddHttpClient<LegacyLicenseHelperService>();
+builder.Services.AddSingleton<LegacyLogServerWriter>();
+// builder.Services.AddSingleton<UpcLookupService>();
+// builder.Services.AddSingleton<CateringReportService>(); (see PRINTER_SETUP below)
+// builder.Services.AddSingleton<UpdateGate>();
 builder.Services.AddSingleton<LocalIdentity>();
-builder.Services.AddSingleton<FingerprintVerificationService>(sp => new(runtime, sp.GetRequiredService<LocalIdentity>(), sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>().ContentRootPath, sp.GetRequiredService<ManagedProviderState>(), sp.GetRequiredService<LegacyLogServerWriter>()));
+// builder.Services.AddSingleton<FingerprintVerificationService>(sp => new(runtime, sp.GetRequiredService<LocalIdentity>(), sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>().ContentRootPath, sp.GetRequiredService<ManagedProviderState>(), sp.GetRequiredService<LegacyLogServerWriter>()));
 builder.Services.AddSingleton<FirebirdLauncher>();
-builder.Services.AddSingleton<CloudScanRelay>();
-builder.Services.AddSingleton<NetworkMonitorService>();
-builder.Services.AddSingleton<FirebirdTemporaryDatabaseCleanupService>(sp => new(runtime, sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>().ContentRootPath, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<FirebirdTemporaryDatabaseCleanupService>>()));
+builder.Services.AddHttpClient<CloudScanRelay>();
+// builder.Services.AddSingleton<NetworkMonitorService>();
+// builder.Services.AddSingleton<FirebirdTemporaryDatabaseCleanupService>(sp => new(runtime, sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>().ContentRootPath, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<FirebirdTemporaryDatabaseCleanupService>>()));
 builder.Services.AddRateLimiter(options => { options.RejectionStatusCode = 429; options.OnRejected = (context, _) => { context.HttpContext.Response.ContentType = "application/json; charset=utf-8"; return new ValueTask(context.HttpContext.Response.WriteAsync("""{"error":"too_many_attempts"}""")); }; options.AddPolicy("activation", context => RateLimitPartition.GetFixedWindowLimiter(context.Connection.RemoteIpAddress?.ToString() ?? "unknown", _ => new FixedWindowRateLimiterOptions { PermitLimit = 5, Window = TimeSpan.FromMinutes(1), QueueLimit = 0 })); });
 builder.Services.AddCors(options => options.AddPolicy("fujiedit", policy => policy
     .WithOrigins("http://127.0.0.1:8000", "http://localhost:8000", "http://localhost:5000", "http://127.0.0.1:5000")
@@ -64,13 +84,20 @@ builder.Services.Configure<FormOptions>(o => { o.MultipartBodyLengthLimit = 4L *
 builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 4L * 1024 * 1024 * 1024);
 var useTls = IsLoopbackUrl(runtime.ListenUrl);
 var app = builder.Build();
+await app.Services.GetRequiredService<EdgeDatabase>().InitializeAsync();
 if (useTls) app.UseHttpsRedirection();
 app.UseRateLimiter();
 app.UseCors("fujiedit");
 var store = app.Services.GetRequiredService<LicenseStore>();
 var firebase = app.Services.GetRequiredService<FirebaseLicenseClient>();
 var firebirdLauncher = app.Services.GetRequiredService<FirebirdLauncher>();
+var licenseRefresh = new LicenseRefresh(store, firebase, app.Services.GetRequiredService<ILogger<LicenseRefresh>>());
+var firebirdSections = app.Services.GetRequiredService<FirebirdSectionService>();
+Task<IResult?> UpcMasterRequestDenied() => UpcMasterDeniedAsync(app.Services);
+// LockReason has no caller, and LegacyHardwareChangePolicy, UpdateGate and LegacySyncStopped stand nowhere: kept out.
+#if LOCK_REASON
 string? LockReason(HttpContext ctx, LicenseEvaluation license) { var change = LegacyHardwareChangePolicy.Evaluate(license, databaseSetup.Status().LocalServiceReady, firebirdLauncher.Status().Ready, HardwareStatus(store, runtime), runtime.AllowsLegacyHardwareSync, databaseSetup.LegacySyncStopped()); if (change != null) return change; if (license.State == LicenseState.Valid && (updateSnapshotRetention.ReadStatus().BlocksUpdateSetup || databaseSetup.UpdateBlocked())) return "update_requires_recovery"; if (ManagementPath(ctx.Request.Path) && (!license.Installed || license.State is LicenseState.None or LicenseState.Invalid or LicenseState.UnknownVendor or LicenseState.UnknownHardware or LicenseState.HardwareMismatch)) return "license_locked"; return UpdateGate.RequestLockReason(ctx.Request.Path, license.State); }
+#endif
 app.MapGet("/", () => ActivationPage.Html(useTls));
 app.MapGet("/management/settings/integrations/scanner/strich/bundle.js", (ILogger<Program> logger) => { try { return Results.File(BarcodeScannerSettings.BundlePath(), "text/javascript; charset=utf-8"); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or KeyNotFoundException or InvalidDataException) { logger.LogWarning(exception, "Invalid bundled STRICH scanner script."); return Results.Problem("Invalid bundled STRICH scanner script.", statusCode: 503); } });
 app.MapGet("/health", () => Results.Ok(new { status = "ok", service = "OblaRo.ProductEdge" }));
@@ -133,7 +160,7 @@ app.MapMethods("/{**path}", new[] { "GET", "HEAD" }, async (HttpContext ctx) =>
     var updateStatus = updateSnapshotRetention.ReadStatus();
     var updateSetup = license.State == LicenseState.Valid && updateStatus.BlocksUpdateSetup;
     var updateSetupBlocked = license.State == LicenseState.Valid && databaseSetup.UpdateBlocked();
-    var quarantined = ManagementPath(ctx.Request.Path) && store.TryReadAny(out var quarantinedLicense) && quarantinedLicense.Valid && QuarantinePolicy.Required(quarantinedLicense.License);
+    var quarantined = store.TryReadAny(out var quarantinedLicense) && ManagementPath(ctx.Request.Path) && quarantinedLicense.Valid && QuarantinePolicy.Required(quarantinedLicense.License);
     var full = HardwareStatus(store, runtime);
     // An incomplete, stale or blocked snapshot always returns recovery HTML.
     // Keep the built-in UI reachable in that state for diagnosis and repair.
@@ -199,6 +226,10 @@ app.MapPost("/api/firebird/database/create-filename", async (HttpRequest request
 
 // Identifies this installation for the sales store's LogServer heartbeats.
 app.MapGet("/api/identity", (LocalIdentity identity, FirebirdSetupService setup) => Results.Ok(new { instanceId = identity.InstanceId, deviceId = identity.DeviceId, scope = "local-product-edge-server", hardwareGuidAvailable = identity.HardwareGuidAvailable, projectPath = Path.GetFullPath(setup.SelfDescribedProjectPath) }));
+// Printer, station receipt profile and catering report setup: PrinterSetupService, LegacyPrinterSetupService,
+// LegacyReceiptProfileService, CateringReportService and the catering reads stand nowhere, nor any model or
+// table of theirs; kept out until they are written.
+#if PRINTER_SETUP
 app.MapGet("/api/setup/printers", async (PrinterSetupService service, CancellationToken cancellationToken) => Results.Ok(await service.Refresh(cancellationToken)));
 app.MapPost("/api/setup/printers", async (PrinterSetupService service, CancellationToken cancellationToken) => Results.Ok(await service.Discover(cancellationToken)));
 app.MapPost("/api/setup/printers/{id}/model", async (string id, HttpRequest request, PrinterSetupService service, CancellationToken cancellationToken) => { var input = await request.ReadFromJsonAsync<PrinterModelRequest>(cancellationToken); return input == null ? Results.BadRequest() : Results.Ok(await service.SaveModel(id, input, cancellationToken)); });
@@ -224,8 +255,9 @@ app.MapGet("/api/catering-reports/months", async (LegacyLogServerWriter log, Can
 app.MapGet("/api/catering-reports/summary", async (LegacyLogServerWriter log, int year, int month, CancellationToken cancellationToken) => { try { return Results.Ok(await log.ReadCateringSummaryAsync(year, month, cancellationToken)); } catch (ArgumentOutOfRangeException) { return Results.BadRequest(new { error = "Invalid catering report month." }); } });
 app.MapGet("/api/catering-reports/monthly", async (CateringReportService service, int year, int month, bool? refresh, CancellationToken cancellationToken) => { try { return Results.Ok(await service.ReadMonthlyAsync(year, month, refresh ?? false, cancellationToken)); } catch (ArgumentOutOfRangeException) { return Results.BadRequest(new { error = "Invalid catering report month." }); } });
 app.MapGet("/api/catering-reports/monthly/{id:int}/image", (int id, int year, int month, LegacyLogServerWriter log) => log.CateringReportImage(id, year, month) is { } path ? Results.File(path, "image/png") : Results.NotFound());
-app.MapGet("/api/setup/barcode-scanner", async (string? organizationId, string? storeId, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => (await AdminAccessAsync(context.Request, organizationId, storeId, "management.store_setup")) ?? Results.Ok(await settings.ReadAsync(cancellationToken)));
-app.MapPost("/api/setup/barcode-scanner", async (HttpRequest request, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => { var denied = await AdminWriteAccessAsync(context, request, "management.store_setup", cancellationToken); if (denied != null) return denied; var input = await request.ReadFromJsonAsync<BarcodeScannerConfiguration>(cancellationToken); return input == null ? Results.BadRequest() : Results.Ok(await settings.SaveAsync(input, NativeDialogs.ChooseLazadaSeller, cancellationToken)); });
+#endif
+app.MapGet("/api/setup/barcode-scanner", async (string? organizationId, string? storeId, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => (await AdminAccessAsync(context.Request, organizationId, storeId, "management.store_setup")) ?? Results.Ok(await settings.ReadAsync(organizationId!, storeId!, cancellationToken)));
+app.MapPost("/api/setup/barcode-scanner", async (string? organizationId, string? storeId, HttpRequest request, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => { var denied = await AdminWriteAccessAsync(context, request, "management.store_setup", cancellationToken); if (denied != null) return denied; var input = await request.ReadFromJsonAsync<BarcodeScannerConfiguration>(cancellationToken); if (input == null) return Results.BadRequest(); await settings.SaveAsync(organizationId!, storeId!, new BarcodeScannerWrite(input.Provider, input.LicenseKey), cancellationToken); return Results.Ok(await settings.ReadAsync(organizationId!, storeId!, cancellationToken)); });
 app.MapGet("/api/purchasing/barcode-scanner", async (string? organizationId, string? storeId, string permission, BarcodeScannerSettings settings, CloudScanRelay relay, HttpRequest request) =>
 {
     if (permission is not ("inventory.items" or "purchasing.purchase_orders" or "purchasing.new_purchase_order" or "purchasing.manual_receiving" or "purchasing.return_to_vendor" or "inventory.adjustments" or "management.store_setup")) return Results.Forbid();
@@ -357,3 +389,6 @@ app.MapGet("/api/purchasing/firebird/stock/{kind}/{documentNumber:int}", async (
     if ((denied = await UpcMasterRequestDenied()) != null) return denied;
     return Results.Ok(await service.ReadOneAsync(organizationId, storeId!, kind, documentNumber, request.HttpContext.RequestAborted));
 });
+app.MapPut("/api/purchasing/firebird/stock/{kind}", SaveDocumentEndpointAsync);
+
+app.Run(runtime.ListenUrl);
