@@ -344,7 +344,7 @@ app.MapPut("/api/purchasing/firebird/purchases/{purchaseNumber:int}", async (str
     if ((denied = await UpcMasterRequestDenied()) != null) return denied;
     return Results.Ok(await service.SaveAsync(organizationId, storeId!, input, request.HttpContext.RequestAborted));
 });
-app.MapDelete("/api/purchasing/firebird/purchases/{purchaseNumber:int}", async (string organizationId, string storeId, int purchaseNumber, HttpRequest request, FirebirdPurchaseDeleteRequest input, FirebirdPurchaseService service) =>
+app.MapDelete("/api/purchasing/firebird/purchases/{purchaseNumber:int}", async (string organizationId, string storeId, int purchaseNumber, HttpRequest request, [Microsoft.AspNetCore.Mvc.FromBody] FirebirdPurchaseDeleteRequest input, FirebirdPurchaseService service) =>
 {
     var denied = await AdminAccessAsync(request, organizationId, storeId, "purchasing.purchase_orders"); if (denied != null) return denied;
     if ((denied = await UpcMasterRequestDenied()) != null) return denied;
