@@ -841,6 +841,8 @@ CREATE TABLE "SETUP" (
   "VALUEFEE" NUMERIC(18,4),
   "LANG" SMALLINT,
   "PRINTERRPT" VARCHAR(100),
+  "BARCODE_SCANNER" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdBarcodeScannerStorage (also added on first save)
+  "INVOICE_CLOUD_KEY" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdInvoiceSettings (also added on first save)
   CONSTRAINT PK_SETUP PRIMARY KEY ("ID")
 );
 

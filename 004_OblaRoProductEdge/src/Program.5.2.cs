@@ -260,7 +260,7 @@ app.MapGet("/api/setup/barcode-scanner", async (string? organizationId, string? 
 app.MapPost("/api/setup/barcode-scanner", async (string? organizationId, string? storeId, HttpRequest request, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => { var denied = await AdminWriteAccessAsync(context, request, "management.store_setup", cancellationToken); if (denied != null) return denied; var input = await request.ReadFromJsonAsync<BarcodeScannerConfiguration>(cancellationToken); if (input == null) return Results.BadRequest(); await settings.SaveAsync(organizationId!, storeId!, new BarcodeScannerWrite(input.Provider, input.LicenseKey), cancellationToken); return Results.Ok(await settings.ReadAsync(organizationId!, storeId!, cancellationToken)); });
 app.MapGet("/api/purchasing/barcode-scanner", async (string? organizationId, string? storeId, string permission, BarcodeScannerSettings settings, CloudScanRelay relay, HttpRequest request) =>
 {
-    if (permission is not ("inventory.items" or "purchasing.purchase_orders" or "purchasing.new_purchase_order" or "purchasing.manual_receiving" or "purchasing.return_to_vendor" or "inventory.adjustments" or "management.store_setup")) return Results.Forbid();
+    if (permission is not ("inventory.items" or "purchasing.purchase_orders" or "purchasing.new_purchase_order" or "purchasing.manual_receiving" or "purchasing.return_to_vendor" or "inventory.adjustments" or "management.store_setup")) return Results.StatusCode(StatusCodes.Status403Forbidden);
     var denied = await AdminAccessAsync(request, organizationId, storeId, permission); if (denied != null) return denied;
     if ((denied = await UpcMasterRequestDenied()) != null) return denied;
     request.HttpContext.Response.Headers.CacheControl = "no-store";
@@ -269,8 +269,8 @@ app.MapGet("/api/purchasing/barcode-scanner", async (string? organizationId, str
 });
 app.MapPost("/api/purchasing/barcode-scanner", async (string? organizationId, string? storeId, string permission, bool validate, string? receiverOrigin, HttpRequest request, BarcodeScannerSettings settings, CloudScanRelay relay) =>
 {
-    if (permission is not ("inventory.items" or "purchasing.purchase_orders" or "purchasing.new_purchase_order" or "purchasing.manual_receiving" or "purchasing.return_to_vendor" or "inventory.adjustments" or "management.store_setup")) return Results.Forbid();
-    if (validate && permission != "management.store_setup") return Results.Forbid();
+    if (permission is not ("inventory.items" or "purchasing.purchase_orders" or "purchasing.new_purchase_order" or "purchasing.manual_receiving" or "purchasing.return_to_vendor" or "inventory.adjustments" or "management.store_setup")) return Results.StatusCode(StatusCodes.Status403Forbidden);
+    if (validate && permission != "management.store_setup") return Results.StatusCode(StatusCodes.Status403Forbidden);
     var access = await AdminAccessAsync(request, organizationId, storeId, permission);
     if (access != null) return access;
     var denied = await UpcMasterRequestDenied();

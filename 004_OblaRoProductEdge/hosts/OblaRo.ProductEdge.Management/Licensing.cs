@@ -101,18 +101,17 @@ public sealed class FirebaseLicenseClient(HttpClient http)
 
 /// <summary>
 /// Checks the installed record with the licence service in the background and stores its answer;
-/// one check at a time.
+/// one check at a time, and none while the last answer is less than a minute old.
 /// </summary>
 public sealed class LicenseRefresh(LicenseStore store, FirebaseLicenseClient client, ILogger<LicenseRefresh> logger)
 {
+    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(1);
     private int running;
-
-    public Task? Current { get; private set; }
 
     public void Kick()
     {
-        if (Interlocked.Exchange(ref running, 1) == 1) return;
-        Current = Task.Run(async () =>
+        if (store.Read()?.CheckedUtc > DateTimeOffset.UtcNow - Interval || Interlocked.Exchange(ref running, 1) == 1) return;
+        _ = Task.Run(async () =>
         {
             try
             {
