@@ -27,6 +27,11 @@ public partial class Program
 {
     private static async Task RunAsync(string[] args)
     {
+        if (RefuseInstallerOperation(args))
+        {
+            return;
+        }
+
         if (CloudConnectUtility.TryHandleOneShot(args.Length > 0 && string.Equals(args[0], "--cloud-connect", StringComparison.Ordinal)))
         {
             return;
@@ -192,6 +197,7 @@ public partial class Program
         var app = builder.Build();
         database = app.Services.GetRequiredService<EdgeDatabase>();
         await database.InitializeAsync();
+        await app.Services.GetRequiredService<ProductEdgeCloudLinkRepository>().InitializeAsync();
         var cloudLinkCoordinator = app.Services.GetRequiredService<ProductEdgeCloudLinkCoordinator>();
         var firebirdProfiles = app.Services.GetRequiredService<FirebirdConnectionProfileStore>();
         var firebirdPreview = app.Services.GetRequiredService<FirebirdDepartmentPreviewService>();

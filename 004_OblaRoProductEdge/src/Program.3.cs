@@ -38,25 +38,26 @@ public partial class Program
     static readonly Char[] Padding = { '=' };
     static readonly TimeSpan MutationLockTimeout = TimeSpan.FromSeconds(35);
 
-#if REPEATED_MAIN // Out of the build: Program.cs's Main is P1's one start (RunAsync); this repeat only refused it.
-    public static async Task Main(String[] args)
+    // The installer's operations belong to EdgeServerSetup.exe: given here, they are refused (exit code 2)
+    // before RunAsync starts anything.
+    static Boolean RefuseInstallerOperation(String[] args)
     {
         Boolean silent = args.Contains("--silent", StringComparer.OrdinalIgnoreCase);
         Boolean installStartup = args.Contains("--install-startup", StringComparer.OrdinalIgnoreCase);
         Boolean register = args.Contains("--register", StringComparer.OrdinalIgnoreCase);
         Boolean repair = args.Contains("--repair", StringComparer.OrdinalIgnoreCase);
         Int32 opCount = (silent ? 1 : 0) + (installStartup ? 1 : 0) + (register ? 1 : 0) + (repair ? 1 : 0);
+        if (opCount == 0) return false;
         if (opCount > 1)
         {
             Console.Error.WriteLine("Choose only one startup operation.");
             Environment.ExitCode = 2;
-            return;
+            return true;
         }
         Console.WriteLine("Product Edge runs as a Windows Service. Install or update it with EdgeServerSetup.exe.");
         Environment.ExitCode = 2;
-        return;
+        return true;
     }
-#endif
 
     static Task WaitUntilCancelledAsync(CancellationToken token)
     {
