@@ -16,7 +16,7 @@ public sealed class ManagementHost : IAsyncLifetime
 {
     internal const string Organization = "6f2d1c9a-4b1e-4e51-9a40-000000009601", Store = "6f2d1c9a-4b1e-4e51-9a40-000000009602";
     private WebApplication cloud = null!;
-    internal WebApplicationFactory<Program> Factory = null!;
+    internal WebApplicationFactory<global::Program> Factory = null!;
     internal HttpClient Client = null!;
     internal string DataDirectory = Path.Combine(Path.GetTempPath(), "oblaro-p3-tests", Guid.NewGuid().ToString("N"));
     internal static string FirebirdDirectory => Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
@@ -34,7 +34,7 @@ public sealed class ManagementHost : IAsyncLifetime
         foreach (var (name, value) in new[] { ("DataDirectory", DataDirectory), ("LicenseUrl", cloud.Urls.First() + "/license"), ("LegacyServerSoftwarePath", updateLink),
             ("SupabaseUrl", cloud.Urls.First()), ("ProviderGatewayUrl", cloud.Urls.First()), ("InvoiceCloudUrl", cloud.Urls.First()), ("Role", "management"), ("ListenUrl", null) })
             Environment.SetEnvironmentVariable(name, value);
-        Factory = new WebApplicationFactory<Program>();
+        Factory = new WebApplicationFactory<global::Program>();
         Factory.UseKestrel(0);
         Factory.StartServer();
         Client = Factory.CreateClient();

@@ -115,7 +115,7 @@ public sealed class UploadAuthorizationMiddleware(RequestDelegate next)
 {
     public async Task InvokeAsync(HttpContext context)
     {
-        var denied = await Program.AdminAccessAsync(context.Request, context.Request.Query["organizationId"], context.Request.Query["storeId"], "inventory.items");
+        var denied = await global::Program.AdminAccessAsync(context.Request, context.Request.Query["organizationId"], context.Request.Query["storeId"], "inventory.items");
         if (denied is null) await next(context);
         else await denied.ExecuteAsync(context);
     }
