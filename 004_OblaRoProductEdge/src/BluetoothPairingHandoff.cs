@@ -5,6 +5,9 @@ public sealed record BluetoothPairingResult(string OperationId, string State, st
 
 public sealed record BluetoothPairingCompletion(string State, string? Target, int? NativeErrorCode = null);
 
+/// <summary>The device the helper's user chose, sent to /authorize before the one pairing attempt.</summary>
+public sealed record BluetoothPairingSelection(string Target);
+
 public sealed class BluetoothPairingHandoff(EdgeDatabase database, TimeProvider? clock = null)
 {
     /// <summary>

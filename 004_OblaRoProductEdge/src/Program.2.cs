@@ -867,6 +867,11 @@ public partial class Program
             {
                 return Results.BadRequest(new { error = "Choose a picture to import." });
             }
+            // A picture up to the service's 5 MB, and the form around it, passes Kestrel's 256 KB cap.
+            if (request.HttpContext.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit)
+            {
+                limit.MaxRequestBodySize = FirebirdItemImageService.MaximumBytes + 64 * 1024;
+            }
             var form = await request.ReadFormAsync(request.HttpContext.RequestAborted);
             var file = form.Files.GetFile("file");
             if (file is null)

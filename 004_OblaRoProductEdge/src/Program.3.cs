@@ -78,21 +78,33 @@ public partial class Program
         builder.Services.AddSingleton<PaymentDeviceScanner>();
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
-        builder.Services.AddSingleton<FirebirdDigitalMenuService>(); builder.Services.AddSingleton<DigitalMenuPhotos>();
 #endif
+        // The product-data providers (Go-UPC, UPCitemdb, OpenAI, the managed gateway), their keys in the
+        // Firebird SETUP row, the UPC photo tickets and the background item photo; each client from the factory.
+        builder.Services.AddHttpClient();
+        builder.Services.AddSingleton<InvoiceInstallationAccess>(); builder.Services.AddSingleton(WithClient<ManagedProviderGateway>);
+        builder.Services.AddSingleton<FirebirdGoUpcSettings>(); builder.Services.AddSingleton<IUpcCredentialStorage, FirebirdUpcSettings>(); builder.Services.AddSingleton<FirebirdOpenAiPluSettings>(); builder.Services.AddSingleton<FirebirdPluPhotoLimitSettings>();
+        builder.Services.AddSingleton<GoUpcKeys>(); builder.Services.AddSingleton<UpcItemDbKeys>(); builder.Services.AddSingleton<OpenAiPluKeys>(); builder.Services.AddSingleton<IOpenAiPluKeys>(services => services.GetRequiredService<OpenAiPluKeys>());
+        builder.Services.AddSingleton<IPluGeneratedImages, PluGeneratedImages>(); builder.Services.AddSingleton(WithClient<UpcPhotos>);
+        builder.Services.AddSingleton(WithClient<GoUpcService>); builder.Services.AddSingleton(WithClient<UpcItemDbService>); builder.Services.AddSingleton(WithClient<OpenAiPluService>); builder.Services.AddSingleton<CombinedUpcService>();
+        builder.Services.AddSingleton<ItemAutomaticPhoto>(); builder.Services.AddHostedService(services => services.GetRequiredService<ItemAutomaticPhoto>());
+        builder.Services.AddSingleton<FirebirdDigitalMenuService>(); builder.Services.AddSingleton(WithClient<DigitalMenuPhotos>); builder.Services.AddSingleton<DigitalMenuPlayerAccess>();
         builder.Services.AddSingleton<FirebirdStationService>();
         builder.Services.AddSingleton<WindowsPrinterService>();
         builder.Services.AddSingleton<IWindowsReceiptSpooler>(services => services.GetRequiredService<WindowsPrinterService>());
         builder.Services.AddSingleton<BluetoothPairingHandoff>();
-#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsBluetoothPrinterService>();
-#endif
         builder.Services.AddSingleton<WindowsReceiptPrinterTest>();
 #if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsPaymentDeviceService>();
 #endif
-        builder.Services.AddSingleton<GalaxyMarketConnector>();
+        // The market connector syncs in the background; the market photo host and the online photo URLs are its own.
+        builder.Services.AddSingleton<IParentPhotoPublisher, CloudflareProductPhotos>(); builder.Services.AddSingleton<IOnlineItemPhotoUrlStore, FirebirdOnlineItemPhotoUrlStore>();
+        builder.Services.AddSingleton<GalaxyMarketConnector>(); builder.Services.AddHostedService(services => services.GetRequiredService<GalaxyMarketConnector>());
     }
+
+    static T WithClient<T>(IServiceProvider services) where T : class
+        => ActivatorUtilities.CreateInstance<T>(services, services.GetRequiredService<IHttpClientFactory>().CreateClient(typeof(T).Name));
 
     public static void ConfigureApplication(WebApplication app)
     {
@@ -153,6 +165,21 @@ public partial class Program
             var launch = new StationLaunchResponse(true, new[] { "Identity received from explicit OblaRo server registration." }, null);
             return ProductApiResponse.Ok(launch);
         });
+
+        // The 003 image helper's bridge: no token, this computer only, one 64-hex ticket per request.
+        var native = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>
+            LocalEdgeAdministratorRequired(context.HttpContext.Request) ?? (Regex.IsMatch(context.HttpContext.GetRouteValue("ticket") as String ?? "", "^[a-f0-9]{64}$") ? await next(context) : Results.NotFound()));
+        native.MapGet("/clipboard-image-native/{ticket}", (String ticket, ClipboardImageTransfer transfers) => transfers.Pending(ticket) ? Results.Ok() : Results.NotFound());
+        native.MapPost("/clipboard-image-native/{ticket}", async (String ticket, HttpRequest request, ClipboardImageTransfer transfers) =>
+        {
+            if (request.HttpContext.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit) limit.MaxRequestBodySize = ClipboardImageTransfer.MaxBytes;
+            using MemoryStream image = new();
+            await request.Body.CopyToAsync(image, request.HttpContext.RequestAborted);
+            return transfers.Supply(ticket, image.ToArray()) ? Results.NoContent() : Results.BadRequest();
+        });
+        native.MapPost("/bluetooth-pair-native/{ticket}/claim", async (String ticket, BluetoothPairingHandoff handoff) => await handoff.ClaimAsync(ticket) is { } claim ? Results.Ok(claim) : Results.NotFound());
+        native.MapPost("/bluetooth-pair-native/{ticket}/authorize", async (String ticket, BluetoothPairingSelection input, BluetoothPairingHandoff handoff) => await handoff.AuthorizeSelectedAsync(ticket, input.Target) ? Results.NoContent() : Results.Conflict());
+        native.MapPost("/bluetooth-pair-native/{ticket}/complete", async (String ticket, BluetoothPairingCompletion input, BluetoothPairingHandoff handoff) => await handoff.CompleteAsync(ticket, input) ? Results.NoContent() : Results.Conflict());
 
         var admin = localApi.MapGroup("/admin").AddEndpointFilter<AdminTokenFilter>().AddEndpointFilter<AdminAccessLogFilter>();
         admin.MapGet("/setup", async () => ProductApiResponse.Ok(await new EdgeSetupService(database).ReadAsync())).DisableAntiforgery();
