@@ -13,14 +13,19 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
 /// P1 started in-process on a loopback port, with the cloud stand-in's providers on another, one
-/// store whose Firebird profile names a fresh POS database from the shipped schema (its SETUP row
+/// store whose Firebird profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (its SETUP row
 /// pointing at a picture folder), and a Store User session holding the permissions the jobs use.
+/// One P1 per test run: its start keeps the running store in static fields.
 /// </summary>
+[CollectionDefinition(nameof(EdgeHost))]
+public sealed class EdgeHostCollection : ICollectionFixture<EdgeHost>;
+
 public sealed class EdgeHost : IAsyncLifetime
 {
     public const string Organization = "7d2e3f4a-0000-4000-8000-000000001001", Store = "7d2e3f4a-0000-4000-8000-000000001002";
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-tools-tests", Guid.NewGuid().ToString("N"));
     public string Main { get; } = Path.Combine(Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test", $"P1T-{Guid.NewGuid():N}.FDB");
+    public string Log { get; } = Path.Combine(Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test", $"P1TLOG-{Guid.NewGuid():N}.FDB");
     public string Pictures { get; } = Path.Combine(Data, "pictures");
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
@@ -37,18 +42,11 @@ public sealed class EdgeHost : IAsyncLifetime
         await Cloud.StartAsync();
         var cloudUrl = Cloud.Urls.First();
 
-        var connection = new FbConnectionStringBuilder { DataSource = "127.0.0.1", Port = 3050, Database = Main, UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
-        await FbConnection.CreateDatabaseAsync(connection);
-        var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
-        await using (var db = new FbConnection(connection))
+        await CreateAsync(Log, "logserver.sql");
+        await CreateAsync(Main, "main.sql");
+        await using (var db = new FbConnection(Connection(Main)))
         {
             await db.OpenAsync();
-            var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", "main.sql")));
-            script.Parse();
-            var batch = new FbBatchExecution(db);
-            batch.AppendSqlStatements(script);
-            await batch.ExecuteAsync();
             await using var setup = new FbCommand("INSERT INTO SETUP (ID,IMAGE_PATH) VALUES (1,@path)", db);
             setup.Parameters.AddWithValue("@path", Pictures);
             await setup.ExecuteNonQueryAsync();
@@ -63,6 +61,9 @@ public sealed class EdgeHost : IAsyncLifetime
         Factory.UseKestrel(port);
         Factory.StartServer();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
+        var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{Main}\nLOGSERVER=127.0.0.1:{Log}\n");
+        await File.WriteAllTextAsync(Path.Combine(Data, "edge", "protected", "firebird", "pelravel-dat.path"), pelravel);
         var database = Service<EdgeDatabase>();
         await database.SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
         var session = await database.CreateFirebirdEmployeeSessionAsync(new(10001, "P1", "manager", ["inventory.items", "management.store_setup"], true, true, false));
@@ -75,11 +76,28 @@ public sealed class EdgeHost : IAsyncLifetime
         await Factory.DisposeAsync();
         await Cloud.DisposeAsync();
         FbConnection.ClearAllPools();
-        await FbConnection.DropDatabaseAsync(new FbConnectionStringBuilder { DataSource = "127.0.0.1", Port = 3050, Database = Main, UserID = "SYSDBA", Password = "masterkey", Pooling = false }.ConnectionString);
+        foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
     }
 
     /// <summary>The path with this store's organizationId and storeId in its query.</summary>
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
+
+    private static string Connection(string file) => new FbConnectionStringBuilder
+    { DataSource = "127.0.0.1", Port = 3050, Database = file, UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
+
+    private static async Task CreateAsync(string file, string schema)
+    {
+        await FbConnection.CreateDatabaseAsync(Connection(file));
+        var folder = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
+        await using var db = new FbConnection(Connection(file));
+        await db.OpenAsync();
+        var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
+        script.Parse();
+        var batch = new FbBatchExecution(db);
+        batch.AppendSqlStatements(script);
+        await batch.ExecuteAsync();
+    }
 
     private static int FreePort()
     {

@@ -8,7 +8,8 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 /// The 003 helper's loopback bridge (/v1/clipboard-image-native, /v1/bluetooth-pair-native) as the
 /// helper calls it, between the browser's side of each ticket.
 /// </summary>
-public sealed class HelperBridgeTests(EdgeHost host) : IClassFixture<EdgeHost>
+[Collection(nameof(EdgeHost))]
+public sealed class HelperBridgeTests(EdgeHost host)
 {
     [Fact] // P1-32
     public async Task ClipboardPictureAboveKestrelsCapIsSuppliedOnceAndTakenOnce()

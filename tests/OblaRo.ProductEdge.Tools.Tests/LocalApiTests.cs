@@ -1,0 +1,32 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace OblaRo.ProductEdge.Tools.Tests;
+
+/// <summary>The local product API's device, payment, Archer and station routes (/api/v1), as a POS calls them.</summary>
+[Collection(nameof(EdgeHost))]
+public sealed class LocalApiTests(EdgeHost host)
+{
+    [Theory]
+    [InlineData("GET", "/api/v1/printers", null, "{\"printers\":[]}")] // P1-45: no Windows spooler here
+    [InlineData("POST", "/api/v1/payments/providers", null, "[]")] // P1-49: the stand-in offers none
+    [InlineData("GET", "/api/v1/archer/tokens/status", null, "\"connected\":false")] // P1-58
+    [InlineData("POST", "/api/v1/archer/resolve", "{\"barcode\":\"4011\"}", "NEEDS_REVIEW")]
+    [InlineData("POST", "/api/v1/archer/license/claim", "{}", "\"claimed\":false")]
+    [InlineData("POST", "/api/v1/station/launch", "{\"stationId\":\"3\"}", "\"accepted\":true")] // P1-59
+    public async Task LocalApiAnswersInItsEnvelope(string method, string path, string? body, string expected)
+    {
+        using var response = await host.Client.SendAsync(new HttpRequestMessage(new HttpMethod(method), path)
+        { Content = body is null ? null : new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        Assert.Contains(expected, text);
+    }
+
+    [Fact] // P1-49
+    public async Task ChargeIsAnsweredUnpaid()
+    {
+        var charge = await (await host.Client.PostAsJsonAsync("/api/v1/payments/p-10049/charge", new { amount = 12.5m })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(("p-10049", false), (charge.GetProperty("paymentId").GetString(), charge.GetProperty("paid").GetBoolean()));
+    }
+}
