@@ -73,7 +73,7 @@ public partial class Program
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
-#if ADMIN_TOOLS_WRITTEN // Out until the services the admin data, device and integration routes inject are written (issue 10).
+#if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts, coupons, payment devices and firewall are written nowhere in the project (issue 10).
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
         builder.Services.AddSingleton<FirebirdDiscountService>();
@@ -192,7 +192,7 @@ public partial class Program
         admin.MapGet("/setup/background", async (EdgeSetupService setup, CancellationToken token) => { var body = await setup.ReportAsync(token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/setup/background/{environment}", async (String environment, EdgeSetupService setup, CancellationToken token) => { var body = await setup.ApplyBackgroundAsync(environment, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN
+#if ADMIN_TOOLS_WRITTEN // Out: these routes stand on services written nowhere, and the station-scoped ones on RequireStationScope below.
         admin.MapGet("/database/catalog", async (Int32? page, Int32? pageSize, DatabaseBrowserService browser, CancellationToken token) =>
         {
             var body = await browser.CatalogAsync(page.GetValueOrDefault(1), pageSize.GetValueOrDefault(50), token);
@@ -879,7 +879,7 @@ public partial class Program
         return firstDatabaseFileExists || secondDatabaseFileExists;
     }
 
-#if ADMIN_TOOLS_WRITTEN
+#if ADMIN_TOOLS_WRITTEN // Out: the station scope reads its bindings from a Postgres POS store (LinuxDatabase, PosRequest) and binding files the project does not hold.
     enum StationScopeResult { Forbidden, Free, Claimed, PostgresError }
     static async Task<StationScopeResult> ResolveStationScope(
         HttpRequest request, String organizationId, String storeId, String? menuKey)
