@@ -74,26 +74,38 @@ public partial class Program
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
-#if ADMIN_TOOLS_WRITTEN // Out until the services the admin data, device and integration routes inject are written (issue 10).
+#if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts, coupons, payment devices and firewall are written nowhere in the project (issue 10).
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
-        builder.Services.AddSingleton<FirebirdDigitalMenuService>(); builder.Services.AddSingleton<DigitalMenuPhotos>();
 #endif
+        // The product-data providers (Go-UPC, UPCitemdb, OpenAI, the managed gateway), their keys in the
+        // Firebird SETUP row, the UPC photo tickets and the background item photo; each client from the factory.
+        builder.Services.AddHttpClient();
+        builder.Services.AddSingleton<InvoiceInstallationAccess>(); builder.Services.AddSingleton(WithClient<ManagedProviderGateway>);
+        builder.Services.AddSingleton<FirebirdGoUpcSettings>(); builder.Services.AddSingleton<IUpcCredentialStorage, FirebirdUpcSettings>(); builder.Services.AddSingleton<FirebirdOpenAiPluSettings>(); builder.Services.AddSingleton<FirebirdPluPhotoLimitSettings>();
+        builder.Services.AddSingleton<GoUpcKeys>(); builder.Services.AddSingleton<UpcItemDbKeys>(); builder.Services.AddSingleton<OpenAiPluKeys>(); builder.Services.AddSingleton<IOpenAiPluKeys>(services => services.GetRequiredService<OpenAiPluKeys>());
+        builder.Services.AddSingleton<IPluGeneratedImages, PluGeneratedImages>(); builder.Services.AddSingleton(WithClient<UpcPhotos>);
+        builder.Services.AddSingleton(WithClient<GoUpcService>); builder.Services.AddSingleton(WithClient<UpcItemDbService>); builder.Services.AddSingleton(WithClient<OpenAiPluService>); builder.Services.AddSingleton<CombinedUpcService>();
+        builder.Services.AddSingleton<ItemAutomaticPhoto>(); builder.Services.AddHostedService(services => services.GetRequiredService<ItemAutomaticPhoto>());
+        builder.Services.AddSingleton<FirebirdDigitalMenuService>(); builder.Services.AddSingleton(WithClient<DigitalMenuPhotos>); builder.Services.AddSingleton<DigitalMenuPlayerAccess>();
         builder.Services.AddSingleton<FirebirdStationService>();
         builder.Services.AddSingleton<WindowsPrinterService>();
         builder.Services.AddSingleton<IWindowsReceiptSpooler>(services => services.GetRequiredService<WindowsPrinterService>());
         builder.Services.AddSingleton<BluetoothPairingHandoff>();
-#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsBluetoothPrinterService>();
-#endif
         builder.Services.AddSingleton<WindowsReceiptPrinterTest>();
 #if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsPaymentDeviceService>();
 #endif
-        builder.Services.AddSingleton<GalaxyMarketConnector>();
+        // The market connector syncs in the background; the market photo host and the online photo URLs are its own.
+        builder.Services.AddSingleton<IParentPhotoPublisher, CloudflareProductPhotos>(); builder.Services.AddSingleton<IOnlineItemPhotoUrlStore, FirebirdOnlineItemPhotoUrlStore>();
+        builder.Services.AddSingleton<GalaxyMarketConnector>(); builder.Services.AddHostedService(services => services.GetRequiredService<GalaxyMarketConnector>());
     }
+
+    static T WithClient<T>(IServiceProvider services) where T : class
+        => ActivatorUtilities.CreateInstance<T>(services, services.GetRequiredService<IHttpClientFactory>().CreateClient(typeof(T).Name));
 
     public static void ConfigureApplication(WebApplication app)
     {
@@ -155,6 +167,21 @@ public partial class Program
             return ProductApiResponse.Ok(launch);
         });
 
+        // The 003 image helper's bridge: no token, this computer only, one 64-hex ticket per request.
+        var native = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>
+            LocalEdgeAdministratorRequired(context.HttpContext.Request) ?? (Regex.IsMatch(context.HttpContext.GetRouteValue("ticket") as String ?? "", "^[a-f0-9]{64}$") ? await next(context) : Results.NotFound()));
+        native.MapGet("/clipboard-image-native/{ticket}", (String ticket, ClipboardImageTransfer transfers) => transfers.Pending(ticket) ? Results.Ok() : Results.NotFound());
+        native.MapPost("/clipboard-image-native/{ticket}", async (String ticket, HttpRequest request, ClipboardImageTransfer transfers) =>
+        {
+            if (request.HttpContext.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit) limit.MaxRequestBodySize = ClipboardImageTransfer.MaxBytes;
+            using MemoryStream image = new();
+            await request.Body.CopyToAsync(image, request.HttpContext.RequestAborted);
+            return transfers.Supply(ticket, image.ToArray()) ? Results.NoContent() : Results.BadRequest();
+        });
+        native.MapPost("/bluetooth-pair-native/{ticket}/claim", async (String ticket, BluetoothPairingHandoff handoff) => await handoff.ClaimAsync(ticket) is { } claim ? Results.Ok(claim) : Results.NotFound());
+        native.MapPost("/bluetooth-pair-native/{ticket}/authorize", async (String ticket, BluetoothPairingSelection input, BluetoothPairingHandoff handoff) => await handoff.AuthorizeSelectedAsync(ticket, input.Target) ? Results.NoContent() : Results.Conflict());
+        native.MapPost("/bluetooth-pair-native/{ticket}/complete", async (String ticket, BluetoothPairingCompletion input, BluetoothPairingHandoff handoff) => await handoff.CompleteAsync(ticket, input) ? Results.NoContent() : Results.Conflict());
+
         var admin = localApi.MapGroup("/admin").AddEndpointFilter<AdminTokenFilter>().AddEndpointFilter<AdminAccessLogFilter>();
         admin.MapGet("/setup", async () => ProductApiResponse.Ok(await new EdgeSetupService(database).ReadAsync())).DisableAntiforgery();
         admin.MapPost("/setup/apply/{sourceId}", async (String sourceId, EdgeSetupRequest request, EdgeSetupService setup, CancellationToken token) => { if (await setup.CheckAsync(sourceId, request, token) == null) return Results.Conflict(UnavailableResult()); var body = await setup.ApplyAsync(sourceId, request, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
@@ -166,7 +193,7 @@ public partial class Program
         admin.MapGet("/setup/background", async (EdgeSetupService setup, CancellationToken token) => { var body = await setup.ReportAsync(token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/setup/background/{environment}", async (String environment, EdgeSetupService setup, CancellationToken token) => { var body = await setup.ApplyBackgroundAsync(environment, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN
+#if ADMIN_TOOLS_WRITTEN // Out: these routes stand on services written nowhere, and the station-scoped ones on RequireStationScope below.
         admin.MapGet("/database/catalog", async (Int32? page, Int32? pageSize, DatabaseBrowserService browser, CancellationToken token) =>
         {
             var body = await browser.CatalogAsync(page.GetValueOrDefault(1), pageSize.GetValueOrDefault(50), token);
@@ -853,7 +880,7 @@ public partial class Program
         return firstDatabaseFileExists || secondDatabaseFileExists;
     }
 
-#if ADMIN_TOOLS_WRITTEN
+#if ADMIN_TOOLS_WRITTEN // Out: the station scope reads its bindings from a Postgres POS store (LinuxDatabase, PosRequest) and binding files the project does not hold.
     enum StationScopeResult { Forbidden, Free, Claimed, PostgresError }
     static async Task<StationScopeResult> ResolveStationScope(
         HttpRequest request, String organizationId, String storeId, String? menuKey)
