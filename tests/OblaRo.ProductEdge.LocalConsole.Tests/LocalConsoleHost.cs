@@ -46,7 +46,7 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         Database = new EdgeDatabase(Options);
         await Database.InitializeAsync();
         await Database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite("Server1", "primary", true, "Store", "S1"), Organization, Store);
-        Session = (await Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9601, "P4", "manager", Permissions, true, true, false))).AccessToken;
+        Session = (await Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9801, "P4", "manager", Permissions, true, true, false))).AccessToken;
         Profiles = new FirebirdConnectionProfileStore(DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Data, "protected", "keys")),
             builder => builder.SetApplicationName(ProductInformation.Name)), new LegacyFirebirdPathResolver(), Options);
         await Profiles.SaveAsync(Organization, Store, new FirebirdConnectionProfileWrite("server", Path.Combine(FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));

@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace OblaRo.ProductEdge.LocalConsole.Tests;
 
-/// <summary>P4's jobs (P4-01 to P4-14) through the running local console; rows use keys 9601+.</summary>
+/// <summary>P4's jobs (P4-01 to P4-14) through the running local console; rows use keys 9801+.</summary>
 [Collection(nameof(LocalConsoleHost))]
 public sealed class LocalConsoleJobTests(LocalConsoleHost host)
 {
@@ -21,9 +21,9 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
 
     private async Task<DigitalMenu> PublishAsync(string name, bool active)
     {
-        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9601,'960100000001','P4 TACO',2.5) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9801,'980100000001','P4 TACO',2.5) MATCHING (ID)");
         return await new FirebirdDigitalMenuService(host.Profiles).SaveAsync(host.Organization, host.Store,
-            new DigitalMenu { Description = name, Active = active, Details = [new DigitalMenuDetail { ItemId = 9601 }] }, default);
+            new DigitalMenu { Description = name, Active = active, Details = [new DigitalMenuDetail { ItemId = 9801 }] }, default);
     }
 
     [Fact]
@@ -110,13 +110,13 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [Fact]
     public async Task ReceivingReturnIsDeletedAndAStaleChecksumIsRefused()
     {
-        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9601,'960100000001','P4 TACO',2.5) MATCHING (ID)");
-        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO VENDOR (ID,DESCRIP) VALUES (9601,'P4 VENDOR') MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9801,'980100000001','P4 TACO',2.5) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO VENDOR (ID,DESCRIP) VALUES (9801,'P4 VENDOR') MATCHING (ID)");
         var service = new FirebirdStockDocumentService(host.Profiles, host.Options);
         var saved = await service.SaveAsync(host.Organization, host.Store, "return", new FirebirdStockDocument
         {
-            VendorId = 9601, Vendor = "p4 vendor", Date = new DateOnly(2096, 1, 2), Invoice = "p4-1",
-            Lines = [new() { ItemId = 9601, Barcode = "960100000001", Description = "P4 TACO", Quantity = 1, UnitFactor = 1, UnitCost = 1, PriceEach = 2 }]
+            VendorId = 9801, Vendor = "p4 vendor", Date = new DateOnly(2096, 1, 2), Invoice = "p4-1",
+            Lines = [new() { ItemId = 9801, Barcode = "980100000001", Description = "P4 TACO", Quantity = 1, UnitFactor = 1, UnitCost = 1, PriceEach = 2 }]
         });
         var path = $"/api/firebird/stock-documents/receiving_return/{saved.DocumentNumber}?{host.Scope}";
         await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
@@ -127,27 +127,27 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [Fact]
     public async Task ClockEntryIsCreatedCorrectedReadAndReported()
     {
-        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,HOURRATE,OVERTIME,SALARY) VALUES (9601,'P4 CLERK',10,15,0) MATCHING (ID)");
-        await LocalConsoleHost.ExecuteAsync("DELETE FROM CLOCKTIME WHERE EMPLOYEE=9601");
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,HOURRATE,OVERTIME,SALARY) VALUES (9801,'P4 CLERK',10,15,0) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("DELETE FROM CLOCKTIME WHERE EMPLOYEE=9801");
         var employees = await SendAsync(HttpMethod.Get, "/api/firebird/clock-times/employees?" + host.Scope);
         Assert.Contains(employees.EnumerateArray(), employee => employee.GetProperty("description").GetString() == "P4 CLERK");
-        var entry = new { employeeId = 9601, dateIn = "2096-01-05", timeIn = "08:00", dateOut = "2096-01-05", timeOut = "16:30" };
+        var entry = new { employeeId = 9801, dateIn = "2097-01-05", timeIn = "08:00", dateOut = "2097-01-05", timeOut = "16:30" };
         var created = await SendAsync(HttpMethod.Post, "/api/firebird/clock-times?" + host.Scope, entry);
         Assert.Equal((8, 30, "P4 CLERK"), (created.GetProperty("hours").GetInt32(), created.GetProperty("minutes").GetInt32(), created.GetProperty("employeeName").GetString()));
 
         var corrected = await SendAsync(HttpMethod.Put, "/api/firebird/clock-times?" + host.Scope, entry with { timeOut = "18:00" } is var value
             ? new { id = created.GetProperty("id").GetInt32(), value.employeeId, value.dateIn, value.timeIn, value.dateOut, value.timeOut, expectedChecksum = created.GetProperty("checksum").GetString() } : null);
         Assert.Equal(10, corrected.GetProperty("hours").GetInt32());
-        var rows = await SendAsync(HttpMethod.Get, $"/api/firebird/clock-times?{host.Scope}&employeeId=9601&dateFrom=2096-01-01&dateTo=2096-01-31&dateField=in");
+        var rows = await SendAsync(HttpMethod.Get, $"/api/firebird/clock-times?{host.Scope}&employeeId=9801&dateFrom=2097-01-01&dateTo=2097-01-31&dateField=in");
         Assert.Equal("18:00", rows.EnumerateArray().Single().GetProperty("timeOut").GetString());
 
-        var dates = $"{host.Scope}&dateFrom=2096-01-01&dateTo=2096-01-31";
+        var dates = $"{host.Scope}&dateFrom=2097-01-01&dateTo=2097-01-31";
         var report = await SendAsync(HttpMethod.Get, "/api/firebird/clock-reports?" + dates);
         Assert.Contains(report.GetProperty("employees").EnumerateArray(), employee => employee.GetProperty("totalHours").GetString() == "010:00:00");
         var pdf = await (await client.SendAsync(host.Request(HttpMethod.Get, "/api/firebird/clock-reports/pdf?" + dates))).Content.ReadAsByteArrayAsync();
         Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
         // Where Windows is absent there is no spooler: printing is refused.
-        await SendAsync(HttpMethod.Post, "/api/firebird/clock-reports/print?" + host.Scope, new { dateFrom = "2096-01-01", dateTo = "2096-01-31" }, HttpStatusCode.BadRequest);
+        await SendAsync(HttpMethod.Post, "/api/firebird/clock-reports/print?" + host.Scope, new { dateFrom = "2097-01-01", dateTo = "2097-01-31" }, HttpStatusCode.BadRequest);
     }
 
     [Fact]
@@ -155,7 +155,7 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     {
         var fields = await SendAsync(HttpMethod.Get, $"/api/firebird/custom-reports/fields?{host.Scope}&source=ITEMS");
         Assert.NotEqual(0, fields.GetArrayLength());
-        var definition = new CustomReportDefinition("", 0, "P4 items", "ITEMS", [new CustomReportColumn("DESCRIP", "Item")], [new CustomReportFilter("ID", "eq", "9601")]);
+        var definition = new CustomReportDefinition("", 0, "P4 items", "ITEMS", [new CustomReportColumn("DESCRIP", "Item")], [new CustomReportFilter("ID", "eq", "9801")]);
         var preview = await SendAsync(HttpMethod.Post, "/api/firebird/custom-reports/preview?" + host.Scope, definition);
         Assert.Contains("P4 TACO", preview.GetRawText());
         var saved = await SendAsync(HttpMethod.Post, "/api/firebird/custom-reports?" + host.Scope, definition);
@@ -166,7 +166,7 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [Fact]
     public async Task ManagerReportIsShownAsPdfAndWorkbookAndDashboardIsRead()
     {
-        var dates = $"{host.Scope}&dateFrom=2096-01-01&dateTo=2096-01-31";
+        var dates = $"{host.Scope}&dateFrom=2097-01-01&dateTo=2097-01-31";
         await SendAsync(HttpMethod.Get, "/api/firebird/reports/gross-sales/filters?" + host.Scope);
         var report = await SendAsync(HttpMethod.Get, "/api/firebird/reports/gross-sales?" + dates);
         Assert.Equal("gross-sales", report.GetProperty("key").GetString());
@@ -183,12 +183,12 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [Fact]
     public async Task StationIsArchivedOnce()
     {
-        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO STATION (ID,PRICEDEF,DELETED) VALUES (9601,1,0) MATCHING (ID)");
-        await LocalConsoleHost.ExecuteAsync("DELETE FROM GP_SOFT_DELETE WHERE SOURCE='STATION' AND RECORD_ID=9601");
-        var station = (await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default)).Single(row => row.Id == 9601);
-        var archived = await SendAsync(HttpMethod.Post, "/api/firebird/archive?" + host.Scope, new { id = 9601, expectedChecksum = station.Checksum });
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO STATION (ID,PRICEDEF,DELETED) VALUES (9801,1,0) MATCHING (ID)");
+        await LocalConsoleHost.ExecuteAsync("DELETE FROM GP_SOFT_DELETE WHERE SOURCE='STATION' AND RECORD_ID=9801");
+        var station = (await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default)).Single(row => row.Id == 9801);
+        var archived = await SendAsync(HttpMethod.Post, "/api/firebird/archive?" + host.Scope, new { id = 9801, expectedChecksum = station.Checksum });
         Assert.True(archived.GetProperty("archived").GetBoolean());
-        Assert.DoesNotContain(await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default), row => row.Id == 9601);
+        Assert.DoesNotContain(await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default), row => row.Id == 9801);
     }
 
     [Theory]
