@@ -1,13 +1,20 @@
+using System.Data.Common;
 using FirebirdSql.Data.FirebirdClient;
+using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge;
 
 /// <summary>
-/// POS menu pictures: the store's picture folder is SETUP.IMAGE_PATH ("Local image path"), and
-/// every picture sits directly inside it.
+/// POS menu screens and buttons (TOMENU) and their pictures: the store's picture folder is
+/// SETUP.IMAGE_PATH ("Local image path"), and every picture sits directly inside it. Saves and
+/// deletes must carry the checksum the caller read; one save or delete runs at a time.
 /// </summary>
-public sealed class FirebirdPosMenuService(FirebirdConnectionProfileStore profiles)
+public sealed class FirebirdPosMenuService(FirebirdConnectionProfileStore profiles, IOptions<EdgeOptions> options)
 {
+    // The legacy names of the three flag columns are not known; they are named as their document
+    // properties.
+    private static readonly string[] Columns = ["IDMENU", "DESCRIP", "CMD", "CODMENU", "BTNCOLOR", "IMG", "TYPE", "PRINTDESCRIPTION", "GOPAGECLICK", "LOTTERY", "BILLPAYMENT", "LISTMENU"];
+    private readonly SemaphoreSlim _gate = new(1, 1);
     private static readonly Dictionary<string, string> ContentTypes = new(StringComparer.OrdinalIgnoreCase)
     { [".png"] = "image/png", [".jpg"] = "image/jpeg", [".jpeg"] = "image/jpeg", [".bmp"] = "image/bmp", [".gif"] = "image/gif" };
 
@@ -40,6 +47,196 @@ public sealed class FirebirdPosMenuService(FirebirdConnectionProfileStore profil
         if (!ContentTypes.TryGetValue(Path.GetExtension(path), out var contentType) || !File.Exists(path))
             throw new InvalidOperationException("The picture was not found in Local image path.");
         return new(path, contentType);
+    }
+
+    public async Task<FirebirdPosMenuResult> ReadAsync(string organizationId, string storeId, CancellationToken ct)
+    {
+        await using var connection = await OpenAsync(organizationId, storeId, ct);
+        await using var transaction = await FirebirdCustomerSql.ReadTransactionAsync(connection, ct);
+        await FirebirdCustomerSql.EnsureSchemaAsync(connection, transaction, "TOMENU", Columns, ct);
+        var records = await ReadRecordsAsync(connection, transaction, null, ct);
+        List<FirebirdPosMenuListDepartment> departments = [];
+        await using (var command = new FbCommand("SELECT ID,DESCRIP FROM DPTOLIST ORDER BY ID", connection, transaction))
+        await using (var reader = await command.ExecuteReaderAsync(ct))
+            while (await reader.ReadAsync(ct)) departments.Add(new(FirebirdCustomerSql.Integer(reader, "ID"), FirebirdCustomerSql.Text(reader, "DESCRIP")));
+        await transaction.CommitAsync(ct);
+        // Screens can be edited before a picture folder is set; the picture list is then empty.
+        string directory;
+        try { directory = await RequireImageDirectoryAsync(organizationId, storeId, ct, true); }
+        catch (InvalidOperationException) { return new(records, "", [], departments); }
+        return new(records, directory, ReadImageNames(directory).ToArray(), departments);
+    }
+
+    public async Task<IReadOnlyList<FirebirdPosMenuItem>> SearchItemsAsync(string organizationId, string storeId, string search, CancellationToken ct)
+    {
+        var term = search?.Trim() ?? "";
+        if (term.Length == 0) return [];
+        if (term.Length > 60) throw new InvalidOperationException("Item search is too long.");
+        await using var connection = await OpenAsync(organizationId, storeId, ct);
+        await using var transaction = await FirebirdCustomerSql.ReadTransactionAsync(connection, ct);
+        // Archived items are left out where ITEMS has the DELETED column.
+        var active = await FirebirdSoftDelete.PredicateAsync(connection, transaction, "ITEMS", "", ct);
+        await using var command = new FbCommand("SELECT FIRST 40 ID,BARCODE,DESCRIP FROM ITEMS WHERE " + active +
+            " AND (CAST(ID AS VARCHAR(20)) CONTAINING @search OR BARCODE CONTAINING @search OR DESCRIP CONTAINING @search) ORDER BY DESCRIP,BARCODE", connection, transaction);
+        command.Parameters.AddWithValue("@search", term);
+        List<FirebirdPosMenuItem> items = [];
+        await using (var reader = await command.ExecuteReaderAsync(ct))
+            while (await reader.ReadAsync(ct)) items.Add(new(FirebirdCustomerSql.Integer(reader, "ID"), FirebirdCustomerSql.Text(reader, "BARCODE"), FirebirdCustomerSql.Text(reader, "DESCRIP")));
+        await transaction.CommitAsync(ct);
+        return items;
+    }
+
+    /// <summary>
+    /// Copies the picture into Local image path under its own name (replacing a picture of that
+    /// name) once its content has been checked against its type.
+    /// </summary>
+    public async Task<FirebirdPosMenuImageImportResult> ImportImageAsync(string organizationId, string storeId, string fileName, Stream content, long length, CancellationToken ct)
+    {
+        var name = NormalizeImageFileName(fileName);
+        if (!ContentTypes.ContainsKey(Path.GetExtension(name)) || name.Length > 100)
+            throw new InvalidOperationException("Choose a PNG, JPEG, BMP or GIF picture with a name of at most 100 characters.");
+        if (length <= 0 || length > FirebirdItemImageService.MaximumBytes)
+            throw new InvalidOperationException("Choose a picture up to 5 MB.");
+        var directory = await RequireImageDirectoryAsync(organizationId, storeId, ct);
+        var path = ResolveImageFile(directory, name);
+        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            await using (var file = File.Create(temporary))
+            {
+                var buffer = new byte[64 * 1024];
+                int read;
+                while ((read = await content.ReadAsync(buffer, ct)) > 0)
+                {
+                    if (file.Length + read > FirebirdItemImageService.MaximumBytes)
+                        throw new InvalidOperationException("The picture cannot exceed 5 MB.");
+                    await file.WriteAsync(buffer.AsMemory(0, read), ct);
+                }
+            }
+            EnsureImageSignature(temporary, Path.GetExtension(name));
+            File.Move(temporary, path, true);
+        }
+        finally
+        {
+            File.Delete(temporary);
+        }
+        return new(name, directory, ReadImageNames(directory).ToArray());
+    }
+
+    public async Task<FirebirdPosMenuDocument> SaveAsync(string organizationId, string storeId, FirebirdPosMenuDocument input, CancellationToken ct)
+    {
+        var description = Bounded(input.Description, 100, "The button description");
+        if (description.Length == 0) throw new InvalidOperationException("The button description is required.");
+        var command = Bounded(input.Command, 100, "The button command");
+        var image = Bounded(NormalizeImageFileName(input.Image), 100, "The picture name");
+        await _gate.WaitAsync(ct);
+        try
+        {
+            await using var connection = await OpenAsync(organizationId, storeId, ct);
+            await using var transaction = await FirebirdCustomerSql.WriteTransactionAsync(connection, ct);
+            await FirebirdCustomerSql.EnsureSchemaAsync(connection, transaction, "TOMENU", Columns, ct);
+            var update = input.IdMenu is > 0;
+            var id = update ? input.IdMenu!.Value : await FirebirdCustomerSql.NextIdAsync(connection, transaction, "TOMENU", ct);
+            var current = (await ReadRecordsAsync(connection, transaction, id, ct)).SingleOrDefault();
+            if (update) RequireCurrent(current, input.ExpectedChecksum);
+            else if (current is not null) throw new InvalidOperationException("The assigned menu button ID already exists. Refresh and try again.");
+            await using (var save = new FbCommand(update
+                ? "UPDATE TOMENU SET DESCRIP=@description,CMD=@command,CODMENU=@parent,BTNCOLOR=@color,IMG=@image,TYPE=@type,PRINTDESCRIPTION=@print,GOPAGECLICK=@page,LOTTERY=@lottery,BILLPAYMENT=@bill,LISTMENU=@list WHERE IDMENU=@id"
+                : "INSERT INTO TOMENU (IDMENU,DESCRIP,CMD,CODMENU,BTNCOLOR,IMG,TYPE,PRINTDESCRIPTION,GOPAGECLICK,LOTTERY,BILLPAYMENT,LISTMENU) VALUES (@id,@description,@command,@parent,@color,@image,@type,@print,@page,@lottery,@bill,@list)", connection, transaction))
+            {
+                save.Parameters.AddWithValue("@id", id);
+                save.Parameters.AddWithValue("@description", description);
+                save.Parameters.AddWithValue("@command", command);
+                save.Parameters.AddWithValue("@parent", input.ParentMenuId);
+                save.Parameters.AddWithValue("@color", input.ButtonColor);
+                save.Parameters.AddWithValue("@image", image);
+                save.Parameters.AddWithValue("@type", input.Type);
+                save.Parameters.AddWithValue("@print", input.PrintDescription ? (short)1 : (short)0);
+                save.Parameters.AddWithValue("@page", input.GoPageClick ? (short)1 : (short)0);
+                save.Parameters.AddWithValue("@lottery", input.Lottery ? (short)1 : (short)0);
+                save.Parameters.AddWithValue("@bill", input.BillPayment ? (short)1 : (short)0);
+                save.Parameters.AddWithValue("@list", input.ListMenu);
+                if (await save.ExecuteNonQueryAsync(ct) != 1)
+                    throw new InvalidOperationException("Firebird did not save exactly one TOMENU record.");
+            }
+            var saved = (await ReadRecordsAsync(connection, transaction, id, ct)).Single();
+            await transaction.CommitAsync(ct);
+            return saved;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    public async Task DeleteAsync(string organizationId, string storeId, int id, FirebirdPosMenuDeleteRequest input, CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            await using var connection = await OpenAsync(organizationId, storeId, ct);
+            await using var transaction = await FirebirdCustomerSql.WriteTransactionAsync(connection, ct);
+            await FirebirdCustomerSql.EnsureSchemaAsync(connection, transaction, "TOMENU", Columns, ct);
+            RequireCurrent((await ReadRecordsAsync(connection, transaction, id, ct)).SingleOrDefault(), input.ExpectedChecksum);
+            await using (var delete = new FbCommand("DELETE FROM TOMENU WHERE IDMENU=@id", connection, transaction))
+            {
+                delete.Parameters.AddWithValue("@id", id);
+                if (await delete.ExecuteNonQueryAsync(ct) != 1)
+                    throw new InvalidOperationException("Firebird did not delete exactly one TOMENU record.");
+            }
+            await transaction.CommitAsync(ct);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    private async Task<FbConnection> OpenAsync(string organizationId, string storeId, CancellationToken ct)
+    {
+        var profile = await profiles.RequireAsync(organizationId, storeId, ct);
+        var connection = new FbConnection(FirebirdCustomerSql.BuildConnection(profile, options.Value).ConnectionString);
+        await connection.OpenAsync(ct);
+        return connection;
+    }
+
+    private static string Bounded(string? value, int maximumLength, string label)
+    {
+        var text = value?.Trim() ?? "";
+        return text.Length <= maximumLength ? text : throw new InvalidOperationException($"{label} is too long.");
+    }
+
+    /// <summary>
+    /// A null or blank expected checksum is refused, so no update or delete skips the check.
+    /// </summary>
+    private static void RequireCurrent(FirebirdPosMenuDocument? current, string? expectedChecksum)
+    {
+        if (current is null)
+            throw new InvalidOperationException("The menu button no longer exists. Refresh the menu.");
+        if (string.IsNullOrWhiteSpace(expectedChecksum))
+            throw new InvalidOperationException("Reopen the menu button before changing it.");
+        FirebirdCustomerSql.EnsureNotChanged(current.Checksum, expectedChecksum, "TOMENU");
+    }
+
+    private static async Task<List<FirebirdPosMenuDocument>> ReadRecordsAsync(FbConnection connection, FbTransaction transaction, int? id, CancellationToken ct)
+    {
+        await using var command = new FbCommand("SELECT " + string.Join(',', Columns) + " FROM TOMENU" + (id is null ? "" : " WHERE IDMENU=@id") + " ORDER BY CODMENU,IDMENU", connection, transaction);
+        if (id is not null) command.Parameters.AddWithValue("@id", id.Value);
+        await using var reader = await command.ExecuteReaderAsync(ct);
+        List<FirebirdPosMenuDocument> records = [];
+        static bool Flag(DbDataReader reader, string name) => FirebirdCustomerSql.Integer(reader, name) != 0;
+        while (await reader.ReadAsync(ct))
+        {
+            var record = new FirebirdPosMenuDocument
+            {
+                IdMenu = FirebirdCustomerSql.Integer(reader, "IDMENU"), Description = FirebirdCustomerSql.Text(reader, "DESCRIP"), Command = FirebirdCustomerSql.Text(reader, "CMD"),
+                ParentMenuId = FirebirdCustomerSql.Integer(reader, "CODMENU"), ButtonColor = FirebirdCustomerSql.Integer(reader, "BTNCOLOR"), Image = FirebirdCustomerSql.Text(reader, "IMG"),
+                Type = FirebirdCustomerSql.Integer(reader, "TYPE"), PrintDescription = Flag(reader, "PRINTDESCRIPTION"), GoPageClick = Flag(reader, "GOPAGECLICK"),
+                Lottery = Flag(reader, "LOTTERY"), BillPayment = Flag(reader, "BILLPAYMENT"), ListMenu = FirebirdCustomerSql.Integer(reader, "LISTMENU")
+            };
+            records.Add(record with { Checksum = FirebirdCustomerSql.Checksum(record) });
+        }
+        return records;
     }
 
     internal static string NormalizeImageFileName(string name) => Path.GetFileName((name ?? "").Trim()).Trim();

@@ -129,7 +129,7 @@ public partial class Program {
 			return Results.Ok(saved);
 		}
 
-		internal async Task<IResult> DeleteEwicAplAsync(HttpRequest request, string organizationId, string storeId, int id, FirebirdEwicAplDeleteRequest input, FirebirdEwicAplService service)
+		internal async Task<IResult> DeleteEwicAplAsync(HttpRequest request, string organizationId, string storeId, int id, [Microsoft.AspNetCore.Mvc.FromBody] FirebirdEwicAplDeleteRequest input, FirebirdEwicAplService service)
 		{
 			IResult? denied = await RequireStorePermissionAsync(request, organizationId, storeId, "management.ewic_apl_setup");
 			if (denied is not null)
@@ -256,7 +256,7 @@ public partial class Program {
 			return Results.Ok(saved);
 		}
 
-		internal async Task<IResult> DeletePaidOutBillAsync(HttpRequest request, string organizationId, string storeId, int id, FirebirdPaidOutBillDeleteRequest input, FirebirdPaidOutBillService service)
+		internal async Task<IResult> DeletePaidOutBillAsync(HttpRequest request, string organizationId, string storeId, int id, [Microsoft.AspNetCore.Mvc.FromBody] FirebirdPaidOutBillDeleteRequest input, FirebirdPaidOutBillService service)
 		{
 			IResult? denied = await RequireStorePermissionAsync(request, organizationId, storeId, "management.paid_out_bills");
 			if (denied is not null)
@@ -310,7 +310,7 @@ public partial class Program {
 			return Results.Ok(saved);
 		}
 
-		internal async Task<IResult> DeleteCustomerAsync(HttpRequest request, string organizationId, string storeId, int id, FirebirdContactDeleteRequest input, FirebirdCustomerService service)
+		internal async Task<IResult> DeleteCustomerAsync(HttpRequest request, string organizationId, string storeId, int id, [Microsoft.AspNetCore.Mvc.FromBody] FirebirdContactDeleteRequest input, FirebirdCustomerService service)
 		{
 			IResult? denied = await RequireStorePermissionAsync(request, organizationId, storeId, "customers.customers");
 			if (denied is not null)
@@ -367,7 +367,7 @@ public partial class Program {
 		/// Loyalty members and customers share the FirebirdContactDeleteRequest body but are logged
 		/// to different legacy tables.
 		/// </summary>
-		internal async Task<IResult> DeleteLoyaltyMemberAsync(HttpRequest request, string organizationId, string storeId, int id, FirebirdContactDeleteRequest input, FirebirdLoyaltyMemberService service)
+		internal async Task<IResult> DeleteLoyaltyMemberAsync(HttpRequest request, string organizationId, string storeId, int id, [Microsoft.AspNetCore.Mvc.FromBody] FirebirdContactDeleteRequest input, FirebirdLoyaltyMemberService service)
 		{
 			IResult? denied = await RequireStorePermissionAsync(request, organizationId, storeId, "customers.loyalty_member");
 			if (denied is not null)

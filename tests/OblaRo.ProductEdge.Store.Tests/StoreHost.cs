@@ -1,0 +1,118 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Isql;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace OblaRo.ProductEdge.Store.Tests;
+
+/// <summary>
+/// The store host started in-process on a loopback port, paired with one store whose Firebird
+/// profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (with
+/// the code's own archive migration applied), and a Store User session holding P2's permissions.
+/// </summary>
+public sealed class StoreHost : IAsyncLifetime
+{
+    public const string Organization = "5b1e2f3a-0000-4000-8000-000000009601", Store = "5b1e2f3a-0000-4000-8000-000000009602";
+    private static readonly string Folder = Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
+    public static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-store-tests", Guid.NewGuid().ToString("N"));
+    public static readonly string[] Permissions = ["customers.customers", "customers.loyalty_member", "inventory.items", "inventory.modifier_classes", "inventory.modifier_details",
+        "management.employees", "management.ewic_apl_setup", "management.paid_out_bills", "management.pos_option_password", "management.server_payment",
+        "management.stations", "management.store_setup", "pos.list_department", "pos.menu_pos", "pos.touch_list_item"];
+    public string Main { get; } = Path.Combine(Folder, $"P2-{Guid.NewGuid():N}.FDB");
+    public string Log { get; } = Path.Combine(Folder, $"P2LOG-{Guid.NewGuid():N}.FDB");
+    public string Pictures { get; } = Path.Combine(Data, "pictures");
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public HttpClient Client { get; private set; } = null!;
+    public string Administrator { get; private set; } = "";
+    public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    public async Task InitializeAsync()
+    {
+        await CreateAsync(Main, "main.sql");
+        await CreateAsync(Log, "logserver.sql");
+        await using (var db = new FbConnection(Connection(Main)))
+        {
+            await db.OpenAsync();
+            await using var tx = await db.BeginTransactionAsync();
+            await FirebirdSoftDeleteMigration.ApplyAsync(db, tx, default);
+            await tx.CommitAsync();
+        }
+        Directory.CreateDirectory(Pictures);
+        await SqlAsync("INSERT INTO SETUP (ID,IMAGE_PATH) VALUES (1,@p0)", Pictures);
+        Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_DATA", Data);
+        Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_ROOT", Data);
+        await EdgeConfigurationStore.SaveAsync(new(new Uri("http://127.0.0.1:9/"), Organization, Store, DateTimeOffset.UtcNow));
+        var port = FreePort();
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", "http://127.0.0.1:9"));
+        Factory.UseKestrel(port);
+        Factory.StartServer();
+        await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
+        var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{Main}\nLOGSERVER=127.0.0.1:{Log}\n");
+        await File.WriteAllTextAsync(Path.Combine(Data, "protected", "firebird", "pelravel-dat.path"), pelravel);
+        var database = Service<EdgeDatabase>();
+        await database.SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
+        var session = await database.CreateFirebirdEmployeeSessionAsync(new(9601, "P2", "manager", Permissions, true, true, false));
+        Client = Factory.CreateClient();
+        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
+        Administrator = (await Service<LoopbackAdministrationCredentialProvider>().ReadAsync()).Secret;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Factory.DisposeAsync();
+        FbConnection.ClearAllPools();
+        foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
+    }
+
+    /// <summary>The path with this store's organizationId and storeId in its query.</summary>
+    public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
+
+    public async Task<JsonElement> JsonAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        using var response = await Client.SendAsync(new HttpRequestMessage(method, Q(path)) { Content = body is null ? null : JsonContent.Create(body) });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(expected == response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+        return text.StartsWith('{') || text.StartsWith('[') ? JsonDocument.Parse(text).RootElement.Clone() : default;
+    }
+
+    public static string Connection(string file) => new FbConnectionStringBuilder
+    { DataSource = "127.0.0.1", Port = 3050, Database = file, UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
+
+    public async Task<object?> SqlAsync(string sql, params object[] values)
+    {
+        await using var db = new FbConnection(Connection(Main));
+        await db.OpenAsync();
+        await using var command = new FbCommand(sql, db);
+        for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
+        return await command.ExecuteScalarAsync();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
+    }
+
+    private static async Task CreateAsync(string file, string schema)
+    {
+        await FbConnection.CreateDatabaseAsync(Connection(file));
+        var folder = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
+        await using var connection = new FbConnection(Connection(file));
+        await connection.OpenAsync();
+        var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
+        script.Parse();
+        var batch = new FbBatchExecution(connection);
+        batch.AppendSqlStatements(script);
+        await batch.ExecuteAsync();
+    }
+}
