@@ -26,7 +26,7 @@ public sealed class StoreHost : IAsyncLifetime
         "management.stations", "management.store_setup", "pos.list_department", "pos.menu_pos", "pos.touch_list_item"];
     public string Main { get; } = Path.Combine(Folder, $"P2-{Guid.NewGuid():N}.FDB");
     public string Log { get; } = Path.Combine(Folder, $"P2LOG-{Guid.NewGuid():N}.FDB");
-    public string Pictures { get; } = Path.Combine(Data, "pictures");
+    public static readonly string Pictures = Path.Combine(Data, "pictures");
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Administrator { get; private set; } = "";
@@ -72,7 +72,6 @@ public sealed class StoreHost : IAsyncLifetime
         foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
     }
 
-    /// <summary>The path with this store's organizationId and storeId in its query.</summary>
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
 
     public async Task<JsonElement> JsonAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK)

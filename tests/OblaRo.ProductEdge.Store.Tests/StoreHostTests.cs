@@ -1,6 +1,12 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
+using static OblaRo.ProductEdge.Store.Tests.StoreHost;
 
 namespace OblaRo.ProductEdge.Store.Tests;
 
@@ -10,29 +16,274 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
     private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Delete = HttpMethod.Delete;
 
     [Fact] // P2-05
-    public async Task HealthReadinessInformationAndStatusAnswer()
+    public async Task HealthAndStatusAnswer()
     {
-        Assert.True((await host.JsonAsync(Get, "/api/ready")).GetProperty("ready").GetBoolean());
-        Assert.Equal(StoreHost.Data, (await host.JsonAsync(Get, "/healthz")).GetProperty("dataDirectory").GetString());
-        Assert.Equal(ProductEdgeServiceManager.ServiceName, (await host.JsonAsync(Get, "/api/info")).GetProperty("service").GetString());
-        var status = await host.JsonAsync(Get, "/api/status");
-        Assert.True(status.GetProperty("paired").GetBoolean());
-        Assert.Equal(StoreHost.Store, status.GetProperty("storeId").GetString());
+        Assert.True((await Json(Get, "/api/ready")).Is("ready"));
+        Assert.Equal(Data, (await Json(Get, "/healthz")).Str("dataDirectory"));
+        Assert.Equal(ProductEdgeServiceManager.ServiceName, (await Json(Get, "/api/info")).Str("service"));
+        var status = await Json(Get, "/api/status");
+        Assert.True(status.Is("paired"));
+        Assert.Equal(StoreHost.Store, status.Str("storeId"));
     }
 
     [Fact] // P2-13
-    public async Task MenuButtonIsSavedWithItsImportedPictureReadAndDeletedOnlyWithTheCurrentChecksum()
+    public async Task MenuButtonWithImportedPictureIsSavedAndDeletedWithTheCurrentChecksum()
     {
         using var form = new MultipartFormDataContent { { new ByteArrayContent([137, 80, 78, 71, 13, 10, 26, 10, 0]), "file", "deli.png" } };
-        var imported = await host.Client.PostAsync(StoreHost.Q("/api/menu/pos/images"), form);
-        Assert.Contains("deli.png", await imported.Content.ReadAsStringAsync());
-        var saved = await host.JsonAsync(Post, "/api/menu/pos/screens", new { Description = "Deli", Command = "9601", Image = "deli.png", BillPayment = true });
-        var id = saved.GetProperty("idMenu").GetInt32();
-        var menu = await host.JsonAsync(Get, "/api/menu/pos");
-        Assert.Contains(menu.GetProperty("records").EnumerateArray(), r => r.GetProperty("idMenu").GetInt32() == id && r.GetProperty("billPayment").GetBoolean());
+        Assert.True((await host.Client.PostAsync(Q("/api/menu/pos/images"), form)).IsSuccessStatusCode);
+        var saved = await Json(Post, "/api/menu/pos/screens", new { Description = "Deli", Command = "9601", Image = "deli.png", BillPayment = true });
+        var id = saved.Int("idMenu");
+        var menu = await Json(Get, "/api/menu/pos");
+        Assert.Contains(menu.GetProperty("records").EnumerateArray(), r => r.Int("idMenu") == id && r.Is("billPayment"));
         Assert.Contains("deli.png", menu.GetProperty("images").EnumerateArray().Select(x => x.GetString()));
-        Assert.Equal(9, (await host.Client.GetByteArrayAsync(StoreHost.Q("/api/menu/pos/images/deli.png"))).Length);
-        await host.JsonAsync(Delete, $"/api/menu/pos/screens/{id}", new { ExpectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
-        await host.JsonAsync(Delete, $"/api/menu/pos/screens/{id}", new { ExpectedChecksum = saved.GetProperty("checksum").GetString() }, HttpStatusCode.NoContent);
+        Assert.Equal(9, (await host.Client.GetByteArrayAsync(Q("/api/menu/pos/images/deli.png"))).Length);
+        await Json(Delete, $"/api/menu/pos/screens/{id}", new { ExpectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
+        await Json(Delete, $"/api/menu/pos/screens/{id}", new { ExpectedChecksum = saved.Str("checksum") }, NoContent);
     }
+
+    private const HttpStatusCode NoContent = HttpStatusCode.NoContent;
+    private Task<JsonElement> Json(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK) => host.JsonAsync(method, path, body, expected);
+
+    private HttpClient Administrator()
+    {
+        var client = host.Factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", host.Administrator);
+        return client;
+    }
+
+    [Fact] // P2-01
+    public async Task InstallAndUninstallFindNoServiceManager()
+    {
+        foreach (var mode in new[] { "install", "uninstall" })
+        {
+            using var process = Process.Start(new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, mode]) { RedirectStandardError = true })!;
+            var error = await process.StandardError.ReadToEndAsync();
+            await process.WaitForExitAsync();
+            Assert.NotEqual(0, process.ExitCode);
+            Assert.Contains("Windows", error);
+        }
+    }
+
+    [Fact] // P2-03, P2-04
+    public async Task PrinterProbeAndCancelFailWithoutPrinterPicturesDownloadOnce()
+    {
+        // No printer listens on this computer's port 9100, so the probe fails on the refused connection.
+        var probe = await host.Client.PostAsJsonAsync("/api/local-printers/probe", new { Address = "127.0.0.1" });
+        Assert.Contains("Connection refused", await probe.Content.ReadAsStringAsync());
+        Assert.False((await Json(Post, "/api/local-printers/jobs/Receipt%2F12/cancel")).Is("cancelled"));
+        // The host's own readiness answer stands in for the photo host.
+        var body = new { SourceBaseUrl = host.Client.BaseAddress + "api/", DestinationDirectory = Path.Combine(Data, "downloads"), FileNames = new[] { "ready" } };
+        Assert.Equal("ready", (await Json(Post, "/api/local-printers/download-pictures", body)).GetProperty("downloaded")[0].GetString());
+        Assert.Equal("ready", (await Json(Post, "/api/local-printers/download-pictures", body)).GetProperty("skipped")[0].GetString());
+    }
+
+    [Fact] // P2-06
+    public async Task LifecycleIsAdministratorsPairingNeedsCodeRevocationStopsMaintenance()
+    {
+        using var administrator = Administrator();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client.GetAsync("/edge/api/v1/lifecycle/status")).StatusCode);
+        Assert.Contains(StoreHost.Store, await administrator.GetStringAsync("/edge/api/v1/lifecycle/status"));
+        var pairing = new { OrganizationId = Organization, StoreId = StoreHost.Store, PairingCode = "123456" };
+        Assert.Equal(HttpStatusCode.Conflict, (await administrator.PostAsJsonAsync("/edge/api/v1/lifecycle/pair", pairing)).StatusCode);
+        var provider = host.Service<EdgeConfigurationProvider>();
+        var paired = provider.Configuration!;
+        try
+        {
+            Assert.True((await administrator.PostAsJsonAsync("/edge/api/v1/lifecycle/revoke", new { OrganizationId = Organization, StoreId = StoreHost.Store })).IsSuccessStatusCode);
+            await Json(Get, "/api/departments", expected: HttpStatusCode.Forbidden);
+            await Json(Get, "/api/employees", expected: HttpStatusCode.Conflict);
+        }
+        finally { await provider.UpdateAsync(paired); }
+    }
+
+    [Fact] // P2-07
+    public async Task PortalSessionsSendStatusAndAnswerPings()
+    {
+        async Task<string> ReceiveAsync(ClientWebSocket socket)
+        {
+            var buffer = new byte[8192];
+            var received = await socket.ReceiveAsync(buffer, default);
+            return Encoding.UTF8.GetString(buffer, 0, received.Count);
+        }
+        var address = new UriBuilder(host.Client.BaseAddress!) { Scheme = "ws" };
+        using var portal = new ClientWebSocket();
+        await portal.ConnectAsync(new Uri(address.Uri, "/ws/portal"), default);
+        Assert.Contains("\"type\":\"status\"", await ReceiveAsync(portal));
+        await portal.SendAsync("{\"type\":\"ping\"}"u8.ToArray(), WebSocketMessageType.Text, true, default);
+        Assert.Contains("pong", await ReceiveAsync(portal));
+        using var legacy = new ClientWebSocket();
+        await legacy.ConnectAsync(new Uri(address.Uri, "/ws"), default);
+        Assert.StartsWith("{\"updatedUtc\"", await ReceiveAsync(legacy));
+    }
+
+    [Fact] // P2-08, P2-09, P2-10, P2-31
+    public async Task StoreConnectionPreparationReplicaAndLogServer()
+    {
+        Assert.True((await Json(Get, $"/api/firebird/store-connections/{Organization}/{StoreHost.Store}")).Is("connected"));
+        using var administrator = Administrator();
+        Assert.Contains("\"connectionConfigured\":true", await administrator.GetStringAsync(Q("/api/firebird/administration-preparations")));
+        await Json(Get, "/api/firebird/administration-preparations", expected: HttpStatusCode.Unauthorized);
+        var replica = await administrator.PostAsync(Q(ProductEdgeSyncContract.ReplicaEntities["stations"].RouteName), null);
+        Assert.Equal("[]", await replica.Content.ReadAsStringAsync());
+        Assert.True((await Json(Get, "/api/logserver/status")).Is("available"));
+    }
+
+    [Fact] // P2-11, P2-14, P2-15
+    public async Task ListDepartmentHoldsBulkAndAddedTouchItems()
+    {
+        await host.SqlAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP) VALUES (9611,'961100000001','TOUCH APPLE') MATCHING (ID)");
+        var department = await Json(Post, "/api/departments", new { Description = "Fruit 9611" });
+        var id = department.Id();
+        using var administrator = Administrator();
+        var bulk = new { Items = new[] { new { ItemId = 9612, Description = "TOUCH PEAR", Barcode = "9612", DepartmentId = id } } };
+        Assert.Equal(NoContent, (await administrator.PostAsJsonAsync(Q("/api/cas/items/bootstrap"), bulk)).StatusCode);
+        var added = await Json(Post, "/api/touch-list/items", new { DepartmentId = id, ItemId = 9611 });
+        Assert.Equal("TOUCH APPLE", added.Str("description"));
+        Assert.Equal(9611, (await Json(Get, "/api/touch-list/items/search?search=961100")).EnumerateArray().Single().Id());
+        var list = (await Json(Get, "/api/touch-list/items")).GetProperty("records").EnumerateArray().Select(x => x.Int("itemId"));
+        Assert.Superset(new HashSet<int> { 9611, 9612 }, list.ToHashSet());
+        await Json(Delete, "/api/touch-list/items/9611", new { ExpectedChecksum = added.Sum() }, NoContent);
+        await Json(Delete, $"/api/departments/{id}", new { ExpectedChecksum = department.Sum() }, NoContent);
+    }
+
+    [Fact] // P2-12
+    public async Task ModifierClassIsSavedListedAndDeleted()
+    {
+        var saved = await Json(Post, "/api/inventory/modifier-classes", new { Description = "Sauces 9621", MaximumSelections = 2, Active = true });
+        var id = saved.GetProperty("modifier").Id();
+        Assert.Contains((await Json(Get, "/api/inventory/modifier-classes")).EnumerateArray(), x => x.Id() == id);
+        Assert.Contains((await Json(Get, "/api/inventory/modifier-classes/active")).EnumerateArray(), x => x.Id() == id);
+        await Json(Get, $"/api/inventory/modifier-classes/{id}/details");
+        await Json(Delete, $"/api/inventory/modifier-classes/{id}", new { ExpectedChecksum = saved.GetProperty("modifier").Sum() });
+    }
+
+    [Fact] // P2-16, P2-17
+    public async Task CasScaleIsTestedSavedAndSentTheItem()
+    {
+        var scale = new TcpListener(IPAddress.Loopback, 0);
+        scale.Start();
+        var port = ((IPEndPoint)scale.LocalEndpoint).Port;
+        var answering = Task.Run(async () =>
+        {
+            using (await scale.AcceptTcpClientAsync()) { } // the connection test
+            using var client = await scale.AcceptTcpClientAsync();
+            using var reader = new StreamReader(client.GetStream());
+            var fields = (await reader.ReadLineAsync())!.Split(',');
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"{fields[0]},1,{fields[1]},{fields[2]}\n"));
+            await reader.ReadLineAsync();
+        });
+        Assert.True((await Json(Post, "/api/cas/setups/test", new { Ip = "127.0.0.1", TcpPort = port })).Is("connected"));
+        var saved = await Json(Post, "/api/cas/setups", new { Description = "Deli 9631", Ip = "127.0.0.1", TcpPort = port, Department = 1 });
+        await host.SqlAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,SERIAL,PRICE1) VALUES (9631,'9631','HAM',1,2.49) MATCHING (ID)");
+        var job = await host.Service<CasItemTransferService>().AfterCommitAsync(new(Organization, StoreHost.Store, "items", "upsert", "9631", "{}"), "{\"code\":9631}");
+        JsonElement followed;
+        do { await Task.Delay(200); followed = await Json(Get, $"/api/cas/item-transfer/jobs/{job!.Id}"); }
+        while (followed.Str("status") != "completed");
+        var sent = followed.GetProperty("scales")[0];
+        Assert.True(sent.Str("status") == "confirmed", sent.Str("message"));
+        scale.Stop();
+        await Json(Delete, $"/api/cas/setups/{saved.Id()}", new { ExpectedChecksum = saved.Sum() }, NoContent);
+    }
+
+    [Fact] // P2-18
+    public async Task BarcodeScannerLicenceIsStoredNotReturned()
+    {
+        await Json(Post, "/api/barcode-scanner/settings", new { Provider = "strich", LicenseKey = "licence-9641" });
+        var read = await Json(Get, "/api/barcode-scanner/settings");
+        Assert.Equal(("strich", true), (read.Str("provider"), read.Is("hasLicense")));
+        Assert.DoesNotContain("licence-9641", read.ToString());
+    }
+
+    [Fact] // P2-19
+    public async Task PaymentServerIsSavedStaleUpdateRefused()
+    {
+        var saved = await Json(Post, "/api/payment-server", new { TypeServer = 6, CodePayAppId = "app-9651", IpHost = "127.0.0.1", IpPort = 9651, Emv = true });
+        var stored = (await host.Service<FirebirdPaymentServerService>().ReadAsync(Organization, StoreHost.Store, default)).Single(x => x.Id == saved.Id());
+        Assert.Equal(("app-9651", 9651, true, saved.Sum()), (stored.CodePayAppId, stored.IpPort, stored.Emv, stored.Checksum));
+        await Json(Post, "/api/payment-server", new { Id = stored.Id, IpPort = 1, ExpectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
+    }
+
+    [Fact] // P2-20
+    public async Task EmployeeIsSavedAndArchived()
+    {
+        var manager = new Dictionary<string, bool> { ["MAN07"] = true };
+        await Json(Post, "/api/employees", new { Description = "MANAGER 9661", BackOffice = true, Permissions = manager });
+        var clerk = await Json(Post, "/api/employees", new { Description = "CLERK 9662" });
+        var archived = await Json(Post, "/api/employees/archive", new { Id = clerk.Id(), ExpectedChecksum = clerk.Sum() });
+        Assert.True(archived.Is("archived"));
+        var names = (await Json(Get, "/api/employees")).EnumerateArray().Select(x => x.Str("description")).ToArray();
+        Assert.Contains("MANAGER 9661", names);
+        Assert.DoesNotContain("CLERK 9662", names);
+    }
+
+    [Fact] // P2-21
+    public async Task EwicListIsSavedAndDeletedPasswordNotReturned()
+    {
+        var saved = await Json(Post, "/api/ewic-apl", new { Description = "State APL 9671", VendorId = "V1", Enabled = true, Password = "secret-9671" });
+        Assert.Equal("", saved.Str("password"));
+        Assert.Contains((await Json(Get, "/api/ewic-apl")).EnumerateArray(), x => x.Str("description") == "STATE APL 9671");
+        Assert.Equal("secret-9671", await host.SqlAsync("SELECT PASSWORD FROM EWICSETUP WHERE ID=@p0", saved.Id()));
+        await Json(Delete, $"/api/ewic-apl/{saved.Id()}", new { ExpectedChecksum = saved.Sum() }, NoContent);
+    }
+
+    [Fact] // P2-22
+    public async Task PosOptionPasswordIsSet()
+    {
+        var read = await Json(Get, "/api/pos-option-password");
+        var options = read.GetProperty("options").EnumerateArray().Select(x => x.GetString()).ToArray();
+        options[0] = "9681";
+        await Json(Post, "/api/pos-option-password", new { Options = options, ExpectedChecksum = read.Sum() });
+        Assert.Equal("9681", (await Json(Get, "/api/pos-option-password")).GetProperty("options")[0].GetString());
+    }
+
+    [Fact] // P2-23
+    public async Task PaidOutBillIsSavedListedAndDeleted()
+    {
+        var saved = await Json(Post, "/api/paid-out-bills", new { Note = "ICE 9691", Amount = 12.5m, Cash = 12.5m, Date = "2096-09-01", Time = "10:00" });
+        Assert.Single((await Json(Get, "/api/paid-out-bills?date=2096-09-01")).EnumerateArray());
+        await Json(Get, "/api/paid-out-bills/references");
+        await Json(Delete, $"/api/paid-out-bills/{saved.Id()}", new { ExpectedChecksum = saved.Sum() }, NoContent);
+        Assert.Empty((await Json(Get, "/api/paid-out-bills?date=2096-09-01")).EnumerateArray());
+    }
+
+    [Theory] // P2-24, P2-25
+    [InlineData("/api/customers", 100)]
+    [InlineData("/api/loyalty-members", 0)]
+    public async Task ContactIsSavedFoundAndDeleted(string path, decimal credit)
+    {
+        var saved = await Json(Post, path, new { Description = "CONTACT " + path.Length, Telephone = "305555" + path.Length, LineCredit = credit, CustomerType = 1, Status = 1, Terms = 1, Loyalty = "9700" + path.Length });
+        Assert.Contains((await Json(Get, path + "?search=CONTACT")).EnumerateArray(), x => x.Str("id") == saved.Str("id"));
+        await Json(Delete, $"{path}/{saved.Str("id")}", new { ExpectedChecksum = saved.Sum() }, NoContent);
+    }
+
+    [Fact] // P2-26
+    public async Task ModifierPictureIsUploadedListedAndSelected()
+    {
+        using var form = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==")), "file", "sauce.png" } };
+        var uploaded = await host.Client.PostAsync(Q("/api/inventory/modifier-class-images"), form);
+        var name = JsonDocument.Parse(await uploaded.Content.ReadAsStringAsync()).RootElement.Str("fileName")!;
+        Assert.Contains(name, (await Json(Get, "/api/inventory/modifier-class-images")).GetProperty("images").EnumerateArray().Select(x => x.GetString()));
+        Assert.True((await host.Client.GetByteArrayAsync(Q($"/api/inventory/modifier-class-images/{name}"))).Length > 8);
+        Assert.Equal(name, (await Json(Post, "/api/inventory/modifier-class-images/select", new { FileName = name })).Str("fileName"));
+    }
+
+    [Theory] // the store permission guard on every maintenance route
+    [InlineData(null, HttpStatusCode.Unauthorized)]
+    [InlineData("0000000000000000000000000000000000000000000000000000000000000000", HttpStatusCode.Forbidden)]
+    public async Task MaintenanceNeedsAStoreUserWithPermission(string? token, HttpStatusCode expected)
+    {
+        using var client = host.Factory.CreateClient();
+        if (token is not null) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.Equal(expected, (await client.GetAsync(Q("/api/menu/pos"))).StatusCode);
+        Assert.Equal(expected, (await client.GetAsync(Q("/api/customers?search=A"))).StatusCode);
+    }
+}
+
+internal static class Rows
+{
+    public static int Id(this JsonElement row) => row.Int("id");
+    public static string Sum(this JsonElement row) => row.Str("checksum");
+    public static int Int(this JsonElement row, string name) => row.GetProperty(name).GetInt32();
+    public static bool Is(this JsonElement row, string name) => row.GetProperty(name).GetBoolean();
+    public static string Str(this JsonElement row, string name) => row.GetProperty(name).ToString();
 }
