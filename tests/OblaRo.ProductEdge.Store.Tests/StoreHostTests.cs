@@ -67,8 +67,8 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
     [Fact] // P2-03, P2-04
     public async Task PrinterProbeAndCancelFailWithoutPrinterPicturesDownloadOnce()
     {
-        // No printer listens on this computer's port 9100, so the probe fails on the refused connection.
-        var probe = await host.Client.PostAsJsonAsync("/api/local-printers/probe", new { Address = "127.0.0.1" });
+        // Nothing listens on 127.0.0.2:9100, so the probe fails on the refused connection.
+        var probe = await host.Client.PostAsJsonAsync("/api/local-printers/probe", new { Address = "127.0.0.2" });
         Assert.Contains("Connection refused", await probe.Content.ReadAsStringAsync());
         Assert.False((await Json(Post, "/api/local-printers/jobs/Receipt%2F12/cancel")).Is("cancelled"));
         // The host's own readiness answer stands in for the photo host.
