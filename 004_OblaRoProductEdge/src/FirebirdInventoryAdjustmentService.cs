@@ -62,6 +62,124 @@ public sealed class FirebirdInventoryAdjustmentService(
         return applied;
     }
 
+    /// <summary>
+    /// Finds up to 100 active items by UPC, code or description words, each with its balance and
+    /// the net quantity and cost value adjusted so far per account (1 lost, 2 store use, 3 general).
+    /// </summary>
+    public async Task<IReadOnlyList<FirebirdInventoryAdjustmentItem>> SearchItemsAsync(
+        string organizationId,
+        string storeId,
+        string query,
+        CancellationToken cancellationToken = default)
+    {
+        var text = (query ?? "").Trim().ToUpperInvariant();
+        if (text.Length == 0)
+            return [];
+        var profile = await profiles.RequireAsync(organizationId, storeId, cancellationToken);
+        await using var connection = new FbConnection(FirebirdCustomerSql.BuildConnection(profile, _options).ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var transaction = await FirebirdCustomerSql.ReadTransactionAsync(connection, cancellationToken);
+        var active = await FirebirdSoftDelete.PredicateAsync(connection, transaction, "ITEMS", "i", cancellationToken);
+        await using var command = new FbCommand($"""
+            SELECT FIRST 100 i.ID,i.BARCODE,i.DESCRIP,i.COST,i.PRICE1,COALESCE(b.BALANCE,0) AS BALANCE,
+              {Totals(1)},{Totals(2)},{Totals(3)}
+            FROM ITEMS i LEFT JOIN ITEMS_BAL b ON b.ID=i.ID
+            WHERE {active} AND (i.BARCODE=@code OR i.ID=@id OR UPPER(i.DESCRIP) CONTAINING @text)
+            ORDER BY i.DESCRIP,i.ID
+            """, connection, transaction);
+        command.Parameters.AddWithValue("@code", text);
+        command.Parameters.AddWithValue("@id", int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var id) ? id : 0);
+        command.Parameters.AddWithValue("@text", text);
+        var items = new List<FirebirdInventoryAdjustmentItem>();
+        await using (var reader = await command.ExecuteReaderAsync(cancellationToken))
+        {
+            while (await reader.ReadAsync(cancellationToken))
+            {
+                items.Add(new(FirebirdCustomerSql.Integer(reader, "ID"), FirebirdCustomerSql.Text(reader, "BARCODE"),
+                    FirebirdCustomerSql.Text(reader, "DESCRIP"), FirebirdCustomerSql.Decimal(reader, "COST"),
+                    FirebirdCustomerSql.Decimal(reader, "PRICE1"), FirebirdCustomerSql.Decimal(reader, "BALANCE"),
+                    FirebirdCustomerSql.Decimal(reader, "QTY1"), FirebirdCustomerSql.Decimal(reader, "AMOUNT1"),
+                    FirebirdCustomerSql.Decimal(reader, "QTY2"), FirebirdCustomerSql.Decimal(reader, "AMOUNT2"),
+                    FirebirdCustomerSql.Decimal(reader, "QTY3"), FirebirdCustomerSql.Decimal(reader, "AMOUNT3")));
+            }
+        }
+        await transaction.CommitAsync(cancellationToken);
+        return items;
+    }
+
+    // A removal (NTYPE 1) counts positive and an addition (NTYPE 2) negative, as in the loss report.
+    private static string Totals(int account) =>
+        $"(SELECT COALESCE(SUM(CASE WHEN a.NTYPE=2 THEN -a.QTYADJ ELSE a.QTYADJ END),0) FROM ADJUST a WHERE a.IDITEM=i.ID AND a.ACCOUNT={account}) AS QTY{account}," +
+        $"(SELECT COALESCE(SUM(ROUND(COALESCE(a.COST,0)*(CASE WHEN a.NTYPE=2 THEN -a.QTYADJ ELSE a.QTYADJ END),2)),0) FROM ADJUST a WHERE a.IDITEM=i.ID AND a.ACCOUNT={account}) AS AMOUNT{account}";
+
+    /// <summary>
+    /// Posts one adjustment straight to Firebird (the ADJUST row and the balance move, as a queued
+    /// one is applied) under the caller's CommandId, which is then confirmed so neither a repeat nor
+    /// the queue posts it again. With queueChanges the posted adjustment is also queued for the cloud.
+    /// </summary>
+    public async Task<FirebirdInventoryAdjustmentResult> ExecuteAsync(
+        string organizationId,
+        string storeId,
+        FirebirdInventoryAdjustmentRequest input,
+        bool queueChanges,
+        CancellationToken cancellationToken = default)
+    {
+        var commandId = (input.CommandId ?? "").Trim();
+        if (commandId.Length is 0 or > 200)
+            throw new InvalidOperationException("The adjustment needs a command id.");
+        if (input.ItemId <= 0)
+            throw new InvalidOperationException("Select an item to adjust.");
+        if (input.Quantity <= 0)
+            throw new InvalidOperationException("The quantity must be greater than zero.");
+        if (input.Operation is not ("add" or "subtract"))
+            throw new InvalidOperationException("Choose add or subtract.");
+        var reason = input.Account switch
+        {
+            1 => "Lost / Damaged",
+            2 => "Store Use",
+            3 => "General",
+            _ => throw new InvalidOperationException("Choose Lost / Damaged (1), Store Use (2) or General (3).")
+        };
+        var confirmedKey = ConfirmedKey(storeId, commandId);
+        if (await _state.ReadAsync(confirmedKey, cancellationToken) is not null)
+            throw new InvalidOperationException("This adjustment was already posted.");
+        var payload = new JsonObject
+        {
+            ["item_key"] = input.ItemId.ToString(CultureInfo.InvariantCulture),
+            ["quantity"] = input.Quantity.ToString(CultureInfo.InvariantCulture),
+            ["operation"] = input.Operation,
+            ["account"] = input.Account.ToString(CultureInfo.InvariantCulture),
+            ["firebird_user_id"] = input.FirebirdUserId.ToString(CultureInfo.InvariantCulture),
+            ["adjusted_at"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture)
+        };
+        var profile = await profiles.RequireAsync(organizationId, storeId, cancellationToken);
+        var item = new FirebirdInventoryAdjustmentWriteBackItem(QueueKey(storeId, commandId), organizationId, storeId, commandId,
+            payload.ToJsonString(), DateTimeOffset.UtcNow);
+        var number = await ApplyAsync(profile, storeId, item, cancellationToken);
+        await _state.WriteAsync(confirmedKey, number.ToString(CultureInfo.InvariantCulture), cancellationToken);
+        var posted = (await SearchItemsAsync(organizationId, storeId, input.ItemId.ToString(CultureInfo.InvariantCulture), cancellationToken))
+            .First(found => found.ItemId == input.ItemId);
+        var subtract = input.Operation == "subtract";
+        var result = new FirebirdInventoryAdjustmentResult(commandId, number, number, input.ItemId, posted.Barcode, posted.Description,
+            input.Quantity, input.Operation, input.Account, reason, posted.Balance + (subtract ? input.Quantity : -input.Quantity),
+            posted.Balance, posted.Cost, posted.Price, input.FirebirdUserId, subtract ? "EXT" : "ENT",
+            DateTimeOffset.Parse(payload["adjusted_at"]!.ToString(), CultureInfo.InvariantCulture));
+        if (queueChanges)
+        {
+            await database.SaveReplicaRecordFromFirebirdAsync(new ReplicaRecordWrite(organizationId, storeId, "inventory_adjustments", "upsert",
+                commandId, new JsonObject
+                {
+                    ["adjustment_number"] = number.ToString(CultureInfo.InvariantCulture), ["group_adjustment"] = number,
+                    ["item_key"] = payload["item_key"]!.ToString(), ["upc"] = result.Barcode, ["description"] = result.Description,
+                    ["quantity"] = result.Quantity, ["operation"] = result.Operation, ["account"] = result.Account,
+                    ["reason"] = reason, ["previous_balance"] = result.PreviousBalance, ["new_balance"] = result.NewBalance,
+                    ["cost"] = result.Cost, ["price"] = result.Price, ["firebird_user_id"] = result.FirebirdUserId,
+                    ["action"] = result.Action, ["adjusted_at"] = payload["adjusted_at"]!.ToString()
+                }.ToJsonString()));
+        }
+        return result;
+    }
+
     public static string MappingKey(string storeId) => "firebird:inventory_adjustments:mapping:v2:" + storeId;
 
     public static string QueueKey(string storeId, string recordId) =>

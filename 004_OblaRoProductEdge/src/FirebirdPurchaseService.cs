@@ -4,7 +4,7 @@ namespace OblaRo.ProductEdge;
 /// Purchase and sales-history reads. The sales detail lives in the sales database that PELRAVEL.DAT
 /// names (DBSALE, or RDBSALE in OFFLINE mode), on the same server as the main database.
 /// </summary>
-public sealed class FirebirdPurchaseService(FirebirdConnectionProfileStore profiles)
+public sealed partial class FirebirdPurchaseService(FirebirdConnectionProfileStore profiles)
 {
     private readonly LegacyPelravelDatParser _parser = new();
 

@@ -85,6 +85,25 @@ public sealed class OpenAiPluService(HttpClient http, IOpenAiPluKeys keys, IPluG
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new InvalidOperationException("OpenAI did not answer in time."); }
     }
 
+    /// <summary>
+    /// Confirms the saved key (or the shared gateway) by listing OpenAI's models; no picture is
+    /// drawn and nothing counts against the daily limit.
+    /// </summary>
+    public async Task ValidateAsync(string org, string store, CancellationToken ct)
+    {
+        if (!await keys.ConfiguredAsync(org, store, ct)) throw new InvalidOperationException("Configure OpenAI in Setup > API first.");
+        var shared = managed is not null && await managed.HasAccessAsync(ct);
+        using var request = new HttpRequestMessage(HttpMethod.Get, (shared ? new EdgeOptions() : options.Value).OpenAiUrl.TrimEnd('/') + "/v1/models");
+        if (!shared) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await keys.ReadAsync(org, store, ct));
+        try
+        {
+            using var response = shared ? await managed!.SendAsync(request, ct) : await http.SendAsync(request, ct);
+            if (!response.IsSuccessStatusCode)
+                throw new InvalidOperationException("OpenAI did not accept the key. Check its key and model access in Setup.");
+        }
+        catch (HttpRequestException) { throw new InvalidOperationException("Cannot reach OpenAI. Check the server internet connection."); }
+    }
+
     private async Task<JsonDocument> SendAsync(string url, string? key, bool shared, object body, CancellationToken ct)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) };

@@ -143,6 +143,7 @@ public partial class Program
             .BuildWindowsDataProtectorFactory()
             .SetApplicationName("OblaRo.ProductEdge");
         ConfigureServices(builder);
+        AddRouteHandlerServices(builder.Services);
         builder.Services.AddCors(options =>
         {
             options.AddDefaultPolicy(policy => policy
@@ -1099,6 +1100,14 @@ public partial class Program
                     ? Results.Ok(mapping)
                     : Results.NotFound(new { error = "Section not found." });
             });
+        MapHandlerRoutes(app, new FirebirdEndpoints
+        {
+            database = database, firebirdProfiles = firebirdProfiles, legacyPathResolver = app.Services.GetRequiredService<LegacyFirebirdPathResolver>(),
+            firebirdPreview = firebirdPreview, legacyCoordinator = legacyCoordinator, lanDiscovery = app.Services.GetRequiredService<LanDiscoveryService>(),
+            firebirdItems = firebirdItems, firebirdSections = firebirdSections, firebirdCategories = firebirdCategories,
+            firebirdSimpleMaintenances = firebirdSimpleMaintenances, firebirdMixMatches = firebirdMixMatches, firebirdDivisions = firebirdDivisions,
+            firebirdGroups = firebirdGroups, firebirdVendors = firebirdVendors
+        });
         ConfigureApplication(app);
         await app.RunAsync(listenUrl);
     }

@@ -23,6 +23,7 @@ public partial class Program
         public FirebirdGroupService firebirdGroups = null!;
         public FirebirdVendorService firebirdVendors = null!;
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         /// <summary>
         /// Finishes first-time setup. The guards run cheapest first: remote callers, then bootstrap
         /// state, then the completed flag, then the stored profile and preview. No node
@@ -61,6 +62,7 @@ public partial class Program
                 current.LegacyDatabasePath), organizationId, storeId);
             return Results.Ok(saved);
         }
+#endif
 
         /// <summary>
         /// This is the pre-setup inspection route, and it takes no organization or store
@@ -75,6 +77,7 @@ public partial class Program
             return Results.Ok(await legacyCoordinator.InspectAsync(input, request.HttpContext.RequestAborted));
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         /// <summary>
         /// This handler never saves anything. Before setup it always returns Conflict, pointing the
         /// caller to the PELRAVEL.DAT and Firebird validation flow, and after setup it returns a
@@ -86,13 +89,17 @@ public partial class Program
                 return Results.Conflict(new { error = "The initial Product Edge setup has already been completed." });
             return Results.Conflict(new { error = "Select the installed OblaRo PELRAVEL.DAT and validate Firebird before completing the local server setup." });
         }
+#endif
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetNodeConfigurationAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId) is { } denied) return denied;
             return Results.Ok(await database.GetSystemNodeConfigurationAsync());
         }
+#endif
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         /// <summary>
         /// After setup, node configuration is saved directly from the caller's input, including the
         /// role. This differs from CompleteInitialSetupAsync, which forces "primary".
@@ -102,6 +109,7 @@ public partial class Program
             if (await Authorize(request, organizationId, storeId) is { } denied) return denied;
             return Results.Ok(await database.SaveSystemNodeConfigurationAsync(input, organizationId, storeId));
         }
+#endif
 
         internal async Task<IResult> GetLanPeersAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -130,6 +138,7 @@ public partial class Program
             return Results.Ok(saved);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         /// <summary>
         /// Profile read, save, detection and analysis are bootstrap-only. Each one calls
         /// RejectCompletedSetupBootstrapAsync after authorization.
@@ -141,6 +150,7 @@ public partial class Program
             var view = await firebirdProfiles.ReadViewAsync(organizationId, storeId, request.HttpContext.RequestAborted);
             return view != null ? Results.Ok(view) : Results.NotFound();
         }
+#endif
 
         /// <summary>
         /// The remote-write check runs before Authorize, so a remote caller is refused before any
@@ -183,6 +193,7 @@ public partial class Program
             return Results.Ok(preview);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         /// <summary>
         /// The read endpoints need only the domain permission. They skip the bootstrap guard, so
         /// they keep serving stored data once setup is complete.
@@ -193,6 +204,7 @@ public partial class Program
             var read = await firebirdPreview.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(read);
         }
+#endif
 
         /// <summary>
         /// The refresh endpoints pass false and return only the matching collection from
@@ -227,12 +239,14 @@ public partial class Program
             return Results.Ok(new { expired, recordId });
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetSectionsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.sections") is { } denied) return denied;
             var sections = await firebirdSections.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(sections);
         }
+#endif
 
         internal async Task<IResult> RefreshSectionsAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -242,12 +256,14 @@ public partial class Program
             return Results.Ok(result.Sections);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetCategoriesAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.categories") is { } denied) return denied;
             var categories = await firebirdCategories.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(categories);
         }
+#endif
 
         internal async Task<IResult> RefreshCategoriesAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -257,6 +273,7 @@ public partial class Program
             return Results.Ok(result.Categories);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetTareWeightsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.tare_weight") is { } denied) return denied;
@@ -266,6 +283,7 @@ public partial class Program
             var records = await firebirdSimpleMaintenances.ReadAsync("tare_weights", storeId, request.HttpContext.RequestAborted);
             return Results.Ok(records);
         }
+#endif
 
         internal async Task<IResult> RefreshTareWeightsAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -276,12 +294,14 @@ public partial class Program
             return Results.Ok(result.Records);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetContainerDepositsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.container_deposits") is { } denied) return denied;
             var records = await firebirdSimpleMaintenances.ReadAsync("container_deposits", storeId, request.HttpContext.RequestAborted);
             return Results.Ok(records);
         }
+#endif
 
         internal async Task<IResult> RefreshContainerDepositsAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -292,6 +312,7 @@ public partial class Program
             return Results.Ok(result.Records);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         /// <summary>
         /// Mix-and-match promotions are gated by the "inventory.items" permission rather than a
         /// permission of their own.
@@ -302,6 +323,7 @@ public partial class Program
             var payload = await firebirdMixMatches.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(payload);
         }
+#endif
 
         internal async Task<IResult> RefreshMixMatchesAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -311,12 +333,14 @@ public partial class Program
             return Results.Ok(result.Records);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetDivisionsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.divisions") is { } denied) return denied;
             var divisions = await firebirdDivisions.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(divisions);
         }
+#endif
 
         internal async Task<IResult> RefreshDivisionsAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -326,12 +350,14 @@ public partial class Program
             return Results.Ok(result.Divisions);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetGroupsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.groups") is { } denied) return denied;
             var groups = await firebirdGroups.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(groups);
         }
+#endif
 
         internal async Task<IResult> RefreshGroupsAsync(HttpRequest request, string organizationId, string storeId)
         {
@@ -341,6 +367,7 @@ public partial class Program
             return Results.Ok(result.Groups);
         }
 
+#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
         internal async Task<IResult> GetVendorsAsync(HttpRequest request, string organizationId, string storeId)
         {
             // Vendors are checked against "purchasing.vendors", which is the only permission here
@@ -349,6 +376,7 @@ public partial class Program
             var vendors = await firebirdVendors.ReadAsync(storeId, request.HttpContext.RequestAborted);
             return Results.Ok(vendors);
         }
+#endif
 
         internal async Task<IResult> RefreshVendorsAsync(HttpRequest request, string organizationId, string storeId)
         {
