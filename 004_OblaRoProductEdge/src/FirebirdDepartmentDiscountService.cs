@@ -309,7 +309,7 @@ public sealed class FirebirdDepartmentDiscountService
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private static object ToReplicaPayload(FirebirdDepartmentDiscountPreview value) => new
     {
-        default_department_key = value.DepartmentKey,
+        department_key = value.DepartmentKey,
         weekday = value.Weekday,
         discount_percent = value.DiscountPercent,
         start_time = value.StartTime,

@@ -1,0 +1,102 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Isql;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace OblaRo.ProductEdge.Routes.Tests;
+
+/// <summary>
+/// P1 started in-process, its data folder fresh, its PELRAVEL.DAT naming POS, sales and log-server
+/// databases made from the shipped schema in $OBLARO_TEST_FIREBIRD_DIR, its node the primary one of a test store, and
+/// a Store User session holding the permissions of the catalog, inventory and management routes.
+/// </summary>
+public sealed class EdgeHost : IAsyncLifetime
+{
+    public const string Organization = "7c2d3e4f-0000-4000-8000-000000009901", Store = "7c2d3e4f-0000-4000-8000-000000009902";
+    public static readonly string Folder = Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
+    private static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-routes-tests", Guid.NewGuid().ToString("N"));
+    private static readonly string[] Permissions = ["inventory.items", "inventory.departments", "inventory.sections", "inventory.categories",
+        "inventory.groups", "inventory.divisions", "inventory.vendors", "purchasing.vendors", "inventory.mix_match", "inventory.tare_weights",
+        "inventory.tare_weight", "inventory.container_deposits", "inventory.department_day_discounts", "inventory.print_signs",
+        "inventory.adjustments", "management.business_information", "management.store_setup", "management.server_payment"];
+    private static readonly string Key = Guid.NewGuid().ToString("N");
+    private static readonly Dictionary<string, string> Files = new()
+    {
+        ["POS.FDB"] = $"P1R-{Key}.FDB", ["DATASALE.FDB"] = $"P1RSALE-{Key}.FDB", ["LOGSERVER.FDB"] = $"P1RLOG-{Key}.FDB"
+    };
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public HttpClient Client { get; private set; } = null!;
+    public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    public async Task InitializeAsync()
+    {
+        await CreateAsync("POS.FDB", "main.sql");
+        await CreateAsync("DATASALE.FDB", "sales.sql");
+        await CreateAsync("LOGSERVER.FDB", "logserver.sql");
+        Directory.CreateDirectory(Path.Combine(Data, "protected", "firebird"));
+        var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
+        await System.IO.File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{File("POS.FDB")}\nDBSALE=127.0.0.1:{File("DATASALE.FDB")}\nLOGSERVER=127.0.0.1:{File("LOGSERVER.FDB")}\n");
+        await System.IO.File.WriteAllTextAsync(Path.Combine(Data, "protected", "firebird", "pelravel-dat.path"), pelravel);
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("DataDirectory", Data).UseSetting("ListenUrl", "http://127.0.0.1:0"));
+        Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Data, "programdata"));
+        Client = Factory.CreateClient();
+        await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", File("POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
+        await CompleteSetupAsync();
+        var session = await Service<EdgeDatabase>().CreateFirebirdEmployeeSessionAsync(new(9901, "Routes", "manager", Permissions, true, true, false));
+        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
+    }
+
+    public Task CompleteSetupAsync() => Service<EdgeDatabase>().SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
+
+    public async Task DisposeAsync()
+    {
+        await Factory.DisposeAsync();
+        FbConnection.ClearAllPools();
+        foreach (var file in Files.Keys) await FbConnection.DropDatabaseAsync(Connection(file));
+    }
+
+    public static string File(string name) => Path.Combine(Folder, Files[name]);
+
+    private static string Connection(string name) => new FbConnectionStringBuilder
+    { DataSource = "127.0.0.1", Port = 3050, Database = File(name), UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
+
+    private static async Task CreateAsync(string name, string schema)
+    {
+        await FbConnection.CreateDatabaseAsync(Connection(name));
+        var folder = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
+        await using var connection = new FbConnection(Connection(name));
+        await connection.OpenAsync();
+        var script = new FbScript(await System.IO.File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
+        script.Parse();
+        var batch = new FbBatchExecution(connection);
+        batch.AppendSqlStatements(script);
+        await batch.ExecuteAsync();
+    }
+
+    /// <summary>The path with this store's organizationId and storeId in its query.</summary>
+    public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
+
+    public async Task<JsonElement> JsonAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        using var response = await Client.SendAsync(new HttpRequestMessage(method, Q(path)) { Content = body is null ? null : JsonContent.Create(body) });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(expected == response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+        return text.StartsWith('{') || text.StartsWith('[') ? JsonDocument.Parse(text).RootElement.Clone() : default;
+    }
+
+    public static async Task<object?> SqlAsync(string file, string sql, params object?[] values)
+    {
+        await using var db = new FbConnection(Connection(file));
+        await db.OpenAsync();
+        await using var command = new FbCommand(sql, db);
+        for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+        return await command.ExecuteScalarAsync();
+    }
+}
