@@ -31,8 +31,8 @@ internal static class FirebirdDocumentRows
         await using var db = new FbConnection(new FbConnectionStringBuilder { Database = p.Database, DataSource = p.Host, Port = p.Port, UserID = p.User, Password = p.Password, Charset = p.Charset, Pooling = false, NoDatabaseTriggers = true, ConnectionTimeout = 10, CommandTimeout = 30 }.ToString());
         await db.OpenAsync(ct);
         await using var tx = await db.BeginTransactionAsync(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency }, ct);
-        // Soft-deleted rows are left out where the DELETED column exists.
-        var deleted = await FirebirdSoftDelete.HasColumnAsync(db, tx, table, ct) ? " WHERE COALESCE(DELETED,0)=0" : "";
+        // Soft-deleted rows are left out where the table is archivable and has the DELETED column.
+        var deleted = FirebirdSoftDelete.Entities.Values.Contains(table) && await FirebirdSoftDelete.HasColumnAsync(db, tx, table, ct) ? " WHERE COALESCE(DELETED,0)=0" : "";
         await using var command = new FbCommand("SELECT * FROM " + table + deleted + " ORDER BY ID", db, tx);
         await using var reader = await command.ExecuteReaderAsync(ct);
         var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.CanWrite)
