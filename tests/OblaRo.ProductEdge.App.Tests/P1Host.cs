@@ -45,7 +45,9 @@ public sealed class P1Host : IAsyncLifetime
         Token = await SignInOwnerAsync(cloudUrl);
 
         Directory.CreateDirectory(Path.GetDirectoryName(PosCopy)!);
-        File.Copy(MainDatabase, PosCopy);
+        // Other test projects hold the live database open at the same time: copy it shared.
+        await using (var source = new FileStream(MainDatabase, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        await using (var copy = File.Create(PosCopy)) await source.CopyToAsync(copy);
         await File.WriteAllTextAsync(PelravelDat, $"DB=127.0.0.1:{MainDatabase}\nSTATION=3\nIDPARTNET=9301\n");
         // Where Windows is absent there is no C:\OblaRo\PELRAVEL.DAT: the location is the one setup records.
         Directory.CreateDirectory(Path.Combine(Root, "data", "protected", "firebird"));
