@@ -27,7 +27,7 @@ public sealed class StoreHost : IAsyncLifetime
     public string Main { get; } = Path.Combine(Folder, $"P2-{Guid.NewGuid():N}.FDB");
     public string Log { get; } = Path.Combine(Folder, $"P2LOG-{Guid.NewGuid():N}.FDB");
     public static readonly string Pictures = Path.Combine(Data, "pictures");
-    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public WebApplicationFactory<global::Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Administrator { get; private set; } = "";
     public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
@@ -49,7 +49,7 @@ public sealed class StoreHost : IAsyncLifetime
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_ROOT", Data);
         await EdgeConfigurationStore.SaveAsync(new(new Uri("http://127.0.0.1:9/"), Organization, Store, DateTimeOffset.UtcNow));
         var port = FreePort();
-        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+        Factory = new WebApplicationFactory<global::Program>().WithWebHostBuilder(host => host
             .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", "http://127.0.0.1:9"));
         Factory.UseKestrel(port);
         Factory.StartServer();
