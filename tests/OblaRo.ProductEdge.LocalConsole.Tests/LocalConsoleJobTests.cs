@@ -153,6 +153,7 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [Fact]
     public async Task CustomReportFieldsPreviewAndSavedDefinitions()
     {
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9801,'980100000001','P4 TACO',2.5) MATCHING (ID)");
         var fields = await SendAsync(HttpMethod.Get, $"/api/firebird/custom-reports/fields?{host.Scope}&source=ITEMS");
         Assert.NotEqual(0, fields.GetArrayLength());
         var definition = new CustomReportDefinition("", 0, "P4 items", "ITEMS", [new CustomReportColumn("DESCRIP", "Item")], [new CustomReportFilter("ID", "eq", "9801")]);

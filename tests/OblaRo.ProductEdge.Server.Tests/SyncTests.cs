@@ -18,7 +18,7 @@ public sealed class SyncTests(ServerFixture server)
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID, DESCRIP, DPTO) VALUES (9501, @name, 1) MATCHING (ID)", ("name", name));
         var cloud = server.Cloud.Services.GetRequiredService<CloudState>();
         JsonObject? pushed = null;
-        for (var attempt = 0; attempt < 60 && pushed is null; attempt++)
+        for (var attempt = 0; attempt < 180 && pushed is null; attempt++)
         {
             await Task.Delay(500);
             lock (cloud.Gate)

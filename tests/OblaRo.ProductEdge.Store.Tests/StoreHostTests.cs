@@ -56,7 +56,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
     {
         foreach (var mode in new[] { "install", "uninstall" })
         {
-            using var process = Process.Start(new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, mode]) { RedirectStandardError = true })!;
+            using var process = Process.Start(new ProcessStartInfo("dotnet", [typeof(global::Program).Assembly.Location, mode]) { RedirectStandardError = true })!;
             var error = await process.StandardError.ReadToEndAsync();
             await process.WaitForExitAsync();
             Assert.NotEqual(0, process.ExitCode);
