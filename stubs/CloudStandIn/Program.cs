@@ -7,6 +7,7 @@
 //                 card gateway (declines unless a test account was opened), the cloud scan relay
 //                 and the licence service (always refuses).
 //   Providers.cs  the product photo host, go-upc, upcitemdb and OpenAI.
+//   KitchenHub.cs the KitchenHub partner API: stores, delivery providers and menus.
 // Everything is kept in memory while it runs. Start: dotnet run --project stubs/CloudStandIn
 // (listens on http://127.0.0.1:47900 unless --urls says otherwise).
 using OblaRo.CloudStandIn;
@@ -18,6 +19,7 @@ var app = builder.Build();
 Supabase.Map(app);
 Market.Map(app);
 Providers.Map(app);
+KitchenHub.Map(app);
 app.Run();
 
 namespace OblaRo.CloudStandIn
@@ -47,6 +49,9 @@ namespace OblaRo.CloudStandIn
         public readonly Dictionary<string, string> PhotoTokens = new();             // namespace -> token hash
         public readonly Dictionary<string, (byte[] Bytes, string Type)> Photos = new();
         public readonly Dictionary<string, JsonObject> Products = new();            // upc -> product
+        public readonly Dictionary<string, string> KitchenHubClients = new();        // client id -> secret hash
+        public readonly Dictionary<string, string> KitchenHubTokens = new();         // token -> client id
+        public readonly Dictionary<string, JsonObject> KitchenHubStores = new();     // store id -> store, providers, menus, changes
 
         public static string Sha256(string text) => Sha256(Encoding.UTF8.GetBytes(text));
         public static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();

@@ -35,6 +35,7 @@ public sealed class ServerFixture : IAsyncLifetime
         cloud::OblaRo.CloudStandIn.Supabase.Map(Cloud);
         Market.Map(Cloud);
         Providers.Map(Cloud);
+        cloud::OblaRo.CloudStandIn.KitchenHub.Map(Cloud);
         await Cloud.StartAsync();
         CloudUrl = Cloud.Urls.First();
 
