@@ -332,15 +332,21 @@ public sealed partial class GalaxyMarketConnector(IHttpClientFactory clients,
             hasSpecial ? special!.End : null, active, PhotoUrl(imageUrl, org, store), null, null, null, null);
     }
 
+    /// <summary>
+    /// The photo host (PhotoHostUrl) whose links the market accepts, as the photo publisher builds
+    /// them; a connector sets it from its options when it is built.
+    /// </summary>
+    internal static string PhotoHost { get; private set; } = CloudflareProductPhotos.Origin;
+    private readonly string photoHost = PhotoHost = options.Value.PhotoHostUrl.TrimEnd('/');
+
     internal static string? PhotoUrl(string? value, string org, string store)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
-        // Only https URLs on the default port of the photo host, with no user info, query or
-        // fragment, pass. The path must sit under this org/store namespace and name a 64-hex-digit
-        // file ending in .png or .jpg. Anything else throws, so a bad link fails the row instead
+        // Only URLs on the photo host, with no user info, query or fragment, pass. The path must
+        // sit under this org/store namespace and name a 64-hex-digit file ending in .png or .jpg. Anything else throws, so a bad link fails the row instead
         // of being dropped silently.
-        if (!Uri.TryCreate(value.Trim(), UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps || uri.UserInfo.Length != 0
-            || !uri.IsDefaultPort || uri.GetLeftPart(UriPartial.Authority) != "https://photos.storefront.example"
+        if (!Uri.TryCreate(value.Trim(), UriKind.Absolute, out Uri? uri) || uri.UserInfo.Length != 0
+            || uri.GetLeftPart(UriPartial.Authority) != PhotoHost
             || uri.Query.Length != 0 || uri.Fragment.Length != 0
             || !Regex.IsMatch(uri.AbsolutePath, "^/p/" + Regex.Escape(CloudflareProductPhotos.NamespaceFor(org, store)) + "/[a-f0-9]{64}\\.(png|jpg)$"))
             throw new InvalidOperationException("galaxy_market_photo_url_invalid");

@@ -1,0 +1,43 @@
+extern alias cloud;
+using System.Security.Cryptography;
+using cloud::OblaRo.CloudStandIn;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace OblaRo.ProductEdge.Server.Tests;
+
+// P5-20: the market sync keeping the stand-in's market catalogue (GalaxyMarketUrl) in step with
+// the POS catalogue.
+[Collection(nameof(ServerFixture))]
+public sealed class MarketSyncTests(ServerFixture server)
+{
+    [Fact]
+    public async Task The_market_token_is_saved_and_the_items_chosen_for_the_online_store_reach_the_market()
+    {
+        // The market needs the store's one tax setup row (ID 1) to give an item its tax profile.
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO TAXTABLE (ID, NAMETAX1, VALUETAX1, NAMETAX2, VALUETAX2, NAMETAX3, VALUETAX3, NAMETAX4, VALUETAX4, NAMETAX5, VALUETAX5) "
+            + "VALUES (1, 'State', 8.25, 'City', 1, 'Tax 3', 0, 'Tax 4', 0, 'Tax 5', 0) MATCHING (ID)");
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5) VALUES (9521, 'P5 Market', 0, 0, 1, 0, 0, 0, 0, 0) MATCHING (ID)");
+        // An item goes online with its photo, published to the photo host on the way.
+        var photos = Path.Combine(server.DataDirectory, "photos");
+        Directory.CreateDirectory(photos);
+        await File.WriteAllBytesAsync(Path.Combine(photos, "p5-market.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, ITEMS_URL) "
+            + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL) MATCHING (ID)");
+        ((CloudflareProductPhotos)server.Host.Services.GetRequiredService<IParentPhotoPublisher>()).Provision(server.Organization, server.Store);
+        var token = "gm_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var connector = server.Host.Services.GetRequiredService<GalaxyMarketConnector>();
+        // No P5 route saves the market token (P1's admin routes do); it is saved through the connector.
+        var saved = await connector.ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(token), default);
+        Assert.Equal("ready", saved.CredentialState);
+        var cloud = server.Cloud.Services.GetRequiredService<CloudState>();
+        int products = 0;
+        for (var attempt = 0; attempt < 120 && products == 0; attempt++)
+        {
+            await Task.Delay(500);
+            lock (cloud.Gate) products = cloud.MarketBatches.GetValueOrDefault(token)?.Sum(batch => (int)batch["products"]!) ?? 0;
+        }
+        Assert.True(products > 0, (await connector.ViewAsync(server.Organization, server.Store, default)).LastCode);
+        Assert.Equal("catalog_synced", (await connector.ViewAsync(server.Organization, server.Store, default)).LastCode);
+    }
+}
