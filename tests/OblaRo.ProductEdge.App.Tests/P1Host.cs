@@ -45,7 +45,7 @@ public sealed class P1Host : IAsyncLifetime
         Token = await SignInOwnerAsync(cloudUrl);
 
         Directory.CreateDirectory(Path.GetDirectoryName(PosCopy)!);
-        // Other test projects hold the live database open at the same time: copy it shared.
+        // The Firebird server holds the live database open (and locked) while other tests use it.
         await using (var source = new FileStream(MainDatabase, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         await using (var copy = File.Create(PosCopy)) await source.CopyToAsync(copy);
         await File.WriteAllTextAsync(PelravelDat, $"DB=127.0.0.1:{MainDatabase}\nSTATION=3\nIDPARTNET=9301\n");

@@ -26,7 +26,13 @@ public sealed class SyncTests(ServerFixture server)
                     .LastOrDefault(op => ((string?)op["payloadJson"])?.Contains(name) == true);
         }
         Assert.NotNull(pushed);
-        var status = await server.Client.GetFromJsonAsync<JsonObject>("/status");
+        // The worker records its success once the cloud has answered the push.
+        JsonObject? status = null;
+        for (var attempt = 0; attempt < 40 && status?["lastSuccessUtc"] is null; attempt++)
+        {
+            if (attempt > 0) await Task.Delay(250);
+            status = await server.Client.GetFromJsonAsync<JsonObject>("/status");
+        }
         Assert.NotNull(status!["lastSuccessUtc"]);
     }
 }
