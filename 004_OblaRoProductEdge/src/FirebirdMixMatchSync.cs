@@ -19,7 +19,7 @@ public sealed class FirebirdMixMatchService(
     EdgeDatabase database,
     IOptions<EdgeOptions> options)
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
     private readonly EdgeOptions _options = options.Value;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
@@ -203,6 +203,9 @@ public sealed class FirebirdMixMatchService(
         {
             var value = FirebirdMixMatchWriteBackService.ReadPayload(reader);
             var sourceKey = value.Code.ToString(CultureInfo.InvariantCulture);
+            // A blank description falls back to the code, as for sections and vendors, and the
+            // checksum is taken over that substituted description.
+            value = value with { Description = string.IsNullOrWhiteSpace(value.Description) ? sourceKey : value.Description };
             var recordId = await repository.ResolveRecordIdAsync(
                 storeId, sourceKey, DeterministicId(organizationId, storeId, sourceKey), cancellationToken);
             result.Add(new FirebirdMixMatchPreview(

@@ -212,8 +212,8 @@ public sealed class FirebirdSimpleMaintenanceService(
 
     private static object ToReplicaPayload(FirebirdSimpleMaintenanceDefinition definition, FirebirdSimpleMaintenancePreview value)
         => definition.Entity == "tare_weights"
-            ? new { tare_code = value.Code, description = value.Name, value.Value }
-            : new { scale_code = value.Code, description = value.Name, value.Value, unit_of_measure_id = value.Unit ?? 0 };
+            ? new { code = value.Code, name = value.Name, tare = value.Value }
+            : new { code = value.Code, name = value.Name, price = value.Value, unit = value.Unit ?? 0 };
 
     private static string DeterministicId(string organizationId, string storeId, string table, string sourceKey)
     {

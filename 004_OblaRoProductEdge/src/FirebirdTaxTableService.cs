@@ -184,12 +184,12 @@ public sealed class FirebirdTaxTableService(IFirebirdSchemaAnalyzer analyzer, Fi
 
     private static object ToReplicaPayload(FirebirdTaxTablePreview record) => new
     {
-        taxCode = record.Code,
-        name1 = record.Names[0], value1 = record.Values[0],
-        name2 = record.Names[1], value2 = record.Values[1],
-        name3 = record.Names[2], value3 = record.Values[2],
-        name4 = record.Names[3], value4 = record.Values[3],
-        name5 = record.Names[4], value5 = record.Values[4]
+        code = record.Code,
+        name_tax1 = record.Names[0], value_tax1 = record.Values[0],
+        name_tax2 = record.Names[1], value_tax2 = record.Values[1],
+        name_tax3 = record.Names[2], value_tax3 = record.Values[2],
+        name_tax4 = record.Names[3], value_tax4 = record.Values[3],
+        name_tax5 = record.Names[4], value_tax5 = record.Values[4]
     };
 
     private static string DeterministicId(string organizationId, string storeId, string sourceKey)

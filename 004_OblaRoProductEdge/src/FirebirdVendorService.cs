@@ -339,16 +339,16 @@ public sealed class FirebirdVendorService
         value.Country,
         value.Telephone,
         value.Fax,
-        value.ContactName,
-        value.ContactPhone,
-        value.DateCreated,
-        value.VendorType,
+        contact_name = value.ContactName,
+        contact_phone = value.ContactPhone,
+        date_created = value.DateCreated,
+        vendor_type = value.VendorType,
         value.Status,
         value.Terms,
-        value.AccountNumber,
-        value.InterfaceId,
+        account_number = value.AccountNumber,
+        interface_id = value.InterfaceId,
         value.Email,
-        value.CreditLimit,
+        credit_limit = value.CreditLimit,
     };
 
     /// <summary>

@@ -381,6 +381,10 @@ public sealed class FirebirdVendorWriteBackService(
             ReadDecimal(root, "credit_limit"));
     }
 
+    /// <summary>
+    /// A NULL vendor type, status or terms reads as 1, the default a vendor replica payload takes;
+    /// other NULL numbers read as 0.
+    /// </summary>
     internal static VendorPayload ReadPayload(System.Data.Common.DbDataReader reader) => new(
         Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture),
         ReadDatabaseText(reader, 1),
@@ -396,13 +400,13 @@ public sealed class FirebirdVendorWriteBackService(
         reader.IsDBNull(11) ? null : Convert.ToDateTime(
             reader.GetValue(11),
             CultureInfo.InvariantCulture).Date,
-        Convert.ToInt32(reader.GetValue(12), CultureInfo.InvariantCulture),
-        Convert.ToInt32(reader.GetValue(13), CultureInfo.InvariantCulture),
-        Convert.ToInt32(reader.GetValue(14), CultureInfo.InvariantCulture),
+        reader.IsDBNull(12) ? 1 : Convert.ToInt32(reader.GetValue(12), CultureInfo.InvariantCulture),
+        reader.IsDBNull(13) ? 1 : Convert.ToInt32(reader.GetValue(13), CultureInfo.InvariantCulture),
+        reader.IsDBNull(14) ? 1 : Convert.ToInt32(reader.GetValue(14), CultureInfo.InvariantCulture),
         ReadDatabaseText(reader, 15),
-        Convert.ToInt32(reader.GetValue(16), CultureInfo.InvariantCulture),
+        reader.IsDBNull(16) ? 0 : Convert.ToInt32(reader.GetValue(16), CultureInfo.InvariantCulture),
         ReadDatabaseText(reader, 17),
-        Convert.ToDecimal(reader.GetValue(18), CultureInfo.InvariantCulture));
+        reader.IsDBNull(18) ? 0m : Convert.ToDecimal(reader.GetValue(18), CultureInfo.InvariantCulture));
 
     /// <summary>
     /// DBNull and whitespace both become "", matching ReadText, which turns a missing or non-string

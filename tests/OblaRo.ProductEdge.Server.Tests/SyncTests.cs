@@ -16,6 +16,31 @@ public sealed class SyncTests(ServerFixture server)
     {
         var name = "P5 " + Guid.NewGuid().ToString("N")[..8];
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID, DESCRIP, DPTO) VALUES (9501, @name, 1) MATCHING (ID)", ("name", name));
+        Assert.NotNull(await PushedAsync("sections", name));
+        var status = await server.Client.GetFromJsonAsync<JsonObject>("/status");
+        Assert.NotNull(status!["lastSuccessUtc"]);
+    }
+
+    // Each mirrored table's row carries a fresh mark: a name, or for the day discount its percent.
+    [Theory]
+    [InlineData("groups", "FAMILY VALUES (9502, @mark)")]
+    [InlineData("categories", "CATEGORY VALUES (9503, @mark)")]
+    [InlineData("divisions", "SELECTION VALUES (9504, @mark)")]
+    [InlineData("vendors", "VENDOR VALUES (9505, @mark, '1 MAIN ST', 'MIAMI', 'FL', '33101', 'USA', '3055550100', '3055550101', 'ANA', '3055550102', '2024-01-02', 1, 1, 2, 'A9505', 0, 'P5@VENDOR.TEST', 500)")]
+    [InlineData("tax_rates", "TAXTABLE VALUES (1, 'State', 8.25, 'City', 1, 'Tax 3', 0, 'Tax 4', 0, @mark, 0)")]
+    [InlineData("mix_matches", "MIXMATCH VALUES (9507, 3, 2, 2.5, '2024-01-01', '2030-12-31', 1, 0, 0, @mark, 0.5, 10)")]
+    [InlineData("department_discounts", "DISCBYDAY VALUES (9508, 2, @mark, '08:00:00', '12:00:00')")]
+    [InlineData("tare_weights", "TWEIGHT VALUES (9509, @mark, 0.25)")]
+    [InlineData("container_deposits", "CONTDEP VALUES (9510, @mark, 0.1, 1)")]
+    public async Task A_POS_edit_of_each_mirrored_table_reaches_the_cloud(string entity, string row)
+    {
+        object mark = entity == "department_discounts" ? Random.Shared.Next(10, 99) + 0.5m : "P5 " + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO " + row, ("mark", mark));
+        Assert.NotNull(await PushedAsync(entity, Convert.ToString(mark, System.Globalization.CultureInfo.InvariantCulture)!));
+    }
+
+    private async Task<JsonObject?> PushedAsync(string entity, string mark)
+    {
         var cloud = server.Cloud.Services.GetRequiredService<CloudState>();
         JsonObject? pushed = null;
         for (var attempt = 0; attempt < 180 && pushed is null; attempt++)
@@ -23,10 +48,8 @@ public sealed class SyncTests(ServerFixture server)
             await Task.Delay(500);
             lock (cloud.Gate)
                 pushed = cloud.Changes.GetValueOrDefault(server.Store)?.Select(change => (JsonObject)change["op"]!)
-                    .LastOrDefault(op => ((string?)op["payloadJson"])?.Contains(name) == true);
+                    .LastOrDefault(op => (string?)op["entity"] == entity && ((string?)op["payloadJson"])?.Contains(mark) == true);
         }
-        Assert.NotNull(pushed);
-        var status = await server.Client.GetFromJsonAsync<JsonObject>("/status");
-        Assert.NotNull(status!["lastSuccessUtc"]);
+        return pushed;
     }
 }
