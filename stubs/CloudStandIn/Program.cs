@@ -8,6 +8,7 @@
 //                 and the licence service (always refuses).
 //   Providers.cs  the product photo host, go-upc, upcitemdb and OpenAI.
 //   KitchenHub.cs the KitchenHub partner API: stores, delivery providers and menus.
+//   SideKitchens.cs the Product Edge API's side kitchens and menu-builder icon search (P4).
 // Everything is kept in memory while it runs. Start: dotnet run --project stubs/CloudStandIn
 // (listens on http://127.0.0.1:47900 unless --urls says otherwise).
 using OblaRo.CloudStandIn;
@@ -20,6 +21,7 @@ Supabase.Map(app);
 Market.Map(app);
 Providers.Map(app);
 KitchenHub.Map(app);
+SideKitchens.Map(app);
 app.Run();
 
 namespace OblaRo.CloudStandIn

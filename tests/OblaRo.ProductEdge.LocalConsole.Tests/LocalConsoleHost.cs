@@ -15,7 +15,7 @@ namespace OblaRo.ProductEdge.LocalConsole.Tests;
 /// The built local console (P4) started on a free loopback port over its own data folder: a primary
 /// node of a new store whose Firebird profile and PELRAVEL.DAT point at the test databases, a local
 /// session with P4's permissions, and a loopback stand-in of the Product Edge API it bridges to
-/// (it answers with what it was sent).
+/// (the cloud stand-in's side kitchens and icon search; any other call is answered with what it was sent).
 /// </summary>
 public sealed class LocalConsoleHost : IAsyncLifetime
 {
@@ -34,6 +34,7 @@ public sealed class LocalConsoleHost : IAsyncLifetime
     public IOptions<EdgeOptions> Options { get; private set; } = null!;
     public HttpClient Client { get; } = new();
     public string Session { get; private set; } = "";
+    public string ApiUrl { get; private set; } = "";
     public string Scope => $"organizationId={Organization}&storeId={Store}";
 
     public static string FirebirdDirectory => Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
@@ -59,6 +60,7 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         api = builder.Build();
+        OblaRo.CloudStandIn.SideKitchens.Map(api);
         api.Map("/api/{**path}", async (HttpRequest request) => Results.Json(new
         {
             method = request.Method, path = request.Path.Value, query = request.QueryString.Value,
@@ -73,7 +75,7 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["XDG_DATA_HOME"] = home;
         start.Environment["OBLARO_LOCAL_CONSOLE_URL"] = $"http://127.0.0.1:{port}";
-        start.Environment["OblaRo__ProductEdgeApiUrl"] = api.Urls.First();
+        start.Environment["OblaRo__ProductEdgeApiUrl"] = ApiUrl = api.Urls.First();
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, line) => output.AppendLine(line.Data);
         process.ErrorDataReceived += (_, line) => output.AppendLine(line.Data);

@@ -78,16 +78,22 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview", expected: HttpStatusCode.Unauthorized, bearer: "none");
     }
 
-    [Theory]
-    [InlineData("POST", "/api/products/menu-builder-icon-search")]
-    [InlineData("GET", "/api/side-kitchens/7")]
-    [InlineData("PUT", "/api/side-kitchens/7")]
-    [InlineData("DELETE", "/api/side-kitchens/7")]
-    public async Task ProductEdgeApiCallsArePassedOnWithTheCallersAuthorization(string method, string path)
+    [Fact]
+    public async Task SideKitchensAndIconSearchArePassedOnToTheProductEdgeApiWithTheCallersAuthorization()
     {
-        var answer = await SendAsync(new HttpMethod(method), path, method is "POST" or "PUT" ? new { name = "Grill" } : null);
-        Assert.Equal((method, path, "Bearer " + host.Session), (answer.GetProperty("method").GetString(), answer.GetProperty("path").GetString(), answer.GetProperty("authorization").GetString()));
-        if (method is "POST" or "PUT") Assert.Contains("Grill", answer.GetProperty("body").GetString());
+        var created = await SendAsync(HttpMethod.Post, "/api/side-kitchens", new { name = "Grill" }, HttpStatusCode.Created);
+        var path = "/api/side-kitchens/" + created.GetProperty("id").GetInt32();
+        await SendAsync(HttpMethod.Put, path, new { name = "Fryer" });
+        Assert.Equal("Fryer", (await SendAsync(HttpMethod.Get, "/api/side-kitchens")).EnumerateArray().Single().GetProperty("name").GetString());
+        Assert.Empty((await SendAsync(HttpMethod.Get, "/api/side-kitchens", bearer: "another caller")).EnumerateArray());
+        await SendAsync(HttpMethod.Post, "/api/side-kitchens", new { name = " " }, HttpStatusCode.BadRequest);
+        await SendAsync(HttpMethod.Delete, path, expected: HttpStatusCode.NoContent);
+        await SendAsync(HttpMethod.Get, path, expected: HttpStatusCode.NotFound);
+
+        (await new HttpClient().PostAsJsonAsync(host.ApiUrl + "/menu-builder/icons", new { name = "Taco", url = "http://127.0.0.1/taco.svg", tags = new[] { "mexican" } })).EnsureSuccessStatusCode();
+        var found = await SendAsync(HttpMethod.Post, "/api/products/menu-builder-icon-search", new { query = "Mexican" });
+        Assert.Equal("Taco", found.GetProperty("icons").EnumerateArray().Single().GetProperty("name").GetString());
+        await SendAsync(HttpMethod.Post, "/api/products/menu-builder-icon-search", new { query = "" }, HttpStatusCode.BadRequest);
     }
 
     [Fact]
