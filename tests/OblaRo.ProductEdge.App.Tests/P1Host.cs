@@ -28,6 +28,7 @@ public sealed class P1Host : IAsyncLifetime
     public string PelravelDat => Path.Combine(Root, "pos", "PELRAVEL.DAT");
     public string Url { get; private set; } = "";
     public string Token { get; private set; } = "";
+    public int DiscoveryPort { get; } = FreePort(SocketType.Dgram, ProtocolType.Udp);
     public HttpClient Http { get; } = new();
     readonly StringBuilder log = new();
     WebApplication cloud = null!;
@@ -82,7 +83,7 @@ public sealed class P1Host : IAsyncLifetime
     {
         ["DataDirectory"] = Path.Combine(Root, "data"), ["ProgramData"] = Path.Combine(Root, "programdata"), ["ListenUrl"] = Url,
         ["SupabaseUrl"] = cloud.Urls.First(), ["PublishableKey"] = "publishable",
-        ["DiscoveryPort"] = FreePort(SocketType.Dgram, ProtocolType.Udp).ToString(), ["Logging__LogLevel__Default"] = "Warning"
+        ["DiscoveryPort"] = DiscoveryPort.ToString(), ["Logging__LogLevel__Default"] = "Warning"
     };
 
     public string AdminToken => JsonDocument.Parse(File.ReadAllText(Path.Combine(Root, "programdata", "OblaRo", "ProductEdge", "runtime.json")))
