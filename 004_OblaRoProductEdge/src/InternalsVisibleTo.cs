@@ -3,3 +3,4 @@
 // So does the local console host (hosts/OblaRo.ProductEdge.LocalConsole): the player's direct-LAN check, the dashboard widgets.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.LocalConsole")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.Store.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.Management")]

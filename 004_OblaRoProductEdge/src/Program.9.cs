@@ -387,7 +387,7 @@ app.MapGet("/system/local-pelravel-dat/browse", async (
     string? directory,
     LocalPelravelDatFileBrowser fileBrowser) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -410,7 +410,7 @@ app.MapPost("/system/legacy-firebird/oblaro-configuration", async (
     HttpRequest request,
     LegacyPelravelDiscoveryRequest input) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -428,7 +428,7 @@ app.MapPost("/system/local-firebird/setup", async (
     HttpRequest request,
     LocalServerSetupCompleteRequest input) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -443,7 +443,7 @@ app.MapPost("/system/local-firebird/repair", async (
     HttpRequest request,
     LocalServerSetupCompleteRequest input) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -457,7 +457,7 @@ app.MapPost("/system/local-firebird/repair", async (
 app.MapPost("/system/local-firebird/refresh-identity", async (
     HttpRequest request) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null) return forbidden;
     var unavailable = await AllowLocalFirebirdSetupAsync();
     if (unavailable is not null) return unavailable;
@@ -470,7 +470,7 @@ app.MapPost("/system/store/{organizationId}/{storeId}/pelravel-dat/unlink", asyn
     string organizationId,
     string storeId) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
     // Unlinking also needs a system administrator bearer token for the store in the route. The
@@ -494,7 +494,7 @@ app.MapPut("/system/store/{organizationId}/{storeId}/firebird", async (
     string storeId,
     FirebirdConnectionProfileWrite input) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -531,7 +531,7 @@ app.MapPost("/system/store/{organizationId}/{storeId}/department-photos/analyze"
     string organizationId,
     string storeId) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -553,7 +553,7 @@ app.MapPost("/system/department-photos/analyze", async (
     string organizationId,
     string storeId) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
     var setup = await AllowLocalFirebirdSetupAsync();
@@ -569,7 +569,7 @@ app.MapPost("/system/store/{organizationId}/{storeId}/firebird/analyze", async (
     string organizationId,
     string storeId) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -602,7 +602,7 @@ app.MapPost("/system/store/{organizationId}/{storeId}/department-photos/refresh"
     string organizationId,
     string storeId) =>
 {
-    var forbidden = RequireLoopbackRequest(request);
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
     if (forbidden is not null)
         return forbidden;
 
@@ -666,7 +666,7 @@ app.Run();
 // configured.
 async Task<IResult?> AuthorizeEmployeeManagerAsync(HttpRequest request, string organizationId, string storeId)
 {
-    var token = ReadBearerToken(request);
+    var token = OblaRo.ProductEdge.Program.BearerToken(request);
     if (string.IsNullOrWhiteSpace(token))
     {
         return Results.Json(
@@ -709,7 +709,7 @@ async Task<IResult?> AuthorizeEmployeeManagerAsync(HttpRequest request, string o
 
 async Task<IResult?> AuthorizeSystemAdministratorAsync(HttpRequest request, string organizationId, string storeId)
 {
-    var token = ReadBearerToken(request);
+    var token = OblaRo.ProductEdge.Program.BearerToken(request);
     if (string.IsNullOrWhiteSpace(token))
     {
         return Results.Json(
@@ -782,7 +782,7 @@ async Task<IResult?> AuthorizeReplicaEntityAsync(
     string storeId,
     string permission)
 {
-    var token = ReadBearerToken(request);
+    var token = OblaRo.ProductEdge.Program.BearerToken(request);
     if (string.IsNullOrWhiteSpace(token))
     {
         return Results.Json(
@@ -825,7 +825,7 @@ async Task<IResult?> AuthorizeReplicaEntitiesAsync(
     string storeId,
     IReadOnlyCollection<string> permissions)
 {
-    var token = ReadBearerToken(request);
+    var token = OblaRo.ProductEdge.Program.BearerToken(request);
     if (string.IsNullOrWhiteSpace(token))
     {
         return Results.Json(
@@ -864,24 +864,6 @@ async Task<IResult?> AuthorizeReplicaEntitiesAsync(
 
 // P1's Program.BearerToken and Program.LocalEdgeAdministratorRequired, which stand in P1's own
 // entry file and so are not in this program.
-static string ReadBearerToken(HttpRequest request)
-{
-    var authorization = request.Headers.Authorization.ToString();
-    return authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-        ? authorization["Bearer ".Length..].Trim()
-        : "";
-}
-
-static IResult? RequireLoopbackRequest(HttpRequest request)
-{
-    var remote = request.HttpContext.Connection.RemoteIpAddress;
-    if (remote?.IsIPv4MappedToIPv6 == true) remote = remote.MapToIPv4();
-    return remote is null || !System.Net.IPAddress.IsLoopback(remote)
-        ? Results.Json(new { error = "This Product Edge setup action is available only from this computer." },
-            statusCode: StatusCodes.Status403Forbidden)
-        : null;
-}
-
 public partial class Program
 {
 }

@@ -44,15 +44,10 @@ public partial class Program
     }
 
     /// <summary>
-    /// Twin of Program.cs FolioInvoiceActionForKind: receiving and vendor returns each have their
-    /// own permission; any other kind has none.
+    /// Receiving and vendor returns each have their own permission; any other kind has none (P1's
+    /// twin decides).
     /// </summary>
-    internal static string? StockPermission(string kind) => NormalizeDocumentKind(kind) switch
-    {
-        "receiving" => "purchasing.manual_receiving",
-        "return" => "purchasing.return_to_vendor",
-        _ => null
-    };
+    internal static string? StockPermission(string kind) => OblaRo.ProductEdge.Program.FolioInvoiceActionForKind(kind);
 
     private static string? NormalizeDocumentKind(string kind) => kind.Trim().ToLowerInvariant() is "receiving" or "return" ? kind.Trim().ToLowerInvariant() : null;
 
