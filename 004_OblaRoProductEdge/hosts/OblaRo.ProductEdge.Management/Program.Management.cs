@@ -11,8 +11,7 @@ public partial class Program
     {
         if (string.IsNullOrWhiteSpace(organizationId) || string.IsNullOrWhiteSpace(storeId))
             return Results.BadRequest(new { error = "Choose the organization and store." });
-        var authorization = request.Headers.Authorization.ToString();
-        var token = authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? authorization["Bearer ".Length..].Trim() : "";
+        var token = OblaRo.ProductEdge.Program.BearerToken(request);
         if (token.Length == 0)
             return Results.Json(new { Message = "Product Edge authentication is required." }, statusCode: StatusCodes.Status401Unauthorized);
         var services = request.HttpContext.RequestServices;

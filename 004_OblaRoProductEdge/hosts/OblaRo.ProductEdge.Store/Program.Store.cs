@@ -8,8 +8,7 @@ public partial class Program
     /// </summary>
     private static async Task<IResult?> RequireStorePermissionAsync(HttpRequest request, string organizationId, string storeId, string permission)
     {
-        var authorization = request.Headers.Authorization.ToString();
-        var token = authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? authorization["Bearer ".Length..].Trim() : "";
+        var token = OblaRo.ProductEdge.Program.BearerToken(request);
         if (token.Length == 0)
             return Results.Json(new { Message = "Product Edge authentication is required." }, statusCode: StatusCodes.Status401Unauthorized);
         var services = request.HttpContext.RequestServices;
