@@ -97,7 +97,8 @@ public sealed class InstallerTests : IDisposable
     public void Setup_window_opens_and_stays_open_under_Xvfb()
     {
         var setup = typeof(InstallerEngine).Assembly.Location;
-        using var process = Process.Start(new ProcessStartInfo("timeout", "6 xvfb-run -a mono \"" + setup + "\"") { UseShellExecute = false, RedirectStandardError = true })!;
+        // Under the C.UTF-8 locale, Mono's X11 driver now and then warns "Could not set X locale modifiers".
+        using var process = Process.Start(new ProcessStartInfo("timeout", "6 xvfb-run -a mono \"" + setup + "\"") { UseShellExecute = false, RedirectStandardError = true, EnvironmentVariables = { ["LC_ALL"] = "C" } })!;
         var errors = process.StandardError.ReadToEnd();
         process.WaitForExit();
         // 124: still open when timeout closed it.
