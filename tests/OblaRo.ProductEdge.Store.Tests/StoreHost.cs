@@ -94,7 +94,7 @@ public sealed class StoreHost : IAsyncLifetime
         return await command.ExecuteScalarAsync();
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -51,17 +51,46 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         return client;
     }
 
+    // P2 started as a user starts it, with its data folder in data.
+    private static Process Start(string data, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet", [typeof(global::Program).Assembly.Location, .. args]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["OBLARO_PRODUCTEDGE_DATA"] = start.Environment["OBLARO_PRODUCTEDGE_ROOT"] = data;
+        return Process.Start(start)!;
+    }
+
     [Fact] // P2-01
     public async Task InstallAndUninstallFindNoServiceManager()
     {
         foreach (var mode in new[] { "install", "uninstall" })
         {
-            using var process = Process.Start(new ProcessStartInfo("dotnet", [typeof(global::Program).Assembly.Location, mode]) { RedirectStandardError = true })!;
+            using var process = Start(Data, mode);
             var error = await process.StandardError.ReadToEndAsync();
             await process.WaitForExitAsync();
             Assert.NotEqual(0, process.ExitCode);
             Assert.Contains("Windows", error);
         }
+    }
+
+    [Fact] // P2-02
+    public async Task PrinterOnThisComputerAnswersDiscovery()
+    {
+        // The discovery holds UDP 9000 to itself and takes replies from port 9000 only, so the
+        // printer answers through a raw socket: a UDP header from and to 9000, then the reply.
+        using var printer = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp);
+        printer.Bind(new IPEndPoint(IPAddress.Any, 0));
+        _ = Task.Run(async () =>
+        {
+            var packet = new byte[1500];
+            for (int length, header; (length = await printer.ReceiveAsync(packet)) > 0;)
+                if (packet.AsSpan((header = (packet[0] & 15) * 4) + 8, length - header - 8).SequenceEqual("XP0001FIND"u8))
+                    await printer.SendToAsync(Convert.FromHexString("23282328002A0000" + Convert.ToHexString("XP0001FOUND"u8) + "001122960201" + new string('0', 34)), new IPEndPoint(IPAddress.Loopback, 0));
+        });
+        Assert.Contains("{\"address\":\"127.0.0.1\",\"mac\":\"00-11-22-96-02-01\"}", await host.Client.GetStringAsync("/api/local-printers"));
+        using var process = Start(Data, "--discover-local-printers", "-");
+        Assert.Contains("00-11-22-96-02-01", await process.StandardOutput.ReadToEndAsync());
+        await process.WaitForExitAsync();
+        Assert.Equal(0, process.ExitCode);
     }
 
     [Fact] // P2-03, P2-04
@@ -94,6 +123,26 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
             await Json(Get, "/api/employees", expected: HttpStatusCode.Conflict);
         }
         finally { await provider.UpdateAsync(paired); }
+    }
+
+    [Fact] // P2-06: pairing opened with --pairing-code
+    public async Task HostStartedWithPairingCodePairsWithThatCodeOnly()
+    {
+        var data = Path.Combine(Data, "pairing");
+        var port = FreePort();
+        using var process = Start(data, "--pairing-code", "246810", "--galaxy-market-url", "http://127.0.0.1:9", "--urls", $"http://127.0.0.1:{port}");
+        try
+        {
+            using var administrator = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}") };
+            administrator.DefaultRequestHeaders.Authorization = new("Bearer", (await LoopbackAdministrationCredentialStore.EnsureAsync(null, data)).Secret);
+            while (!await administrator.GetAsync("/api/ready").ContinueWith(ready => ready.IsCompletedSuccessfully)) await Task.Delay(250);
+            var pairing = new { OrganizationId = Organization, StoreId = StoreHost.Store, PairingCode = "135790" };
+            Assert.Equal(HttpStatusCode.Forbidden, (await administrator.PostAsJsonAsync("/edge/api/v1/lifecycle/pair", pairing)).StatusCode);
+            Assert.True((await administrator.PostAsJsonAsync("/edge/api/v1/lifecycle/pair", pairing with { PairingCode = "246810" })).IsSuccessStatusCode);
+            var status = JsonDocument.Parse(await administrator.GetStringAsync("/edge/api/v1/lifecycle/status")).RootElement;
+            Assert.Equal((true, StoreHost.Store, "http://127.0.0.1:9/"), (status.Is("paired"), status.Str("storeId"), status.Str("galaxyMarketBaseUrl")));
+        }
+        finally { process.Kill(true); }
     }
 
     [Fact] // P2-07
