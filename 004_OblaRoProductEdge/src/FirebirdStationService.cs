@@ -13,6 +13,10 @@ public sealed class FirebirdStationService(FirebirdConnectionProfileStore profil
     public async Task<IReadOnlyList<FirebirdStationDocument>> ReadAsync(string organizationId, string storeId, CancellationToken ct)
         => [.. (await FirebirdDocumentRows.ReadAsync<FirebirdStationDocument>(profiles, organizationId, storeId, "STATION", ct)).Select(row => row with { Checksum = FirebirdCustomerSql.Checksum(row) })];
 
+    /// <summary>Inserts a station (no id) or updates the one read with the expected checksum.</summary>
+    public Task<FirebirdStationDocument> SaveAsync(string organizationId, string storeId, FirebirdStationDocument input, CancellationToken ct)
+        => FirebirdDocumentRows.SaveAsync(profiles, organizationId, storeId, "STATION", input, input.Id, input.ExpectedChecksum, ct);
+
     /// <summary>Archives the station read with the expected checksum; a station changed since is refused.</summary>
     public async Task ArchiveAsync(string organizationId, string storeId, FirebirdArchiveRequest input, CancellationToken ct)
         => await FirebirdSoftDelete.ArchiveAsync(await profiles.RequireAsync(organizationId, storeId, ct), "STATION", input.Id, input.ExpectedChecksum,

@@ -60,6 +60,25 @@ public static class LocalPrinterProbeService
     }
 }
 
+/// <summary>Mac names a printer that the admin XP discovery found for the same store.</summary>
+public sealed record PrinterDiagnosticRequest(string Mac, string Action = "status");
+
+/// <summary>
+/// The admin routes' ESC/POS actions: XP discovery remembers, per store scope, the printers it found
+/// (for two minutes); an action runs only on a printer remembered there.
+/// </summary>
+public static class PrinterDiagnosticsService
+{
+    private static readonly PrinterAddressCache Printers = new();
+
+    public static void Remember(string scope, IEnumerable<XpPrinter> printers) => Printers.Remember(scope, printers, DateTimeOffset.UtcNow);
+
+    public static Task<PrinterDiagnosticResult> RunAsync(string scope, PrinterDiagnosticRequest request, CancellationToken cancellationToken)
+        => EscPosDiagnostics.RunAsync(Printers.Find(scope, request.Mac ?? "", DateTimeOffset.UtcNow)
+            ?? throw new InvalidOperationException("Search for printers again: this printer was not found by the last search."),
+            string.IsNullOrWhiteSpace(request.Action) ? "status" : request.Action.Trim(), cancellationToken);
+}
+
 public sealed record ClassicPrinterCancelResult(string JobId, bool Cancelled, string Message);
 
 /// <summary>

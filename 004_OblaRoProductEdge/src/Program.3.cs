@@ -193,7 +193,7 @@ public partial class Program
         admin.MapGet("/setup/background", async (EdgeSetupService setup, CancellationToken token) => { var body = await setup.ReportAsync(token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/setup/background/{environment}", async (String environment, EdgeSetupService setup, CancellationToken token) => { var body = await setup.ApplyBackgroundAsync(environment, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN // Out: these routes stand on services written nowhere, and the station-scoped ones on RequireStationScope below.
+#if ADMIN_TOOLS_WRITTEN // Out: the database browser and its import stand on services written nowhere (DatabaseBrowserService, GenericColumnMapper).
         admin.MapGet("/database/catalog", async (Int32? page, Int32? pageSize, DatabaseBrowserService browser, CancellationToken token) =>
         {
             var body = await browser.CatalogAsync(page.GetValueOrDefault(1), pageSize.GetValueOrDefault(50), token);
@@ -219,14 +219,18 @@ public partial class Program
             var body = await mapper.ApplyAsync(name, file.Bytes, new GenericColumnMapRequest(file.FileName, file.MediaType, preview.SuggestedMappings, false), token);
             return Results.Ok(new { ready = body != null, body });
         }).DisableAntiforgery();
+#endif
 
+#if ADMIN_TOOLS_WRITTEN // Out: the /sync/ routes stand on EdgeDatabase sync members written nowhere.
         admin.MapGet("/sync/status", async (EdgeDatabase source, CancellationToken token) => { var body = await source.ReadSyncStatusAsync(token); return Results.Ok(new { ready = body != null && body.DatabaseIdentity != null, body }); }).DisableAntiforgery();
         admin.MapPost("/sync/status", async (EdgeSyncStatusRequest request, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadSyncStatusAsync(request, token); return Results.Ok(new { ready = body != null && body.DatabaseIdentity != null, body }); }).DisableAntiforgery();
         admin.MapPost("/sync/push", async (EdgeDatabase source, CancellationToken token) => { var body = await source.PushSnapshotAsync(null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapGet("/sync/pull", async (EdgeDatabase source, CancellationToken token) => { var body = await source.PullSnapshotAsync(null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapGet("/sync/import-reports", async (Int32? limit, Boolean? newestFirst, DateTime? modifiedSince, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadImportReportsAsync(limit.GetValueOrDefault(50), newestFirst, modifiedSince, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapGet("/sync/logs", async (Int32? limit, DateTime? since, String? minimumLevel, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadVerifiedLogsAsync(limit.GetValueOrDefault(200), since, minimumLevel, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
+#endif
 
+#if ADMIN_TOOLS_WRITTEN // Out: catalog drafts, discounts and coupons stand on services written nowhere; the attachment route on the OrganizationId/StoreId binders, a viewer ticket and an entertainment attachment written nowhere.
         admin.MapGet("/catalogs/drafts", async (String? sourceKind, String? sourceReference, String? operationId, CatalogCategory? targetCategory, CatalogDraftStatus? status, DateTimeOffset? modifiedSince, CatalogDraftStore drafts, CancellationToken token) =>
         {
             Object? body = await drafts.ListAsync(sourceKind, sourceReference, operationId, targetCategory, status, modifiedSince, token);
@@ -279,6 +283,7 @@ public partial class Program
             if (ticket is null || !photos.TryViewerTicket(ticket, out DigitalMenuPlayerAccess.Grant grant) || grant!.OrganizationId != organization.Value || grant.StoreId != store.Value) return Results.Unauthorized();
             DigitalMenuEntertainment attachment = (await service.EntertainmentAsync(organization.Value, store.Value, http.HttpContext.RequestAborted)).Attachment; return Results.PhysicalFile(Path.GetFullPath(attachment.AttPath), contentType: attachment.Media == "video" ? "video/mp4" : null, enableRangeProcessing: true);
         }).DisableAntiforgery();
+#endif
         admin.MapGet("/digital-menu/{menuId}/player", async (
             HttpRequest request,
             String menuId,
@@ -292,7 +297,7 @@ public partial class Program
             if (grant is null)
                 return Results.Unauthorized();
             DigitalMenu[] menus = await service.ReadAsync(grant.OrganizationId, grant.StoreId, ct);
-            DigitalMenu? menu = menus.FirstOrDefault(m => m.Id == menuId && m.Active && !m.Deleted);
+            DigitalMenu? menu = menus.FirstOrDefault(m => m.Id == Uri.UnescapeDataString(menuId) && m.Active && !m.Deleted);
             if (menu is null)
                 return Results.NotFound();
             String activeRevision = DigitalMenuPlayerAccess.Revision(menu);
@@ -314,7 +319,7 @@ public partial class Program
             if (grant is null)
                 return Results.Unauthorized();
             DigitalMenu[] menus = await service.ReadAsync(grant.OrganizationId, grant.StoreId, ct);
-            DigitalMenu? menu = menus.FirstOrDefault(m => m.Id == menuId && m.Active && !m.Deleted);
+            DigitalMenu? menu = menus.FirstOrDefault(m => m.Id == Uri.UnescapeDataString(menuId) && m.Active && !m.Deleted);
             if (menu is null || !DigitalMenuPlayerAccess.Images(menu).Contains(name, StringComparer.Ordinal))
                 return Results.NotFound();
             DigitalMenuPhoto photo = await photos.Read(grant.OrganizationId, grant.StoreId, name, ct);
@@ -579,6 +584,7 @@ public partial class Program
             }
         }).DisableAntiforgery();
 
+#if ADMIN_TOOLS_WRITTEN // Out: the payment device service (WindowsPaymentDeviceService, PaymentDeviceScanner) is written nowhere.
         admin.MapGet("/payments/{organizationId}/{storeId}", async (
             HttpRequest request,
             String organizationId,
@@ -592,6 +598,7 @@ public partial class Program
             try { return Results.Ok(service.Read(emv == true)); }
             catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
         }).DisableAntiforgery();
+#endif
 
         admin.MapGet("/galaxy-market/{organizationId}/{storeId}", async (
             HttpRequest request, String organizationId, String storeId, GalaxyMarketConnector connector) =>
@@ -617,6 +624,7 @@ public partial class Program
             try { return Results.Ok(await connector.ValidateAsync(organizationId, storeId, input.Token, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Could not verify the Galaxy Market token. Check the token and connection." }, statusCode: 503); }
         }).DisableAntiforgery();
+#if ADMIN_TOOLS_WRITTEN // Out: caller-context authorization, integrated captures, the local root certificate and firewall repair stand on services written nowhere.
         CallerContextAuthorization(localApi);
 
         var proofs = app.MapGroup(ProductApiRoutes.IntegratedCaptures).RequireAuthorization(
@@ -880,7 +888,6 @@ public partial class Program
         return firstDatabaseFileExists || secondDatabaseFileExists;
     }
 
-#if ADMIN_TOOLS_WRITTEN // Out: the station scope reads its bindings from a Postgres POS store (LinuxDatabase, PosRequest) and binding files the project does not hold.
     enum StationScopeResult { Forbidden, Free, Claimed, PostgresError }
     static async Task<StationScopeResult> ResolveStationScope(
         HttpRequest request, String organizationId, String storeId, String? menuKey)
@@ -919,7 +926,6 @@ public partial class Program
             _ => Results.Unauthorized()
         };
 
-#endif
     static IResult? RequireClipboardImage(HttpRequest request)
     {
         if (request.Headers.TryGetValue("X-Edge-Clipboard-Image", out StringValues marker) &&
@@ -927,7 +933,6 @@ public partial class Program
             return null;
         return Results.Forbid();
     }
-#if ADMIN_TOOLS_WRITTEN
     static async Task<IResult?> RequirePrinterScope(HttpRequest request, String organizationId, String storeId, Int32 stationId)
     {
         String token = request.Headers.TryGetValue("X-Edge-Station-Token", out var values) ? values.ToString().Trim() : "";
@@ -937,6 +942,5 @@ public partial class Program
     }
 
     static async Task<DigitalMenuPlayerAccess.Grant?> RequirePlayerAccess(HttpRequest request, DigitalMenuPlayerAccess access)
-        => access.Read(request.Headers.TryGetValue("X-Edge-Player-Grant", out StringValues value) ? value.ToString().Trim() : "");
-#endif
+        => await access.Authorize("Bearer " + (request.Headers.TryGetValue("X-Edge-Player-Grant", out StringValues value) ? value.ToString().Trim() : ""), request.HttpContext.RequestAborted);
 }
