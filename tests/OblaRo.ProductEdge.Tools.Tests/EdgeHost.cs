@@ -12,7 +12,7 @@ using OblaRo.CloudStandIn;
 namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
-/// P1 started in-process on a loopback port, with the cloud stand-in's providers on another, one
+/// P1 started in-process on a loopback port, with the cloud stand-in's providers and market on another, one
 /// store whose Firebird profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (its SETUP row
 /// pointing at a picture folder), and a Store User session holding the permissions the jobs use.
 /// One P1 per test run: its start keeps the running store in static fields.
@@ -39,6 +39,7 @@ public sealed class EdgeHost : IAsyncLifetime
         cloud.Services.AddSingleton<CloudState>();
         Cloud = cloud.Build();
         Providers.Map(Cloud);
+        Market.Map(Cloud);
         await Cloud.StartAsync();
         var cloudUrl = Cloud.Urls.First();
 
@@ -57,7 +58,7 @@ public sealed class EdgeHost : IAsyncLifetime
         var port = FreePort();
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
             .UseSetting("DataDirectory", Path.Combine(Data, "edge")).UseSetting("ListenUrl", $"http://127.0.0.1:{port}").UseSetting("DiscoveryPort", FreePort().ToString())
-            .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl));
+            .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl).UseSetting("GalaxyMarketUrl", cloudUrl));
         Factory.UseKestrel(port);
         Factory.StartServer();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
@@ -82,7 +83,7 @@ public sealed class EdgeHost : IAsyncLifetime
     /// <summary>The path with this store's organizationId and storeId in its query.</summary>
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
 
-    private static string Connection(string file) => new FbConnectionStringBuilder
+    public static string Connection(string file) => new FbConnectionStringBuilder
     { DataSource = "127.0.0.1", Port = 3050, Database = file, UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
 
     private static async Task CreateAsync(string file, string schema)
