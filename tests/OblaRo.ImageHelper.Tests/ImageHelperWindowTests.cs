@@ -79,7 +79,6 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
     }
 
     [Theory]
-    [InlineData(true, "verified", null)]
     [InlineData(false, "review", 1168)]
     public void BluetoothTicketIsClaimedAndTheChosenDevicePairedAndReported(bool inReach, string state, int? error)
     {
@@ -113,6 +112,27 @@ public sealed class ImageHelperWindowTests : IClassFixture<Display>, IDisposable
         Until(() => Find<Label>("The local authorization is missing") != null);
         Assert.False(On(() => Find<Button>("Detect nearby BT").Enabled));
         Assert.Single(requests);
+    }
+
+    [Fact]
+    public void BluetoothPairingThroughTheWindowIsRecordedByTheStartedP1()
+    {
+        p1.Close();
+        using (StartedP1 started = new StartedP1())
+        {
+            string ticket = started.CreateBluetoothTicket(3);
+            Environment.SetEnvironmentVariable("OBLARO_BLUETOOTH_DEVICES", "00:11:22:33:44:55=Receipt printer");
+            Open("oblaro-image://bluetooth/" + ticket);
+            Until(() => Find<Button>("Detect nearby BT").Enabled);
+            On(() => Find<Button>("Detect nearby BT").PerformClick());
+            Until(() => Find<ListBox>(null).Items.Count == 1);
+            On(() => Find<ListBox>(null).SelectedIndex = 0);
+            window.BeginInvoke(new Action(() => Find<Button>("Pair / Use selected").PerformClick()));
+            Answer(DialogResult.OK);
+            Until(() => window.IsDisposed);
+            Dictionary<string, object> result = started.ReadBluetoothTicket(ticket);
+            Assert.Equal(("verified", "BT:00:11:22:33:44:55"), ((string)result["state"], (string)result["target"]));
+        }
     }
 
     /// <summary>Runs the program's entry with the protocol URL on its own UI thread and waits for its window.</summary>

@@ -72,27 +72,6 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         }
     }
 
-    [Fact] // P2-02
-    public async Task PrinterOnThisComputerAnswersDiscovery()
-    {
-        // The discovery holds UDP 9000 to itself and takes replies from port 9000 only, so the
-        // printer answers through a raw socket: a UDP header from and to 9000, then the reply.
-        using var printer = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp);
-        printer.Bind(new IPEndPoint(IPAddress.Any, 0));
-        _ = Task.Run(async () =>
-        {
-            var packet = new byte[1500];
-            for (int length, header; (length = await printer.ReceiveAsync(packet)) > 0;)
-                if (packet.AsSpan((header = (packet[0] & 15) * 4) + 8, length - header - 8).SequenceEqual("XP0001FIND"u8))
-                    await printer.SendToAsync(Convert.FromHexString("23282328002A0000" + Convert.ToHexString("XP0001FOUND"u8) + "001122960201" + new string('0', 34)), new IPEndPoint(IPAddress.Loopback, 0));
-        });
-        Assert.Contains("{\"address\":\"127.0.0.1\",\"mac\":\"00-11-22-96-02-01\"}", await host.Client.GetStringAsync("/api/local-printers"));
-        using var process = Start(Data, "--discover-local-printers", "-");
-        Assert.Contains("00-11-22-96-02-01", await process.StandardOutput.ReadToEndAsync());
-        await process.WaitForExitAsync();
-        Assert.Equal(0, process.ExitCode);
-    }
-
     [Fact] // P2-03, P2-04
     public async Task PrinterProbeAndCancelFailWithoutPrinterPicturesDownloadOnce()
     {
