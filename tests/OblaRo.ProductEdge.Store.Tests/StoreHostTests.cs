@@ -72,6 +72,30 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         }
     }
 
+    [Fact] // P2-02: the printer answers from its own network namespace, linked to P2's by a veth pair, so nothing leaves this machine
+    public async Task PrinterOnTheLinkAnswersDiscovery()
+    {
+        string a = $"p2d{Environment.ProcessId}a", b = $"p2d{Environment.ProcessId}b";
+        static async Task Ip(string args) { using var ip = Process.Start("ip", args); await ip.WaitForExitAsync(); Assert.Equal(0, ip.ExitCode); }
+        await Ip($"netns add {a}");
+        await Ip($"netns add {b}");
+        try
+        {
+            await Ip($"link add {a} netns {a} type veth peer name {b} netns {b}");
+            foreach (var command in new[] { $"-n {a} addr add 10.209.0.1/24 dev {a}", $"-n {a} link set {a} up", $"-n {a} route add default dev {a}", $"-n {b} addr add 10.209.0.2/24 dev {b}", $"-n {b} link set {b} up" })
+                await Ip(command);
+            using var printer = Process.Start(new ProcessStartInfo("ip", ["netns", "exec", b, "python3", "-c", "import socket\ns=socket.socket(2,2);s.setsockopt(1,6,1);s.bind(('',9000));print(flush=True)\nwhile 1:\n d,a=s.recvfrom(64)\n" +
+                " if d==b'XP0001FIND':s.sendto(b'XP0001FOUND'+bytes.fromhex('001122960201')+bytes(17),(a[0],9000))"]) { RedirectStandardOutput = true })!;
+            await printer.StandardOutput.ReadLineAsync();
+            using var process = Process.Start(new ProcessStartInfo("ip", ["netns", "exec", a, "env", $"OBLARO_PRODUCTEDGE_DATA={Data}", "dotnet", typeof(global::Program).Assembly.Location, "--discover-local-printers", "-"]) { RedirectStandardOutput = true })!;
+            Assert.Contains("{\"address\":\"10.209.0.2\",\"mac\":\"00-11-22-96-02-01\"}", await process.StandardOutput.ReadToEndAsync());
+            await process.WaitForExitAsync();
+            Assert.Equal(0, process.ExitCode);
+            printer.Kill();
+        }
+        finally { await Ip($"netns del {a}"); await Ip($"netns del {b}"); }
+    }
+
     [Fact] // P2-03, P2-04
     public async Task PrinterProbeAndCancelFailWithoutPrinterPicturesDownloadOnce()
     {
