@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Installs what the programs need (Firebird 3 server, Mono, Xvfb; iproute2 for a test's network
 # namespaces), starts Firebird on loopback and creates the main catalog (POS.FDB), sales
-# (DATASALE.FDB) and log server (LOGSERVER.FDB) databases from 004_OblaRoProductEdge/schema/ when they are missing.
+# (DATASALE.FDB) and log server (LOGSERVER.FDB) databases from 004_OblaRoProductEdge/schema/ when
+# they are missing.
 #   scripts/setup.sh [database folder] [--fresh]
 # The folder defaults to /var/lib/firebird/3.0/data/oblaro; --fresh creates the databases anew.
 set -euo pipefail
