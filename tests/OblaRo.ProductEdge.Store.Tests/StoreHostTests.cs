@@ -268,13 +268,21 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.DoesNotContain("CLERK 9662", names);
     }
 
-    [Fact] // P2-21
-    public async Task EwicListIsSavedAndDeletedPasswordNotReturned()
+    [Fact] // P2-21: the list's files are downloaded from its FTP site, here pyftpdlib on loopback
+    public async Task EwicListIsSavedDownloadedAndDeletedPasswordNotReturned()
     {
-        var saved = await Json(Post, "/api/ewic-apl", new { Description = "State APL 9671", VendorId = "V1", Enabled = true, Password = "secret-9671" });
+        var site = Directory.CreateDirectory(Path.Combine(Data, "ftp-9671", "apl")).Parent!.FullName;
+        await File.WriteAllTextAsync(Path.Combine(site, "apl", "APL9671.TXT"), "approved products");
+        var port = FreePort();
+        using var ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -d {site} -u wic -P secret-9671") { RedirectStandardError = true })!;
+        var saved = await Json(Post, "/api/ewic-apl", new { Description = "State APL 9671", VendorId = "V1", Enabled = true, FtpSite = $"127.0.0.1:{port}", Username = "wic", Password = "secret-9671", RemoteDirectory = "apl" });
         Assert.Equal("", saved.Str("password"));
         Assert.Contains((await Json(Get, "/api/ewic-apl")).EnumerateArray(), x => x.Str("description") == "STATE APL 9671");
         Assert.Equal("secret-9671", await host.SqlAsync("SELECT PASSWORD FROM EWICSETUP WHERE ID=@p0", saved.Id()));
+        while (!(await ftp.StandardError.ReadLineAsync())!.Contains("starting FTP server")) { }
+        var download = await Json(Post, $"/api/ewic-apl/{saved.Id()}/download");
+        ftp.Kill();
+        Assert.Equal("approved products", await File.ReadAllTextAsync(Path.Combine(download.Str("destinationDirectory"), "APL9671.TXT")));
         await Json(Delete, $"/api/ewic-apl/{saved.Id()}", new { ExpectedChecksum = saved.Sum() }, NoContent);
     }
 
