@@ -886,6 +886,12 @@ CREATE TABLE "SETUP" (
   "PRINTERRPT" VARCHAR(100),
   "BARCODE_SCANNER" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdBarcodeScannerStorage (also added on first save)
   "INVOICE_CLOUD_KEY" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdInvoiceSettings (also added on first save)
+  "NMI_ENV" VARCHAR(10) DEFAULT 'SANDBOX' NOT NULL, -- NMI_*: FirebirdNmiSettings (added by NmiSchemaPreparation on the Windows database host)
+  "NMI_GATEWAY" VARCHAR(120) DEFAULT '' NOT NULL,
+  "NMI_TOKEN_KEY" BLOB SUB_TYPE TEXT DEFAULT '',
+  "NMI_API_KEY" BLOB SUB_TYPE TEXT DEFAULT '',
+  "NMI_REV" VARCHAR(36) DEFAULT '' NOT NULL,
+  "NMI_LOG_REV" VARCHAR(36) DEFAULT '' NOT NULL,
   CONSTRAINT PK_SETUP PRIMARY KEY ("ID")
 );
 

@@ -22,8 +22,8 @@ public sealed class MarketSyncTests(ServerFixture server)
         Directory.CreateDirectory(photos);
         await File.WriteAllBytesAsync(Path.Combine(photos, "p5-market.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, ITEMS_URL) "
-            + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL) MATCHING (ID)");
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, IMAGE_URL, ITEMS_URL) "
+            + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL, NULL) MATCHING (ID)");
         ((CloudflareProductPhotos)server.Host.Services.GetRequiredService<IParentPhotoPublisher>()).Provision(server.Organization, server.Store);
         var token = "gm_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var connector = server.Host.Services.GetRequiredService<GalaxyMarketConnector>();

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -71,16 +72,32 @@ public sealed class RouteGroupTests(ServerFixture server)
         Assert.Equal((1, 0), ((int)review!["adding"]!, (int)review["errors"]!));
         var (started, job) = await server.SendAsync(HttpMethod.Post, $"/v1/system/spreadsheet-import/{id}/job", new { revision = (string)review["revision"]!, confirmed = true });
         Assert.Equal((200, true), (started, (bool)job!["active"]!));
+        for (var i = 0; i < 100 && (bool)job!["active"]!; i++, await Task.Delay(200))
+            job = (await server.SendAsync(HttpMethod.Get, $"/v1/system/spreadsheet-import/{id}/job")).Body;
+        Assert.True((string?)job!["state"] == "completed", job.ToJsonString());
+        Assert.NotNull(await ServerFixture.ExecuteAsync("SELECT ID FROM ITEMS WHERE BARCODE = @barcode", ("barcode", barcode)));
         Assert.Equal(410, (await server.SendAsync(HttpMethod.Post, $"/v1/system/spreadsheet-import/{id}/analyze")).Status);
     }
 
     [Fact]
-    public async Task NMI_setup_and_its_market_bridge_report_their_state()
+    public async Task NMI_keys_are_saved_and_validated_at_the_gateway_and_the_market_bridge_is_enrolled()
     {
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID) VALUES (1) MATCHING (ID)");
         var (_, settings) = await server.SendAsync(HttpMethod.Get, "/v1/system/nmi/settings");
-        Assert.Equal("missing", (string?)settings!["credentialState"]);
+        var key = "p5-api-" + Guid.NewGuid().ToString("N");
+        var (saved, view) = await server.SendAsync(HttpMethod.Put, "/v1/system/nmi/settings", new { gateway = "https://cygnuspay.transactiongateway.com",
+            tokenizationKey = "p5-token-key", privateApiKey = key, expectedRevision = (string)settings!["revision"]!, operationId = Guid.NewGuid().ToString() });
+        // Saved with the keys protected and delivered to the log server at once.
+        Assert.Equal((200, "configured", false), (saved, (string?)view!["credentialState"], (bool)view["logServerPending"]!));
+        using var cloud = new HttpClient();
+        await cloud.PostAsJsonAsync(server.CloudUrl + "/nmi/test-accounts", new { security_key = key });
+        Assert.True((bool)(await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/validate")).Body!["gatewayVerified"]!);
         var (_, bridge) = await server.SendAsync(HttpMethod.Get, "/v1/system/nmi/bridge/status");
         Assert.Equal("not_enrolled", (string?)bridge!["state"]);
+        var (_, enrolled) = await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/bridge/enroll", new { marketStoreId = Guid.NewGuid(), operationId = Guid.NewGuid() });
+        Assert.Equal("pending_approval", (string?)enrolled!["state"]);
+        await cloud.PostAsync((string)enrolled["approvalUrl"]!, null);
+        Assert.Equal("active", (string?)(await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/bridge/refresh")).Body!["state"]);
     }
 
     [Fact]

@@ -103,7 +103,7 @@ public sealed class ServerFixture : IAsyncLifetime
         return ((int)response.StatusCode, text.Length == 0 ? null : JsonNode.Parse(text));
     }
 
-    public static async Task ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
+    public static async Task<object?> ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
     {
         await using var connection = new FbConnection(new FbConnectionStringBuilder
         {
@@ -113,7 +113,7 @@ public sealed class ServerFixture : IAsyncLifetime
         await connection.OpenAsync();
         await using var command = new FbCommand(sql, connection);
         foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        await command.ExecuteNonQueryAsync();
+        return await command.ExecuteScalarAsync();
     }
 
     public async Task DisposeAsync()
