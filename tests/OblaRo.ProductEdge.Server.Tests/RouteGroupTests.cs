@@ -80,7 +80,7 @@ public sealed class RouteGroupTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task NMI_keys_are_saved_and_validated_at_the_gateway_and_the_market_bridge_is_enrolled()
+    public async Task NMI_keys_are_saved_and_validated_the_market_bridge_enrolled_and_a_station_QR_configured_through_it()
     {
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID) VALUES (1) MATCHING (ID)");
         var (_, settings) = await server.SendAsync(HttpMethod.Get, "/v1/system/nmi/settings");
@@ -98,15 +98,39 @@ public sealed class RouteGroupTests(ServerFixture server)
         Assert.Equal("pending_approval", (string?)enrolled!["state"]);
         await cloud.PostAsync((string)enrolled["approvalUrl"]!, null);
         Assert.Equal("active", (string?)(await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/bridge/refresh")).Body!["state"]);
+        Assert.Equal("configuration_confirmed", (string?)(await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/bridge/publish")).Body!["state"]);
+
+        // P5-18: with the market configured, station 57's QR receiver request (as the station leaves
+        // it in STATION) is configured, registered at the market and delivered to the log server.
+        string Id() => Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        var receiver = OblaRo.Core.RestaurantQrConfiguration.CreateReceiver(Id(), Id(), Id(), 57).Request;
+        var (requestHex, requestHash) = RestaurantQrContract.Encode(new OblaRo.Core.RestaurantQrStationRequest(1, receiver.RequestId,
+            receiver.ClientId, receiver.TargetId, receiver.ServerTargetId, 57, receiver, null, null, receiver.KeyFingerprint));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO STATION (ID, QR_REQUEST_HEX, QR_ENABLED, QR_REV, QR_OPERATION, QR_PAYLOAD_HASH) VALUES (57, @request, 0, '', NULL, NULL) MATCHING (ID)", ("request", requestHex));
+        var origin = (string)(await server.SendAsync(HttpMethod.Get, "/v1/system/restaurant/qr")).Body!["originHash"]!;
+        var operation = Guid.NewGuid().ToString();
+        var (_, configured) = await server.SendAsync(HttpMethod.Post, "/v1/system/restaurant/qr/configure",
+            new { operationId = operation, station = 57, requestId = receiver.RequestId, requestHash, expectedRevision = "", storeName = "P5 Test Market" }, origin);
+        Assert.Equal("pending", (string?)configured!["receipt"]!["state"]);
+        var (_, delivered) = await server.SendAsync(HttpMethod.Post, "/v1/system/restaurant/qr/retry-logserver", new { operationId = operation }, origin);
+        Assert.True((bool)delivered!["logServerPublished"]!);
     }
 
     [Fact]
-    public async Task Restaurant_QR_ordering_and_the_central_station_configuration_are_read_from_the_POS()
+    public async Task A_first_restaurant_floor_is_created_and_delivered_to_the_log_server()
     {
-        var (_, qr) = await server.SendAsync(HttpMethod.Get, "/v1/system/restaurant/qr");
-        Assert.True((bool)qr!["schemaReady"]!);
-        var (status, configuration) = await server.SendAsync(HttpMethod.Get, "/v1/system/restaurant/configuration");
-        Assert.Equal((200, true), (status, (bool)configuration!["schemaReady"]!));
+        // The POS of this run's store has no floor yet.
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, RESTCFG_REV, RESTCFG_DOC, RESTCFG_HASH, RESTCFG_OP) VALUES (1, '', NULL, NULL, NULL) MATCHING (ID)");
+        var origin = (string)(await server.SendAsync(HttpMethod.Get, "/v1/system/restaurant/configuration")).Body!["originHash"]!;
+        var (operation, area) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        var (hex, hash) = OblaRo.Core.RestaurantCentralConfiguration.Encode(new OblaRo.Core.RestaurantCentralDocument(1, server.Organization, server.Store, operation, 0,
+            [new(area, "P5 Patio", false)], [], new(new() { [area] = new(400, [], []) })));
+        var (_, created) = await server.SendAsync(HttpMethod.Post, "/v1/system/restaurant/configuration/create",
+            new { operationId = operation, expectedRevision = "", payloadHex = hex, payloadHash = hash }, origin);
+        Assert.Equal("pending", (string?)created!["receipt"]!["state"]);
+        // The publication worker delivers it within a minute; the retry route delivers it now.
+        var (_, delivered) = await server.SendAsync(HttpMethod.Post, "/v1/system/restaurant/configuration/retry-logserver", new { operationId = operation }, origin);
+        Assert.True((bool)delivered!["logServerPublished"]!);
     }
 
     [Fact]

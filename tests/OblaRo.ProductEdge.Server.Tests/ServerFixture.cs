@@ -96,9 +96,12 @@ public sealed class ServerFixture : IAsyncLifetime
         return request;
     }
 
-    public async Task<(int Status, JsonNode? Body)> SendAsync(HttpMethod method, string path, object? body = null)
+    /// <summary>Restaurant and QR writes also name the origin the caller read.</summary>
+    public async Task<(int Status, JsonNode? Body)> SendAsync(HttpMethod method, string path, object? body = null, string? origin = null)
     {
-        using var response = await Client.SendAsync(Owner(method, path, body));
+        using var request = Owner(method, path, body);
+        if (origin is not null) request.Headers.Add("X-OblaRo-Restaurant-Origin", origin);
+        using var response = await Client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         return ((int)response.StatusCode, text.Length == 0 ? null : JsonNode.Parse(text));
     }
