@@ -96,14 +96,17 @@ public sealed class ServerFixture : IAsyncLifetime
         return request;
     }
 
-    public async Task<(int Status, JsonNode? Body)> SendAsync(HttpMethod method, string path, object? body = null)
+    /// <summary>Restaurant and QR writes also name the origin the caller read.</summary>
+    public async Task<(int Status, JsonNode? Body)> SendAsync(HttpMethod method, string path, object? body = null, string? origin = null)
     {
-        using var response = await Client.SendAsync(Owner(method, path, body));
+        using var request = Owner(method, path, body);
+        if (origin is not null) request.Headers.Add("X-OblaRo-Restaurant-Origin", origin);
+        using var response = await Client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         return ((int)response.StatusCode, text.Length == 0 ? null : JsonNode.Parse(text));
     }
 
-    public static async Task ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
+    public static async Task<object?> ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
     {
         await using var connection = new FbConnection(new FbConnectionStringBuilder
         {
@@ -113,7 +116,7 @@ public sealed class ServerFixture : IAsyncLifetime
         await connection.OpenAsync();
         await using var command = new FbCommand(sql, connection);
         foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        await command.ExecuteNonQueryAsync();
+        return await command.ExecuteScalarAsync();
     }
 
     public async Task DisposeAsync()
