@@ -1,3 +1,4 @@
+extern alias cloud;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -5,16 +6,19 @@ using System.Net.Sockets;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Isql;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using cloud::OblaRo.CloudStandIn;
 
 namespace OblaRo.ProductEdge.Store.Tests;
 
 /// <summary>
 /// The store host started in-process on a loopback port, paired with one store whose Firebird
 /// profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (with
-/// the code's own archive migration applied), and a Store User session holding P2's permissions.
+/// the code's own archive migration applied), its market the cloud stand-in's, and a Store User
+/// session holding P2's permissions.
 /// </summary>
 public sealed class StoreHost : IAsyncLifetime
 {
@@ -28,6 +32,7 @@ public sealed class StoreHost : IAsyncLifetime
     public string Log { get; } = Path.Combine(Folder, $"P2LOG-{Guid.NewGuid():N}.FDB");
     public static readonly string Pictures = Path.Combine(Data, "pictures");
     public WebApplicationFactory<global::Program> Factory { get; private set; } = null!;
+    public WebApplication Cloud { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Administrator { get; private set; } = "";
     public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
@@ -48,9 +53,15 @@ public sealed class StoreHost : IAsyncLifetime
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_DATA", Data);
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_ROOT", Data);
         await EdgeConfigurationStore.SaveAsync(new(new Uri("http://127.0.0.1:9/"), Organization, Store, DateTimeOffset.UtcNow));
+        var cloud = WebApplication.CreateBuilder();
+        cloud.WebHost.UseUrls("http://127.0.0.1:0");
+        cloud.Services.AddSingleton<CloudState>();
+        Cloud = cloud.Build();
+        Market.Map(Cloud);
+        await Cloud.StartAsync();
         var port = FreePort();
         Factory = new WebApplicationFactory<global::Program>().WithWebHostBuilder(host => host
-            .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", "http://127.0.0.1:9"));
+            .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", Cloud.Urls.First()));
         Factory.UseKestrel(port);
         Factory.StartServer();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
@@ -68,6 +79,7 @@ public sealed class StoreHost : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await Factory.DisposeAsync();
+        await Cloud.DisposeAsync();
         FbConnection.ClearAllPools();
         foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
     }

@@ -1,3 +1,4 @@
+extern alias cloud;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
@@ -6,6 +7,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using static OblaRo.ProductEdge.Store.Tests.StoreHost;
 
 namespace OblaRo.ProductEdge.Store.Tests;
@@ -94,6 +96,22 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
             printer.Kill();
         }
         finally { await Ip($"netns del {a}"); await Ip($"netns del {b}"); }
+    }
+
+    [Fact] // P2-29: the market sync P2 hosts sends the items chosen for the online store to the stand-in's market
+    public async Task ItemsChosenForTheOnlineStoreReachTheMarket()
+    {
+        await host.SqlAsync("UPDATE OR INSERT INTO TAXTABLE (ID,NAMETAX1,VALUETAX1,NAMETAX2,VALUETAX2,NAMETAX3,VALUETAX3,NAMETAX4,VALUETAX4,NAMETAX5,VALUETAX5) VALUES (1,'State',8.25,'City',1,'Tax 3',0,'Tax 4',0,'Tax 5',0) MATCHING (ID)");
+        await host.SqlAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (9691,'P2 Market',0,0,1,0,0,0,0,0) MATCHING (ID)");
+        await host.SqlAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1,PUBLISH_ONLINE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (9691,'9691','P2 Market item',9691,2.5,1,1,0,0,0,0) MATCHING (ID)");
+        var token = "gm_" + Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var connector = host.Service<GalaxyMarketConnector>();
+        Assert.Equal("ready", (await connector.ConfigureAsync(Organization, StoreHost.Store, new GalaxyMarketSetup(token), default)).CredentialState);
+        var cloud = host.Cloud.Services.GetRequiredService<cloud::OblaRo.CloudStandIn.CloudState>();
+        var products = 0;
+        for (var attempt = 0; attempt < 120 && products == 0; attempt++, await Task.Delay(500))
+            lock (cloud.Gate) products = cloud.MarketBatches.GetValueOrDefault(token)?.Sum(batch => (int)batch["products"]!) ?? 0;
+        Assert.True(products > 0, (await connector.ViewAsync(Organization, StoreHost.Store, default)).LastCode);
     }
 
     [Fact] // P2-03, P2-04
