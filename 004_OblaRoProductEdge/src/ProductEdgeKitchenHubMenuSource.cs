@@ -38,7 +38,7 @@ public sealed class ProductEdgeKitchenHubMenuSource : IKitchenHubMenuSource
             // 422, which needs review; other exceptions pass through unchanged.
             return await new FirebirdKioskMenuReader(builder.ConnectionString).ReadAsync(catalogId,stationId,ct,priceLevel);
         }
-        catch(FirebirdSql.Data.FirebirdClient.FbException)
+        catch(System.IO.IOException)
         {
             throw new KitchenHubException(503,"menu_catalog_read_unavailable");
         }

@@ -35,4 +35,15 @@ public class KitchenHubMenuTests
         Assert.Equal(["item:96741:modifier:9674:option:96743"], preview.Payload.Modifiers.Single(m => m.PartnerId == "item:96741:modifier:9674").PartnerOptions);
         Assert.DoesNotContain(preview.Issues, issue => issue.SourceId.Contains("9674"));
     }
+
+    [Fact]
+    public async Task A_catalogue_that_cannot_be_read_is_answered_as_retryable()
+    {
+        var server = await LegacyServer.SetUpAsync();
+        // The catalogue's location comes from PELRAVEL.DAT, the login from the saved profile: here a wrong one.
+        var store = Guid.NewGuid().ToString();
+        await server.Profiles.SaveAsync(server.Org, store, new("server", Path.Combine(TestStore.FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "wrong-96749", "UTF8"));
+        var error = await Assert.ThrowsAsync<KitchenHubException>(() => new ProductEdgeKitchenHubMenuSource(server.Profiles).ReadAsync(server.Org, store, "96740", 1, 1, default));
+        Assert.Equal((503, "menu_catalog_read_unavailable"), (error.Status, error.Code));
+    }
 }
