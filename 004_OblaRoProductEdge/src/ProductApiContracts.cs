@@ -25,3 +25,9 @@ public sealed record StationLaunchResponse(bool Accepted, IReadOnlyList<string> 
 
 public sealed record PaymentChargeRequest(decimal Amount, string? Currency = null, string? Reference = null);
 
+
+public sealed record FirewallStatusResponse(string Message, IReadOnlyList<object> Rules);
+
+public sealed record FirewallRepairRequest(bool Confirmed, bool IncludeLocalDhcp = false);
+
+public sealed record FirewallRepairResponse(IReadOnlyList<FirewallPolicy> Policies);

@@ -74,9 +74,11 @@ public partial class Program
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
-#if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts, coupons, payment devices and firewall are written nowhere in the project (issue 10).
+#if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts and coupons are written nowhere in the project (issue 10).
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
+#endif
         builder.Services.AddSingleton<PaymentDeviceScanner>();
+#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
 #endif
@@ -96,9 +98,7 @@ public partial class Program
         builder.Services.AddSingleton<BluetoothPairingHandoff>();
         builder.Services.AddSingleton<WindowsBluetoothPrinterService>();
         builder.Services.AddSingleton<WindowsReceiptPrinterTest>();
-#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<WindowsPaymentDeviceService>();
-#endif
         // The market connector syncs in the background; the market photo host and the online photo URLs are its own.
         builder.Services.AddSingleton<IParentPhotoPublisher, CloudflareProductPhotos>(); builder.Services.AddSingleton<IOnlineItemPhotoUrlStore, FirebirdOnlineItemPhotoUrlStore>();
         builder.Services.AddSingleton<GalaxyMarketConnector>(); builder.Services.AddHostedService(services => services.GetRequiredService<GalaxyMarketConnector>());
@@ -126,7 +126,6 @@ public partial class Program
 
         var localApi = app.MapGroup("/api/v1").RequireRateLimiting("local-api");
         localApi.MapGet("/ping", () => ProductApiResponse.Ok(new PingResponse(true, "OblaRo Product Edge is running locally.", ProductEdgeVersion.Version, ProductEdgeVersion.ApiLevel)));
-#if ADMIN_TOOLS_WRITTEN
         localApi.MapGet("/firewall", () =>
         {
             var policies = new FirewallService().Evaluate();
@@ -145,7 +144,6 @@ public partial class Program
             }).Cast<Object>().ToArray();
             return ProductApiResponse.Ok(new FirewallStatusResponse("Windows Firewall policy is evaluated without enumerating other machine firewall rules, IDs, or unrelated services.", snapshots));
         });
-#endif
         localApi.MapGet("/archer/search", async (String query, HttpContext context) => { String organizationId = ArcherProfileString(context, "organizationId"), storeId = ArcherProfileString(context, "storeId"); if (String.IsNullOrWhiteSpace(organizationId) || String.IsNullOrWhiteSpace(storeId)) await database.WriteLogAsync("Warning", "Archer", $"POS server query context is missing for Archer search '{query}'.", Guid.NewGuid().ToString("D")); return ProductApiResponse.Ok(new ArcherSearchResponse($"Archer search uses the configured provider when one is active; otherwise it had no external match for {query}.", []) { TokenHealth = new ArcherTokenHealthStatus(false, null) }); });
         localApi.MapPost("/archer/resolve", async (ArcherResolveRequest request, HttpContext context) => { String organizationId = ArcherProfileString(context, "organizationId"), storeId = ArcherProfileString(context, "storeId"); if (String.IsNullOrWhiteSpace(organizationId) || String.IsNullOrWhiteSpace(storeId)) await database.WriteLogAsync("Warning", "Archer", "POS server context missing for Archer resolve.", Guid.NewGuid().ToString("D")); return ProductApiResponse.Ok(new ArcherResolveResponse($"No Archer match for {request.Barcode}.", "NEEDS_REVIEW", request.Barcode, request.Barcode, request.Barcode, null, DateTimeOffset.UtcNow)); });
         localApi.MapGet("/archer/tokens/status", (HttpContext context) => ProductApiResponse.Ok(new ArcherTokenHealthStatus(false, null)));
@@ -584,7 +582,6 @@ public partial class Program
             }
         }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN // Out: the payment device service (WindowsPaymentDeviceService, PaymentDeviceScanner) is written nowhere.
         admin.MapGet("/payments/{organizationId}/{storeId}", async (
             HttpRequest request,
             String organizationId,
@@ -598,7 +595,6 @@ public partial class Program
             try { return Results.Ok(service.Read(emv == true)); }
             catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
         }).DisableAntiforgery();
-#endif
 
         admin.MapGet("/galaxy-market/{organizationId}/{storeId}", async (
             HttpRequest request, String organizationId, String storeId, GalaxyMarketConnector connector) =>
@@ -624,7 +620,7 @@ public partial class Program
             try { return Results.Ok(await connector.ValidateAsync(organizationId, storeId, input.Token, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Could not verify the Galaxy Market token. Check the token and connection." }, statusCode: 503); }
         }).DisableAntiforgery();
-#if ADMIN_TOOLS_WRITTEN // Out: caller-context authorization, integrated captures, the local root certificate and firewall repair stand on services written nowhere.
+#if ADMIN_TOOLS_WRITTEN // Out: caller-context authorization and integrated captures stand on services written nowhere; the local root certificate on CertificateTrustService, which has no twin: the project holds no local certificate authority.
         CallerContextAuthorization(localApi);
 
         var proofs = app.MapGroup(ProductApiRoutes.IntegratedCaptures).RequireAuthorization(
@@ -693,6 +689,7 @@ public partial class Program
             ProductEdgeInternalCertificateMaterial root = trust.ReadRootCertificateForDerDownload();
             return Results.File(root.CertificateDer, "application/pkix-cert", "oblaro-product-edge-local-root.cer");
         }).DisableAntiforgery();
+#endif
 
         if (FirewallService.IsInteractive())
         {
@@ -703,7 +700,6 @@ public partial class Program
                 return ProductApiResponse.Ok(new FirewallService().EnsureIncludingDhcp(request.IncludeLocalDhcp));
             });
         }
-#endif
     }
 
 #if DIAGNOSTIC_CLASSIFIERS // Out: called by nothing, and they stand on diagnostic types nothing in the project holds.
