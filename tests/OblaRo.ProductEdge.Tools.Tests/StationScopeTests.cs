@@ -26,7 +26,7 @@ public sealed class StationScopeTests
         Bind("i10043", EdgeHost.Store, "inventory.items");
     }
 
-    static void Bind(string token, string store, params string[] menuKeys) => File.WriteAllText(
+    internal static void Bind(string token, string store, params string[] menuKeys) => File.WriteAllText(
         Path.Combine(Directory.CreateDirectory(Path.Combine(EdgeHost.Data, "edge", "station-bindings")).FullName, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token))) + ".json"),
         JsonSerializer.Serialize(new { organizationId = EdgeHost.Organization, storeId = store, stationId = 4, menuKeys }));
 
