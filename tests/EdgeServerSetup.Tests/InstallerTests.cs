@@ -97,12 +97,12 @@ public sealed class InstallerTests : IDisposable
     public void Setup_window_opens_and_stays_open_under_Xvfb()
     {
         var setup = typeof(InstallerEngine).Assembly.Location;
-        // Under the C.UTF-8 locale, Mono's X11 driver now and then warns "Could not set X locale modifiers".
-        using var process = Process.Start(new ProcessStartInfo("timeout", "6 xvfb-run -a mono \"" + setup + "\"") { UseShellExecute = false, RedirectStandardError = true, EnvironmentVariables = { ["LC_ALL"] = "C" } })!;
+        using var process = Process.Start(new ProcessStartInfo("timeout", "6 xvfb-run -a mono \"" + setup + "\"") { UseShellExecute = false, RedirectStandardError = true })!;
         var errors = process.StandardError.ReadToEnd();
         process.WaitForExit();
         // 124: still open when timeout closed it.
         Assert.Equal(124, process.ExitCode);
-        Assert.Equal("", errors);
+        // Mono's X11 driver now and then warns that it could not set the X locale modifiers; the window opens all the same.
+        Assert.Equal("", errors.Replace("Could not set X locale modifiers\n", ""));
     }
 }
