@@ -207,21 +207,7 @@ public sealed class FirebirdInventoryAdjustmentService(
         var adjustedAt = payload["adjusted_at"] is { } at
             ? DateTimeOffset.Parse(at.ToString(), CultureInfo.InvariantCulture).ToLocalTime()
             : DateTimeOffset.Now;
-        await using var connection = new FbConnection(new FbConnectionStringBuilder
-        {
-            Database = profile.Database,
-            DataSource = profile.Host,
-            Port = profile.Port,
-            UserID = profile.User,
-            Password = profile.Password,
-            Charset = profile.Charset,
-            Dialect = 3,
-            Pooling = false,
-            NoDatabaseTriggers = true,
-            ConnectionTimeout = 15,
-            CommandTimeout = Math.Clamp(_options.LegacyFirebirdCommandTimeoutSeconds, 5, 600),
-            ServerType = FbServerType.Default
-        }.ConnectionString);
+        await using var connection = new FbConnection(FirebirdCustomerSql.BuildConnection(profile, _options).ConnectionString);
         await connection.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(new FbTransactionOptions
         {

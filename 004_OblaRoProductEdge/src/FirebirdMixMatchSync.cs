@@ -169,22 +169,8 @@ public sealed class FirebirdMixMatchService(
         string storeId,
         CancellationToken cancellationToken)
     {
-        var builder = new FbConnectionStringBuilder
-        {
-            Database = profile.Database,
-            DataSource = profile.Host,
-            Port = profile.Port,
-            UserID = profile.User,
-            Password = profile.Password,
-            Charset = profile.Charset,
-            Dialect = 3,
-            Pooling = false,
-            NoGarbageCollect = true,
-            NoDatabaseTriggers = true,
-            ConnectionTimeout = 15,
-            CommandTimeout = Math.Clamp(_options.LegacyFirebirdCommandTimeoutSeconds, 5, 600),
-            ServerType = FbServerType.Default,
-        };
+        var builder = FirebirdCustomerSql.BuildConnection(profile, _options);
+        builder.NoGarbageCollect = true;
         await using var connection = new FbConnection(builder.ConnectionString);
         await connection.OpenAsync(cancellationToken);
         // A read-only snapshot that fails at once on a lock conflict instead of waiting.

@@ -107,7 +107,7 @@ public sealed partial class GalaxyMarketConnector
     {
         if (priceLevel is < 1 or > 5) throw new InvalidOperationException("galaxy_market_invalid_price_level");
         ProtectedFirebirdConnectionProfile profile = await profiles.RequireAsync(org, store, ct);
-        await using FbConnection db = new(new FbConnectionStringBuilder { Database = profile.Database, DataSource = profile.Host, Port = profile.Port, UserID = profile.User, Password = profile.Password, Charset = profile.Charset, Pooling = false, NoDatabaseTriggers = true, ConnectionTimeout = 15, CommandTimeout = Math.Clamp(options.Value.LegacyFirebirdCommandTimeoutSeconds, 5, 600) }.ToString());
+        await using FbConnection db = new(FirebirdCustomerSql.BuildConnection(profile, options.Value).ConnectionString);
         await db.OpenAsync(ct);
         await using FbTransaction tx = await db.BeginTransactionAsync(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait }, ct);
         HashSet<string> fields = new(StringComparer.Ordinal);

@@ -214,21 +214,7 @@ public sealed class SpreadsheetImportConnections : IDisposable
 
     /// <summary>Opens or reuses the connection for a store's Firebird profile, with the edge's command timeout.</summary>
     internal static Task<Lease> OpenAsync(EdgeOptions options, ProtectedFirebirdConnectionProfile profile, CancellationToken ct) =>
-        OpenAsync(new FbConnectionStringBuilder
-        {
-            Database = profile.Database,
-            DataSource = profile.Host,
-            Port = profile.Port,
-            UserID = profile.User,
-            Password = profile.Password,
-            Charset = profile.Charset,
-            Dialect = 3,
-            Pooling = false,
-            NoDatabaseTriggers = true,
-            ConnectionTimeout = 15,
-            CommandTimeout = Math.Clamp(options.LegacyFirebirdCommandTimeoutSeconds, 5, 600),
-            ServerType = FbServerType.Default
-        }, ct);
+        OpenAsync(FirebirdCustomerSql.BuildConnection(profile, options), ct);
 
     /// <summary>Checks a scoped connection back in, or disposes an independent one.</summary>
     public sealed class Lease : IAsyncDisposable
