@@ -13,7 +13,7 @@ public partial class Program
 
     // Each guard returns null when access is granted. Otherwise it returns 401 for a missing token,
     // 403 for a refusal, and 503 when online authorization cannot be reached or is not configured.
-    static Task<IResult?> RequireReadAccessAsync(HttpRequest request, string organizationId, string storeId, string permission)
+    internal static Task<IResult?> RequireReadAccessAsync(HttpRequest request, string organizationId, string storeId, string permission)
         => AuthorizeAsync(request, "This store maintenance permission is not allowed.", (authorization, token, cancellationToken) =>
             authorization.CanAccessReplicaEntityAsync(token, organizationId, storeId, permission, cancellationToken));
 
@@ -61,7 +61,7 @@ public partial class Program
         }
         catch (HttpRequestException exception)
         {
-            await database.WriteLogAsync("error", "authorization", exception.Message, null);
+            await request.HttpContext.RequestServices.GetRequiredService<EdgeDatabase>().WriteLogAsync("error", "authorization", exception.Message, null);
             return Results.Json(
                 new { Message = "Online authorization is temporarily unavailable. Use an authorized local Store User while offline." },
                 statusCode: StatusCodes.Status503ServiceUnavailable);

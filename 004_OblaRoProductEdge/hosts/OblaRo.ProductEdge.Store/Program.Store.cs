@@ -4,30 +4,10 @@ public partial class Program
 {
     /// <summary>
     /// The caller's bearer token must carry the permission for exactly this store: a local Store
-    /// User session, or online the cloud's answer (see ManagementAuthorizationService).
+    /// User session, or online the cloud's answer (see ManagementAuthorizationService); P1's guard decides.
     /// </summary>
-    private static async Task<IResult?> RequireStorePermissionAsync(HttpRequest request, string organizationId, string storeId, string permission)
-    {
-        var token = OblaRo.ProductEdge.Program.BearerToken(request);
-        if (token.Length == 0)
-            return Results.Json(new { Message = "Product Edge authentication is required." }, statusCode: StatusCodes.Status401Unauthorized);
-        var services = request.HttpContext.RequestServices;
-        try
-        {
-            return await services.GetRequiredService<ManagementAuthorizationService>().CanAccessReplicaEntityAsync(token, organizationId, storeId, permission, request.HttpContext.RequestAborted)
-                ? null
-                : Results.Json(new { Message = "This store maintenance permission is not allowed." }, statusCode: StatusCodes.Status403Forbidden);
-        }
-        catch (HttpRequestException exception)
-        {
-            await services.GetRequiredService<EdgeDatabase>().WriteLogAsync("error", "authorization", exception.Message, null);
-            return Results.Json(new { Message = "Online authorization is temporarily unavailable. Use an authorized local Store User while offline." }, statusCode: StatusCodes.Status503ServiceUnavailable);
-        }
-        catch (InvalidOperationException)
-        {
-            return Results.Json(new { Message = "Product Edge authorization is not configured." }, statusCode: StatusCodes.Status503ServiceUnavailable);
-        }
-    }
+    private static Task<IResult?> RequireStorePermissionAsync(HttpRequest request, string organizationId, string storeId, string permission)
+        => OblaRo.ProductEdge.Program.RequireReadAccessAsync(request, organizationId, storeId, permission);
 
     private sealed partial class StoreEndpointScope(LegacyLogServerWriter legacyLogServer, EdgeConfigurationProvider edgeConfiguration)
     {
