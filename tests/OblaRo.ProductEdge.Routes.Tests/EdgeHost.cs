@@ -3,10 +3,10 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Isql;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using OblaRo.ProductEdge.Testing;
 
 namespace OblaRo.ProductEdge.Routes.Tests;
 
@@ -35,9 +35,9 @@ public sealed class EdgeHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await CreateAsync("POS.FDB", "main.sql");
-        await CreateAsync("DATASALE.FDB", "sales.sql");
-        await CreateAsync("LOGSERVER.FDB", "logserver.sql");
+        await SchemaDatabase.CreateAsync(File("POS.FDB"), "main.sql");
+        await SchemaDatabase.CreateAsync(File("DATASALE.FDB"), "sales.sql");
+        await SchemaDatabase.CreateAsync(File("LOGSERVER.FDB"), "logserver.sql");
         Directory.CreateDirectory(Path.Combine(Data, "protected", "firebird"));
         var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
         await System.IO.File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{File("POS.FDB")}\nDBSALE=127.0.0.1:{File("DATASALE.FDB")}\nLOGSERVER=127.0.0.1:{File("LOGSERVER.FDB")}\n");
@@ -63,22 +63,7 @@ public sealed class EdgeHost : IAsyncLifetime
 
     public static string File(string name) => Path.Combine(Folder, Files[name]);
 
-    private static string Connection(string name) => new FbConnectionStringBuilder
-    { DataSource = "127.0.0.1", Port = 3050, Database = File(name), UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
-
-    private static async Task CreateAsync(string name, string schema)
-    {
-        await FbConnection.CreateDatabaseAsync(Connection(name));
-        var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
-        await using var connection = new FbConnection(Connection(name));
-        await connection.OpenAsync();
-        var script = new FbScript(await System.IO.File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
-        script.Parse();
-        var batch = new FbBatchExecution(connection);
-        batch.AppendSqlStatements(script);
-        await batch.ExecuteAsync();
-    }
+    private static string Connection(string name) => SchemaDatabase.Connection(File(name));
 
     /// <summary>The path with this store's organizationId and storeId in its query.</summary>
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";

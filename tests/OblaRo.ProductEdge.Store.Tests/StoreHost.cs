@@ -5,12 +5,12 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Isql;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using cloud::OblaRo.CloudStandIn;
+using OblaRo.ProductEdge.Testing;
 
 namespace OblaRo.ProductEdge.Store.Tests;
 
@@ -39,8 +39,8 @@ public sealed class StoreHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await CreateAsync(Main, "main.sql");
-        await CreateAsync(Log, "logserver.sql");
+        await SchemaDatabase.CreateAsync(Main, "main.sql");
+        await SchemaDatabase.CreateAsync(Log, "logserver.sql");
         await using (var db = new FbConnection(Connection(Main)))
         {
             await db.OpenAsync();
@@ -94,8 +94,7 @@ public sealed class StoreHost : IAsyncLifetime
         return text.StartsWith('{') || text.StartsWith('[') ? JsonDocument.Parse(text).RootElement.Clone() : default;
     }
 
-    public static string Connection(string file) => new FbConnectionStringBuilder
-    { DataSource = "127.0.0.1", Port = 3050, Database = file, UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
+    public static string Connection(string file) => SchemaDatabase.Connection(file);
 
     public async Task<object?> SqlAsync(string sql, params object[] values)
     {
@@ -111,19 +110,5 @@ public sealed class StoreHost : IAsyncLifetime
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
-    }
-
-    private static async Task CreateAsync(string file, string schema)
-    {
-        await FbConnection.CreateDatabaseAsync(Connection(file));
-        var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
-        await using var connection = new FbConnection(Connection(file));
-        await connection.OpenAsync();
-        var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
-        script.Parse();
-        var batch = new FbBatchExecution(connection);
-        batch.AppendSqlStatements(script);
-        await batch.ExecuteAsync();
     }
 }

@@ -1,8 +1,8 @@
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Isql;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Options;
 using OblaRo.Core;
+using OblaRo.ProductEdge.Testing;
 
 namespace OblaRo.ProductEdge.Tests;
 
@@ -137,8 +137,8 @@ public sealed class RestaurantDatabases : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await CreateAsync(Main, "main.sql", "main-restaurant.sql");
-        await CreateAsync(Log, "logserver.sql");
+        await SchemaDatabase.CreateAsync(Main, "main.sql", "main-restaurant.sql");
+        await SchemaDatabase.CreateAsync(Log, "logserver.sql");
     }
 
     public async Task DisposeAsync()
@@ -147,24 +147,7 @@ public sealed class RestaurantDatabases : IAsyncLifetime
         foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
     }
 
-    private static string Connection(string file) => new FbConnectionStringBuilder(TestStore.ConnectionString()) { Database = file }.ConnectionString;
-
-    private static async Task CreateAsync(string file, params string[] schemas)
-    {
-        await FbConnection.CreateDatabaseAsync(Connection(file));
-        var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
-        await using var connection = new FbConnection(Connection(file));
-        await connection.OpenAsync();
-        foreach (var schema in schemas)
-        {
-            var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
-            script.Parse();
-            var batch = new FbBatchExecution(connection);
-            batch.AppendSqlStatements(script);
-            await batch.ExecuteAsync();
-        }
-    }
+    private static string Connection(string file) => SchemaDatabase.Connection(file);
 
     /// <summary>The first column of the first row; @value in sql takes value.</summary>
     internal static async Task<string> ScalarAsync(string file, string sql, object? value = null)

@@ -2,12 +2,12 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Isql;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using OblaRo.CloudStandIn;
+using OblaRo.ProductEdge.Testing;
 
 namespace OblaRo.ProductEdge.Tools.Tests;
 
@@ -43,8 +43,8 @@ public sealed class EdgeHost : IAsyncLifetime
         await Cloud.StartAsync();
         var cloudUrl = Cloud.Urls.First();
 
-        await CreateAsync(Log, "logserver.sql");
-        await CreateAsync(Main, "main.sql");
+        await SchemaDatabase.CreateAsync(Log, "logserver.sql");
+        await SchemaDatabase.CreateAsync(Main, "main.sql");
         await using (var db = new FbConnection(Connection(Main)))
         {
             await db.OpenAsync();
@@ -83,22 +83,7 @@ public sealed class EdgeHost : IAsyncLifetime
     /// <summary>The path with this store's organizationId and storeId in its query.</summary>
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
 
-    public static string Connection(string file) => new FbConnectionStringBuilder
-    { DataSource = "127.0.0.1", Port = 3050, Database = file, UserID = "SYSDBA", Password = "masterkey", Charset = "UTF8", Pooling = false }.ConnectionString;
-
-    private static async Task CreateAsync(string file, string schema)
-    {
-        await FbConnection.CreateDatabaseAsync(Connection(file));
-        var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
-        await using var db = new FbConnection(Connection(file));
-        await db.OpenAsync();
-        var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
-        script.Parse();
-        var batch = new FbBatchExecution(db);
-        batch.AppendSqlStatements(script);
-        await batch.ExecuteAsync();
-    }
+    public static string Connection(string file) => SchemaDatabase.Connection(file);
 
     private static int FreePort()
     {
