@@ -702,7 +702,6 @@ public partial class Program
         }
     }
 
-#if DIAGNOSTIC_CLASSIFIERS // Out: called by nothing, and they stand on diagnostic types nothing in the project holds.
     static IReadOnlyList<EdgeDiagnosticFinding> ClassifyDatabaseProbe(Exception exception, string databasePath)
     {
         var fileExists = File.Exists(databasePath);
@@ -831,7 +830,6 @@ public partial class Program
         Boolean ignored = false;
         return PosSqlCompatibility.TryNormalizeReadOnly(sql ?? "", out sent, out ignored);
     }
-#endif
     static string Preview(String? text, int leftCharacters = 45, int rightCharacters = 80)
     {
         if (string.IsNullOrEmpty(text)) return "";

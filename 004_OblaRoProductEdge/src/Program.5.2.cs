@@ -51,7 +51,7 @@ builder.Services.AddSingleton<BarcodeScannerSettings>();
 builder.Services.AddSingleton<LegacyUpdateGuard>();
 builder.Services.AddSingleton<InvoiceSetup>();
 builder.Services.AddSingleton<InvoiceAiKeyStore>();
-// ManagedProviderState, PerplexityInvoiceAiService, LegacyLicenseHelperService, UpcLookupService, UpdateGate,
+// ManagedProviderState, PerplexityInvoiceAiService, LegacyLicenseHelperService, UpcLookupService,
 // FingerprintVerificationService, NetworkMonitorService and FirebirdTemporaryDatabaseCleanupService:
 // registered, but no route uses them and no member of theirs is called anywhere; left out.
 // builder.Services.AddSingleton<ManagedProviderState>();
@@ -67,7 +67,7 @@ builder.Services.AddHttpClient<ManagedProviderGateway>();
 builder.Services.AddSingleton<LegacyLogServerWriter>();
 // builder.Services.AddSingleton<UpcLookupService>();
 // builder.Services.AddSingleton<CateringReportService>(); (see PRINTER_SETUP below)
-// builder.Services.AddSingleton<UpdateGate>();
+builder.Services.AddSingleton<UpdateGate>();
 builder.Services.AddSingleton<LocalIdentity>();
 // builder.Services.AddSingleton<FingerprintVerificationService>(sp => new(runtime, sp.GetRequiredService<LocalIdentity>(), sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>().ContentRootPath, sp.GetRequiredService<ManagedProviderState>(), sp.GetRequiredService<LegacyLogServerWriter>()));
 builder.Services.AddSingleton<FirebirdLauncher>();
@@ -94,10 +94,7 @@ var firebirdLauncher = app.Services.GetRequiredService<FirebirdLauncher>();
 var licenseRefresh = new LicenseRefresh(store, firebase, app.Services.GetRequiredService<ILogger<LicenseRefresh>>());
 var firebirdSections = app.Services.GetRequiredService<FirebirdSectionService>();
 Task<IResult?> UpcMasterRequestDenied() => UpcMasterDeniedAsync(app.Services);
-// LockReason has no caller, and LegacyHardwareChangePolicy, UpdateGate and LegacySyncStopped stand nowhere: kept out.
-#if LOCK_REASON
 string? LockReason(HttpContext ctx, LicenseEvaluation license) { var change = LegacyHardwareChangePolicy.Evaluate(license, databaseSetup.Status().LocalServiceReady, firebirdLauncher.Status().Ready, HardwareStatus(store, runtime), runtime.AllowsLegacyHardwareSync, databaseSetup.LegacySyncStopped()); if (change != null) return change; if (license.State == LicenseState.Valid && (updateSnapshotRetention.ReadStatus().BlocksUpdateSetup || databaseSetup.UpdateBlocked())) return "update_requires_recovery"; if (ManagementPath(ctx.Request.Path) && (!license.Installed || license.State is LicenseState.None or LicenseState.Invalid or LicenseState.UnknownVendor or LicenseState.UnknownHardware or LicenseState.HardwareMismatch)) return "license_locked"; return UpdateGate.RequestLockReason(ctx.Request.Path, license.State); }
-#endif
 app.MapGet("/", () => ActivationPage.Html(useTls));
 app.MapGet("/management/settings/integrations/scanner/strich/bundle.js", (ILogger<Program> logger) => { try { return Results.File(BarcodeScannerSettings.BundlePath(), "text/javascript; charset=utf-8"); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or KeyNotFoundException or InvalidDataException) { logger.LogWarning(exception, "Invalid bundled STRICH scanner script."); return Results.Problem("Invalid bundled STRICH scanner script.", statusCode: 503); } });
 app.MapGet("/health", () => Results.Ok(new { status = "ok", service = "OblaRo.ProductEdge" }));

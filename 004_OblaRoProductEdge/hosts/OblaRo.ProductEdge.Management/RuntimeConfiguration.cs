@@ -51,6 +51,11 @@ public sealed class RuntimeConfiguration
 
     public string? FirebirdDataDirectory { get; set; }
 
+    /// <summary>
+    /// Whether the legacy POS may go on syncing after this installation moved to other hardware.
+    /// </summary>
+    public bool AllowsLegacyHardwareSync { get; set; }
+
     public string FirebirdHost { get; set; } = "127.0.0.1";
 
     public int FirebirdPort { get; set; } = 3050;
