@@ -15,6 +15,11 @@ public static class ProductApiResponse
     public static ProductApiResponse<T> Failure<T>(ProductApiStatus status, string message) => new(status, default, message);
 }
 
+public static class ProductApiRoutes
+{
+    public const string IntegratedCaptures = "/api/v1/integrated-captures";
+}
+
 public sealed record PingResponse(bool Running, string Message, string Version, int ApiLevel);
 
 public static class ProductEdgeVersion

@@ -102,6 +102,9 @@ public partial class Program
         // The market connector syncs in the background; the market photo host and the online photo URLs are its own.
         builder.Services.AddSingleton<IParentPhotoPublisher, CloudflareProductPhotos>(); builder.Services.AddSingleton<IOnlineItemPhotoUrlStore, FirebirdOnlineItemPhotoUrlStore>();
         builder.Services.AddSingleton<GalaxyMarketConnector>(); builder.Services.AddHostedService(services => services.GetRequiredService<GalaxyMarketConnector>());
+        // Integrated POS captures: the caller is known by its station token (the scheme is added by CallerContextAuthorization).
+        builder.Services.AddAuthentication(CallerContextAuthentication.SchemeName); builder.Services.AddAuthorization(); builder.Services.AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationHandler, CallerContextAccessHandler>();
+        builder.Services.AddSingleton<IntegratedCaptureStore>(); builder.Services.AddSingleton<IntegratedPosJournal>();
     }
 
     static T WithClient<T>(IServiceProvider services) where T : class
@@ -620,15 +623,16 @@ public partial class Program
             try { return Results.Ok(await connector.ValidateAsync(organizationId, storeId, input.Token, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Could not verify the Galaxy Market token. Check the token and connection." }, statusCode: 503); }
         }).DisableAntiforgery();
-#if ADMIN_TOOLS_WRITTEN // Out: caller-context authorization and integrated captures stand on services written nowhere; the local root certificate on CertificateTrustService, which has no twin: the project holds no local certificate authority.
         CallerContextAuthorization(localApi);
 
         var proofs = app.MapGroup(ProductApiRoutes.IntegratedCaptures).RequireAuthorization(
             policy => policy.AddRequirements(new CallerContextAccessRequirement())).DisableAntiforgery();
         proofs.MapGet(
             "/events",
-            async (HttpRequest request, MemoryStream body, IntegratedCaptureStore store, CancellationToken token) =>
+            async (HttpRequest request, IntegratedCaptureStore store, CancellationToken token) =>
             {
+                using MemoryStream body = new();
+                await request.Body.CopyToAsync(body, token);
                 ProductCallerContext caller = request.HttpContext.User.ProductCaller()!;
                 StoreApiEvent[] wire;
                 try { wire = StoreApiProofEvents.ParsePublicationOrSynchronousLocalCopies(body.ToArray()); }
@@ -684,6 +688,7 @@ public partial class Program
             return body == null ? Results.Conflict() : Results.Ok(body);
         }).DisableAntiforgery();
 
+#if ADMIN_TOOLS_WRITTEN // Out: the local root certificate stands on CertificateTrustService, which has no twin: the project holds no local certificate authority.
         localApi.MapGet(CertificateTrustService.RootCertificateRoute, (CertificateTrustService trust) =>
         {
             ProductEdgeInternalCertificateMaterial root = trust.ReadRootCertificateForDerDownload();
