@@ -219,14 +219,12 @@ public partial class Program
         }).DisableAntiforgery();
 #endif
 
-#if ADMIN_TOOLS_WRITTEN // Out: the /sync/ routes stand on EdgeDatabase sync members written nowhere.
         admin.MapGet("/sync/status", async (EdgeDatabase source, CancellationToken token) => { var body = await source.ReadSyncStatusAsync(token); return Results.Ok(new { ready = body != null && body.DatabaseIdentity != null, body }); }).DisableAntiforgery();
         admin.MapPost("/sync/status", async (EdgeSyncStatusRequest request, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadSyncStatusAsync(request, token); return Results.Ok(new { ready = body != null && body.DatabaseIdentity != null, body }); }).DisableAntiforgery();
         admin.MapPost("/sync/push", async (EdgeDatabase source, CancellationToken token) => { var body = await source.PushSnapshotAsync(null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapGet("/sync/pull", async (EdgeDatabase source, CancellationToken token) => { var body = await source.PullSnapshotAsync(null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapGet("/sync/import-reports", async (Int32? limit, Boolean? newestFirst, DateTime? modifiedSince, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadImportReportsAsync(limit.GetValueOrDefault(50), newestFirst, modifiedSince, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapGet("/sync/logs", async (Int32? limit, DateTime? since, String? minimumLevel, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadVerifiedLogsAsync(limit.GetValueOrDefault(200), since, minimumLevel, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
-#endif
 
 #if ADMIN_TOOLS_WRITTEN // Out: catalog drafts, discounts and coupons stand on services written nowhere; the attachment route on the OrganizationId/StoreId binders, a viewer ticket and an entertainment attachment written nowhere.
         admin.MapGet("/catalogs/drafts", async (String? sourceKind, String? sourceReference, String? operationId, CatalogCategory? targetCategory, CatalogDraftStatus? status, DateTimeOffset? modifiedSince, CatalogDraftStore drafts, CancellationToken token) =>

@@ -9,6 +9,8 @@ namespace OblaRo.CloudStandIn;
 
 public static class Supabase
 {
+    static readonly HashSet<string> StoreProduced = ["paid_outs", "system_events", "inventory_balances", "sales", "sale_lines", "payments", "shifts", "eod_closures", "pos_health"];
+
     public static void Map(WebApplication app)
     {
         var state = app.Services.GetRequiredService<CloudState>();
@@ -128,10 +130,12 @@ public static class Supabase
                 JsonObject? reconciliation = null;
                 if (body["reconciliation"]?["offset"] is { } offsetNode)
                 {
-                    // The latest version of each record the store holds, paged from the caller's offset.
-                    var latest = log.GroupBy(c => ((string?)c["op"]!["entity"], (string?)c["op"]!["recordId"])).Select(g => (Count: g.Count(), Last: g.Last())).ToList();
-                    int offset = Math.Max(0, (int)offsetNode), next = Math.Min(latest.Count, offset + limit);
+                    // The latest version of each maintenance record the store holds, paged from the caller's offset: of the
+                    // entities the caller names in entity_schemas, all but those the store alone produces (reports, balances).
                     var schemas = body["entity_schemas"] as JsonObject;
+                    var latest = log.Where(c => (string?)c["op"]!["entity"] is { } entity && schemas?.ContainsKey(entity) == true && !StoreProduced.Contains(entity))
+                        .GroupBy(c => ((string?)c["op"]!["entity"], (string?)c["op"]!["recordId"])).Select(g => (Count: g.Count(), Last: g.Last())).ToList();
+                    int offset = Math.Max(0, (int)offsetNode), next = Math.Min(latest.Count, offset + limit);
                     reconciliation = new JsonObject
                     {
                         ["offset"] = offset, ["nextOffset"] = next, ["hasMore"] = next < latest.Count,

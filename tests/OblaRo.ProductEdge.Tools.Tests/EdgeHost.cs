@@ -12,7 +12,8 @@ using OblaRo.ProductEdge.Testing;
 namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
-/// P1 started in-process on a loopback port, with the cloud stand-in's providers and market on another, one
+/// P1 started in-process on a loopback port, with the cloud stand-in's providers, market and Supabase (where P1 is a
+/// registered sync device) on another, one
 /// store whose Firebird profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (its SETUP row
 /// pointing at a picture folder), and a Store User session holding the permissions the jobs use.
 /// One P1 per test run: its start keeps the running store in static fields.
@@ -23,6 +24,7 @@ public sealed class EdgeHostCollection : ICollectionFixture<EdgeHost>;
 public sealed class EdgeHost : IAsyncLifetime
 {
     public const string Organization = "7d2e3f4a-0000-4000-8000-000000001001", Store = "7d2e3f4a-0000-4000-8000-000000001002";
+    public const string DeviceToken = "p1-tools-tests-device-token-00000001";
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-tools-tests", Guid.NewGuid().ToString("N"));
     public string Main { get; } = Path.Combine(Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test", $"P1T-{Guid.NewGuid():N}.FDB");
     public string Log { get; } = Path.Combine(Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test", $"P1TLOG-{Guid.NewGuid():N}.FDB");
@@ -40,8 +42,10 @@ public sealed class EdgeHost : IAsyncLifetime
         Cloud = cloud.Build();
         Providers.Map(Cloud);
         Market.Map(Cloud);
+        Supabase.Map(Cloud);
         await Cloud.StartAsync();
         var cloudUrl = Cloud.Urls.First();
+        Cloud.Services.GetRequiredService<CloudState>().Devices[DeviceToken] = (Organization, Store);
 
         await SchemaDatabase.CreateAsync(Log, "logserver.sql");
         await SchemaDatabase.CreateAsync(Main, "main.sql");
@@ -58,7 +62,8 @@ public sealed class EdgeHost : IAsyncLifetime
         var port = FreePort();
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
             .UseSetting("DataDirectory", Path.Combine(Data, "edge")).UseSetting("ListenUrl", $"http://127.0.0.1:{port}").UseSetting("DiscoveryPort", FreePort().ToString())
-            .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl).UseSetting("GalaxyMarketUrl", cloudUrl));
+            .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl).UseSetting("GalaxyMarketUrl", cloudUrl)
+            .UseSetting("SupabaseUrl", cloudUrl).UseSetting("PublishableKey", "publishable").UseSetting("DeviceToken", DeviceToken));
         Factory.UseKestrel(port);
         Factory.StartServer();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
