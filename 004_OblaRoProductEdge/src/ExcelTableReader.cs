@@ -12,3 +12,11 @@ public sealed record ImportSheet(string Name,string[][] Rows);
 /// A read workbook with the SHA-256 of its file content.
 /// </summary>
 public sealed record ImportWorkbook(string FileName,string Sha256,ImportSheet[] Sheets);
+/// <summary>
+/// Reads the first sheet of an .xls or .xlsx file with the spreadsheet import's workbook reader
+/// (its size, sheet and cell limits included).
+/// </summary>
+public sealed class XlsSheetReader
+{
+    public ImportSheet ReadFirst(byte[] bytes, string fileName) => SpreadsheetImportWorkbook.Read(bytes, fileName).Sheets.FirstOrDefault() ?? new ImportSheet("", []);
+}

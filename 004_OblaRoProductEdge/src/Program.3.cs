@@ -74,9 +74,8 @@ public partial class Program
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
-#if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts and coupons are written nowhere in the project (issue 10).
-        builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
-#endif
+        // Out: ItemDescriptionService, CatalogBackupImporter and ExcelCatalogValidator, registrations of no class, called by nothing else.
+        builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<CatalogDraftStore>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
 #if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<FirebirdDiscountService>();
@@ -191,7 +190,6 @@ public partial class Program
         admin.MapGet("/setup/background", async (EdgeSetupService setup, CancellationToken token) => { var body = await setup.ReportAsync(token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/setup/background/{environment}", async (String environment, EdgeSetupService setup, CancellationToken token) => { var body = await setup.ApplyBackgroundAsync(environment, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN // Out: the database browser and its import stand on services written nowhere (DatabaseBrowserService, GenericColumnMapper).
         admin.MapGet("/database/catalog", async (Int32? page, Int32? pageSize, DatabaseBrowserService browser, CancellationToken token) =>
         {
             var body = await browser.CatalogAsync(page.GetValueOrDefault(1), pageSize.GetValueOrDefault(50), token);
@@ -217,7 +215,6 @@ public partial class Program
             var body = await mapper.ApplyAsync(name, file.Bytes, new GenericColumnMapRequest(file.FileName, file.MediaType, preview.SuggestedMappings, false), token);
             return Results.Ok(new { ready = body != null, body });
         }).DisableAntiforgery();
-#endif
 
 #if ADMIN_TOOLS_WRITTEN // Out: the /sync/ routes stand on EdgeDatabase sync members written nowhere.
         admin.MapGet("/sync/status", async (EdgeDatabase source, CancellationToken token) => { var body = await source.ReadSyncStatusAsync(token); return Results.Ok(new { ready = body != null && body.DatabaseIdentity != null, body }); }).DisableAntiforgery();
@@ -228,7 +225,6 @@ public partial class Program
         admin.MapGet("/sync/logs", async (Int32? limit, DateTime? since, String? minimumLevel, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadVerifiedLogsAsync(limit.GetValueOrDefault(200), since, minimumLevel, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 #endif
 
-#if ADMIN_TOOLS_WRITTEN // Out: catalog drafts, discounts and coupons stand on services written nowhere; the attachment route on the OrganizationId/StoreId binders, a viewer ticket and an entertainment attachment written nowhere.
         admin.MapGet("/catalogs/drafts", async (String? sourceKind, String? sourceReference, String? operationId, CatalogCategory? targetCategory, CatalogDraftStatus? status, DateTimeOffset? modifiedSince, CatalogDraftStore drafts, CancellationToken token) =>
         {
             Object? body = await drafts.ListAsync(sourceKind, sourceReference, operationId, targetCategory, status, modifiedSince, token);
@@ -255,6 +251,7 @@ public partial class Program
         admin.MapPost("/catalogs/drafts/{draftId}/approve", async (String draftId, CatalogDraftApprovalRequest? request, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.ApproveAsync(draftId, null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/catalogs/drafts/{draftId}/request-change", async (String draftId, CatalogDraftApprovalRequest? request, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.RequestChangesAsync(draftId, null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
+#if ADMIN_TOOLS_WRITTEN // Out: discounts and coupons stand on services written nowhere; the attachment route on the OrganizationId/StoreId binders, a viewer ticket and an entertainment attachment written nowhere.
         admin.MapGet("/discounts", async (OrganizationId organization, StoreId store, FirebirdDiscountService discounts, CancellationToken token) =>
         {
             FirebirdDiscountListResult result = await discounts.ListAsync(organization.Value, store.Value, token);
