@@ -49,3 +49,10 @@ public sealed record DigitalMenu
 /// </summary>
 public sealed record DigitalMenuItem(int ItemId, string Barcode, string Description, decimal Price, string SectionName,
   int DepartmentId, string DepartmentName, decimal FeeRate);
+
+/// <summary>
+/// The entertainment file a menu screen plays and its kind ("video" or "image").
+/// </summary>
+public sealed record DigitalMenuEntertainment(string AttPath, string Media);
+
+public sealed record DigitalMenuEntertainmentResult(DigitalMenuEntertainment? Attachment);

@@ -33,7 +33,10 @@ public sealed class DigitalMenuPhotos(Microsoft.Extensions.Options.IOptions<Edge
 	/// own directory and no org or store text ever appears in the path. JSON keeps pairs like
 	/// ("a","bc") and ("ab","c") distinct.
 	/// </summary>
-	private string Folder(string org, string store) { var path = Path.Combine(options.Value.DataDirectory, "digital-menu-images"); Directory.CreateDirectory(path); RejectLink(path); var scoped = Path.Combine(path, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new[] { org, store }))))); Directory.CreateDirectory(scoped); RejectLink(scoped); return scoped; }
+	private string Folder(string org, string store) { var path = Path.Combine(options.Value.DataDirectory, "digital-menu-images"); Directory.CreateDirectory(path); RejectLink(path); var scoped = Path.Combine(path, StoreFolderName(org, store)); Directory.CreateDirectory(scoped); RejectLink(scoped); return scoped; }
+	internal static string StoreFolderName(string org, string store) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new[] { org, store }))));
+	/// <summary>A player's grant for a ticket, found as DigitalMenuPlayerAccess.Authorize finds it; an unknown or expired ticket has none.</summary>
+	public bool TryViewerTicket(string ticket, out DigitalMenuPlayerAccess.Grant grant) => (grant = new DigitalMenuPlayerAccess(options).Authorize("Bearer " + ticket, CancellationToken.None).GetAwaiter().GetResult()!) is not null;
 	/// <summary>
 	/// The check rejects any reparse point, such as a symlink or junction, so reads and writes
 	/// cannot be redirected out of the image folder.

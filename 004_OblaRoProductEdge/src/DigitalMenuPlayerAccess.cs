@@ -121,6 +121,18 @@ public sealed class DigitalMenuPlayerAccess
         return grant?.ExpiresUtc is { } expires && expires <= DateTime.UtcNow ? null : grant;
     }
 
+    /// <summary>
+    /// The ticket a player's request carries: its bearer value where that is a grant kept here, else
+    /// the ticket query value (a video element sends no header, and an admin route's bearer is the
+    /// admin token).
+    /// </summary>
+    public string? TicketFrom(string? authorization, string? queryTicket)
+    {
+        string? bearer = authorization?.StartsWith("Bearer ", StringComparison.Ordinal) == true ? authorization["Bearer ".Length..] : null;
+        if (bearer is { Length: 64 } && bearer.All(Uri.IsHexDigit) && File.Exists(Path.Combine(Folder, Digest(bearer) + ".json"))) return bearer;
+        return string.IsNullOrEmpty(queryTicket) ? null : queryTicket;
+    }
+
     public async Task<bool> Revoke(string org, string store, string id, CancellationToken ct)
     {
         // The id becomes a file name, so only 64 hex characters are accepted; this keeps path

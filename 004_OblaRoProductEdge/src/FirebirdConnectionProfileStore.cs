@@ -28,6 +28,9 @@ public sealed class FirebirdConnectionProfileStore(
     /// <summary>The photo host (PhotoHostUrl) whose links the item photo stores accept.</summary>
     internal string PhotoHostUrl => options.Value.PhotoHostUrl.TrimEnd('/');
 
+    /// <summary>The program's data folder, where the store's digital menu files are kept.</summary>
+    internal string DataDirectory => options.Value.DataDirectory;
+
     public async Task<FirebirdConnectionProfileView> SaveAsync(
         string organizationId,
         string storeId,

@@ -73,6 +73,16 @@ public sealed class FirebirdDigitalMenuService
         // enumerate it.
         return menus.Select(m=>m with{Details=details.GetValueOrDefault(m.Id)?.ToArray()??[]}).Select(m=>m with{Checksum=Hash(m)}).ToArray();
     }
+    /// <summary>
+    /// The entertainment a store's menu screens play: the file named "entertainment" beside the store's
+    /// menu photos, a video by its extension (.mp4, .webm) or a picture; none gives a null Attachment.
+    /// </summary>
+    public Task<DigitalMenuEntertainmentResult> EntertainmentAsync(string org, string store, CancellationToken ct)
+    {
+        var folder=Path.Combine(profiles.DataDirectory,"digital-menu-images",DigitalMenuPhotos.StoreFolderName(org,store));
+        var path=Directory.Exists(folder)?Directory.EnumerateFiles(folder,"entertainment.*").FirstOrDefault():null;
+        return Task.FromResult(new DigitalMenuEntertainmentResult(path is null?null:new(path,Path.GetExtension(path).ToLowerInvariant() is ".mp4" or ".webm"?"video":"image")));
+    }
     public async Task<DigitalMenuItem[]> SearchAsync(string org, string store, string term, CancellationToken ct)
     {
         if(string.IsNullOrWhiteSpace(term))return [];using var db=await Open(org,store,ct);await using var tx=await db.BeginTransactionAsync(new FbTransactionOptions{TransactionBehavior=FbTransactionBehavior.Read|FbTransactionBehavior.NoWait|FbTransactionBehavior.Concurrency},ct);

@@ -74,14 +74,13 @@ public partial class Program
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
-#if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts and coupons are written nowhere in the project (issue 10).
+#if ADMIN_TOOLS_WRITTEN // Out: the database browser and catalog drafts are written nowhere in the project (issue 10).
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
 #endif
         builder.Services.AddSingleton<PaymentDeviceScanner>();
-#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
-#endif
+        builder.Services.AddSingleton<CertificateTrustService>();
         // The product-data providers (Go-UPC, UPCitemdb, OpenAI, the managed gateway), their keys in the
         // Firebird SETUP row, the UPC photo tickets and the background item photo; each client from the factory.
         builder.Services.AddHttpClient();
@@ -228,7 +227,7 @@ public partial class Program
         admin.MapGet("/sync/logs", async (Int32? limit, DateTime? since, String? minimumLevel, EdgeDatabase source, CancellationToken token) => { var body = await source.ReadVerifiedLogsAsync(limit.GetValueOrDefault(200), since, minimumLevel, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 #endif
 
-#if ADMIN_TOOLS_WRITTEN // Out: catalog drafts, discounts and coupons stand on services written nowhere; the attachment route on the OrganizationId/StoreId binders, a viewer ticket and an entertainment attachment written nowhere.
+#if ADMIN_TOOLS_WRITTEN // Out: catalog drafts stand on services written nowhere.
         admin.MapGet("/catalogs/drafts", async (String? sourceKind, String? sourceReference, String? operationId, CatalogCategory? targetCategory, CatalogDraftStatus? status, DateTimeOffset? modifiedSince, CatalogDraftStore drafts, CancellationToken token) =>
         {
             Object? body = await drafts.ListAsync(sourceKind, sourceReference, operationId, targetCategory, status, modifiedSince, token);
@@ -254,7 +253,7 @@ public partial class Program
         admin.MapGet("/catalogs/drafts/{draftId}/approval", async (String draftId, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.ApprovalAsync(draftId, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/catalogs/drafts/{draftId}/approve", async (String draftId, CatalogDraftApprovalRequest? request, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.ApproveAsync(draftId, null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/catalogs/drafts/{draftId}/request-change", async (String draftId, CatalogDraftApprovalRequest? request, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.RequestChangesAsync(draftId, null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
-
+#endif
         admin.MapGet("/discounts", async (OrganizationId organization, StoreId store, FirebirdDiscountService discounts, CancellationToken token) =>
         {
             FirebirdDiscountListResult result = await discounts.ListAsync(organization.Value, store.Value, token);
@@ -279,9 +278,8 @@ public partial class Program
         admin.MapGet("/digital-menu/att", async (HttpRequest http, OrganizationId organization, StoreId store, DigitalMenuPlayerAccess access, DigitalMenuPhotos photos, FirebirdDigitalMenuService service) => {
             String? ticket = access.TicketFrom(http.Headers.Authorization.ToString(), http.Query["ticket"]);
             if (ticket is null || !photos.TryViewerTicket(ticket, out DigitalMenuPlayerAccess.Grant grant) || grant!.OrganizationId != organization.Value || grant.StoreId != store.Value) return Results.Unauthorized();
-            DigitalMenuEntertainment attachment = (await service.EntertainmentAsync(organization.Value, store.Value, http.HttpContext.RequestAborted)).Attachment; return Results.PhysicalFile(Path.GetFullPath(attachment.AttPath), contentType: attachment.Media == "video" ? "video/mp4" : null, enableRangeProcessing: true);
+            DigitalMenuEntertainment? attachment = (await service.EntertainmentAsync(organization.Value, store.Value, http.HttpContext.RequestAborted)).Attachment; if (attachment is null) return Results.NotFound(); return TypedResults.PhysicalFile(Path.GetFullPath(attachment.AttPath), contentType: attachment.Media == "video" ? "video/mp4" : null, enableRangeProcessing: true);
         }).DisableAntiforgery();
-#endif
         admin.MapGet("/digital-menu/{menuId}/player", async (
             HttpRequest request,
             String menuId,
@@ -620,7 +618,7 @@ public partial class Program
             try { return Results.Ok(await connector.ValidateAsync(organizationId, storeId, input.Token, request.HttpContext.RequestAborted)); }
             catch { return Results.Json(new { error = "Could not verify the Galaxy Market token. Check the token and connection." }, statusCode: 503); }
         }).DisableAntiforgery();
-#if ADMIN_TOOLS_WRITTEN // Out: caller-context authorization and integrated captures stand on services written nowhere; the local root certificate on CertificateTrustService, which has no twin: the project holds no local certificate authority.
+#if ADMIN_TOOLS_WRITTEN // Out: caller-context authorization and integrated captures stand on services written nowhere.
         CallerContextAuthorization(localApi);
 
         var proofs = app.MapGroup(ProductApiRoutes.IntegratedCaptures).RequireAuthorization(
@@ -683,13 +681,12 @@ public partial class Program
             SamplePage? body = await store.CancelAsync(caller, sampleId, token);
             return body == null ? Results.Conflict() : Results.Ok(body);
         }).DisableAntiforgery();
-
+#endif
         localApi.MapGet(CertificateTrustService.RootCertificateRoute, (CertificateTrustService trust) =>
         {
             ProductEdgeInternalCertificateMaterial root = trust.ReadRootCertificateForDerDownload();
             return Results.File(root.CertificateDer, "application/pkix-cert", "oblaro-product-edge-local-root.cer");
         }).DisableAntiforgery();
-#endif
 
         if (FirewallService.IsInteractive())
         {
