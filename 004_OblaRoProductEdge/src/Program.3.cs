@@ -77,10 +77,9 @@ public partial class Program
         // Out: ItemDescriptionService, CatalogBackupImporter and ExcelCatalogValidator, registrations of no class, called by nothing else.
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<CatalogDraftStore>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
-#if ADMIN_TOOLS_WRITTEN
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
-#endif
+        builder.Services.AddSingleton<CertificateTrustService>();
         // The product-data providers (Go-UPC, UPCitemdb, OpenAI, the managed gateway), their keys in the
         // Firebird SETUP row, the UPC photo tickets and the background item photo; each client from the factory.
         builder.Services.AddHttpClient();
@@ -252,7 +251,6 @@ public partial class Program
         admin.MapPost("/catalogs/drafts/{draftId}/approve", async (String draftId, CatalogDraftApprovalRequest? request, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.ApproveAsync(draftId, null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
         admin.MapPost("/catalogs/drafts/{draftId}/request-change", async (String draftId, CatalogDraftApprovalRequest? request, CatalogDraftStore drafts, CancellationToken token) => { Object? body = await drafts.RequestChangesAsync(draftId, null, token); return Results.Ok(new { ready = body != null, body }); }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN // Out: discounts and coupons stand on services written nowhere; the attachment route on the OrganizationId/StoreId binders, a viewer ticket and an entertainment attachment written nowhere.
         admin.MapGet("/discounts", async (OrganizationId organization, StoreId store, FirebirdDiscountService discounts, CancellationToken token) =>
         {
             FirebirdDiscountListResult result = await discounts.ListAsync(organization.Value, store.Value, token);
@@ -277,9 +275,8 @@ public partial class Program
         admin.MapGet("/digital-menu/att", async (HttpRequest http, OrganizationId organization, StoreId store, DigitalMenuPlayerAccess access, DigitalMenuPhotos photos, FirebirdDigitalMenuService service) => {
             String? ticket = access.TicketFrom(http.Headers.Authorization.ToString(), http.Query["ticket"]);
             if (ticket is null || !photos.TryViewerTicket(ticket, out DigitalMenuPlayerAccess.Grant grant) || grant!.OrganizationId != organization.Value || grant.StoreId != store.Value) return Results.Unauthorized();
-            DigitalMenuEntertainment attachment = (await service.EntertainmentAsync(organization.Value, store.Value, http.HttpContext.RequestAborted)).Attachment; return Results.PhysicalFile(Path.GetFullPath(attachment.AttPath), contentType: attachment.Media == "video" ? "video/mp4" : null, enableRangeProcessing: true);
+            DigitalMenuEntertainment? attachment = (await service.EntertainmentAsync(organization.Value, store.Value, http.HttpContext.RequestAborted)).Attachment; if (attachment is null) return Results.NotFound(); return TypedResults.PhysicalFile(Path.GetFullPath(attachment.AttPath), contentType: attachment.Media == "video" ? "video/mp4" : null, enableRangeProcessing: true);
         }).DisableAntiforgery();
-#endif
         admin.MapGet("/digital-menu/{menuId}/player", async (
             HttpRequest request,
             String menuId,
@@ -683,13 +680,11 @@ public partial class Program
             return body == null ? Results.Conflict() : Results.Ok(body);
         }).DisableAntiforgery();
 
-#if ADMIN_TOOLS_WRITTEN // Out: the local root certificate stands on CertificateTrustService, which has no twin: the project holds no local certificate authority.
         localApi.MapGet(CertificateTrustService.RootCertificateRoute, (CertificateTrustService trust) =>
         {
             ProductEdgeInternalCertificateMaterial root = trust.ReadRootCertificateForDerDownload();
             return Results.File(root.CertificateDer, "application/pkix-cert", "oblaro-product-edge-local-root.cer");
         }).DisableAntiforgery();
-#endif
 
         if (FirewallService.IsInteractive())
         {
