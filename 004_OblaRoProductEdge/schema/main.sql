@@ -884,6 +884,7 @@ CREATE TABLE "SETUP" (
   "VALUEFEE" NUMERIC(18,4),
   "LANG" SMALLINT,
   "PRINTERRPT" VARCHAR(100),
+  "PRINTEREXP" VARCHAR(100), -- the expense report's printer (P3's LegacyPrinterSetupService)
   "BARCODE_SCANNER" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdBarcodeScannerStorage (also added on first save)
   "INVOICE_CLOUD_KEY" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdInvoiceSettings (also added on first save)
   "NMI_ENV" VARCHAR(10) DEFAULT 'SANDBOX' NOT NULL, -- NMI_*: FirebirdNmiSettings (added by NmiSchemaPreparation on the Windows database host)
@@ -899,6 +900,8 @@ CREATE TABLE "STATION" (
   "ID" INTEGER NOT NULL,
   "PRICEDEF" INTEGER,
   "DELETED" SMALLINT,
+  "PRINTERNAME" VARCHAR(100), -- the station's receipt printer (P3's LegacyReceiptProfileService)
+  "AUTOCUT" SMALLINT,
   CONSTRAINT PK_STATION PRIMARY KEY ("ID")
 );
 

@@ -23,6 +23,10 @@ CREATE TABLE "DETSALE" (
 );
 
 CREATE TABLE "HEADSALE" (
-  "XDATE" DATE
+  "XDATE" DATE,
+  "NUMINV" INTEGER, -- the sale's invoice, its DETSALE lines' NUMINV
+  "CUSTOMER" VARCHAR(60),
+  "TOTAL" NUMERIC(18,4),
+  "CATERING" SMALLINT -- 1 for a catering sale (P3's catering reports)
 );
 

@@ -42,11 +42,9 @@ builder.Services.AddSingleton(sp => new InvoiceInstallationAccess(sp.GetRequired
 builder.Services.AddHttpClient<FirebaseLicenseClient>(c => c.BaseAddress = new Uri(runtime.LicenseUrl.TrimEnd('/') + "/"));
 builder.Services.AddSingleton(runtime);
 builder.Services.AddSingleton(new LicenseStore(runtime.LicensePath));
-#if PRINTER_SETUP
 builder.Services.AddSingleton<PrinterSetupService>();
 builder.Services.AddSingleton<LegacyPrinterSetupService>();
 builder.Services.AddSingleton<LegacyReceiptProfileService>();
-#endif
 builder.Services.AddSingleton<BarcodeScannerSettings>();
 builder.Services.AddSingleton<LegacyUpdateGuard>();
 builder.Services.AddSingleton<InvoiceSetup>();
@@ -66,7 +64,7 @@ builder.Services.AddHttpClient<ManagedProviderGateway>();
 // builder.Services.AddHttpClient<LegacyLicenseHelperService>();
 builder.Services.AddSingleton<LegacyLogServerWriter>();
 // builder.Services.AddSingleton<UpcLookupService>();
-// builder.Services.AddSingleton<CateringReportService>(); (see PRINTER_SETUP below)
+builder.Services.AddSingleton<CateringReportService>();
 // builder.Services.AddSingleton<UpdateGate>();
 builder.Services.AddSingleton<LocalIdentity>();
 // builder.Services.AddSingleton<FingerprintVerificationService>(sp => new(runtime, sp.GetRequiredService<LocalIdentity>(), sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>().ContentRootPath, sp.GetRequiredService<ManagedProviderState>(), sp.GetRequiredService<LegacyLogServerWriter>()));
@@ -226,10 +224,6 @@ app.MapPost("/api/firebird/database/create-filename", async (HttpRequest request
 
 // Identifies this installation for the sales store's LogServer heartbeats.
 app.MapGet("/api/identity", (LocalIdentity identity, FirebirdSetupService setup) => Results.Ok(new { instanceId = identity.InstanceId, deviceId = identity.DeviceId, scope = "local-product-edge-server", hardwareGuidAvailable = identity.HardwareGuidAvailable, projectPath = Path.GetFullPath(setup.SelfDescribedProjectPath) }));
-// Printer, station receipt profile and catering report setup: PrinterSetupService, LegacyPrinterSetupService,
-// LegacyReceiptProfileService, CateringReportService and the catering reads stand nowhere, nor any model or
-// table of theirs; kept out until they are written.
-#if PRINTER_SETUP
 app.MapGet("/api/setup/printers", async (PrinterSetupService service, CancellationToken cancellationToken) => Results.Ok(await service.Refresh(cancellationToken)));
 app.MapPost("/api/setup/printers", async (PrinterSetupService service, CancellationToken cancellationToken) => Results.Ok(await service.Discover(cancellationToken)));
 app.MapPost("/api/setup/printers/{id}/model", async (string id, HttpRequest request, PrinterSetupService service, CancellationToken cancellationToken) => { var input = await request.ReadFromJsonAsync<PrinterModelRequest>(cancellationToken); return input == null ? Results.BadRequest() : Results.Ok(await service.SaveModel(id, input, cancellationToken)); });
@@ -255,7 +249,6 @@ app.MapGet("/api/catering-reports/months", async (LegacyLogServerWriter log, Can
 app.MapGet("/api/catering-reports/summary", async (LegacyLogServerWriter log, int year, int month, CancellationToken cancellationToken) => { try { return Results.Ok(await log.ReadCateringSummaryAsync(year, month, cancellationToken)); } catch (ArgumentOutOfRangeException) { return Results.BadRequest(new { error = "Invalid catering report month." }); } });
 app.MapGet("/api/catering-reports/monthly", async (CateringReportService service, int year, int month, bool? refresh, CancellationToken cancellationToken) => { try { return Results.Ok(await service.ReadMonthlyAsync(year, month, refresh ?? false, cancellationToken)); } catch (ArgumentOutOfRangeException) { return Results.BadRequest(new { error = "Invalid catering report month." }); } });
 app.MapGet("/api/catering-reports/monthly/{id:int}/image", (int id, int year, int month, LegacyLogServerWriter log) => log.CateringReportImage(id, year, month) is { } path ? Results.File(path, "image/png") : Results.NotFound());
-#endif
 app.MapGet("/api/setup/barcode-scanner", async (string? organizationId, string? storeId, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => (await AdminAccessAsync(context.Request, organizationId, storeId, "management.store_setup")) ?? Results.Ok(await settings.ReadAsync(organizationId!, storeId!, cancellationToken)));
 app.MapPost("/api/setup/barcode-scanner", async (string? organizationId, string? storeId, HttpRequest request, BarcodeScannerSettings settings, HttpContext context, CancellationToken cancellationToken) => { var denied = await AdminWriteAccessAsync(context, request, "management.store_setup", cancellationToken); if (denied != null) return denied; var input = await request.ReadFromJsonAsync<BarcodeScannerConfiguration>(cancellationToken); if (input == null) return Results.BadRequest(); await settings.SaveAsync(organizationId!, storeId!, new BarcodeScannerWrite(input.Provider, input.LicenseKey), cancellationToken); return Results.Ok(await settings.ReadAsync(organizationId!, storeId!, cancellationToken)); });
 app.MapGet("/api/purchasing/barcode-scanner", async (string? organizationId, string? storeId, string permission, BarcodeScannerSettings settings, CloudScanRelay relay, HttpRequest request) =>
