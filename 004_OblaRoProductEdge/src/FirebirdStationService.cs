@@ -10,8 +10,9 @@ namespace OblaRo.ProductEdge;
 /// </summary>
 public sealed class FirebirdStationService(FirebirdConnectionProfileStore profiles)
 {
-    public async Task<IReadOnlyList<FirebirdStationDocument>> ReadAsync(string organizationId, string storeId, CancellationToken ct)
-        => [.. (await FirebirdDocumentRows.ReadAsync<FirebirdStationDocument>(profiles, organizationId, storeId, "STATION", ct)).Select(row => row with { Checksum = FirebirdCustomerSql.Checksum(row) })];
+    /// <summary>Each row carries the checksum SaveAsync and ArchiveAsync compare with.</summary>
+    public Task<IReadOnlyList<FirebirdStationDocument>> ReadAsync(string organizationId, string storeId, CancellationToken ct)
+        => FirebirdDocumentRows.ReadAsync<FirebirdStationDocument>(profiles, organizationId, storeId, "STATION", ct);
 
     /// <summary>Inserts a station (no id) or updates the one read with the expected checksum.</summary>
     public Task<FirebirdStationDocument> SaveAsync(string organizationId, string storeId, FirebirdStationDocument input, CancellationToken ct)

@@ -5,7 +5,10 @@ namespace OblaRo.ProductEdge;
 
 /// <summary>ExpectedChecksum is the SETUP checksum the printer list was read with.</summary>
 public sealed record LegacyPrinterRequest(string? ExpectedChecksum);
-/// <summary>Key is what the legacy POS keeps in SETUP: a Windows printer's name or a network printer's id.</summary>
+/// <summary>
+/// Key is what the legacy POS keeps in SETUP: a Windows printer's name or a network printer's id
+/// (an IPv4 address[:port] is taken too).
+/// </summary>
 public sealed record LegacyReportPrinter(string Key, string Name, string Kind);
 public sealed record LegacyReportPrinters(string Selected, string Checksum, LegacyReportPrinter[] Printers);
 public sealed record LegacySalesReportNext(string Printer, bool Available, bool DirectPrint);
@@ -37,7 +40,8 @@ public sealed class LegacyPrinterSetupService(FirebirdConnectionProfileStore pro
     public async Task<LegacySalesReportNext> ReadSalesReportNext()
     {
         var report = await ReadPrintersAsync(SalesColumn, CancellationToken.None);
-        return new(report.Selected, report.Printers.Any(p => string.Equals(p.Key, report.Selected, StringComparison.OrdinalIgnoreCase)), FirebirdClockReportService.SupportsDirectPrint(report.Selected));
+        return new(report.Selected, report.Printers.Any(p => string.Equals(p.Key, report.Selected, StringComparison.OrdinalIgnoreCase)) || printers.Resolve(report.Selected).Address != null,
+            FirebirdClockReportService.SupportsDirectPrint(report.Selected));
     }
 
     public Task<LegacyReportPrinters> ReadSalesReportPrinters(CancellationToken cancellationToken) => ReadPrintersAsync(SalesColumn, cancellationToken);
@@ -62,7 +66,7 @@ public sealed class LegacyPrinterSetupService(FirebirdConnectionProfileStore pro
 
     private async Task<LegacyReportPrinters> SaveAsync(string column, string key, string? expectedChecksum)
     {
-        if (key.Length > 0 && !Choices().Any(p => p.Key == key)) throw new ArgumentException("Choose one of the listed printers.");
+        if (key.Length > 0 && !Choices().Any(p => p.Key == key) && printers.Resolve(key).Address == null) throw new ArgumentException("Choose one of the listed printers.");
         var node = await database.GetSystemNodeConfigurationAsync();
         await setup.SaveAsync(node.OrganizationId, node.StoreId, new(new Dictionary<string, JsonElement> { [column] = JsonSerializer.SerializeToElement(key) }, expectedChecksum));
         return await ReadPrintersAsync(column, CancellationToken.None);
