@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -23,6 +24,65 @@ public sealed class PrinterSetupJobTests(ManagementHost host)
         using var bytes = new MemoryStream();
         await client.GetStream().CopyToAsync(bytes);
         return Encoding.ASCII.GetString(bytes.ToArray());
+    }
+
+    // P3-06: P3 started in its own network namespace, linked by a veth pair to the printer's, so
+    // nothing leaves this machine (its routes answer on a Unix socket). The printer discovery finds,
+    // is given a model and prints on, and once it stops answering, the test page is previewed.
+    [Fact]
+    public async Task PrinterFoundOnTheLinkIsGivenAModelPrintedOnAndPreviewed()
+    {
+        string a = $"p3h{Environment.ProcessId}a", b = $"p3h{Environment.ProcessId}b", data = Path.Combine(host.DataDirectory, "p3-06"), socket = Path.Combine(data, "p3.sock");
+        static async Task<int> Run(string args) { using var ip = Process.Start("ip", args); await ip.WaitForExitAsync(); return ip.ExitCode; }
+        static async Task Ip(string args) => Assert.Equal(0, await Run(args));
+        // Making a namespace needs CAP_SYS_ADMIN; a machine that withholds it cannot hold the printer apart.
+        if (await Run($"netns add {a}") != 0) return;
+        await Ip($"netns add {b}");
+        Process? p3 = null;
+        try
+        {
+            await Ip($"link add {a} netns {a} type veth peer name {b} netns {b}");
+            foreach (var command in new[] { $"-n {a} addr add 10.213.0.1/24 dev {a}", $"-n {a} link set {a} up", $"-n {a} route add default dev {a}", $"-n {b} addr add 10.213.0.2/24 dev {b}", $"-n {b} link set {b} up" })
+                await Ip(command);
+            using var printer = Process.Start(new ProcessStartInfo("ip", ["netns", "exec", b, "python3", "-c", "import socket,threading\nu=socket.socket(2,2);u.setsockopt(1,6,1);u.bind(('',9000));t=socket.create_server(('',9100))\n" +
+                "def xp():\n while 1:\n  d,a=u.recvfrom(64)\n  if d==b'XP0001FIND':u.sendto(b'XP0001FOUND'+bytes.fromhex('001122960601')+bytes(17),(a[0],9000))\n" +
+                "threading.Thread(target=xp,daemon=True).start();print(flush=True)\nc,_=t.accept();b=b''\nwhile (r:=c.recv(4096)):b+=r\nprint(b.decode('latin-1').replace('\\n','|'),flush=True)"]) { RedirectStandardOutput = true })!;
+            await printer.StandardOutput.ReadLineAsync();
+            var start = new ProcessStartInfo("ip", ["netns", "exec", a, "dotnet", typeof(global::Program).Assembly.Location]);
+            foreach (var (name, value) in new[] { ("DataDirectory", Directory.CreateDirectory(data).FullName), ("ListenUrl", "http://unix:" + socket), ("LicenseUrl", "http://127.0.0.1:9/license"), ("Logging__LogLevel__Default", "Warning") })
+                start.Environment[name] = value;
+            p3 = Process.Start(start)!;
+            using var client = new HttpClient(new SocketsHttpHandler { ConnectCallback = async (_, token) =>
+            {
+                var unix = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+                await unix.ConnectAsync(new UnixDomainSocketEndPoint(socket), token);
+                return new NetworkStream(unix, true);
+            } }) { BaseAddress = new("http://localhost") };
+            for (var tries = 0; tries < 60 && !File.Exists(socket); tries++) await Task.Delay(500);
+
+            var found = (await (await client.PostAsync("/api/setup/printers", null)).Content.ReadFromJsonAsync<JsonNode>())!["printers"]!.AsArray().Single()!;
+            var id = found["id"]!.GetValue<string>();
+            Assert.Equal(("00-11-22-96-06-01", "10.213.0.2"), (id, found["address"]!.GetValue<string>()));
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/setup/printers/{id}/test", new { printerType = "kitchen" })).StatusCode);
+            await client.PostAsJsonAsync($"/api/setup/printers/{id}/model", new { model = "escpos-58" });
+            await client.PostAsJsonAsync($"/api/setup/printers/{id}/advanced", new { height = 600 });
+            Assert.True((await (await client.PostAsJsonAsync($"/api/setup/printers/{id}/test", new { printerType = "kitchen" })).Content.ReadFromJsonAsync<JsonNode>())!["printed"]!.GetValue<bool>());
+            var page = await printer.StandardOutput.ReadLineAsync();
+            Assert.StartsWith("\u001B@OBLARO|KITCHEN PRINTER TEST|", page);
+            Assert.EndsWith("|\u001BJ\u00FF\u001BJK\u001DV\u0001", page);
+
+            await printer.WaitForExitAsync();
+            var preview = (await (await client.PostAsJsonAsync($"/api/setup/printers/{id}/test", new { printerType = "receipt" })).Content.ReadFromJsonAsync<JsonNode>())!;
+            Assert.False(preview["printed"]!.GetValue<bool>());
+            Assert.Equal("image/png", (await client.GetAsync(preview["image"]!.GetValue<string>())).Content.Headers.ContentType!.MediaType);
+            Assert.Equal("escpos-58", (await client.GetFromJsonAsync<JsonNode>("/api/setup/printers"))!["printers"]![0]!["model"]!.GetValue<string>());
+        }
+        finally
+        {
+            p3?.Kill();
+            await Ip($"netns del {a}");
+            await Ip($"netns del {b}");
+        }
     }
 
     // P3-07: the sales report printer is saved in SETUP with the checksum it was read with (a stale
