@@ -30,7 +30,7 @@ public sealed partial class LegacyLogServerWriter
     }
 
     public string? CateringReportImage(int id, int year, int month)
-        => month is >= 1 and <= 12 && year is >= 1 and <= 9999 && File.Exists(CateringReportImagePath(id, year, month)) ? CateringReportImagePath(id, year, month) : null;
+        => month is >= 1 and <= 12 && year is >= 1 and <= 9998 && File.Exists(CateringReportImagePath(id, year, month)) ? CateringReportImagePath(id, year, month) : null;
 
     internal string CateringReportImagePath(int id, int year, int month)
         => Path.Combine(_options.DataDirectory, "catering-reports", $"{year:D4}-{month:D2}", $"{id}.png");

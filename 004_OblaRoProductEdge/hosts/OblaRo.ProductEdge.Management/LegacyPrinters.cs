@@ -31,7 +31,7 @@ public sealed class LegacyPrinterSetupService(FirebirdConnectionProfileStore pro
     {
         var printer = (await ReadPrintersAsync(SalesColumn, cancellationToken)).Selected;
         var (address, port, width) = printers.Resolve(printer);
-        var printed = await ReceiptTestPage.PrintOrPreviewAsync(ReceiptTestPage.Lines("ORDERS BOARD TEST", printerType ?? "", printer), address, port, width, 0, true, printers.PreviewPath(id), cancellationToken);
+        var printed = await ReceiptTestPage.PrintOrPreviewAsync(ReceiptTestPage.Lines("ORDERS BOARD TEST", printerType is null ? [printer] : [printer, printerType]), address, port, width, 0, true, printers.PreviewPath(id), cancellationToken);
         return printed ? new(id, true, $"Test page sent to {address}:{port}.", null)
             : new(id, false, "The sales report printer is not a network printer that answers; the test page is shown as a preview.", $"/api/setup/printers/{Uri.EscapeDataString(id)}/image");
     }
