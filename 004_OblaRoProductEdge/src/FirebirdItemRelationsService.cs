@@ -54,7 +54,7 @@ public sealed class FirebirdItemRelationsService(FirebirdConnectionProfileStore 
             if (kind == "promotions")
                 foreach (var p in input.Promotions)
                     await ExecuteAsync(db, tx, "INSERT INTO ITEMS_SPECIAL(ID,PRICE,SPLITPRICE,DSTARTING,DENDING,LIMITPUR,MINPUR) VALUES(@item,@price,@split,@start,@end,@limit,@minimum)", cancellationToken,
-                        ("@item", itemId), ("@price", p.Price), ("@split", int.TryParse(p.SplitPrice, out var split) ? split : 0), ("@start", Date(p.StartingDate)), ("@end", Date(p.EndingDate)), ("@limit", p.LimitPurchase), ("@minimum", (int)p.MinimumPurchase));
+                        ("@item", itemId), ("@price", p.Price), ("@split", int.TryParse(p.SplitPrice, out var split) ? split : (int?)null), ("@start", Date(p.StartingDate)), ("@end", Date(p.EndingDate)), ("@limit", p.LimitPurchase), ("@minimum", (int)p.MinimumPurchase));
             else if (kind == "vendors")
                 foreach (var v in input.Vendors)
                     await ExecuteAsync(db, tx, "INSERT INTO ITEMS_IVENDOR(IDITEM,IDVENDOR,NAMEVENDOR,XDATE,COSTVENDOR,NOINVOICE,BALANCE) VALUES(@item,@vendor,@name,@date,@cost,@invoice,@balance)", cancellationToken,

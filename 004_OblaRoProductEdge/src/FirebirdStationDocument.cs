@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace OblaRo.ProductEdge;
 
 /// <summary>
@@ -94,8 +96,9 @@ public sealed record FirebirdStationDocument
     public int PrinterFlowControl { get; init; }
     /// <summary>
     /// This also defaults to 1, so an unset document compares unequal to one that explicitly holds
-    /// 0.
+    /// 0. Its column is the POS's PRICEDEF, the default price level the kiosk menu reads.
     /// </summary>
+    [Column("PRICEDEF")]
     public int DefaultPrice { get; init; } = 1;
     public string Snpax { get; init; } = "";
     /// <summary>

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Globalization;
 using System.Reflection;
 using FirebirdSql.Data.FirebirdClient;
@@ -6,7 +7,8 @@ namespace OblaRo.ProductEdge;
 
 /// <summary>
 /// Reads the STATION rows. Each column fills the document property of the same name (case
-/// ignored); columns without a property are skipped and missing columns keep the defaults.
+/// ignored), or the one whose [Column] names it; columns without a property are skipped and
+/// missing columns keep the defaults.
 /// </summary>
 public sealed class FirebirdStationService(FirebirdConnectionProfileStore profiles)
 {
@@ -81,8 +83,8 @@ internal static class FirebirdDocumentRows
         else if (current is not null) throw new InvalidOperationException($"The assigned {table} ID already exists. Refresh and try again.");
         var columns = await ColumnsAsync(db, tx, table, ct);
         var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(x => x.CanWrite && !Keys.Contains(x.Name) && columns.Contains(x.Name)).ToArray();
-        var names = properties.Select(x => FirebirdCustomerSql.Quote(columns.First(column => string.Equals(column, x.Name, StringComparison.OrdinalIgnoreCase)))).ToArray();
+            .Where(x => x.CanWrite && !Keys.Contains(x.Name) && columns.Contains(Column(x))).ToArray();
+        var names = properties.Select(x => FirebirdCustomerSql.Quote(columns.First(column => string.Equals(column, Column(x), StringComparison.OrdinalIgnoreCase)))).ToArray();
         await using (var command = new FbCommand(update
             ? $"UPDATE {table} SET " + (names.Length == 0 ? "ID=ID" : string.Join(',', names.Select((name, i) => $"{name}=@p{i}"))) + " WHERE ID=@id"
             : $"INSERT INTO {table} (ID" + string.Concat(names.Select(name => "," + name)) + ") VALUES (@id" + string.Concat(names.Select((_, i) => $",@p{i}")) + ")", db, tx))
@@ -100,6 +102,9 @@ internal static class FirebirdDocumentRows
         await tx.CommitAsync(ct);
         return saved;
     }
+
+    /// <summary>The column a property is stored in: its [Column] name, or else its own name.</summary>
+    private static string Column(PropertyInfo property) => property.GetCustomAttribute<ColumnAttribute>()?.Name ?? property.Name;
 
     private static async Task<FbConnection> OpenAsync(FirebirdConnectionProfileStore profiles, string organizationId, string storeId, CancellationToken ct)
     {
@@ -132,7 +137,7 @@ internal static class FirebirdDocumentRows
         if (id is not null) command.Parameters.AddWithValue("@id", id.Value);
         await using var reader = await command.ExecuteReaderAsync(ct);
         var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.CanWrite)
-            .ToDictionary(x => x.Name, StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(Column, StringComparer.OrdinalIgnoreCase);
         var rows = new List<T>();
         while (await reader.ReadAsync(ct))
         {

@@ -14,7 +14,13 @@ public sealed class ManagementRouteTests(EdgeHost host)
     {
         await CatalogRouteTests.SeedItemAsync(3601, "918360001", "ROUTES LABEL");
         var refused = await host.JsonAsync(HttpMethod.Post, "/api/firebird/items/3601/print-label", new { quantity = 1 }, HttpStatusCode.BadRequest);
-        Assert.False(string.IsNullOrWhiteSpace(refused.GetProperty("error").GetString()));
+        Assert.StartsWith("Enable Label printer", refused.GetProperty("error").GetString());
+        // Enabled in the store setup (SETUP.ZEBRA), the print goes on to the Windows queue, which is not here.
+        var setup = await host.JsonAsync(HttpMethod.Get, "/api/firebird/store-setup");
+        await host.JsonAsync(HttpMethod.Post, "/api/firebird/store-setup",
+            new { values = new Dictionary<string, object> { ["ID"] = 1, ["ZEBRA"] = 1 }, expectedChecksum = setup.GetProperty("checksum").GetString() });
+        refused = await host.JsonAsync(HttpMethod.Post, "/api/firebird/items/3601/print-label", new { quantity = 1 }, HttpStatusCode.BadRequest);
+        Assert.Contains("label printer to 'zebra'", refused.GetProperty("error").GetString());
     }
 
     [Fact]
@@ -23,6 +29,14 @@ public sealed class ManagementRouteTests(EdgeHost host)
         await CatalogRouteTests.SeedItemAsync(3701, "918370001", "ROUTES SIGN");
         Assert.Contains("918370001", (await host.JsonAsync(HttpMethod.Get, "/api/firebird/price-signs?query=ROUTES%20SIGN&searchBy=containing")).GetRawText());
         Assert.Contains("ROUTES SECTION", (await host.JsonAsync(HttpMethod.Post, "/api/firebird/price-signs/sections/refresh")).GetRawText());
+        // A promotion saved without a split price is signed at its own price.
+        var relations = await host.JsonAsync(HttpMethod.Get, "/api/firebird/items/3701/relations");
+        await host.JsonAsync(HttpMethod.Put, "/api/firebird/items/3701/relations", new
+        {
+            expectedChecksum = relations.GetProperty("checksum").GetString(), vendors = Array.Empty<object>(), auxCodes = Array.Empty<object>(), modifiers = Array.Empty<object>(),
+            promotions = new[] { new { startingDate = $"{DateTime.Today.AddDays(-1):yyyy-MM-dd}", endingDate = $"{DateTime.Today.AddDays(1):yyyy-MM-dd}", splitPrice = "", limitPurchase = 0, price = 0.99m, minimumPurchase = 0m } }
+        });
+        Assert.Contains("\"signPrice\":\"0.99\"", (await host.JsonAsync(HttpMethod.Get, "/api/firebird/price-signs?query=ROUTES%20SIGN&searchBy=containing")).GetRawText());
     }
 
     [Fact]

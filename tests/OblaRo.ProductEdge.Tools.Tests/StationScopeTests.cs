@@ -30,13 +30,13 @@ public sealed class StationScopeTests
         Path.Combine(Directory.CreateDirectory(Path.Combine(EdgeHost.Data, "edge", "station-bindings")).FullName, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token))) + ".json"),
         JsonSerializer.Serialize(new { organizationId = EdgeHost.Organization, storeId = store, stationId = 4, menuKeys }));
 
-    async Task<HttpResponseMessage> SendAsync(string method, string path, object? body = null, string token = "s10043", string? grant = null)
+    async Task<HttpResponseMessage> SendAsync(string method, string path, object? body = null, string token = "s10043", string? grant = null, bool clipboard = true)
     {
         var request = new HttpRequestMessage(new HttpMethod(method), "/api/v1/admin/" + path) { Content = body is null ? null : JsonContent.Create(body) };
         request.Headers.Authorization = new("Bearer", host.Service<ProductEdgeRuntimeConfiguration>().SecureToken);
         if (token.Length > 0) request.Headers.Add("X-Edge-Station-Token", token);
         if (grant is not null) request.Headers.Add("X-Edge-Player-Grant", grant);
-        request.Headers.Add("X-Edge-Clipboard-Image", "true");
+        if (clipboard) request.Headers.Add("X-Edge-Clipboard-Image", "true");
         return await host.Client.SendAsync(request);
     }
 
@@ -50,8 +50,14 @@ public sealed class StationScopeTests
     [Fact] // P1-43
     public async Task StationIsSavedReadAndMirroredToTheLogServer()
     {
-        var id = (await JsonAsync("POST", "stations/" + Scope, new { })).GetProperty("id").GetInt32();
-        Assert.Contains((await JsonAsync("GET", "stations/" + Scope)).EnumerateArray(), station => station.GetProperty("id").GetInt32() == id);
+        var id = (await JsonAsync("POST", "stations/" + Scope, new { description = "Lane 10043", scanner = 1, defaultPrice = 2 })).GetProperty("id").GetInt32();
+        var station = Assert.Single((await JsonAsync("GET", "stations/" + Scope)).EnumerateArray(), s => s.GetProperty("id").GetInt32() == id);
+        Assert.Equal(("Lane 10043", 1, 2), (station.GetProperty("description").GetString(), station.GetProperty("scanner").GetInt32(), station.GetProperty("defaultPrice").GetInt32()));
+        await using var pos = new FbConnection(EdgeHost.Connection(host.Main));
+        await pos.OpenAsync();
+        var priceLevel = new FbCommand("SELECT PRICEDEF FROM STATION WHERE ID=@id", pos); // the kiosk menu's default price level
+        priceLevel.Parameters.AddWithValue("@id", id);
+        Assert.Equal(2, Convert.ToInt32(await priceLevel.ExecuteScalarAsync()));
         await using var log = new FbConnection(EdgeHost.Connection(host.Log));
         await log.OpenAsync();
         Assert.Equal(1, Convert.ToInt32(await new FbCommand("SELECT COUNT(*) FROM LOGSQL WHERE SOURCE='STATION'", log).ExecuteScalarAsync()));
@@ -65,6 +71,7 @@ public sealed class StationScopeTests
         (await host.Client.PostAsJsonAsync(native + "/claim", new { })).EnsureSuccessStatusCode();
         (await host.Client.PostAsJsonAsync(native + "/authorize", new { operation = "pairing", target = "BT:00:11:22:33:44:66" })).EnsureSuccessStatusCode();
         (await host.Client.PostAsJsonAsync(native + "/complete", new { state = "verified", target = "BT:00:11:22:33:44:66" })).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync("GET", $"printers/{Scope}/clipboard/{ticket}", clipboard: false)).StatusCode);
         var result = await JsonAsync("GET", $"printers/{Scope}/clipboard/{ticket}");
         Assert.Equal(("verified", "BT:00:11:22:33:44:66"), (result.GetProperty("state").GetString(), result.GetProperty("target").GetString()));
     }
