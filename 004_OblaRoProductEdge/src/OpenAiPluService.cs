@@ -86,14 +86,18 @@ public sealed class OpenAiPluService(HttpClient http, IOpenAiPluKeys keys, IPluG
     }
 
     /// <summary>
-    /// Confirms the saved key (or the shared gateway) by listing OpenAI's models; no picture is
-    /// drawn and nothing counts against the daily limit.
+    /// Confirms the saved key (or the shared gateway) with the shortest text request, a target the
+    /// shared gateway relays (it relays no model listing); no picture is drawn and nothing counts
+    /// against the daily limit.
     /// </summary>
     public async Task ValidateAsync(string org, string store, CancellationToken ct)
     {
         if (!await keys.ConfiguredAsync(org, store, ct)) throw new InvalidOperationException("Configure OpenAI in Setup > API first.");
         var shared = managed is not null && await managed.HasAccessAsync(ct);
-        using var request = new HttpRequestMessage(HttpMethod.Get, (shared ? new EdgeOptions() : options.Value).OpenAiUrl.TrimEnd('/') + "/v1/models");
+        using var request = new HttpRequestMessage(HttpMethod.Post, (shared ? new EdgeOptions() : options.Value).OpenAiUrl.TrimEnd('/') + "/v1/responses")
+        {
+            Content = JsonContent.Create(new { model = "gpt-4.1-mini", input = "Answer OK.", max_output_tokens = 16 })
+        };
         if (!shared) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await keys.ReadAsync(org, store, ct));
         try
         {

@@ -74,9 +74,8 @@ public partial class Program
         builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
-        // The routes' Results.Forbid() answers 403 through an authentication scheme: the loopback administration one the store host signs in with.
-        builder.Services.AddSingleton(services => new LoopbackAdministrationCredentialProvider(services.GetRequiredService<Microsoft.Extensions.Options.IOptions<EdgeOptions>>().Value.DataDirectory));
-        builder.Services.AddAuthentication(LoopbackAdministrationAuthenticationHandler.SchemeName).AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, LoopbackAdministrationAuthenticationHandler>(LoopbackAdministrationAuthenticationHandler.SchemeName, null);
+        // The routes' Results.Forbid() answers 403 through an authentication scheme.
+        builder.Services.AddAuthentication(EdgeRefusalAuthenticationHandler.SchemeName).AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, EdgeRefusalAuthenticationHandler>(EdgeRefusalAuthenticationHandler.SchemeName, null);
 #if ADMIN_TOOLS_WRITTEN // Out: the database browser, catalog drafts, discounts and coupons are written nowhere in the project (issue 10).
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<ItemDescriptionService>(); builder.Services.AddSingleton<CatalogBackupImporter>(); builder.Services.AddSingleton<ExcelCatalogValidator>(); builder.Services.AddSingleton<CatalogDraftStore>();
 #endif

@@ -10,11 +10,15 @@
 //   KitchenHub.cs the KitchenHub partner API: stores, delivery providers and menus.
 //   SideKitchens.cs the Product Edge API's side kitchens and menu-builder icon search (P4).
 // Everything is kept in memory while it runs. Start: dotnet run --project stubs/CloudStandIn
-// (listens on http://127.0.0.1:47900 unless --urls says otherwise).
+// (listens on http://127.0.0.1:47900 unless --urls says otherwise, and where it may bind that port,
+// on https://127.0.0.1:443 for the product pictures).
 using OblaRo.CloudStandIn;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:47900");
+var certificate = Path.Combine(Path.GetTempPath(), "oblaro-cloud-standin.pem");
+if (Providers.ServePicturesOverHttps(builder, certificate))
+    Console.WriteLine($"Product pictures also on https://127.0.0.1; start the programs that download them with SSL_CERT_FILE={certificate}");
 builder.Services.AddSingleton<CloudState>();
 var app = builder.Build();
 Supabase.Map(app);

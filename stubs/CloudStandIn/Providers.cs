@@ -1,7 +1,14 @@
 // Stand-in for the product data providers: the product photo host (CloudflareProductPhotos),
 // go-upc (GoUpcService), upcitemdb (UpcItemDbService) and OpenAI (OpenAiPluService,
 // DigitalMenuPhotos). The UPC look-ups answer from the products posted to /upc/products; OpenAI
-// names a product from its description and draws a picture of the requested size.
+// names a product from its description and draws a picture of the requested size. A product
+// posted without a picture gets one drawn here, which the look-ups answer; where this process may
+// bind 127.0.0.1:443 the pictures are also served, and answered, over https (the programs take
+// only https pictures on port 443), with a certificate made at the start.
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using SkiaSharp;
@@ -12,9 +19,34 @@ public static class Providers
 {
     const string Barcode = "^(?:[0-9]{8}|[0-9]{12,14})$";
 
+    const string HttpsPictures = "https://127.0.0.1";
+
+    /// <summary>
+    /// Serves the product pictures also on https://127.0.0.1:443 where this process may bind that
+    /// port, with a self-signed certificate made now and written as PEM to certificateFile (the
+    /// programs that download the pictures trust it through SSL_CERT_FILE). Answers whether it does.
+    /// Called before the builder is built, after its http address is set.
+    /// </summary>
+    public static bool ServePicturesOverHttps(WebApplicationBuilder builder, string certificateFile)
+    {
+        try { var probe = new TcpListener(IPAddress.Loopback, 443); probe.Start(); probe.Stop(); }
+        catch (SocketException) { return false; }
+        var request = new CertificateRequest("CN=127.0.0.1", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        File.WriteAllText(certificateFile, certificate.ExportCertificatePem());
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
+        builder.WebHost.UseUrls(builder.WebHost.GetSetting(WebHostDefaults.ServerUrlsKey) + ";" + HttpsPictures + ":443");
+        builder.Configuration["PicturesUrl"] = HttpsPictures;
+        return true;
+    }
+
     public static void Map(WebApplication app)
     {
         var state = app.Services.GetRequiredService<CloudState>();
+        var pictures = app.Configuration["PicturesUrl"];
 
         // The photo host: the first token that writes to a namespace owns it; a photo is stored
         // under its own SHA-256 and read back byte for byte.
@@ -45,8 +77,14 @@ public static class Providers
         {
             var product = await CloudState.Body(request);
             if (!Regex.IsMatch((string?)product?["upc"] ?? "", Barcode) || string.IsNullOrWhiteSpace((string?)product!["name"])) return CloudState.Error(400, "invalid_product");
+            if (product["imageUrl"] is null && pictures is not null) product["imageUrl"] = $"{pictures}/upc/products/{product["upc"]}.png";
             lock (state.Gate) state.Products[(string)product["upc"]!] = product;
             return Results.StatusCode(201);
+        });
+        app.MapGet("/upc/products/{upc}.png", (string upc) =>
+        {
+            lock (state.Gate)
+                return state.Products.TryGetValue(upc, out var product) ? Results.File(Picture((string)product["name"]!, 512, 512, true), "image/png") : Results.NotFound();
         });
         app.MapGet("/api/v1/code/{code}", (HttpRequest request, string code) =>
             CloudState.Bearer(request) is null ? CloudState.Error(401, "api_key_required") : GoUpc(state, code));
@@ -85,15 +123,15 @@ public static class Providers
     }
 
     // Names the product from the JSON the caller appends to its instructions: the description,
-    // without its PLU note, becomes the title.
+    // without its PLU note, becomes the title. Any other input is answered "OK".
     internal static IResult OpenAiResponse(JsonObject? body)
     {
         var input = (string?)body?["input"] ?? "";
         var at = input.LastIndexOf("JSON: ", StringComparison.Ordinal);
         var query = at < 0 ? null : (string?)(JsonNode.Parse(input[(at + 6)..]) as JsonObject)?["query"];
-        if (string.IsNullOrWhiteSpace((string?)body?["model"]) || string.IsNullOrWhiteSpace(query)) return CloudState.Error(400, "invalid_request");
-        var title = Regex.Replace(query, @"\s*\(PLU [0-9]+\)$", "").Trim();
-        var text = new JsonObject { ["title"] = title, ["description"] = title }.ToJsonString();
+        if (string.IsNullOrWhiteSpace((string?)body?["model"]) || string.IsNullOrWhiteSpace(query ?? input)) return CloudState.Error(400, "invalid_request");
+        var title = Regex.Replace(query ?? "", @"\s*\(PLU [0-9]+\)$", "").Trim();
+        var text = query is null ? "OK" : new JsonObject { ["title"] = title, ["description"] = title }.ToJsonString();
         return Results.Json(new { id = "resp_" + Guid.NewGuid().ToString("N"), model = (string?)body!["model"], output = new[] { new { type = "message", role = "assistant", content = new[] { new { type = "output_text", text } } } } });
     }
 
@@ -105,17 +143,24 @@ public static class Providers
         var prompt = (string?)body?["prompt"] ?? "";
         if (!size.Success || prompt.Length == 0 || ((int?)body!["n"] ?? 1) != 1) return CloudState.Error(400, "invalid_request");
         var subject = prompt.LastIndexOf('{') is var at and >= 0 && JsonNode.Parse(prompt[at..]) is JsonObject json ? (string?)json["subject"] ?? "" : prompt;
-        using var bitmap = new SKBitmap(int.Parse(size.Groups[1].Value), int.Parse(size.Groups[2].Value), SKColorType.Rgba8888, SKAlphaType.Premul);
+        var png = Picture(subject, int.Parse(size.Groups[1].Value), int.Parse(size.Groups[2].Value), (string?)body["background"] == "opaque");
+        return Results.Json(new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data = new[] { new { b64_json = Convert.ToBase64String(png) } } });
+    }
+
+    // A PNG of the subject's name on a circle.
+    static byte[] Picture(string subject, int width, int height, bool opaque)
+    {
+        using var bitmap = new SKBitmap(width, height, SKColorType.Rgba8888, SKAlphaType.Premul);
         using (var canvas = new SKCanvas(bitmap))
         using (var font = new SKFont(SKTypeface.Default, bitmap.Height / 12f))
         using (var paint = new SKPaint { Color = SKColors.DarkGreen, IsAntialias = true })
         {
-            canvas.Clear((string?)body["background"] == "opaque" ? SKColors.Beige : SKColors.Transparent);
+            canvas.Clear(opaque ? SKColors.Beige : SKColors.Transparent);
             canvas.DrawCircle(bitmap.Width / 2f, bitmap.Height / 2f, Math.Min(bitmap.Width, bitmap.Height) / 3f, paint);
             paint.Color = SKColors.White;
             canvas.DrawText(subject, bitmap.Width / 2f, bitmap.Height / 2f, SKTextAlign.Center, font, paint);
         }
         using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        return Results.Json(new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data = new[] { new { b64_json = Convert.ToBase64String(png.ToArray()) } } });
+        return png.ToArray();
     }
 }

@@ -111,23 +111,6 @@ public sealed class CatalogRouteTests(EdgeHost host)
         Assert.NotEqual(0, Convert.ToInt32(await EdgeHost.SqlAsync("LOGSERVER.FDB", "SELECT COUNT(*) FROM LOGSQL WHERE XML CONTAINING '917290002'")));
     }
 
-    // P1-34: an item that already has a picture is reported ready; once removed, it is never queued again.
-    [Fact]
-    public async Task AutomaticPhotoIsQueuedReadAndRemovedForGood()
-    {
-        await SeedItemAsync(3401, "917340001", "ROUTES PHOTO");
-        await EdgeHost.SqlAsync("POS.FDB", "UPDATE ITEMS SET IMAGE_PATH='routes-3401.jpg' WHERE ID=3401");
-        await host.JsonAsync(HttpMethod.Post, "/api/firebird/items/3401/automatic-photo");
-        JsonElement status = default;
-        for (var tries = 0; tries < 50 && (status.ValueKind == 0 || status.GetProperty("state").GetString() == "pending"); tries++, await Task.Delay(100))
-            status = await host.JsonAsync(HttpMethod.Get, "/api/firebird/items/3401/automatic-photo");
-        Assert.Equal(("ready", "routes-3401.jpg"), (status.GetProperty("state").GetString(), status.GetProperty("fileName").GetString()));
-        var removed = await host.JsonAsync(HttpMethod.Delete, "/api/firebird/items/3401/automatic-photo", new { expectedFileName = "routes-3401.jpg" });
-        Assert.Equal("removed", removed.GetProperty("state").GetString());
-        Assert.Equal("", await EdgeHost.SqlAsync("POS.FDB", "SELECT TRIM(IMAGE_PATH) FROM ITEMS WHERE ID=3401"));
-        Assert.Equal("removed", (await host.JsonAsync(HttpMethod.Post, "/api/firebird/items/3401/automatic-photo")).GetProperty("state").GetString());
-    }
-
     [Theory]
     [InlineData("/api/firebird/size-prices?itemId=3001", "SIX PACK")]
     [InlineData("/api/firebird/toppings-3?itemId=3001", "ROUTES PEPPERONI")]

@@ -30,6 +30,9 @@ public sealed class EdgeHost : IAsyncLifetime
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public WebApplication Cloud { get; private set; } = null!;
+    /// <summary>Whether the cloud stand-in could bind 127.0.0.1:443 (root here) to serve its product pictures over https.</summary>
+    public bool PicturesOverHttps { get; private set; }
+    public string CloudUrl => Cloud.Urls.First(url => url.StartsWith("http:"));
     public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
 
     public async Task InitializeAsync()
@@ -37,11 +40,16 @@ public sealed class EdgeHost : IAsyncLifetime
         var cloud = WebApplication.CreateBuilder();
         cloud.WebHost.UseUrls("http://127.0.0.1:0");
         cloud.Services.AddSingleton<CloudState>();
+        // Its product pictures also over https on 127.0.0.1:443, its certificate trusted by this process (P1 runs in it) alone;
+        // OpenSSL reads SSL_CERT_FILE from the process environment when .NET first builds a chain, which is still to come.
+        var certificate = Path.Combine(Directory.CreateDirectory(Data).FullName, "cloud-certificate.pem");
+        if (PicturesOverHttps = Providers.ServePicturesOverHttps(cloud, certificate)) setenv("SSL_CERT_FILE", certificate, 1);
         Cloud = cloud.Build();
         Providers.Map(Cloud);
         Market.Map(Cloud);
+        Supabase.Map(Cloud);
         await Cloud.StartAsync();
-        var cloudUrl = Cloud.Urls.First();
+        var cloudUrl = CloudUrl;
 
         await SchemaDatabase.CreateAsync(Log, "logserver.sql");
         await SchemaDatabase.CreateAsync(Main, "main.sql");
@@ -84,6 +92,9 @@ public sealed class EdgeHost : IAsyncLifetime
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";
 
     public static string Connection(string file) => SchemaDatabase.Connection(file);
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     private static int FreePort()
     {

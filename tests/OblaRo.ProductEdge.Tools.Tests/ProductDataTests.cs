@@ -1,7 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using FirebirdSql.Data.FirebirdClient;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using OblaRo.CloudStandIn;
 using SkiaSharp;
+using Xunit.Abstractions;
 
 namespace OblaRo.ProductEdge.Tools.Tests;
 
@@ -11,7 +16,7 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 /// stand-in's Go-UPC and OpenAI.
 /// </summary>
 [Collection(nameof(EdgeHost))]
-public sealed class ProductDataTests(EdgeHost host)
+public sealed class ProductDataTests(EdgeHost host, ITestOutputHelper output)
 {
     const string Org = EdgeHost.Organization, Store = EdgeHost.Store;
 
@@ -48,10 +53,51 @@ public sealed class ProductDataTests(EdgeHost host)
         await Assert.ThrowsAsync<InvalidOperationException>(() => host.Service<UpcItemDbKeys>().SaveAsync(Org, Store, " ", default));
 
         using var cloud = new HttpClient();
-        (await cloud.PostAsJsonAsync(host.Cloud.Urls.First() + "/upc/products", new { upc = "781138811156", name = "Test Crackers" })).EnsureSuccessStatusCode();
+        (await cloud.PostAsJsonAsync(host.CloudUrl + "/upc/products", new { upc = "781138811156", name = "Test Crackers" })).EnsureSuccessStatusCode();
         Assert.Equal("Test Crackers", Assert.Single(await host.Service<GoUpcService>().LookupAsync(Org, Store, "781138811156", default)).Title);
         Assert.Equal("Test Crackers", Assert.Single(await host.Service<CombinedUpcService>().LookupAsync(Org, Store, "781138811156", default)).Title);
         Assert.Empty(await host.Service<CombinedUpcService>().LookupAsync(Org, Store, "000000000000", default));
         Assert.Equal("Red apples", (await host.Service<OpenAiPluService>().CreateReferenceAsync(Org, Store, "Red apples (PLU 4016)", default)).Title);
+    }
+
+    [Fact] // P1-35: with managed provider access (a registered device) the OpenAI check goes through the shared gateway
+    public async Task OpenAiIsValidatedThroughTheManagedGateway()
+    {
+        var options = Options.Create(new EdgeOptions { SupabaseUrl = host.CloudUrl, InvoiceCloudUrl = host.CloudUrl, ProviderGatewayUrl = host.CloudUrl, DeviceToken = "device-10035-" + new string('d', 32) });
+        var cloud = host.Cloud.Services.GetRequiredService<CloudState>();
+        lock (cloud.Gate) cloud.Devices[options.Value.DeviceToken] = (Org, Store);
+        using var http = new HttpClient();
+        var gateway = new ManagedProviderGateway(http, new InvoiceInstallationAccess(options), options);
+        var keys = new OpenAiPluKeys(host.Service<Microsoft.AspNetCore.DataProtection.IDataProtectionProvider>(), host.Service<FirebirdOpenAiPluSettings>(), host.Service<FirebirdPluPhotoLimitSettings>(), gateway);
+        await new OpenAiPluService(http, keys, host.Service<IPluGeneratedImages>(), options, gateway).ValidateAsync(Org, Store, default);
+    }
+
+    [Fact] // P1-33, P1-34: a provider's pictures are taken only over https on port 443
+    public async Task ProviderPictureIsDownloadedOverHttpsSavedAndLinkedUntilRemoved()
+    {
+        if (!host.PicturesOverHttps) { output.WriteLine("The cloud stand-in could not bind 127.0.0.1:443 (root is needed): no https download tried."); return; }
+        await host.Service<UpcItemDbKeys>().SaveAsync(Org, Store, "upcitemdb-key-10034", default);
+        using var cloud = new HttpClient();
+        (await cloud.PostAsJsonAsync(host.CloudUrl + "/upc/products", new { upc = "781138810340", name = "Test Pretzels" })).EnsureSuccessStatusCode();
+
+        var found = await (await host.Client.PostAsJsonAsync(EdgeHost.Q("/api/firebird/upc/lookup"), new { upc = "781138810340" })).Content.ReadFromJsonAsync<JsonElement>();
+        var saved = await host.Client.PostAsJsonAsync(EdgeHost.Q("/api/firebird/upc/photo"), new { ticket = found[0].GetProperty("images")[0].GetString() });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+
+        await using (var db = new FbConnection(EdgeHost.Connection(host.Main)))
+        {
+            await db.OpenAsync();
+            await new FbCommand("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP) VALUES (3401,'781138810340','TEST PRETZELS') MATCHING (ID)", db).ExecuteNonQueryAsync();
+        }
+        var path = EdgeHost.Q("/api/firebird/items/3401/automatic-photo");
+        (await host.Client.PostAsync(path, null)).EnsureSuccessStatusCode();
+        JsonElement status = default;
+        for (var tries = 0; tries < 100 && (status.ValueKind == 0 || status.GetProperty("state").GetString() == "pending"); tries++, await Task.Delay(100))
+            status = await host.Client.GetFromJsonAsync<JsonElement>(path);
+        Assert.Equal("ready", status.GetProperty("state").GetString());
+        // Once removed, the item is never queued again.
+        var removed = await host.Client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, path) { Content = JsonContent.Create(new { expectedFileName = status.GetProperty("fileName").GetString() }) });
+        Assert.Equal("removed", (await removed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("state").GetString());
+        Assert.Equal("removed", (await (await host.Client.PostAsync(path, null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("state").GetString());
     }
 }
