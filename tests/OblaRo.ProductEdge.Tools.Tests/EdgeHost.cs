@@ -12,7 +12,7 @@ using OblaRo.ProductEdge.Testing;
 namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
-/// P1 started in-process on a loopback port, with the cloud stand-in's providers and market on another, one
+/// P1 started in-process on a loopback port, with the cloud stand-in's providers, market and Supabase on another, one
 /// store whose Firebird profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (its SETUP row
 /// pointing at a picture folder), and a Store User session holding the permissions the jobs use.
 /// One P1 per test run: its start keeps the running store in static fields.
