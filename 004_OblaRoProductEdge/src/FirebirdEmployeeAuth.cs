@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using FirebirdSql.Data.FirebirdClient;
 
 namespace OblaRo.ProductEdge;
 
@@ -340,6 +341,7 @@ internal sealed class LocalFirebirdServerSetupService(
         if (storeCode.Length > 32) storeCode = storeCode[..32];
         var storeName = validation.StoreName.Length > 160 ? validation.StoreName[..160] : validation.StoreName;
 
+        await InstallArchiveSupportAsync(input.Firebird, cancellationToken);
         await profiles.SaveAsync(organizationId, storeId, input.Firebird, cancellationToken);
         await profiles.SavePelravelDatPathAsync(detection.PelravelDatPath, cancellationToken);
         // The network database is recorded only in file mode. Server mode stores null here.
@@ -423,6 +425,7 @@ internal sealed class LocalFirebirdServerSetupService(
         // Nothing is saved until the main, sales and log-server validations have all returned, so
         // a failed candidate leaves the active profile untouched. The organization and store IDs
         // are kept from the current node rather than derived again.
+        await InstallArchiveSupportAsync(candidate, cancellationToken);
         await profiles.SaveAsync(currentNode.OrganizationId, currentNode.StoreId, candidate, cancellationToken);
         await profiles.SavePelravelDatPathAsync(detection.PelravelDatPath, cancellationToken);
         var networkDatabase = detection.Firebird.Mode == "file" ? detection.Firebird.Database : null;
@@ -546,6 +549,21 @@ internal sealed class LocalFirebirdServerSetupService(
             Host = address.Host,
             Port = address.Port
         }, cancellationToken);
+    }
+
+    /// <summary>
+    /// Adds the archive support (the DELETED columns and GP_SOFT_DELETE) to the POS database in one
+    /// write transaction, so a failed check leaves the database unchanged and setup retryable.
+    /// </summary>
+    internal static async Task InstallArchiveSupportAsync(
+        FirebirdConnectionProfileWrite profile,
+        CancellationToken cancellationToken)
+    {
+        await using var db = new FbConnection(new FbConnectionStringBuilder { Database = profile.Database, DataSource = profile.Host, Port = profile.Port, UserID = profile.User, Password = profile.Password, Charset = profile.Charset, NoDatabaseTriggers = true, Pooling = false, ConnectionTimeout = 15 }.ToString());
+        await db.OpenAsync(cancellationToken);
+        await using var tx = db.BeginTransaction(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Write | FbTransactionBehavior.Concurrency | FbTransactionBehavior.NoWait });
+        await FirebirdSoftDeleteMigration.ApplyAsync(db, tx, cancellationToken);
+        await tx.CommitAsync(cancellationToken);
     }
 
     private static void EnsureSameConnection(

@@ -93,6 +93,7 @@ public partial class Program
         builder.Services.AddSingleton<ItemAutomaticPhoto>(); builder.Services.AddHostedService(services => services.GetRequiredService<ItemAutomaticPhoto>());
         builder.Services.AddSingleton<FirebirdDigitalMenuService>(); builder.Services.AddSingleton(WithClient<DigitalMenuPhotos>); builder.Services.AddSingleton<DigitalMenuPlayerAccess>();
         builder.Services.AddSingleton<FirebirdStationService>();
+        builder.Services.AddSingleton<IFirebirdEmployeeGateway, FirebirdEmployeeGateway>(); builder.Services.AddSingleton<FirebirdEmployeeAuthenticationService>();
         builder.Services.AddSingleton<WindowsPrinterService>();
         builder.Services.AddSingleton<IWindowsReceiptSpooler>(services => services.GetRequiredService<WindowsPrinterService>());
         builder.Services.AddSingleton<BluetoothPairingHandoff>();
@@ -164,6 +165,14 @@ public partial class Program
             var launch = new StationLaunchResponse(true, new[] { "Identity received from explicit OblaRo server registration." }, null);
             return ProductApiResponse.Ok(launch);
         });
+        // Local sign-in: an EMPLOYEE's access code, or a local administrator's user name and password; the answer's
+        // access token is the bearer the store's gates read. No match is 401.
+        localApi.MapPost("/local-auth/access-code", async (FirebirdEmployeeLoginRequest request, FirebirdEmployeeAuthenticationService authentication, CancellationToken token) =>
+        {
+            try { return await authentication.AuthenticateAsync(request, token) is { } session ? Results.Ok(session) : Results.Unauthorized(); }
+            catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
+        });
+        localApi.MapPost("/local-auth/administrator", async (LocalAuthRequest request) => await database.AuthenticateLocalAdministratorAsync(request) is { } session ? Results.Ok(session) : Results.Unauthorized());
 
         // The 003 image helper's bridge: no token, this computer only, one 64-hex ticket per request.
         var native = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>

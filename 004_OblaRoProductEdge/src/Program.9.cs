@@ -81,6 +81,7 @@ builder.Services.AddSingleton<IFirebirdEmployeeGateway, FirebirdEmployeeGateway>
 var legacyPathResolver = new LegacyFirebirdPathResolver();
 builder.Services.AddSingleton(legacyPathResolver);
 builder.Services.AddSingleton<LocalFirebirdServerSetupService>();
+builder.Services.AddSingleton<FirebirdEmployeeAuthenticationService>();
 builder.Services.AddSingleton<FirebirdDepartmentPreviewService>();
 builder.Services.AddSingleton<IItemPhotoUrlStore, FirebirdItemPhotoUrlStore>();
 builder.Services.AddSingleton<IKitchenHubItemPhotoUrlStore, FirebirdKitchenHubPhotoUrlStore>();
@@ -362,6 +363,25 @@ app.MapGet("/system/setup-status", async () =>
         mode,
         configuration = await database.GetSystemNodeConfigurationAsync(),
     });
+});
+// Local sign-in: an EMPLOYEE's access code, or a local administrator's user name and password.
+// The answer's access token is the bearer the /v1/system gates read; no match is 401.
+app.MapPost("/system/local-auth/access-code", async (
+    HttpRequest request,
+    FirebirdEmployeeLoginRequest input,
+    FirebirdEmployeeAuthenticationService authentication) =>
+{
+    var session = await authentication.AuthenticateAsync(input, request.HttpContext.RequestAborted);
+    return session is null
+        ? Results.Json(new { Message = "The access code matches no employee." }, statusCode: StatusCodes.Status401Unauthorized)
+        : Results.Ok(session);
+});
+app.MapPost("/system/local-auth/administrator", async (LocalAuthRequest input) =>
+{
+    var session = await database.AuthenticateLocalAdministratorAsync(input);
+    return session is null
+        ? Results.Json(new { Message = "The user name or password is not valid." }, statusCode: StatusCodes.Status401Unauthorized)
+        : Results.Ok(session);
 });
 app.MapGet("/system/legacy-firebird", async (
     string? databasePath,

@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
@@ -62,9 +61,14 @@ public sealed class AndroidEnrollmentTests(ServerFixture server)
             host.StartServer();
             foreach (var (key, value) in previous) Environment.SetEnvironmentVariable(key, value);
 
-            // An administrator with the stations right signs in, as a Firebird employee session.
-            var administrator = await host.Services.GetRequiredService<EdgeDatabase>().CreateFirebirdEmployeeSessionAsync(
-                new FirebirdEmployeePrincipal(9210, "Ada Admin", "administrator", ["management.stations"], true, false, true));
+            // An administrator with the stations right signs in with the access code of her EMPLOYEE
+            // record; a code that matches no employee is refused.
+            await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,OCCUPATION,PASSWORD,BACKOFFICE,MAN02) VALUES (9210,'Ada Admin','administrator','921001',1,1) MATCHING (ID)");
+            var signIn = await server.Client.PostAsJsonAsync("/system/local-auth/access-code", new { accessCode = "921001" });
+            Assert.True(signIn.IsSuccessStatusCode, await signIn.Content.ReadAsStringAsync());
+            var administrator = (await signIn.Content.ReadFromJsonAsync<LocalAuthResult>())!;
+            Assert.Equal(401, (int)(await server.Client.PostAsJsonAsync("/system/local-auth/access-code", new { accessCode = "921009" })).StatusCode);
+            Assert.Equal(401, (int)(await server.Client.PostAsJsonAsync("/system/local-auth/administrator", new { username = "owner", password = "wrong" })).StatusCode);
             using var client = Device(clientCertificate, serverCertificate, https);
             using var other = Device(otherCertificate, serverCertificate, https);
             var enrollment = Guid.NewGuid();
