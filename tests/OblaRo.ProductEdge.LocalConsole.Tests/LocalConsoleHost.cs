@@ -13,16 +13,12 @@ namespace OblaRo.ProductEdge.LocalConsole.Tests;
 
 /// <summary>
 /// The built local console (P4) started on a free loopback port over its own data folder: a primary
-/// node of a new store whose Firebird profile and PELRAVEL.DAT point at the test databases, a local
-/// session with P4's permissions, and a loopback stand-in of the Product Edge API it bridges to
+/// node of a new store whose Firebird profile and PELRAVEL.DAT point at the test databases, a manager
+/// signed in through its access-code route, and a loopback stand-in of the Product Edge API it bridges to
 /// (the cloud stand-in's side kitchens and icon search; any other call is answered with what it was sent).
 /// </summary>
 public sealed class LocalConsoleHost : IAsyncLifetime
 {
-    internal static readonly string[] Permissions = ["inventory.items", "stock.receiving", "stock.receiving_return", "timeclock.edit_clock_time",
-        "timeclock.report_clock_in_out", "reports.custom", "reports.manager", "reports.inventory", "management.stations",
-        "dashboard.sales_trend", "dashboard.hourly_sales", "dashboard.payment_methods", "dashboard.cashier_sales", "dashboard.department_sales"];
-
     private Process? process;
     private readonly System.Text.StringBuilder output = new();
     private WebApplication? api;
@@ -47,7 +43,6 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         Database = new EdgeDatabase(Options);
         await Database.InitializeAsync();
         await Database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite("Server1", "primary", true, "Store", "S1"), Organization, Store);
-        Session = (await Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9801, "P4", "manager", Permissions, true, true, false))).AccessToken;
         Profiles = new FirebirdConnectionProfileStore(DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Data, "protected", "keys")),
             builder => builder.SetApplicationName(ProductInformation.Name)), new LegacyFirebirdPathResolver(), Options);
         await Profiles.SaveAsync(Organization, Store, new FirebirdConnectionProfileWrite("server", Path.Combine(FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
@@ -98,6 +93,17 @@ public sealed class LocalConsoleHost : IAsyncLifetime
             }
             await Task.Delay(200);
         }
+        // A manager of the store signs in with her EMPLOYEE record's access code (items, stations,
+        // time clock, reports and dashboard).
+        await ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,DAS00,INV00,MAN00,CLO00,REP00) VALUES (9811,'P4','981101',1,1,1,1,1,1) MATCHING (ID)");
+        Session = await SignInAsync("981101");
+    }
+
+    /// <summary>Signs in through the console's access-code route; the session's token, or "" when refused.</summary>
+    public async Task<string> SignInAsync(string accessCode)
+    {
+        using var response = await Client.PostAsJsonAsync("/api/local-auth/access-code", new { accessCode });
+        return response.IsSuccessStatusCode ? (await response.Content.ReadFromJsonAsync<LocalAuthResult>())!.AccessToken : "";
     }
 
     /// <summary>ProductEdgeDefaults.LocalTokenHeader of the host.</summary>

@@ -76,6 +76,7 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         Assert.Equal(64, grant.GetProperty("grant").GetProperty("accessToken").GetString()!.Length);
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview");
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview", expected: HttpStatusCode.Unauthorized, bearer: "none");
+        Assert.Equal("", await host.SignInAsync("981109"));
     }
 
     [Fact]
@@ -108,7 +109,8 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
         Assert.Equal("id: 1", await reader.ReadLineAsync());
 
-        var other = (await host.Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9602, "P4 Viewer", "manager", [], true, false, false))).AccessToken;
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE) VALUES (9812,'P4 Viewer','981201',1) MATCHING (ID)");
+        var other = await host.SignInAsync("981201");
         await SendAsync(HttpMethod.Post, "/api/observable/log-viewer/logout", expected: HttpStatusCode.NoContent, bearer: other);
         Assert.Null(await host.Database.ValidateLocalSessionAsync(other));
     }
@@ -125,8 +127,11 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
             Lines = [new() { ItemId = 9801, Barcode = "980100000001", Description = "P4 TACO", Quantity = 1, UnitFactor = 1, UnitCost = 1, PriceEach = 2 }]
         });
         var path = $"/api/firebird/stock-documents/receiving_return/{saved.DocumentNumber}?{host.Scope}";
-        await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
-        await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = saved.Checksum }, HttpStatusCode.NoContent);
+        // The route asks for stock.receiving_return, which no sign-in grants (EMPLOYEE's flags give
+        // purchasing.return_to_vendor): the session is made here.
+        var stock = (await host.Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9814, "P4 Stock", "manager", ["stock.receiving_return"], true, false, false))).AccessToken;
+        await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = "stale" }, HttpStatusCode.InternalServerError, stock);
+        await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = saved.Checksum }, HttpStatusCode.NoContent, stock);
         await Assert.ThrowsAnyAsync<InvalidOperationException>(() => service.ReadOneAsync(host.Organization, host.Store, "return", saved.DocumentNumber!.Value));
     }
 
@@ -203,7 +208,8 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [InlineData("/api/firebird/reports/customer-list/filters", "reports.customer")]
     public async Task FirebirdRoutesRefuseACallerWithoutTheStorePermission(string path, string _)
     {
-        var clerk = (await host.Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9603, "P4 Cashier", "cashier", ["inventory.items"], true, false, true))).AccessToken;
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,INV06,POS00) VALUES (9813,'P4 Cashier','981301',1,1,1) MATCHING (ID)");
+        var clerk = await host.SignInAsync("981301");
         await SendAsync(HttpMethod.Get, $"{path}?{host.Scope}", expected: HttpStatusCode.Forbidden, bearer: clerk);
         await SendAsync(HttpMethod.Get, $"{path}?{host.Scope}", expected: HttpStatusCode.Unauthorized, bearer: "");
     }
