@@ -4,3 +4,4 @@
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.LocalConsole")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.Store.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.Management")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("OblaRo.ProductEdge.Tools.Tests")]

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using FirebirdSql.Data.FirebirdClient;
 using Microsoft.AspNetCore.Builder;
@@ -14,7 +15,7 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 /// <summary>
 /// P1 started in-process on a loopback port, with the cloud stand-in's providers and market on another, one
 /// store whose Firebird profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (its SETUP row
-/// pointing at a picture folder), and a Store User session holding the permissions the jobs use.
+/// pointing at a picture folder) and the archive support, and a Store User signed in with her access code.
 /// One P1 per test run: its start keeps the running store in static fields.
 /// </summary>
 [CollectionDefinition(nameof(EdgeHost))]
@@ -51,7 +52,10 @@ public sealed class EdgeHost : IAsyncLifetime
             await using var setup = new FbCommand("INSERT INTO SETUP (ID,IMAGE_PATH) VALUES (1,@path)", db);
             setup.Parameters.AddWithValue("@path", Pictures);
             await setup.ExecuteNonQueryAsync();
+            await new FbCommand("INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,INV06,MAN03) VALUES (10001,'P1','100011',1,1,1)", db).ExecuteNonQueryAsync();
         }
+        // The archive support P5's setup installs in the store's POS database.
+        await LocalFirebirdServerSetupService.InstallArchiveSupportAsync(new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"), default);
         Directory.CreateDirectory(Pictures);
 
         Environment.SetEnvironmentVariable("ProgramData", Data);
@@ -67,8 +71,11 @@ public sealed class EdgeHost : IAsyncLifetime
         await File.WriteAllTextAsync(Path.Combine(Data, "edge", "protected", "firebird", "pelravel-dat.path"), pelravel);
         var database = Service<EdgeDatabase>();
         await database.SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
-        var session = await database.CreateFirebirdEmployeeSessionAsync(new(10001, "P1", "manager", ["inventory.items", "management.store_setup"], true, true, false));
         Client = Factory.CreateClient();
+        // The Store User signs in with the access code of her EMPLOYEE record (items, store setup); a wrong code is 401.
+        var signIn = await Client.PostAsJsonAsync("/api/v1/local-auth/access-code", new { accessCode = "100011" });
+        var session = (await signIn.Content.ReadFromJsonAsync<LocalAuthResult>())!;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Client.PostAsJsonAsync("/api/v1/local-auth/access-code", new { accessCode = "100019" })).StatusCode);
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
     }
 

@@ -88,6 +88,14 @@ public sealed class StationScopeTests
         var player = $"digital-menu/{Uri.EscapeDataString(id)}/player";
         var revision = (await JsonAsync("GET", player, grant: grant)).GetProperty("revision").GetString();
         Assert.Equal(HttpStatusCode.NoContent, (await SendAsync("GET", player + "?revision=" + revision, grant: grant)).StatusCode);
+
+        // The item search reads ITEMS.DELETED, which the archive support adds.
+        await using (var main = new FbConnection(EdgeHost.Connection(host.Main)))
+        {
+            await main.OpenAsync();
+            await new FbCommand("INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (10054,'100540000001','P1 MENU TACO',2.5)", main).ExecuteNonQueryAsync();
+        }
+        Assert.Contains((await JsonAsync("POST", $"digital-menu/{Scope}/search?term=menu taco")).EnumerateArray(), item => item.GetProperty("itemId").GetInt32() == 10054);
     }
 
     [Fact] // P1-56
