@@ -17,7 +17,7 @@ namespace OblaRo.ProductEdge.Store.Tests;
 /// <summary>
 /// The store host started in-process on a loopback port, paired with one store whose Firebird
 /// profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (with
-/// the code's own archive migration applied), its market the cloud stand-in's, and a Store User
+/// the archive support P5's setup installs), its market the cloud stand-in's, and a Store User
 /// session holding P2's permissions.
 /// </summary>
 public sealed class StoreHost : IAsyncLifetime
@@ -41,13 +41,7 @@ public sealed class StoreHost : IAsyncLifetime
     {
         await SchemaDatabase.CreateAsync(Main, "main.sql");
         await SchemaDatabase.CreateAsync(Log, "logserver.sql");
-        await using (var db = new FbConnection(Connection(Main)))
-        {
-            await db.OpenAsync();
-            await using var tx = await db.BeginTransactionAsync();
-            await FirebirdSoftDeleteMigration.ApplyAsync(db, tx, default);
-            await tx.CommitAsync();
-        }
+        await LocalFirebirdServerSetupService.InstallArchiveSupportAsync(new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"), default);
         Directory.CreateDirectory(Pictures);
         await SqlAsync("INSERT INTO SETUP (ID,IMAGE_PATH) VALUES (1,@p0)", Pictures);
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_DATA", Data);

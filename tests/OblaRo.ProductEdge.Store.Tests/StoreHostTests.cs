@@ -286,6 +286,8 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         var names = (await Json(Get, "/api/employees")).EnumerateArray().Select(x => x.Str("description")).ToArray();
         Assert.Contains("MANAGER 9661", names);
         Assert.DoesNotContain("CLERK 9662", names);
+        Assert.Equal((1, 1), (Convert.ToInt32(await host.SqlAsync("SELECT DELETED FROM EMPLOYEE WHERE ID=@p0", clerk.Id())),
+            Convert.ToInt32(await host.SqlAsync("SELECT COUNT(*) FROM GP_SOFT_DELETE WHERE SOURCE='EMPLOYEE' AND RECORD_ID=@p0", clerk.Id()))));
     }
 
     [Fact] // P2-21: the list's files are downloaded from its FTP site, here pyftpdlib on loopback
