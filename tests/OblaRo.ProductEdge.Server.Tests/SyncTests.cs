@@ -28,11 +28,12 @@ public sealed class SyncTests(ServerFixture server)
     }
 
     // Each mirrored table's row carries a fresh mark: a name, or for the day discount its percent.
+    // The archivable tables end with DELETED, which setup's archive support adds.
     [Theory]
-    [InlineData("groups", "FAMILY VALUES (9502, @mark)")]
-    [InlineData("categories", "CATEGORY VALUES (9503, @mark)")]
-    [InlineData("divisions", "SELECTION VALUES (9504, @mark)")]
-    [InlineData("vendors", "VENDOR VALUES (9505, @mark, '1 MAIN ST', 'MIAMI', 'FL', '33101', 'USA', '3055550100', '3055550101', 'ANA', '3055550102', '2024-01-02', 1, 1, 2, 'A9505', 0, 'P5@VENDOR.TEST', 500)")]
+    [InlineData("groups", "FAMILY VALUES (9502, @mark, 0)")]
+    [InlineData("categories", "CATEGORY VALUES (9503, @mark, 0)")]
+    [InlineData("divisions", "SELECTION VALUES (9504, @mark, 0)")]
+    [InlineData("vendors", "VENDOR VALUES (9505, @mark, '1 MAIN ST', 'MIAMI', 'FL', '33101', 'USA', '3055550100', '3055550101', 'ANA', '3055550102', '2024-01-02', 1, 1, 2, 'A9505', 0, 'P5@VENDOR.TEST', 500, 0)")]
     [InlineData("tax_rates", "TAXTABLE VALUES (1, 'State', 8.25, 'City', 1, 'Tax 3', 0, 'Tax 4', 0, @mark, 0)")]
     [InlineData("mix_matches", "MIXMATCH VALUES (9507, 3, 2, 2.5, '2024-01-01', '2030-12-31', 1, 0, 0, @mark, 0.5, 10)")]
     [InlineData("department_discounts", "DISCBYDAY VALUES (9508, 2, @mark, '08:00:00', '12:00:00')")]
