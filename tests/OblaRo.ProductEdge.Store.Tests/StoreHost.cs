@@ -58,6 +58,7 @@ public sealed class StoreHost : IAsyncLifetime
         cloud.Services.AddSingleton<CloudState>();
         Cloud = cloud.Build();
         Market.Map(Cloud);
+        Supabase.Map(Cloud);
         await Cloud.StartAsync();
         var port = FreePort();
         Factory = new WebApplicationFactory<global::Program>().WithWebHostBuilder(host => host

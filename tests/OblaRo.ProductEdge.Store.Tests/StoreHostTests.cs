@@ -148,12 +148,19 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         finally { await provider.UpdateAsync(paired); }
     }
 
-    [Fact] // P2-06: pairing opened with --pairing-code
+    [Fact] // P2-06: pairing opened with --pairing-code; P2-27: the paired store's pending outbox reaches the cloud
     public async Task HostStartedWithPairingCodePairsWithThatCodeOnly()
     {
         var data = Path.Combine(Data, "pairing");
         var port = FreePort();
-        using var process = Start(data, "--pairing-code", "246810", "--galaxy-market-url", "http://127.0.0.1:9", "--urls", $"http://127.0.0.1:{port}");
+        var device = new string('d', 40);
+        using (var cloudClient = new HttpClient { BaseAddress = new(host.Cloud.Urls.First()) })
+        {
+            cloudClient.DefaultRequestHeaders.Add("apikey", "publishable");
+            await cloudClient.PostAsJsonAsync("/rest/v1/product_edge_devices", new { device_token = device, organization_id = Organization, store_id = StoreHost.Store });
+        }
+        using var process = Start(data, "--pairing-code", "246810", "--galaxy-market-url", "http://127.0.0.1:9", "--urls", $"http://127.0.0.1:{port}",
+            "--SupabaseUrl", host.Cloud.Urls.First(), "--PublishableKey", "publishable", "--DeviceToken", device);
         try
         {
             using var administrator = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}") };
@@ -164,6 +171,15 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
             Assert.True((await administrator.PostAsJsonAsync("/edge/api/v1/lifecycle/pair", pairing with { PairingCode = "246810" })).IsSuccessStatusCode);
             var status = JsonDocument.Parse(await administrator.GetStringAsync("/edge/api/v1/lifecycle/status")).RootElement;
             Assert.Equal((true, StoreHost.Store, "http://127.0.0.1:9/"), (status.Is("paired"), status.Str("storeId"), status.Str("galaxyMarketBaseUrl")));
+            var database = new EdgeDatabase(data);
+            await database.InitializeAsync();
+            var pending = await database.EnqueueAsync(new("departments", "upsert", "9627", StoreHost.Store, "{\"name\":\"P2 pending\"}", ""));
+            var cloud = host.Cloud.Services.GetRequiredService<cloud::OblaRo.CloudStandIn.CloudState>();
+            // The row is sent, and acknowledged rather than failed on the store's side.
+            var sent = false;
+            for (var attempt = 0; attempt < 60 && !sent; attempt++, await Task.Delay(500))
+                sent = await database.GetStatusAsync() is { Pending: 0, Processing: 0, Failed: 0 };
+            lock (cloud.Gate) Assert.True(sent && cloud.Changes[StoreHost.Store].Any(change => (string?)change["id"] == pending.Id));
         }
         finally { process.Kill(true); }
     }
@@ -186,6 +202,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         using var legacy = new ClientWebSocket();
         await legacy.ConnectAsync(new Uri(address.Uri, "/ws"), default);
         Assert.StartsWith("{\"updatedUtc\"", await ReceiveAsync(legacy));
+        Assert.Contains("/ws/portal", await host.Client.GetStringAsync("/"));
     }
 
     [Fact] // P2-08, P2-09, P2-10, P2-31

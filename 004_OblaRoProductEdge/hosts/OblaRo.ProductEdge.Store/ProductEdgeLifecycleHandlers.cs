@@ -30,7 +30,7 @@ public static class ProductEdgeLifecycleHandlers
                 error = provider.Configuration is null ? error : null
             }, json));
 
-        group.MapPost("/pair", async (HttpRequest request, EdgePairingRequest input, EdgeConfigurationProvider provider) =>
+        group.MapPost("/pair", async (HttpRequest request, EdgePairingRequest input, EdgeConfigurationProvider provider, EdgeDatabase database) =>
         {
             if (!isAuthorized(request))
                 return Microsoft.AspNetCore.Http.Results.Forbid();
@@ -44,6 +44,12 @@ public static class ProductEdgeLifecycleHandlers
                 FirebirdAdministrationService.NormalizeRequired(input.StoreId, "storeId"),
                 DateTimeOffset.UtcNow);
             await provider.UpdateAsync(paired, request.HttpContext.RequestAborted);
+            // SyncWorker and GalaxyMarketConnector read the store from the node's configuration,
+            // where P1's and P5's setup record it; a store name kept there belongs to that store only.
+            var node = await database.GetSystemNodeConfigurationAsync();
+            var sameStore = node.StoreId == paired.StoreId;
+            await database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite(node.WorkstationName, node.Role, node.DiscoveryEnabled,
+                sameStore ? node.StoreName : null, sameStore ? node.StoreCode : null), paired.OrganizationId, paired.StoreId);
             await LoopbackAdministrationCredentialStore.EnsureAsync(paired, runtime.DataDirectory, request.HttpContext.RequestAborted);
             return Microsoft.AspNetCore.Http.Results.Json(paired, json);
         });
