@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Installs what the programs need (Firebird 3 server, Mono, Xvfb; for the tests iproute2's network
+# Installs what the programs need (Firebird 3 server, Mono, Xvfb, npm; for the tests iproute2's network
 # namespaces and the pyftpdlib FTP server), starts Firebird on loopback and creates the main
 # catalog (POS.FDB), sales (DATASALE.FDB) and log server (LOGSERVER.FDB) databases from
 # 004_OblaRoProductEdge/schema/ when they are missing.
@@ -17,6 +17,7 @@ command -v isql-fb >/dev/null || missing+=(firebird3.0-server firebird3.0-utils)
 command -v mono >/dev/null || missing+=(mono-devel)
 command -v xvfb-run >/dev/null || missing+=(xvfb xauth)
 command -v ip >/dev/null || missing+=(iproute2)
+command -v npm >/dev/null || missing+=(npm)  # P3's build fetches the STRICH scanner SDK with it
 /usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null || missing+=(python3-pyftpdlib)
 if [ ${#missing[@]} -gt 0 ]; then
   $sudo apt-get update -qq

@@ -64,7 +64,7 @@ public sealed class ManagementJobTests(ManagementHost host)
     }
 
     // P3-10, P3-11: the STRICH licence is saved for the store and handed to the phone-scanning
-    // screens; the bundled script is missing here and is refused as invalid.
+    // screens, and the STRICH script the build ships is served.
     [Fact]
     public async Task ScannerLicenceIsSavedAndOpensPhoneScanning()
     {
@@ -74,7 +74,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         var scanning = (await Client.GetFromJsonAsync<JsonNode>(Query("/api/purchasing/barcode-scanner?permission=purchasing.purchase_orders")))!;
         Assert.Equal(("strich", "STRICH-9601"), (scanning["provider"]!.GetValue<string>(), scanning["licenseKey"]!.GetValue<string>()));
         Assert.Equal(HttpStatusCode.Forbidden, (await Client.GetAsync(Query("/api/purchasing/barcode-scanner?permission=inventory.unknown"))).StatusCode);
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await Client.GetAsync("/management/settings/integrations/scanner/strich/bundle.js")).StatusCode);
+        Assert.Contains("BarcodeReader", await Client.GetStringAsync("/management/settings/integrations/scanner/strich/bundle.js"));
     }
 
     // P3-12, P3-13: the invoice key is kept for the store; reading an invoice goes to the invoice
