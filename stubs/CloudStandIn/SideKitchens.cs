@@ -2,7 +2,10 @@
 // console (P4, DigitalProductEdgeApi) passes on with the caller's bearer token. Side kitchens are
 // kept per token, each with a number given here; a side kitchen needs a name. The icon search
 // answers from the icons a test registers through POST /menu-builder/icons (a name, a url and
-// optional tags), matching the posted query against the name and tags.
+// optional tags), matching the posted query against the name and tags. A paired player's menu copy
+// (GET /api/digital-menu/player/replicate?organizationId=&storeId=) is {"menus":[…]}, the menus a
+// test registers for that store through POST /digital-menu/menus (a menu with its organizationId
+// and storeId).
 using System.Text.Json.Nodes;
 
 namespace OblaRo.CloudStandIn;
@@ -14,6 +17,7 @@ public static class SideKitchens
         var gate = new object();
         var kitchens = new Dictionary<string, SortedDictionary<int, JsonObject>>(); // token hash -> id -> side kitchen
         var icons = new List<JsonObject>();
+        var menus = new List<JsonObject>();
         var nextId = 0;
 
         SortedDictionary<int, JsonObject>? Caller(HttpRequest request)
@@ -73,6 +77,21 @@ public static class SideKitchens
             if (!Named(icon) || !Uri.TryCreate(Text(icon!["url"]), UriKind.Absolute, out _)) return CloudState.Error(400, "invalid_icon");
             lock (gate) icons.Add(icon);
             return Results.StatusCode(201);
+        });
+        app.MapPost("/digital-menu/menus", async (HttpRequest request) =>
+        {
+            var menu = await CloudState.Body(request);
+            if (!Guid.TryParse(Text(menu?["organizationId"]), out _) || !Guid.TryParse(Text(menu?["storeId"]), out _)) return CloudState.Error(400, "invalid_menu");
+            lock (gate) menus.Add(menu!);
+            return Results.StatusCode(201);
+        });
+        app.MapGet("/api/digital-menu/player/replicate", (string organizationId, string storeId) =>
+        {
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["menus"] = new JsonArray([.. menus.Where(menu => Text(menu["organizationId"]) == organizationId && Text(menu["storeId"]) == storeId).Select(menu => menu.DeepClone())])
+                });
         });
         app.MapPost("/api/products/menu-builder-icon-search", async (HttpRequest request) =>
         {

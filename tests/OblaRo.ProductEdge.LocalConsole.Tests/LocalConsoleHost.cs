@@ -15,7 +15,7 @@ namespace OblaRo.ProductEdge.LocalConsole.Tests;
 /// The built local console (P4) started on a free loopback port over its own data folder: a primary
 /// node of a new store whose Firebird profile and PELRAVEL.DAT point at the test databases, a local
 /// session with P4's permissions, and a loopback stand-in of the Product Edge API it bridges to
-/// (the cloud stand-in's side kitchens and icon search; any other call is answered with what it was sent).
+/// (the cloud stand-in's side kitchens, icon search and player menu copies).
 /// </summary>
 public sealed class LocalConsoleHost : IAsyncLifetime
 {
@@ -61,11 +61,6 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         api = builder.Build();
         OblaRo.CloudStandIn.SideKitchens.Map(api);
-        api.Map("/api/{**path}", async (HttpRequest request) => Results.Json(new
-        {
-            method = request.Method, path = request.Path.Value, query = request.QueryString.Value,
-            authorization = request.Headers.Authorization.ToString(), body = await new StreamReader(request.Body).ReadToEndAsync()
-        }));
         await api.StartAsync();
 
         var port = FreePort();

@@ -55,12 +55,13 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     [Fact]
     public async Task PairedPlayerGetsItsOwnSessionAndReplicatesItsMenuButAnUnknownTokenIsRefused()
     {
+        (await new HttpClient().PostAsJsonAsync(host.ApiUrl + "/digital-menu/menus", new { organizationId = host.Organization, storeId = host.Store, description = "P4 Replicated" })).EnsureSuccessStatusCode();
         var issued = await SendAsync(HttpMethod.Post, "/api/firebird/digital-menu/player-access?" + host.Scope);
         var paired = await SendAsync(HttpMethod.Post, "/api/digital-menu/player/pair", new { accessToken = issued.GetProperty("accessToken").GetString() });
         Assert.Equal(host.Store, paired.GetProperty("grant").GetProperty("storeId").GetString());
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content", bearer: paired.GetProperty("accessToken").GetString());
         var replica = Directory.GetFiles(Path.Combine(host.Data, "menu-player-replica")).Single(file => File.ReadAllText(file).Contains(host.Store));
-        Assert.Contains("/api/digital-menu/player/replicate", File.ReadAllText(replica));
+        Assert.Contains("P4 Replicated", File.ReadAllText(replica));
 
         // The public pairing route allows one call a minute per address and ?token=: this one is keyed apart.
         await SendAsync(HttpMethod.Post, "/api/digital-menu/player/pair?token=unknown", new { accessToken = new string('A', 64) }, HttpStatusCode.Unauthorized);
