@@ -96,7 +96,14 @@ public sealed class CloudflareProductPhotos : IDisposable, IParentPhotoPublisher
         // disk, including one created by a concurrent call.
         return (NamespaceFor(org, store), Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Read(org, store).Token))).ToLowerInvariant());
     }
-    public bool IsConfigured(string org, string store) => File.Exists(FileFor(org, store));
+    /// <summary>
+    /// Asked before every publication, so the store's token is provisioned here, on first use.
+    /// </summary>
+    public bool IsConfigured(string org, string store)
+    {
+        if (!File.Exists(FileFor(org, store))) Provision(org, store);
+        return File.Exists(FileFor(org, store));
+    }
     public string UrlFor(string org, string store, MenuPhotoBytes photo)
     {
         if (!Regex.IsMatch(photo.Sha256, @"^[a-f0-9]{64}$") || photo.ContentType is not ("image/png" or "image/jpeg")) throw new InvalidDataException("photo_content_invalid");

@@ -33,14 +33,23 @@ public static class ItemPublicationRoutes
             });
 
         // The write goes through the same authorization and primary check as the reads, and an
-        // aborted request surfaces as the 504 unconfirmed response.
+        // aborted request surfaces as the 504 unconfirmed response. A saved online-store
+        // selection is handed to the market connector under the same operation id, which the
+        // sync route below reads; a replay hands it over again, which the connector ignores.
         app.MapPut("/v1/system/items/{itemId:int}/publication",
             async (HttpRequest request, string organizationId, string storeId, int itemId,
-                ItemPublicationWrite input, FirebirdItemPublication service) =>
+                ItemPublicationWrite input, FirebirdItemPublication service, GalaxyMarketConnector market) =>
             {
                 var denied = await authorize(request, organizationId, storeId, "inventory.items") ?? await primary();
-                return denied ?? await Guard(async () => await service.WriteAsync(
-                    organizationId, storeId, itemId, input, request.HttpContext.RequestAborted));
+                return denied ?? await Guard(async () =>
+                {
+                    var saved = await service.WriteAsync(
+                        organizationId, storeId, itemId, input, request.HttpContext.RequestAborted);
+                    if (input.Channel == "onlineStore")
+                        await market.RequestItemVisibilitySyncAsync(organizationId, storeId, itemId,
+                            Guid.Parse(saved.OperationId), input.Enabled, request.HttpContext.RequestAborted);
+                    return saved;
+                });
             });
 
         // The sync status is read from the market connector, not the item store, keyed by the

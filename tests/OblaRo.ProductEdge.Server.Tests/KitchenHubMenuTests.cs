@@ -17,8 +17,13 @@ public sealed class KitchenHubMenuTests(ServerFixture server)
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, SECTTOUCH, PAYINDPTO, PAYOUTDPTO, COUPONDPTO, VALUEFEEC) VALUES (1, 0, 9291, 9292, 9293, 0) MATCHING (ID)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5, VIEWPOS, AGECHECK) VALUES (9511, 'P5 Grill', 0, 0, 1, 0, 0, 0, 0, 0, 1, 0) MATCHING (ID)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID, DESCRIP, DPTO, VIEW_POS, CHARGEHOUR) VALUES (9511, 'P5 Grill', 9511, 1, 0) MATCHING (ID)");
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, SECTION, DELI, PRICE_ASK, QTY_ASK, CONTROLLED, KDS, MIX, PRICE1, PUBLISH_KITCHENHUB) "
-            + "VALUES (9512, '9512', 'P5 Burger', 9511, 9511, 0, 0, 0, 0, 0, 0, 7.5, 1) MATCHING (ID)");
+        // The burger's photo (a 1x1 PNG) sits in the POS picture folder, with no hosted link yet.
+        var photos = Path.Combine(server.DataDirectory, "photos");
+        Directory.CreateDirectory(photos);
+        await File.WriteAllBytesAsync(Path.Combine(photos, "p5-burger.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, SECTION, DELI, PRICE_ASK, QTY_ASK, CONTROLLED, KDS, MIX, PRICE1, PUBLISH_KITCHENHUB, IMAGE_PATH, IMAGE_URL) "
+            + "VALUES (9512, '9512', 'P5 Burger', 9511, 9511, 0, 0, 0, 0, 0, 0, 7.5, 1, 'p5-burger.png', NULL) MATCHING (ID)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO TOMENU (IDMENU, DESCRIP, CMD, CODMENU, LISTMENU, LOTTERY) VALUES (9511, 'P5 Grill', '', 0, 9511, 0) MATCHING (IDMENU)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO TOITEM (IDMENU, DESCRIP, CMD, CODMENU) VALUES (9512, 'P5 Burger', '9512', 9511) MATCHING (IDMENU)");
         var hubStore = "p5-" + Guid.NewGuid().ToString("N");
@@ -30,7 +35,10 @@ public sealed class KitchenHubMenuTests(ServerFixture server)
             new { expectedRevision = (long)before!["revision"]!, clientId = hubStore, clientSecret = "p5-hub-secret", stationId = 1, priceLevel = 1, storeId = hubStore });
         Assert.Equal((200, "P5 Kitchen"), (saved, (string?)view!["storeName"]));
 
-        var (_, preview) = await server.SendAsync(HttpMethod.Get, "/v1/system/kitchenhub/menu-preview");
+        // Preparing the photos publishes the burger's to the stand-in's photo host.
+        var (prepared, preview) = await server.SendAsync(HttpMethod.Post, "/v1/system/kitchenhub/menu/prepare-photos", new { operationId = Guid.NewGuid(), expectedRevision = (long)view["revision"]! });
+        Assert.True(prepared == 200, preview?.ToJsonString());
+        Assert.Contains(preview!["photos"]!.AsArray(), photo => (string?)photo!["state"] == "ready" && ((string?)photo["url"])!.StartsWith(server.CloudUrl + "/p/"));
         Assert.Contains(preview!["items"]!.AsArray(), item => (string?)item!["id"] == "item:9512" && (decimal)item["price"]! == 7.5m);
         Assert.True((bool)preview["canSubmit"]!, preview["issues"]!.ToJsonString());
         foreach (var (step, code) in new[] { ("draft", "menu_draft_confirmed"), ("configure", "menu_configured"), ("publish", "menu_publish_confirmed") })

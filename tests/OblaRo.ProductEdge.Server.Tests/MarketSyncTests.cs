@@ -24,7 +24,6 @@ public sealed class MarketSyncTests(ServerFixture server)
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, IMAGE_URL, ITEMS_URL) "
             + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL, NULL) MATCHING (ID)");
-        ((CloudflareProductPhotos)server.Host.Services.GetRequiredService<IParentPhotoPublisher>()).Provision(server.Organization, server.Store);
         var token = "gm_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var connector = server.Host.Services.GetRequiredService<GalaxyMarketConnector>();
         // No P5 route saves the market token (P1's admin routes do); it is saved through the connector.

@@ -33,8 +33,6 @@ public sealed class RouteGroupTests(ServerFixture server)
     public async Task An_items_photo_is_published_to_the_photo_host_setting_and_withdrawn()
     {
         await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
-        // No P5 route provisions the store's photo-host token; it is provisioned as a deployment step.
-        ((CloudflareProductPhotos)server.Host.Services.GetRequiredService<IParentPhotoPublisher>()).Provision(server.Organization, server.Store);
         var (status, published) = await server.SendAsync(HttpMethod.Post, "/v1/system/item-photos/9501/publication");
         Assert.True(status == 200, published?.ToJsonString());
         var url = (string)published!["url"]!;
@@ -50,9 +48,13 @@ public sealed class RouteGroupTests(ServerFixture server)
         await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
         var (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
         var enable = !(bool)current!["onlineStore"]!;
+        var operation = Guid.NewGuid();
         var (status, result) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",
-            new { operationId = Guid.NewGuid().ToString(), channel = "onlineStore", enabled = enable, expectedRevision = (string?)current["revision"] });
+            new { operationId = operation.ToString(), channel = "onlineStore", enabled = enable, expectedRevision = (string?)current["revision"] });
         Assert.Equal((200, enable), (status, (bool)result!["state"]!["onlineStore"]!));
+        // The saved selection was handed to the market connector, which reports it.
+        var (found, sync) = await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{operation}");
+        Assert.Equal((200, enable), (found, (bool)sync!["enabled"]!));
         var (_, links) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/photo-links");
         Assert.True((bool)links!["imageUrlAvailable"]!);
     }
