@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Hosting;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge.LocalConsole.Tests;
