@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Hosting;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 
 namespace OblaRo.ProductEdge.LocalConsole.Tests;
@@ -15,7 +14,7 @@ namespace OblaRo.ProductEdge.LocalConsole.Tests;
 /// The built local console (P4) started on a free loopback port over its own data folder: a primary
 /// node of a new store whose Firebird profile and PELRAVEL.DAT point at the test databases, a manager
 /// signed in through its access-code route, and a loopback stand-in of the Product Edge API it bridges to
-/// (the cloud stand-in's side kitchens and icon search; any other call is answered with what it was sent).
+/// (the cloud stand-in's side kitchens, icon search and player menu copies).
 /// </summary>
 public sealed class LocalConsoleHost : IAsyncLifetime
 {
@@ -56,11 +55,6 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         api = builder.Build();
         OblaRo.CloudStandIn.SideKitchens.Map(api);
-        api.Map("/api/{**path}", async (HttpRequest request) => Results.Json(new
-        {
-            method = request.Method, path = request.Path.Value, query = request.QueryString.Value,
-            authorization = request.Headers.Authorization.ToString(), body = await new StreamReader(request.Body).ReadToEndAsync()
-        }));
         await api.StartAsync();
 
         var port = FreePort();
