@@ -20,6 +20,8 @@ public sealed class ServerFixture : IAsyncLifetime
 {
     public static string FirebirdDirectory =>
         Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
+    /// <summary>This run's own POS database: P5's setup changes its schema (archive support), which no other test project may see half done (left in the folder: P5 keeps it attached to the end).</summary>
+    public static readonly string Main = Path.Combine(FirebirdDirectory, $"P5-{Guid.NewGuid():N}.FDB");
     public WebApplication Cloud = null!;
     public WebApplicationFactory<global::Program> Host = null!;
     public HttpClient Client = null!;
@@ -43,9 +45,10 @@ public sealed class ServerFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(DataDirectory, "pos"));
         Pelravel = Path.Combine(DataDirectory, "pos", "PELRAVEL.DAT");
         string Db(string file) => "127.0.0.1/3050:" + Path.Combine(FirebirdDirectory, file);
+        await OblaRo.ProductEdge.Testing.SchemaDatabase.CreateAsync(Main, "main.sql", "main-restaurant.sql");
         // A fresh IDPARTNET per run gives this run its own organization and store; the cloud-link
         // tag gives the edge its device token.
-        await File.WriteAllTextAsync(Pelravel, $"DB={Db("POS.FDB")}\nDBSALE={Db("DATASALE.FDB")}\nLOGSERVER={Db("LOGSERVER.FDB")}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\nPRODUCTEDGETOKEN={DeviceToken}\n");
+        await File.WriteAllTextAsync(Pelravel, $"DB=127.0.0.1/3050:{Main}\nDBSALE={Db("DATASALE.FDB")}\nLOGSERVER={Db("LOGSERVER.FDB")}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\nPRODUCTEDGETOKEN={DeviceToken}\n");
         await ExecuteAsync("UPDATE OR INSERT INTO COMPANY (ID, DESCRIP) VALUES (1, 'P5 Test Market') MATCHING (ID)");
         foreach (var setting in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
             Environment.SetEnvironmentVariable(setting, CloudUrl);
@@ -83,7 +86,7 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         workstationName = "p5-edge",
         pelravelDatPath = Pelravel,
-        firebird = new { mode = "server", database = Path.Combine(FirebirdDirectory, "POS.FDB"), host = "127.0.0.1", port = 3050, user = "SYSDBA", password, charset = "NONE" },
+        firebird = new { mode = "server", database = Main, host = "127.0.0.1", port = 3050, user = "SYSDBA", password, charset = "NONE" },
     };
 
     /// <summary>A request as the signed-in owner sends it; /v1/system routes take the store in the query.</summary>
@@ -110,7 +113,7 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         await using var connection = new FbConnection(new FbConnectionStringBuilder
         {
-            DataSource = "127.0.0.1", Port = 3050, Database = Path.Combine(FirebirdDirectory, "POS.FDB"),
+            DataSource = "127.0.0.1", Port = 3050, Database = Main,
             UserID = "SYSDBA", Password = "masterkey", Charset = "NONE", Pooling = false
         }.ConnectionString);
         await connection.OpenAsync();

@@ -16,7 +16,7 @@ public sealed class SetupTests(ServerFixture server)
         Assert.Equal(server.Pelravel, (string?)browse!["files"]![0]!["fullPath"]);
         var detection = await (await server.Client.PostAsJsonAsync("/system/legacy-firebird/oblaro-configuration", new { pelravelDatPath = server.Pelravel })).Content.ReadFromJsonAsync<JsonObject>();
         Assert.Equal(("detected", "server"), ((string?)detection!["status"], (string?)detection["firebird"]!["mode"]));
-        var discovery = await server.Client.GetAsync($"/system/legacy-firebird?databasePath={Uri.EscapeDataString(Path.Combine(ServerFixture.FirebirdDirectory, "POS.FDB"))}");
+        var discovery = await server.Client.GetAsync($"/system/legacy-firebird?databasePath={Uri.EscapeDataString(ServerFixture.Main)}");
         Assert.Equal(409, (int)discovery.StatusCode);
     }
 
@@ -39,7 +39,7 @@ public sealed class SetupTests(ServerFixture server)
     [Fact]
     public async Task The_Firebird_profile_is_saved_without_its_password_and_only_for_this_store()
     {
-        var profile = new { mode = "server", database = Path.Combine(ServerFixture.FirebirdDirectory, "POS.FDB"), host = "127.0.0.1", port = 3050, user = "SYSDBA", password = "masterkey", charset = "NONE" };
+        var profile = new { mode = "server", database = ServerFixture.Main, host = "127.0.0.1", port = 3050, user = "SYSDBA", password = "masterkey", charset = "NONE" };
         var saved = await server.Client.PutAsJsonAsync($"/system/store/{server.Organization}/{server.Store}/firebird", profile);
         var view = await saved.Content.ReadFromJsonAsync<JsonObject>();
         Assert.True((bool)view!["passwordConfigured"]!);

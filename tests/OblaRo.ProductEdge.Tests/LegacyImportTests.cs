@@ -14,6 +14,8 @@ namespace OblaRo.ProductEdge.Tests;
 internal sealed record LegacyServer(IServiceProvider Services, IOptions<EdgeOptions> Options, string Org, string Store)
 {
     internal static readonly IDataProtectionProvider Protection = new EphemeralDataProtectionProvider();
+    /// <summary>Setup changes the shared POS.FDB's schema (archive support): one test class at a time.</summary>
+    private static readonly SemaphoreSlim SetupGate = new(1, 1);
 
     internal T Get<T>() where T : notnull => Services.GetRequiredService<T>();
     internal EdgeDatabase Database => Get<EdgeDatabase>();
@@ -36,8 +38,14 @@ internal sealed record LegacyServer(IServiceProvider Services, IOptions<EdgeOpti
         await provider.GetRequiredService<EdgeDatabase>().InitializeAsync();
         var dat = Path.Combine(options.Value.DataDirectory, "PELRAVEL.DAT");
         await File.WriteAllTextAsync(dat, $"DB={Server("POS.FDB")}\nDBSALE={Server("DATASALE.FDB")}\nLOGSERVER={Server("LOGSERVER.FDB")}\nSTATION=1\n");
-        var result = await provider.GetRequiredService<LocalFirebirdServerSetupService>().CompleteAsync(
-            new("TestServer", dat, new("server", Path.Combine(TestStore.FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8")));
+        await SetupGate.WaitAsync();
+        LocalServerSetupResult result;
+        try
+        {
+            result = await provider.GetRequiredService<LocalFirebirdServerSetupService>().CompleteAsync(
+                new("TestServer", dat, new("server", Path.Combine(TestStore.FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8")));
+        }
+        finally { SetupGate.Release(); }
         return new(provider, options, result.Node.OrganizationId!, result.Node.StoreId!);
     }
 }
