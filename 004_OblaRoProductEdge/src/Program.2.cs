@@ -599,7 +599,7 @@ public partial class Program
                 request.HttpContext.RequestAborted)));
 
         app.MapGet("/api/firebird/vendors", async (HttpRequest request, string organizationId, string storeId) =>
-            await RequireReadAccessAsync(request, organizationId, storeId, "inventory.vendors")
+            await RequireReadAccessAsync(request, organizationId, storeId, "purchasing.vendors")
             ?? Results.Ok(await legacyCoordinator.ReadLookupAsync(
                 organizationId,
                 storeId,
@@ -621,7 +621,7 @@ public partial class Program
                 request.HttpContext.RequestAborted)));
 
         app.MapGet("/api/firebird/tare-weights/lookups", async (HttpRequest request, string organizationId, string storeId) =>
-            await RequireReadAccessAsync(request, organizationId, storeId, "inventory.tare_weights")
+            await RequireReadAccessAsync(request, organizationId, storeId, "inventory.tare_weight")
             ?? Results.Ok(await legacyCoordinator.ReadLookupAsync(
                 organizationId,
                 storeId,

@@ -378,9 +378,9 @@ app.MapDelete("/api/firebird/stock-documents/{kind}/{documentNumber:int}",
            FirebirdStockDocumentService service) =>
     {
         var code = kind == "receiving_return"
-            ? "stock.receiving_return"
+            ? "purchasing.return_to_vendor"
             : kind == "receiving"
-                ? "stock.receiving"
+                ? "purchasing.manual_receiving"
                 : null;
         if (code is null)
             return Results.BadRequest(

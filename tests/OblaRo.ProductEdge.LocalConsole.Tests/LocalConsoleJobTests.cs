@@ -128,9 +128,9 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
             Lines = [new() { ItemId = 9801, Barcode = "980100000001", Description = "P4 TACO", Quantity = 1, UnitFactor = 1, UnitCost = 1, PriceEach = 2 }]
         });
         var path = $"/api/firebird/stock-documents/receiving_return/{saved.DocumentNumber}?{host.Scope}";
-        // The route asks for stock.receiving_return, which no sign-in grants (EMPLOYEE's flags give
-        // purchasing.return_to_vendor): the session is made here.
-        var stock = (await host.Database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9814, "P4 Stock", "manager", ["stock.receiving_return"], true, false, false))).AccessToken;
+        // A return to vendor takes PUR04 (purchasing.return_to_vendor).
+        await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,PUR04) VALUES (9814,'P4 Stock','981401',1,1) MATCHING (ID)");
+        var stock = await host.SignInAsync("981401");
         await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = "stale" }, HttpStatusCode.InternalServerError, stock);
         await SendAsync(HttpMethod.Delete, path, new { expectedChecksum = saved.Checksum }, HttpStatusCode.NoContent, stock);
         await Assert.ThrowsAnyAsync<InvalidOperationException>(() => service.ReadOneAsync(host.Organization, host.Store, "return", saved.DocumentNumber!.Value));

@@ -13,17 +13,13 @@ namespace OblaRo.ProductEdge.Routes.Tests;
 /// <summary>
 /// P1 started in-process, its data folder fresh, its PELRAVEL.DAT naming POS, sales and log-server
 /// databases made from the shipped schema in $OBLARO_TEST_FIREBIRD_DIR, its node the primary one of a test store, and
-/// a Store User session holding the permissions of the catalog, inventory and management routes.
+/// a Store User signed in through P1's access-code route with the permissions of the catalog, inventory and management routes.
 /// </summary>
 public sealed class EdgeHost : IAsyncLifetime
 {
     public const string Organization = "7c2d3e4f-0000-4000-8000-000000009901", Store = "7c2d3e4f-0000-4000-8000-000000009902";
     public static readonly string Folder = Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
     private static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-routes-tests", Guid.NewGuid().ToString("N"));
-    private static readonly string[] Permissions = ["inventory.items", "inventory.departments", "inventory.sections", "inventory.categories",
-        "inventory.groups", "inventory.divisions", "inventory.vendors", "purchasing.vendors", "inventory.mix_match", "inventory.tare_weights",
-        "inventory.tare_weight", "inventory.container_deposits", "inventory.department_day_discounts", "inventory.print_signs",
-        "inventory.adjustments", "management.business_information", "management.store_setup", "management.server_payment"];
     private static readonly string Key = Guid.NewGuid().ToString("N");
     private static readonly Dictionary<string, string> Files = new()
     {
@@ -48,8 +44,14 @@ public sealed class EdgeHost : IAsyncLifetime
         Client = Factory.CreateClient();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", File("POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
         await CompleteSetupAsync();
-        var session = await Service<EdgeDatabase>().CreateFirebirdEmployeeSessionAsync(new(9901, "Routes", "manager", Permissions, true, true, false));
-        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
+        // The Store User signs in with her EMPLOYEE record's access code (inventory, purchasing, management).
+        await using (var db = new FbConnection(SchemaDatabase.Connection(File("POS.FDB"))))
+        {
+            await db.OpenAsync();
+            await new FbCommand("INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,INV00,PUR00,MAN00) VALUES (9901,'Routes','990101',1,1,1,1)", db).ExecuteNonQueryAsync();
+        }
+        var session = await (await Client.PostAsJsonAsync("/api/v1/local-auth/access-code", new { accessCode = "990101" })).Content.ReadFromJsonAsync<LocalAuthResult>();
+        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session!.AccessToken);
     }
 
     public Task CompleteSetupAsync() => Service<EdgeDatabase>().SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
