@@ -174,6 +174,15 @@ public partial class Program
             catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         localApi.MapPost("/local-auth/administrator", async (LocalAuthRequest request) => await database.AuthenticateLocalAdministratorAsync(request) is { } session ? Results.Ok(session) : Results.Unauthorized());
+        // The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
+        localApi.MapPost("/local-auth/administrator/bootstrap", async (HttpRequest http, LocalAdministratorBootstrapRequest request, SupabaseSyncClient cloud) =>
+        {
+            SystemNodeConfiguration node = await database.GetSystemNodeConfigurationAsync();
+            if (await cloud.ResolveLocalAdministratorAsync(BearerToken(http), node.OrganizationId, http.HttpContext.RequestAborted) is not { } principal) return Results.Unauthorized();
+            try { await database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, request.Username, request.Password, principal.FirstName, principal.LastName, principal.Role)); }
+            catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
+            return Results.NoContent();
+        });
 
         // The 003 image helper's bridge: no token, this computer only, one 64-hex ticket per request.
         var native = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>

@@ -368,6 +368,16 @@ app.MapPost("/api/local-auth/administrator", async (LocalAuthRequest input) =>
     await localStore.Database.AuthenticateLocalAdministratorAsync(input) is { } session
         ? Results.Ok(session)
         : Results.Unauthorized());
+// The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
+app.MapPost("/api/local-auth/administrator/bootstrap", async (HttpRequest request, LocalAdministratorBootstrapRequest input, SupabaseSyncClient cloud) =>
+{
+    var node = await localStore.Database.GetSystemNodeConfigurationAsync();
+    if (await cloud.ResolveLocalAdministratorAsync(OblaRo.ProductEdge.Program.BearerToken(request), node.OrganizationId, request.HttpContext.RequestAborted) is not { } principal)
+        return Results.Unauthorized();
+    try { await localStore.Database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, input.Username, input.Password, principal.FirstName, principal.LastName, principal.Role)); }
+    catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
+    return Results.NoContent();
+});
 app.MapPost("/api/observable/log-viewer/logout", (HttpRequest request) =>
     ProductEdgeEndpoints.FenceLogViewerLogout(request, localStore));
 var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();

@@ -383,6 +383,15 @@ app.MapPost("/system/local-auth/administrator", async (LocalAuthRequest input) =
         ? Results.Json(new { Message = "The user name or password is not valid." }, statusCode: StatusCodes.Status401Unauthorized)
         : Results.Ok(session);
 });
+// The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
+app.MapPost("/system/local-auth/administrator/bootstrap", async (HttpRequest request, LocalAdministratorBootstrapRequest input, SupabaseSyncClient cloud) =>
+{
+    var node = await database.GetSystemNodeConfigurationAsync();
+    var principal = await cloud.ResolveLocalAdministratorAsync(OblaRo.ProductEdge.Program.BearerToken(request), node.OrganizationId, request.HttpContext.RequestAborted);
+    if (principal is null) return Results.Unauthorized();
+    await database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, input.Username, input.Password, principal.FirstName, principal.LastName, principal.Role));
+    return Results.NoContent();
+});
 app.MapGet("/system/legacy-firebird", async (
     string? databasePath,
     HttpRequest request) =>

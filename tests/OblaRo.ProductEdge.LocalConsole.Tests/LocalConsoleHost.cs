@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Options;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace OblaRo.ProductEdge.LocalConsole.Tests;
 
@@ -53,8 +54,10 @@ public sealed class LocalConsoleHost : IAsyncLifetime
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddSingleton<OblaRo.CloudStandIn.CloudState>();
         api = builder.Build();
         OblaRo.CloudStandIn.SideKitchens.Map(api);
+        OblaRo.CloudStandIn.Supabase.Map(api);
         await api.StartAsync();
 
         var port = FreePort();
@@ -65,6 +68,8 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         start.Environment["XDG_DATA_HOME"] = home;
         start.Environment["OBLARO_LOCAL_CONSOLE_URL"] = $"http://127.0.0.1:{port}";
         start.Environment["OblaRo__ProductEdgeApiUrl"] = ApiUrl = api.Urls.First();
+        start.Environment["SupabaseUrl"] = ApiUrl;
+        start.Environment["PublishableKey"] = "publishable";
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, line) => output.AppendLine(line.Data);
         process.ErrorDataReceived += (_, line) => output.AppendLine(line.Data);

@@ -214,4 +214,18 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         await SendAsync(HttpMethod.Get, $"{path}?{host.Scope}", expected: HttpStatusCode.Forbidden, bearer: clerk);
         await SendAsync(HttpMethod.Get, $"{path}?{host.Scope}", expected: HttpStatusCode.Unauthorized, bearer: "");
     }
+
+    [Fact] // The owner, signed in at the cloud, sets the local administrator login, who then signs in at P4
+    public async Task OwnerSetsTheLocalAdministratorWhoThenSignsIn()
+    {
+        using var cloud = new HttpClient { BaseAddress = new Uri(host.ApiUrl) };
+        cloud.DefaultRequestHeaders.Add("apikey", "publishable");
+        var login = new { email = "owner@p4.test", password = "owner-password" };
+        var user = await (await cloud.PostAsJsonAsync("/auth/v1/signup", login)).Content.ReadFromJsonAsync<JsonElement>();
+        (await cloud.PostAsJsonAsync("/rest/v1/organization_users", new { user_id = user.GetProperty("id").GetString(), organization_id = host.Organization, role = "owner" })).EnsureSuccessStatusCode();
+        var owner = (await (await cloud.PostAsJsonAsync("/auth/v1/token?grant_type=password", login)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString();
+        await SendAsync(HttpMethod.Post, "/api/local-auth/administrator/bootstrap", new { username = "p4.owner", password = "p4-local-secret" }, HttpStatusCode.NoContent, owner);
+        await SendAsync(HttpMethod.Post, "/api/local-auth/administrator", new { storeId = host.Store, username = "p4.owner", password = "p4-local-secret" });
+        await SendAsync(HttpMethod.Post, "/api/local-auth/administrator", new { storeId = host.Store, username = "p4.owner", password = "wrong-secret" }, HttpStatusCode.Unauthorized);
+    }
 }

@@ -68,7 +68,11 @@ public sealed class AndroidEnrollmentTests(ServerFixture server)
             Assert.True(signIn.IsSuccessStatusCode, await signIn.Content.ReadAsStringAsync());
             var administrator = (await signIn.Content.ReadFromJsonAsync<LocalAuthResult>())!;
             Assert.Equal(401, (int)(await server.Client.PostAsJsonAsync("/system/local-auth/access-code", new { accessCode = "921009" })).StatusCode);
-            Assert.Equal(401, (int)(await server.Client.PostAsJsonAsync("/system/local-auth/administrator", new { username = "owner", password = "wrong" })).StatusCode);
+            // The owner, signed in at the cloud, sets the local administrator login, who then signs in; a wrong password is refused.
+            using (var bootstrap = server.Owner(HttpMethod.Post, "/system/local-auth/administrator/bootstrap", new { username = "p5.owner", password = "p5-local-secret" }))
+                Assert.Equal(204, (int)(await server.Client.SendAsync(bootstrap)).StatusCode);
+            Assert.True((await server.Client.PostAsJsonAsync("/system/local-auth/administrator", new { storeId = server.Store, username = "p5.owner", password = "p5-local-secret" })).IsSuccessStatusCode);
+            Assert.Equal(401, (int)(await server.Client.PostAsJsonAsync("/system/local-auth/administrator", new { storeId = server.Store, username = "p5.owner", password = "wrong" })).StatusCode);
             using var client = Device(clientCertificate, serverCertificate, https);
             using var other = Device(otherCertificate, serverCertificate, https);
             var enrollment = Guid.NewGuid();

@@ -91,6 +91,17 @@ public sealed class EdgeHost : IAsyncLifetime
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
     }
 
+    /// <summary>The access token of a new owner of the organization, signed in at the stand-in's Supabase.</summary>
+    public async Task<string> OwnerTokenAsync(string email)
+    {
+        using var cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+        cloud.DefaultRequestHeaders.Add("apikey", "publishable");
+        var login = new { email, password = "owner-password" };
+        var user = await (await cloud.PostAsJsonAsync("/auth/v1/signup", login)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        (await cloud.PostAsJsonAsync("/rest/v1/organization_users", new { user_id = user.GetProperty("id").GetString(), organization_id = Organization, role = "owner" })).EnsureSuccessStatusCode();
+        return (await (await cloud.PostAsJsonAsync("/auth/v1/token?grant_type=password", login)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("access_token").GetString()!;
+    }
+
     public async Task DisposeAsync()
     {
         await Factory.DisposeAsync();

@@ -29,4 +29,15 @@ public sealed class LocalApiTests(EdgeHost host)
         var charge = await (await host.Client.PostAsJsonAsync("/api/v1/payments/p-10049/charge", new { amount = 12.5m })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(("p-10049", false), (charge.GetProperty("paymentId").GetString(), charge.GetProperty("paid").GetBoolean()));
     }
+
+    [Fact] // The owner, signed in at the cloud, sets the local administrator login, who then signs in at P1
+    public async Task OwnerSetsTheLocalAdministratorWhoThenSignsIn()
+    {
+        using var client = host.Factory.CreateClient();
+        using var bootstrap = new HttpRequestMessage(HttpMethod.Post, "/api/v1/local-auth/administrator/bootstrap") { Content = JsonContent.Create(new { username = "tools.owner", password = "tools-local-secret" }) };
+        bootstrap.Headers.Authorization = new("Bearer", await host.OwnerTokenAsync("admin@tools.test"));
+        Assert.Equal(System.Net.HttpStatusCode.NoContent, (await client.SendAsync(bootstrap)).StatusCode);
+        Assert.True((await client.PostAsJsonAsync("/api/v1/local-auth/administrator", new { storeId = EdgeHost.Store, username = "tools.owner", password = "tools-local-secret" })).IsSuccessStatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/v1/local-auth/administrator", new { storeId = EdgeHost.Store, username = "tools.owner", password = "wrong-secret" })).StatusCode);
+    }
 }

@@ -79,12 +79,7 @@ public sealed class SyncConsoleTests(EdgeHost host)
     public async Task LegacyImportPlanIsReportedNewestFirst()
     {
         // The store owner signs in at the stand-in's Supabase; P1 checks that token online.
-        using var cloud = new HttpClient { BaseAddress = new Uri(host.Cloud.Urls.First()) };
-        cloud.DefaultRequestHeaders.Add("apikey", "publishable");
-        var login = new { email = "owner@tools.test", password = "owner-password" };
-        var user = await (await cloud.PostAsJsonAsync("/auth/v1/signup", login)).Content.ReadFromJsonAsync<JsonElement>();
-        (await cloud.PostAsJsonAsync("/rest/v1/organization_users", new { user_id = user.GetProperty("id").GetString(), organization_id = EdgeHost.Organization, role = "owner" })).EnsureSuccessStatusCode();
-        var token = (await (await cloud.PostAsJsonAsync("/auth/v1/token?grant_type=password", login)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString();
+        var token = await host.OwnerTokenAsync("owner@tools.test");
         var since = DateTime.UtcNow.AddSeconds(-1).ToString("O");
 
         using var plan = new HttpRequestMessage(HttpMethod.Post, "/api/migration/plan")
