@@ -73,7 +73,7 @@ public sealed class EdgeHost : IAsyncLifetime
         var port = FreePort();
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
             .UseSetting("DataDirectory", Path.Combine(Data, "edge")).UseSetting("ListenUrl", $"http://127.0.0.1:{port}").UseSetting("DiscoveryPort", FreePort().ToString())
-            .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl).UseSetting("GalaxyMarketUrl", cloudUrl)
+            .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("ProviderGatewayUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl).UseSetting("GalaxyMarketUrl", cloudUrl)
             .UseSetting("SupabaseUrl", cloudUrl).UseSetting("PublishableKey", "publishable").UseSetting("DeviceToken", DeviceToken));
         Factory.UseKestrel(port);
         Factory.StartServer();

@@ -2,9 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
-using OblaRo.CloudStandIn;
 using SkiaSharp;
 using Xunit.Abstractions;
 
@@ -60,16 +58,20 @@ public sealed class ProductDataTests(EdgeHost host, ITestOutputHelper output)
         Assert.Equal("Red apples", (await host.Service<OpenAiPluService>().CreateReferenceAsync(Org, Store, "Red apples (PLU 4016)", default)).Title);
     }
 
-    [Fact] // P1-35: with managed provider access (a registered device) the OpenAI check goes through the shared gateway
+    [Fact] // P1-35: with managed provider access (its device registered at the cloud its options name) P1's OpenAI check goes through the shared gateway
     public async Task OpenAiIsValidatedThroughTheManagedGateway()
     {
-        var options = Options.Create(new EdgeOptions { SupabaseUrl = host.CloudUrl, InvoiceCloudUrl = host.CloudUrl, ProviderGatewayUrl = host.CloudUrl, DeviceToken = "device-10035-" + new string('d', 32) });
-        var cloud = host.Cloud.Services.GetRequiredService<CloudState>();
-        lock (cloud.Gate) cloud.Devices[options.Value.DeviceToken] = (Org, Store);
-        using var http = new HttpClient();
-        var gateway = new ManagedProviderGateway(http, new InvoiceInstallationAccess(options), options);
-        var keys = new OpenAiPluKeys(host.Service<Microsoft.AspNetCore.DataProtection.IDataProtectionProvider>(), host.Service<FirebirdOpenAiPluSettings>(), host.Service<FirebirdPluPhotoLimitSettings>(), gateway);
-        await new OpenAiPluService(http, keys, host.Service<IPluGeneratedImages>(), options, gateway).ValidateAsync(Org, Store, default);
+        // P1 reads its access from its options on each call; the stand-in's Supabase, where its device is registered, as its cloud makes it managed.
+        var options = host.Service<IOptions<EdgeOptions>>().Value;
+        var cloud = options.InvoiceCloudUrl;
+        options.InvoiceCloudUrl = host.CloudUrl;
+        try
+        {
+            Assert.Equal("managed", (await host.Client.GetFromJsonAsync<JsonElement>(EdgeHost.Q("/api/firebird/store-setup/openai"))).GetProperty("mode").GetString());
+            var validated = await host.Client.PostAsync(EdgeHost.Q("/api/firebird/store-setup/openai/validate"), null);
+            Assert.True(validated.IsSuccessStatusCode, await validated.Content.ReadAsStringAsync());
+        }
+        finally { options.InvoiceCloudUrl = cloud; }
     }
 
     [Fact] // P1-33, P1-34: a provider's pictures are taken only over https on port 443
