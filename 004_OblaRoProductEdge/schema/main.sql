@@ -904,6 +904,7 @@ CREATE TABLE "SETUP" (
   "PRINTERRPT" VARCHAR(100),
   "PRINTEREXP" VARCHAR(100), -- the expense report's printer (P3's LegacyPrinterSetupService)
   "ZEBRA" SMALLINT, -- FirebirdItemLabelService: the label printer is enabled
+  "TYPELABEL" SMALLINT, -- FirebirdItemLabelService: 3 prints the small label, any other value the large one
   "BARCODE_SCANNER" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdBarcodeScannerStorage (also added on first save)
   "INVOICE_CLOUD_KEY" BLOB SUB_TYPE TEXT DEFAULT '', -- FirebirdInvoiceSettings (also added on first save)
   "NMI_ENV" VARCHAR(10) DEFAULT 'SANDBOX' NOT NULL, -- NMI_*: FirebirdNmiSettings (added by NmiSchemaPreparation on the Windows database host)
