@@ -39,13 +39,17 @@ public sealed partial class GalaxyMarketConnector
             if (read.Value is not { Enabled: true } config) return;
             State state = await ReadState(org, store, ct);
             CheckCompany(state, config, config.CompanyId);
-            (MarketProduct[] products, MarketDepartment[] departments) = CatalogReaderForTests is null
-                ? await ReadCatalog(org, store, config.PriceLevel, ct)
-                : await CatalogReaderForTests(org, store, config.PriceLevel, ct);
+            Task<(MarketProduct[], MarketDepartment[])> Catalog() => CatalogReaderForTests is null
+                ? ReadCatalog(org, store, config.PriceLevel, ct)
+                : CatalogReaderForTests(org, store, config.PriceLevel, ct);
+            (MarketProduct[] products, MarketDepartment[] departments) = await Catalog();
             if (await ReadOnlinePhotoRequest(org, store, ct) is string request)
                 await PrepareOnlinePhotos(org, store, state, products, request, ct);
             HashSet<string> held = await ReconcileMissingItemPhotos(org, store, state, products, ct);
             held.UnionWith(await PrepareRequestedItemPhotos(org, store, state, products, ct));
+            // The photos published above are saved on their items: the catalogue is read again so
+            // those items go out with their links (a show needs one) in this same pass.
+            (products, departments) = await Catalog();
             (products, HashSet<string> incomplete) = await ProductsAsync(products, state, org, store, ct);
             int[] withdrawals = PendingItemWithdrawals(state);
             // Held and incomplete items keep their last sent value; a pending withdrawal sends the item hidden.

@@ -1,5 +1,4 @@
 extern alias cloud;
-using System.Security.Cryptography;
 using cloud::OblaRo.CloudStandIn;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -13,9 +12,6 @@ public sealed class MarketSyncTests(ServerFixture server)
     [Fact]
     public async Task The_market_token_is_saved_and_the_items_chosen_for_the_online_store_reach_the_market()
     {
-        // The market needs the store's one tax setup row (ID 1) to give an item its tax profile.
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO TAXTABLE (ID, NAMETAX1, VALUETAX1, NAMETAX2, VALUETAX2, NAMETAX3, VALUETAX3, NAMETAX4, VALUETAX4, NAMETAX5, VALUETAX5) "
-            + "VALUES (1, 'State', 8.25, 'City', 1, 'Tax 3', 0, 'Tax 4', 0, 'Tax 5', 0) MATCHING (ID)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5) VALUES (9521, 'P5 Market', 0, 0, 1, 0, 0, 0, 0, 0) MATCHING (ID)");
         // An item goes online with its photo, published to the photo host on the way.
         var photos = Path.Combine(server.DataDirectory, "photos");
@@ -24,7 +20,7 @@ public sealed class MarketSyncTests(ServerFixture server)
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, IMAGE_URL, ITEMS_URL) "
             + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL, NULL) MATCHING (ID)");
-        var token = "gm_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var token = server.MarketToken;
         var connector = server.Host.Services.GetRequiredService<GalaxyMarketConnector>();
         // No P5 route saves the market token (P1's admin routes do); it is saved through the connector.
         var saved = await connector.ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(token), default);

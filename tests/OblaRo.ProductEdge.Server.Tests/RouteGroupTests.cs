@@ -46,15 +46,22 @@ public sealed class RouteGroupTests(ServerFixture server)
     public async Task An_item_is_chosen_for_the_online_store_and_its_photo_links_are_shown()
     {
         await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
+        // A priced, taxed item the market can take, not yet online, whose photo is not yet published.
+        await ServerFixture.ExecuteAsync("UPDATE ITEMS SET PRICE1 = 2.5, TAX1 = 1, TAX2 = 0, TAX3 = 0, TAX4 = 0, TAX5 = 0, PUBLISH_ONLINE = 0, ITEMS_URL = NULL WHERE ID = 9501");
+        // The store is linked to the stand-in's market (no P5 route saves the token; see MarketSyncTests).
+        await server.Host.Services.GetRequiredService<GalaxyMarketConnector>().ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(server.MarketToken), default);
         var (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
-        var enable = !(bool)current!["onlineStore"]!;
         var operation = Guid.NewGuid();
         var (status, result) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",
-            new { operationId = operation.ToString(), channel = "onlineStore", enabled = enable, expectedRevision = (string?)current["revision"] });
-        Assert.Equal((200, enable), (status, (bool)result!["state"]!["onlineStore"]!));
-        // The saved selection was handed to the market connector, which reports it.
+            new { operationId = operation.ToString(), channel = "onlineStore", enabled = true, expectedRevision = (string?)current!["revision"] });
+        Assert.Equal((200, true), (status, (bool)result!["state"]!["onlineStore"]!));
+        // The saved selection was handed to the market connector, which reports it and, once its
+        // pass has published the item's photo and sent the item to the market, shows it confirmed.
         var (found, sync) = await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{operation}");
-        Assert.Equal((200, enable), (found, (bool)sync!["enabled"]!));
+        Assert.Equal((200, true), (found, (bool)sync!["enabled"]!));
+        for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
+            sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{operation}")).Body;
+        Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
         var (_, links) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/photo-links");
         Assert.True((bool)links!["imageUrlAvailable"]!);
     }

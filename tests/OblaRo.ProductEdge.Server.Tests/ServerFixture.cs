@@ -27,6 +27,8 @@ public sealed class ServerFixture : IAsyncLifetime
     public HttpClient Client = null!;
     public string CloudUrl = "", DataDirectory = "", Pelravel = "", Organization = "", Store = "", Token = "", DeviceToken = "p5" + Guid.NewGuid().ToString("N");
     public JsonObject Setup = null!;
+    /// <summary>The store's one market token: the connector binds the store to the market company the first token opens.</summary>
+    public readonly string MarketToken = "gm_" + Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     public async Task InitializeAsync()
     {
@@ -50,6 +52,9 @@ public sealed class ServerFixture : IAsyncLifetime
         // tag gives the edge its device token.
         await File.WriteAllTextAsync(Pelravel, $"DB=127.0.0.1/3050:{Main}\nDBSALE={Db("DATASALE.FDB")}\nLOGSERVER={Db("LOGSERVER.FDB")}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\nPRODUCTEDGETOKEN={DeviceToken}\n");
         await ExecuteAsync("UPDATE OR INSERT INTO COMPANY (ID, DESCRIP) VALUES (1, 'P5 Test Market') MATCHING (ID)");
+        // The market needs the store's one tax setup row (ID 1) to give an item its tax profile.
+        await ExecuteAsync("UPDATE OR INSERT INTO TAXTABLE (ID, NAMETAX1, VALUETAX1, NAMETAX2, VALUETAX2, NAMETAX3, VALUETAX3, NAMETAX4, VALUETAX4, NAMETAX5, VALUETAX5) "
+            + "VALUES (1, 'State', 8.25, 'City', 1, 'Tax 3', 0, 'Tax 4', 0, 'Tax 5', 0) MATCHING (ID)");
         foreach (var setting in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
             Environment.SetEnvironmentVariable(setting, CloudUrl);
         Environment.SetEnvironmentVariable("DataDirectory", DataDirectory);
