@@ -52,6 +52,8 @@ public sealed partial class GalaxyMarketConnector
             (products, departments) = await Catalog();
             (products, HashSet<string> incomplete) = await ProductsAsync(products, state, org, store, ct);
             int[] withdrawals = PendingItemWithdrawals(state);
+            // A withdrawn item is no longer read as chosen for the online store: it goes out hidden as last sent.
+            products = [.. products, .. state.Known.Values.Where(known => withdrawals.Contains(ProductNumber(known)) && products.All(p => p.Id != known.Id))];
             // Held and incomplete items keep their last sent value; a pending withdrawal sends the item hidden.
             Dictionary<string, MarketProduct> current = products.Where(p => !held.Contains(p.Id) && !incomplete.Contains(p.Id))
                 .Select(p => withdrawals.Contains(ProductNumber(p)) ? p with { Active = false } : p)

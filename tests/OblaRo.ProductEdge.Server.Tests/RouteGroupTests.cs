@@ -64,6 +64,16 @@ public sealed class RouteGroupTests(ServerFixture server)
         Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
         var (_, links) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/photo-links");
         Assert.True((bool)links!["imageUrlAvailable"]!);
+        // Withdrawn from the online store, the item is sent hidden and that too is confirmed.
+        (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
+        var withdrawal = Guid.NewGuid();
+        (status, _) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",
+            new { operationId = withdrawal.ToString(), channel = "onlineStore", enabled = false, expectedRevision = (string?)current!["revision"] });
+        Assert.Equal(200, status);
+        sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{withdrawal}")).Body;
+        for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
+            sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{withdrawal}")).Body;
+        Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
     }
 
     [Fact]
