@@ -132,15 +132,6 @@ public sealed class IntegratedCaptureStore(IOptions<EdgeOptions> options)
     {
         SqliteConnection connection = new(new SqliteConnectionStringBuilder { DataSource = Path.Combine(options.Value.DataDirectory, "product-edge.db"), Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString());
         await connection.OpenAsync(token);
-        await using SqliteCommand create = connection.CreateCommand();
-        create.CommandText = """
-CREATE TABLE IF NOT EXISTS integrated_capture_samples (
-  sample_id TEXT PRIMARY KEY, organization_id TEXT NOT NULL, store_id TEXT NOT NULL, device_id TEXT NOT NULL, station_id INTEGER NOT NULL,
-  kind TEXT NOT NULL, occurred_utc TEXT NOT NULL, payload_json TEXT NOT NULL, state TEXT NOT NULL, lock_kind TEXT,
-  accepted INTEGER, submission_status TEXT, receipt_number TEXT, total TEXT, durable INTEGER NOT NULL DEFAULT 0,
-  decision_json TEXT, journal_path TEXT, updated_utc TEXT NOT NULL);
-""";
-        await create.ExecuteNonQueryAsync(token);
         return connection;
     }
 
