@@ -76,6 +76,8 @@ public partial class Program
         builder.Services.AddSingleton<EdgeSetupService>();
         // Out: ItemDescriptionService, CatalogBackupImporter and ExcelCatalogValidator, registrations of no class, called by nothing else.
         builder.Services.AddSingleton<DatabaseBrowserService>(); builder.Services.AddSingleton<GenericColumnMapper>(); builder.Services.AddSingleton<XlsSheetReader>(); builder.Services.AddSingleton<PaginationService>(); builder.Services.AddSingleton<CatalogDraftStore>();
+        // Catalog drafts publish through the direct Firebird write of their category (and of the others it serves).
+        builder.Services.AddSingleton<FirebirdTaxTableRepository>(); builder.Services.AddSingleton<FirebirdTaxTableWriteBackService>(); builder.Services.AddSingleton<FirebirdTaxTableService>(); builder.Services.AddSingleton<FirebirdInventoryAdjustmentService>(); builder.Services.AddSingleton<FirebirdDirectReplicaWriteService>();
         builder.Services.AddSingleton<PaymentDeviceScanner>();
         builder.Services.AddSingleton<FirebirdDiscountService>();
         builder.Services.AddSingleton<FirebirdCouponService>();
