@@ -754,6 +754,18 @@ app.MapGet("/api/firebird/reports/{reportKey}/pdf",
             return Results.BadRequest(new { error = ex.Message });
         }
     });
+app.MapGet("/api/firebird/stations",
+    async (HttpRequest request, string organizationId, string storeId,
+           FirebirdStationService service) =>
+    {
+        IResult? authorization = await RequireStorePermission(
+            request, organizationId, storeId, "management.stations");
+        if (authorization is not null) return authorization;
+        IResult? readiness = await RequireFirebirdReady();
+        if (readiness is not null) return readiness;
+        return Results.Ok(await service.ReadAsync(organizationId, storeId,
+            request.HttpContext.RequestAborted));
+    });
 app.MapPost("/api/firebird/archive",
     async (HttpRequest request, string organizationId, string storeId,
            FirebirdArchiveRequest input, FirebirdStationService service,
@@ -770,7 +782,7 @@ app.MapPost("/api/firebird/archive",
             request.HttpContext.RequestAborted);
         var logSynchronized = await outbox.FlushAsync(organizationId, storeId,
             request.HttpContext.RequestAborted);
-        return Results.Ok(new { archived = true, logSynchronized = !logSynchronized });
+        return Results.Ok(new { archived = true, logSynchronized });
     });
 app.MapPost("/api/firebird/digital-menu/player-access",
     async (HttpRequest request, string organizationId, string storeId,

@@ -115,11 +115,12 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         return message;
     }
 
-    public static async Task ExecuteAsync(string sql)
+    /// <summary>Runs one statement on the POS database; a query's first value, or else null.</summary>
+    public static async Task<object?> ExecuteAsync(string sql)
     {
         await using var connection = new FirebirdSql.Data.FirebirdClient.FbConnection($"DataSource=127.0.0.1;Port=3050;Database={Path.Combine(FirebirdDirectory, "POS.FDB")};User=SYSDBA;Password=masterkey;Charset=UTF8;Pooling=false");
         await connection.OpenAsync();
-        await new FirebirdSql.Data.FirebirdClient.FbCommand(sql, connection).ExecuteNonQueryAsync();
+        return await new FirebirdSql.Data.FirebirdClient.FbCommand(sql, connection).ExecuteScalarAsync();
     }
 
     private static int FreePort()

@@ -194,14 +194,14 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
     }
 
     [Fact]
-    public async Task StationIsArchivedOnce()
+    public async Task StationReadThroughP4IsArchivedAndItsLogWritten()
     {
         await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO STATION (ID,PRICEDEF,DELETED) VALUES (9801,1,0) MATCHING (ID)");
         await LocalConsoleHost.ExecuteAsync("DELETE FROM GP_SOFT_DELETE WHERE SOURCE='STATION' AND RECORD_ID=9801");
-        var station = (await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default)).Single(row => row.Id == 9801);
-        var archived = await SendAsync(HttpMethod.Post, "/api/firebird/archive?" + host.Scope, new { id = 9801, expectedChecksum = station.Checksum });
-        Assert.True(archived.GetProperty("archived").GetBoolean());
-        Assert.DoesNotContain(await new FirebirdStationService(host.Profiles).ReadAsync(host.Organization, host.Store, default), row => row.Id == 9801);
+        var station = (await SendAsync(HttpMethod.Get, "/api/firebird/stations?" + host.Scope)).EnumerateArray().Single(row => row.GetProperty("id").GetInt32() == 9801);
+        var archived = await SendAsync(HttpMethod.Post, "/api/firebird/archive?" + host.Scope, new { id = 9801, expectedChecksum = station.GetProperty("checksum").GetString() });
+        Assert.True(archived.GetProperty("archived").GetBoolean() && archived.GetProperty("logSynchronized").GetBoolean());
+        Assert.Equal(1, Convert.ToInt32(await LocalConsoleHost.ExecuteAsync("SELECT DELETED FROM STATION WHERE ID=9801")));
     }
 
     [Theory]
