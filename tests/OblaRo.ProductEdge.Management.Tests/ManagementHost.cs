@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using System.Net.Http.Json;
 using standin::OblaRo.CloudStandIn;
 
 namespace OblaRo.ProductEdge.Management.Tests;
@@ -10,7 +11,7 @@ namespace OblaRo.ProductEdge.Management.Tests;
 /// <summary>
 /// P3 started on a loopback port against the test Firebird databases, its cloud settings pointed at
 /// the cloud stand-in, a Firebird profile and a primary node saved through its own services, and a
-/// local Store User session holding the purchasing and setup permissions (not inventory.items).
+/// local Store User signed in with the purchasing and setup permissions (not inventory.items).
 /// </summary>
 public sealed class ManagementHost : IAsyncLifetime
 {
@@ -32,7 +33,7 @@ public sealed class ManagementHost : IAsyncLifetime
         await cloud.StartAsync();
         var updateLink = Directory.CreateDirectory(Path.Combine(DataDirectory, "update-link")).FullName;
         foreach (var (name, value) in new[] { ("DataDirectory", DataDirectory), ("LicenseUrl", cloud.Urls.First() + "/license"), ("LegacyServerSoftwarePath", updateLink),
-            ("SupabaseUrl", cloud.Urls.First()), ("ProviderGatewayUrl", cloud.Urls.First()), ("InvoiceCloudUrl", cloud.Urls.First()), ("Role", "management"), ("ListenUrl", null) })
+            ("SupabaseUrl", cloud.Urls.First()), ("PublishableKey", "publishable"), ("ProviderGatewayUrl", cloud.Urls.First()), ("InvoiceCloudUrl", cloud.Urls.First()), ("Role", "management"), ("ListenUrl", null) })
             Environment.SetEnvironmentVariable(name, value);
         Factory = new WebApplicationFactory<global::Program>();
         Factory.UseKestrel(0);
@@ -46,9 +47,11 @@ public sealed class ManagementHost : IAsyncLifetime
         await File.WriteAllTextAsync(Path.Combine(DataDirectory, "protected", "firebird", "pelravel-dat.path"), pelravel);
         var database = services.GetRequiredService<EdgeDatabase>();
         await database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite("Server1", "primary", true, "Store", "S1"), Organization, Store);
-        var session = await database.CreateFirebirdEmployeeSessionAsync(new FirebirdEmployeePrincipal(9601, "Ana", "manager",
-            ["purchasing.purchase_orders", "purchasing.manual_receiving", "purchasing.return_to_vendor", "management.tracking_items", "management.store_setup"], true, true, false));
-        Client.DefaultRequestHeaders.Authorization = new("Bearer", session.AccessToken);
+        // The Store User signs in with the access code of her EMPLOYEE record; a wrong code is 401.
+        await ExecuteAsync("POS.FDB", "UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,PUR00,MAN03,MAN10) VALUES (9601,'Ana','960101',1,1,1,1) MATCHING (ID)");
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await Client.PostAsJsonAsync("/api/local-auth/access-code", new { accessCode = "960109" })).StatusCode);
+        var session = await (await Client.PostAsJsonAsync("/api/local-auth/access-code", new { accessCode = "960101" })).Content.ReadFromJsonAsync<LocalAuthResult>();
+        Client.DefaultRequestHeaders.Authorization = new("Bearer", session!.AccessToken);
     }
 
     public async Task DisposeAsync()
@@ -56,6 +59,8 @@ public sealed class ManagementHost : IAsyncLifetime
         await Factory.DisposeAsync();
         await cloud.DisposeAsync();
     }
+
+    internal string CloudUrl => cloud.Urls.First();
 
     internal static string Query(string path) => $"{path}{(path.Contains('?') ? '&' : '?')}organizationId={Organization}&storeId={Store}";
 

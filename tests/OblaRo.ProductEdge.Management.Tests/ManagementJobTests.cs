@@ -134,6 +134,23 @@ public sealed class ManagementJobTests(ManagementHost host)
         Assert.Equal(HttpStatusCode.OK, (await Client.GetAsync(Query("/api/purchasing/firebird/sections"))).StatusCode);
     }
 
+    // The owner, signed in at the cloud, sets the local administrator login, who then signs in; a wrong password is 401.
+    [Fact]
+    public async Task OwnerSetsTheLocalAdministratorWhoThenSignsIn()
+    {
+        using var cloud = new HttpClient { BaseAddress = new Uri(host.CloudUrl) };
+        cloud.DefaultRequestHeaders.Add("apikey", "publishable");
+        var login = new { email = "owner@p3.test", password = "owner-password" };
+        var user = (await (await cloud.PostAsJsonAsync("/auth/v1/signup", login)).Content.ReadFromJsonAsync<JsonNode>())!;
+        (await cloud.PostAsJsonAsync("/rest/v1/organization_users", new { user_id = user["id"]!.GetValue<string>(), organization_id = Organization, role = "owner" })).EnsureSuccessStatusCode();
+        var owner = (await (await cloud.PostAsJsonAsync("/auth/v1/token?grant_type=password", login)).Content.ReadFromJsonAsync<JsonNode>())!["access_token"]!.GetValue<string>();
+        using var signedIn = host.Factory.CreateClient();
+        signedIn.DefaultRequestHeaders.Authorization = new("Bearer", owner);
+        Assert.Equal(HttpStatusCode.NoContent, (await signedIn.PostAsJsonAsync("/api/local-auth/administrator/bootstrap", new { username = "p3.owner", password = "p3-local-secret" })).StatusCode);
+        Assert.True((await Client.PostAsJsonAsync("/api/local-auth/administrator", new { storeId = Store, username = "p3.owner", password = "p3-local-secret" })).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Client.PostAsJsonAsync("/api/local-auth/administrator", new { storeId = Store, username = "p3.owner", password = "wrong-secret" })).StatusCode);
+    }
+
     // P3-17: a media upload without a store session is refused before it reaches any handler.
     [Fact]
     public async Task MediaUploadNeedsAStoreSession()

@@ -17,17 +17,14 @@ namespace OblaRo.ProductEdge.Store.Tests;
 /// <summary>
 /// The store host started in-process on a loopback port, paired with one store whose Firebird
 /// profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (with
-/// the archive support P5's setup installs), its market the cloud stand-in's, and a Store User
-/// session holding P2's permissions.
+/// the archive support P5's setup installs), its market the cloud stand-in's, the cloud's permission
+/// check out of reach, and a Store User signed in with P2's permissions.
 /// </summary>
 public sealed class StoreHost : IAsyncLifetime
 {
     public const string Organization = "5b1e2f3a-0000-4000-8000-000000009601", Store = "5b1e2f3a-0000-4000-8000-000000009602";
     private static readonly string Folder = Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-store-tests", Guid.NewGuid().ToString("N"));
-    public static readonly string[] Permissions = ["customers.customers", "customers.loyalty_member", "inventory.items", "inventory.modifier_classes", "inventory.modifier_details",
-        "management.employees", "management.ewic_apl_setup", "management.paid_out_bills", "management.pos_option_password", "management.server_payment",
-        "management.stations", "management.store_setup", "pos.list_department", "pos.menu_pos", "pos.touch_list_item"];
     public string Main { get; } = Path.Combine(Folder, $"P2-{Guid.NewGuid():N}.FDB");
     public string Log { get; } = Path.Combine(Folder, $"P2LOG-{Guid.NewGuid():N}.FDB");
     public static readonly string Pictures = Path.Combine(Data, "pictures");
@@ -56,7 +53,8 @@ public sealed class StoreHost : IAsyncLifetime
         await Cloud.StartAsync();
         var port = FreePort();
         Factory = new WebApplicationFactory<global::Program>().WithWebHostBuilder(host => host
-            .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", Cloud.Urls.First()));
+            .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", Cloud.Urls.First())
+            .UseSetting("SupabaseUrl", "http://127.0.0.1:9/").UseSetting("PublishableKey", "publishable"));
         Factory.UseKestrel(port);
         Factory.StartServer();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
@@ -65,8 +63,11 @@ public sealed class StoreHost : IAsyncLifetime
         await File.WriteAllTextAsync(Path.Combine(Data, "protected", "firebird", "pelravel-dat.path"), pelravel);
         var database = Service<EdgeDatabase>();
         await database.SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
-        var session = await database.CreateFirebirdEmployeeSessionAsync(new(9601, "P2", "manager", Permissions, true, true, false));
+        // The Store User signs in with the access code of her EMPLOYEE record (management, customers, inventory, POS); a wrong code is 401.
+        await SqlAsync("INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,MAN00,CUS00,INV00,POS00) VALUES (9601,'P2','960101',1,1,1,1,1)");
         Client = Factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Client.PostAsJsonAsync("/api/local-auth/access-code", new { accessCode = "960109" })).StatusCode);
+        var session = (await (await Client.PostAsJsonAsync("/api/local-auth/access-code", new { accessCode = "960101" })).Content.ReadFromJsonAsync<LocalAuthResult>())!;
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
         Administrator = (await Service<LoopbackAdministrationCredentialProvider>().ReadAsync()).Secret;
     }

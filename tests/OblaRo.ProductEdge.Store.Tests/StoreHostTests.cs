@@ -366,6 +366,17 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Equal(name, (await Json(Post, "/api/inventory/modifier-class-images/select", new { FileName = name })).Str("fileName"));
     }
 
+    [Fact] // P2's sign-in: offline a cloud user is sent to a local Store User, whose session reaches the store
+    public async Task OfflineTheSignedInStoreUserReachesTheStore()
+    {
+        using var client = host.Factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "cloud-user-token");
+        using var refused = await client.GetAsync(Q("/api/departments"));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, refused.StatusCode);
+        Assert.Contains("local Store User while offline", await refused.Content.ReadAsStringAsync());
+        await Json(Get, "/api/departments");
+    }
+
     [Theory] // the store permission guard on every maintenance route
     [InlineData(null, HttpStatusCode.Unauthorized)]
     [InlineData("0000000000000000000000000000000000000000000000000000000000000000", HttpStatusCode.Forbidden)]
