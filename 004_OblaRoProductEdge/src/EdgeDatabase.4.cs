@@ -11,7 +11,7 @@ public sealed partial class EdgeDatabase
     /// {"code":5} comes back with food_stamp false, tax_table 0, picture "" and the other defaults
     /// added.
     /// </summary>
-    private static string CompleteNewDepartmentPayload(string payloadJson)
+    internal static string CompleteNewDepartmentPayload(string payloadJson)
     {
         JsonObject normalized;
         try

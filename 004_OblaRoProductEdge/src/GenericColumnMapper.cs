@@ -61,7 +61,7 @@ public sealed class GenericColumnMapper(DatabaseBrowserService browser, XlsSheet
             // A refused row leaves the rows before and after it in place: Firebird undoes only the
             // failed statement.
             try { await command.ExecuteNonQueryAsync(ct); inserted++; }
-            catch (FbException exception) { refused.Add(new(row + 1, exception.Message)); }
+            catch (Exception exception) when (exception is FbException or FormatException) { refused.Add(new(row + 1, exception.Message)); }
         }
         if (request.DryRun) await transaction.RollbackAsync(ct); else await transaction.CommitAsync(ct);
         return new(name, inserted, [.. refused], [.. unmatched]);

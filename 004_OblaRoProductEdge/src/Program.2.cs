@@ -388,6 +388,9 @@ public partial class Program
             {
                 return Results.Conflict(new { error = "DPTO preview is empty. Review the mapping before completing setup." });
             }
+            // The archive support (DELETED columns, GP_SOFT_DELETE) is installed as the local server setup installs it.
+            var profile = await firebirdProfiles.RequireSavedAsync(organizationId, storeId, request.HttpContext.RequestAborted);
+            await LocalFirebirdServerSetupService.InstallArchiveSupportAsync(new(profile.Mode, profile.Database, profile.Host, profile.Port, profile.User, profile.Password, profile.Charset), request.HttpContext.RequestAborted);
             var current = await database.GetSystemNodeConfigurationAsync();
             var saved = await database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite(
                 current.WorkstationName,

@@ -103,6 +103,8 @@ public partial class Program
         // The market connector syncs in the background; the market photo host and the online photo URLs are its own.
         builder.Services.AddSingleton<IParentPhotoPublisher, CloudflareProductPhotos>(); builder.Services.AddSingleton<IOnlineItemPhotoUrlStore, FirebirdOnlineItemPhotoUrlStore>();
         builder.Services.AddSingleton<GalaxyMarketConnector>(); builder.Services.AddHostedService(services => services.GetRequiredService<GalaxyMarketConnector>());
+        // The cloud link's device token is read again from PELRAVEL.DAT (PRODUCTEDGETOKEN) at start and whenever the file changes.
+        builder.Services.AddHostedService<ProductEdgePelravelTokenMonitor>();
         // Integrated POS captures: the caller is known by its station token (the scheme is added by CallerContextAuthorization).
         builder.Services.AddAuthentication(CallerContextAuthentication.SchemeName); builder.Services.AddAuthorization(); builder.Services.AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationHandler, CallerContextAccessHandler>();
         builder.Services.AddSingleton<IntegratedCaptureStore>(); builder.Services.AddSingleton<IntegratedPosJournal>();
