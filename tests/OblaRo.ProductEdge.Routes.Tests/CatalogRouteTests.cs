@@ -25,6 +25,8 @@ public sealed class CatalogRouteTests(EdgeHost host)
     public async Task ItemsAreRefreshedSearchedAndExpired()
     {
         await SeedItemAsync(1701, "917010001", "ROUTES SODA");
+        // POS rows often leave their section, category, group, division and vendor empty.
+        await EdgeHost.SqlAsync("POS.FDB", "UPDATE ITEMS SET SECTION=NULL,CATEGORY=NULL,FAMILY=NULL,SELECTION=NULL,VENDOR=NULL WHERE ID=1701");
         await host.JsonAsync(HttpMethod.Post, "/api/firebird/items/refresh");
         Assert.Contains("ROUTES SODA", (await host.JsonAsync(HttpMethod.Get, "/api/firebird/items")).GetRawText());
         var found = await host.JsonAsync(HttpMethod.Get, "/api/firebird/items/search?query=917010001");

@@ -12,12 +12,12 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 [Collection(nameof(EdgeHost))]
 public sealed class AdminToolsTests(EdgeHost host)
 {
-    [Fact] // P1-51
+    [Fact] // P1-51: a row Firebird refuses (a key twice, a word in the numeric ID) is listed, the others go in
     public async Task SheetRowsGoIntoTheTableAndTheBrowserPagesThem()
     {
-        var form = new MultipartFormDataContent { { new ByteArrayContent(Xlsx(["Id", "Descrip"], ["71", "Apples"], ["72", "Pears"], ["71", "Twice"])), "file", "family.xlsx" } };
+        var form = new MultipartFormDataContent { { new ByteArrayContent(Xlsx(["Id", "Descrip"], ["71", "Apples"], ["72", "Pears"], ["71", "Twice"], ["heavy", "Plums"])), "file", "family.xlsx" } };
         var import = await Send(HttpMethod.Post, "database/table/family/import", form);
-        Assert.Equal((2, 4), (import.GetProperty("inserted").GetInt32(), import.GetProperty("refused")[0].GetProperty("row").GetInt32()));
+        Assert.Equal((2, "4,5"), (import.GetProperty("inserted").GetInt32(), string.Join(",", import.GetProperty("refused").EnumerateArray().Select(row => row.GetProperty("row").GetInt32()))));
         Assert.Equal("Apples,Pears", await Scalar("SELECT LIST(DESCRIP) FROM (SELECT DESCRIP FROM FAMILY ORDER BY ID)"));
 
         var catalog = await Send(HttpMethod.Get, "database/catalog");
@@ -50,6 +50,12 @@ public sealed class AdminToolsTests(EdgeHost host)
 
         Assert.Equal("Published", (await Send(HttpMethod.Post, $"catalogs/drafts/{id}/publish")).GetProperty("status").GetString());
         Assert.Equal("MILK,BREAD", await Scalar("SELECT LIST(DESCRIP) FROM (SELECT DESCRIP FROM ITEMS WHERE ID IN (9101,9102) ORDER BY ID)"));
+
+        // A department row of a code and a name gets the other fields of a new department.
+        id = (await Send(HttpMethod.Post, "catalogs/drafts", JsonContent.Create(new { sourceKind = "sheet", sourceReference = "p1-53", targetCategory = "Departments", rows = new[] { new { code = "9103", name = "DAIRY" } } }))).GetProperty("draftId").GetString();
+        await Send(HttpMethod.Post, $"catalogs/drafts/{id}/approve");
+        Assert.Equal("Published", (await Send(HttpMethod.Post, $"catalogs/drafts/{id}/publish")).GetProperty("status").GetString());
+        Assert.Equal("DAIRY", await Scalar("SELECT DESCRIP FROM DPTO WHERE ID=9103"));
     }
 
     private static string Errors(JsonElement validation) => string.Join("|", validation.GetProperty("errors").EnumerateArray().Select(error => $"Row {error.GetProperty("row")}: {error.GetProperty("message").GetString()}"));

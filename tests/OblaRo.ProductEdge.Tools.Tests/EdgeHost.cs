@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using OblaRo.CloudStandIn;
 using OblaRo.ProductEdge.Testing;
 
@@ -14,9 +15,9 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
 /// P1 started in-process on a loopback port, with the cloud stand-in's providers, market and Supabase (where P1 is a
-/// registered sync device) on another, one
+/// registered sync device, its device token kept in PELRAVEL.DAT as the cloud link keeps it) on another, one
 /// store whose Firebird profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (its SETUP row
-/// pointing at a picture folder) and the archive support, and a Store User signed in with her access code.
+/// pointing at a picture folder), its setup completed by the owner through P1, and a Store User signed in with her access code.
 /// One P1 per test run: its start keeps the running store in static fields.
 /// </summary>
 [CollectionDefinition(nameof(EdgeHost))]
@@ -64,9 +65,8 @@ public sealed class EdgeHost : IAsyncLifetime
             setup.Parameters.AddWithValue("@path", Pictures);
             await setup.ExecuteNonQueryAsync();
             await new FbCommand("INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,INV06,MAN03) VALUES (10001,'P1','100011',1,1,1)", db).ExecuteNonQueryAsync();
+            await new FbCommand("INSERT INTO DPTO (ID,DESCRIP) VALUES (1,'P1 GROCERY')", db).ExecuteNonQueryAsync();
         }
-        // The archive support P5's setup installs in the store's POS database.
-        await LocalFirebirdServerSetupService.InstallArchiveSupportAsync(new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"), default);
         Directory.CreateDirectory(Pictures);
 
         Environment.SetEnvironmentVariable("ProgramData", Data);
@@ -74,15 +74,25 @@ public sealed class EdgeHost : IAsyncLifetime
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
             .UseSetting("DataDirectory", Path.Combine(Data, "edge")).UseSetting("ListenUrl", $"http://127.0.0.1:{port}").UseSetting("DiscoveryPort", FreePort().ToString())
             .UseSetting("GoUpcUrl", cloudUrl).UseSetting("UpcItemDbUrl", cloudUrl).UseSetting("OpenAiUrl", cloudUrl).UseSetting("ProviderGatewayUrl", cloudUrl).UseSetting("PhotoHostUrl", cloudUrl).UseSetting("GalaxyMarketUrl", cloudUrl)
-            .UseSetting("SupabaseUrl", cloudUrl).UseSetting("PublishableKey", "publishable").UseSetting("DeviceToken", DeviceToken));
+            .UseSetting("SupabaseUrl", cloudUrl).UseSetting("PublishableKey", "publishable"));
         Factory.UseKestrel(port);
         Factory.StartServer();
         await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
         var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
-        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{Main}\nLOGSERVER=127.0.0.1:{Log}\n");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{Main}\nLOGSERVER=127.0.0.1:{Log}\nPRODUCTEDGETOKEN={DeviceToken}\n");
         await File.WriteAllTextAsync(Path.Combine(Data, "edge", "protected", "firebird", "pelravel-dat.path"), pelravel);
         var database = Service<EdgeDatabase>();
         await database.SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
+        // The owner completes P1's setup on the DPTO preview; it installs the archive support in the POS database.
+        using (var owner = Factory.CreateClient())
+        {
+            owner.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await OwnerTokenAsync("setup@tools.test"));
+            (await owner.GetAsync(Q("/api/firebird/departments"))).EnsureSuccessStatusCode();
+            var completed = await owner.PostAsJsonAsync(Q("/api/setup/complete"), new { storeName = "Store", storeCode = "S1" });
+            Assert.True(completed.IsSuccessStatusCode, await completed.Content.ReadAsStringAsync());
+        }
+        // P1 takes its cloud link's device token from PELRAVEL.DAT, as on every start.
+        for (var tries = 0; Service<IOptions<EdgeOptions>>().Value.DeviceToken != DeviceToken && tries < 100; tries++) await Task.Delay(100);
         Client = Factory.CreateClient();
         // The Store User signs in with the access code of her EMPLOYEE record (items, store setup); a wrong code is 401.
         var signIn = await Client.PostAsJsonAsync("/api/v1/local-auth/access-code", new { accessCode = "100011" });

@@ -96,7 +96,7 @@ public sealed class StationScopeTests
         var revision = (await JsonAsync("GET", player, grant: grant)).GetProperty("revision").GetString();
         Assert.Equal(HttpStatusCode.NoContent, (await SendAsync("GET", player + "?revision=" + revision, grant: grant)).StatusCode);
 
-        // The item search reads ITEMS.DELETED, which the archive support adds.
+        // The item search reads ITEMS.DELETED, which the archive support P1's setup installs adds.
         await using (var main = new FbConnection(EdgeHost.Connection(host.Main)))
         {
             await main.OpenAsync();
