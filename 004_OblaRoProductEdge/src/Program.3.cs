@@ -71,7 +71,7 @@ public partial class Program
         String dataFolder = EdgeStartupRegistration.MachineConfiguration("ProgramData").Data;
         builder.Services.AddProductEdgeMachineIdentity(dataFolder);
         builder.Services.AddSingleton<OblaRoMarketLicenseService>();
-        builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "product-edge", "keys"))).BuildWindowsDataProtectorFactory();
+        builder.Services.AddProductEdgeKeyRing();
         builder.Services.AddProductEdgeAccessLog(); builder.Services.AddProductEdgeRegistration();
         builder.Services.AddSingleton<EdgeSetupService>();
         // Out: ItemDescriptionService, CatalogBackupImporter and ExcelCatalogValidator, registrations of no class, called by nothing else.

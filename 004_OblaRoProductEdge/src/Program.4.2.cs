@@ -53,7 +53,7 @@ builder.Services.AddHttpContextAccessor();
 if (builder.Configuration["urls"] == null)
     builder.WebHost.UseUrls("http://127.0.0.1:47833");
 builder.Services.Configure<EdgeOptions>(options => { builder.Configuration.Bind(options); options.DataDirectory = runtime.DataDirectory; });
-builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge");
+builder.Services.AddProductEdgeKeyRing();
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient("GalaxyMarket");
 builder.Services.AddHttpClient<SupabaseSyncClient>();

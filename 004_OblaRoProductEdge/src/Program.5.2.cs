@@ -26,7 +26,7 @@ var databaseSetup = new DatabaseSetupService(runtime);
 builder.Services.AddSingleton(databaseSetup);
 // The cloud base addresses (EdgeOptions) and the data folder come from the same settings.
 builder.Services.Configure<EdgeOptions>(builder.Configuration);
-builder.Services.AddDataProtection().SetApplicationName("OblaRo.ProductEdge").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(runtime.DataDirectory, "protected", "keys")));
+builder.Services.AddProductEdgeKeyRing();
 builder.Services.AddHttpClient<SupabaseSyncClient>();
 builder.Services.AddSingleton<EdgeDatabase>();
 builder.Services.AddSingleton<ManagementAuthorizationService>();

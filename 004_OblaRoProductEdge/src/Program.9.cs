@@ -50,12 +50,8 @@ builder.Services.AddHttpClient();
 builder.Services.AddSingleton(options);
 // Every service that takes IOptions<EdgeOptions> gets these loaded options.
 builder.Services.AddSingleton(Options.Create(options));
-// The key ring is kept in the data folder; on Windows it is also protected with DPAPI.
-var dataProtection = builder.Services.AddDataProtection()
-    .SetApplicationName(ProductInformation.Name)
-    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(directory, "protected", "keys")));
-if (OperatingSystem.IsWindows())
-    dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
+// P1's key ring, which every program shares.
+builder.Services.AddProductEdgeKeyRing();
 builder.Services.AddHttpClient<SupabaseSyncClient>();
 // NmiSetup serializes its saves with one gate, so its typed client is kept as one instance.
 builder.Services.AddHttpClient<NmiSetup>();

@@ -32,7 +32,7 @@ public sealed class ManagementHost : IAsyncLifetime
         await cloud.StartAsync();
         var updateLink = Directory.CreateDirectory(Path.Combine(DataDirectory, "update-link")).FullName;
         foreach (var (name, value) in new[] { ("DataDirectory", DataDirectory), ("LicenseUrl", cloud.Urls.First() + "/license"), ("LegacyServerSoftwarePath", updateLink),
-            ("SupabaseUrl", cloud.Urls.First()), ("ProviderGatewayUrl", cloud.Urls.First()), ("InvoiceCloudUrl", cloud.Urls.First()), ("Role", "management"), ("ListenUrl", null) })
+            ("SupabaseUrl", cloud.Urls.First()), ("ProviderGatewayUrl", cloud.Urls.First()), ("InvoiceCloudUrl", cloud.Urls.First()), ("Role", "management"), ("ListenUrl", null), ("ProgramData", DataDirectory) })
             Environment.SetEnvironmentVariable(name, value);
         Factory = new WebApplicationFactory<global::Program>();
         Factory.UseKestrel(0);

@@ -22,9 +22,8 @@ public sealed class MarketSyncTests(ServerFixture server)
             + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL, NULL) MATCHING (ID)");
         var token = server.MarketToken;
         var connector = server.Host.Services.GetRequiredService<GalaxyMarketConnector>();
-        // No P5 route saves the market token (P1's admin routes do); it is saved through the connector.
-        var saved = await connector.ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(token), default);
-        Assert.Equal("ready", saved.CredentialState);
+        // The token P1 saved (see ServerFixture) is read through the shared key ring.
+        Assert.Equal("ready", (await connector.ViewAsync(server.Organization, server.Store, default)).CredentialState);
         var cloud = server.Cloud.Services.GetRequiredService<CloudState>();
         int products = 0;
         for (var attempt = 0; attempt < 120 && products == 0; attempt++)

@@ -48,8 +48,6 @@ public sealed class RouteGroupTests(ServerFixture server)
         await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
         // A priced, taxed item the market can take, not yet online, whose photo is not yet published.
         await ServerFixture.ExecuteAsync("UPDATE ITEMS SET PRICE1 = 2.5, TAX1 = 1, TAX2 = 0, TAX3 = 0, TAX4 = 0, TAX5 = 0, PUBLISH_ONLINE = 0, ITEMS_URL = NULL WHERE ID = 9501");
-        // The store is linked to the stand-in's market (no P5 route saves the token; see MarketSyncTests).
-        await server.Host.Services.GetRequiredService<GalaxyMarketConnector>().ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(server.MarketToken), default);
         var (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
         var operation = Guid.NewGuid();
         var (status, result) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using cloud::OblaRo.CloudStandIn;
+using OblaRo.ProductEdge.Testing;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
@@ -58,6 +59,7 @@ public sealed class ServerFixture : IAsyncLifetime
         foreach (var setting in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
             Environment.SetEnvironmentVariable(setting, CloudUrl);
         Environment.SetEnvironmentVariable("DataDirectory", DataDirectory);
+        Environment.SetEnvironmentVariable("ProgramData", DataDirectory);
         Environment.SetEnvironmentVariable("PublishableKey", "publishable");
         // Kestrel on a free loopback port, so the setup routes see a loopback caller.
         var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -85,6 +87,8 @@ public sealed class ServerFixture : IAsyncLifetime
         var session = await (await cloudClient.PostAsJsonAsync("/auth/v1/token?grant_type=password", new { email, password = "p5-secret" })).Content.ReadFromJsonAsync<JsonObject>();
         Token = (string)session!["access_token"]!;
         await cloudClient.PostAsJsonAsync("/rest/v1/product_edge_devices", new { device_token = DeviceToken, organization_id = Organization, store_id = Store });
+        // The store's market token is saved by P1 (no P5 route saves it), started on P5's data folder and key ring.
+        await StartedProgram.SaveMarketTokenThroughP1Async(DataDirectory, DataDirectory, Organization, Store, MarketToken, new Dictionary<string, string>());
     }
 
     public object SetupRequest(string password = "masterkey") => new
