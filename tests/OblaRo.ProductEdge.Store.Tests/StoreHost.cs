@@ -15,14 +15,16 @@ using OblaRo.ProductEdge.Testing;
 namespace OblaRo.ProductEdge.Store.Tests;
 
 /// <summary>
-/// The store host started in-process on a loopback port, paired with one store whose Firebird
-/// profile and PELRAVEL.DAT name fresh POS and LOGSERVER databases from the shipped schema (with
-/// the archive support P5's setup installs), its market the cloud stand-in's, and a Store User
+/// The store host started in-process on a loopback port, paired with one store whose PELRAVEL.DAT
+/// names fresh POS and LOGSERVER databases from the shipped schema, set up (Firebird profile, archive
+/// support) by P5 started on the same data folder, its market the cloud stand-in's, and a Store User
 /// session holding P2's permissions.
 /// </summary>
 public sealed class StoreHost : IAsyncLifetime
 {
-    public const string Organization = "5b1e2f3a-0000-4000-8000-000000009601", Store = "5b1e2f3a-0000-4000-8000-000000009602";
+    /// <summary>The store P5's setup derives from the PELRAVEL.DAT.</summary>
+    public static string Organization { get; private set; } = "";
+    public static string Store { get; private set; } = "";
     private static readonly string Folder = Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_DIR") ?? "/var/lib/firebird/3.0/data/oblaro-test";
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "oblaro-store-tests", Guid.NewGuid().ToString("N"));
     public static readonly string[] Permissions = ["customers.customers", "customers.loyalty_member", "inventory.items", "inventory.modifier_classes", "inventory.modifier_details",
@@ -41,12 +43,11 @@ public sealed class StoreHost : IAsyncLifetime
     {
         await SchemaDatabase.CreateAsync(Main, "main.sql");
         await SchemaDatabase.CreateAsync(Log, "logserver.sql");
-        await LocalFirebirdServerSetupService.InstallArchiveSupportAsync(new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"), default);
         Directory.CreateDirectory(Pictures);
         await SqlAsync("INSERT INTO SETUP (ID,IMAGE_PATH) VALUES (1,@p0)", Pictures);
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_DATA", Data);
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_ROOT", Data);
-        await EdgeConfigurationStore.SaveAsync(new(new Uri("http://127.0.0.1:9/"), Organization, Store, DateTimeOffset.UtcNow));
+        Environment.SetEnvironmentVariable("ProgramData", Data);
         var cloud = WebApplication.CreateBuilder();
         cloud.WebHost.UseUrls("http://127.0.0.1:0");
         cloud.Services.AddSingleton<CloudState>();
@@ -54,17 +55,23 @@ public sealed class StoreHost : IAsyncLifetime
         Market.Map(Cloud);
         Supabase.Map(Cloud);
         await Cloud.StartAsync();
+        // P2 has no Firebird setup of its own: P5, started on this data folder, sets the store up from its PELRAVEL.DAT.
+        var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
+        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1/3050:{Main}\nDBSALE=127.0.0.1/3050:{Path.Combine(Folder, "DATASALE.FDB")}\nLOGSERVER=127.0.0.1/3050:{Log}\nSTATION=1\nIDPARTNET={Guid.NewGuid():N}\n");
+        await using (var p5 = await StartedProgram.StartAsync("OblaRo.ProductEdge.Server", CloudSettings()))
+        {
+            using var setup = await p5.Client.PostAsJsonAsync("/system/local-firebird/setup", new { workstationName = "p2-edge", pelravelDatPath = pelravel,
+                firebird = new { mode = "server", database = Main, host = "127.0.0.1", port = 3050, user = "SYSDBA", password = "masterkey", charset = "UTF8" } });
+            var node = JsonDocument.Parse(await setup.Content.ReadAsStringAsync()).RootElement.GetProperty("node");
+            (Organization, Store) = (node.GetProperty("organizationId").GetString()!, node.GetProperty("storeId").GetString()!);
+        }
+        await EdgeConfigurationStore.SaveAsync(new(new Uri("http://127.0.0.1:9/"), Organization, Store, DateTimeOffset.UtcNow));
         var port = FreePort();
         Factory = new WebApplicationFactory<global::Program>().WithWebHostBuilder(host => host
             .UseSetting("urls", $"http://127.0.0.1:{port}").UseSetting("GalaxyMarketUrl", Cloud.Urls.First()));
         Factory.UseKestrel(port);
         Factory.StartServer();
-        await Service<FirebirdConnectionProfileStore>().SaveAsync(Organization, Store, new("server", Main, "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
-        var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
-        await File.WriteAllTextAsync(pelravel, $"DB=127.0.0.1:{Main}\nLOGSERVER=127.0.0.1:{Log}\n");
-        await File.WriteAllTextAsync(Path.Combine(Data, "protected", "firebird", "pelravel-dat.path"), pelravel);
         var database = Service<EdgeDatabase>();
-        await database.SaveSystemNodeConfigurationAsync(new("Server1", "primary", true, "Store", "S1"), Organization, Store);
         var session = await database.CreateFirebirdEmployeeSessionAsync(new(9601, "P2", "manager", Permissions, true, true, false));
         Client = Factory.CreateClient();
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
@@ -77,6 +84,15 @@ public sealed class StoreHost : IAsyncLifetime
         await Cloud.DisposeAsync();
         FbConnection.ClearAllPools();
         foreach (var file in new[] { Main, Log }) await FbConnection.DropDatabaseAsync(Connection(file));
+    }
+
+    /// <summary>The cloud addresses of a program started beside P2, all the stand-in's, and this data folder.</summary>
+    public Dictionary<string, string> CloudSettings()
+    {
+        var settings = new Dictionary<string, string> { ["DataDirectory"] = Data, ["ProgramData"] = Data };
+        foreach (var name in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
+            settings[name] = Cloud.Urls.First();
+        return settings;
     }
 
     public static string Q(string path) => path + (path.Contains('?') ? "&" : "?") + $"organizationId={Organization}&storeId={Store}";

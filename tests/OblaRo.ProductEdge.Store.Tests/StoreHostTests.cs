@@ -8,6 +8,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using OblaRo.ProductEdge.Testing;
 using static OblaRo.ProductEdge.Store.Tests.StoreHost;
 
 namespace OblaRo.ProductEdge.Store.Tests;
@@ -107,8 +108,9 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await host.SqlAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (9691,'P2 Market',0,0,1,0,0,0,0,0) MATCHING (ID)");
         await host.SqlAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1,PUBLISH_ONLINE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (9691,'9691','P2 Market item',9691,2.5,1,1,0,0,0,0) MATCHING (ID)");
         var token = "gm_" + Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        // The token is saved by P1 started on P2's data folder, and read through the shared key ring.
+        await StartedProgram.SaveMarketTokenThroughP1Async(Data, Data, Organization, StoreHost.Store, token, host.CloudSettings());
         var connector = host.Service<GalaxyMarketConnector>();
-        Assert.Equal("ready", (await connector.ConfigureAsync(Organization, StoreHost.Store, new GalaxyMarketSetup(token), default)).CredentialState);
         var cloud = host.Cloud.Services.GetRequiredService<cloud::OblaRo.CloudStandIn.CloudState>();
         var products = 0;
         for (var attempt = 0; attempt < 120 && products == 0; attempt++, await Task.Delay(500))
