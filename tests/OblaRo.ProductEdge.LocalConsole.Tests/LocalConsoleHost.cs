@@ -43,7 +43,7 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         Database = new EdgeDatabase(Options);
         await Database.InitializeAsync();
         await Database.SaveSystemNodeConfigurationAsync(new SystemNodeConfigurationWrite("Server1", "primary", true, "Store", "S1"), Organization, Store);
-        Profiles = new FirebirdConnectionProfileStore(DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Data, "protected", "keys")),
+        Profiles = new FirebirdConnectionProfileStore(DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Data, "product-edge", "keys")),
             builder => builder.SetApplicationName(ProductInformation.Name)), new LegacyFirebirdPathResolver(), Options);
         await Profiles.SaveAsync(Organization, Store, new FirebirdConnectionProfileWrite("server", Path.Combine(FirebirdDirectory, "POS.FDB"), "127.0.0.1", 3050, "SYSDBA", "masterkey", "UTF8"));
         var pelravel = Path.Combine(Data, "PELRAVEL.DAT");
