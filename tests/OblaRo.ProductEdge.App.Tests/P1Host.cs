@@ -55,6 +55,19 @@ public sealed class P1Host : IAsyncLifetime
         await File.WriteAllTextAsync(Path.Combine(Root, "data", "protected", "firebird", "pelravel-dat.path"), PelravelDat);
 
         Url = "http://127.0.0.1:" + FreePort(SocketType.Stream, ProtocolType.Tcp);
+        await StartAsync();
+    }
+
+    /// <summary>P1 stopped and started again on the same folders and port.</summary>
+    public async Task RestartAsync()
+    {
+        p1.Kill(entireProcessTree: true);
+        await p1.WaitForExitAsync();
+        await StartAsync();
+    }
+
+    async Task StartAsync()
+    {
         var start = Start([], Settings());
         start.RedirectStandardOutput = start.RedirectStandardError = true;
         p1 = Process.Start(start)!;
