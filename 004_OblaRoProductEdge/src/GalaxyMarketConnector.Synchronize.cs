@@ -48,8 +48,11 @@ public sealed partial class GalaxyMarketConnector
             HashSet<string> held = await ReconcileMissingItemPhotos(org, store, state, products, ct);
             held.UnionWith(await PrepareRequestedItemPhotos(org, store, state, products, ct));
             // The photos published above are saved on their items: the catalogue is read again so
-            // those items go out with their links (a show needs one) in this same pass.
+            // those items go out with their links (a show needs one) in this same pass. An item the
+            // first read did not see was never considered for holding: it is left for the next pass.
+            MarketProduct[] seen = products;
             (products, departments) = await Catalog();
+            held.UnionWith(products.Where(p => seen.All(s => s.Id != p.Id)).Select(p => p.Id));
             (products, HashSet<string> incomplete) = await ProductsAsync(products, state, org, store, ct);
             int[] withdrawals = PendingItemWithdrawals(state);
             // A withdrawn item is no longer read as chosen for the online store: it goes out hidden as last sent.

@@ -39,6 +39,7 @@ public static class Market
                 store["catalog_sequence"] = current + 1;
                 var receipt = new JsonObject { ["batchId"] = (string?)batch["batchId"], ["sequence"] = current + 1, ["products"] = products.Count, ["departments"] = batch["departments"]!.AsArray().Count, ["acceptedUtc"] = DateTimeOffset.UtcNow };
                 state.MarketBatches[token].Add(receipt);
+                state.MarketProducts.AddRange(products.OfType<JsonObject>());
                 return Results.Json(receipt);
             }
         });

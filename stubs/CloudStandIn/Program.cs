@@ -47,6 +47,7 @@ namespace OblaRo.CloudStandIn
         public readonly Dictionary<string, List<JsonObject>> Changes = new();       // store -> change log
         public readonly Dictionary<string, JsonObject> MarketStores = new();        // market token -> store
         public readonly Dictionary<string, List<JsonObject>> MarketBatches = new(); // market token -> accepted batches
+        public readonly List<JsonObject> MarketProducts = new();                    // every product the accepted batches carried
         public readonly Dictionary<string, JsonObject> PrintJobs = new();           // job id -> last state
         public readonly Dictionary<string, JsonObject> Associations = new();        // NMI operation id -> association
         public readonly Dictionary<string, JsonObject> Stations = new();            // station identity -> receipt
@@ -54,6 +55,7 @@ namespace OblaRo.CloudStandIn
         public readonly Dictionary<string, JsonObject> ScanSessions = new();
         public readonly Dictionary<string, string> PhotoTokens = new();             // namespace -> token hash
         public readonly Dictionary<string, (byte[] Bytes, string Type)> Photos = new();
+        public Func<Task>? PhotoUploadHold;                                          // set by a test: awaited before a photo is stored
         public readonly Dictionary<string, JsonObject> Products = new();            // upc -> product
         public readonly Dictionary<string, string> KitchenHubClients = new();        // client id -> secret hash
         public readonly Dictionary<string, string> KitchenHubTokens = new();         // token -> client id

@@ -55,6 +55,7 @@ public static class Providers
             var match = Regex.Match(file, "^([a-f0-9]{64})\\.(png|jpg)$");
             if (!Regex.IsMatch(space, "^[a-f0-9]{32}$") || !match.Success) return Results.NotFound();
             if (CloudState.Bearer(request) is not { } token) return CloudState.Error(401, "token_required");
+            if (state.PhotoUploadHold is { } hold) await hold();
             var type = match.Groups[2].Value == "png" ? "image/png" : "image/jpeg";
             using var buffer = new MemoryStream();
             await request.Body.CopyToAsync(buffer);

@@ -1,6 +1,9 @@
+extern alias cloud;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using cloud::OblaRo.CloudStandIn;
 using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
@@ -74,6 +77,47 @@ public sealed class RouteGroupTests(ServerFixture server)
         for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
             sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{withdrawal}")).Body;
         Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
+    }
+
+    [Fact]
+    public async Task An_item_chosen_while_a_market_pass_publishes_photos_goes_out_in_the_next_pass_with_its_photo()
+    {
+        // Two priced, taxed items, not yet online, each with a photo the photo host has not seen.
+        var folder = Path.Combine(server.DataDirectory, "photos");
+        await PhotoItemAsync(folder);
+        foreach (var id in new[] { 9531, 9532 })
+        {
+            using var bitmap = new SKBitmap(1, 1);
+            bitmap.SetPixel(0, 0, new SKColor(0xFF000000 | (uint)Random.Shared.Next(0x1000000)));
+            await File.WriteAllBytesAsync(Path.Combine(folder, $"p5-{id}.png"), bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, IMAGE_URL, ITEMS_URL) "
+                + "VALUES (@id, @id, 'P5 race item', 1, 2.5, 0, 1, 0, 0, 0, 0, @file, NULL, NULL) MATCHING (ID)", ("id", id), ("file", $"p5-{id}.png"));
+        }
+        await server.Host.Services.GetRequiredService<GalaxyMarketConnector>().ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(server.MarketToken), default);
+        var cloud = server.Cloud.Services.GetRequiredService<CloudState>();
+        TaskCompletionSource uploading = new(TaskCreationOptions.RunContinuationsAsynchronously), release = new();
+        cloud.PhotoUploadHold = async () => { uploading.TrySetResult(); await release.Task; };
+        var operation = Guid.NewGuid();
+        async Task Choose(int id, Guid operationId) => await server.SendAsync(HttpMethod.Put, $"/v1/system/items/{id}/publication", new { operationId = operationId.ToString(),
+            channel = "onlineStore", enabled = true, expectedRevision = (string?)(await server.SendAsync(HttpMethod.Get, $"/v1/system/items/{id}/publication")).Body!["revision"] });
+        try
+        {
+            // The first item's pass holds on its photo upload, between its two catalogue reads; the
+            // second item is chosen then (its answer waits for the pass).
+            await Choose(9531, Guid.NewGuid());
+            await uploading.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            var chosen = Choose(9532, operation);
+            for (var i = 0; i < 60 && Convert.ToInt32(await ServerFixture.ExecuteAsync("SELECT PUBLISH_ONLINE FROM ITEMS WHERE ID = 9532")) != 1; i++) await Task.Delay(250);
+            release.SetResult();
+            await chosen;
+            var sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9532/publication/sync/{operation}")).Body;
+            for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
+                sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9532/publication/sync/{operation}")).Body;
+            Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
+        }
+        finally { cloud.PhotoUploadHold = null; release.TrySetResult(); }
+        // The market got the second item once, with its photo link.
+        lock (cloud.Gate) Assert.False(string.IsNullOrEmpty((string?)Assert.Single(cloud.MarketProducts, p => (string?)p["id"] == "9532")["imageUrl"]));
     }
 
     [Fact]
