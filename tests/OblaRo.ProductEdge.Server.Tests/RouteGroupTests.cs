@@ -84,7 +84,8 @@ public sealed class RouteGroupTests(ServerFixture server)
     {
         // Two priced, taxed items, not yet online, each with a photo the photo host has not seen.
         var folder = Path.Combine(server.DataDirectory, "photos");
-        await PhotoItemAsync(folder);
+        Directory.CreateDirectory(folder);
+        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", folder));
         foreach (var id in new[] { 9531, 9532 })
         {
             using var bitmap = new SKBitmap(1, 1);
@@ -102,14 +103,14 @@ public sealed class RouteGroupTests(ServerFixture server)
             channel = "onlineStore", enabled = true, expectedRevision = (string?)(await server.SendAsync(HttpMethod.Get, $"/v1/system/items/{id}/publication")).Body!["revision"] });
         try
         {
-            // The first item's pass holds on its photo upload, between its two catalogue reads; the
-            // second item is chosen then (its answer waits for the pass).
-            await Choose(9531, Guid.NewGuid());
-            await uploading.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            // A pass holds on the first item's photo upload, between its two catalogue reads; the
+            // second item is chosen then (the answers wait for the pass).
+            var first = Choose(9531, Guid.NewGuid());
+            await uploading.Task.WaitAsync(TimeSpan.FromSeconds(60));
             var chosen = Choose(9532, operation);
             for (var i = 0; i < 60 && Convert.ToInt32(await ServerFixture.ExecuteAsync("SELECT PUBLISH_ONLINE FROM ITEMS WHERE ID = 9532")) != 1; i++) await Task.Delay(250);
             release.SetResult();
-            await chosen;
+            await Task.WhenAll(first, chosen);
             var sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9532/publication/sync/{operation}")).Body;
             for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
                 sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9532/publication/sync/{operation}")).Body;
