@@ -221,7 +221,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             var itemId=request.ItemId.ToString(CultureInfo.InvariantCulture);
             // Confirmation needs the read-back product to equal the target sent, plus matching
             // visibility and, for a show, an image.
-            if(state.Known.TryGetValue(itemId,out var observed)&&observed==request.Target&&
+            if(state.Known.TryGetValue(itemId,out var observed)&&SameMarketProduct(observed,request.Target)&&
                 observed.Active==request.Enabled&&(!request.Enabled||!string.IsNullOrWhiteSpace(observed.ImageUrl)))
             {
                 request.State="confirmed";

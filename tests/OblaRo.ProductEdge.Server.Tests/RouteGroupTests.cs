@@ -92,7 +92,6 @@ public sealed class RouteGroupTests(ServerFixture server)
             await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, IMAGE_URL, ITEMS_URL) "
                 + "VALUES (@id, @id, 'P5 race item', 1, 2.5, 0, 1, 0, 0, 0, 0, @file, NULL, NULL) MATCHING (ID)", ("id", id), ("file", $"p5-{id}.png"));
         }
-        await server.Host.Services.GetRequiredService<GalaxyMarketConnector>().ConfigureAsync(server.Organization, server.Store, new GalaxyMarketSetup(server.MarketToken), default);
         var cloud = server.Cloud.Services.GetRequiredService<CloudState>();
         TaskCompletionSource uploading = new(TaskCreationOptions.RunContinuationsAsynchronously), release = new();
         cloud.PhotoUploadHold = async () => { uploading.TrySetResult(); await release.Task; };
