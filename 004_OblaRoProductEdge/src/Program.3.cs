@@ -170,23 +170,8 @@ public partial class Program
             var launch = new StationLaunchResponse(true, new[] { "Identity received from explicit OblaRo server registration." }, null);
             return ProductApiResponse.Ok(launch);
         });
-        // Local sign-in: an EMPLOYEE's access code, or a local administrator's user name and password; the answer's
-        // access token is the bearer the store's gates read. No match is 401.
-        localApi.MapPost("/local-auth/access-code", async (FirebirdEmployeeLoginRequest request, FirebirdEmployeeAuthenticationService authentication, CancellationToken token) =>
-        {
-            try { return await authentication.AuthenticateAsync(request, token) is { } session ? Results.Ok(session) : Results.Unauthorized(); }
-            catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
-        localApi.MapPost("/local-auth/administrator", async (LocalAuthRequest request) => await database.AuthenticateLocalAdministratorAsync(request) is { } session ? Results.Ok(session) : Results.Unauthorized());
-        // The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
-        localApi.MapPost("/local-auth/administrator/bootstrap", async (HttpRequest http, LocalAdministratorBootstrapRequest request, SupabaseSyncClient cloud) =>
-        {
-            SystemNodeConfiguration node = await database.GetSystemNodeConfigurationAsync();
-            if (await cloud.ResolveLocalAdministratorAsync(BearerToken(http), node.OrganizationId, http.HttpContext.RequestAborted) is not { } principal) return Results.Unauthorized();
-            try { await database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, request.Username, request.Password, principal.FirstName, principal.LastName, principal.Role)); }
-            catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
-            return Results.NoContent();
-        });
+        // Local sign-in (LocalSignInRoutes): the answer's access token is the bearer the store's gates read.
+        localApi.MapLocalSignIn("/local-auth");
 
         // The 003 image helper's bridge: no token, this computer only, one 64-hex ticket per request.
         var native = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>

@@ -156,12 +156,8 @@ OblaRo.ProductEdge.ProductEdgeLifecycleHandlers.Map(lifecycleRoutes, loadedConfi
 lifecycleRoutes.RequireAuthorization();
 app.Map("/ws/portal", context => app.Lifetime.ApplicationStopping.IsCancellationRequested ? Task.CompletedTask : OblaRo.ProductEdge.PortalSession.HandleAsync(context, app.Lifetime.ApplicationStopping));
 app.Map("/ws", context => app.Lifetime.ApplicationStopping.IsCancellationRequested ? Task.CompletedTask : OblaRo.ProductEdge.LegacyPortalSession.HandleAsync(context, app.Lifetime.ApplicationStopping));
-// Local sign-in to this store: an EMPLOYEE's access code, or a local administrator's user name and password. The
-// answer's access token is the bearer the store routes read, also while the cloud cannot be reached; no match is 401.
-app.MapPost("/api/local-auth/access-code", async (Microsoft.AspNetCore.Http.HttpRequest request, FirebirdEmployeeLoginRequest input, FirebirdEmployeeAuthenticationService authentication) => { try { return await authentication.AuthenticateAsync(input, request.HttpContext.RequestAborted) is { } session ? Results.Ok(session) : Results.Unauthorized(); } catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); } });
-app.MapPost("/api/local-auth/administrator", async (LocalAuthRequest input, EdgeDatabase database) => await database.AuthenticateLocalAdministratorAsync(input) is { } session ? Results.Ok(session) : Results.Unauthorized());
-// The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
-app.MapPost("/api/local-auth/administrator/bootstrap", async (Microsoft.AspNetCore.Http.HttpRequest request, LocalAdministratorBootstrapRequest input, SupabaseSyncClient cloud, EdgeDatabase database) => { var node = await database.GetSystemNodeConfigurationAsync(); if (await cloud.ResolveLocalAdministratorAsync(OblaRo.ProductEdge.Program.BearerToken(request), node.OrganizationId, request.HttpContext.RequestAborted) is not { } principal) return Results.Unauthorized(); try { await database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, input.Username, input.Password, principal.FirstName, principal.LastName, principal.Role)); } catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); } return Results.NoContent(); });
+// Local sign-in to this store (LocalSignInRoutes): the answer's access token is the bearer the store routes read.
+app.MapLocalSignIn("/api/local-auth");
 var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();
 new StoreEndpointScope(legacyLogServer, app.Services.GetRequiredService<EdgeConfigurationProvider>()).Map(app);
 app.MapGet("/api/local-printers", PrinterDiscoveryService.DiscoverAsync);

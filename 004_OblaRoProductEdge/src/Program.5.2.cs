@@ -221,19 +221,8 @@ app.MapPost("/api/firebird/database/create-filename", async (HttpRequest request
     }
 });
 
-// Local sign-in: an EMPLOYEE's access code, or a local administrator's user name and password; the answer's access
-// token is the bearer the purchasing and setup routes read. No match is 401.
-app.MapPost("/api/local-auth/access-code", async (FirebirdEmployeeLoginRequest input, FirebirdEmployeeAuthenticationService authentication, CancellationToken cancellationToken) => { try { return await authentication.AuthenticateAsync(input, cancellationToken) is { } session ? Results.Ok(session) : Results.Unauthorized(); } catch (InvalidOperationException exception) { return Results.BadRequest(new { error = exception.Message }); } });
-app.MapPost("/api/local-auth/administrator", async (LocalAuthRequest input, EdgeDatabase database) => await database.AuthenticateLocalAdministratorAsync(input) is { } session ? Results.Ok(session) : Results.Unauthorized());
-// The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
-app.MapPost("/api/local-auth/administrator/bootstrap", async (HttpRequest request, LocalAdministratorBootstrapRequest input, SupabaseSyncClient cloud, EdgeDatabase database) =>
-{
-    var node = await database.GetSystemNodeConfigurationAsync();
-    if (await cloud.ResolveLocalAdministratorAsync(OblaRo.ProductEdge.Program.BearerToken(request), node.OrganizationId, request.HttpContext.RequestAborted) is not { } principal) return Results.Unauthorized();
-    try { await database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, input.Username, input.Password, principal.FirstName, principal.LastName, principal.Role)); }
-    catch (InvalidOperationException exception) { return Results.BadRequest(new { error = exception.Message }); }
-    return Results.NoContent();
-});
+// Local sign-in (LocalSignInRoutes): the answer's access token is the bearer the purchasing and setup routes read.
+app.MapLocalSignIn("/api/local-auth");
 
 // Identifies this installation for the sales store's LogServer heartbeats.
 app.MapGet("/api/identity", (LocalIdentity identity, FirebirdSetupService setup) => Results.Ok(new { instanceId = identity.InstanceId, deviceId = identity.DeviceId, scope = "local-product-edge-server", hardwareGuidAvailable = identity.HardwareGuidAvailable, projectPath = Path.GetFullPath(setup.SelfDescribedProjectPath) }));

@@ -347,37 +347,8 @@ app.MapGet("/api/observable/log-viewer/diagnostics",
                 LogViewerDiagnosticsReport.Create(performance, forwarder, radar),
                 AppJsonContext.Default.LogViewerDiagnosticsReport)))
     .RequireRateLimiting(ProductEdgeRateLimits.LogViewerControlPolicy);
-// Local sign-in to this console's store: an EMPLOYEE's access code, or a local administrator's
-// user name and password. The answer's access token is the bearer the session gates read.
-app.MapPost("/api/local-auth/access-code",
-    async (HttpRequest request, FirebirdEmployeeLoginRequest input,
-           FirebirdEmployeeAuthenticationService authentication) =>
-    {
-        try
-        {
-            var session = await authentication.AuthenticateAsync(input,
-                request.HttpContext.RequestAborted);
-            return session is null ? Results.Unauthorized() : Results.Ok(session);
-        }
-        catch (InvalidOperationException ex)
-        {
-            return Results.BadRequest(new { error = ex.Message });
-        }
-    });
-app.MapPost("/api/local-auth/administrator", async (LocalAuthRequest input) =>
-    await localStore.Database.AuthenticateLocalAdministratorAsync(input) is { } session
-        ? Results.Ok(session)
-        : Results.Unauthorized());
-// The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
-app.MapPost("/api/local-auth/administrator/bootstrap", async (HttpRequest request, LocalAdministratorBootstrapRequest input, SupabaseSyncClient cloud) =>
-{
-    var node = await localStore.Database.GetSystemNodeConfigurationAsync();
-    if (await cloud.ResolveLocalAdministratorAsync(OblaRo.ProductEdge.Program.BearerToken(request), node.OrganizationId, request.HttpContext.RequestAborted) is not { } principal)
-        return Results.Unauthorized();
-    try { await localStore.Database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, input.Username, input.Password, principal.FirstName, principal.LastName, principal.Role)); }
-    catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
-    return Results.NoContent();
-});
+// Local sign-in to this console's store (LocalSignInRoutes).
+app.MapLocalSignIn("/api/local-auth");
 app.MapPost("/api/observable/log-viewer/logout", (HttpRequest request) =>
     ProductEdgeEndpoints.FenceLogViewerLogout(request, localStore));
 var legacyLogServer = app.Services.GetRequiredService<LegacyLogServerWriter>();

@@ -360,34 +360,8 @@ app.MapGet("/system/setup-status", async () =>
         configuration = await database.GetSystemNodeConfigurationAsync(),
     });
 });
-// Local sign-in: an EMPLOYEE's access code, or a local administrator's user name and password.
-// The answer's access token is the bearer the /v1/system gates read; no match is 401.
-app.MapPost("/system/local-auth/access-code", async (
-    HttpRequest request,
-    FirebirdEmployeeLoginRequest input,
-    FirebirdEmployeeAuthenticationService authentication) =>
-{
-    var session = await authentication.AuthenticateAsync(input, request.HttpContext.RequestAborted);
-    return session is null
-        ? Results.Json(new { Message = "The access code matches no employee." }, statusCode: StatusCodes.Status401Unauthorized)
-        : Results.Ok(session);
-});
-app.MapPost("/system/local-auth/administrator", async (LocalAuthRequest input) =>
-{
-    var session = await database.AuthenticateLocalAdministratorAsync(input);
-    return session is null
-        ? Results.Json(new { Message = "The user name or password is not valid." }, statusCode: StatusCodes.Status401Unauthorized)
-        : Results.Ok(session);
-});
-// The store's owner or organization administrator, signed in at the cloud, sets the local administrator login.
-app.MapPost("/system/local-auth/administrator/bootstrap", async (HttpRequest request, LocalAdministratorBootstrapRequest input, SupabaseSyncClient cloud) =>
-{
-    var node = await database.GetSystemNodeConfigurationAsync();
-    var principal = await cloud.ResolveLocalAdministratorAsync(OblaRo.ProductEdge.Program.BearerToken(request), node.OrganizationId, request.HttpContext.RequestAborted);
-    if (principal is null) return Results.Unauthorized();
-    await database.SaveLocalAdministratorAsync(new(principal.PrincipalId, node.OrganizationId, node.StoreId, input.Username, input.Password, principal.FirstName, principal.LastName, principal.Role));
-    return Results.NoContent();
-});
+// Local sign-in (LocalSignInRoutes): the answer's access token is the bearer the /v1/system gates read.
+app.MapLocalSignIn("/system/local-auth");
 app.MapGet("/system/legacy-firebird", async (
     string? databasePath,
     HttpRequest request) =>
