@@ -337,10 +337,10 @@ public sealed class FirebirdItemWriteBackService(
         for (var i = 0; i < Fields.Length; i++)
         {
             var field = Fields[i];
-            // NULL is mapped to "", false, 0 or a key's "0", so a NULL column and an empty value produce the
-            // same checksum.
-            if (reader.IsDBNull(i)) { payload[field.Json] = field.Kind == ItemFieldKind.Text ? "" : field.Kind == ItemFieldKind.Boolean ? false : field.Json.EndsWith("_key", StringComparison.Ordinal) ? "0" : 0; continue; }
-            var value = reader.GetValue(i);
+            // NULL is mapped to "", false or 0 (an integer column is read as a present 0, so a key is "0"), so a
+            // NULL column and an empty value produce the same checksum.
+            if (reader.IsDBNull(i) && field.Kind != ItemFieldKind.Integer) { payload[field.Json] = field.Kind == ItemFieldKind.Text ? "" : field.Kind == ItemFieldKind.Boolean ? false : 0; continue; }
+            var value = reader.IsDBNull(i) ? 0 : reader.GetValue(i);
             payload[field.Json] = field.Kind switch
             {
                 ItemFieldKind.Text => Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? "",

@@ -52,7 +52,7 @@ public sealed partial class GalaxyMarketConnector
             // first read did not see was never considered for holding: it is left for the next pass.
             MarketProduct[] seen = products;
             (products, departments) = await Catalog();
-            held.UnionWith(products.Where(p => seen.All(s => s.Id != p.Id)).Select(p => p.Id));
+            held.UnionWith(products.Select(p => p.Id).Except(seen.Select(p => p.Id)));
             (products, HashSet<string> incomplete) = await ProductsAsync(products, state, org, store, ct);
             int[] withdrawals = PendingItemWithdrawals(state);
             // A withdrawn item is no longer read as chosen for the online store: it goes out hidden as last sent.

@@ -35,11 +35,8 @@ public sealed class MarketSyncTests(ServerFixture server)
         Assert.Equal("catalog_synced", (await connector.ViewAsync(server.Organization, server.Store, default)).LastCode);
         // Chosen again while the market holds it unchanged (as a pass saved it), the item is confirmed from what was sent.
         var operation = Guid.NewGuid();
-        var (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9521/publication");
-        await server.SendAsync(HttpMethod.Put, "/v1/system/items/9521/publication", new { operationId = operation.ToString(), channel = "onlineStore", enabled = true, expectedRevision = (string?)current!["revision"] });
-        var sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9521/publication/sync/{operation}")).Body;
-        for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
-            sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9521/publication/sync/{operation}")).Body;
-        Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
+        await server.ChooseOnlineAsync(9521, operation);
+        var sync = await server.SyncOutcomeAsync(9521, operation);
+        Assert.True((string?)sync["state"] == "confirmed", sync.ToJsonString());
     }
 }

@@ -51,30 +51,23 @@ public sealed class RouteGroupTests(ServerFixture server)
         await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
         // A priced, taxed item the market can take, not yet online, whose photo is not yet published.
         await ServerFixture.ExecuteAsync("UPDATE ITEMS SET PRICE1 = 2.5, TAX1 = 1, TAX2 = 0, TAX3 = 0, TAX4 = 0, TAX5 = 0, PUBLISH_ONLINE = 0, ITEMS_URL = NULL WHERE ID = 9501");
-        var (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
         var operation = Guid.NewGuid();
-        var (status, result) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",
-            new { operationId = operation.ToString(), channel = "onlineStore", enabled = true, expectedRevision = (string?)current!["revision"] });
+        var (status, result) = await server.ChooseOnlineAsync(9501, operation);
         Assert.Equal((200, true), (status, (bool)result!["state"]!["onlineStore"]!));
         // The saved selection was handed to the market connector, which reports it and, once its
         // pass has published the item's photo and sent the item to the market, shows it confirmed.
         var (found, sync) = await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{operation}");
         Assert.Equal((200, true), (found, (bool)sync!["enabled"]!));
-        for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
-            sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{operation}")).Body;
-        Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
+        sync = await server.SyncOutcomeAsync(9501, operation);
+        Assert.True((string?)sync["state"] == "confirmed", sync.ToJsonString());
         var (_, links) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/photo-links");
         Assert.True((bool)links!["imageUrlAvailable"]!);
         // Withdrawn from the online store, the item is sent hidden and that too is confirmed.
-        (_, current) = await server.SendAsync(HttpMethod.Get, "/v1/system/items/9501/publication");
         var withdrawal = Guid.NewGuid();
-        (status, _) = await server.SendAsync(HttpMethod.Put, "/v1/system/items/9501/publication",
-            new { operationId = withdrawal.ToString(), channel = "onlineStore", enabled = false, expectedRevision = (string?)current!["revision"] });
+        (status, _) = await server.ChooseOnlineAsync(9501, withdrawal, enabled: false);
         Assert.Equal(200, status);
-        sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{withdrawal}")).Body;
-        for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
-            sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9501/publication/sync/{withdrawal}")).Body;
-        Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
+        sync = await server.SyncOutcomeAsync(9501, withdrawal);
+        Assert.True((string?)sync["state"] == "confirmed", sync.ToJsonString());
     }
 
     [Fact]
@@ -96,22 +89,18 @@ public sealed class RouteGroupTests(ServerFixture server)
         TaskCompletionSource uploading = new(TaskCreationOptions.RunContinuationsAsynchronously), release = new();
         cloud.PhotoUploadHold = async () => { uploading.TrySetResult(); await release.Task; };
         var operation = Guid.NewGuid();
-        async Task Choose(int id, Guid operationId) => await server.SendAsync(HttpMethod.Put, $"/v1/system/items/{id}/publication", new { operationId = operationId.ToString(),
-            channel = "onlineStore", enabled = true, expectedRevision = (string?)(await server.SendAsync(HttpMethod.Get, $"/v1/system/items/{id}/publication")).Body!["revision"] });
         try
         {
             // A pass holds on the first item's photo upload, between its two catalogue reads; the
             // second item is chosen then (the answers wait for the pass).
-            var first = Choose(9531, Guid.NewGuid());
+            var first = server.ChooseOnlineAsync(9531, Guid.NewGuid());
             await uploading.Task.WaitAsync(TimeSpan.FromSeconds(60));
-            var chosen = Choose(9532, operation);
+            var chosen = server.ChooseOnlineAsync(9532, operation);
             for (var i = 0; i < 60 && Convert.ToInt32(await ServerFixture.ExecuteAsync("SELECT PUBLISH_ONLINE FROM ITEMS WHERE ID = 9532")) != 1; i++) await Task.Delay(250);
             release.SetResult();
             await Task.WhenAll(first, chosen);
-            var sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9532/publication/sync/{operation}")).Body;
-            for (var i = 0; i < 60 && (bool)sync!["pending"]!; i++, await Task.Delay(500))
-                sync = (await server.SendAsync(HttpMethod.Get, $"/v1/system/items/9532/publication/sync/{operation}")).Body;
-            Assert.True((string?)sync!["state"] == "confirmed", sync.ToJsonString());
+            var sync = await server.SyncOutcomeAsync(9532, operation);
+            Assert.True((string?)sync["state"] == "confirmed", sync.ToJsonString());
         }
         finally { cloud.PhotoUploadHold = null; release.TrySetResult(); }
         // The market got the second item once, with its photo link.

@@ -56,7 +56,7 @@ public sealed class ServerFixture : IAsyncLifetime
         // The market needs the store's one tax setup row (ID 1) to give an item its tax profile.
         await ExecuteAsync("UPDATE OR INSERT INTO TAXTABLE (ID, NAMETAX1, VALUETAX1, NAMETAX2, VALUETAX2, NAMETAX3, VALUETAX3, NAMETAX4, VALUETAX4, NAMETAX5, VALUETAX5) "
             + "VALUES (1, 'State', 8.25, 'City', 1, 'Tax 3', 0, 'Tax 4', 0, 'Tax 5', 0) MATCHING (ID)");
-        foreach (var setting in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
+        foreach (var setting in StartedProgram.CloudUrlSettings)
             Environment.SetEnvironmentVariable(setting, CloudUrl);
         Environment.SetEnvironmentVariable("DataDirectory", DataDirectory);
         Environment.SetEnvironmentVariable("ProgramData", DataDirectory);
@@ -116,6 +116,22 @@ public sealed class ServerFixture : IAsyncLifetime
         using var response = await Client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         return ((int)response.StatusCode, text.Length == 0 ? null : JsonNode.Parse(text));
+    }
+
+    /// <summary>An item chosen for (or withdrawn from) the online store with the revision just read, as the back office sends it.</summary>
+    public async Task<(int Status, JsonNode? Body)> ChooseOnlineAsync(int itemId, Guid operation, bool enabled = true)
+    {
+        var (_, current) = await SendAsync(HttpMethod.Get, $"/v1/system/items/{itemId}/publication");
+        return await SendAsync(HttpMethod.Put, $"/v1/system/items/{itemId}/publication", new { operationId = operation.ToString(), channel = "onlineStore", enabled, expectedRevision = (string?)current!["revision"] });
+    }
+
+    /// <summary>The market sync's answer for a publication once it is no longer pending (30 s at most).</summary>
+    public async Task<JsonNode> SyncOutcomeAsync(int itemId, Guid operation)
+    {
+        var sync = (await SendAsync(HttpMethod.Get, $"/v1/system/items/{itemId}/publication/sync/{operation}")).Body!;
+        for (var i = 0; i < 60 && (bool)sync["pending"]!; i++, await Task.Delay(500))
+            sync = (await SendAsync(HttpMethod.Get, $"/v1/system/items/{itemId}/publication/sync/{operation}")).Body!;
+        return sync;
     }
 
     public static async Task<object?> ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)

@@ -90,7 +90,7 @@ public sealed class StoreHost : IAsyncLifetime
     public Dictionary<string, string> CloudSettings()
     {
         var settings = new Dictionary<string, string> { ["DataDirectory"] = Data, ["ProgramData"] = Data };
-        foreach (var name in new[] { "SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl", "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl" })
+        foreach (var name in StartedProgram.CloudUrlSettings)
             settings[name] = Cloud.Urls.First();
         return settings;
     }

@@ -17,6 +17,9 @@ public sealed class StartedProgram : IAsyncDisposable
     private readonly Process process;
     private readonly StringBuilder output = new();
     public HttpClient Client { get; }
+    /// <summary>The settings naming the cloud services the programs call, which tests point at the cloud stand-in.</summary>
+    public static readonly string[] CloudUrlSettings = ["SupabaseUrl", "GalaxyMarketUrl", "NmiCloudUrl", "NmiMarketUrl", "NmiGatewayUrl", "PhotoHostUrl", "GoUpcUrl", "UpcItemDbUrl",
+        "ProviderGatewayUrl", "OpenAiUrl", "InvoiceCloudUrl", "KitchenHubApiUrl"];
 
     private StartedProgram(Process process, HttpClient client) => (this.process, Client) = (process, client);
 
