@@ -27,8 +27,14 @@ public sealed class CatalogRouteTests(EdgeHost host)
         await SeedItemAsync(1701, "917010001", "ROUTES SODA");
         // POS rows often leave their section, category, group, division and vendor empty.
         await EdgeHost.SqlAsync("POS.FDB", "UPDATE ITEMS SET SECTION=NULL,CATEGORY=NULL,FAMILY=NULL,SELECTION=NULL,VENDOR=NULL WHERE ID=1701");
+        // A till adds an item with these columns alone; the schema's defaults give its dates and unit name.
+        await EdgeHost.SqlAsync("POS.FDB", "UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1) VALUES (1702,'917020001','ROUTES TILL ITEM',1,3.50) MATCHING (ID)");
         await host.JsonAsync(HttpMethod.Post, "/api/firebird/items/refresh");
-        Assert.Contains("ROUTES SODA", (await host.JsonAsync(HttpMethod.Get, "/api/firebird/items")).GetRawText());
+        var items = await host.JsonAsync(HttpMethod.Get, "/api/firebird/items");
+        Assert.Contains("ROUTES SODA", items.GetRawText());
+        var tillItem = items.EnumerateArray().Single(item => item.GetProperty("code").GetString() == "1702");
+        Assert.Equal("UNIT EA", tillItem.GetProperty("unit_name1").GetString());
+        Assert.All(new[] { "date_created", "date_updated" }, name => Assert.Matches(@"^\d{4}-\d{2}-\d{2}$", tillItem.GetProperty(name).GetString()));
         var found = await host.JsonAsync(HttpMethod.Get, "/api/firebird/items/search?query=917010001");
         var recordId = found[0].GetProperty("recordId").GetString();
         var expired = await host.JsonAsync(HttpMethod.Post, $"/api/firebird/items/{recordId}/expire");
