@@ -18,10 +18,7 @@ public sealed class KitchenHubMenuTests(ServerFixture server)
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5, VIEWPOS, AGECHECK) VALUES (9511, 'P5 Grill', 0, 0, 1, 0, 0, 0, 0, 0, 1, 0) MATCHING (ID)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID, DESCRIP, DPTO, VIEW_POS, CHARGEHOUR) VALUES (9511, 'P5 Grill', 9511, 1, 0) MATCHING (ID)");
         // The burger's photo (a 1x1 PNG) sits in the POS picture folder, with no hosted link yet.
-        var photos = Path.Combine(server.DataDirectory, "photos");
-        Directory.CreateDirectory(photos);
-        await File.WriteAllBytesAsync(Path.Combine(photos, "p5-burger.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
+        await server.PhotoFolderAsync("p5-burger.png");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, SECTION, DELI, PRICE_ASK, QTY_ASK, CONTROLLED, KDS, MIX, PRICE1, PUBLISH_KITCHENHUB, IMAGE_PATH, IMAGE_URL) "
             + "VALUES (9512, '9512', 'P5 Burger', 9511, 9511, 0, 0, 0, 0, 0, 0, 7.5, 1, 'p5-burger.png', NULL) MATCHING (ID)");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO TOMENU (IDMENU, DESCRIP, CMD, CODMENU, LISTMENU, LOTTERY) VALUES (9511, 'P5 Grill', '', 0, 9511, 0) MATCHING (IDMENU)");

@@ -14,10 +14,7 @@ public sealed class MarketSyncTests(ServerFixture server)
     {
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID, DESCRIP, FOODSTAMP, WIC, TAX_TABLE, TAX1, TAX2, TAX3, TAX4, TAX5) VALUES (9521, 'P5 Market', 0, 0, 1, 0, 0, 0, 0, 0) MATCHING (ID)");
         // An item goes online with its photo, published to the photo host on the way.
-        var photos = Path.Combine(server.DataDirectory, "photos");
-        Directory.CreateDirectory(photos);
-        await File.WriteAllBytesAsync(Path.Combine(photos, "p5-market.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", photos));
+        await server.PhotoFolderAsync("p5-market.png");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, PRICE1, PUBLISH_ONLINE, TAX1, TAX2, TAX3, TAX4, TAX5, IMAGE_PATH, IMAGE_URL, ITEMS_URL) "
             + "VALUES (9521, '9521', 'P5 Market item', 9521, 2.5, 1, 1, 0, 0, 0, 0, 'p5-market.png', NULL, NULL) MATCHING (ID)");
         var token = server.MarketToken;

@@ -11,12 +11,9 @@ namespace OblaRo.ProductEdge.Server.Tests;
 [Collection(nameof(ServerFixture))]
 public sealed class RouteGroupTests(ServerFixture server)
 {
-    static async Task PhotoItemAsync(string folder)
+    async Task PhotoItemAsync()
     {
-        Directory.CreateDirectory(folder);
-        // A 1x1 PNG.
-        await File.WriteAllBytesAsync(Path.Combine(folder, "p5.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", folder));
+        await server.PhotoFolderAsync("p5.png");
         await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID, BARCODE, DESCRIP, DPTO, IMAGE_PATH, IMAGE_URL, PUBLISH_KITCHENHUB) VALUES (9501, '9501', 'P5 item', 1, 'p5.png', NULL, 1) MATCHING (ID)");
     }
 
@@ -35,7 +32,7 @@ public sealed class RouteGroupTests(ServerFixture server)
     [Fact]
     public async Task An_items_photo_is_published_to_the_photo_host_setting_and_withdrawn()
     {
-        await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
+        await PhotoItemAsync();
         var (status, published) = await server.SendAsync(HttpMethod.Post, "/v1/system/item-photos/9501/publication");
         Assert.True(status == 200, published?.ToJsonString());
         var url = (string)published!["url"]!;
@@ -48,7 +45,7 @@ public sealed class RouteGroupTests(ServerFixture server)
     [Fact]
     public async Task An_item_is_chosen_for_the_online_store_and_its_photo_links_are_shown()
     {
-        await PhotoItemAsync(Path.Combine(server.DataDirectory, "photos"));
+        await PhotoItemAsync();
         // A priced, taxed item the market can take, not yet online, whose photo is not yet published.
         await ServerFixture.ExecuteAsync("UPDATE ITEMS SET PRICE1 = 2.5, TAX1 = 1, TAX2 = 0, TAX3 = 0, TAX4 = 0, TAX5 = 0, PUBLISH_ONLINE = 0, ITEMS_URL = NULL WHERE ID = 9501");
         var operation = Guid.NewGuid();
@@ -74,9 +71,7 @@ public sealed class RouteGroupTests(ServerFixture server)
     public async Task An_item_chosen_while_a_market_pass_publishes_photos_goes_out_in_the_next_pass_with_its_photo()
     {
         // Two priced, taxed items, not yet online, each with a photo the photo host has not seen.
-        var folder = Path.Combine(server.DataDirectory, "photos");
-        Directory.CreateDirectory(folder);
-        await ServerFixture.ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", folder));
+        var folder = await server.PhotoFolderAsync();
         foreach (var id in new[] { 9531, 9532 })
         {
             using var bitmap = new SKBitmap(1, 1);

@@ -134,6 +134,17 @@ public sealed class ServerFixture : IAsyncLifetime
         return sync;
     }
 
+    /// <summary>The POS picture folder (SETUP.IMAGE_PATH) under the data folder, holding a 1x1 PNG under each name given.</summary>
+    public async Task<string> PhotoFolderAsync(params string[] pngs)
+    {
+        var folder = Path.Combine(DataDirectory, "photos");
+        Directory.CreateDirectory(folder);
+        foreach (var png in pngs)
+            await File.WriteAllBytesAsync(Path.Combine(folder, png), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+        await ExecuteAsync("UPDATE OR INSERT INTO SETUP (ID, IMAGE_PATH) VALUES (1, @root) MATCHING (ID)", ("root", folder));
+        return folder;
+    }
+
     public static async Task<object?> ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
     {
         await using var connection = new FbConnection(new FbConnectionStringBuilder
