@@ -36,7 +36,7 @@ public static class KioskMenuSelection
                 // With section-touch stations, each synthesized node stands for a section, so it
                 // is filled from eligible products of that section instead of from menu items.
                 if(m.List>0&&station.SectionTouch==true){AddSection("section:"+m.List,m.Name,[.. eligible.Where(p=>p.Section==m.List).Select(p=>(p,p.Barcode,0))]);continue;}
-                IEnumerable<KioskMenuNode> entries=m.List>0?data.MenuItems.Where(n=>n.Parent==m.List):menu.Where(n=>n.Parent==m.Id&&n.Code.Length>0&&!n.Lottery);
+                IEnumerable<KioskMenuNode> entries=m.List>0?data.MenuItems.Where(n=>n.Parent==m.List&&!n.Lottery):menu.Where(n=>n.Parent==m.Id&&n.Code.Length>0&&!n.Lottery);
                 var found=new List<(KioskMenuProduct Product,string Code,int Presentation)>();
                 var sectionIssues=new List<MenuIssue>();
                 foreach(KioskMenuNode node in entries)
