@@ -10,9 +10,12 @@ public sealed class CloudSyncSignal
     public void Pulse()
     {
         // Skipping Release at count 1 avoids SemaphoreFullException; two concurrent pulses can
-        // still race past this check.
+        // still race past this check, so the second release's exception is absorbed.
         if (_available.CurrentCount == 0)
-            _available.Release();
+        {
+            try { _available.Release(); }
+            catch (SemaphoreFullException) { }
+        }
     }
 
     /// <summary>
