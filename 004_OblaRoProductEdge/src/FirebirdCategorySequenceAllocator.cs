@@ -163,7 +163,7 @@ public sealed class FirebirdCategorySequenceAllocator : IFirebirdCategorySequenc
         // Consume and commit even a negative/zero AUTOSEQ response so a
         // transient legacy branch cannot hand the same value to another cashier.
         await transaction.CommitAsync(cancellationToken);
-        if (raw is <= 0 or > uint.MaxValue)
+        if (raw is <= 0 or > int.MaxValue)
             throw new InvalidOperationException("AUTOSEQ returned an invalid CATEGORY key.");
         return (int)raw;
     }
