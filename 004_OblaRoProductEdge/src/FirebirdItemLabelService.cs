@@ -80,7 +80,7 @@ public sealed class FirebirdItemLabelService(
                 $"A35,95,0,2,1,1,N,\"UPC: {barcode}\"",
                 $"A30,125,0,2,1,1,N,\"{Left(description, 18)}\""]);
             if (description.Length > 18)
-                lines.Add($"A30,145,0,2,1,1,N,\"-{description[17..]}\"");
+                lines.Add($"A30,145,0,2,1,1,N,\"-{description[18..]}\"");
             lines.Add($"A30,15,0,2,1,1,N,\"{Center(activeCompany, 19)}\"");
         }
         else
