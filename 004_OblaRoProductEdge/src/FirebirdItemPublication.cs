@@ -201,12 +201,13 @@ public sealed class FirebirdItemPublication(FirebirdConnectionProfileStore profi
                 : commitStarted ? "item_publication_write_unconfirmed" : "item_publication_write_unavailable";
             try
             {
-                // Confirmed and conflict receipts are final and are never rewritten here; any
-                // other receipt is marked unconfirmed so a replay with the same operation id
-                // settles it by readback.
+                // Confirmed and conflict receipts are final and are never rewritten here; a
+                // receipt whose commit had not started is closed as a conflict, since nothing was
+                // written, and any other receipt is marked unconfirmed so a replay with the same
+                // operation id settles it by readback.
                 if (receipt is not null && receipt.Outcome is not "confirmed" and not "conflict")
                     await SaveReceiptAsync(
-                        key, receipt with { Outcome = "unconfirmed" }, "Error", code, CancellationToken.None);
+                        key, receipt with { Outcome = commitStarted ? "unconfirmed" : "conflict" }, "Error", code, CancellationToken.None);
                 else
                     await database.WriteLogAsync("Error", "ItemPublication",
                         $"item={itemId}; channel={input.Channel}; outcome={code}", input.OperationId);
