@@ -70,4 +70,19 @@ public sealed class CatalogSyncTests
             database.SaveReplicaRecordAsync(Category(organization, store, Guid.NewGuid().ToString(), "T3 taken", auto: true)));
         Assert.Equal("Category name must be unique.", error.Message);
     }
+
+    [Fact]
+    public async Task ItemChangedInFirebirdAndSearchedBeforeTheRefreshIsStillQueued()
+    {
+        var server = await LegacyServer.SetUpAsync();
+        var items = server.Get<FirebirdItemService>();
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,PRICE1) VALUES (9313,'931300000001','T3 TEA',2) MATCHING (ID);");
+        await items.RefreshAsync(server.Org, server.Store, true);
+        await TestStore.ExecuteAsync("UPDATE ITEMS SET DESCRIP='T3 GREEN TEA' WHERE ID=9313;");
+
+        Assert.Contains(await items.SearchAsync(server.Org, server.Store, "931300000001", "barcode"), item => item.Payload.ToJsonString().Contains("T3 GREEN TEA"));
+        await items.RefreshAsync(server.Org, server.Store, true);
+
+        Assert.Equal(1L, await LocalStoreTests.SqlAsync(server.Options, "SELECT COUNT(*) FROM outbox WHERE entity='items' AND payload_json LIKE '%T3 GREEN TEA%';"));
+    }
 }
