@@ -145,7 +145,12 @@ public sealed class FirebirdItemWriteBackService(
             var hasItemsUrl = await SpreadsheetImportConnections.SchemaFlagAsync(connection, "items:writable-url", () => HasWritableItemsUrlAsync(connection, transaction, cancellationToken));
             if (current is null)
             {
-                await ExecuteOneAsync(connection, transaction, BuildInsertSql(hasItemsUrl), values, cancellationToken);
+                // A row soft-deleted earlier still holds this ID, so it is rewritten and restored
+                // instead of inserted.
+                if (await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "ITEMS", id, cancellationToken))
+                    await ExecuteOneAsync(connection, transaction, BuildUpdateSql(hasItemsUrl).Replace(" WHERE ID=@code", ",DELETED=0 WHERE ID=@code", StringComparison.Ordinal), [.. values.Where(value => value.Name != "@code"), new("@code", id)], cancellationToken);
+                else
+                    await ExecuteOneAsync(connection, transaction, BuildInsertSql(hasItemsUrl), values, cancellationToken);
             }
             else if (OnlyPrimaryUpcChanged(current.Value.Payload, requested))
             {

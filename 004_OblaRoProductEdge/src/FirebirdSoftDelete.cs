@@ -43,8 +43,8 @@ internal static class FirebirdSoftDelete
         // flagged after the snapshot check.
         if (rows != 1) throw new InvalidOperationException("The selected record changed. Reopen it before removing it.");
         // The log row shares the transaction with the flag, so both commit together or neither
-        // does.
-        await using var pending = new FbCommand("INSERT INTO GP_SOFT_DELETE (SOURCE, RECORD_ID, LOGGED) VALUES (@source,@id,0)", db, tx);
+        // does. A record restored after an earlier delete reuses its log row.
+        await using var pending = new FbCommand("UPDATE OR INSERT INTO GP_SOFT_DELETE (SOURCE, RECORD_ID, LOGGED) VALUES (@source,@id,0) MATCHING (SOURCE, RECORD_ID)", db, tx);
         pending.Parameters.AddWithValue("@source", table);
         pending.Parameters.AddWithValue("@id", id);
         await pending.ExecuteNonQueryAsync(ct);

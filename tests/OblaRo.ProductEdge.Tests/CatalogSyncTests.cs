@@ -33,6 +33,32 @@ public sealed class CatalogSyncTests
         Assert.Empty(await repository.ReadQueueAsync(Guid.NewGuid().ToString()));
     }
 
+    // The archive support keeps a deleted item's row, so saving that item again restores the row, which can then be deleted again.
+    [Fact]
+    public async Task AnItemSavedAgainAfterItsDeletionIsRestored()
+    {
+        var server = await LegacyServer.SetUpAsync();
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,PRICE1,DELETED) VALUES (96760,'96760000001','T67 TEA',1,2.5,0) MATCHING (ID)");
+        var items = server.Get<FirebirdItemService>();
+        await items.RefreshAsync(server.Org, server.Store, true);
+        var (record, _, item, _) = (await items.SearchAsync(server.Org, server.Store, "96760000001", "barcode")).Single();
+        item.Remove("balance");
+        async Task<int> SaveAsync(string action, string description)
+        {
+            item["description"] = description;
+            await server.Database.SaveReplicaRecordAsync(new(server.Org, server.Store, "items", action, record, item.ToJsonString()));
+            return (await items.FlushRecordAsync(server.Org, server.Store, record)).WrittenBack;
+        }
+
+        Assert.Equal(1, await SaveAsync("delete", "T67 TEA"));
+        Assert.Equal(1, await SaveAsync("upsert", "T67 GREEN TEA"));
+        Assert.Equal(1, await SaveAsync("delete", "T67 GREEN TEA"));
+
+        await using var db = new FirebirdSql.Data.FirebirdClient.FbConnection(TestStore.ConnectionString());
+        await db.OpenAsync();
+        Assert.Equal("T67 GREEN TEA|1", await new FirebirdSql.Data.FirebirdClient.FbCommand("SELECT DESCRIP||'|'||DELETED FROM ITEMS WHERE ID=96760", db).ExecuteScalarAsync());
+    }
+
     /// <summary>A store whose Firebird profile and PELRAVEL.DAT point at the test POS.FDB.</summary>
     private static async Task<(EdgeDatabase Database, string Organization, string Store)> FirebirdStoreAsync()
     {
