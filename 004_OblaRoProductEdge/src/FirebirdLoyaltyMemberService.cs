@@ -115,9 +115,9 @@ public sealed class FirebirdLoyaltyMemberService(FirebirdConnectionProfileStore 
         Country=FirebirdCustomerSql.Upper(input.Country,20,"Country"),Telephone=FirebirdCustomerSql.Phone(input.Telephone,10,true,"Telephone"),
         Mobile=FirebirdCustomerSql.Phone(input.Mobile,10,false,"Mobile"),Fax=FirebirdCustomerSql.Phone(input.Fax,20,false,"Fax"),
         Email=FirebirdCustomerSql.Upper(input.Email,100,"Email")};
-        // DateCreated defaults to today only when Id is null. An update keeps whatever the caller
+        // DateCreated defaults to today only when Id is missing or non-positive. An update keeps whatever the caller
         // sent, so the created date round-trips from the read.
-        return value with{DateCreated=input.Id is null?input.DateCreated??DateOnly.FromDateTime(DateTime.Today):input.DateCreated,
+        return value with{DateCreated=input.Id is not > 0?input.DateCreated??DateOnly.FromDateTime(DateTime.Today):input.DateCreated,
             Loyalty=FirebirdCustomerSql.Upper(input.Loyalty,20,"UPC Loyalty"),Checksum=""};
     }
 
