@@ -135,7 +135,7 @@ public sealed partial class FirebirdManagerReportService
         })).ToArray();
         var columns = new[]
         {
-            Column("upc", "UPC", "text", "left", 11m), Column("description", "Description", "text", "left", 2m), Column("date", "Date", "date", "left", 7.5m),
+            Column("upc", "UPC", "text", "left", 11m), Column("description", "Description", "text", "left", 18m), Column("date", "Date", "date", "left", 7.5m),
             Column("oldCost", "Previous cost", "currency", "right", 8m), Column("oldPrice", "Previous price", "currency", "right", 8m),
             Column("newCost", "Updated cost", "currency", "right", 8m), Column("newPrice", "Updated price", "currency", "right", 8m),
             Column("user", "User", "text", "left", 9m),
