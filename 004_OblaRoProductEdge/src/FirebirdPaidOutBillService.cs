@@ -69,11 +69,13 @@ public sealed class FirebirdPaidOutBillService(FirebirdConnectionProfileStore pr
                 // A positive Id means edit; zero, negative or null means a new row. The generator
                 // value is used up even if the transaction later rolls back, so IDs can have gaps.
                 var id=normalized.Id is > 0?normalized.Id.Value:await NextIdAsync(connection,transaction,cancellationToken);
-                // Read even for a new ID, so the checksum test below sees the row if the generated
-                // ID is already taken.
+                // Read even for a new ID, so a generated ID that is already taken is rejected
+                // instead of overwriting that row.
                 var old=await ReadOneAsync(connection,transaction,id,cancellationToken);
                 if(normalized.Id is > 0 && old is null)
                     throw new InvalidOperationException("The selected PAIDOUT record no longer exists in Firebird.");
+                if(normalized.Id is not > 0 && old is not null)
+                    throw new InvalidOperationException("GEN_PAIDOUT returned a PAIDOUT ID that is already in use.");
                 // Skipped when the row does not exist yet or no expected checksum was sent. An
                 // empty checksum therefore means overwrite without checking.
                 EnsureNotChanged(old,normalized.ExpectedChecksum);

@@ -347,6 +347,14 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Empty((await Json(Get, "/api/paid-out-bills?date=2096-09-01")).EnumerateArray());
     }
 
+    [Fact] // P2-23: a new bill whose generated ID is already taken leaves that row alone
+    public async Task PaidOutBillDoesNotOverwriteTheRowOfATakenId()
+    {
+        await host.SqlAsync("INSERT INTO PAIDOUT (ID,DESCRIP,AMOUNT,CASH,VCHECK,XDATE,XTIME) VALUES (GEN_ID(GEN_PAIDOUT,0)+1,'ICE 9692',5,5,0,'2096-09-02','09:00')");
+        await Json(Post, "/api/paid-out-bills", new { Note = "ICE 9693", Amount = 7m, Cash = 7m, Date = "2096-09-02", Time = "10:00" }, HttpStatusCode.InternalServerError);
+        Assert.Equal("ICE 9692", await host.SqlAsync("SELECT DESCRIP FROM PAIDOUT WHERE XDATE='2096-09-02'"));
+    }
+
     [Theory] // P2-24, P2-25
     [InlineData("/api/customers", 100)]
     [InlineData("/api/loyalty-members", 0)]
