@@ -141,7 +141,14 @@ public sealed class FirebirdSectionService
             }
 
             var result = await _writeBack.FlushAsync(organizationId, storeId, mapping, recordId, cancellationToken).ConfigureAwait(false);
+            var previous = await _repository.ReadAsync(storeId, cancellationToken).ConfigureAwait(false);
             var source = await ReadSourceAsync(profile, mapping, organizationId, storeId, cancellationToken).ConfigureAwait(false);
+            foreach (var record in FirebirdReplicaChangeDetector.FindDeleted(previous, source, value => value.Id))
+            {
+                await _database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "sections", record.Id, cancellationToken).ConfigureAwait(false);
+                await _repository.ForgetSynchronizedAsync(storeId, record.Id, cancellationToken).ConfigureAwait(false);
+            }
+
             var persisted = await _repository.ReplaceAsync(storeId, source, cancellationToken).ConfigureAwait(false);
             return new FirebirdSectionRefreshResult(persisted, 0, result.Applied);
         }

@@ -97,6 +97,30 @@ public sealed class CatalogSyncTests
         Assert.Equal("Category name must be unique.", error.Message);
     }
 
+    private const string Vendor = "VENDOR (ID,DESCRIP,TYPE_VENDOR,STATUS,TERMS,ID_INTERFACE,CREDITLIMIT,DATECREATED) VALUES ({0},'{1}',1,1,1,0,0,'2024-01-02')";
+
+    /// <summary>The sections or vendors as a refresh or a single-record flush leaves them: (record id, code) pairs.</summary>
+    private static async Task<(string Id, string Code)[]> SyncAsync(LegacyServer server, string entity, string? flushRecord = null) => entity == "sections"
+        ? (flushRecord is null ? await server.Get<FirebirdSectionService>().RefreshAsync(server.Org, server.Store, true) : await server.Get<FirebirdSectionService>().FlushRecordAsync(server.Org, server.Store, flushRecord)).Sections.Select(s => (s.Id, s.Code)).ToArray()
+        : (flushRecord is null ? await server.Get<FirebirdVendorService>().RefreshAsync(server.Org, server.Store, true) : await server.Get<FirebirdVendorService>().FlushRecordAsync(server.Org, server.Store, flushRecord)).Vendors.Select(v => (v.Id, v.Code)).ToArray();
+
+    [Theory]
+    [InlineData("sections", "SECTION (ID,DESCRIP,DPTO) VALUES ({0},'{1}',9310)", "SECTION")]
+    public async Task RowDeletedInFirebirdBeforeASingleRecordFlushIsDeletedFromTheReplica(string entity, string row, string table)
+    {
+        var server = await LegacyServer.SetUpAsync();
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5,AGECHECK,POS,PICTURE,VIEWPOS,KITCHEN1,KITCHEN2) VALUES (9310,'T3 DEPARTMENT',0,0,1,0,0,0,0,0,0,0,'',1,0,0) MATCHING (ID);");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO " + string.Format(row, 9311, "T3 GONE") + " MATCHING (ID);");
+        Assert.Single(await SyncAsync(server, entity), r => r.Code == "9311");
+        Assert.Contains("T3 GONE", await server.Database.ReadLocalRecordsJsonAsync(entity, server.Store));
+
+        await TestStore.ExecuteAsync($"DELETE FROM {table} WHERE ID=9311;");
+        await SyncAsync(server, entity, Guid.NewGuid().ToString());
+        await SyncAsync(server, entity);
+
+        Assert.DoesNotContain("T3 GONE", await server.Database.ReadLocalRecordsJsonAsync(entity, server.Store));
+    }
+
     [Fact]
     public async Task ItemChangedInFirebirdAndSearchedBeforeTheRefreshIsStillQueued()
     {
