@@ -266,9 +266,11 @@ public sealed class FirebirdSectionWriteBackService(
     /// </summary>
     internal static string ComputeChecksum(SectionPayload value) => Sha256(string.Join("|",
         value.Code, value.Name, value.DepartmentKey,
-        value.ViewPos, value.Picture, value.MarkupDefault,
-        value.NoPoint, value.ChargeHour, value.Percent,
+        value.ViewPos, value.Picture, NormalizeDecimal(value.MarkupDefault),
+        value.NoPoint, NormalizeDecimal(value.ChargeHour), value.Percent,
         value.HourStart, value.HourStart2, value.HourEnd, value.HourEnd2, value.Pos));
+
+    private static decimal NormalizeDecimal(decimal value) => value / 1.000000000000000000000000000000000m;
 
     private static string DeletedChecksum(int id) => Sha256($"deleted|{id}");
 

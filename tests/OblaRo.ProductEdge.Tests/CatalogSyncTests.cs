@@ -1,3 +1,4 @@
+using FirebirdSql.Data.FirebirdClient;
 using Microsoft.AspNetCore.DataProtection;
 
 namespace OblaRo.ProductEdge.Tests;
@@ -119,6 +120,23 @@ public sealed class CatalogSyncTests
         await SyncAsync(server, entity);
 
         Assert.DoesNotContain("T3 GONE", await server.Database.ReadLocalRecordsJsonAsync(entity, server.Store));
+    }
+
+    [Theory]
+    [InlineData("sections", "SECTION (ID,DESCRIP,DPTO) VALUES ({0},'{1}',9310)", """{"code":"9312","name":"T3 BROTH","department_key":"9310","view_pos":false,"picture":"","markup_default":12.50,"no_point":false,"charge_hour":0,"percent":false,"hour_start":"00:00:00","hour_start_2":"00:00:00","hour_end":"00:00:00","hour_end_2":"00:00:00","pos":0}""")]
+    public async Task EditWithTrailingZerosInADecimalIsWrittenBack(string entity, string row, string payload)
+    {
+        var server = await LegacyServer.SetUpAsync();
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5,AGECHECK,POS,PICTURE,VIEWPOS,KITCHEN1,KITCHEN2) VALUES (9310,'T3 DEPARTMENT',0,0,1,0,0,0,0,0,0,0,'',1,0,0) MATCHING (ID);");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO " + string.Format(row, 9312, "T3 SOUP") + " MATCHING (ID);");
+        var soup = Assert.Single(await SyncAsync(server, entity), r => r.Code == "9312");
+
+        await server.Database.SaveReplicaRecordAsync(new(server.Org, server.Store, entity, "upsert", soup.Id, payload));
+        await SyncAsync(server, entity, soup.Id);
+
+        await using var db = new FbConnection(TestStore.ConnectionString());
+        await db.OpenAsync();
+        Assert.Equal("T3 BROTH", await new FbCommand($"SELECT DESCRIP FROM {(entity == "sections" ? "SECTION" : "VENDOR")} WHERE ID=9312", db).ExecuteScalarAsync());
     }
 
     [Fact]
