@@ -95,8 +95,16 @@ public sealed class FirebirdSimpleMaintenanceService(
             if (mapping is null)
                 return new(Array.Empty<FirebirdSimpleMaintenancePreview>(), 0, 0);
             var result = await writeBack.FlushAsync(entity, organizationId, storeId, mapping, recordId, cancellationToken);
+            var previous = await repository.ReadAsync(entity, storeId, cancellationToken);
             var current = await ReadSourceAsync(definition, profile, mapping, organizationId, storeId, cancellationToken);
-            return new(await repository.ReplaceAsync(entity, storeId, current, cancellationToken), 0, result.Applied);
+            var queued = 0;
+            foreach (var record in FirebirdReplicaChangeDetector.FindDeleted(previous, current, static value => value.Id))
+            {
+                var deleted = await database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, entity, record.Id, cancellationToken);
+                if (deleted is not null) queued++;
+                await repository.ForgetSynchronizedAsync(entity, storeId, record.Id, cancellationToken);
+            }
+            return new(await repository.ReplaceAsync(entity, storeId, current, cancellationToken), queued, result.Applied);
         }
         finally
         {
