@@ -128,10 +128,18 @@ public sealed class FirebirdVendorService
 
             var result = await _writeBack.FlushAsync(organizationId, storeId, mapping, recordId, cancellationToken);
             // After a single-record flush the whole source is re-read so the local snapshot
-            // reflects what the legacy database now holds. Nothing is queued for the replica here.
+            // reflects what the legacy database now holds. Only deletions are queued for the replica here.
+            var previous = await _repository.ReadAsync(storeId, cancellationToken);
             var current = await ReadSourceAsync(profile, mapping, organizationId, storeId, cancellationToken);
+            var queued = 0;
+            foreach (var deleted in FirebirdReplicaChangeDetector.FindDeleted(previous, current, item => item.Id))
+            {
+                var enqueued = await _database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "vendors", deleted.Id, cancellationToken);
+                if (enqueued is not null) queued++;
+                await _repository.ForgetSynchronizedAsync(storeId, deleted.Id, cancellationToken);
+            }
             var snapshot = await _repository.ReplaceAsync(storeId, current, cancellationToken);
-            return new FirebirdVendorRefreshResult(snapshot, 0, result.Applied);
+            return new FirebirdVendorRefreshResult(snapshot, queued, result.Applied);
         }
         finally
         {
@@ -271,9 +279,9 @@ public sealed class FirebirdVendorService
         // table name.
         var activePredicate = await FirebirdSoftDelete.PredicateAsync(
             connection, transaction, "VENDOR", string.Empty, cancellationToken);
-        // At most 10000 rows are read, ordered by key. Rows beyond that limit are absent from the
-        // result and would be treated as deleted by RefreshAsync.
-        await using var command = new FbCommand($"SELECT FIRST 10000 {list} FROM {table} WHERE {activePredicate} ORDER BY {FirebirdVendorWriteBackService.Quote(mapping.SourceKeyColumn)}", connection, transaction);
+        // All active rows are read, ordered by key, so no existing row is treated as deleted by
+        // RefreshAsync.
+        await using var command = new FbCommand($"SELECT {list} FROM {table} WHERE {activePredicate} ORDER BY {FirebirdVendorWriteBackService.Quote(mapping.SourceKeyColumn)}", connection, transaction);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var result = new List<FirebirdVendorPreview>();
         var now = DateTimeOffset.UtcNow;

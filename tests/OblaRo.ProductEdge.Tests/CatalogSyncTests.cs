@@ -107,6 +107,7 @@ public sealed class CatalogSyncTests
 
     [Theory]
     [InlineData("sections", "SECTION (ID,DESCRIP,DPTO) VALUES ({0},'{1}',9310)", "SECTION")]
+    [InlineData("vendors", Vendor, "VENDOR")]
     public async Task RowDeletedInFirebirdBeforeASingleRecordFlushIsDeletedFromTheReplica(string entity, string row, string table)
     {
         var server = await LegacyServer.SetUpAsync();
