@@ -338,10 +338,11 @@ public sealed class FirebirdVendorWriteBackService(
     /// <summary>
     /// The checksum hashes the serialized record, so it depends on record property order and on the
     /// normalization done when reading: trimming, uppercasing, date-only values. The payload and
-    /// the database row produce the same hash only when both sides normalize alike.
+    /// the database row produce the same hash only when both sides normalize alike. The credit
+    /// limit is hashed without trailing zeros, so a payload's 500 matches the column's 500.0000.
     /// </summary>
     internal static string ComputeChecksum(VendorPayload value) =>
-        Sha256(JsonSerializer.Serialize(value));
+        Sha256(JsonSerializer.Serialize(value with { CreditLimit = value.CreditLimit / 1.000000000000000000000000000000000m }));
 
     /// <summary>
     /// Text is trimmed, its length is checked after trimming, and most fields are uppercased

@@ -125,6 +125,7 @@ public sealed class CatalogSyncTests
 
     [Theory]
     [InlineData("sections", "SECTION (ID,DESCRIP,DPTO) VALUES ({0},'{1}',9310)", """{"code":"9312","name":"T3 BROTH","department_key":"9310","view_pos":false,"picture":"","markup_default":12.50,"no_point":false,"charge_hour":0,"percent":false,"hour_start":"00:00:00","hour_start_2":"00:00:00","hour_end":"00:00:00","hour_end_2":"00:00:00","pos":0}""")]
+    [InlineData("vendors", Vendor, """{"code":"9312","name":"T3 BROTH","street":"","city":"","state":"","zip":"","country":"","telephone":"","fax":"","contact_name":"","contact_phone":"","date_created":"2024-01-02","vendor_type":"1","status":"1","terms":"1","account_number":"","interface_id":0,"email":"","credit_limit":500.00}""")]
     public async Task EditWithTrailingZerosInADecimalIsWrittenBack(string entity, string row, string payload)
     {
         var server = await LegacyServer.SetUpAsync();
