@@ -327,7 +327,7 @@ public sealed partial class GalaxyMarketConnector(IHttpClientFactory clients,
         return new MarketProduct(
             id.ToString(CultureInfo.InvariantCulture),
             Text(string.IsNullOrWhiteSpace(sku) ? id.ToString(CultureInfo.InvariantCulture) : sku!, 120),
-            Text(name!, 200), departmentId, Text(string.IsNullOrWhiteSpace(unit) ? "Each" : unit!, 60), regular,
+            Text(name ?? "", 200), departmentId, Text(string.IsNullOrWhiteSpace(unit) ? "Each" : unit!, 60), regular,
             hasSpecial ? special!.Price : null, hasSpecial ? special!.Start : null,
             hasSpecial ? special!.End : null, active, PhotoUrl(imageUrl, org, store), null, null, null, null);
     }
