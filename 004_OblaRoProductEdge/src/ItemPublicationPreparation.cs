@@ -246,8 +246,8 @@ public sealed class ItemPublicationPreparation(
             // The flag is set before the live change, so any later failure without its own code is
             // reported as activation_unconfirmed rather than as a plain failure.
             liveChangeStarted = true;
-            await FirebirdItemPublication.EnsureSchemaAsync(live, true, ct);
-            var after = await InspectAsync(live, ct);
+            await FirebirdItemPublication.EnsureSchemaAsync(live, true, CancellationToken.None);
+            var after = await InspectAsync(live, CancellationToken.None);
             // Activation counts only if both columns exist and ADJUST metadata is unchanged.
             if (!after.Ready
                 || after.AdjustMetadataHash != immediatelyBefore.AdjustMetadataHash)
