@@ -49,6 +49,7 @@ public class LegacyPelravelDatLinkWriter
             var stamp = $"{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}";
             var temporary = Path.Combine(directory, "." + Path.GetFileName(path) + ".product-edge-" + stamp + ".tmp");
             var backup = Path.Combine(directory, Path.GetFileName(path) + ".product-edge-backup-" + stamp + ".bak");
+            var replaced = false;
             try
             {
                 await WriteBytesAsync(temporary, bytes, cancellationToken);
@@ -63,6 +64,7 @@ public class LegacyPelravelDatLinkWriter
                 var backupBytes = await ReadBytesAsync(backup, cancellationToken);
                 if (!string.Equals(originalHash, Hash(backupBytes), StringComparison.Ordinal)) throw new IOException("The PELRAVEL.DAT recovery backup could not be verified.");
                 File.Move(temporary, path, true);
+                replaced = true;
                 await AfterReplaceAsync(path, cancellationToken);
                 var verify = await ReadBytesAsync(path, cancellationToken);
                 // Verification decodes the written bytes again and compares with ordinal equality,
@@ -73,9 +75,9 @@ public class LegacyPelravelDatLinkWriter
             }
             catch
             {
-                // If the failure happened before the backup was created, the original file was
+                // If the failure happened before the replacing move, the original file was
                 // never replaced, so there is nothing to restore.
-                if (File.Exists(backup)) await RestoreAsync(path, backup, cancellationToken);
+                if (replaced) await RestoreAsync(path, backup, CancellationToken.None);
                 throw;
             }
             finally { if (File.Exists(temporary)) File.Delete(temporary); }

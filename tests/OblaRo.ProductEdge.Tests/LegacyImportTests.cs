@@ -77,6 +77,25 @@ public class LegacyImportTests
     }
 
     [Fact]
+    public async Task Pelravel_dat_link_is_undone_when_the_caller_cancels_after_the_file_was_replaced()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var dat = Path.Combine(folder, "PELRAVEL.DAT");
+        await File.WriteAllTextAsync(dat, "DB=POS.FDB\n");
+        await File.WriteAllBytesAsync(Path.Combine(folder, "POS.FDB"), [1]);
+        using var cancel = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new CancellingLinkWriter(cancel).WriteAsync(Path.Combine(folder, "POS.FDB"), new string('t', 32), cancel.Token));
+
+        Assert.Equal("DB=POS.FDB\n", await File.ReadAllTextAsync(dat));
+    }
+
+    private sealed class CancellingLinkWriter(CancellationTokenSource cancel) : LegacyPelravelDatLinkWriter(new LegacyFirebirdPathResolver())
+    {
+        protected override Task AfterReplaceAsync(string path, CancellationToken cancellationToken) { cancel.Cancel(); return Task.FromCanceled(cancellationToken); }
+    }
+
+    [Fact]
     public async Task Employee_signs_in_by_access_code_and_a_wrong_code_is_refused()
     {
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE,INV00) VALUES (96701,'Ana Test','967012',1,1) MATCHING (ID)");
