@@ -133,6 +133,11 @@ public sealed partial class LegacyPelravelDatParser
             }
         }
 
+        if (values.ContainsKey("PRODUCTEDGETOKEN"))
+        {
+            values["PRODUCTEDGETOKEN"] = "********";
+        }
+
         return values;
     }
 
@@ -164,8 +169,8 @@ public sealed partial class LegacyPelravelDatParser
             throw new InvalidOperationException("PELRAVEL.DAT contains conflicting values for " + key + ".");
         }
 
-        // Only a mask is stored for the token, and repeats are compared to the stored mask.
-        values[key] = key == "PRODUCTEDGETOKEN" ? "********" : value;
+        // The token is kept while tags are read so repeats compare against it, and is masked afterwards.
+        values[key] = value;
     }
 
     [GeneratedRegex(

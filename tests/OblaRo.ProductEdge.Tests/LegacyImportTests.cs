@@ -58,6 +58,8 @@ public class LegacyImportTests
         "detected", "server|D:\\POS\\POS.FDB|pos-server|3051", "SALES.FDB")]
     // Text form: "=", ":" and a space separate key and value; offline sales go to RDBSALE.
     [InlineData("# station\nDB = POS.FDB\nDBSALE: SALES.FDB\nSTATUS OFFLINE\nRDBSALE=OFFLINE.FDB\n", "detected", "file|POS.FDB|127.0.0.1|3050", "OFFLINE.FDB")]
+    // The token written both as a tag and as a line, with the same value, is one token.
+    [InlineData("DB=POS.FDB\n<PRODUCTEDGETOKEN>s3cret</PRODUCTEDGETOKEN>\nPRODUCTEDGETOKEN=s3cret\n", "detected", "file|POS.FDB|127.0.0.1|3050", null)]
     [InlineData("DBSALE=SALES.FDB\n", "incomplete", null, "SALES.FDB")]
     [InlineData("<DB>A.FDB</DB>\nDB=B.FDB\n", "not_detected", null, null)]
     public async Task Pelravel_dat_is_parsed_in_xml_and_text_forms(string text, string status, string? firebird, string? sales)
