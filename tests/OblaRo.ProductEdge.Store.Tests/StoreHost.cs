@@ -41,6 +41,9 @@ public sealed class StoreHost : IAsyncLifetime
         await SchemaDatabase.CreateAsync(Main, "main.sql");
         await SchemaDatabase.CreateAsync(Log, "logserver.sql");
         Directory.CreateDirectory(Pictures);
+        // The product root (OBLARO_PRODUCTEDGE_ROOT, here the data folder) holds the runtime's bin folder, served under /runtime/bin.
+        Directory.CreateDirectory(Path.Combine(Data, "bin"));
+        await File.WriteAllTextAsync(Path.Combine(Data, "bin", "runtime.txt"), "bin");
         await SqlAsync("INSERT INTO SETUP (ID,IMAGE_PATH) VALUES (1,@p0)", Pictures);
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_DATA", Data);
         Environment.SetEnvironmentVariable("OBLARO_PRODUCTEDGE_ROOT", Data);

@@ -27,6 +27,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         var status = await Json(Get, "/api/status");
         Assert.True(status.Is("paired"));
         Assert.Equal(StoreHost.Store, status.Str("storeId"));
+        Assert.Equal("bin", await host.Client.GetStringAsync("/runtime/bin/runtime.txt"));
     }
 
     [Fact] // P2-13
