@@ -366,6 +366,10 @@ app.MapGet("/system/legacy-firebird", async (
     string? databasePath,
     HttpRequest request) =>
 {
+    var forbidden = OblaRo.ProductEdge.Program.LocalEdgeAdministratorRequired(request);
+    if (forbidden is not null)
+        return forbidden;
+
     // Discovery of legacy databases is available only until initial setup completes; afterwards it
     // answers 409.
     if (await database.IsInitialSystemSetupCompletedAsync())
