@@ -88,7 +88,7 @@ public sealed class RestaurantQrPrivateJobs
         var bytes=Encoding.UTF8.GetBytes(Protector(org,store).Protect(JsonSerializer.Serialize(job,RestaurantConfigurationContract.Json)));
         // Flush(true) forces the bytes to disk before the rename, so a crash cannot leave a final
         // file with missing content.
-        await using var file=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,4096,FileOptions.WriteThrough);await file.WriteAsync(bytes,ct);await file.FlushAsync(ct);file.Flush(true);
+        await using(var file=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,4096,FileOptions.WriteThrough)){await file.WriteAsync(bytes,ct);await file.FlushAsync(ct);file.Flush(true);}
         // The move refuses to overwrite, so if another save for the same operation landed first,
         // this one fails instead of replacing it.
         File.Move(temporary,path,false);
