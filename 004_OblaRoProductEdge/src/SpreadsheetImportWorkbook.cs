@@ -269,7 +269,7 @@ public static class SpreadsheetImportWorkbook
             // grouped-report headings.
             foreach (var field in map.Columns.Keys.Where(k => k is not ("department" or "section")))
             {
-                var value = Transformed(field, Cell(row, field).Trim());
+                var value = field == "upc" ? upc : Transformed(field, Cell(row, field).Trim());
                 // Empty optional fields are left out of the document, while an empty barcode or
                 // description still goes through and is reported.
                 if (value.Length is 0 && field is not ("upc" or "description")) continue;

@@ -149,6 +149,24 @@ public class LegacyImportTests
         Assert.Equal("T67 SOAP", await new FirebirdSql.Data.FirebirdClient.FbCommand("SELECT DESCRIP FROM ITEMS WHERE BARCODE='96712000001' AND DPTO=96712 AND SECTION=96712", db).ExecuteScalarAsync());
     }
 
+    [Fact]
+    public async Task A_barcode_typed_in_lower_case_with_spaces_finds_its_existing_item()
+    {
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO DPTO (ID,DESCRIP,FOODSTAMP,WIC,TAX_TABLE,TAX1,TAX2,TAX3,TAX4,TAX5) VALUES (96712,'T67 DEPT',0,0,1,0,0,0,0,0) MATCHING (ID)");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO SECTION (ID,DESCRIP,DPTO) VALUES (96712,'T67 SEC',96712) MATCHING (ID)");
+        await TestStore.ExecuteAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP,DPTO,SECTION) VALUES (96713,'96713AB0001','T67 TEA',96712,96712) MATCHING (ID)");
+        var server = await LegacyServer.SetUpAsync();
+        var imports = server.Get<SpreadsheetImportStore>();
+        var session = await imports.CreateAsync(server.Org, server.Store, Workbook(
+            ["UPC", "Description", "Department", "Section", "Price"],
+            ["96713ab 0001", "T67 Tea", "T67 DEPT", "T67 SEC", "1.99"]), "items.xlsx", default);
+        var mapping = SpreadsheetImportWorkbook.Suggest(session.Workbook);
+
+        var plan = await imports.ReviewAsync(server.Org, server.Store, session.Id, SpreadsheetImportRoutes.SimpleReview(mapping), default);
+
+        Assert.Equal("skip", Assert.Single(plan.Rows).Action);
+    }
+
     /// <summary>A one-sheet .xlsx of inline strings.</summary>
     private static byte[] Workbook(params string[][] rows)
     {
