@@ -79,9 +79,11 @@ public sealed class FirebirdDivisionService
             var mapping = await _repository.ReadMappingAsync(storeId, cancellationToken) ?? (await DetectMappingAsync(profile, storeId, cancellationToken));
             if (mapping is null) return new(Array.Empty<FirebirdDivisionPreview>(), 0, 0);
             var result = await _writeBack.FlushAsync(organizationId, storeId, mapping, recordId, cancellationToken);
+            var previous = await _repository.ReadAsync(storeId, cancellationToken);
             var current = await ReadSourceAsync(profile, mapping, organizationId, storeId, cancellationToken);
-            // A single-record flush still replaces the whole cache but queues nothing for
-            // replication; that is left to the periodic refresh.
+            // A single-record flush still replaces the whole cache but queues only deletions, which
+            // the periodic refresh could no longer find; the rest is left to that refresh.
+            foreach (var record in FirebirdReplicaChangeDetector.FindDeleted(previous, current, item => item.Id)) { await _database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "divisions", record.Id, cancellationToken); await _repository.ForgetSynchronizedAsync(storeId, record.Id, cancellationToken); }
             return new(await _repository.ReplaceAsync(storeId, current, cancellationToken), 0, result.Applied);
         }
         finally { _gate.Release(); }
