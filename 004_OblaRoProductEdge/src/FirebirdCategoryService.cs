@@ -135,7 +135,15 @@ public sealed class FirebirdCategoryService
                 return new FirebirdCategoryRefreshResult([], 0, 0);
             }
             var written = await _writeBack.FlushAsync(organizationId, storeId, mapping, recordId, cancellationToken);
+            var previous = await _repository.ReadAsync(storeId, cancellationToken);
             var current = await ReadSourceAsync(profile, mapping, organizationId, storeId, cancellationToken);
+            // Deletes are queued here too, since the refresh can no longer find them once the
+            // stored list is replaced.
+            foreach (var deleted in FirebirdReplicaChangeDetector.FindDeleted(previous, current, row => row.Id))
+            {
+                await _database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "categories", deleted.Id, cancellationToken);
+                await _repository.ForgetSynchronizedAsync(storeId, deleted.Id, cancellationToken);
+            }
             var persisted = await _repository.ReplaceAsync(storeId, current, cancellationToken);
             return new FirebirdCategoryRefreshResult(persisted, 0, written.Applied);
         }
