@@ -87,7 +87,10 @@ public sealed class FirebirdGroupService(
             var mapping = await repository.ReadMappingAsync(storeId, cancellationToken) ?? await DetectMappingAsync(profile, storeId, cancellationToken);
             if (mapping is null) return new FirebirdGroupRefreshResult([], 0, 0);
             var result = await writeBack.FlushAsync(organizationId, storeId, mapping, recordId, cancellationToken);
+            var previous = await repository.ReadAsync(storeId, cancellationToken);
             var current = await ReadSourceAsync(profile, mapping, organizationId, storeId, cancellationToken);
+            // Deletes are queued here too, since the refresh can no longer find them once the replica is replaced.
+            foreach (var removed in FirebirdReplicaChangeDetector.FindDeleted(previous, current, record => record.Id)) { await database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "groups", removed.Id, cancellationToken); await repository.ForgetSynchronizedAsync(storeId, removed.Id, cancellationToken); }
             var persisted = await repository.ReplaceAsync(storeId, current, cancellationToken);
             return new FirebirdGroupRefreshResult(persisted, 0, result.Applied);
         }
