@@ -118,7 +118,14 @@ public sealed class FirebirdMixMatchService(
             if (mapping is null)
                 return new FirebirdMixMatchRefreshResult([], 0, 0);
             var written = await writeBack.FlushAsync(organizationId, storeId, mapping, recordId, cancellationToken);
+            var previous = await repository.ReadAsync(storeId, cancellationToken);
             var current = await ReadSourceAsync(profile, mapping, organizationId, storeId, cancellationToken);
+            // Deletes are queued here too, since the refresh can no longer find them after the replace.
+            foreach (var record in FirebirdReplicaChangeDetector.FindDeleted(previous, current, value => value.Id))
+            {
+                await database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "mix_matches", record.Id, cancellationToken);
+                await repository.ForgetSynchronizedAsync(storeId, record.Id, cancellationToken);
+            }
             return new FirebirdMixMatchRefreshResult(
                 await repository.ReplaceAsync(storeId, current, cancellationToken), 0, written.Applied);
         }
