@@ -164,12 +164,25 @@ public sealed class FirebirdDepartmentDiscountService
                 mapping,
                 recordId,
                 cancellationToken);
+            var previous = await repository.ReadAsync(storeId, cancellationToken);
             var current = await ReadSourceAsync(
                 profile,
                 mapping,
                 organizationId,
                 storeId,
                 cancellationToken);
+            // Deletes are queued here too, since the refresh can no longer find them after the
+            // replace.
+            foreach (var record in FirebirdReplicaChangeDetector.FindDeleted(previous, current, value => value.Id))
+            {
+                await database.SaveReplicaDeleteFromFirebirdIfPresentAsync(
+                    organizationId,
+                    storeId,
+                    "department_discounts",
+                    record.Id,
+                    cancellationToken);
+                await repository.ForgetSynchronizedAsync(storeId, record.Id, cancellationToken);
+            }
             var persisted = await repository.ReplaceAsync(storeId, current, cancellationToken);
             return new FirebirdDepartmentDiscountRefreshResult(persisted, 0, written.Applied);
         }
