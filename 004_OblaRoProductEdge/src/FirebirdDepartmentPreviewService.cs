@@ -175,8 +175,8 @@ public sealed class FirebirdDepartmentPreviewService(
                 mapping = analyzed.DepartmentMapping;
                 if (mapping is null) return new(analyzed.Departments, 0, 0);
             }
-            // Only the one record is pushed; no external changes are queued here. That is why the
-            // queued count in the result is 0.
+            // Only the one record is pushed; of the external changes only deletions are queued
+            // here, and they are not counted, so the queued count in the result is 0.
             var writtenBack = await writeBack.FlushRecordAsync(organizationId, storeId, mapping, recordId, cancellationToken);
             // Re-read the source after the write so the preview reflects its current state.
             var profile = await profiles.RequireAsync(organizationId, storeId, cancellationToken);
@@ -184,7 +184,15 @@ public sealed class FirebirdDepartmentPreviewService(
             try
             {
                 if (profile.Mode == "file") snapshot = await snapshots.CreateAsync(profile.Database, Path.GetFileName(profile.Database), cancellationToken);
+                var previous = await repository.ReadAsync(storeId, cancellationToken);
                 var records = await ReadDepartmentsAsync(snapshot?.Path ?? profile.Database, profile, mapping, organizationId, storeId, cancellationToken);
+                // Deletes are queued here too, since the refresh can no longer find them after the
+                // replace.
+                foreach (var deleted in FirebirdReplicaChangeDetector.FindDeleted(previous, records, record => record.Id))
+                {
+                    await database.SaveReplicaDeleteFromFirebirdIfPresentAsync(organizationId, storeId, "departments", deleted.Id, cancellationToken);
+                    await repository.ForgetSynchronizedAsync(storeId, deleted.Id, cancellationToken);
+                }
                 var persisted = await repository.ReplaceAsync(storeId, records, cancellationToken);
                 return new(persisted, 0, writtenBack.Applied);
             }
