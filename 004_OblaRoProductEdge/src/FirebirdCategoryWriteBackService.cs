@@ -125,7 +125,10 @@ public sealed class FirebirdCategoryWriteBackService
             await EnsureUniqueAsync(connection, transaction, payload, cancellationToken);
             if (current == null)
                 await ExecuteAsync(connection, transaction,
-                    $"INSERT INTO {Quote(mapping.SourceTable)} ({Quote(mapping.SourceKeyColumn)},{Quote(mapping.DescriptionColumn)}) VALUES (@id,@name)",
+                    // A soft-deleted row still holds this code, so it is restored instead of inserted.
+                    await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "CATEGORY", payload.Code, cancellationToken)
+                        ? $"UPDATE {Quote(mapping.SourceTable)} SET {Quote(mapping.DescriptionColumn)}=@name,\"DELETED\"=0 WHERE {Quote(mapping.SourceKeyColumn)}=@id"
+                        : $"INSERT INTO {Quote(mapping.SourceTable)} ({Quote(mapping.SourceKeyColumn)},{Quote(mapping.DescriptionColumn)}) VALUES (@id,@name)",
                     new (string, object)[] { ("@id", payload.Code), ("@name", payload.Name) }, cancellationToken);
             else
                 await ExecuteAsync(connection, transaction,
