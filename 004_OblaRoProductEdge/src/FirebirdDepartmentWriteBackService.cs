@@ -238,7 +238,11 @@ public sealed class FirebirdDepartmentWriteBackService(
                 // is nothing current to compare against.
                 if (!string.IsNullOrWhiteSpace(item.ExpectedSourceChecksum))
                     throw new FirebirdDepartmentWriteConflictException($"DPTO {target.Code} no longer exists on the Firebird server. The local change was preserved for review.", null);
-                await InsertAsync(connection, transaction, mapping, target, cancellationToken);
+                // A soft-deleted row still holds this code, so it is restored instead of inserted.
+                if (await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "DPTO", target.Code, cancellationToken))
+                    await UpdateAsync(connection, transaction, mapping, target, cancellationToken, restore: true);
+                else
+                    await InsertAsync(connection, transaction, mapping, target, cancellationToken);
             }
 
             // Read back before commit, in the same snapshot. A trigger- or domain-altered value
@@ -335,12 +339,13 @@ public sealed class FirebirdDepartmentWriteBackService(
         FbTransaction transaction,
         FirebirdDepartmentMapping mapping,
         DepartmentWritePayload value,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        bool restore = false)
     {
         // Parameters start at @p0 for the description. ExecuteWriteAsync shifts Values by one to
         // skip the code.
         var assignments = WritableColumns(mapping).Select((column, index) => $"{Quote(column)}=@p{index}");
-        var sql = $"UPDATE {Quote(mapping.SourceTable)} SET {string.Join(',', assignments)} WHERE {Quote(mapping.SourceKeyColumn)}=@id";
+        var sql = $"UPDATE {Quote(mapping.SourceTable)} SET {string.Join(',', assignments)}{(restore ? ",\"DELETED\"=0" : "")} WHERE {Quote(mapping.SourceKeyColumn)}=@id";
         await ExecuteWriteAsync(connection, transaction, mapping, value, sql, includeIdInValues: false, cancellationToken);
     }
 
