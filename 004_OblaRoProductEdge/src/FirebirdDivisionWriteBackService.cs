@@ -118,7 +118,10 @@ public sealed class FirebirdDivisionWriteBackService(
                 await ExecuteAsync(
                     connection,
                     transaction,
-                    $"INSERT INTO {Quote(mapping.SourceTable)} ({Quote(mapping.SourceKeyColumn)},{Quote(mapping.DescriptionColumn)}) VALUES (@id,@name)",
+                    // A soft-deleted row still holds this code, so it is restored instead of inserted.
+                    await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "SELECTION", payload.Code, cancellationToken)
+                        ? $"UPDATE {Quote(mapping.SourceTable)} SET {Quote(mapping.DescriptionColumn)}=@name,\"DELETED\"=0 WHERE {Quote(mapping.SourceKeyColumn)}=@id"
+                        : $"INSERT INTO {Quote(mapping.SourceTable)} ({Quote(mapping.SourceKeyColumn)},{Quote(mapping.DescriptionColumn)}) VALUES (@id,@name)",
                     [("@id", payload.Code), ("@name", payload.Name)],
                     cancellationToken);
             }
