@@ -128,7 +128,8 @@ public sealed class FirebirdGroupWriteBackService
             await EnsureUniqueAsync(connection, transaction, payload, cancellationToken);
             if (current is null)
             {
-                await ExecuteAsync(connection, transaction, $"INSERT INTO {Quote(mapping.SourceTable)} ({Quote(mapping.SourceKeyColumn)},{Quote(mapping.DescriptionColumn)}) VALUES (@id,@name)", [("@id", payload.Code), ("@name", payload.Name)], cancellationToken);
+                // A soft-deleted row still holds this code, so it is restored instead of inserted.
+                await ExecuteAsync(connection, transaction, await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "FAMILY", payload.Code, cancellationToken) ? $"UPDATE {Quote(mapping.SourceTable)} SET {Quote(mapping.DescriptionColumn)}=@name,\"DELETED\"=0 WHERE {Quote(mapping.SourceKeyColumn)}=@id" : $"INSERT INTO {Quote(mapping.SourceTable)} ({Quote(mapping.SourceKeyColumn)},{Quote(mapping.DescriptionColumn)}) VALUES (@id,@name)", [("@id", payload.Code), ("@name", payload.Name)], cancellationToken);
             }
             else
             {
