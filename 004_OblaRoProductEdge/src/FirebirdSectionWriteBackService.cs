@@ -128,11 +128,14 @@ public sealed class FirebirdSectionWriteBackService(
             }
             if (current is not null)
                 EnsureExpected(item.ExpectedSourceChecksum, current.Value.Checksum, "SECTION changed locally before this update.");
+            // A soft-deleted row still holds this code, so it is restored by the update instead of
+            // inserted.
+            var restore = current is null && await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "SECTION", payload.Code, cancellationToken);
             await EnsureDepartmentExistsAsync(connection, transaction, payload.DepartmentKey, cancellationToken);
-            await EnsureUniqueAsync(connection, transaction, payload, current is not null, cancellationToken);
+            await EnsureUniqueAsync(connection, transaction, payload, current is not null || restore, cancellationToken);
             var columns = Columns(mapping);
             var values = Values(payload);
-            if (current is null)
+            if (current is null && !restore)
             {
                 var parameters = columns.Select((_, index) => $"@p{index}").ToArray();
                 await ExecuteAsync(
@@ -151,7 +154,7 @@ public sealed class FirebirdSectionWriteBackService(
                 await ExecuteAsync(
                     connection,
                     transaction,
-                    $"UPDATE {Quote(mapping.SourceTable)} SET {string.Join(',', changed.Select((column, index) => Quote(column) + "=" + parameters[index]))} WHERE {Quote(mapping.SourceKeyColumn)}=@id",
+                    $"UPDATE {Quote(mapping.SourceTable)} SET {string.Join(',', changed.Select((column, index) => Quote(column) + "=" + parameters[index]))}{(restore ? ",\"DELETED\"=0" : "")} WHERE {Quote(mapping.SourceKeyColumn)}=@id",
                     parameters.Select((name, index) => (name, values[index + 1])).Append(("@id", values[0])).ToArray(),
                     cancellationToken);
             }
