@@ -171,7 +171,9 @@ public sealed class FirebirdVendorWriteBackService(
 
             var columns = VendorColumns(mapping);
             var values = ParameterValues(payload);
-            if (current is null)
+            // A soft-deleted row still holds this code, so it is restored by the update instead of
+            // inserted.
+            if (current is null && !await FirebirdSoftDelete.IsDeletedAsync(connection, transaction, "VENDOR", payload.Code, cancellationToken))
             {
                 var columnSql = string.Join(",", columns.Select(Quote));
                 var parameterSql = string.Join(",", values.Select(value => value.Parameter));
@@ -193,7 +195,7 @@ public sealed class FirebirdVendorWriteBackService(
                 await ExecuteAsync(
                     connection,
                     transaction,
-                    $"UPDATE {Quote(mapping.SourceTable)} SET {assignments}" +
+                    $"UPDATE {Quote(mapping.SourceTable)} SET {assignments}{(current is null ? ",\"DELETED\"=0" : "")}" +
                     $" WHERE {Quote(mapping.SourceKeyColumn)}=@id",
                     values,
                     cancellationToken);
