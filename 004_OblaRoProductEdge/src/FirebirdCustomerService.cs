@@ -124,7 +124,7 @@ public sealed class FirebirdCustomerService
             State = FirebirdCustomerSql.Upper(input.State, 3, "State"), Zip = FirebirdCustomerSql.Upper(input.Zip, 14, "ZIP code"), Country = FirebirdCustomerSql.Upper(input.Country, 20, "Country"),
             Telephone = FirebirdCustomerSql.Phone(input.Telephone, 10, false, "Telephone"), Mobile = FirebirdCustomerSql.Phone(input.Mobile, 10, false, "Mobile"), Fax = FirebirdCustomerSql.Phone(input.Fax, 20, false, "Fax"),
             Contact = FirebirdCustomerSql.Upper(input.Contact, 30, "Contact"), ContactPhone = FirebirdCustomerSql.Phone(input.ContactPhone, 10, false, "Phone Contact"),
-            DateCreated = input.Id.HasValue ? input.DateCreated : input.DateCreated ?? DateOnly.FromDateTime(DateTime.Today)
+            DateCreated = input.Id is > 0 ? input.DateCreated : input.DateCreated ?? DateOnly.FromDateTime(DateTime.Today)
         } with
         {
             // Choice and Small check value ranges, for example Status must fall in 1..3 and
