@@ -74,6 +74,7 @@ public sealed class FirebirdCustomerService
                 var id = normalized.Id is > 0 ? normalized.Id.Value : await FirebirdCustomerSql.NextIdAsync(connection, transaction, "CUSTOMER", cancellationToken);
                 var existing = await ReadOneAsync(connection, transaction, id, cancellationToken);
                 if (normalized.Id is > 0 && existing is null) throw new InvalidOperationException("The selected CUSTOMER record no longer exists in Firebird.");
+                if (normalized.Id is not > 0 && existing is not null) throw new InvalidOperationException("AUTOSEQ returned a CUSTOMER ID that is already in use.");
                 // Runs for inserts too: with no existing row the stored checksum is null and is
                 // compared against the caller's expected checksum, so a new record must come in
                 // with a blank one.
