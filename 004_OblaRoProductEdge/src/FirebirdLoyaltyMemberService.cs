@@ -58,6 +58,8 @@ public sealed class FirebirdLoyaltyMemberService(FirebirdConnectionProfileStore 
                 var current=await ReadOneAsync(c,t,id,cancellationToken);
                 if(value.Id is > 0 && current==null)throw new InvalidOperationException(
                     "The selected LOYALTY_CUS record no longer exists in Firebird.");
+                if(value.Id is not > 0 && current!=null)throw new InvalidOperationException(
+                    "AUTOSEQ returned a LOYALTY_CUS ID that is already in use.");
                 // Runs for inserts too. There current is null, so the expected checksum has to
                 // match the "no record" case that EnsureNotChanged applies.
                 FirebirdCustomerSql.EnsureNotChanged(current?.Checksum,value.ExpectedChecksum,"LOYALTY_CUS");

@@ -366,6 +366,17 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Delete, $"{path}/{saved.Str("id")}", new { ExpectedChecksum = saved.Sum() }, NoContent);
     }
 
+    [Theory] // P2-24, P2-25: a new contact whose generated ID is already taken leaves that row alone
+    [InlineData("/api/customers", "CUSTOMER", 100)]
+    [InlineData("/api/loyalty-members", "LOYALTY_CUS", 0)]
+    public async Task ContactDoesNotOverwriteTheRowOfATakenId(string path, string table, decimal credit)
+    {
+        var id = await host.SqlAsync("SELECT GEN_ID(GEN_AUTOSEQ_FIXTURE,0)+1 FROM RDB$DATABASE");
+        await host.SqlAsync($"INSERT INTO {table} (ID,DESCRIP,TELEPHONE) VALUES (@p0,'KEPT','3056660000')", id!);
+        await Json(Post, path, new { Description = "NEW", Telephone = "3056660000", LineCredit = credit, CustomerType = 1, Status = 1, Terms = 1 }, HttpStatusCode.InternalServerError);
+        Assert.Equal("KEPT", await host.SqlAsync($"SELECT DESCRIP FROM {table} WHERE ID=@p0", id!));
+    }
+
     [Fact] // P2-26
     public async Task ModifierPictureIsUploadedListedAndSelected()
     {
