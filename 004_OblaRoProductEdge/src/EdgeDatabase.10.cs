@@ -8,7 +8,7 @@ namespace OblaRo.ProductEdge;
 
 public sealed partial class EdgeDatabase
 {
-    private async Task<int> consolidateDepartmentRecordsAsync(CancellationToken cancellationToken)
+    private async Task<int> ConsolidateDepartmentRecordsAsync(CancellationToken cancellationToken)
     {
         var node = await GetSystemNodeConfigurationAsync();
         // Both ids must be GUIDs. Otherwise nothing is read or queued and 0 is returned.
@@ -53,21 +53,21 @@ public sealed partial class EdgeDatabase
             // order stay as read.
             for (var index = 0; index < localRows.Count; index++)
             {
-                var reconciliation = localRows[index];
+                var row = localRows[index];
                 var check = connection.CreateCommand();
                 check.CommandText = "SELECT COUNT(*) FROM edge_state WHERE key=$key;";
                 check.Parameters.AddWithValue(
                     "$key",
-                    "firebird:departments:writeback:v1:" + node.StoreId + ":" + reconciliation.Record);
+                    "firebird:departments:writeback:v1:" + node.StoreId + ":" + row.Record);
                 var writeBackAlreadyApplied = Convert.ToInt64(
                     await check.ExecuteScalarAsync(cancellationToken),
                     CultureInfo.InvariantCulture) > 0;
                 localRows[index] = (
-                    reconciliation.Record,
-                    reconciliation.Code,
-                    reconciliation.FoodStamp,
+                    row.Record,
+                    row.Code,
+                    row.FoodStamp,
                     writeBackAlreadyApplied,
-                    reconciliation.Version);
+                    row.Version);
             }
         }
 

@@ -44,7 +44,7 @@ public sealed partial class EdgeDatabase
     {
         await using var connection = new SqliteConnection(ConnectionString);
         await connection.OpenAsync(cancellationToken);
-        return await consolidateDepartmentRecordsAsync(cancellationToken);
+        return await ConsolidateDepartmentRecordsAsync(cancellationToken);
     }
 
     /// <summary>

@@ -93,8 +93,8 @@ public sealed class FirebirdRestaurantConfigurationDelivery(IRestaurantConfigura
     await tx.CommitAsync(CancellationToken.None);
    }
   }
-  await using var cc=await OpenLog(org,store,op,ct);
-  await using var verify=Reserve(cc,false);
-  await Confirm(cc,verify,op.LogServerId,xml,ct);await RequireOrigin(org,store,op,ct);await verify.CommitAsync(ct);return op;
+  await using var verifyConnection=await OpenLog(org,store,op,ct);
+  await using var verify=Reserve(verifyConnection,false);
+  await Confirm(verifyConnection,verify,op.LogServerId,xml,ct);await RequireOrigin(org,store,op,ct);await verify.CommitAsync(ct);return op;
  }
 }

@@ -365,7 +365,7 @@ public sealed class FirebirdRestaurantQrStore(IRestaurantConfigurationConnection
         string code,bool review,CancellationToken ct){
         // A code may be up to 64 ASCII letters, digits or underscores. An empty code passes and
         // clears the stored error.
-        if(code.Length>64||code.Any(defined=>!char.IsAsciiLetterOrDigit(defined)&&defined!='_'))
+        if(code.Length>64||code.Any(character=>!char.IsAsciiLetterOrDigit(character)&&character!='_'))
             throw Conflict("qr_diagnostic_invalid");
         await using FbConnection c=await connections.OpenMainAsync(org,store,null,ct);
         await using FbTransaction tx=Tx(c,true);

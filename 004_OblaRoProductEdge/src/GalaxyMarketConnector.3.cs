@@ -216,7 +216,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
             return new MarketPromotionResolution(null, null, null);
 
         MarketSimpleSpecial legacy;
-        string tuple, hash;
+        string hashInput, hash;
         try
         {
             legacy = MapSpecial(
@@ -239,12 +239,11 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 legacy.Start,
                 legacy.End
             };
-            // Character 124 is the pipe used to separate the hashed fields.
-            tuple = string.Join((char)124, fields);
+            hashInput = string.Join('|', fields);
             // The hex digest is lowercased and cut to its first 20 characters, which is 80 bits of
             // the SHA-256.
             hash = Convert.ToHexString(
-                    SHA256.HashData(Encoding.UTF8.GetBytes(tuple)))
+                    SHA256.HashData(Encoding.UTF8.GetBytes(hashInput)))
                 .ToLowerInvariant()[..20];
             return new MarketPromotionResolution(
                 new MarketPromotion(
@@ -596,7 +595,7 @@ public sealed partial class GalaxyMarketConnector : BackgroundService
                 // The hash covers only the schema tag and the components, so every leaf of one
                 // item gets the same hash. The ids differ by leaf only if optionPath were
                 // included, which it is not.
-                var material = schema + "|" + string.Join((char)124, components
+                var material = schema + "|" + string.Join('|', components
                     .OrderBy(component => component.Slot)
                     .SelectMany(component => new[]
                     {

@@ -58,11 +58,11 @@ public static class NetworkPrinterDiscovery
         // Only responses are parsed: a packet without the QR bit (0x80 in byte 2) is a query,
         // possibly our own looped back, and yields no records.
         if (b.Length < 12 || (b[2] & 0x80) == 0) return [];
-        int p = 12, answers = U16(4);
+        int p = 12, questions = U16(4);
         var records = new List<Record>();
         // The count at offset 4 is the question count; each question is a name plus 4 bytes of
         // type and class, skipped so p reaches the first resource record.
-        for (var i = 0; i < answers; i++)
+        for (var i = 0; i < questions; i++)
         {
             Name();
             p += 4;
