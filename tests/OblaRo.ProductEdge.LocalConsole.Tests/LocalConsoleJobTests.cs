@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace OblaRo.ProductEdge.LocalConsole.Tests;
 
-/// <summary>P4's jobs (P4-01 to P4-14) through the running local console; rows use keys 9801+.</summary>
+/// <summary>P4's jobs through the running local console; rows use keys 9801+.</summary>
 [Collection(nameof(LocalConsoleHost))]
 public sealed class LocalConsoleJobTests(LocalConsoleHost host)
 {

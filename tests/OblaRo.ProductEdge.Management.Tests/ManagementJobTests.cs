@@ -22,7 +22,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         return JsonNode.Parse(html[start..html.IndexOf("</script>", start, StringComparison.Ordinal)])!;
     }
 
-    // P3-01, P3-02, P3-03: without an activation the app opens in activation mode and an update is
+    // Without an activation the app opens in activation mode and an update is
     // refused; an activation record for this machine is checked with the licence service, which
     // refuses it, and the refusal is kept; a record of another machine is preserved in quarantine.
     [Fact]
@@ -49,7 +49,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         File.Delete(store.BackupPath);
     }
 
-    // P3-04, P3-05: the local Firebird server is found, credentials are generated, and validation
+    // The local Firebird server is found, credentials are generated, and validation
     // reports the server's refusal of them; the installation reports its identity.
     [Fact]
     public async Task FirstTimeDatabaseSetupFindsTheServerAndValidatesTheGeneratedCredentials()
@@ -63,7 +63,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         Assert.Equal(File.ReadAllText(Path.Combine(host.DataDirectory, "instance-id")), identity["instanceId"]!.GetValue<string>());
     }
 
-    // P3-10, P3-11: the STRICH licence is saved for the store and handed to the phone-scanning
+    // The STRICH licence is saved for the store and handed to the phone-scanning
     // screens, and the STRICH script the build ships is served.
     [Fact]
     public async Task ScannerLicenceIsSavedAndOpensPhoneScanning()
@@ -77,7 +77,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         Assert.Contains("BarcodeReader", await Client.GetStringAsync("/management/settings/integrations/scanner/strich/bundle.js"));
     }
 
-    // P3-12, P3-13: the invoice key is kept for the store; reading an invoice goes to the invoice
+    // The invoice key is kept for the store; reading an invoice goes to the invoice
     // service, which answers unpaid.
     [Fact]
     public async Task InvoiceKeyIsSavedAndTheInvoiceServiceRefusesUnpaid()
@@ -90,7 +90,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         Assert.Equal(HttpStatusCode.BadRequest, (await Client.PostAsJsonAsync(Query("/api/purchasing/invoice/other"), new { })).StatusCode);
     }
 
-    // P3-14: a purchase order is saved, listed, read, refused when stale, and deleted; the vendor's
+    // A purchase order is saved, listed, read, refused when stale, and deleted; the vendor's
     // items carry what sold of them.
     [Fact]
     public async Task PurchaseOrderIsSavedListedReadAndDeletedWithTheVendorsSales()
@@ -114,7 +114,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         Assert.Equal(HttpStatusCode.NoContent, (await Client.SendAsync(new(HttpMethod.Delete, Query($"/api/purchasing/firebird/purchases/{number}")) { Content = JsonContent.Create(new { expectedChecksum = saved["checksum"]!.GetValue<string>() }) })).StatusCode);
     }
 
-    // P3-15, P3-16: a receiving saved through its route moves stock and shows in the item's
+    // A receiving saved through its route moves stock and shows in the item's
     // history; a price change needs the item permission, which this user lacks.
     [Fact]
     public async Task ReceivingIsSavedAndShowsInTheTrackingHistoryButPriceChangesNeedTheItemPermission()
@@ -151,7 +151,7 @@ public sealed class ManagementJobTests(ManagementHost host)
         Assert.Equal(HttpStatusCode.Unauthorized, (await Client.PostAsJsonAsync("/api/local-auth/administrator", new { storeId = Store, username = "p3.owner", password = "wrong-secret" })).StatusCode);
     }
 
-    // P3-17: a media upload without a store session is refused before it reaches any handler.
+    // A media upload without a store session is refused before it reaches any handler.
     [Fact]
     public async Task MediaUploadNeedsAStoreSession()
     {

@@ -26,7 +26,7 @@ public sealed class PrinterSetupJobTests(ManagementHost host)
         return Encoding.ASCII.GetString(bytes.ToArray());
     }
 
-    // P3-06: P3 started in its own network namespace, linked by a veth pair to the printer's, so
+    // P3 started in its own network namespace, linked by a veth pair to the printer's, so
     // nothing leaves this machine (its routes answer on a Unix socket). The printer discovery finds,
     // is given a model and prints on, and once it stops answering, the test page is previewed.
     [Fact]
@@ -85,7 +85,7 @@ public sealed class PrinterSetupJobTests(ManagementHost host)
         }
     }
 
-    // P3-07: the sales report printer is saved in SETUP with the checksum it was read with (a stale
+    // The sales report printer is saved in SETUP with the checksum it was read with (a stale
     // one is refused), the orders board's test prints on it, and it is cleared.
     [Fact]
     public async Task SalesReportPrinterIsSavedReadPrintedOnAndCleared()
@@ -108,7 +108,7 @@ public sealed class PrinterSetupJobTests(ManagementHost host)
         Assert.Equal("", (await Client.GetFromJsonAsync<JsonNode>("/api/setup/sales-report/printers"))!["selected"]!.GetValue<string>());
     }
 
-    // P3-08: a station's receipt printer is saved in its STATION row and listed; its test prints
+    // A station's receipt printer is saved in its STATION row and listed; its test prints
     // and cuts where the printer answers, and is previewed where it names no network printer.
     [Fact]
     public async Task StationReceiptPrinterIsSavedListedTestedAndPreviewed()
@@ -135,7 +135,7 @@ public sealed class PrinterSetupJobTests(ManagementHost host)
         Assert.Equal("image/png", (await Client.GetAsync(preview["image"]!.GetValue<string>())).Content.Headers.ContentType!.MediaType);
     }
 
-    // P3-09: a catering month with two sales lists its month, its summary and one page per sale; a
+    // A catering month with two sales lists its month, its summary and one page per sale; a
     // month out of range is refused.
     [Fact]
     public async Task CateringMonthListsItsSummaryAndMonthlyPages()

@@ -3,7 +3,7 @@ using System.Net;
 
 namespace OblaRo.ProductEdge.Routes.Tests;
 
-/// <summary>Jobs P1-17 to P1-30: catalog look-ups, refreshes, relations and option prices through P1's routes.</summary>
+/// <summary>P1's catalog look-ups, refreshes, relations and option prices through P1's routes.</summary>
 [Collection("P1")]
 public sealed class CatalogRouteTests(EdgeHost host)
 {

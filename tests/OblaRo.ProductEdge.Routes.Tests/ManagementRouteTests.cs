@@ -2,7 +2,7 @@ using System.Net;
 
 namespace OblaRo.ProductEdge.Routes.Tests;
 
-/// <summary>Jobs P1-36 to P1-42: labels, price signs, adjustments, item history, company, store setup, payment servers.</summary>
+/// <summary>P1's labels, price signs, adjustments, item history, company, store setup, payment servers.</summary>
 [Collection("P1")]
 public sealed class ManagementRouteTests(EdgeHost host)
 {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
-// P5-11: the POS menu built into a KitchenHub menu, drafted, attached and published at the
+// The POS menu built into a KitchenHub menu, drafted, attached and published at the
 // stand-in's KitchenHub API (KitchenHubApiUrl).
 [Collection(nameof(ServerFixture))]
 public sealed class KitchenHubMenuTests(ServerFixture server)

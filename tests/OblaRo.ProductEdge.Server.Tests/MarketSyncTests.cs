@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
-// P5-20: the market sync keeping the stand-in's market catalogue (GalaxyMarketUrl) in step with
+// The market sync keeping the stand-in's market catalogue (GalaxyMarketUrl) in step with
 // the POS catalogue.
 [Collection(nameof(ServerFixture))]
 public sealed class MarketSyncTests(ServerFixture server)

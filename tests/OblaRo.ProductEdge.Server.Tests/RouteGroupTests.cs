@@ -7,7 +7,7 @@ using SkiaSharp;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
-// P5-10 to P5-22: the /v1/system route groups as the signed-in store owner calls them.
+// The /v1/system route groups as the signed-in store owner calls them.
 [Collection(nameof(ServerFixture))]
 public sealed class RouteGroupTests(ServerFixture server)
 {
@@ -145,7 +145,7 @@ public sealed class RouteGroupTests(ServerFixture server)
         Assert.Equal("active", (string?)(await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/bridge/refresh")).Body!["state"]);
         Assert.Equal("configuration_confirmed", (string?)(await server.SendAsync(HttpMethod.Post, "/v1/system/nmi/bridge/publish")).Body!["state"]);
 
-        // P5-18: with the market configured, station 57's QR receiver request (as the station leaves
+        // With the market configured, station 57's QR receiver request (as the station leaves
         // it in STATION) is configured, registered at the market and delivered to the log server.
         string Id() => Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
         var receiver = OblaRo.Core.RestaurantQrConfiguration.CreateReceiver(Id(), Id(), Id(), 57).Request;

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
-// P5-04 to P5-09: first-time setup of this PC against the POS (PELRAVEL.DAT and its Firebird
+// First-time setup of this PC against the POS (PELRAVEL.DAT and its Firebird
 // databases), its repair, unlink and profile, the department preview, and the /v1 gate.
 [Collection(nameof(ServerFixture))]
 public sealed class SetupTests(ServerFixture server)

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
-// P5-01 to P5-03: the service answers, reports its local state and its set-up mode.
+// The service answers, reports its local state and its set-up mode.
 [Collection(nameof(ServerFixture))]
 public sealed class StartTests(ServerFixture server)
 {

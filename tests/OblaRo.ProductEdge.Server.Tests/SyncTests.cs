@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace OblaRo.ProductEdge.Server.Tests;
 
-// P5-23 to P5-25: the cloud link read from PELRAVEL.DAT, the replica workers mirroring the POS
+// The cloud link read from PELRAVEL.DAT, the replica workers mirroring the POS
 // tables, and the cloud sync pushing their changes to the stand-in's sync function.
 [Collection(nameof(ServerFixture))]
 public sealed class SyncTests(ServerFixture server)

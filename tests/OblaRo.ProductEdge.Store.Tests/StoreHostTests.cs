@@ -18,7 +18,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
 {
     private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Delete = HttpMethod.Delete;
 
-    [Fact] // P2-05
+    [Fact]
     public async Task HealthAndStatusAnswer()
     {
         Assert.True((await Json(Get, "/api/ready")).Is("ready"));
@@ -30,7 +30,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Equal("bin", await host.Client.GetStringAsync("/runtime/bin/runtime.txt"));
     }
 
-    [Fact] // P2-13
+    [Fact]
     public async Task MenuButtonWithImportedPictureIsSavedAndDeletedWithTheCurrentChecksum()
     {
         using var form = new MultipartFormDataContent { { new ByteArrayContent([137, 80, 78, 71, 13, 10, 26, 10, 0]), "file", "deli.png" } };
@@ -63,7 +63,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         return Process.Start(start)!;
     }
 
-    [Fact] // P2-01
+    [Fact]
     public async Task InstallAndUninstallFindNoServiceManager()
     {
         foreach (var mode in new[] { "install", "uninstall" })
@@ -76,7 +76,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         }
     }
 
-    [Fact] // P2-02: the printer answers from its own network namespace, linked to P2's by a veth pair, so nothing leaves this machine
+    [Fact] // The printer answers from its own network namespace, linked to P2's by a veth pair, so nothing leaves this machine
     public async Task PrinterOnTheLinkAnswersDiscovery()
     {
         string a = $"p2d{Environment.ProcessId}a", b = $"p2d{Environment.ProcessId}b";
@@ -102,7 +102,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         finally { await Ip($"netns del {a}"); await Ip($"netns del {b}"); }
     }
 
-    [Fact] // P2-29: the market sync P2 hosts sends the items chosen for the online store to the stand-in's market
+    [Fact] // The market sync P2 hosts sends the items chosen for the online store to the stand-in's market
     public async Task ItemsChosenForTheOnlineStoreReachTheMarket()
     {
         await host.SqlAsync("UPDATE OR INSERT INTO TAXTABLE (ID,NAMETAX1,VALUETAX1,NAMETAX2,VALUETAX2,NAMETAX3,VALUETAX3,NAMETAX4,VALUETAX4,NAMETAX5,VALUETAX5) VALUES (1,'State',8.25,'City',1,'Tax 3',0,'Tax 4',0,'Tax 5',0) MATCHING (ID)");
@@ -119,7 +119,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.True(products > 0, (await connector.ViewAsync(Organization, StoreHost.Store, default)).LastCode);
     }
 
-    [Fact] // P2-03, P2-04
+    [Fact]
     public async Task PrinterProbeAndCancelFailWithoutPrinterPicturesDownloadOnce()
     {
         // Nothing listens on 127.0.0.2:9100, so the probe fails on the refused connection.
@@ -132,7 +132,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Equal("ready", (await Json(Post, "/api/local-printers/download-pictures", body)).GetProperty("skipped")[0].GetString());
     }
 
-    [Fact] // P2-06
+    [Fact]
     public async Task LifecycleIsAdministratorsPairingNeedsCodeRevocationStopsMaintenance()
     {
         using var administrator = Administrator();
@@ -151,7 +151,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         finally { await provider.UpdateAsync(paired); }
     }
 
-    [Fact] // P2-06: pairing opened with --pairing-code; P2-27: the paired store's pending outbox reaches the cloud
+    [Fact] // Pairing opened with --pairing-code; the paired store's pending outbox reaches the cloud
     public async Task HostStartedWithPairingCodePairsWithThatCodeOnly()
     {
         var data = Path.Combine(Data, "pairing");
@@ -187,7 +187,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         finally { process.Kill(true); }
     }
 
-    [Fact] // P2-07
+    [Fact]
     public async Task PortalSessionsSendStatusAndAnswerPings()
     {
         async Task<string> ReceiveAsync(ClientWebSocket socket)
@@ -208,7 +208,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Contains("/ws/portal", await host.Client.GetStringAsync("/"));
     }
 
-    [Fact] // P2-08, P2-09, P2-10, P2-31
+    [Fact]
     public async Task StoreConnectionPreparationReplicaAndLogServer()
     {
         Assert.True((await Json(Get, $"/api/firebird/store-connections/{Organization}/{StoreHost.Store}")).Is("connected"));
@@ -220,7 +220,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.True((await Json(Get, "/api/logserver/status")).Is("available"));
     }
 
-    [Fact] // P2-11, P2-14, P2-15
+    [Fact]
     public async Task ListDepartmentHoldsBulkAndAddedTouchItems()
     {
         await host.SqlAsync("UPDATE OR INSERT INTO ITEMS (ID,BARCODE,DESCRIP) VALUES (9611,'961100000001','TOUCH APPLE') MATCHING (ID)");
@@ -238,7 +238,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Delete, $"/api/departments/{id}", new { ExpectedChecksum = department.Sum() }, NoContent);
     }
 
-    [Fact] // P2-12
+    [Fact]
     public async Task ModifierClassIsSavedListedAndDeleted()
     {
         var saved = await Json(Post, "/api/inventory/modifier-classes", new { Description = "Sauces 9621", MaximumSelections = 2, Active = true });
@@ -249,7 +249,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Delete, $"/api/inventory/modifier-classes/{id}", new { ExpectedChecksum = saved.GetProperty("modifier").Sum() });
     }
 
-    [Fact] // P2-16, P2-17
+    [Fact]
     public async Task CasScaleIsTestedSavedAndSentTheItem()
     {
         var scale = new TcpListener(IPAddress.Loopback, 0);
@@ -277,7 +277,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Delete, $"/api/cas/setups/{saved.Id()}", new { ExpectedChecksum = saved.Sum() }, NoContent);
     }
 
-    [Fact] // P2-18
+    [Fact]
     public async Task BarcodeScannerLicenceIsStoredNotReturned()
     {
         await Json(Post, "/api/barcode-scanner/settings", new { Provider = "strich", LicenseKey = "licence-9641" });
@@ -286,7 +286,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.DoesNotContain("licence-9641", read.ToString());
     }
 
-    [Fact] // P2-19
+    [Fact]
     public async Task PaymentServerIsSavedStaleUpdateRefused()
     {
         var saved = await Json(Post, "/api/payment-server", new { TypeServer = 6, CodePayAppId = "app-9651", IpHost = "127.0.0.1", IpPort = 9651, Emv = true });
@@ -295,7 +295,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Post, "/api/payment-server", new { Id = stored.Id, IpPort = 1, ExpectedChecksum = "stale" }, HttpStatusCode.InternalServerError);
     }
 
-    [Fact] // P2-20
+    [Fact]
     public async Task EmployeeIsSavedAndArchived()
     {
         var manager = new Dictionary<string, bool> { ["MAN07"] = true };
@@ -310,7 +310,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
             Convert.ToInt32(await host.SqlAsync("SELECT COUNT(*) FROM GP_SOFT_DELETE WHERE SOURCE='EMPLOYEE' AND RECORD_ID=@p0", clerk.Id()))));
     }
 
-    [Fact] // P2-21: the list's files are downloaded from its FTP site, here pyftpdlib on loopback
+    [Fact] // The list's files are downloaded from its FTP site, here pyftpdlib on loopback
     public async Task EwicListIsSavedDownloadedAndDeletedPasswordNotReturned()
     {
         var site = Directory.CreateDirectory(Path.Combine(Data, "ftp-9671", "apl")).Parent!.FullName;
@@ -328,7 +328,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Delete, $"/api/ewic-apl/{saved.Id()}", new { ExpectedChecksum = saved.Sum() }, NoContent);
     }
 
-    [Fact] // P2-22
+    [Fact]
     public async Task PosOptionPasswordIsSet()
     {
         var read = await Json(Get, "/api/pos-option-password");
@@ -338,7 +338,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Equal("9681", (await Json(Get, "/api/pos-option-password")).GetProperty("options")[0].GetString());
     }
 
-    [Fact] // P2-23
+    [Fact]
     public async Task PaidOutBillIsSavedListedAndDeleted()
     {
         var saved = await Json(Post, "/api/paid-out-bills", new { Note = "ICE 9691", Amount = 12.5m, Cash = 12.5m, Date = "2096-09-01", Time = "10:00" });
@@ -348,7 +348,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Empty((await Json(Get, "/api/paid-out-bills?date=2096-09-01")).EnumerateArray());
     }
 
-    [Fact] // P2-23: a new bill whose generated ID is already taken leaves that row alone
+    [Fact] // A new bill whose generated ID is already taken leaves that row alone
     public async Task PaidOutBillDoesNotOverwriteTheRowOfATakenId()
     {
         await host.SqlAsync("INSERT INTO PAIDOUT (ID,DESCRIP,AMOUNT,CASH,VCHECK,XDATE,XTIME) VALUES (GEN_ID(GEN_PAIDOUT,0)+1,'ICE 9692',5,5,0,'2096-09-02','09:00')");
@@ -356,7 +356,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Equal("ICE 9692", await host.SqlAsync("SELECT DESCRIP FROM PAIDOUT WHERE XDATE='2096-09-02'"));
     }
 
-    [Theory] // P2-24, P2-25
+    [Theory]
     [InlineData("/api/customers", 100)]
     [InlineData("/api/loyalty-members", 0)]
     public async Task ContactIsSavedFoundAndDeleted(string path, decimal credit)
@@ -366,7 +366,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         await Json(Delete, $"{path}/{saved.Str("id")}", new { ExpectedChecksum = saved.Sum() }, NoContent);
     }
 
-    [Theory] // P2-24, P2-25: a new contact whose generated ID is already taken leaves that row alone
+    [Theory] // A new contact whose generated ID is already taken leaves that row alone
     [InlineData("/api/customers", "CUSTOMER", 100)]
     [InlineData("/api/loyalty-members", "LOYALTY_CUS", 0)]
     public async Task ContactDoesNotOverwriteTheRowOfATakenId(string path, string table, decimal credit)
@@ -377,7 +377,7 @@ public sealed class StoreHostTests(StoreHost host) : IClassFixture<StoreHost>
         Assert.Equal("KEPT", await host.SqlAsync($"SELECT DESCRIP FROM {table} WHERE ID=@p0", id!));
     }
 
-    [Fact] // P2-26
+    [Fact]
     public async Task ModifierPictureIsUploadedListedAndSelected()
     {
         using var form = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==")), "file", "sauce.png" } };

@@ -38,7 +38,7 @@ public sealed class AdminToolTests(EdgeHost host)
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    [Fact] // P1-44
+    [Fact]
     public async Task DiscountAndCouponAreAddedChangedAndListed()
     {
         await using var db = new FbConnection(EdgeHost.Connection(host.Main));
@@ -67,7 +67,7 @@ public sealed class AdminToolTests(EdgeHost host)
         }
     }
 
-    [Fact] // P1-55
+    [Fact]
     public async Task EntertainmentVideoStreamsOnlyToThisStoresPlayer()
     {
         const string other = "7d2e3f4a-0000-4000-8000-000000001055";
@@ -86,7 +86,7 @@ public sealed class AdminToolTests(EdgeHost host)
         Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Get, $"/api/v1/admin/digital-menu/att?organizationId={EdgeHost.Organization}&storeId={other}&ticket={await PairAsync(other)}")).StatusCode);
     }
 
-    [Fact] // P1-50
+    [Fact]
     public async Task LocalRootCertificateIsMadeOnceAndKept()
     {
         var first = await host.Client.GetByteArrayAsync("/api/v1" + CertificateTrustService.RootCertificateRoute);

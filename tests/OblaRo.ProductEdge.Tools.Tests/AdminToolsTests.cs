@@ -12,7 +12,7 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 [Collection(nameof(EdgeHost))]
 public sealed class AdminToolsTests(EdgeHost host)
 {
-    [Fact] // P1-51: a row Firebird refuses (a key twice, a word in the numeric ID) is listed, the others go in
+    [Fact] // A row Firebird refuses (a key twice, a word in the numeric ID) is listed, the others go in
     public async Task SheetRowsGoIntoTheTableAndTheBrowserPagesThem()
     {
         var form = new MultipartFormDataContent { { new ByteArrayContent(Xlsx(["Id", "Descrip"], ["71", "Apples"], ["72", "Pears"], ["71", "Twice"], ["heavy", "Plums"])), "file", "family.xlsx" } };
@@ -32,7 +32,7 @@ public sealed class AdminToolsTests(EdgeHost host)
         Assert.StartsWith("{\"error\":\"Unsupported file", await refused.Content.ReadAsStringAsync());
     }
 
-    [Fact] // P1-53
+    [Fact]
     public async Task ApprovedDraftPublishesItsItemsToThePosDatabase()
     {
         object Item(string code, string description) => new { code, upc = "77" + code, description, department_key = "1" };

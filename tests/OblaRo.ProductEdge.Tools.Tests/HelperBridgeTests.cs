@@ -11,7 +11,7 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 [Collection(nameof(EdgeHost))]
 public sealed class HelperBridgeTests(EdgeHost host)
 {
-    [Fact] // P1-32
+    [Fact]
     public async Task ClipboardPictureAboveKestrelsCapIsSuppliedOnceAndTakenOnce()
     {
         var created = await host.Client.PostAsync(EdgeHost.Q("/api/firebird/clipboard-image-transfers"), null);
@@ -35,7 +35,7 @@ public sealed class HelperBridgeTests(EdgeHost host)
     public async Task UnknownOrMalformedTicketIsNotFound(string path)
         => Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync(path)).StatusCode);
 
-    [Theory] // P1-46
+    [Theory]
     [InlineData("verified", "BT:00:11:22:33:44:55", null, "verified")]
     [InlineData("review", null, 1168, "review")]
     public async Task BluetoothTicketIsClaimedAuthorizedAndCompleted(string state, string? target, int? error, string outcome)

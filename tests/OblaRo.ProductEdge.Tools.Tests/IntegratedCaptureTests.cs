@@ -16,7 +16,7 @@ public sealed class IntegratedCaptureTests(EdgeHost host)
         return await host.Client.SendAsync(request);
     }
 
-    [Fact] // P1-57
+    [Fact]
     public async Task SampleIsCapturedLockedDecidedJournaledAndCommittedOnce()
     {
         StationScopeTests.Bind("c10057", EdgeHost.Store);

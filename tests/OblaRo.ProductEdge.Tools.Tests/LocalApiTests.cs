@@ -8,12 +8,12 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 public sealed class LocalApiTests(EdgeHost host)
 {
     [Theory]
-    [InlineData("GET", "/api/v1/printers", null, "{\"printers\":[]}")] // P1-45: no Windows spooler here
-    [InlineData("POST", "/api/v1/payments/providers", null, "[]")] // P1-49: the stand-in offers none
-    [InlineData("GET", "/api/v1/archer/tokens/status", null, "\"connected\":false")] // P1-58
+    [InlineData("GET", "/api/v1/printers", null, "{\"printers\":[]}")] // No Windows spooler here
+    [InlineData("POST", "/api/v1/payments/providers", null, "[]")] // The stand-in offers none
+    [InlineData("GET", "/api/v1/archer/tokens/status", null, "\"connected\":false")]
     [InlineData("POST", "/api/v1/archer/resolve", "{\"barcode\":\"4011\"}", "NEEDS_REVIEW")]
     [InlineData("POST", "/api/v1/archer/license/claim", "{}", "\"claimed\":false")]
-    [InlineData("POST", "/api/v1/station/launch", "{\"stationId\":\"3\"}", "\"accepted\":true")] // P1-59
+    [InlineData("POST", "/api/v1/station/launch", "{\"stationId\":\"3\"}", "\"accepted\":true")]
     public async Task LocalApiAnswersInItsEnvelope(string method, string path, string? body, string expected)
     {
         using var response = await host.Client.SendAsync(new HttpRequestMessage(new HttpMethod(method), path)
@@ -23,7 +23,7 @@ public sealed class LocalApiTests(EdgeHost host)
         Assert.Contains(expected, text);
     }
 
-    [Fact] // P1-49
+    [Fact]
     public async Task ChargeIsAnsweredUnpaid()
     {
         var charge = await (await host.Client.PostAsJsonAsync("/api/v1/payments/p-10049/charge", new { amount = 12.5m })).Content.ReadFromJsonAsync<JsonElement>();

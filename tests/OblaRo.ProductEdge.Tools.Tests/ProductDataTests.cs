@@ -10,7 +10,7 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
 /// Item pictures through P1's routes; UPC look-ups, provider keys and the AI PLU reference through
-/// the services P1 registers (their RouteHandlers routes are mapped by issue 9), against the cloud
+/// the services P1 registers (their RouteHandlers routes are mapped), against the cloud
 /// stand-in's Go-UPC and OpenAI.
 /// </summary>
 [Collection(nameof(EdgeHost))]
@@ -18,7 +18,7 @@ public sealed class ProductDataTests(EdgeHost host, ITestOutputHelper output)
 {
     const string Org = EdgeHost.Organization, Store = EdgeHost.Store;
 
-    [Fact] // P1-31
+    [Fact]
     public async Task PictureAboveKestrelsCapIsUploadedListedReadAndPicked()
     {
         using var bitmap = new SKBitmap(400, 400);
@@ -37,7 +37,7 @@ public sealed class ProductDataTests(EdgeHost host, ITestOutputHelper output)
         Assert.True(picked.IsSuccessStatusCode, await picked.Content.ReadAsStringAsync());
     }
 
-    [Fact] // P1-35, P1-33
+    [Fact]
     public async Task SavedKeysAreReportedAndTheLookupsAnswerFromTheProviders()
     {
         var goKeys = host.Service<GoUpcKeys>();
@@ -58,7 +58,7 @@ public sealed class ProductDataTests(EdgeHost host, ITestOutputHelper output)
         Assert.Equal("Red apples", (await host.Service<OpenAiPluService>().CreateReferenceAsync(Org, Store, "Red apples (PLU 4016)", default)).Title);
     }
 
-    [Fact] // P1-35: with managed provider access (its device registered at the cloud its options name) P1's OpenAI check goes through the shared gateway
+    [Fact] // With managed provider access (its device registered at the cloud its options name) P1's OpenAI check goes through the shared gateway
     public async Task OpenAiIsValidatedThroughTheManagedGateway()
     {
         // P1 reads its access from its options on each call; the stand-in's Supabase, where its device is registered, as its cloud makes it managed.
@@ -74,7 +74,7 @@ public sealed class ProductDataTests(EdgeHost host, ITestOutputHelper output)
         finally { options.InvoiceCloudUrl = cloud; }
     }
 
-    [Fact] // P1-33, P1-34: a provider's pictures are taken only over https on port 443
+    [Fact] // A provider's pictures are taken only over https on port 443
     public async Task ProviderPictureIsDownloadedOverHttpsSavedAndLinkedUntilRemoved()
     {
         if (!host.PicturesOverHttps) { output.WriteLine("The cloud stand-in could not bind 127.0.0.1:443 (root is needed): no https download tried."); return; }

@@ -47,7 +47,7 @@ public sealed class StationScopeTests
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    [Fact] // P1-43
+    [Fact]
     public async Task StationIsSavedReadAndMirroredToTheLogServer()
     {
         var id = (await JsonAsync("POST", "stations/" + Scope, new { description = "Lane 10043", scanner = 1, defaultPrice = 2 })).GetProperty("id").GetInt32();
@@ -63,7 +63,7 @@ public sealed class StationScopeTests
         Assert.Equal(1, Convert.ToInt32(await new FbCommand("SELECT COUNT(*) FROM LOGSQL WHERE SOURCE='STATION'", log).ExecuteScalarAsync()));
     }
 
-    [Fact] // P1-46: the pairing itself is the 003 helper's (HelperBridgeTests); here the admin's side of its ticket
+    [Fact] // The pairing itself is the 003 helper's (HelperBridgeTests); here the admin's side of its ticket
     public async Task BluetoothTicketCompletedByTheHelperIsReadByTheAdmin()
     {
         var ticket = (await JsonAsync("POST", $"printers/{Scope}/4/clipboard")).GetProperty("ticket").GetString();
@@ -76,7 +76,7 @@ public sealed class StationScopeTests
         Assert.Equal(("verified", "BT:00:11:22:33:44:66"), (result.GetProperty("state").GetString(), result.GetProperty("target").GetString()));
     }
 
-    [Fact] // P1-48
+    [Fact]
     public async Task ConnectionProbeFindsOnlyTheListeningPrinter()
     {
         var printer = new TcpListener(IPAddress.Parse("127.0.0.48"), 9100);
@@ -86,7 +86,7 @@ public sealed class StationScopeTests
         Assert.False((await JsonAsync("GET", $"printers/{Scope}/connection?address=127.0.0.49")).GetProperty("reachable").GetBoolean());
     }
 
-    [Fact] // P1-54, P1-55
+    [Fact]
     public async Task DigitalMenuIsSavedReadAndPlayedWithAPlayerGrant()
     {
         var id = (await JsonAsync("POST", "digital-menu/" + Scope, new { description = "Lunch board 10054" })).GetProperty("id").GetString()!;
@@ -105,7 +105,7 @@ public sealed class StationScopeTests
         Assert.Contains((await JsonAsync("POST", $"digital-menu/{Scope}/search?term=menu taco")).EnumerateArray(), item => item.GetProperty("itemId").GetInt32() == 10054);
     }
 
-    [Fact] // P1-56
+    [Fact]
     public async Task GalaxyMarketTokenIsVerifiedByTheMarket()
     {
         var view = await JsonAsync("POST", $"galaxy-market/{Scope}/validate", new { token = "gm_" + new string('s', 43) });

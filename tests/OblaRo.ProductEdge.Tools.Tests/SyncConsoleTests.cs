@@ -10,7 +10,7 @@ using OblaRo.CloudStandIn;
 namespace OblaRo.ProductEdge.Tools.Tests;
 
 /// <summary>
-/// P1-52: the cloud sync console (/api/v1/admin/sync) against the cloud stand-in's sync function, with the device token
+/// The cloud sync console (/api/v1/admin/sync) against the cloud stand-in's sync function, with the device token
 /// of P1's cloud link, which its start read from PELRAVEL.DAT.
 /// </summary>
 [Collection(nameof(EdgeHost))]

@@ -6,12 +6,12 @@ namespace OblaRo.ProductEdge.Tools.Tests;
 [Collection(nameof(EdgeHost))]
 public sealed class WindowsDeviceTests(EdgeHost host)
 {
-    [Fact] // P1-50: starts behind the Windows call: with no Windows Firewall here the rule reads as missing, saying why
+    [Fact] // Starts behind the Windows call: with no Windows Firewall here the rule reads as missing, saying why
     public async Task FirewallStatusNamesTheRuleSetupCreates() => Assert.Contains(
         "\"ruleName\":\"OblaRo Product Edge\",\"service\":\"OblaRoProductEdge\",\"localPort\":47831,\"protocol\":\"TCP\",\"displayGroup\":\"OblaRo Product Edge\",\"enabled\":\"False\",\"profile\":\"None\",\"action\":\"None\",\"edgeTraversalPolicy\":\"DeferToUser\",\"status\":\"Windows Firewall is not available on this computer.\"",
         await host.Client.GetStringAsync("/api/v1/firewall"));
 
-    [Fact] // P1-49: starts behind the Windows call: with no Windows device manager here the read is refused
+    [Fact] // Starts behind the Windows call: with no Windows device manager here the read is refused
     public async Task PaymentDeviceReadIsRefusedWithTheReason()
     {
         StationScopeTests.Bind("p10049", EdgeHost.Store, "management.server_payment");
