@@ -116,7 +116,7 @@ public sealed partial class GalaxyMarketConnector(IHttpClientFactory clients,
         return new(id, name, address, sequence);
     }
 
-#if DUPLICATE_REMOTE_STORE // Out of the build: GalaxyMarketConnector.4.cs holds the same RemoteStore.
+#if DUPLICATE_REMOTE_STORE // Out of the build: GalaxyMarketConnector.State.cs holds the same RemoteStore.
     private sealed record RemoteStore(string Id, string Name, string Address, long Sequence);
 #endif
 

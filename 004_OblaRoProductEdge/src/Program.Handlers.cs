@@ -2,7 +2,7 @@ namespace OblaRo.ProductEdge;
 
 public partial class Program
 {
-    // The services RouteHandlers' handlers inject that Program.2.cs does not register itself.
+    // The services RouteHandlers' handlers inject that Program.Run.cs does not register itself.
     static void AddRouteHandlerServices(IServiceCollection services)
     {
         services.AddSingleton<FirebirdInventoryAdjustmentService>();
@@ -10,11 +10,11 @@ public partial class Program
         services.AddSingleton<FirebirdManagerReportService>();
         services.AddSingleton<FirebirdPriceSignService>();
         services.AddSingleton<FirebirdPaymentServerService>();
-        // The product-data providers, keys, picture tickets and the automatic photo: Program.3.cs.
+        // The product-data providers, keys, picture tickets and the automatic photo: Program.Configure.cs.
     }
 
     // RouteHandlers' and FirebirdEndpoints' routes, beside the /api/setup and /api/firebird routes of
-    // Program.2.cs; each takes organizationId and storeId from the query as they do.
+    // Program.Run.cs; each takes organizationId and storeId from the query as they do.
     static void MapHandlerRoutes(WebApplication app, FirebirdEndpoints firebird)
     {
         var handlers = new RouteHandlers();

@@ -23,7 +23,7 @@ public partial class Program
         public FirebirdGroupService firebirdGroups = null!;
         public FirebirdVendorService firebirdVendors = null!;
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         /// <summary>
         /// Finishes first-time setup. The guards run cheapest first: remote callers, then bootstrap
         /// state, then the completed flag, then the stored profile and preview. No node
@@ -77,7 +77,7 @@ public partial class Program
             return Results.Ok(await legacyCoordinator.InspectAsync(input, request.HttpContext.RequestAborted));
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         /// <summary>
         /// This handler never saves anything. Before setup it always returns Conflict, pointing the
         /// caller to the PELRAVEL.DAT and Firebird validation flow, and after setup it returns a
@@ -91,7 +91,7 @@ public partial class Program
         }
 #endif
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetNodeConfigurationAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId) is { } denied) return denied;
@@ -99,7 +99,7 @@ public partial class Program
         }
 #endif
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         /// <summary>
         /// After setup, node configuration is saved directly from the caller's input, including the
         /// role. This differs from CompleteInitialSetupAsync, which forces "primary".
@@ -138,7 +138,7 @@ public partial class Program
             return Results.Ok(saved);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         /// <summary>
         /// Profile read, save, detection and analysis are bootstrap-only. Each one calls
         /// RejectCompletedSetupBootstrapAsync after authorization.
@@ -193,7 +193,7 @@ public partial class Program
             return Results.Ok(preview);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         /// <summary>
         /// The read endpoints need only the domain permission. They skip the bootstrap guard, so
         /// they keep serving stored data once setup is complete.
@@ -239,7 +239,7 @@ public partial class Program
             return Results.Ok(new { expired, recordId });
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetSectionsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.sections") is { } denied) return denied;
@@ -256,7 +256,7 @@ public partial class Program
             return Results.Ok(result.Sections);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetCategoriesAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.categories") is { } denied) return denied;
@@ -273,7 +273,7 @@ public partial class Program
             return Results.Ok(result.Categories);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetTareWeightsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.tare_weight") is { } denied) return denied;
@@ -294,7 +294,7 @@ public partial class Program
             return Results.Ok(result.Records);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetContainerDepositsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.container_deposits") is { } denied) return denied;
@@ -312,7 +312,7 @@ public partial class Program
             return Results.Ok(result.Records);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         /// <summary>
         /// Mix-and-match promotions are gated by the "inventory.items" permission rather than a
         /// permission of their own.
@@ -333,7 +333,7 @@ public partial class Program
             return Results.Ok(result.Records);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetDivisionsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.divisions") is { } denied) return denied;
@@ -350,7 +350,7 @@ public partial class Program
             return Results.Ok(result.Divisions);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetGroupsAsync(HttpRequest request, string organizationId, string storeId)
         {
             if (await Authorize(request, organizationId, storeId, "inventory.groups") is { } denied) return denied;
@@ -367,7 +367,7 @@ public partial class Program
             return Results.Ok(result.Groups);
         }
 
-#if REPEATED_ROUTE // Out: repeats a route Program.2.cs maps.
+#if REPEATED_ROUTE // Out: repeats a route Program.Run.cs maps.
         internal async Task<IResult> GetVendorsAsync(HttpRequest request, string organizationId, string storeId)
         {
             // Vendors are checked against "purchasing.vendors", which is the only permission here

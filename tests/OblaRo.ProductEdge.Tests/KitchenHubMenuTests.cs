@@ -21,7 +21,7 @@ public class KitchenHubMenuTests
         await TestStore.ExecuteAsync("INSERT INTO ITEMS_MODI (IDMODIFIER,IDITEM) VALUES (9674,96741)");
         await TestStore.ExecuteAsync("UPDATE OR INSERT INTO TOMODIFIER (CODMENU,IDMENU,DESCRIP,PRICE,XSORT,XACTIVE,XCHECK,CKAWAL,MODI) VALUES (9674,96743,'T6 Ketchup',0.25,1,1,0,0,0) MATCHING (IDMENU)");
         var server = await LegacyServer.SetUpAsync();
-        // Joined as the program's start joins it (Program.9.cs).
+        // Joined as the program's start joins it (Program.ServerMain.cs).
         using var hub = new KitchenHubService(server.Options, LegacyServer.Protection, new([], []), new ProductEdgeKitchenHubMenuSource(server.Profiles),
             new CloudflareProductPhotos(server.Options, LegacyServer.Protection), new FirebirdItemPhotoUrlStore(server.Profiles),
             ActivatorUtilities.CreateInstance<FirebirdKitchenHubPhotoUrlStore>(server.Services));

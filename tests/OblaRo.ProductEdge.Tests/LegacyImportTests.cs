@@ -8,7 +8,7 @@ namespace OblaRo.ProductEdge.Tests;
 
 /// <summary>
 /// A store server with the services, repositories, write-back signals and key allocators the
-/// program's start registers (Program.9.cs), set up as the first-run setup does it: a PELRAVEL.DAT
+/// program's start registers (Program.ServerMain.cs), set up as the first-run setup does it: a PELRAVEL.DAT
 /// naming the test Firebird databases, completed through LocalFirebirdServerSetupService.
 /// </summary>
 internal sealed record LegacyServer(IServiceProvider Services, IOptions<EdgeOptions> Options, string Org, string Store)

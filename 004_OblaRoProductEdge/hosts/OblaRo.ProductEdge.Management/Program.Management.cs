@@ -62,7 +62,7 @@ public partial class Program
 
     /// <summary>
     /// Purchasing, receiving and the scanner and invoice setup work on the store's item master, which
-    /// only the primary Product Edge node keeps (twin: Program.9.cs AllowLocalFirebirdSetupAsync).
+    /// only the primary Product Edge node keeps (twin: Program.ServerMain.cs AllowLocalFirebirdSetupAsync).
     /// </summary>
     internal static async Task<IResult?> UpcMasterDeniedAsync(IServiceProvider services)
         => (await services.GetRequiredService<EdgeDatabase>().GetSystemNodeConfigurationAsync()).Role == ProductEdgeRoles.Primary
