@@ -2,7 +2,7 @@
 # Installs what the programs need (Firebird 3 server, Mono, Xvfb, npm; for the tests iproute2's network
 # namespaces and the pyftpdlib FTP server), starts Firebird on loopback and creates the main
 # catalog (POS.FDB), sales (DATASALE.FDB) and log server (LOGSERVER.FDB) databases from
-# 004_OblaRoProductEdge/schema/ when they are missing.
+# OblaRo.ProductEdge/schema/ when they are missing.
 #   scripts/setup.sh [database folder] [--fresh]
 # The folder defaults to /var/lib/firebird/3.0/data/oblaro; --fresh creates the databases anew.
 set -euo pipefail
@@ -38,7 +38,7 @@ create() { # file, schema files
   if [ "$fresh" = "--fresh" ]; then $sudo rm -f "$path"; fi
   [ -f "$path" ] && return
   { echo "CREATE DATABASE 'localhost:$path' USER 'SYSDBA' PASSWORD '$password' DEFAULT CHARACTER SET UTF8;"
-    for schema in "${@:2}"; do cat "$root/004_OblaRoProductEdge/schema/$schema"; done; echo "COMMIT;"; } | isql-fb -q -bail -user SYSDBA -password "$password" >/dev/null
+    for schema in "${@:2}"; do cat "$root/OblaRo.ProductEdge/schema/$schema"; done; echo "COMMIT;"; } | isql-fb -q -bail -user SYSDBA -password "$password" >/dev/null
 }
 create POS.FDB main.sql main-restaurant.sql
 create DATASALE.FDB sales.sql

@@ -32,7 +32,7 @@ public sealed class StartedP1 : IDisposable
         Send(cloudUrl + "/rest/v1/organization_users", "POST", new { user_id = (string)Parse(user)["id"], organization_id = Org, role = "owner" }, null, out _);
         Send(cloudUrl + "/auth/v1/token?grant_type=password", "POST", new { email = "owner@helper.test", password = "owner-password" }, null, out string session);
         ownerToken = (string)Parse(session)["access_token"];
-        p1 = Start(Path.Combine(solution, "004_OblaRoProductEdge", "bin", "Debug", "net10.0", "OblaRo.ProductEdge.dll"), "", new Dictionary<string, string>
+        p1 = Start(Path.Combine(solution, "OblaRo.ProductEdge", "bin", "Debug", "net10.0", "OblaRo.ProductEdge.dll"), "", new Dictionary<string, string>
         {
             ["DataDirectory"] = Path.Combine(Root, "data"), ["ProgramData"] = Path.Combine(Root, "programdata"), ["ListenUrl"] = "http://127.0.0.1:47831",
             ["SupabaseUrl"] = cloudUrl, ["PublishableKey"] = "publishable", ["DiscoveryPort"] = FreePort().ToString(), ["Logging__LogLevel__Default"] = "Warning"

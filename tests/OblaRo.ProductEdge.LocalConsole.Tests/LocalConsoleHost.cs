@@ -63,7 +63,7 @@ public sealed class LocalConsoleHost : IAsyncLifetime
         var port = FreePort();
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var start = new ProcessStartInfo("dotnet", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..",
-            $"004_OblaRoProductEdge/hosts/OblaRo.ProductEdge.LocalConsole/bin/{configuration}/net10.0/OblaRo.ProductEdge.LocalConsole.dll")))
+            $"OblaRo.ProductEdge/hosts/OblaRo.ProductEdge.LocalConsole/bin/{configuration}/net10.0/OblaRo.ProductEdge.LocalConsole.dll")))
         { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["XDG_DATA_HOME"] = start.Environment["ProgramData"] = home;
         start.Environment["OBLARO_LOCAL_CONSOLE_URL"] = $"http://127.0.0.1:{port}";

@@ -22,8 +22,8 @@ public sealed class AndroidEnrollmentTests(ServerFixture server)
         Directory.CreateDirectory(folder);
         var store = Path.Combine(folder, "android-provisioning.db");
         // The store is laid down from the schema file, as its header tells.
-        var schema = Path.Combine(AppContext.BaseDirectory, "004_OblaRoProductEdge/schema/android-provisioning.sql");
-        for (var up = new DirectoryInfo(AppContext.BaseDirectory); !File.Exists(schema); up = up.Parent!) schema = Path.Combine(up.FullName, "004_OblaRoProductEdge/schema/android-provisioning.sql");
+        var schema = Path.Combine(AppContext.BaseDirectory, "OblaRo.ProductEdge/schema/android-provisioning.sql");
+        for (var up = new DirectoryInfo(AppContext.BaseDirectory); !File.Exists(schema); up = up.Parent!) schema = Path.Combine(up.FullName, "OblaRo.ProductEdge/schema/android-provisioning.sql");
         await using (var sqlite = new SqliteConnection($"Data Source={store};Pooling=False"))
         {
             await sqlite.OpenAsync();

@@ -5,7 +5,7 @@ namespace OblaRo.ProductEdge.Testing;
 
 /// <summary>
 /// A test database on this machine's Firebird server (SYSDBA, masterkey), made from the shipped
-/// schema files in 004_OblaRoProductEdge/schema; compiled into each test project that makes its own.
+/// schema files in OblaRo.ProductEdge/schema; compiled into each test project that makes its own.
 /// </summary>
 internal static class SchemaDatabase
 {
@@ -16,12 +16,12 @@ internal static class SchemaDatabase
     {
         await FbConnection.CreateDatabaseAsync(Connection(file));
         var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "004_OblaRoProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
+        while (!Directory.Exists(Path.Combine(folder, "OblaRo.ProductEdge", "schema"))) folder = Path.GetDirectoryName(folder)!;
         await using var connection = new FbConnection(Connection(file));
         await connection.OpenAsync();
         foreach (var schema in schemas)
         {
-            var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "004_OblaRoProductEdge", "schema", schema)));
+            var script = new FbScript(await File.ReadAllTextAsync(Path.Combine(folder, "OblaRo.ProductEdge", "schema", schema)));
             script.Parse();
             var batch = new FbBatchExecution(connection);
             batch.AppendSqlStatements(script);

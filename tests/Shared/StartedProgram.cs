@@ -23,9 +23,9 @@ public sealed class StartedProgram : IAsyncDisposable
 
     private StartedProgram(Process process, HttpClient client) => (this.process, Client) = (process, client);
 
-    /// <summary>P1 (OblaRo.ProductEdge.dll beside the tests) or a host of 004_OblaRoProductEdge/hosts in the tests' own configuration.</summary>
+    /// <summary>P1 (OblaRo.ProductEdge.dll beside the tests) or a host of OblaRo.ProductEdge/hosts in the tests' own configuration.</summary>
     public static string Dll(string name) => name == "OblaRo.ProductEdge" ? Path.Combine(AppContext.BaseDirectory, name + ".dll")
-        : Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", $"004_OblaRoProductEdge/hosts/{name}/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name}/net10.0/{name}.dll"));
+        : Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", $"OblaRo.ProductEdge/hosts/{name}/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name}/net10.0/{name}.dll"));
 
     public static async Task<StartedProgram> StartAsync(string name, IDictionary<string, string> settings)
     {
