@@ -7,6 +7,7 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.AspNetCore.Http.HttpResults;
 using OblaRo.ProductEdge;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -156,17 +157,19 @@ await localStore.InitializeSchemaAsync();
 var firebirdSnapshots = new FirebirdSnapshotService(localStore);
 var database = new EdgeDatabase(localStore.OperationalPath);
 
+app.UseCors();
 app.Use(async (context, next) =>
 {
-    // constant-time comparison prevents timing-based token guessing
-    if (!ConstantTimeCredentialMatcher.MatchesBase64(context.Request.Headers[ProductEdgeDefaults.LocalTokenHeader], EdgeLocalConsole.Token))
+    // constant-time comparison prevents timing-based token guessing; the menu player's routes are
+    // public (a display device has no console token) and check its grant or a session themselves
+    if (!context.Request.Path.StartsWithSegments("/api/digital-menu/player") &&
+        !ConstantTimeCredentialMatcher.MatchesBase64(context.Request.Headers[ProductEdgeDefaults.LocalTokenHeader], EdgeLocalConsole.Token))
     {
         await WriteProblem(context, Results.Unauthorized());
         return;
     }
     await next();
 });
-app.UseCors();
 app.UseRateLimiter();
 
 app.Use(async (context, next) =>
@@ -217,7 +220,7 @@ app.MapGet("/api/digital-menu/player/media/{mediaId}", async (
     if (grant is null) return Results.Unauthorized();
     if (!media.TryResolve(mediaId, out var path)) return Results.NotFound();
     return Results.File(path, MediaContentType(Path.GetExtension(path)));
-}).RequireRateLimiting(ProductEdgeRateLimits.DigitalMenuPublicPolicy);
+}).RequireRateLimiting(ProductEdgeRateLimits.DigitalMenuPlayerPolicy);
 app.MapGet("/api/digital-menu/player/preview", (HttpRequest request) =>
     ProductEdgeEndpoints.RequireSessionAsync(request, localStore))
 .RequireRateLimiting(ProductEdgeRateLimits.LogViewerStreamPolicy);
@@ -235,8 +238,8 @@ app.MapGet("/api/digital-menu/player/api/preview/{menuId}",
 });
 app.MapPost("/api/digital-menu/player/preview/{menuId}", (
     string menuId, HttpRequest request, DigitalMenuPlayerAccess access) =>
-    ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(_ =>
-        IssueAdministrativeGrant(request, access, menuId)).Unwrap());
+    ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(session =>
+        session.Result is UnauthorizedHttpResult ? session : IssueAdministrativeGrant(request, access, menuId)).Unwrap());
 app.MapGet("/api/digital-menu/player", async (HttpContext context) =>
     {
         context.Response.Headers.CacheControl = "no-store, max-age=0";
@@ -324,16 +327,16 @@ app.MapDelete("/api/side-kitchens/{id}", (DigitalProductEdgeApi bridge, string i
         $"/api/side-kitchens/{Uri.EscapeDataString(id)}"));
 app.MapGet("/api/observable/log-viewer/stream",
     (HttpRequest request, DiagnosticLog log, CancellationToken ct) =>
-        ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(_ =>
-        Results.Stream(writer => log.StreamAsync(
+        ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(session =>
+        session.Result is UnauthorizedHttpResult ? session.Result : Results.Stream(writer => log.StreamAsync(
             request.Headers.TryGetValue("Last-Event-ID", out var header)
                 && int.TryParse(header, out var cursor) ? cursor : null,
                 writer, ct), "text/event-stream")))
     .RequireRateLimiting(ProductEdgeRateLimits.LogViewerStreamPolicy);
 app.MapGet("/api/observable/log-viewer/history",
     (HttpRequest request, DiagnosticLog log) =>
-        ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(_ =>
-            (Microsoft.AspNetCore.Http.IResult)Results.Json(
+        ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(session =>
+            session.Result is UnauthorizedHttpResult ? session.Result : Results.Json(
                 log.History(request.Query["from"].FirstOrDefault(),
                     request.Query["type"].FirstOrDefault(),
                     request.Query["minimumLevel"].FirstOrDefault()),
@@ -342,8 +345,8 @@ app.MapGet("/api/observable/log-viewer/history",
 app.MapGet("/api/observable/log-viewer/diagnostics",
     (HttpRequest request, DiagnosticPerformanceLog performance,
      EventForwarder forwarder, RealtimeBridge radar) =>
-        ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(_ =>
-            (Microsoft.AspNetCore.Http.IResult)Results.Json(
+        ProductEdgeEndpoints.RequireSessionAsync(request, localStore).ContinueWith(session =>
+            session.Result is UnauthorizedHttpResult ? session.Result : Results.Json(
                 LogViewerDiagnosticsReport.Create(performance, forwarder, radar),
                 AppJsonContext.Default.LogViewerDiagnosticsReport)))
     .RequireRateLimiting(ProductEdgeRateLimits.LogViewerControlPolicy);

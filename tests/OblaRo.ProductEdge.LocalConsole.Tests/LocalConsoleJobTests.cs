@@ -33,7 +33,12 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         var draft = await PublishAsync("P4 Draft", false);
         var page = await client.GetStringAsync("/api/digital-menu/player");
         Assert.Contains("/api/digital-menu/player/api/", page);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await new HttpClient().GetAsync(client.BaseAddress + "api/digital-menu/player")).StatusCode);
+        // A display device opens the page without the console token, and a browser's preflight carries none.
+        Assert.Equal(HttpStatusCode.OK, (await new HttpClient().GetAsync(client.BaseAddress + "api/digital-menu/player")).StatusCode);
+        using var preflight = new HttpRequestMessage(HttpMethod.Options, client.BaseAddress + "api/side-kitchens");
+        preflight.Headers.Add("Origin", "http://127.0.0.1:8521");
+        preflight.Headers.Add("Access-Control-Request-Method", "GET");
+        Assert.Equal(HttpStatusCode.NoContent, (await new HttpClient().SendAsync(preflight)).StatusCode);
 
         var issued = await SendAsync(HttpMethod.Post, "/api/firebird/digital-menu/player-access?" + host.Scope);
         var token = issued.GetProperty("accessToken").GetString();
@@ -47,6 +52,9 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         var menu = await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content/" + Uri.EscapeDataString(published.Id), bearer: token);
         Assert.Equal("P4 TACO", menu.GetProperty("details")[0].GetProperty("item").GetProperty("description").GetString());
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content/" + Uri.EscapeDataString(draft.Id), expected: HttpStatusCode.NotFound, bearer: token);
+        // A menu's media files are fetched one after another.
+        foreach (var media in new[] { "a.png", "b.png" })
+            await SendAsync(HttpMethod.Get, "/api/digital-menu/player/media/" + media, expected: HttpStatusCode.NotFound, bearer: token);
 
         await SendAsync(HttpMethod.Delete, $"/api/firebird/digital-menu/player-access/{issued.GetProperty("id").GetString()}?{host.Scope}", expected: HttpStatusCode.NoContent);
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/api/content", expected: HttpStatusCode.Unauthorized, bearer: token);
@@ -75,6 +83,7 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         Assert.Equal("P4 Preview", preview.GetProperty("description").GetString());
         var grant = await SendAsync(HttpMethod.Post, $"/api/digital-menu/player/preview/{Uri.EscapeDataString(draft.Id)}?{host.Scope}");
         Assert.Equal(64, grant.GetProperty("grant").GetProperty("accessToken").GetString()!.Length);
+        await SendAsync(HttpMethod.Post, $"/api/digital-menu/player/preview/{Uri.EscapeDataString(draft.Id)}?{host.Scope}", expected: HttpStatusCode.Unauthorized, bearer: "none");
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview");
         await SendAsync(HttpMethod.Get, "/api/digital-menu/player/preview", expected: HttpStatusCode.Unauthorized, bearer: "none");
         Assert.Equal("", await host.SignInAsync("981109"));
@@ -109,6 +118,8 @@ public sealed class LocalConsoleJobTests(LocalConsoleHost host)
         Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
         using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
         Assert.Equal("id: 1", await reader.ReadLineAsync());
+        foreach (var path in new[] { "history", "diagnostics", "stream" })
+            await SendAsync(HttpMethod.Get, "/api/observable/log-viewer/" + path, expected: HttpStatusCode.Unauthorized, bearer: "none");
 
         await LocalConsoleHost.ExecuteAsync("UPDATE OR INSERT INTO EMPLOYEE (ID,DESCRIP,PASSWORD,BACKOFFICE) VALUES (9812,'P4 Viewer','981201',1) MATCHING (ID)");
         var other = await host.SignInAsync("981201");
