@@ -922,18 +922,20 @@ ORDER BY d.IDITEM,d.BARCODE
     }
 
     /// <summary>
-    /// The checksum hashes the JSON of the document after clearing fields that are not stored or
-    /// are per-request (flags, previous case values, reported changes). A reread of unchanged rows
-    /// therefore gives the same hash.
+    /// The checksum hashes the JSON of the document after clearing fields that are not stored,
+    /// are per-request (flags, previous case values, reported changes) or are read live from the
+    /// item (on hand, order point, limits, case quantity). A reread of unchanged rows therefore
+    /// gives the same hash, even after another document moved the same item.
     /// </summary>
     internal static string ComputeChecksum(FirebirdStockDocument value)
     {
         // Any field added to the document or line records changes the serialized JSON. Fields that
-        // do not come from the database must be cleared here, or the check will report false
-        // conflicts.
+        // do not come from the document's own rows must be cleared here, or the check will report
+        // false conflicts.
         var normalized = value with { Checksum = "", ExpectedChecksum = "", UpdateItemPrices = false,
             ItemPriceChanges = null, LogServerRecorded = null,
-            Lines = value.Lines.Select(line => line with { PreviousCaseCost = null, PreviousCaseQuantity = null }).ToArray() };
+            Lines = value.Lines.Select(line => line with { PreviousCaseCost = null, PreviousCaseQuantity = null,
+                CaseQuantity = 0, OrderPoint = 0, MinimumOnHand = 0, MaximumOnHand = 0, OnHand = 0 }).ToArray() };
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(normalized)))).ToLowerInvariant();
     }
 

@@ -47,21 +47,24 @@ public sealed class DocumentTests
         var service = new FirebirdStockDocumentService(profiles, options);
         var before = await BalanceAsync();
 
-        var saved = await service.SaveAsync(organization, store, kind, new FirebirdStockDocument
+        FirebirdStockDocument Document(string invoice, int quantity) => new()
         {
-            VendorId = 9401, Vendor = "t4 vendor", Date = new DateOnly(2094, 4, 1), Invoice = "t4-1",
-            Lines = [new() { ItemId = 9401, Barcode = "940100000001", Description = "T4 ITEM", Quantity = 3, UnitFactor = 12, UnitCost = 0.5m, PriceEach = 1 }]
-        });
+            VendorId = 9401, Vendor = "t4 vendor", Date = new DateOnly(2094, 4, 1), Invoice = invoice,
+            Lines = [new() { ItemId = 9401, Barcode = "940100000001", Description = "T4 ITEM", Quantity = quantity, UnitFactor = 12, UnitCost = 0.5m, PriceEach = 1 }]
+        };
+        var saved = await service.SaveAsync(organization, store, kind, Document("t4-1", 3));
         // 3 cases of 12 move 36 eaches; the case cost total is 3 * 12 * 0.50.
         Assert.Equal(before + direction * 36, await BalanceAsync());
         var read = await service.ReadOneAsync(organization, store, kind, saved.DocumentNumber!.Value);
         Assert.Equal(saved.Checksum, read.Checksum);
         Assert.Equal(("T4-1", 18m, 36m), (read.Invoice, read.CostTotal, read.Lines.Single().ReceivedQuantity));
 
-        // An edit on the current checksum reverses the old lines before applying the new ones.
+        // Another document moving the same item leaves this one's checksum current. An edit on the
+        // current checksum reverses the old lines before applying the new ones.
+        var other = await service.SaveAsync(organization, store, kind, Document("t4-3", 1));
         var edited = await service.SaveAsync(organization, store, kind,
             read with { Invoice = "t4-2", ExpectedChecksum = read.Checksum, Lines = [read.Lines[0] with { Quantity = 2 }] });
-        Assert.Equal(before + direction * 24, await BalanceAsync());
+        Assert.Equal(before + direction * 36, await BalanceAsync());
         Assert.NotEqual(read.Checksum, edited.Checksum);
 
         var stale = await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -72,6 +75,7 @@ public sealed class DocumentTests
         Assert.Equal("T4-2", (await service.ReadOneAsync(organization, store, kind, read.DocumentNumber!.Value)).Invoice);
 
         await service.DeleteAsync(organization, store, kind, edited.DocumentNumber!.Value, new(edited.Checksum));
+        await service.DeleteAsync(organization, store, kind, other.DocumentNumber!.Value, new(other.Checksum));
         Assert.Equal(before, await BalanceAsync());
     }
 
