@@ -46,7 +46,8 @@ public sealed class AdminToolsTests(EdgeHost host)
         Assert.Equal(id, (await Send(HttpMethod.Get, "catalogs/drafts?sourceReference=p1-53&status=Draft"))[0].GetProperty("draftId").GetString());
         Assert.Equal("", Errors(await Send(HttpMethod.Post, $"catalogs/drafts/{id}/validate")));
         Assert.Equal(JsonValueKind.Null, (await Send(HttpMethod.Post, $"catalogs/drafts/{id}/publish")).ValueKind);
-        Assert.Equal("Approved", (await Send(HttpMethod.Post, $"catalogs/drafts/{id}/approve")).GetProperty("status").GetString());
+        var approval = await Send(HttpMethod.Post, $"catalogs/drafts/{id}/approve", JsonContent.Create(new { note = "Checked" }));
+        Assert.Equal(("Approved", "Checked"), (approval.GetProperty("status").GetString(), approval.GetProperty("reviewNote").GetString()));
 
         Assert.Equal("Published", (await Send(HttpMethod.Post, $"catalogs/drafts/{id}/publish")).GetProperty("status").GetString());
         Assert.Equal("MILK,BREAD", await Scalar("SELECT LIST(DESCRIP) FROM (SELECT DESCRIP FROM ITEMS WHERE ID IN (9101,9102) ORDER BY ID)"));
