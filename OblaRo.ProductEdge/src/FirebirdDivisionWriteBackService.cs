@@ -28,6 +28,8 @@ public sealed class FirebirdDivisionWriteBackService(
         // calls name SELECTION, ID and DESCRIP directly rather than using the mapping's columns.
         if (!string.Equals(mapping.SourceTable, "SELECTION", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Division write-back requires the verified SELECTION mapping.");
+        // Without approval the mapping only mirrors: queued edits stay queued and nothing is written.
+        if (!mapping.WriteBackApproved) return new(0, 0, 0);
         var profile = await _profiles.RequireAsync(organizationId, storeId, cancellationToken);
         var queue = await _repository.ReadQueueAsync(storeId, cancellationToken);
         if (!string.IsNullOrWhiteSpace(recordId))
