@@ -7,12 +7,12 @@ namespace OblaRo.ProductEdge;
 public static class KitchenHubRoutes
 {
     /// <summary>
-    /// authorize returns null to let the call proceed and an IResult to stop it; primary supplies
-    /// the result used once authorization passes, so the combined helpers always yield a result.
+    /// authorize returns null to let the call proceed and an IResult to stop it; primary does the
+    /// same for this node (null on the primary), so the combined helpers yield null only when both pass.
     /// </summary>
     public static void MapKitchenHub(this WebApplication app,
         Func<HttpRequest, string, string, string, Task<IResult?>> authorize,
-        Func<Task<IResult>> primary)
+        Func<Task<IResult?>> primary)
     {
         // The null-coalescing chain means a request goes to the service only when both authorize
         // and primary return null; any non-null result from either short-circuits the handler.
